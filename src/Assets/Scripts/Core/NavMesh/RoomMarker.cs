@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Dallalor.Core {
+    public class RoomMarker: MonoBehaviour {
+        public Vector3 extents => transform.localScale;
+    }
+}

@@ -1,0 +1,4 @@
+namespace Dallalor.Core.DataObjects
+{
+	public enum AttachLocation { LeftHand, RightHand, Back, Head }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using FMODUnity;
+using UnityEngine;
+
+namespace Dallalor.Maker
+{
+    /// <summary>
+    /// Used to translate wonderville_id to fmod events in runtime 
+    /// </summary>
+    [CreateAssetMenu(fileName = "AudioEventLookup", menuName = "Wonderville/Audio/Audio Event Lookup", order = 0)]
+    public class AudioEventLookup : ScriptableObject
+    {
+        private Dictionary<string, string> lookup;
+
+        [Serializable]
+        public struct StringFMODEvent
+        {
+            public string key;
+            [EventRef]
+            public string fmodEvent;
+        }
+        
+        [SerializeField] private List<StringFMODEvent> events;
+
+        public string GetEvent(string id)
+        {
+            if (lookup == null)
+            {
+                lookup = new Dictionary<string, string>();
+                foreach (var e in events)
+                {
+                    lookup.Add(e.key, e.fmodEvent);
+                }
+            }
+
+            if (lookup.ContainsKey(id))
+                return lookup[id];
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Dallalor.Backpack
+{
+    public class MoneyBag : MonoBehaviour
+    {
+        public int value;
+    }
+}

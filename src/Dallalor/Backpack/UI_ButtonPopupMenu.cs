@@ -1,0 +1,15 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace Dallalor.Backpack
+{
+	public class UI_ButtonPopupMenu : MonoBehaviour
+	{
+		public void Clicked()
+		{
+			this.clickEvent.Invoke();
+		}
+
+		public UnityEvent clickEvent;
+	}
+}

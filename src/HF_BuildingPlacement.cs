@@ -1,0 +1,14 @@
+using AmplifyOcclusion;
+using Dallalor.Core;
+using Dallalor.Core.DataObjects;
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace Dallalor.Building
+{
+    public enum PlacerMode
+    {
+        New,
+        Modify
+    }
+}

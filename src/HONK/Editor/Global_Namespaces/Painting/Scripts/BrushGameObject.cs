@@ -1,0 +1,10 @@
+using Dallalor.Core.DataObjects;
+using UnityEngine;
+
+namespace Dallalor.Painting
+{
+	public class BrushGameObject : ItemBase
+	{
+		public Brush brush;
+	}
+}

@@ -1,0 +1,35 @@
+using Dallalor.Character;
+using Dallalor.Core;
+using Dallalor.Player;
+using UnityEngine;
+using Avatar = Dallalor.Player.Avatar;
+
+namespace Dallalor.Dialog
+{
+    public class DialogConditionEmptyHome : DialogCondition
+    {
+        public override bool Check(DialogPoint point, Villager villager, Avatar avatar)
+        {
+            GameLocation location = Object.FindObjectOfType<GameLocation>();
+
+            if(location.locationData.wondervilleLocation)
+            {
+                if (!invert)
+                    return false;
+                return true;
+            }
+
+            string roomName = location.locationData.name;
+            if (point.manager.villagerManager.GetResidentForBuilding(roomName) != null)
+            {
+                if (!invert)
+                    return false;
+                return true;
+            }
+
+            if (!invert)
+                return true;
+            return false;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Dallalor.Fishing {
+    public class FishingBait : MonoBehaviour {
+    }
+}

@@ -1,0 +1,24 @@
+using Dallalor.Core;
+using Dallalor.Crafting;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Dallalor.Shopping
+{
+    public class UI_ShopMixed : UI_Shop
+    {
+        [SerializeField]
+        private ItemList craftables;
+
+        public override void Show(GameObject sender, ItemListCollection itemCollections, List<string> types = null)
+        {
+            var modifiedItems = Instantiate(itemCollections.itemLists[0]);
+            modifiedItems.items.AddRange(craftables.items.Where(i => i.GetComponent<CraftableInfo>().AvailableForUnlock()).ToList());
+            itemCollections.itemLists.Clear();
+            itemCollections.itemLists.Add(modifiedItems);
+            
+            base.Show(sender, itemCollections, types);
+        }
+    }
+}
