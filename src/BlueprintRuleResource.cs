@@ -14,7 +14,7 @@ namespace Dallalor.Maker
         
         public override string GetRuleInfo()
         {
-            string type = resourceType != Item.ResourceType.Custom ? resourceType.ToString().ToLowerInvariant() : itemType.ToString().ToLowerInvariant();
+            string type = resourceType != Item.ResourceType.None ? resourceType.ToString().ToLowerInvariant() : itemType.ToString().ToLowerInvariant();
             return Loc.Translate("maker_using_resource") + " " + piecesRequired.ToString() + " x " + Loc.Translate("makerrequest_resourcetype_" + type);
         }
 

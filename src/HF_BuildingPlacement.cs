@@ -1,4 +1,3 @@
-using AmplifyOcclusion;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using UnityEngine;

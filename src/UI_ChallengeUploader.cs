@@ -139,7 +139,7 @@ namespace Dallalor.Online
                 }
             }
 
-            if (pattern != null && pattern.data.version == WObjectVersion.OriginalRelease)
+            if (pattern != null && pattern.data.version == WUserCreation.Version.NotSet)
             {
                 ShowError(Loc.Translate("online_cant_upload_old_design"), false);
                 ready = true;

@@ -31,7 +31,7 @@ public class UI_PainterTemplateButton : UI_Item
 		}
 		painter.SetAsNewPattern();
 		painter.painter.SetMesh(wearablePrefab);
-		painter.SetPatternChoiceVisibility(isVisible: false);
+		painter.SetPatternChoiceVisibility(visible: false);
 		HoverExit();
 	}
 

@@ -294,7 +294,7 @@ namespace Dallalor.Quests
                     BinaryFormatter bf = new BinaryFormatter();
                     SaveManager.SaveObjectData data = (SaveManager.SaveObjectData)bf.Deserialize(fs);
                     
-                    foreach(var item in data.data)
+                    foreach(var item in (Dictionary<string, int>)data.data)
                     {
                         quests.Add(item.Key, item.Value);
                     }

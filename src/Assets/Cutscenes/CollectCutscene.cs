@@ -120,7 +120,7 @@ namespace Dallalor.Cutscenes
                 collectedType = CollectedType.Insect;
             }
 
-            record = collectionSave.Catch(collectedGuid, size, fish ? CollectedItem.Type.Fish : CollectedItem.Type.Insect);
+            record = collectionSave.Catch(collectedGuid, size, fish ? CollectedItem.Type.Fish : CollectedItem.Type.Bug);
             firstTime = !collectionSave.GetCollectionData(collectedGuid).inCollectionBook;
 
             collectedInstance.SetActive(false);

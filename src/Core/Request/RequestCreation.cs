@@ -58,7 +58,7 @@ namespace Dallalor.Core
         /// <returns></returns>
         public override bool CanComplete(Avatar avatar)
         {
-            if (makerCategory != Item.MakerCategory.NA)
+            if (makerCategory != Item.MakerCategory.None)
             {
                 //Check non-variants first
                 return avatar.inventory.GetCountByMakerCategory(makerCategory) > 0;

@@ -5,7 +5,6 @@ using Dallalor.Core;
 
 namespace Dallalor.Core
 {
-    using static DataObjectAccessHelpers;
 
     [System.Serializable]
     public class RequestWeedPull : Request

@@ -3,7 +3,6 @@ using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using System.Collections.Generic;
 using System.Linq;
-using Dallalor.Games.Bar;
 using Dallalor.Dialog;
 using Dallalor.UICore;
 using System.Collections;
@@ -11,7 +10,6 @@ using Dallalor.Quests;
 using Dallalor.Player;
 using System;
 using System.Globalization;
-using static WorldVilleMenuManager;
 using static UnityEngine.EventSystems.EventTrigger;
 
 namespace Dallalor.Character
@@ -242,7 +240,7 @@ namespace Dallalor.Character
             {
                 var residents = unlockedVillagers.Where(v => !String.IsNullOrEmpty(v.status.saveData.home) && v.status.saveData.movingStatus != VillagerSaveData.MovingStatus.Pending && v.izakayaTime && !v.permanentResident && !v.status.seenRecently && v.CheckVisitSettings());
                 VillagerData possibleVillager = null;
-                var nonResidents = unlockedVillagers.Where(v => String.IsNullOrEmpty(v.status.saveData.home) && !v.permanentResident && v.status.saveData.movingStatus == VillagerSaveData.MovingStatus.None && v.izakayaTime && v.VisitingDay(_worldTime.GetPlaytimeGameDays()) && v.CheckVisitSettings() && !v.onlyRoams);
+                var nonResidents = unlockedVillagers.Where(v => String.IsNullOrEmpty(v.status.saveData.home) && !v.permanentResident && v.status.saveData.movingStatus == VillagerSaveData.MovingStatus.NonResident && v.izakayaTime && v.VisitingDay(_worldTime.GetPlaytimeGameDays()) && v.CheckVisitSettings() && !v.onlyRoams);
                 if (nonResidents.Any())
                 {
                     if (nonResidents.Where(v => v.keyCharacter).Any())

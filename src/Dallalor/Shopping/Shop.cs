@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using Dallalor.Analytics;
+using Dallalor.UI.Analytics;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Player;

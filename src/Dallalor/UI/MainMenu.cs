@@ -192,7 +192,7 @@ namespace Dallalor.UI
             camStartRot=cameraTransform.rotation;
             myCanvas=GetComponentInChildren<Canvas>();
             _worldInfo.SetSeasonVisuals(Season.Summer,1.0f);
-            if(Globals.BuildType==BuildTypes.STEAM)
+            if(Globals.BuildType==BuildInfo.BuildType.STEAM)
             {
                 Screen.SetResolution(width:1920,height:1080,fullscreen:true);
             }

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Dallalor.Core;
 using Dallalor.Quests;
-using Dallalor.Items;	
 using Dallalor.Core.DataObjects;
 using Dallalor.Equipment;
 using UnityEngine.Events;

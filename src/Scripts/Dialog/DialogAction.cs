@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Dallalor.Character;
 using Dallalor.Core;
-using Dallalor.Core.Extensions;
-using static Dallalor.Dialog.KeywordManager;
 using Dallalor.UI;
 using Dallalor.Player;
 

@@ -1,5 +1,4 @@
 using Febucci.UI;
-using Febucci.UI.Core;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
@@ -224,13 +223,13 @@ namespace Dallalor.Dialog
 
                 var lines = greetingPoint.lines;
 
-                if (Loc.currentLanguage != Loc.Language.ENGLISH)
+                if (Loc.currentLanguage != SupportedLanguages.English)
                 {
                     lines = Loc.TranslateDialogPoint(greetingPoint, villager).content.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 }
 
 
-                DialogPoint updatedGreetingPoint = new DialogPoint("temp_greeting", "");
+                DialogPoint updatedGreetingPoint = new DialogPoint("temp_greeting", "", dialogManager);
                 updatedGreetingPoint.lines = lines;
                 updatedGreetingPoint.type = "greeting";
                 updatedGreetingPoint.nextPoints = new List<DialogPoint>(points.Where(delegate (DialogPoint p) { return !p.isGreeting; }).ToList());
@@ -500,7 +499,7 @@ namespace Dallalor.Dialog
                         responseo = Instantiate(responsePrefab, responseHolder).GetComponent<DialogUIResponse>();
                     }
 
-                    if (Loc.currentLanguage != Loc.Language.ENGLISH)
+                    if (Loc.currentLanguage != SupportedLanguages.English)
                     {
                         string translatedOption = Loc.TranslateDialogPoint(responsePoint, villager).choices;
 
@@ -604,7 +603,7 @@ namespace Dallalor.Dialog
             List<string> outputLines = new List<string>();
             List<string> lines = point.lines;
 
-            if (Loc.currentLanguage != Loc.Language.ENGLISH && !point.isGreeting)
+            if (Loc.currentLanguage != SupportedLanguages.English && !point.isGreeting)
             {
                 lines = Loc.TranslateDialogPoint(point, villager).content.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.UICore;
-using Dallalor.TileMover;
 using Dallalor.Fishing;
 
 namespace Dallalor.Backpack

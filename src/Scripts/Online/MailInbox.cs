@@ -10,7 +10,6 @@ using Dallalor.Core.DataObjects;
 using Dallalor.Script.Seasonal;
 using LootLocker.Requests;
 using UnityEngine;
-using Rewired.Utils.Libraries.TinyJson;
 
 namespace Dallalor.Online {
     [CreateAssetMenu(fileName = "MailInbox", menuName = "Lansanor/One-Time/Mail Inbox", order = 1)]

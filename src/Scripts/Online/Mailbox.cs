@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using TMPro;
 using Dallalor.Building;
 using Dallalor.Core;
-using Dallalor.Effects;
 using Dallalor.Player;
 using Dallalor.UICore;
 using LootLocker.Requests;

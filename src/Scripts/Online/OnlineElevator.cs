@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Dallalor.Building;
 using Dallalor.Core;
 using Dallalor.Player;
 using Dallalor.UICore;

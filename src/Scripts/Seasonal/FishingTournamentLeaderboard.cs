@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
-using Dallalor.Lifestyle;
 using Dallalor.Script.Seasonal;
 
 namespace Dallalor.Script.Seasonal

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using FMOD.Studio;
 using FMODUnity;
-using Dallalor.Character.Footsteps;
 using Dallalor.Core.DataObjects;
 using Dallalor.Player;
 using Dallalor.UI;

@@ -1,10 +1,6 @@
 using FMODUnity;
 using Dallalor.Character;
-using Dallalor.Core.SceneConditional;
 using Dallalor.Player;
-using Dallalor.Player.Inventory;
-using Dallalor.Player.Tools;
-using Dallalor.UI.PromptBox;
 using Dallalor.World;
 using System.Collections;
 using System.Collections.Generic;

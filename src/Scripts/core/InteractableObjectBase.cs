@@ -1,5 +1,3 @@
-using Dallalor.Core.Hierarchy;
-using Dallalor.UI.PromptBox;
 using UnityEngine;
 
 namespace Dallalor.Core

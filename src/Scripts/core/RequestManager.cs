@@ -955,11 +955,11 @@ namespace Dallalor.Core {
             if(itemBase.grownFrom) {
                 PlantBase plantComponent = itemBase.grownFrom.GetComponent<PlantBase>();
                 if(plantComponent != null) {
-                    int seasonCheckDay = overrideDay == -1 ? _worldInfo.season : _worldInfo.GetSeasonFromDay(overrideDay);
+                    Season seasonCheckDay = overrideDay == -1 ? _worldInfo.season : _worldInfo.GetSeasonFromDay(overrideDay);
                     if(plantComponent.activeSeasons.Contains(seasonCheckDay)) {
                         int daysCheckDay = overrideDay == -1 ? _worldTime.GetPlaytimeGameDays() : overrideDay;
                         int checkGrownDay = daysCheckDay + plantComponent.harvestAge;
-                        int seasonGrownDay = _worldInfo.GetSeasonFromDay(checkGrownDay);
+                        Season seasonGrownDay = _worldInfo.GetSeasonFromDay(checkGrownDay);
                         if(plantComponent.activeSeasons.Contains(seasonGrownDay)) {
                             return true;
                         }

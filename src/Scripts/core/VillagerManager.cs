@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using Dallalor.Character;
 using Dallalor.Core.DataObjects;
 using Dallalor.Player;
-using Dallalor.PlayerCamera;
 using Dallalor.World;
 using UnityEngine;
 using UnityEngine.AI;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Dallalor.Core;
-using Dallalor.Core.Extensions;
 using Dallalor.Player;
 using System.Linq;
 using System.Globalization;

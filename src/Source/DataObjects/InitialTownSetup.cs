@@ -1,5 +1,6 @@
 using UnityEngine;
 using Dallalor.Core;
+using Dallalor.Core.DataObjects;
 using Dallalor.Character;
 using System.Linq;
 using System.Collections.Generic;

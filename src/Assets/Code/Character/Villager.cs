@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
-using Dallalor.Core.Sound;
 using Dallalor.Dialog;
 using Dallalor.Player;
 using Avatar = Dallalor.Player.Avatar;
@@ -311,7 +310,7 @@ namespace Dallalor.Character
         public void CancelCurrentActions()
         {
             InteractableObject myReceiver = GetComponent<InteractableObject>();
-            if (myReceiver.currentState != InteractableObject.State.idle)
+            if (myReceiver.currentState != InteractableObject.InteractState.Idle)
             {
                 myReceiver.StopInteraction();
             } else if (interactingWith)

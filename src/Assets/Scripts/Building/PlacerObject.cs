@@ -123,7 +123,7 @@ namespace Dallalor.Building
 
             this.avatar = avatar;
             backpackPrompt.SetActive(this.avatar.inventory.HasSpace(modifyObject));
-            avatar.hud.SetActive(false, intendedSetting: true);
+            avatar.hud.SetActive(false, equipmentToo: true);
 
             gameLocation = FindObjectOfType<GameLocation>();
 
@@ -431,7 +431,7 @@ namespace Dallalor.Building
                 Destroy(locator);
             }
             
-            avatar.hud.SetActive(true, intendedSetting:true);
+            avatar.hud.SetActive(true, equipmentToo:true);
             TutorialManager.instance.Message("placement_finished");
             Destroy(gameObject);
         }

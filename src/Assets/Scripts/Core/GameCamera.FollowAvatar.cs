@@ -1,4 +1,3 @@
-using dallalor;
 using UnityEngine;
 using Dallalor.Player;
 using Avatar = Dallalor.Player.Avatar;

@@ -18,7 +18,7 @@ namespace Dallalor.Dialog
         public override bool Check (DialogPoint point, Dallalor.Character.Villager villager, Avatar avatar)
         {
             var check = GameStats.Achieved(achievementID);
-			if (Globals.BuildType == Globals.Build.Demo)
+			if (Globals.BuildType == BuildInfo.BuildType.Demo)
 				check = false;
             return invert ? !check : check;
         }

@@ -21,7 +21,7 @@ namespace Dallalor.Dialog
         public override bool Check (DialogPoint point, Dallalor.Character.Villager villager, Dallalor.Player.Avatar avatar)
         {
 			// No challenges for demo!
-			if (Globals.BuildType == Globals.Build.Demo)
+			if (Globals.BuildType == BuildInfo.BuildType.Demo)
 				return false;
 			var check = (type == Item.Type.Fish ? point.manager.collectionSave.currentFishingChallenge : point.manager.collectionSave.currentBugChallenge) == null
                                  && (type == Item.Type.Fish ? point.manager.collectionSave.fishChallengeAvailable : point.manager.collectionSave.bugChallengeAvailable);

@@ -2,7 +2,6 @@ using System;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Player;
-using Dallalor.SaveData;
 using Dallalor.Script.Seasonal;
 using UnityEngine;
 using Dallalor.Character;

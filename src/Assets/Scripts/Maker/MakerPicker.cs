@@ -1,7 +1,6 @@
 using Rewired;
 using System.Collections.Generic;
 using Dallalor.Core;
-using Dallalor.Rewired;
 using UnityEngine;
 
 namespace Dallalor.Maker

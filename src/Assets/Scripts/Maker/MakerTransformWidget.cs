@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Assertions;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 
@@ -155,7 +154,7 @@ namespace Dallalor.Maker {
             List<BlueprintRule> rules = blueprint.rules.Where(r => r.GetType() == typeof(BlueprintRuleSize)).ToList();
             if (rules.Count > 0) {
                 BlueprintRuleSize sizer = rules[0] as BlueprintRuleSize;
-                if (sizer.mode == BlueprintRuleSize.SizeMode.Absolute) {
+                if (sizer.mode == BlueprintRuleSize.Mode.SizeLimit) {
                     blueprintExtents = sizer.scaleLimits;
                 }
             }

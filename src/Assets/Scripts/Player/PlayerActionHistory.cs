@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using Rewired.Utils.Libraries.TinyJson;
 using UnityEngine;
 
 

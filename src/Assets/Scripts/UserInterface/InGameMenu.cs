@@ -2,7 +2,6 @@ using System.Collections;
 using Dallalor.Core;
 using Dallalor.Cutscenes;
 using Dallalor.Player;
-using Dallalor.Player.Data;
 using Dallalor.UICore;
 using UnityEngine;
 using UnityEngine.SceneManagement;

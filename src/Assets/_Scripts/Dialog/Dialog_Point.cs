@@ -64,7 +64,7 @@ namespace Dallalor.Dialog
             {
                 if(conditions.Where(c => c.GetType() == typeof(DialogConditionRelationship)).ToList().Count == 0)
                 {
-                    if(!villager.villagerData.ignoreDialogRelationshipCheck && villager.villagerData.status.saveData.movingStatus != VillagerMovingStatus.Documents && villager.villagerData.GetRelationshipLevel("player") == 0)
+                    if(!villager.villagerData.ignoreDialogRelationshipCheck && villager.villagerData.status.saveData.movingStatus != VillagerSaveData.MovingStatus.DecorationReady && villager.villagerData.GetRelationshipLevel("player") == 0)
                     {
                         return false;
                     }

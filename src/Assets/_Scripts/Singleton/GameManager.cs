@@ -1,4 +1,3 @@
-using CI.Localization;
 using FMOD.Studio;
 using FMODUnity;
 using Dallalor.Core.DataObjects;
@@ -11,7 +10,6 @@ using Dallalor.UI;
 using Dallalor.UICore;
 using Dallalor.World;
 using Rewired;
-using Script.GameSaving;
 using Steamworks;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using Dallalor.Core;
+using Dallalor.Core.DataObjects;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using UnityEngine;

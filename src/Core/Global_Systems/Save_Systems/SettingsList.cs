@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using UnityEngine.Assertions;
 
 namespace Dallalor.Core.DataObjects
 {
@@ -251,7 +250,7 @@ namespace Dallalor.Core.DataObjects
 
                     SaveManager.SaveObjectData loadedData = (SaveManager.SaveObjectData) bf.Deserialize(settingsFile);
 
-                    Dictionary<string, string> valuesToAssign = loadedData.data;
+                    Dictionary<string, string> valuesToAssign = (Dictionary<string, string>)loadedData.data;
                     foreach (var keyValuePair in valuesToAssign)
                     {
                         settings.Add(keyValuePair.Key, keyValuePair.Value);
@@ -338,30 +337,6 @@ namespace Dallalor.Core.DataObjects
 
                 throw new SerializationException("Unexpected type in save data: " + typeName);
             }
-        }
-    }
-
-    [System.Serializable]
-    public struct SettingChange
-    {
-        public string settingName;
-        public string value;
-        public bool dayValue;
-
-        public bool increment;
-
-        /// <summary>
-        /// How much are we incrementing by if increment is true. 0 is same as increment amount
-        /// </summary>
-        public int incrementAmount;
-
-        public SettingChange(SettingChange settingChange)
-        {
-            this.settingName = settingChange.settingName;
-            this.value = settingChange.value;
-            this.dayValue = settingChange.dayValue;
-            this.increment = settingChange.increment;
-            this.incrementAmount = settingChange.incrementAmount;
         }
     }
 }

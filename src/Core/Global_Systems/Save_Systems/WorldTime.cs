@@ -299,13 +299,4 @@ namespace Dallalor.Core
             timeMultiplier = speed;
         }
     }
-
-    public enum TimeOfDay
-    {
-        Night,
-        Evening,
-        Morning,
-        Lunch,
-        Afternoon
-    }
 }

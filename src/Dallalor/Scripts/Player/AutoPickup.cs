@@ -205,7 +205,7 @@ namespace Dallalor.Player
 			}
 			if (SFX_pickup != "")
 			{
-				audioManager.PlaySound(SFX_pickup, base.gameObject, erase: false);
+				audioManager.PlaySound(SFX_pickup, base.gameObject, distanceCull: false);
 			}
 			GetComponent<Collider>().enabled = false;
 			float t = 0f;

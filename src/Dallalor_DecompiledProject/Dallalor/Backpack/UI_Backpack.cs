@@ -36,7 +36,7 @@ namespace Dallalor.Backpack
 		public void Show()
 		{
 			TutorialManager.instance.Message("backpack_opened");
-			if (this.browser.mode != InventoryBrowser.Mode.Normal)
+			if (this.browser.mode != InventoryBrowser.Mode.Placing)
 			{
 				this.collectionTab.gameObject.SetActive(false);
 				this.recipesTab.gameObject.SetActive(false);
@@ -130,7 +130,7 @@ namespace Dallalor.Backpack
 
 		public void FadeUnselectable()
 		{
-			if (this.browser.requestedItem.key == "" && this.browser.requestedTypeVariant.value == 0 && this.browser.requestedMakerCategory == MakerCategory.Simple && this.browser.requestedTypes.types.Count == 0)
+			if (this.browser.requestedItem.key == "" && this.browser.requestedTypeVariant.value == 0 && this.browser.requestedMakerCategory == Item.MakerCategory.None && this.browser.requestedTypes.types.Count == 0)
 			{
 				return;
 			}
@@ -164,7 +164,7 @@ namespace Dallalor.Backpack
 							}
 							ui_ItemInventory.SetAvailable(true);
 						}
-						if (this.browser.requestedMakerCategory != MakerCategory.Simple)
+						if (this.browser.requestedMakerCategory != Item.MakerCategory.None)
 						{
 							ui_ItemInventory.SetAvailable(component.makerCategory == this.browser.requestedMakerCategory);
 						}

@@ -2,7 +2,6 @@ using UnityEngine;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
-using Dallalor.Environment;
 using FMODUnity;
 namespace Dallalor.Core.DataObjects
 {

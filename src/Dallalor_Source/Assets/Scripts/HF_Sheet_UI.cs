@@ -1,4 +1,3 @@
-using Dallalor.Buildings;
 using Dallalor.Core;
 using Dallalor.Quests;
 using UnityEngine;

@@ -5,7 +5,6 @@ using System.Text;
 using UnityEngine;
 using LootLocker;
 using LootLocker.Requests;
-using UnityEngine.Networking;
 using System.IO;
 using System;
 using Dallalor.Core;

@@ -1,6 +1,5 @@
 using System.Collections;
 using Dallalor.Core.DataObjects;
-using Dallalor.Script.Collection;
 
 namespace Dallalor.Dialog
 {

@@ -1,5 +1,4 @@
 using System.Collections;
-using Dallalor.Script.Collection;
 
 namespace Dallalor.Dialog
 {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Dallalor.Core.DataObjects;
-using Dallalor.Dialog.Conditions;
 using Dallalor.Quests;
 using UnityEngine;
 using Dallalor.Player;
@@ -468,7 +467,7 @@ namespace Dallalor.Dialog
                     genericType = "generic_make";
                 }
 
-                if (requestCreation != null && requestCreation.makerCategory != MakerCategory.UNKNOWN)
+                if (requestCreation != null && requestCreation.makerCategory != Item.MakerCategory.None)
                 {
                     requestType = requestCreation.makerCategory.ToString().ToLowerInvariant();
                     genericType = "generic_make";
@@ -538,7 +537,7 @@ namespace Dallalor.Dialog
 
             RequestCreation asCreation = request as RequestCreation;
             //Find the additional info 
-            if (asCreation != null && asCreation.requiredResourceType != ResourceType.NONE)
+            if (asCreation != null && asCreation.requiredResourceType != Item.ResourceType.None)
             {
                 List<DialogPoint> resourceDialog = points.Where(p => p.type == "request_creation_resource:" + asCreation.requiredResourceType.ToString().ToLowerInvariant()).ToList();
 

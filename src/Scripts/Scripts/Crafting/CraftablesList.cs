@@ -268,7 +268,7 @@ namespace Dallalor.Crafting
 				yield return wait;
 			}
 			craftingProgressBar.fillAmount = 1f;
-			inventory.Add(craftItem.gameObject, amountToCraft, updateUI: false);
+			inventory.Add(craftItem.gameObject, amountToCraft, removeOriginal: false);
 			craftingPopup.SetActive(value: false);
 			craftItem = null;
 			if (!string.IsNullOrEmpty(craftingCompletedAudio))

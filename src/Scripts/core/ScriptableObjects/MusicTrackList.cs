@@ -1,4 +1,3 @@
-using Dallalor.Music;
 using UnityEngine;
 
 namespace Dallalor.Core

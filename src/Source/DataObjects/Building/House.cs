@@ -8,7 +8,6 @@ using Dallalor.UI;
 using Dallalor.Player;
 using FMODUnity;
 using System.Linq;
-using Dallalor.Core.AudioBanks.Narrative;
 using Dallalor.Quests;
 using System.Globalization;
 using Dallalor.Building;

@@ -12,7 +12,6 @@ using Dallalor.Gardening;
 using Dallalor.Core.DataObjects;
 using Dallalor.World;
 using Dallalor.Equipment;
-using Dallalor.Farm;
 using System.Globalization;
 using Avatar = Dallalor.Player.Avatar;
 

@@ -1,14 +1,8 @@
 using UnityEngine;
 using Dallalor.Core;
-using Dallalor.Tutorial;
 using FMODUnity;
-using Dallalor.Mail;
-using Dallalor.Island;
-using Dallalor.Items;
 using Dallalor.Quests;
-using TextAnimatorForUnity.Samples;
 using Dallalor.Cutscenes;
-using Dallalor.Apartment;
 
 namespace Dallalor.Dialog
 {

@@ -6,9 +6,7 @@ using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.UICore;
 using LootLocker.Requests;
-using Rewired.UI.ControlMapper;
 using TMPro;
-using UI.Online;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -501,7 +499,7 @@ namespace Dallalor.Online
                     }
                 }
 
-                if (pattern is { data: { version: WObjectData.Version.V0 } })
+                if (pattern is { data: { version: WObjectData.Version.NotSet } })
                 {
                     ShowError(Loc.Translate("online_cant_upload_old_design"), false);
                     status.Fail("bad object");

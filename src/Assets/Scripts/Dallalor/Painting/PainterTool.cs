@@ -8,7 +8,6 @@ using Dallalor.Player;
 using Dallalor.UI;
 using Dallalor.UICore;
 using PaintIn3D;
-using Rewired.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -1185,7 +1184,7 @@ namespace Dallalor.Painting
 				yield break;
 			}
 			WUserPattern originalPattern = ContentManager.manager.customContentLookup.FindPattern(received[0].item.GetComponent<Item>().guid);
-			if (originalPattern.data.version == WUserCreation.Version.Legacy) {
+			if (originalPattern.data.version == WUserCreation.Version.NotSet) {
 				avatar.hud.ShowMessage(Loc.Translate("painter_old_design"));
 				SetPatternChoiceVisibility(true);
 				yield break;

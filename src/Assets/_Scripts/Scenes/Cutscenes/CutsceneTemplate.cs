@@ -237,9 +237,9 @@ namespace Dallalor.Cutscenes {
                 }
 
                 GameManager manager = FindObjectOfType<GameManager>();
-                GameLocation location = FindObjectOfType<GameLocation>();
+                GameLocation loadingLocation = FindObjectOfType<GameLocation>();
 
-                while (!manager.levelLoaded || !location.loaded) {
+                while (!manager.levelLoaded || !loadingLocation.loaded) {
                     yield return null;
                 }
             }

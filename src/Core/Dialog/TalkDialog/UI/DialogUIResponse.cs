@@ -6,7 +6,6 @@ using TMPro;
 using Dallalor.Core;
 using Dallalor.UI;
 using Dallalor.UICore;
-using Rewired.Integration.UnityUI;
 using Rewired;
 using Dallalor.Player;
 

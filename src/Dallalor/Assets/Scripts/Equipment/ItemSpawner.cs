@@ -227,7 +227,7 @@ namespace Dallalor.Equipment
                 }
                 else
                 {
-                    if(villagerReactionOnDestroy != Emotion.None && equipment)
+                    if(villagerReactionOnDestroy != Emotion.normal && equipment)
                         equipment.GetComponent<EquipmentBase>().owner.GetComponent<Player.Avatar>().TriggerReaction(villagerReactionOnDestroy);
                     Destroy();
                 }
@@ -421,7 +421,7 @@ namespace Dallalor.Equipment
             if (item.GetComponent<EquipmentBase>())
             {
                 AutoPickup c = Instantiate(autoPickupPrefab).GetComponent<AutoPickup>();
-                c.Spawn(new ObjectAmount(item), spawnPosition, 2, 5, 1);
+                c.Spawn(new ObjectAmount(item, 1), spawnPosition, 2, 5, 1);
                 spawnedItem = c.gameObject;
             }
             else

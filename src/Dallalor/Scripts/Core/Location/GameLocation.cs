@@ -12,7 +12,6 @@ using Dallalor.World;
 using Dallalor.World.LevelGeneration;
 using UnityEngine;
 using UnityEngine.Serialization;
-using WhiteSpaceUtils;
 using Avatar = Dallalor.Player.Avatar;
 using Random = UnityEngine.Random;
 
@@ -157,7 +156,7 @@ namespace Dallalor.Core
 				{
 					return false;
 				}
-				GameObject replaced = wallsFloors.SetPattern(pattern, playerPlaced);
+				GameObject replaced = wallsFloors.SetPattern(pattern, playerPlaced) as GameObject;
 				//return any replaced patterns if playerPlaced is true
 				if (replaced)
 				{

@@ -163,7 +163,7 @@ namespace Dallalor.Online
                 if (!localItem)
                 {
                     //instantiate prefab
-                    (TextAsset, GameObject) customPattern = ContentManager.manager.customContentLookup.LoadCustomPattern(Path.Combine(_onlineShopController.catalogActions.tempPath, fileName + ContentManager.manager.customPatternExtension), true);
+                    var customPattern = ContentManager.manager.customContentLookup.LoadCustomPattern(Path.Combine(_onlineShopController.catalogActions.tempPath, fileName + ContentManager.manager.customPatternExtension), true);
 
                     myObject = Instantiate(customPattern.Item2);
 

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using Dallalor.Core.DataObjects;
 using Dallalor.Player;
-using Dallalor.Player.BeachParty;
 using UnityEngine;
 
 namespace Dallalor.Core

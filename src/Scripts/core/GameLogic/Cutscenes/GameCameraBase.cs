@@ -204,7 +204,7 @@ namespace Dallalor.Core
             Rotate(-dialogRotation, time);
         }
 
-        public void Rotate(float pitch, float time)
+        public void Rotate(float pitch, float time = 2.0f)
         {
             if (rotateRoutine != null)
             {

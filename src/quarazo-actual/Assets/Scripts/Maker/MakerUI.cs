@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Playables;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using Dallalor.Core;
@@ -284,19 +283,19 @@ namespace Dallalor.Maker
 				BlueprintRuleSize sizeRule = rule as BlueprintRuleSize;
 				if (sizeRule)
 				{
-					blueprintRuleUI.Init(sizeRule);
+					blueprintRuleUI.Init(sizeRule, true);
 				}
 
 				BlueprintRulePiece pieceRule = rule as BlueprintRulePiece;
 				if (pieceRule)
 				{
-					blueprintRuleUI.Init(pieceRule);
+					blueprintRuleUI.Init(pieceRule, 0, true);
 				}
 
 				BlueprintRuleResource resourceRule = rule as BlueprintRuleResource;
 				if (resourceRule)
 				{
-					blueprintRuleUI.Init(resourceRule);
+					blueprintRuleUI.Init(resourceRule, 0, true);
 				}
 
 				blueprintRuleUI.ShowCompleted(maker.creation);
@@ -353,19 +352,19 @@ namespace Dallalor.Maker
 				BlueprintRuleSize sizeRule = rule as BlueprintRuleSize;
 				if (sizeRule)
 				{
-					blueprintRuleUI.Init(sizeRule);
+					blueprintRuleUI.Init(sizeRule, true);
 				}
 
 				BlueprintRulePiece pieceRule = rule as BlueprintRulePiece;
 				if (pieceRule)
 				{
-					blueprintRuleUI.Init(pieceRule);
+					blueprintRuleUI.Init(pieceRule, 0, true);
 				}
 
 				BlueprintRuleResource resourceRule = rule as BlueprintRuleResource;
 				if (resourceRule)
 				{
-					blueprintRuleUI.Init(resourceRule);
+					blueprintRuleUI.Init(resourceRule, 0, true);
 				}
 
 				blueprintRuleUI.ShowCompleted(c);

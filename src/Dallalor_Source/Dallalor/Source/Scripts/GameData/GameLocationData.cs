@@ -1,15 +1,9 @@
 using System;
 using System.Xml.Serialization;
-using Dallalor.Buildings;
 using Dallalor.Core;
-using Dallalor.Environment;
 using Dallalor.Fishing;
-using Dallalor.Insects;
-using Dallalor.Items;
-using Dallalor.Tutorial;
 using FMODUnity;
 using FMOD.Studio;
-using Dallalor.Apartment;
 
 namespace Dallalor.Core.DataObjects
 {

@@ -1696,7 +1696,7 @@ namespace Dallalor.Player
             string guid = unlock.GetComponent<ItemBase>().guid;
             unlocks.Set(guid, "true");
 
-            Analytics.WSAnalytics.ItemUnlocked(unlock);
+            UI.Analytics.WSAnalytics.ItemUnlocked(unlock);
             if (showPopup)
                 hud.ShowUnlock(unlock);
         }

@@ -1,4 +1,3 @@
-using Dallalor.EventSystem;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Equipment;

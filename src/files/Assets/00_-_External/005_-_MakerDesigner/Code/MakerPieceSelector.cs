@@ -96,7 +96,7 @@ namespace Dallalor
                 if (rules.Count > 0) // size rules
                 {
                     var sizeRule = rules[0] as BlueprintRuleSize;
-                    if (sizeRule.mode == BlueprintRuleSize.Mode.ScaleLimits)
+                    if (sizeRule.mode == BlueprintRuleSize.Mode.SizeLimit)
                     {
                         blueprintExtents = sizeRule.scaleLimits;
                     }

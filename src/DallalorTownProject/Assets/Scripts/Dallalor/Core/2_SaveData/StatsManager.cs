@@ -190,7 +190,7 @@ namespace Dallalor.Core
 			{
 				(_lookup[achievement.id] as GameAchievement).unlocked = true;
 				
-				if (SteamManager.Initialized && Globals.BuildType != BuildType.WEB) SteamUserStats.SetAchievement(achievement.GetSteamID());
+				if (SteamManager.Initialized && Globals.BuildType != BuildInfo.BuildType.WEB) SteamUserStats.SetAchievement(achievement.GetSteamID());
 			}
 
 			checkForAchievementUnlocksRoutine = null;
@@ -198,7 +198,7 @@ namespace Dallalor.Core
 		
 		private System.Collections.IEnumerator SetupSteam()
 		{
-			if (Globals.BuildType == BuildType.WEB)
+			if (Globals.BuildType == BuildInfo.BuildType.WEB)
 			{
 				yield break;
 			}

@@ -1,11 +1,9 @@
 using Dallalor.Backpack;
 using Dallalor.Core;
-using Dallalor.Core.Placement;
 using Dallalor.Player;
 using Dallalor.UI;
 using Dallalor.UI.Analytics;
 using Dallalor.UICore;
-using Sirenix.OdinInspector;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,7 +14,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UnityEngine.UIElements;
 using Event = Dallalor.UI.Analytics.Event;
 
 namespace Dallalor.Core

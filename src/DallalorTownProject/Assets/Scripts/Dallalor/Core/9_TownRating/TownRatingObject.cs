@@ -1,13 +1,9 @@
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
-using Dallalor.Gates;
-using Dallalor.Placement;
-using Dallalor.Placement.Requests;
 using Dallalor.Player;
-using Dallalor.UI.PauseMenu;
-using Sirenix.OdinInspector;
-using Sirenix.Serialization;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Dallalor.Core
@@ -164,5 +160,80 @@ namespace Dallalor.Core
     {
 		public TownRating.TownRatingArea area;
 		public int requiredScore;
+	}
+
+	[CreateAssetMenu(fileName = "TownRatingObject", menuName = "Wonderville/One-Time/Town Rating Object")]
+	public class TownRatingObject : ScriptableObject
+	{
+		[SerializeField] private CollectionSave collectionSave;
+		[SerializeField] private BuildingsList buildingsList;
+		[SerializeField] private int pointsPerUniqueFish = 1;
+		[SerializeField] private int pointsPerUniqueBug = 1;
+		[SerializeField] private int pointsPerHouse = 1;
+
+		[Header("Points per count of each stat")]
+		[SerializeField] private List<StringValueInt> fishingStats;
+		[SerializeField] private List<StringValueInt> farmingStats;
+		[SerializeField] private List<StringValueInt> bugCatchingStats;
+		[SerializeField] private List<StringValueInt> makingStats;
+		[SerializeField] private List<StringValueInt> paintingStats;
+		[SerializeField] private List<StringValueInt> townStats;
+		[SerializeField] private List<StringValueInt> onlineStats;
+		[SerializeField] private List<StringValueInt> townCenterStats;
+		[SerializeField] private List<StringValueInt> houseStats;
+		[SerializeField] private List<StringValueInt> requestStats;
+		[SerializeField] private List<StringValueInt> craftingStats;
+
+		[Header("Caps")]
+		public int capFishing = 100;
+		public int capFarming = 100;
+		public int capBugCatching = 100;
+		public int capMaking = 100;
+		public int capPainting = 100;
+		public int capTown = 100;
+		public int capOnline = 100;
+		public int capTownCenter = 100;
+		public int capHouses = 100;
+		public int capRequests = 100;
+		public int capCrafting = 100;
+
+		public int CalculateTotalScore()
+		{
+			return CalculateFishingScore() + CalculateFarmingScore() + CalculateBugCatchingScore() + CalculateMakingScore() +
+				CalculatePaintingScore() + CalculateTownScore() + CalculateOnlineScore() + CalculateTownCenterScore() +
+				CalculateHouseScore() + CalculateRequestScore() + CalculateCraftingScore();
+		}
+
+		public int CalculateFishingScore() => Score(fishingStats, capFishing, UniqueFishCaught() * pointsPerUniqueFish);
+		public int CalculateFarmingScore() => Score(farmingStats, capFarming);
+		public int CalculateBugCatchingScore() => Score(bugCatchingStats, capBugCatching, UniqueCaught(collectionSave.allBugs) * pointsPerUniqueBug);
+		public int CalculateMakingScore() => Score(makingStats, capMaking);
+		public int CalculatePaintingScore() => Score(paintingStats, capPainting);
+		public int CalculateTownScore() => Score(townStats, capTown);
+		public int CalculateOnlineScore() => Score(onlineStats, capOnline);
+		public int CalculateTownCenterScore() => Score(townCenterStats, capTownCenter);
+		public int CalculateHouseScore() => Score(houseStats, capHouses, HouseCount() * pointsPerHouse);
+		public int CalculateRequestScore() => Score(requestStats, capRequests);
+		public int CalculateCraftingScore() => Score(craftingStats, capCrafting);
+
+		public int UniqueFishCaught() => UniqueCaught(collectionSave.allFish);
+
+		public int HouseCount() => buildingsList.buildingCount;
+
+		private int UniqueCaught(ItemList items)
+		{
+			return items.items.Count(i => i && collectionSave.GetCollectionData(i.GetComponent<ItemBase>().guid) != null);
+		}
+
+		private int Score(List<StringValueInt> stats, int cap, int points = 0)
+		{
+			foreach (StringValueInt s in stats)
+			{
+				GameStat stat = GameStats.GetStat(s.key.value);
+				if (stat != null)
+					points += stat.value * s.value;
+			}
+			return Mathf.Min(points, cap);
+		}
 	}
 }

@@ -4,13 +4,9 @@ using Dallalor.Core;
 using Dallalor.Quests;
 using Dallalor.Character;
 using Random = UnityEngine.Random;
-using Dallalor.Items;
 using UnityEngine.UI;
-using Dallalor.Sound;
 using FMODUnity;
-using Dallalor.Crops;
 using FMOD.Studio;
-using Dallalor.Buildings;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 

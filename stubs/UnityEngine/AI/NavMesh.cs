@@ -1,0 +1,98 @@
+// Stand-in for UnityEngine.AI (not Unity): navigation on a flat world; agents move straight to their destination.
+using UnityEngine;
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public bool hit;
+    }
+
+    public class NavMeshPath
+    {
+        public Vector3[] corners { get; internal set; } = new Vector3[0];
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { position = sourcePosition, hit = true };
+            return true;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.corners = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        private Vector3 m_Destination;
+        public float speed = 3.5f;
+        public float angularSpeed = 120f;
+        public float stoppingDistance;
+        public bool updateRotation = true;
+        public int avoidancePriority = 50;
+        public bool isStopped;
+        public bool hasPath { get; private set; }
+        public bool pathPending => false;
+
+        public Vector3 destination
+        {
+            get => hasPath ? m_Destination : transform.position;
+            set => SetDestination(value);
+        }
+
+        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, m_Destination) : 0f;
+
+        public bool SetDestination(Vector3 target)
+        {
+            m_Destination = target;
+            hasPath = true;
+            return true;
+        }
+
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
+
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            ResetPath();
+            return true;
+        }
+
+        public void ResetPath() => hasPath = false;
+
+        private void Update()
+        {
+            if (!hasPath || isStopped || remainingDistance <= stoppingDistance) return;
+            Vector3 before = transform.position;
+            transform.position = Vector3.MoveTowards(before, m_Destination, speed * Time.deltaTime);
+            Vector3 flat = new Vector3(transform.position.x - before.x, 0f, transform.position.z - before.z);
+            if (updateRotation && flat.sqrMagnitude > 1e-6f)
+                transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * Time.deltaTime);
+        }
+    }
+
+    public class NavMeshObstacle : Behaviour
+    {
+        public Vector3 size = Vector3.one;
+        public Vector3 center;
+    }
+
+    public class NavMeshSurface : Behaviour
+    {
+        public void BuildNavMesh() { }
+        public void RemoveData() { }
+    }
+}

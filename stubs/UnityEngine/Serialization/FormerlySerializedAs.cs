@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine (not Unity): FormerlySerializedAs.
+using System;
+
+namespace UnityEngine.Serialization
+{
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+	public class FormerlySerializedAsAttribute : Attribute
+	{
+		public string oldName { get; }
+		public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
+	}
+}
