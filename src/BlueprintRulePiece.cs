@@ -27,7 +27,7 @@ namespace Dallalor.Maker
                 {
                     count++;
 
-                    if (count >= amount)
+                    if (count >= amount && !mustBeSame)
                         break;
                 }
             }

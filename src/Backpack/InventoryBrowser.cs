@@ -419,7 +419,7 @@ namespace Dallalor.Backpack
                     var sets = dropped.GetComponent<ItemSettings>();
                     sets.Set("age", iData.age.ToString());
                     sets.Set("item_type", "flower");
-                    sets.Set("picked", iData.isPicked.ToString());
+                    sets.Set("picked", iData.isPicked.ToString().ToLowerInvariant());
                 }
 
                 var iData2 = selectedItem.itemData as InventoryItemDataStorageItem;

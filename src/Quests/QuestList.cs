@@ -238,7 +238,6 @@ namespace Dallalor.Quests
                    Debug.LogError("Couldn't parse integer setting: " + stageData.unlocksOnDaySetting);
                    return false;
                 }
-                return true;
             }
 
             // Player must be wearing items

@@ -125,6 +125,7 @@ namespace Dallalor.UI
         {
             Globals.saveGame = slotName;
             systemSettings.Set("save_slot", slotName);
+            systemSettings.ProcessQueue();
             systemSettings.Save();
             mainMenu.GetComponent<MainMenu>().LoadSettings();
             SceneManager.LoadScene("MainMenu");
@@ -207,7 +208,8 @@ namespace Dallalor.UI
                 // We've deleted everything so re-set default slot
                 systemSettings.Set("save_slot", "01");
             }
-            Globals.saveManager.SaveAndCompress(systemSettings);
+            systemSettings.ProcessQueue();
+            systemSettings.Save();
 
             if (currentlyPlaying)
             {

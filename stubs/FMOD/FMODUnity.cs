@@ -34,6 +34,8 @@ namespace FMODUnity
         private static readonly Dictionary<GUID, string> guidPaths = new Dictionary<GUID, string>();
         private static readonly HashSet<string> banks = new HashSet<string>();
 
+        static RuntimeManager() => Host.resetHooks.Add(() => { Instances.Clear(); buses.Clear(); vcas.Clear(); banks.Clear(); });
+
         public static EventInstance CreateInstance(string path)
         {
             var instance = new EventInstance { handle = new EventState { path = path } };

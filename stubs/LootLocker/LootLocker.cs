@@ -1,4 +1,4 @@
-// Stand-in for the LootLocker SDK (not LootLocker): the types and calls the game makes; with no service behind them, every request answers that it did not succeed.
+// Stand-in for the LootLocker SDK (not LootLocker): the types and calls the game makes, answered by the local store in LootLockerServer.
 using System;
 using System.Collections.Generic;
 
@@ -121,36 +121,42 @@ namespace LootLocker.Requests
             return !string.IsNullOrEmpty(apiKey);
         }
 
-        public static void VerifyID(string deviceId, Action<LootLockerVerifyResponse> onComplete) => NoService(onComplete);
+        public static void VerifyID(string deviceId, Action<LootLockerVerifyResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.Verify(deviceId), false);
 
-        public static void StartSession(string deviceId, Action<LootLockerSessionResponse> onComplete) => NoService(onComplete);
+        public static void StartSession(string deviceId, Action<LootLockerSessionResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.StartSession(store, deviceId), false);
 
         public static void CreatingAnAssetCandidate(string name, Action<LootLockerUserGenerateContentResponse> onComplete,
-            Dictionary<string, string> kv_storage = null, Dictionary<string, string> filters = null) => NoService(onComplete);
+            Dictionary<string, string> kv_storage = null, Dictionary<string, string> filters = null) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.CreateCandidate(store, player, name, kv_storage, filters));
 
         public static void AddingFilesToAssetCandidates(int assetCandidateID, string filePath, string fileName,
-            LootLockerEnums.FilePurpose filePurpose, Action<LootLockerUserGenerateContentResponse> onComplete) => NoService(onComplete);
+            LootLockerEnums.FilePurpose filePurpose, Action<LootLockerUserGenerateContentResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.AddCandidateFile(store, player, assetCandidateID, filePath, fileName, filePurpose));
 
         public static void UpdatingAnAssetCandidate(int assetCandidateID, bool isCompleted, Action<LootLockerUserGenerateContentResponse> onComplete,
-            string name = null, Dictionary<string, string> kv_storage = null, Dictionary<string, string> filters = null) => NoService(onComplete);
+            string name = null, Dictionary<string, string> kv_storage = null, Dictionary<string, string> filters = null) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.UpdateCandidate(store, player, assetCandidateID, isCompleted, name, kv_storage, filters));
 
-        public static void UpdateOrCreateKeyValue(LootLockerGetPersistentStorageRequest data, Action<LootLockerGetPersistentStorageResponse> onComplete) => NoService(onComplete);
+        public static void UpdateOrCreateKeyValue(LootLockerGetPersistentStorageRequest data, Action<LootLockerGetPersistentStorageResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.SetKeyValues(player, data));
 
-        public static void GetOtherPlayersPublicKeyValuePairs(string otherPlayerId, Action<LootLockerGetPersistentStorageResponse> onComplete) => NoService(onComplete);
+        public static void GetOtherPlayersPublicKeyValuePairs(string otherPlayerId, Action<LootLockerGetPersistentStorageResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.PublicKeyValues(store, otherPlayerId));
 
-        public static void GetAssetsById(string[] assetIdsToRetrieve, Action<LootLockerAssetResponse> onComplete) => NoService(onComplete);
+        public static void GetAssetsById(string[] assetIdsToRetrieve, Action<LootLockerAssetResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.AssetsById(store, assetIdsToRetrieve));
 
         public static void GetAssetListWithCount(int assetCount, Action<LootLockerAssetResponse> onComplete, List<string> filter = null,
-            bool includeUGC = false, Dictionary<string, string> assetFilters = null, int UGCCreatorPlayerID = 0) => NoService(onComplete);
+            bool includeUGC = false, Dictionary<string, string> assetFilters = null, int UGCCreatorPlayerID = 0) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.ListAssets(store, true, assetCount, includeUGC, assetFilters, UGCCreatorPlayerID));
 
         public static void GetAssetNextList(int assetCount, Action<LootLockerAssetResponse> onComplete, List<string> filter = null,
-            bool includeUGC = false, Dictionary<string, string> assetFilters = null, int UGCCreatorPlayerID = 0) => NoService(onComplete);
+            bool includeUGC = false, Dictionary<string, string> assetFilters = null, int UGCCreatorPlayerID = 0) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.ListAssets(store, false, assetCount, includeUGC, assetFilters, UGCCreatorPlayerID));
 
-        public static void GetMessages(Action<LootLockerGetMessagesResponse> onComplete) => NoService(onComplete);
-
-        private static void NoService<T>(Action<T> onComplete) where T : LootLockerResponse, new()
-        {
-            onComplete?.Invoke(new T { success = false, text = "LootLocker service not available" });
-        }
+        public static void GetMessages(Action<LootLockerGetMessagesResponse> onComplete) =>
+            LootLockerServer.Answer(onComplete, (store, player) => LootLockerServer.Messages(store));
     }
 }

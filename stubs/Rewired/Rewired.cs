@@ -75,12 +75,12 @@ namespace Rewired
             controllers = new ControllerHelper();
         }
 
-        public void SetButton(string action, bool down) => SetAxis(action, down ? 1f : 0f);
+        public void SetButton(string action, bool down, Controller from = null) => SetAxis(action, down ? 1f : 0f, from);
 
-        public void SetAxis(string action, float value)
+        public void SetAxis(string action, float value, Controller from = null)
         {
             State(action).raw = value;
-            if (value != 0f) controllers.lastActive = controllers.Keyboard;
+            if (value != 0f) controllers.lastActive = from ?? controllers.Keyboard;
         }
 
         public float GetAxis(string action) => Sample(action).now;
@@ -168,6 +168,8 @@ namespace Rewired
         public static readonly PlayerHelper players = new PlayerHelper();
         public static readonly MappingHelper mapping = new MappingHelper();
 
+        static ReInput() => UnityEngine.Host.resetHooks.Add(() => players.Clear());
+
         public static event Action<ControllerStatusChangedEventArgs> ControllerConnectedEvent;
 
         public static Data.UserDataStore userDataStore => UnityEngine.Object.FindObjectOfType<Data.UserDataStore>();
@@ -175,6 +177,8 @@ namespace Rewired
         public class PlayerHelper
         {
             private readonly List<Player> all = new List<Player>();
+
+            internal void Clear() => all.Clear();
 
             public Player GetPlayer(string name)
             {

@@ -72,6 +72,8 @@ namespace Steamworks
     public class Callback<T>
     {
         private static readonly List<Callback<T>> registered = new List<Callback<T>>();
+
+        static Callback() => UnityEngine.Host.resetHooks.Add(registered.Clear);
         private readonly Action<T> handler;
 
         private Callback(Action<T> handler) { this.handler = handler; }

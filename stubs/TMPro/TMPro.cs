@@ -16,19 +16,6 @@ namespace TMPro
         public TextAlignmentOptions alignment;
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-
-        public float alpha
-        {
-            get => color.a;
-            set
-            {
-                Color c = color;
-                c.a = value;
-                color = c;
-            }
-        }
-
-        public void SetText(string sourceText) => text = sourceText;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -3,8 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-	public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-
 	[Serializable]
 	public struct Keyframe
 	{
@@ -19,9 +17,6 @@ namespace UnityEngine
 	{
 		[SerializeField] Keyframe[] m_Curve = new Keyframe[0];
 
-		public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-		public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
-
 		public AnimationCurve() { }
 		public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
@@ -33,32 +28,11 @@ namespace UnityEngine
 		public int length => m_Curve.Length;
 		public Keyframe this[int index] => m_Curve[index];
 
-		public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-		public int AddKey(Keyframe key)
-		{
-			foreach (Keyframe k in m_Curve) if (k.time == key.time) return -1;
-			var list = new System.Collections.Generic.List<Keyframe>(m_Curve) { key };
-			keys = list.ToArray();
-			return Array.FindIndex(m_Curve, k => k.time == key.time);
-		}
-		public void RemoveKey(int index)
-		{
-			var list = new System.Collections.Generic.List<Keyframe>(m_Curve);
-			list.RemoveAt(index);
-			m_Curve = list.ToArray();
-		}
-		public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
-
 		public float Evaluate(float time)
 		{
 			if (m_Curve.Length == 0) return 0f;
 			if (m_Curve.Length == 1) return m_Curve[0].value;
-			float start = m_Curve[0].time, end = m_Curve[m_Curve.Length - 1].time, span = end - start;
-			if (span > 0f)
-			{
-				if (time < start) time = Wrap(time, start, span, preWrapMode);
-				else if (time > end) time = Wrap(time, start, span, postWrapMode);
-			}
+			float start = m_Curve[0].time, end = m_Curve[m_Curve.Length - 1].time;
 			if (time <= start) return m_Curve[0].value;
 			if (time >= end) return m_Curve[m_Curve.Length - 1].value;
 			int i = 1;
@@ -70,13 +44,6 @@ namespace UnityEngine
 			float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
 			return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * a.outTangent * dt + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * b.inTangent * dt;
 		}
-		static float Wrap(float time, float start, float span, WrapMode mode)
-		{
-			if (mode == WrapMode.Loop) return start + Mathf.Repeat(time - start, span);
-			if (mode == WrapMode.PingPong) return start + Mathf.PingPong(time - start, span);
-			return time;
-		}
-
 		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
 		{
 			float tangent = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;

@@ -32,6 +32,9 @@ namespace UnityEngine
 			}
 			Object shallow = original.ShallowClone();
 			shallow.name = original.name + "(Clone)";
+			for (Type t = shallow.GetType(); t != typeof(Object); t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(Fields))
+					if (f.GetValue(shallow) is ICollection collection) f.SetValue(shallow, CopyValue(collection, new Dictionary<object, object>(), 0, true));
 			return shallow;
 		}
 
@@ -52,16 +55,14 @@ namespace UnityEngine
 					t.position = position.Value;
 					t.rotation = rotation.Value;
 				}
-				else if (parent != null)
+				else if (parent == null || worldSpace)
 				{
-					if (worldSpace)
-					{
-						t.position = original.transform.position;
-						t.rotation = original.transform.rotation;
-						t.localScale = original.transform.lossyScale;
-					}
-					t.SetParent(parent, worldSpace);
+					t.position = original.transform.position;
+					t.rotation = original.transform.rotation;
+					t.localScale = original.transform.lossyScale;
+					if (parent != null) t.SetParent(parent, true);
 				}
+				else t.SetParent(parent, false);
 				inspect?.Invoke(map);
 				return root;
 			});
@@ -97,6 +98,14 @@ namespace UnityEngine
 		{
 			if (src is Behaviour sb) ((Behaviour)dst).enabled = sb.enabled;
 			CopyFields(src, dst, src.GetType(), null, false, map, 0);
+		}
+
+		internal static void Defaults(Object o)
+		{
+			for (Type t = o.GetType(); t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(Fields))
+					if (IsSerialized(f) && f.GetValue(o) == null && (f.FieldType.IsArray || f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>)))
+						f.SetValue(o, f.FieldType.IsArray ? Array.CreateInstance(f.FieldType.GetElementType(), 0) : Activator.CreateInstance(f.FieldType));
 		}
 
 		static bool IsEngineBase(Type t) => t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform) || t == typeof(ScriptableObject);
@@ -138,7 +147,13 @@ namespace UnityEngine
 			if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
 			Type t = value.GetType();
 			if (t.IsPrimitive || t.IsEnum || value is string || t.IsValueType && t.Assembly == typeof(Object).Assembly) return value;
-			if (value is Events.UnityEventBase) return Activator.CreateInstance(t, true);
+			if (value is Events.UnityEventBase e)
+			{
+				var events = (Events.UnityEventBase)Activator.CreateInstance(t, true);
+				foreach (Delegate d in e.listeners)
+					if (d.Target is Object target) events.listeners.Add(Delegate.CreateDelegate(d.GetType(), map.TryGetValue(target, out object m) ? m : target, d.Method));
+				return events;
+			}
 			if (value is Array array)
 			{
 				Array copy = Array.CreateInstance(t.GetElementType(), array.Length);
@@ -150,6 +165,12 @@ namespace UnityEngine
 				var list = (IList)Activator.CreateInstance(t);
 				foreach (object item in (IList)value) list.Add(CopyValue(item, map, depth + 1, engine));
 				return list;
+			}
+			if (engine && value is IDictionary dictionary)
+			{
+				var copy = (IDictionary)Activator.CreateInstance(t);
+				foreach (DictionaryEntry entry in dictionary) copy[entry.Key] = CopyValue(entry.Value, map, depth + 1, engine);
+				return copy;
 			}
 			if (t.Namespace != null && t.Namespace.StartsWith("System")) return value;
 			if (!t.IsValueType && !t.IsDefined(typeof(SerializableAttribute), false)) return value;

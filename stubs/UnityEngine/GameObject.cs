@@ -111,7 +111,7 @@ namespace UnityEngine
 				string rootName = slash < 0 ? path : path.Substring(0, slash);
 				foreach (GameObject go in Runtime.gameObjects)
 				{
-					if (go.transform.parent != null || go.name != rootName || !go.activeInHierarchy) continue;
+					if (name[0] == '/' && go.transform.parent != null || go.name != rootName || !go.activeInHierarchy) continue;
 					if (slash < 0) return go;
 					Transform found = go.transform.Find(path.Substring(slash + 1));
 					if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;

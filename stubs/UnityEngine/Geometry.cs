@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): Rect, RectInt, Bounds, Ray and Plane.
+// Stand-in for UnityEngine (not Unity): Rect, Bounds, Ray and LayerMask.
 using System;
 using System.Globalization;
 
@@ -13,7 +13,6 @@ namespace UnityEngine
 		public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
 		public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-		public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
 		public float x { get { return m_XMin; } set { m_XMin = value; } }
 		public float y { get { return m_YMin; } set { m_YMin = value; } }
@@ -31,7 +30,6 @@ namespace UnityEngine
 
 		public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 		public bool Contains(Vector3 point) => Contains((Vector2)point);
-		public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
 		public static bool operator ==(Rect a, Rect b) => a.Equals(b);
 		public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
@@ -39,27 +37,6 @@ namespace UnityEngine
 		public override bool Equals(object other) => other is Rect r && Equals(r);
 		public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
 		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
-	}
-
-	[Serializable]
-	public struct RectInt : IEquatable<RectInt>
-	{
-		public int x, y, width, height;
-
-		public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-
-		public int xMin => Math.Min(x, x + width);
-		public int yMin => Math.Min(y, y + height);
-		public int xMax => Math.Max(x, x + width);
-		public int yMax => Math.Max(y, y + height);
-		public Vector2Int position => new Vector2Int(x, y);
-		public Vector2Int size => new Vector2Int(width, height);
-		public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
-		public bool Overlaps(RectInt other) => other.xMin < xMax && other.xMax > xMin && other.yMin < yMax && other.yMax > yMin;
-
-		public bool Equals(RectInt other) => x == other.x && y == other.y && width == other.width && height == other.height;
-		public override bool Equals(object other) => other is RectInt r && Equals(r);
-		public override int GetHashCode() => x ^ (y << 8) ^ (width << 16) ^ (height << 24);
 	}
 
 	[Serializable]
@@ -92,29 +69,6 @@ namespace UnityEngine
 		}
 		public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
 		public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-		public bool IntersectRay(Ray ray) => IntersectRay(ray, out float _);
-		public bool IntersectRay(Ray ray, out float distance)
-		{
-			float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-			Vector3 lo = min, hi = max;
-			for (int i = 0; i < 3; i++)
-			{
-				float o = ray.origin[i], d = ray.direction[i];
-				if (Math.Abs(d) < 1e-8f)
-				{
-					if (o < lo[i] || o > hi[i]) { distance = 0f; return false; }
-					continue;
-				}
-				float t1 = (lo[i] - o) / d, t2 = (hi[i] - o) / d;
-				if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
-				tMin = Math.Max(tMin, t1);
-				tMax = Math.Min(tMax, t2);
-				if (tMin > tMax) { distance = 0f; return false; }
-			}
-			if (tMax < 0f) { distance = 0f; return false; }
-			distance = Math.Max(tMin, 0f);
-			return true;
-		}
 
 		public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
 		public static bool operator !=(Bounds a, Bounds b) => !(a == b);
@@ -136,37 +90,13 @@ namespace UnityEngine
 		public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
 	}
 
-	public struct Plane
-	{
-		Vector3 m_Normal;
-		float m_Distance;
-
-		public Plane(Vector3 inNormal, Vector3 inPoint) { m_Normal = inNormal.normalized; m_Distance = -Vector3.Dot(m_Normal, inPoint); }
-		public Plane(Vector3 inNormal, float d) { m_Normal = inNormal.normalized; m_Distance = d; }
-		public Plane(Vector3 a, Vector3 b, Vector3 c) { m_Normal = Vector3.Cross(b - a, c - a).normalized; m_Distance = -Vector3.Dot(m_Normal, a); }
-
-		public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
-		public float distance { get { return m_Distance; } set { m_Distance = value; } }
-		public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-		public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-		public bool SameSide(Vector3 a, Vector3 b) => GetSide(a) == GetSide(b);
-		public Vector3 ClosestPointOnPlane(Vector3 point) => point - m_Normal * GetDistanceToPoint(point);
-		public bool Raycast(Ray ray, out float enter)
-		{
-			float vdot = Vector3.Dot(ray.direction, m_Normal);
-			float ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
-			if (Math.Abs(vdot) < 1e-8f) { enter = 0f; return false; }
-			enter = ndot / vdot;
-			return enter > 0f;
-		}
-	}
-
 	[Serializable]
 	public struct LayerMask
 	{
 		static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
-			"Ground", "Furniture", "Character", "Player", "Interactable", "Pickup", "PlantPatch", "Hittable",
-			"MakerPiece", "MakerUI", "Highlighted", "BuildingCollision", "FishBob", "PostProcess" };
+			"Player", "Interactable", "Character", "Furniture", "MakerScenery", "Pickup", "NoCollision", "PlacerArea", "BuildingCollision",
+			"PlacementRay", "MakerPiece", "Highlighted", "MakerUI", "RoomMarker", "FishBob", "Fish", "Ground", "MakerWidget", "ResourceMesh",
+			"Hittable", "PlantPatch", "PlayerObstructor", "GenerationBlocker", "PostProcess" };
 		static readonly string[] layerNames = BuildNames();
 		static string[] BuildNames() { var n = new string[32]; for (int i = 0; i < 32; i++) n[i] = i < names.Length ? names[i] : ""; return n; }
 

@@ -70,6 +70,7 @@ namespace UnityEngine
 		{
 			if (!IsAlive(obj)) return;
 			if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
+			if ((obj as GameObject ?? (obj as Component)?.gameObject)?.transform.root.gameObject.isAsset == true) { Debug.LogError("Destroying assets is not permitted to avoid data loss."); return; }
 			Runtime.ScheduleDestroy(obj, t);
 		}
 		public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);

@@ -16,7 +16,6 @@ namespace UnityEngine
 
 		public string text => Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
 		public byte[] bytes => (byte[])data.Clone();
-		public long dataSize => data.Length;
 		public override string ToString() => text;
 	}
 
@@ -103,6 +102,5 @@ namespace UnityEngine
 			op.Complete();
 			return op;
 		}
-		public static void UnloadAsset(Object assetToUnload) { }
 	}
 }

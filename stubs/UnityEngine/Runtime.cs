@@ -10,6 +10,7 @@ namespace UnityEngine
 	public static class Host
 	{
 		internal static readonly List<Action> frameHooks = new List<Action>();
+		internal static readonly List<Action> resetHooks = new List<Action>();
 
 		public static void Frame(float deltaTime = 1f / 60f) => Runtime.Frame(deltaTime);
 		public static bool RunUntil(Func<bool> done, int maxFrames = 1000, float deltaTime = 1f / 60f)
@@ -26,6 +27,12 @@ namespace UnityEngine
 			Runtime.creatingAsset = true;
 			try { return new GameObject(name); }
 			finally { Runtime.creatingAsset = false; }
+		}
+		public static void SetFocus(bool hasFocus)
+		{
+			Application.isFocused = hasFocus;
+			foreach (Behaviour b in Runtime.behaviours.ToArray())
+				if (b.enableCalled && !b.destroyed) Runtime.Call(b, "OnApplicationFocus", hasFocus);
 		}
 		public static void RegisterScene(string name, Action build) => SceneManager.Register(name, build);
 		public static void AddResource(string path, Object asset) => Resources.Add(path, asset);
@@ -78,13 +85,14 @@ namespace UnityEngine
 				return type.IsInstanceOfType(old) ? old : null;
 			if (addRequired)
 				foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-					foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+					foreach (Type t in req.types)
 						if (t != null && go.GetComponent(t) == null) AddComponent(go, t, true);
 			constructingOwner = go;
 			Component c;
 			try { c = (Component)Activator.CreateInstance(type, true); }
 			finally { constructingOwner = null; }
 			c.owner = go;
+			Cloner.Defaults(c);
 			if (c is Transform tr)
 			{
 				go.transformComponent = tr;
@@ -330,7 +338,13 @@ namespace UnityEngine
 				if (!moved)
 				{
 					if (co.stack.Count > 0) co.stack.Pop();
-					if (co.stack.Count == 0) { co.done = true; coroutines.Remove(co); }
+					if (co.stack.Count == 0)
+					{
+						co.done = true;
+						coroutines.Remove(co);
+						foreach (Coroutine waiter in coroutines.ToArray())
+							if (!waiter.done && waiter.waitingOn == (object)co) Step(waiter);
+					}
 					continue;
 				}
 				object y = top.Current;
@@ -342,6 +356,7 @@ namespace UnityEngine
 				else if (y is WaitForSeconds w) { co.waitKind = KindSeconds; co.resumeTime = Time.timeValue + w.seconds; }
 				else if (y is WaitForEndOfFrame) co.waitKind = KindEndOfFrame;
 				else if (y is WaitForFixedUpdate) co.waitKind = KindFixed;
+				else if (y is Coroutine finished && finished.done) continue;
 				else if (y is Coroutine || y is AsyncOperation) co.waitKind = KindCondition;
 				else co.waitKind = KindNextFrame;
 				return;
@@ -411,6 +426,7 @@ namespace UnityEngine
 
 		internal static void Frame(float deltaTime)
 		{
+			ProcessDestroys();
 			Time.frameCount++;
 			Time.Advance(deltaTime);
 			foreach (Behaviour b in behaviours.ToArray())
@@ -461,6 +477,8 @@ namespace UnityEngine
 			Resources.Reset();
 			PlayerPrefs.Reset();
 			Time.Reset();
+			Application.isFocused = true;
+			foreach (Action hook in Host.resetHooks) hook();
 		}
 	}
 }

@@ -17,6 +17,7 @@ namespace UnityEngine
 		{
 			if (type == null || type.IsAbstract || !typeof(ScriptableObject).IsAssignableFrom(type)) return null;
 			var so = (ScriptableObject)Activator.CreateInstance(type, true);
+			Cloner.Defaults(so);
 			Created(so);
 			return so;
 		}

@@ -11,15 +11,9 @@ namespace UnityEngine
 		public static float unscaledDeltaTime => unscaledDelta;
 		public static float unscaledTime => unscaledValue;
 		public static float realtimeSinceStartup => unscaledValue;
-		public static double realtimeSinceStartupAsDouble => unscaledValue;
-		public static double timeAsDouble => time;
-		public static float fixedTime => fixedTimeValue;
-		public static float fixedUnscaledTime => fixedTimeValue;
 		public static float timeSinceLevelLoad => timeValue - levelLoadTime;
-		public static float smoothDeltaTime => deltaTime;
 		public static float timeScale { get; set; } = 1f;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 		public static int frameCount { get; internal set; }
 
 		internal static void Reset()
@@ -35,7 +29,7 @@ namespace UnityEngine
 		{
 			unscaledDelta = dt;
 			unscaledValue += dt;
-			scaledDelta = Mathf.Min(dt, maximumDeltaTime) * timeScale;
+			scaledDelta = dt * timeScale;
 			timeValue += scaledDelta;
 		}
 	}

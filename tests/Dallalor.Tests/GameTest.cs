@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -15,9 +16,16 @@ namespace Dallalor.Tests
         protected GameTest()
         {
             home = Path.Combine(Path.GetTempPath(), "dallalor-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", home);
+            typeof(Dallalor.Core.Globals).GetField("_buildTypeSet", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Dallalor.Core.Globals.saveGame = "01";
+            Dallalor.Core.Globals.username = "Player";
+            Dallalor.Core.Globals.gamePadMode = false;
+            foreach (FieldInfo f in typeof(Dallalor.Core.Loc).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                if (f.Name != "notAscii") f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             Host.Reset();
+            UnityEngine.Random.InitState(1);
         }
 
         public void Dispose()

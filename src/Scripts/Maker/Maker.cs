@@ -488,6 +488,7 @@ namespace Dallalor.Maker
             transformWidget.isEnabled = false;
 
             creation.Delete();
+            picker.selectedPiece = null;
             picker.ClearHighlighting();
 
             PieceClicked(null);

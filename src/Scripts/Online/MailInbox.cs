@@ -44,7 +44,7 @@ namespace Dallalor.Online {
 
                 foreach(var cEvent in _eventManager.events.Where(e => e.isUnlocked)) {
                     // EVENT DAY: Send this on the day of
-                    if (cEvent.day - 1 == _worldInfo.dayOfSeason) {
+                    if (cEvent.day - 1 == _worldInfo.dayOfSeason && (cEvent.season == _worldInfo.season || cEvent.allSeasons)) {
                         // only send a single message, based on the day after year 0
                         if (inbox.Find(l => l.id == cEvent.eventID + "_" + worldTime.GetPlaytimeGameDays()) == null) {
                             var sameDayLetter = new LetterBase();
@@ -129,6 +129,7 @@ namespace Dallalor.Online {
             }
 
             inbox.Add(letter);
+            GenerateLookup();
         }
 
         public void UnlockLetter(string letterId) {

@@ -60,7 +60,7 @@ namespace Dallalor.Script.Rendering
             
             if (gameSettings.Get("vsync_on") != "null")
             {
-                QualitySettings.vSyncCount = 1;
+                QualitySettings.vSyncCount = gameSettings.Get("vsync_on") == "true" ? 1 : 0;
             }
 
             _audioManager.LoadVolumes();

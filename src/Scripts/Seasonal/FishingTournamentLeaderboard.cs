@@ -78,7 +78,7 @@ namespace Dallalor.Script.Seasonal
 			}
 
 			scoreUIPrefab.SetActive(true);
-			int lowestScoreIndex = 0;
+			int lowestScoreIndex = -1;
 			int index = 0;
 			foreach (var score in sortedScores)
 			{

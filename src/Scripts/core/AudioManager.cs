@@ -236,6 +236,7 @@ namespace Dallalor.Core
 
         public void LevelLoaded(GameLocationData nextLocation)
         {
+            _location = nextLocation;
             if (location.audioBanks == null || location.audioBanks.Contains(""))
             {
                 WSDebug.LogWarning("Empty audio bank names in level data " + location.name);

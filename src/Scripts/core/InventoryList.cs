@@ -67,10 +67,10 @@ namespace Dallalor.Core
 		{
 			if (loaded)
 				return;
+			inventoryLookup = new Dictionary<string, Inventory>();
 			SaveManager.CompressionActionStatus decompressionAttempt = Globals.saveManager.DecompressFile(filePath);
 			if (!File.Exists(filePath) && decompressionAttempt == SaveManager.CompressionActionStatus.NoFile)
 				return;
-			inventoryLookup = new Dictionary<string, Inventory>();
 			serializer = new XmlSerializer(typeof(SerializableDictionary<string, InventoryItem[]>));
 			FileStream reader = null;
 			try

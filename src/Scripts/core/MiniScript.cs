@@ -14,7 +14,7 @@ namespace Dallalor.Core
             int nope = 0;
 
             string[] lines = script.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < lines.Length; nope++, i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 string[] words = lines[i].ToLowerInvariant().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length < 3)
@@ -39,6 +39,7 @@ namespace Dallalor.Core
                     {
                         nope++;
                     }
+                    continue;
                 }
 
                 if (words[0] == "null" && !nullIsInfinity)
@@ -61,7 +62,7 @@ namespace Dallalor.Core
 
                 float left;
 
-                if (!float.TryParse(words[0], out left))
+                if (!float.TryParse(words[0], NumberStyles.Float, CultureInfo.InvariantCulture, out left))
                 {
                     WSDebug.LogWarning("Failed parsing Miniscript, left hand not a number:\n" + script);
                     nope++;
@@ -69,7 +70,7 @@ namespace Dallalor.Core
 
                 float right;
 
-                if (!float.TryParse(words[2], out right))
+                if (!float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out right))
                 {
                     WSDebug.LogWarning("Failed parsing Miniscript, right hand not a number:\n" + script);
                     nope++;

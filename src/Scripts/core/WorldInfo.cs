@@ -227,7 +227,7 @@ namespace Dallalor.Core
         }
         public Season GetSeasonFromDay(int days)
         {
-            int dayOnYear = days - worldTime.GetYear() * worldTime.yearLength; //doesn't include years
+            int dayOnYear = days % worldTime.yearLength; //doesn't include years
             Season newSeason = Season.Spring;
             if (dayOnYear >= summerStartDay)
             {

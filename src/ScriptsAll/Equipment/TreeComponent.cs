@@ -277,7 +277,7 @@ namespace Dallalor.Equipment
                     List<Transform> visibleAttachPoints = fruitSpawnLocations.Where(t => t.position.z > transform.position.z).ToList();
                     visibleAttachPoints.AddRange(fruitSpawnLocations.Where(point => !visibleAttachPoints.Contains(point)));
                     List<int> usedLocations = new List<int>(); 
-                    int fruitCount = Mathf.RoundToInt(Random.Range(fruitSpawnAmount.x, fruitSpawnAmount.y + 1));
+                    int fruitCount = Random.Range((int)fruitSpawnAmount.x, (int)fruitSpawnAmount.y + 1);
                     if(fruitCount > visibleAttachPoints.Count)
                     {
                         Debug.LogError("Too much fruit to spawn and not enough locations");

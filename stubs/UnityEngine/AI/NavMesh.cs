@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI (not Unity): navigation on a flat world; agents move straight to their destination.
+// Stand-in for UnityEngine.AI (not Unity): navigation on a flat world (or on the tops of the colliders under NavMeshSurfaces); agents move straight to their destination.
 using UnityEngine;
 
 namespace UnityEngine.AI
@@ -24,7 +24,21 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit { position = sourcePosition, hit = true };
-            return true;
+            NavMeshSurface[] surfaces = Object.FindObjectsOfType<NavMeshSurface>();
+            if (surfaces.Length == 0) return true;
+            hit = default;
+            float best = maxDistance;
+            foreach (NavMeshSurface surface in surfaces)
+                foreach (Collider c in surface.GetComponentsInChildren<Collider>())
+                {
+                    if (!c.enabled || c.isTrigger) continue;
+                    Bounds b = c.bounds;
+                    var top = new Vector3(Mathf.Clamp(sourcePosition.x, b.min.x, b.max.x), b.max.y, Mathf.Clamp(sourcePosition.z, b.min.z, b.max.z));
+                    if (Vector3.Distance(top, sourcePosition) > best) continue;
+                    best = Vector3.Distance(top, sourcePosition);
+                    hit = new NavMeshHit { position = top, hit = true };
+                }
+            return hit.hit;
         }
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)

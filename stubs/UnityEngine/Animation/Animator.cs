@@ -202,6 +202,11 @@ namespace UnityEngine
             }
         }
 
+        private void Awake()
+        {
+            if (controller != null && behaviours.Count == 0) runtimeAnimatorController = controller;
+        }
+
         private void Update()
         {
             for (int i = 0; i < layers.Count; i++)

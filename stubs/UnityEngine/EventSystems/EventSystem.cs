@@ -37,12 +37,12 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject { get; private set; }
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 
-        protected virtual void OnEnable()
+        private void OnEnable()
         {
             if (current == null) current = this;
         }
 
-        protected virtual void OnDisable()
+        private void OnDisable()
         {
             if (current == this) current = null;
         }
@@ -55,8 +55,6 @@ namespace UnityEngine.EventSystems
             if (old) foreach (var t in old.GetComponents<EventTrigger>()) t.Fire(EventTriggerType.Deselect, new BaseEventData(this));
             if (selected) foreach (var t in selected.GetComponents<EventTrigger>()) t.Fire(EventTriggerType.Select, new BaseEventData(this));
         }
-
-        public bool IsPointerOverGameObject() => false;
     }
 
     public class EventTrigger : MonoBehaviour

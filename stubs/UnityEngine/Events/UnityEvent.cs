@@ -16,7 +16,6 @@ namespace UnityEngine.Events
 		[NonSerialized] internal readonly List<Delegate> listeners = new List<Delegate>();
 
 		public void RemoveAllListeners() => listeners.Clear();
-		public int GetPersistentEventCount() => 0;
 		internal void Add(Delegate call) { if (call != null) listeners.Add(call); }
 		internal void Remove(Delegate call) { int i = listeners.LastIndexOf(call); if (i >= 0) listeners.RemoveAt(i); }
 		internal Delegate[] Snapshot() => listeners.ToArray();

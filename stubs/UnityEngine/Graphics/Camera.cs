@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): Camera with its projection maths, and Light; nothing is drawn.
+// Stand-in for UnityEngine (not Unity): Camera with its projection maths, renderers' bounds filled with their id colour when rendering to a texture, and Light; nothing else is drawn.
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -31,7 +31,44 @@ namespace UnityEngine
         public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
         public float aspect => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
 
-        public void Render() { }
+        static Camera() => Host.frameHooks.Add(RenderImageEffects);
+
+        private static void RenderImageEffects()
+        {
+            foreach (Camera c in FindObjectsOfType<Camera>())
+                if (c.enabled && !c.targetTexture)
+                    foreach (MonoBehaviour effect in c.GetComponents<MonoBehaviour>())
+                        if (effect.enabled && effect.started) Runtime.Call(effect, "OnRenderImage", null, null);
+        }
+
+        public void Render()
+        {
+            if (!targetTexture) return;
+            Color[] target = targetTexture.pixels;
+            int w = targetTexture.width, h = targetTexture.height;
+            System.Array.Fill(target, backgroundColor);
+            var drawn = new System.Collections.Generic.List<Renderer>();
+            foreach (Renderer r in FindObjectsOfType<Renderer>())
+                if (r.enabled && (cullingMask & (1 << r.gameObject.layer)) != 0) drawn.Add(r);
+            drawn.Sort((a, b) => (b.bounds.center - transform.position).sqrMagnitude.CompareTo((a.bounds.center - transform.position).sqrMagnitude));
+            foreach (Renderer r in drawn)
+            {
+                Bounds box = r.bounds;
+                float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
+                bool visible = true;
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 p = WorldToScreenPoint(new Vector3((i & 1) == 0 ? box.min.x : box.max.x, (i & 2) == 0 ? box.min.y : box.max.y, (i & 4) == 0 ? box.min.z : box.max.z));
+                    visible &= p.z > nearClipPlane;
+                    x0 = Mathf.Min(x0, p.x); y0 = Mathf.Min(y0, p.y); x1 = Mathf.Max(x1, p.x); y1 = Mathf.Max(y1, p.y);
+                }
+                if (!visible) continue;
+                Color color = r.sharedMaterial ? r.sharedMaterial.GetColor("_IDColor") : Color.white;
+                for (int y = Mathf.Max(0, Mathf.FloorToInt(y0)); y < Mathf.Min(h, Mathf.CeilToInt(y1)); y++)
+                    for (int x = Mathf.Max(0, Mathf.FloorToInt(x0)); x < Mathf.Min(w, Mathf.CeilToInt(x1)); x++)
+                        target[y * w + x] = color;
+            }
+        }
 
         public void CopyFrom(Camera other)
         {

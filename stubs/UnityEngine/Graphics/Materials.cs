@@ -11,11 +11,8 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            lock (ids)
-            {
-                if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
-                return id;
-            }
+            if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
+            return id;
         }
 
         public static Shader Find(string name)

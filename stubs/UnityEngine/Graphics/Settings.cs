@@ -14,6 +14,8 @@ namespace UnityEngine
     {
         private static Resolution current = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
 
+        static Screen() => Host.resetHooks.Add(() => SetResolution(1920, 1080, true, 60));
+
         public static int width => current.width;
         public static int height => current.height;
         public static bool fullScreen { get; set; } = true;

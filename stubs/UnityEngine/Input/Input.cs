@@ -12,27 +12,22 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
+        private static readonly Dictionary<KeyCode, int> down = new Dictionary<KeyCode, int>();
+        private static readonly Dictionary<KeyCode, int> up = new Dictionary<KeyCode, int>();
         private static readonly Dictionary<string, KeyCode> names = new Dictionary<string, KeyCode> { { ",", KeyCode.Comma }, { ".", KeyCode.Period } };
 
         public static Vector3 mousePosition { get; set; }
 
-        static Input()
-        {
-            Host.frameHooks.Add(() => { down.Clear(); up.Clear(); });
-        }
-
         public static void SetKey(KeyCode key, bool pressed)
         {
-            if (pressed && held.Add(key)) down.Add(key);
-            if (!pressed && held.Remove(key)) up.Add(key);
+            if (pressed && held.Add(key)) down[key] = Time.frameCount + 1;
+            if (!pressed && held.Remove(key)) up[key] = Time.frameCount + 1;
         }
 
         private static KeyCode Parse(string name) => names.TryGetValue(name, out KeyCode k) ? k : (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
-        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => down.TryGetValue(key, out int frame) && frame == Time.frameCount;
+        public static bool GetKeyUp(KeyCode key) => up.TryGetValue(key, out int frame) && frame == Time.frameCount;
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }

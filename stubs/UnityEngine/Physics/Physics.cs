@@ -44,7 +44,7 @@ namespace UnityEngine
                 if (tMin > tMax) return false;
             }
             t = tMin;
-            return tMin >= 0f;
+            return tMax >= 0f;
         }
 
         private static bool RayMesh(Vector3 origin, Vector3 dir, MeshCollider mc, ref RaycastHit hit)
@@ -80,7 +80,7 @@ namespace UnityEngine
             return found;
         }
 
-        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, Vector3 halfExtents, float maxDistance, int layerMask)
+        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, Vector3 halfExtents, float maxDistance, int layerMask, bool all = false)
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
@@ -99,9 +99,10 @@ namespace UnityEngine
                     Bounds b = c.bounds;
                     b.extents += halfExtents;
                     if (!RayBox(origin, dir, b, out float t, out Vector3 normal)) continue;
-                    hit.distance = t;
-                    hit.normal = normal;
-                    hit.point = c.bounds.ClosestPoint(origin + dir * t);
+                    if (t < 0f && (ray || !all)) continue;
+                    hit.distance = Mathf.Max(t, 0f);
+                    hit.normal = t < 0f ? -dir : normal;
+                    hit.point = t < 0f ? Vector3.zero : c.bounds.ClosestPoint(origin + dir * t);
                 }
                 if (hit.distance <= maxDistance) hits.Add(hit);
             }
@@ -131,7 +132,7 @@ namespace UnityEngine
             => First(Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask), out hitInfo);
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-            => Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask).ToArray();
+            => Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask, true).ToArray();
 
         private static Vector3 Extents(Vector3 halfExtents, Quaternion orientation)
         {
@@ -150,7 +151,7 @@ namespace UnityEngine
             => First(Cast(center, direction, Extents(halfExtents, orientation), maxDistance, layerMask), out hitInfo);
 
         public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-            => Cast(center, direction, Extents(halfExtents, orientation), maxDistance, layerMask).ToArray();
+            => Cast(center, direction, Extents(halfExtents, orientation), maxDistance, layerMask, true).ToArray();
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = ~0)
             => Collider.All().Where(c => InMask(c, layerMask) && c.bounds.SqrDistance(position) <= radius * radius).ToArray();

@@ -28,7 +28,6 @@ namespace UnityEngine.SceneManagement
 		public int buildIndex => data?.buildIndex ?? -1;
 		public bool isLoaded => data != null && data.isLoaded;
 		public int handle => data?.handle ?? 0;
-		public int rootCount => data?.roots.Count ?? 0;
 		public string path => data == null ? null : "Assets/Scenes/" + data.name + ".unity";
 		public bool IsValid() => data != null;
 		public GameObject[] GetRootGameObjects() => data?.roots.ToArray() ?? new GameObject[0];
@@ -63,8 +62,6 @@ namespace UnityEngine.SceneManagement
 
 		static SceneManager() { Reset(); }
 
-		public static int sceneCount => loaded.Count;
-		public static int sceneCountInBuildSettings => buildOrder.Count;
 
 		internal static void Register(string name, Action build)
 		{
@@ -107,16 +104,8 @@ namespace UnityEngine.SceneManagement
 			if (old != scene) activeSceneChanged?.Invoke(old, scene);
 			return true;
 		}
-		public static Scene GetSceneAt(int index) => new Scene(loaded[index]);
 		public static Scene GetSceneByName(string name) => new Scene(loaded.Find(s => s.name == name));
 		public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(loaded.Find(s => s.buildIndex == buildIndex));
-		public static void MoveGameObjectToScene(GameObject go, Scene scene)
-		{
-			if (go.transform.parent != null || !scene.isLoaded) return;
-			go.sceneData?.roots.Remove(go);
-			go.sceneData = scene.Data;
-			scene.Data.roots.Add(go);
-		}
 
 		static string NameOf(int index)
 		{

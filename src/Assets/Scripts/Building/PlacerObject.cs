@@ -788,7 +788,7 @@ namespace Dallalor.Building
         #region Colliding
         private void OnTriggerEnter(Collider col)
         {
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("Furniture") && !collidingFurniture.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("Furniture", false) && !collidingFurniture.Contains(col.gameObject))
             {
                 collidingFurniture.Add(col.gameObject);
             }
@@ -808,26 +808,26 @@ namespace Dallalor.Building
                 }
             }
 
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("BuildingCollision") && !collidingBuildings.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("BuildingCollision", false) && !collidingBuildings.Contains(col.gameObject))
             {
                 collidingBuildings.Add(col.gameObject);
             }
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("GenerationBlocker") && !generationBlockers.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("GenerationBlocker", false) && !generationBlockers.Contains(col.gameObject))
             {
                 generationBlockers.Add(col.gameObject);
             }
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("Pickup") && !pickups.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("Pickup", false) && !pickups.Contains(col.gameObject))
             {
                 pickups.Add(col.gameObject);
             }
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("Hittable") && !collidingHittables.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("Hittable", false) && !collidingHittables.Contains(col.gameObject))
             {
                 collidingHittables.Add(col.gameObject);
             }
         }
         private void OnTriggerExit(Collider col)
         {
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("Furniture") && collidingFurniture.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("Furniture", false) && collidingFurniture.Contains(col.gameObject))
             {
                 collidingFurniture.Remove(col.gameObject);
             }
@@ -837,19 +837,19 @@ namespace Dallalor.Building
                 blockingPlacement.Remove(col.gameObject);
             }
 
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("BuildingCollision") && collidingBuildings.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("BuildingCollision", false) && collidingBuildings.Contains(col.gameObject))
             {
                 collidingBuildings.Remove(col.gameObject);
             }
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("GenerationBlocker") && generationBlockers.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("GenerationBlocker", false) && generationBlockers.Contains(col.gameObject))
             {
                 generationBlockers.Remove(col.gameObject);
             }
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("Pickup") && pickups.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("Pickup", false) && pickups.Contains(col.gameObject))
             {
                 pickups.Remove(col.gameObject);
             }
-            if (col.gameObject.layer == Globals.GetLayerMaskInt("Hittable") && collidingHittables.Contains(col.gameObject))
+            if (col.gameObject.layer == Globals.GetLayerMaskInt("Hittable", false) && collidingHittables.Contains(col.gameObject))
             {
                 collidingHittables.Remove(col.gameObject);
             }

@@ -25,7 +25,7 @@ namespace Dallalor.Dialog
                 return invert ? true : false;
             }
 
-            return _equippedItem.GetComponent<ItemBase>().variant == item ? invert ? false : true : false;
+            return invert != (_equippedItem.GetComponent<ItemBase>().variant == item);
         }
     }
 }

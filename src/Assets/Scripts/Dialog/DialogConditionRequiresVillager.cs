@@ -21,9 +21,9 @@ namespace Dallalor.Dialog
             var villagerArray = Object.FindObjectsOfType<Villager>().Where(v => v.villagerData.name.ToLowerInvariant() == villagerName);
             if(!villagerArray.Any())
             {
-                return false;
+                return invert;
             }
-            return Vector3.Distance(villagerArray.ToList()[0].transform.position, avatar.transform.position) < 6;
+            return invert != (Vector3.Distance(villagerArray.ToList()[0].transform.position, avatar.transform.position) < 6);
          }  
     }
 }

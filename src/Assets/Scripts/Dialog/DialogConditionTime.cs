@@ -17,15 +17,15 @@ namespace Dallalor.Dialog
             switch (time)
             {
             case Time.morning:
-                return hour >= 6 && hour < 11;
+                return invert != (hour >= 6 && hour < 11);
             case Time.lunch:
-                return hour >= 11 && hour < 14;
+                return invert != (hour >= 11 && hour < 14);
             case Time.afternoon:
-                return hour >= 14 && hour < 17;
+                return invert != (hour >= 14 && hour < 17);
             case Time.evening:
-                return hour >= 17 && hour < 20;
+                return invert != (hour >= 17 && hour < 20);
             case Time.night:
-                return hour >= 20 || hour < 6;
+                return invert != (hour >= 20 || hour < 6);
 			default:
 				return false;
 			}

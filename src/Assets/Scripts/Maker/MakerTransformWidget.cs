@@ -212,6 +212,7 @@ namespace Dallalor.Maker {
                 SetMode(mode);
 
                 //start up position updater for the widget
+                if (moveWidgetsRoutine != null) StopCoroutine(moveWidgetsRoutine);
                 moveWidgetsRoutine = StartCoroutine(UpdateWidgetPosition());
 
                 modeSwitcher.SetActive(true);

@@ -33,6 +33,7 @@ namespace Dallalor.UICore
             RectTransformUtility.ScreenPointToLocalPointInRectangle(GetComponent<Canvas>().transform as RectTransform, _playerMouse.screenPosition, null, out Vector2 mouseRect);
             toolTip.anchoredPosition = mouseRect;
 
+            currentHoverObject = sender;
             if (hideCountdown != null)
             {
                 StopCoroutine(hideCountdown);
@@ -40,7 +41,6 @@ namespace Dallalor.UICore
             hideCountdown = StartCoroutine(WaitToHide());
 
             toolTip.gameObject.SetActive(true);
-            currentHoverObject = sender;
 
             this.text.text = text;
         }

@@ -14,6 +14,6 @@ namespace Dallalor.Core.DataObjects
 
         [Header("Clothing")]
         public GameObject wearableMesh;
-        public bool isWearable { get { return area != PatternType.Wall && area != PatternType.None && area != PatternType.Exterior_Roof && area != PatternType.Exterior_Wall; } }
+        public bool isWearable { get { return area != PatternType.Wall && area != PatternType.Floor && area != PatternType.None && area != PatternType.Exterior_Roof && area != PatternType.Exterior_Wall; } }
     }
 }

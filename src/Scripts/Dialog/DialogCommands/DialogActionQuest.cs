@@ -43,7 +43,7 @@ namespace Dallalor.Dialog
             switch (request)
             {
                 case "complete_stage":
-                    if (point.manager.questList.CanCompleteStage(id, quest.stage, dialog.avatar.gameObject, dialog.villager))
+                    if (point.manager.questList.CanCompleteStage(quest, quest.stage, dialog.avatar.gameObject, dialog.villager))
                     {
                         yield return dialog.StartCoroutine(dialog.avatar.CompleteQuest(quest));
                     }

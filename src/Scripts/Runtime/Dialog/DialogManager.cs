@@ -174,7 +174,7 @@ namespace Dallalor.Dialog
                             thisPoint.ignoreRelationship = true;
                             break;
                         case "if":
-                            thisPoint.AddCondition(line.Substring(firstColon + 1).ToLowerInvariant()).invert = commandInvert;
+                            thisPoint.AddCondition(line.Substring(firstColon + 1).ToLowerInvariant()).invert |= commandInvert;
                             break;
                         case "action":
                             string action = line.Substring(firstColon + 1).ToLowerInvariant();

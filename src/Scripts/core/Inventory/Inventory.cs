@@ -1074,6 +1074,7 @@ namespace Dallalor.Core
 			if (Add(equipped))
 			{
 				inventoryItems[(int)ReservedSlots.Equipment] = null;
+				RebuildIDLookup();
 				return true;
 			}
 
@@ -1100,11 +1101,13 @@ namespace Dallalor.Core
 		{
 			int index = Array.IndexOf(inventoryItems, toReplace);
 			inventoryItems[index] = newItem;
+			RebuildIDLookup();
 		}
 
 		public void RemoveItem(InventoryItem toRemove)
 		{
 			inventoryItems[Array.IndexOf(inventoryItems, toRemove)] = null;
+			RebuildIDLookup();
 		}
 
 		public void Sort(SortOrder order)

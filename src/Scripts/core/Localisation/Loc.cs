@@ -114,6 +114,7 @@ namespace Dallalor.Core
         {
             //see what language the computer is set to
             var language = System.Globalization.CultureInfo.CurrentUICulture;
+            if (!language.IsNeutralCulture) language = language.Parent;
 
             SupportedLanguages result;
 

@@ -63,6 +63,7 @@ namespace Dallalor.World
 						if (hasPlantType)
 							newObj.GetComponent<FlowerBase>().Plant(0, false);
 						newObj.transform.SetParent(contentsTransform, true);
+						Globals.levelManager.AddToLevelContents(newObj);
 					}
 				}
 

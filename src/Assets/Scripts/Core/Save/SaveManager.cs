@@ -390,7 +390,7 @@ namespace Dallalor.Core {
                 status              = LoadingStatus.Success;
                 
             } 
-            catch(SerializationException e) {
+            catch(Exception e) when(e is SerializationException || e is InvalidOperationException) {
 
                 Debug.LogError("Exception Loading file: " + path);
                 WSDebug.Log(e.Message);
@@ -434,7 +434,7 @@ namespace Dallalor.Core {
                 currentFile = "Calendar Events";
                 _calendarEventManager.Reset();
                 LoadContentDatabase();
-            }catch(SerializationException e) {
+            }catch(Exception e) when(e is SerializationException || e is InvalidOperationException) {
                 var sysError = Instantiate(systemErrorPrefab);
                 Debug.LogError("Exception loading save file: " + currentFile + "\n" + e);
                 sysError.GetComponent<UI_SystemError>().SetError("Corrupt save file");
@@ -508,16 +508,16 @@ namespace Dallalor.Core {
             if(filesToCompress == null)
                 filesToCompress = new List<string>();
             
-            if(!filesToCompress.Contains(filePath.ToLowerInvariant()))
-                filesToCompress.Add(filePath.ToLowerInvariant());
+            if(!filesToCompress.Contains(filePath, StringComparer.OrdinalIgnoreCase))
+                filesToCompress.Add(filePath);
         }
 
         public void RemoveFileFromCompressionList(string filePath) {
             Debug.Log("Removing compressed file from list: " + filePath);
             if(filesToCompress == null) return;
             
-            if(filesToCompress.Contains(filePath.ToLowerInvariant()))
-                filesToCompress.Remove(filePath.ToLowerInvariant());
+            if(filesToCompress.Contains(filePath, StringComparer.OrdinalIgnoreCase))
+                filesToCompress.RemoveAll(p => string.Equals(p, filePath, StringComparison.OrdinalIgnoreCase));
         }
 
         public void RegisterDynamicSaveFile(SaveObject saveObject) {

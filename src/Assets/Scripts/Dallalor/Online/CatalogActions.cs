@@ -140,7 +140,7 @@ namespace Dallalor.Online
 
             if (File.Exists(filePath))
             {
-                userCreation = new WUserCreatedObject(filePath);
+                userCreation = new WUserCreatedObject(filePath, false, false);
                 if (((WUserCreatedObject)userCreation).Load())
                 {
                     if (assetMetaData.ContainsKey("creator") && !string.IsNullOrEmpty(assetMetaData["creator"]))
@@ -272,7 +272,7 @@ namespace Dallalor.Online
 
             if (File.Exists(filePath))
             {
-                userCreation = new WUserCreatedObject(filePath);
+                userCreation = new WUserCreatedObject(filePath, false, false);
                 if (((WUserCreatedObject)userCreation).Load())
                 {
                     if (assetMetaData.ContainsKey("creator") && !string.IsNullOrEmpty(assetMetaData["creator"]))

@@ -605,7 +605,7 @@ namespace Dallalor.Painting
 		void UpdateRecentBrushesColor(Color color)
 		{
 			foreach (UI_ItemBrushThumb thumb in recentBrushes) {
-				thumb.GetComponentInChildren<RawImage>().color = color;
+				thumb.GetComponentInChildren<RawImage>(true).color = color;
 			}
 			currentBrushThumb.color = color;
 		}

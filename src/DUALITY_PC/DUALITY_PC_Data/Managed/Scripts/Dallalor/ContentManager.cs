@@ -48,6 +48,7 @@ namespace Dallalor.Core {
             // FindObjectsOfType include inactive objects, so can't disable this object without issues.
             if (FindObjectsOfType<ContentManager>().Length > 1) {
                 Destroy(gameObject);
+                return;
             }
 
             DontDestroyOnLoad(gameObject);

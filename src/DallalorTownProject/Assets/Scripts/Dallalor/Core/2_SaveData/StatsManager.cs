@@ -139,6 +139,7 @@ namespace Dallalor.Core
 				return;
 			}
 			stat.value += byAmount;
+			UpdateSumAchievements();
 		}
 
 		private float achievementUpdateTimer = 0;

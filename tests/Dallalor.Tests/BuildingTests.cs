@@ -1,0 +1,474 @@
+using System;
+using System.IO;
+using System.Linq;
+using Dallalor.Building;
+using Dallalor.Core;
+using Dallalor.Core.DataObjects;
+using Dallalor.World;
+using UnityEngine;
+using Xunit;
+
+namespace Dallalor.Tests
+{
+    /// <summary>Issue 8, B1-B7: houses, placing items, walls and floors, house signs, ruins, town buildings, the tent.</summary>
+    public class BuildingTests : GameTest, IDisposable
+    {
+        readonly TextWriter console = Console.Out;
+        readonly StringWriter log = new StringWriter();
+
+        public BuildingTests()
+        {
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            Console.SetOut(log);
+        }
+
+        void IDisposable.Dispose()
+        {
+            Console.SetOut(console);
+            Dispose();
+        }
+
+        // DialogTown's HUD logs its own exceptions while it is built; a job that logged one after that did not run clean.
+        BuildingTown Town(string conversation = null)
+        {
+            var w = new BuildingTown(conversation);
+            log.GetStringBuilder().Clear();
+            return w;
+        }
+
+        void AssertNoExceptions() => Assert.False(log.ToString().Contains("Exception"), log.ToString());
+
+        static PlacerObject Placer => UnityEngine.Object.FindObjectOfType<PlacerObject>();
+
+        // ---- B1 buy and place a house with the builder ----
+
+        // The builder's own dialogs (he says nothing else), his placement dialogs as their level changes need them: each action
+        // that leaves the level sits on a point without text reached by auto_to, so the conversation has ended before the level goes.
+        const string MasonDialog = @"pack:mason
+hello
+{
+type:greeting
+Yes?
+}
+builder_dialog_begin_placement
+{
+force_id:true
+no_cancel:true
+auto_to:go
+Let's go and find a good spot for it.
+}
+go
+{
+action:building_placement:show
+}
+place_here
+{
+function:true
+ignore_relationship:true
+if:building_placement:showing
+button_visual:Function
+choice:Let's build it here.
+auto_to:stamp
+Right, show me where.
+}
+stamp
+{
+action:building_placement:place
+}
+builder_dialog_final_place_confirm
+{
+force_id:true
+no_cancel:true
+auto_to:done
+We'll have it built in a few days.
+}
+done
+{
+action:building_placement:cancel
+}
+";
+
+        [Fact]
+        public void B1_AHouseBoughtAtTheBuildersBoardIsPlacedWhereThePlayerShowsTheBuilder()
+        {
+            var w = Town(MasonDialog);
+            w.TownSceneLoads();
+            BuildingPlacementHelper helper = w.PlacementHelper("Mason");
+            w.builder.onlySpecialDialog = true;
+            UI_BuildingSelection board = w.BuildingSelection();
+            w.inventory.Add(w.cash, 150 - w.inventory.GetCash(), false);
+            w.inventory.Add(w.wood, 6, false);
+
+            w.avatar.InteractWith(board.gameObject);
+            Host.Frame();
+            board.Confirm();
+            Assert.Contains("Let's go and find a good spot for it.", w.town.WaitForText());
+            w.town.Continue();
+            Assert.True(Host.RunUntil(() => w.location && w.location.loaded && w.avatar.gameObject.activeSelf && GameObject.Find("Mason"), 600), log.ToString());
+            Assert.True(helper && helper.showing);
+            Dallalor.Character.Villager builder = GameObject.Find("Mason").GetComponent<Dallalor.Character.Villager>();
+            DialogTown.Wire(builder.gameObject);
+            Host.Frame();
+
+            w.town.Talk(builder);
+            w.town.Choose("Let's build it here.");
+            w.town.Continue();
+            Assert.True(Host.RunUntil(() => Placer != null, 300), log.ToString());
+            GameObject house = UnityEngine.Object.FindObjectOfType<House>().gameObject;
+            Host.Frame(1.5f);
+            Assert.True(w.MoveCursorTo(house, new Vector3(4, 0, 3)));
+            w.Press("place");
+            Assert.Contains("We'll have it built in a few days.", w.town.WaitForText());
+
+            House built = house.GetComponent<House>();
+            Assert.False(house.activeSelf);
+            Assert.Equal(new Vector2(4, 3), new Vector2(house.transform.position.x, house.transform.position.z));
+            Assert.Contains(house, Globals.levelManager.GetLevelContents());
+            Assert.Equal((1, "town"), (w.buildings.buildingCount, w.buildings.lookup[built.buildingID].connectedLocation));
+            Assert.Equal((built.buildingID, w.time.GetPlaytimeGameDays().ToString()), (house.GetComponent<ItemSettings>().Get("House:id"), house.GetComponent<ItemSettings>().Get("House:placed")));
+            Assert.Equal((50, 1), (w.inventory.GetCash(), w.inventory.GetCountByID("wood")));
+            Host.Frame();
+            int today = w.time.GetPlaytimeGameDays();
+            Assert.Equal(((today + 3).ToString(), (today + 1).ToString(), built.buildingID),
+                (w.settings.Get("builders_free"), w.settings.Get("day_after_first_house_placed"), w.settings.Get("first_placed_house_id")));
+
+            GameLocation placedIn = w.location;
+            w.town.Continue();
+            Assert.True(Host.RunUntil(() => w.location != placedIn && w.location.loaded && w.avatar.gameObject.activeSelf, 600));
+            Assert.False(helper);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Dallalor.Character.Follower>());
+            Host.Frame();
+            House reloaded = UnityEngine.Object.FindObjectOfType<House>();
+            Assert.True(reloaded, log.ToString());
+            Assert.Equal((built.buildingID, "building"), (reloaded.buildingID, reloaded.status));
+            Assert.Equal(new Vector2(4, 3), new Vector2(reloaded.transform.position.x, reloaded.transform.position.z));
+            Assert.True(reloaded.transform.Find("Scaffold").gameObject.activeSelf);
+            AssertNoExceptions();
+        }
+
+        // ---- B2 place, move and put away an item ----
+
+        [Fact]
+        public void B2_AnItemIsMovedToAFreeSpotRefusedOnABlockedOneAndPutAway()
+        {
+            var w = Town();
+            GameObject chair = w.PlaceAt(w.Furniture("Chair", "chair"), new Vector3(0, 0, 1));
+            var blocker = new GameObject("NoBuilding") { layer = LayerMask.NameToLayer("BuildingCollision") };
+            blocker.AddComponent<BoxCollider>().size = new Vector3(2, 2, 2);
+            blocker.AddComponent<BuildingBlocker>();
+            blocker.transform.position = new Vector3(-3, 0, 1);
+            Host.Frame();
+
+            Assert.Same(chair, w.avatar.highlightedObject);
+            w.avatar.MoveItemPressed();
+            Host.Frame(1.5f);
+            Assert.True(w.MoveCursorTo(chair, new Vector3(3, 0, 2)), log.ToString());
+            w.Press("place");
+            Host.Frame();
+            Assert.Null(Placer);
+            Assert.Equal(new Vector2(3, 2), new Vector2(chair.transform.position.x, chair.transform.position.z));
+            Assert.Same(w.location.contentsTransform, chair.transform.parent);
+
+            w.avatar.transform.position = new Vector3(3, 0, 1);
+            Host.Frame();
+            w.avatar.MoveItemPressed();
+            Host.Frame(1.5f);
+            Assert.True(w.MoveCursorTo(chair, new Vector3(-3, 0, 1)));
+            w.Press("place");
+            Assert.NotNull(Placer);
+            w.Press("backpack");
+            Host.Frame();
+            Assert.True(Placer == null, log.ToString());
+            Assert.False(chair);
+            Assert.Equal(1, w.inventory.GetCountByID("chair"));
+            AssertNoExceptions();
+        }
+
+        // ---- B3 walls and floors ----
+
+        [Fact]
+        public void B3_WallAndFloorPatternsStayOnTheRoomAfterASaveAndALoad()
+        {
+            var w = Town();
+            Pattern plainWall = w.Pattern("PlainWall", "wall_plain", PatternType.Wall), plainFloor = w.Pattern("PlainFloor", "floor_plain", PatternType.Floor);
+            Pattern stripes = w.Pattern("Stripes", "wall_stripes", PatternType.Wall), dots = w.Pattern("Dots", "wall_dots", PatternType.Wall),
+                boards = w.Pattern("Boards", "floor_boards", PatternType.Floor);
+            UnityEngine.Object.DestroyImmediate(w.location.gameObject);
+            GameLocation room = w.Room("house_1", plainWall, plainFloor);
+            foreach (Pattern p in new[] { stripes, dots, boards }) w.inventory.Add(p.gameObject, 1, false);
+
+            foreach (Pattern p in new[] { stripes, boards, dots }) w.UseFromBackpack(p.gameObject);
+
+            void AssertRoom(GameLocation r)
+            {
+                WallsFloors walls = r.GetComponent<WallsFloors>();
+                Assert.Equal(("wall_dots", "floor_boards"), (walls.GetPattern(PatternType.Wall).guid, walls.GetPattern(PatternType.Floor).guid));
+                Assert.Same(dots.patternMaterial, r.transform.Find("Wall").GetComponent<MeshRenderer>().sharedMaterial);
+                Assert.Same(boards.patternMaterial, r.transform.Find("Floor").GetComponent<MeshRenderer>().sharedMaterial);
+            }
+            AssertRoom(room);
+            Assert.Equal((1, 0, 0, 0), (w.inventory.GetCountByID("wall_stripes"), w.inventory.GetCountByID("wall_dots"), w.inventory.GetCountByID("floor_boards"),
+                w.inventory.GetCountByID("wall_plain")));
+
+            Assert.True(Globals.saveManager.Save(true), log.ToString());
+            UnityEngine.Object.DestroyImmediate(room.gameObject);
+            UnityEngine.Object.DestroyImmediate(Globals.saveManager.gameObject);
+            w.StartSaveManager();
+            AssertRoom(w.Room("house_1", plainWall, plainFloor));
+            AssertNoExceptions();
+        }
+
+        // ---- B4 the house sign ----
+
+        static UI_BuildingProperties OpenSign(BuildingTown w, House house)
+        {
+            w.avatar.InteractWith(house.signPost);
+            Host.Frame(0.3f);
+            Host.Frame(0.4f);
+            return UnityEngine.Object.FindObjectOfType<UI_BuildingProperties>();
+        }
+
+        static GameObject ResidentButton(UI_BuildingProperties ui, string name) =>
+            ui.transform.Find("Residents").Cast<Transform>().Select(t => t.gameObject).First(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == name);
+
+        [Fact]
+        public void B4_TheHouseSignMovesInRepaintsEvictsMovesTheHouseAndDemolishes()
+        {
+            var w = Town();
+            foreach (string s in new[] { "house_demolishing_unlocked", "building_renovation_unlocked", "builders_hut_complete" }) w.settings.DoSet(s);
+            Pattern red = w.Pattern("RedWalls", "walls_red", PatternType.Exterior_Wall);
+            red.variant = "wall";
+            w.inventory.Add(red.gameObject, 1, false);
+            House house = w.TownHouse(new Vector3(6, 0, 6));
+            string id = house.buildingID;
+            Dallalor.Character.VillagerData ada = w.town.Villager("Ada");
+            ada.status.saveData.movingStatus = Dallalor.Character.VillagerSaveData.MovingStatus.Pending;
+            ada.status.saveData.home = (w.time.GetPlaytimeGameDays() - 1).ToString();
+
+            UI_BuildingProperties ui = OpenSign(w, house);
+            ui.MoveIn();
+            ui.SelectResident(ResidentButton(ui, Globals.username));
+            Host.Frame();
+            Assert.Equal((id, "house_interior", "true"), (w.settings.Get("player_home"), w.settings.Get("player_home_interior"), w.settings.Get("catalog_unlocked")));
+            Assert.Null(UnityEngine.Object.FindObjectOfType<UI_BuildingProperties>());
+
+            ui = OpenSign(w, house);
+            ui.ChangePattern("wall");
+            Host.Frame(0.3f);
+            w.Choose(red.gameObject);
+            Host.Frame();
+            Assert.Same(red, house.wallPattern);
+            Assert.Same(red.patternMaterial, house.wallRenderers[0].sharedMaterial);
+            Assert.Equal("walls_red", house.GetComponent<ItemSettings>().Get("House:wall"));
+            ui.EvictMoveInPressed();
+            ui.ConfirmPressed();
+            Host.Frame();
+            Assert.Equal(("izakaya", "homeless"), (w.settings.Get("player_home"), w.settings.Get("catalog_unlocked")));
+
+            ui = OpenSign(w, house);
+            ui.MoveIn();
+            ui.SelectResident(ResidentButton(ui, Loc.Translate("Ada")));
+            Assert.Equal((id, Dallalor.Character.VillagerSaveData.MovingStatus.Assigned), (ada.status.saveData.home, ada.status.saveData.movingStatus));
+
+            ui = OpenSign(w, house);
+            ui.MoveHouse();
+            Host.Frame(1.5f);
+            Assert.True(w.MoveCursorTo(house.gameObject, new Vector3(3, 0, 8)));
+            w.Press("place");
+            Host.Frame();
+            Assert.Equal((id, false), (house.buildingID, house.beingRepositioned));
+            Assert.Equal(new Vector2(3, 8), new Vector2(house.transform.position.x, house.transform.position.z));
+            Assert.Equal(1, w.buildings.buildingCount);
+
+            ui = OpenSign(w, house);
+            int cash = w.inventory.GetCash();
+            ui.DemolishHouse();
+            ui.ConfirmPressed();
+            Host.RunUntil(() => w.inventory.GetCash() != cash, 100, 0.1f);
+            Assert.False(house);
+            Assert.Equal(Dallalor.Character.VillagerSaveData.MovingStatus.Pending, ada.status.saveData.movingStatus);
+            Assert.Equal(cash + 61, w.inventory.GetCash()); // 60 % of the price 100, rounded up: 100 * 0.6f is a hair over 60
+            Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<ItemBase>().Count(i => i.guid == "wood"));
+            AssertNoExceptions();
+        }
+
+        // ---- B5 renovating a ruin ----
+
+        [Fact]
+        public void B5_ARuinWithADonationBoxIsRenovatedOnceTheWoodIsGiven()
+        {
+            var w = Town();
+            House ruin = w.TownHouse(new Vector3(6, 0, 6), ruined: true);
+            Assert.Equal(("ruined", "true"), (ruin.status, ruin.GetComponent<ItemSettings>().Get("House:ruined")));
+            w.inventory.Add(w.donationBoxItem, 1, false);
+            w.inventory.Add(w.wood, 6, false);
+
+            w.avatar.InteractWith(ruin.transform.Find("RuinInteractor").gameObject);
+            Host.Frame();
+            DonationBox box = UnityEngine.Object.FindObjectOfType<DonationBox>();
+            Assert.NotNull(box);
+            Assert.Equal(0, w.inventory.GetCountByID("donation_box"));
+            Assert.Equal(("true", "true"), (ruin.GetComponent<ItemSettings>().Get("House:donating"), w.settings.Get("placed_donation_box_1")));
+
+            box.Donate();
+            Assert.Equal((0, "ruined"), (w.inventory.GetCountByID("wood"), ruin.status));
+            w.inventory.Add(w.wood, 4, false);
+            box.Donate();
+            Host.Frame();
+            Assert.Equal("complete", ruin.status);
+            Assert.False(box);
+            Assert.Equal(("true", ruin.buildingID, "house_interior"), (w.settings.Get("house_1_renovated"), w.settings.Get("player_home"), w.settings.Get("player_home_interior")));
+            AssertNoExceptions();
+        }
+
+        // ---- B6 a town building ----
+
+        [Fact]
+        public void B6_TheBuildersHutUnlockedInTheDialogIsBuiltOverFourDays()
+        {
+            var w = Town("pack:builder\nbuilder_dialog_build_hut\n{\nforce_id:true\naction:unlock_building:builders_hut\nWe start on the hut today.\n}\n");
+            Assert.Equal(("True", "False"), Looks(w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4)));
+
+            Dallalor.Character.Villager builder = w.town.Spawn(w.town.Villager("Builder"), new Vector3(1, 0, 1));
+            builder.StartForcedDialog(w.avatar, "builder_dialog_build_hut");
+            Assert.Contains("We start on the hut today.", w.town.WaitForText());
+            Host.Frame();
+            Assert.Equal(w.time.GetPlaytimeGameDays().ToString(), w.settings.Get("builders_hut_build_start"));
+
+            GameObject chair = w.PlaceAt(w.Furniture("Chair", "chair"), new Vector3(-10, 0, -10));
+            TownBuilding hut = w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4);
+            Assert.Equal(("False", "False"), Looks(hut));
+            Assert.True(hut.transform.Find("Construction").gameObject.activeSelf);
+            w.location.StartCoroutine(w.location.Load());
+            Assert.True(Host.RunUntil(() => w.location.loaded));
+            Assert.True(Vector3.Distance(chair.transform.position, new Vector3(-10, 0, -10)) > 0.5f);
+
+            Dallalor.Tests.DialogTown.Set(w.time, "allDays", w.time.GetPlaytimeGameDays() + 4);
+            Assert.Equal(("False", "True"), Looks(w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4)));
+            Host.Frame();
+            Assert.Equal("true", w.settings.Get("builders_hut_complete"));
+            AssertNoExceptions();
+        }
+
+        static (string, string) Looks(TownBuilding b) =>
+            (b.transform.Find("PreBuild").gameObject.activeSelf.ToString(), b.transform.Find("Completed").gameObject.activeSelf.ToString());
+
+        // ---- B7 the tent ----
+
+        [Fact]
+        public void B7_ATentPlacedFromTheBackpackIsHomeUntilItIsPickedUp()
+        {
+            var w = Town();
+            GameObject tentPrefab = w.Furniture("Tent", "tent");
+            Tent tent = BuildingTown.On<Tent>(tentPrefab, "instanceSettings", w.settings);
+            PlaceableItem placeable = tentPrefab.GetComponent<PlaceableItem>();
+            placeable.placementStartActions.AddListener(tent.PickedUp);
+            placeable.placedActions.AddListener(tent.Placed);
+            w.inventory.Add(tentPrefab, 1, false);
+
+            w.UseFromBackpack(tentPrefab);
+            Host.Frame(1.5f);
+            Assert.NotNull(Placer);
+            Assert.Equal(0, w.inventory.GetCountByID("tent"));
+            w.Press("place");
+            Host.Frame();
+            Assert.Equal(("tent", "town"), (w.settings.Get("player_home"), w.settings.Get("tent_location")));
+
+            GameObject placed = UnityEngine.Object.FindObjectOfType<Tent>().gameObject;
+            w.avatar.transform.position = placed.transform.position - new Vector3(0, 0, 1);
+            Host.Frame();
+            w.avatar.MoveItemPressed();
+            Host.Frame(1.5f);
+            w.Press("backpack");
+            Assert.Equal("null", w.settings.Get("player_home"));
+            Assert.Equal(1, w.inventory.GetCountByID("tent"));
+            AssertNoExceptions();
+        }
+
+        // ---- the rules placement rests on ----
+
+        [Theory]
+        [InlineData("table", 1f, 1f, "lamp", true, true)] // a lamp stands on a table (by variant) and is carried by it
+        [InlineData("", 2f, 2f, "lamp", true, true)] // a big crate takes things on top by its size
+        [InlineData("table", 1f, 1f, "", false, false)] // a chair may not stand in a table
+        [InlineData("rug", 1f, 0.1f, "", true, false)] // a chair stands on a rug
+        public void Placement_PieceRulesDecideWhatMayStandOnWhat(string underVariant, float underSize, float underHeight, string pieceVariant, bool accepted, bool parented)
+        {
+            var w = Town();
+            GameObject under = w.PlaceAt(w.Furniture("Under", "under", underVariant, underSize, underHeight), new Vector3(-3, 0, 3));
+            GameObject piece = w.PlaceAt(w.Furniture("Piece", "piece", pieceVariant, 0.6f), new Vector3(0, 0, 1));
+            Host.Frame();
+
+            w.avatar.MoveItemPressed();
+            Host.Frame(1.5f);
+            Assert.True(w.MoveCursorTo(piece, under.transform.position));
+            w.Press("place");
+
+            Assert.Equal(accepted, Placer == null);
+            Assert.Equal(parented, piece.transform.parent == under.transform);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void Placement_AHouseIsRefusedWhereItsMailboxIsOffTheGroundOrOnABuildingBlockerThatAChairMayStandOn()
+        {
+            var w = Town();
+            var blocker = new GameObject("HousesOnly") { layer = LayerMask.NameToLayer("BuildingCollision") };
+            blocker.AddComponent<BoxCollider>().size = new Vector3(3, 2, 3);
+            blocker.AddComponent<BuildingBlocker>().onlyBuildings = true;
+            blocker.transform.position = new Vector3(22, 0, 6);
+            BuildingPlacementHelper helper = w.PlacementHelper();
+            helper.toPlace = w.housePrefab;
+            w.avatar.transform.position = new Vector3(22, 0, 0);
+            UnityEngine.Object.FindObjectOfType<GameCameraFollow>().AvatarPlaced(w.avatar.gameObject);
+
+            helper.StampBuilding();
+            Host.Frame(1.5f);
+            GameObject house = UnityEngine.Object.FindObjectOfType<House>().gameObject;
+            Assert.True(w.MoveCursorTo(house, new Vector3(28.4f, 0, 0)));
+            w.Press("place");
+            Assert.NotNull(Placer);
+            Assert.True(w.MoveCursorTo(house, new Vector3(22, 0, 6)));
+            w.Press("place");
+            Assert.NotNull(Placer);
+            w.Press("cancel");
+            Host.Frame();
+            Assert.Null(Placer);
+            Assert.False(house);
+            Assert.Equal(0, w.buildings.buildingCount);
+
+            GameObject chair = w.PlaceAt(w.Furniture("Chair", "chair"), new Vector3(22, 0, 1));
+            Host.Frame();
+            w.avatar.MoveItemPressed();
+            Host.Frame(1.5f);
+            Assert.True(w.MoveCursorTo(chair, new Vector3(22, 0, 6)));
+            w.Press("place");
+            Assert.Null(Placer);
+            AssertNoExceptions();
+        }
+
+        [Theory]
+        [InlineData(99, 5, true)] // too little cash: the builder says so
+        [InlineData(100, 4, false)] // too little wood
+        public void Buying_AHouseBaseNeedsItsPriceAndItsResources(int cash, int wood, bool toldNoCash)
+        {
+            var w = Town();
+            BuildingPlacementHelper helper = w.PlacementHelper();
+            UI_BuildingSelection board = w.BuildingSelection();
+            w.inventory.Add(w.cash, cash - w.inventory.GetCash(), false);
+            w.inventory.Add(w.wood, wood, false);
+
+            w.avatar.InteractWith(board.gameObject);
+            Host.Frame();
+            Assert.Equal("<sprite=0> 100", board.transform.Find("Cost").GetComponent<TMPro.TextMeshProUGUI>().text);
+            board.Confirm();
+            Host.Frame();
+
+            Assert.Null(helper.toPlace);
+            Assert.Equal(toldNoCash, UnityEngine.Object.FindObjectOfType<Dallalor.UI.Message>() != null);
+            Assert.Equal((cash, wood), (w.inventory.GetCash(), w.inventory.GetCountByID("wood")));
+            Assert.Same(board.gameObject, w.avatar.currentInteractObject);
+            AssertNoExceptions();
+        }
+    }
+}

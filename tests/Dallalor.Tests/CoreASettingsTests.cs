@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using Dallalor.Core;
+using Dallalor.Core.DataObjects;
+using Dallalor.Example;
+using Dallalor.Script.Rendering;
+using Dallalor.UI;
+using FMODUnity;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static Dallalor.Tests.CoreAMenu;
+
+namespace Dallalor.Tests
+{
+    public class CoreASettingsTests : GameTest, System.IDisposable
+    {
+        void System.IDisposable.Dispose()
+        {
+            Loc.SwitchLanguage(SupportedLanguages.English);
+            Dispose();
+        }
+
+        /// <summary>What the menu camera also holds: its settings setter with its effects, and a post-processing volume.</summary>
+        static CameraSettingsSetter MenuExtras(SettingsList gameSettings)
+        {
+            var bloom = ScriptableObject.CreateInstance<Bloom>();
+            var profile = ScriptableObject.CreateInstance<PostProcessProfile>();
+            profile.settings.Add(bloom);
+            new GameObject("PostProcess").AddComponent<PostProcessVolume>().profile = profile;
+
+            var effects = Child(GameObject.FindGameObjectWithTag("MainCamera"), "Effects");
+            effects.SetActive(false);
+            effects.AddComponent<PostProcessLayer>();
+            effects.AddComponent<AmplifyOcclusionEffect>();
+            var setter = Fields(effects.AddComponent<CameraSettingsSetter>(), "gameSettings", gameSettings);
+            effects.SetActive(true);
+            return setter;
+        }
+
+        static float Volume(string vca)
+        {
+            RuntimeManager.GetVCA(vca).getVolume(out float volume, out _);
+            return volume;
+        }
+
+        [Fact]
+        public void EachSettingIsWrittenAndReadBackByItsReader()
+        {
+            GameAssets a = CoreAMenu.Boot("01", "01");
+            Screen.SetResolution(1600, 900, true);
+            MainMenu menu = Object.FindObjectOfType<MainMenu>();
+            CameraSettingsSetter setter = MenuExtras(a.gameSettings);
+
+            menu.ShowSettings();
+            var ui = Object.FindObjectOfType<UI_SettingsScreen>();
+            T Get<T>(string path) where T : Component => ui.transform.Find(path).GetComponent<T>();
+            Host.RunUntil(() => !ui.transform.Find("Loading").gameObject.activeSelf, 10);
+
+            Get<TMP_Dropdown>("Graphics/Resolution").value = 0; ui.ResolutionChange();
+            Host.Frame(); ui.ConfirmGraphicsChange();
+            Host.RunUntil(() => !ui.transform.Find("ConfirmGraphics").gameObject.activeSelf, 10);
+            Get<Toggle>("Graphics/Fullscreen").isOn = false; ui.FullScreenToggled();
+            Get<TMP_Dropdown>("Graphics/Shadows").value = 1; ui.ShadowResolutionChanged();
+            Get<TMP_Dropdown>("Graphics/Textures").value = 2; ui.TextureResolutionChanged();
+            Get<TMP_Dropdown>("Graphics/AntiAliasing").value = 2; ui.AntiAliasingChanged();
+            Get<Toggle>("Graphics/AO").isOn = false; ui.AOChanged();
+            Get<Toggle>("Graphics/Bloom").isOn = false; ui.BloomChanged();
+            Get<Toggle>("Graphics/VSync").isOn = false; ui.VSyncToggled();
+            Get<Toggle>("Graphics/SoftShadows").isOn = true; ui.SoftShadowsToggled();
+            Get<Toggle>("Graphics/Anisotropic").isOn = true; ui.AnisotropicToggled();
+            Get<Slider>("CursorSize").value = 1.5f; ui.CursorSizeChanged();
+            Get<Slider>("CursorSpeed").value = 0.5f; ui.CursorSpeedChanged();
+            Get<Slider>("Master").value = 0.25f; ui.VolumeChanged("master");
+            Get<Slider>("Sound").value = 0.5f; ui.VolumeChanged("sound");
+            Get<Slider>("Music").value = 0.75f; ui.VolumeChanged("music");
+            Get<TMP_Dropdown>("LanguageDropdown").value = (int)SupportedLanguages.German; ui.SetLanguage();
+            Assert.Equal(SupportedLanguages.German, Loc.currentLanguage);
+            ui.Done();
+            Host.Frame();
+            Assert.False(ui);
+            Assert.True(GameObject.Find("StartGameButton").activeSelf);
+
+            SettingsList file = Read("settings", true);
+            var expected = new Dictionary<string, string>
+            {
+                { "resolution", "1600x900" }, { "fullscreen", "false" }, { "shadow_quality", "1" }, { "texture_quality", "2" },
+                { "anti_aliasing", "2" }, { "ao_off", "true" }, { "bloom_off", "true" }, { "vsync_on", "false" },
+                { "soft_shadows", "true" }, { "anisotropic_textures", "true" }, { "cursor_size", "1.5" }, { "cursor_speed", "0.5" },
+                { "volume_master", "0.25" }, { "volume_sound", "0.5" }, { "volume_music", "0.75" }, { "language", "3" }
+            };
+            foreach (var pair in expected) Assert.Equal(pair.Key + "=" + pair.Value, pair.Key + "=" + file.Get(pair.Key));
+
+            Screen.SetResolution(800, 600, true);
+            QualitySettings.vSyncCount = 1;
+            QualitySettings.shadowResolution = ShadowResolution.VeryHigh;
+            RuntimeManager.GetVCA("vca:/Master").setVolume(1f);
+            Loc.SwitchLanguage(SupportedLanguages.English);
+            SceneManager.LoadScene("Boot");
+            menu = CoreAMenu.WaitForMenu();
+            setter = MenuExtras(a.gameSettings);
+            Host.Frame();
+
+            Assert.Equal(new[] { 1600, 900 }, new[] { Screen.width, Screen.height });
+            Assert.False(Screen.fullScreen);
+            Assert.Equal(ShadowResolution.Medium, QualitySettings.shadowResolution);
+            Assert.Equal(2, QualitySettings.masterTextureLimit);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+            Assert.Equal(ShadowQuality.All, QualitySettings.shadows);
+            Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
+            Assert.Equal(SupportedLanguages.German, Loc.currentLanguage);
+            Assert.Equal(new[] { 0.25f, 0.5f, 0.75f }, new[] { Volume("vca:/Master"), Volume("vca:/SFX"), Volume("vca:/Music") });
+            var mouse = Object.FindObjectOfType<Rewired.Components.PlayerMouse>();
+            Assert.Equal(Globals.defaultRewiredCursorSpeed * 0.5f, mouse.pointerSpeed, 3);
+            Assert.False(setter.GetComponent<AmplifyOcclusionEffect>().enabled);
+            Assert.Equal(PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing, setter.GetComponent<PostProcessLayer>().antialiasingMode);
+            Assert.False(Object.FindObjectOfType<PostProcessVolume>().profile.settings[0].enabled.value);
+        }
+
+        [Fact]
+        public void ResetControlsRestoresDefaultMapsAndRemembersThePrompt()
+        {
+            GameAssets a = CoreAMenu.Boot("01", "01");
+            MenuExtras(a.gameSettings);
+            MainMenu menu = Object.FindObjectOfType<MainMenu>();
+            var player = Object.FindObjectOfType<Dallalor.Player.InputHandler>().rewiredPlayer;
+            player.controllers.maps.SetAllMapsEnabled(false);
+            GameObject popup = menu.transform.Find("Canvas/ControlsPopup").gameObject;
+            popup.SetActive(true);
+
+            menu.ResetControls();
+
+            Assert.False(popup.activeSelf);
+            Assert.True(player.controllers.maps.IsEnabled("Default"));
+            Assert.Equal("true", Read("settings", true).Get("shown_controls_prompt"));
+        }
+    }
+}

@@ -1,0 +1,1112 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Collections;
+using Dallalor.Character;
+using Dallalor.Core;
+using Dallalor.Core.DataObjects;
+using Dallalor.Dialog;
+using Dallalor.Online;
+using Dallalor.Quests;
+using Dallalor.Script.Seasonal;
+using Dallalor.UI;
+using Dallalor.UICore;
+using Dallalor.Player;
+using Dallalor.World;
+using UnityEngine;
+using Xunit;
+using Avatar = Dallalor.Player.Avatar;
+
+namespace Dallalor.Tests
+{
+    /// <summary>Issue 6, C14-C26. Objects are built here as their scene/asset files would give them.</summary>
+    public partial class CoreJobsTests : GameTest, IDisposable
+    {
+        readonly TextWriter console = Console.Out;
+        readonly StringWriter log = new StringWriter();
+
+        SettingsList settings, progress;
+        WorldTime worldTime;
+        WorldInfo worldInfo;
+        StatsManager stats;
+        SaveManager saveManager;
+        GameManager game;
+        VillagerManager villagers;
+        RequestManager requests;
+        CalendarEventManager calendar;
+        MailInbox mail;
+        GameObject cash;
+
+        public CoreJobsTests()
+        {
+            // MyDocuments resolves to "" (saves land in /Taldelin) unless the folder exists.
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            Console.SetOut(log);
+        }
+
+        void IDisposable.Dispose()
+        {
+            Console.SetOut(console);
+            Dispose();
+            if (stringsAdded) Loc.LoadLanguages();
+            if (stringsAdded) Loc.SwitchLanguage(language);
+        }
+
+        bool stringsAdded;
+        SupportedLanguages language;
+
+        // A language pack of the given category beside the shipped ones ("id,English" lines).
+        void Strings(string category, params string[] lines)
+        {
+            var pack = new TextAsset("LANGUAGE PACK,English\n" + string.Join("\n", lines)) { name = category };
+            Host.AddResource("LanguagePacks/" + category, pack);
+            language = Loc.currentLanguage;
+            Loc.LoadLanguages();
+            Loc.SwitchLanguage(SupportedLanguages.English);
+            stringsAdded = true;
+        }
+
+        // The game's own code logs caught exceptions; a job that logged one did not run clean.
+        void AssertNoExceptions() => Assert.False(log.ToString().Contains("Exception: "), log.ToString());
+
+        // ---- building objects as the asset/scene files would give them ----
+
+        static readonly Assembly gameAssembly = typeof(GameManager).Assembly;
+
+        static IEnumerable<FieldInfo> Fields(Type t)
+        {
+            for (; t != null && t != typeof(object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    yield return f;
+        }
+
+        // Unity's serializer leaves no serialized string, list or [Serializable] class null.
+        static void Fill(object o, int depth = 0)
+        {
+            foreach (FieldInfo f in Fields(o.GetType()))
+            {
+                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.GetValue(o) != null) continue;
+                Type t = f.FieldType;
+                if (t == typeof(string)) f.SetValue(o, "");
+                else if (t.IsArray) f.SetValue(o, Array.CreateInstance(t.GetElementType(), 0));
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(t));
+                else if (depth < 3 && t.IsClass && !t.IsAbstract && (t.Assembly == gameAssembly || t.Assembly == typeof(Vector3).Assembly) && t.IsDefined(typeof(SerializableAttribute))
+                         && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    object v = Activator.CreateInstance(t);
+                    Fill(v, depth + 1);
+                    f.SetValue(o, v);
+                }
+            }
+        }
+
+        static T Set<T>(T o, params object[] kv)
+        {
+            for (int i = 0; i < kv.Length; i += 2)
+            {
+                FieldInfo f = Fields(o.GetType()).FirstOrDefault(x => x.Name == (string)kv[i]);
+                if (f == null) throw new ArgumentException(o.GetType().Name + " has no field " + kv[i]);
+                f.SetValue(o, kv[i + 1]);
+            }
+            return o;
+        }
+
+        static T Get<T>(object o, string field) => (T)Fields(o.GetType()).First(x => x.Name == field).GetValue(o);
+
+        static T Asset<T>(params object[] kv) where T : ScriptableObject
+        {
+            T a = ScriptableObject.CreateInstance<T>();
+            Fill(a);
+            return Set(a, kv);
+        }
+
+        static GameObject Inactive(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        // A component as a scene would hold it: fields filled before Awake runs.
+        static T Add<T>(GameObject go, params object[] kv) where T : Component
+        {
+            T c = go.AddComponent<T>();
+            Fill(c);
+            return Set(c, kv);
+        }
+
+        static T Spawn<T>(string name, params object[] kv) where T : Component
+        {
+            GameObject go = Inactive(name);
+            T c = Add<T>(go, kv);
+            go.SetActive(true);
+            return c;
+        }
+
+        static GameObject Prefab(string name, string guid = null, params Type[] components)
+        {
+            GameObject p = Host.CreatePrefab(name);
+            if (guid != null)
+            {
+                var item = p.AddComponent<ItemBase>();
+                Fill(item);
+                item.SetGuid(guid);
+            }
+            foreach (Type t in components) Fill(p.AddComponent(t));
+            return p;
+        }
+
+        static ItemList List(params GameObject[] items) => Asset<ItemList>("items", items.ToList());
+
+        static StringValue Key(string value) => Asset<StringValue>("value", value);
+
+        // Item prefabs the content lookup holds (add before Town()).
+        readonly List<GameObject> content = new List<GameObject>();
+
+        // The gameplay scene's GameManager with the assets it holds; its Start (the level load) is not run here.
+        GameManager Town(params object[] kv)
+        {
+            Directory.CreateDirectory(Globals.savePath); // the slot folder a new game makes
+            settings = Asset<SettingsList>("_fileName", "instancesettings");
+            progress = Asset<SettingsList>("_fileName", "progress");
+            worldInfo = Asset<WorldInfo>("instanceSettings", settings);
+            worldTime = Asset<WorldTime>("instanceSettings", settings, "_worldInfo", worldInfo);
+            worldInfo.worldTime = worldTime;
+            villagers = Asset<VillagerManager>("_fileName", "villagers", "worldTime", worldTime, "instanceSettings", settings, "progressTracker", progress);
+            cash = Prefab("ResourceCash", "ResourceCash");
+            requests = Asset<RequestManager>("_worldTime", worldTime, "_worldInfo", worldInfo, "instanceSettings", settings, "villagerManager", villagers,
+                "progressTracker", progress, "cashResource", cash, "cashRewardRange", new Vector2(10, 20));
+            Set(villagers, "requestManager", requests);
+            calendar = Asset<CalendarEventManager>("_worldInfo", worldInfo, "instanceSettings", settings);
+            mail = Asset<MailInbox>("_fileName", "mail", "instanceSettings", settings, "worldTime", worldTime, "_worldInfo", worldInfo, "_eventManager", calendar);
+            Set(worldTime, "villagerManager", villagers, "_calendarEventManager", calendar);
+            stats = Asset<StatsManager>("_fileName", "stats",
+                "gameStats", new[] { "fish_caught", "requests_completed", "weeds_pulled", "baker_requests" }.Select(id => new GameStat { id = id }).ToList());
+            var lookup = Asset<ContentLookup>();
+            lookup.Clear();
+            foreach (GameObject item in content) lookup.Add(item.GetComponent<ItemBase>().guid, item);
+            Spawn<ContentManager>("ContentManager", "taldelinContentlookup", lookup, "customContentLookup", Asset<CustomContentLookup>(), "blueprints", List());
+            saveManager = Spawn<SaveManager>("SaveManager", "_worldTime", worldTime, "_saveObjects", new List<SaveObject> { settings, progress, worldTime, stats }, "mailInbox", mail, "_calendarEventManager", calendar);
+            GameObject go = Inactive("GameManager");
+            game = Add<GameManager>(go, "instanceSettings", settings, "progressTracker", progress, "playerSettings", Asset<SettingsList>(),
+                "worldTime", worldTime, "_worldInfo", worldInfo, "statsManager", stats,
+                "buildInfo", Asset<BuildInfo>("buildType", BuildInfo.BuildType.STEAM), "mailInbox", mail, "_calendarEventManager", calendar,
+                "levelManagerPrefab", Prefab("LevelManager"),
+                "uiManagerPrefab", Prefab("UIManager"), "tutorialPrefab", Prefab("TutorialManager"), "narrativeManagerPrefab", Prefab("NarrativeManager"));
+            Set(game, kv);
+            game.enabled = false;
+            go.SetActive(true);
+            return game;
+        }
+
+        // A plain part of a prefab: a child object holding the field's component (or the GameObject itself).
+        static GameObject Part(Component owner, string field)
+        {
+            FieldInfo f = Fields(owner.GetType()).First(x => x.Name == field);
+            var go = new GameObject(field);
+            go.transform.SetParent(owner.transform);
+            object part = f.FieldType == typeof(GameObject) ? go : go.AddComponent(f.FieldType);
+            if (part is Component c) Fill(c);
+            f.SetValue(owner, part);
+            return go;
+        }
+
+        Avatar avatar;
+        Inventory inventory;
+
+        // The player prefab with its inventory and the HUD parts the jobs reach (cash popup, fades).
+        Avatar Player()
+        {
+            inventory = Asset<Inventory>("_fileName", "inventory", "backPackSizes", new List<int> { 20 }, "hasReservedSlots", true, "capacityFromBackpackSize", true);
+            inventory.Load();
+            inventory.RebuildIDLookup();
+            GameObject go = Inactive("Player");
+            avatar = Add<Avatar>(go, "animator", go.AddComponent<Animator>(), "inventory", inventory, "instanceSettings", settings, "unlocks", progress);
+            avatar.enabled = false;
+            go.AddComponent<InputHandler>().enabled = false;
+            var hudGo = new GameObject("HUD");
+            hudGo.transform.SetParent(go.transform);
+            GameHUD hud = Add<GameHUD>(hudGo);
+            hud.enabled = false;
+            foreach (string f in new[] { "hudCanvas", "interactHighlight", "indoorLightPrompt", "backpackGroup", "everythingGroup" }) Part(hud, f);
+            Part(hud, "equipmentHud").SetActive(false);
+            Part(hud, "backpackIcon").AddComponent<RectTransform>();
+            Part(hud, "interactPrompts").AddComponent<CanvasGroup>();
+            Get<List<CanvasGroup>>(hud, "fadeGroups").Add(hudGo.AddComponent<CanvasGroup>());
+            Part(Part(hud, "standardCashNotification").GetComponent<UI_CashNotification>(), "amountText");
+            go.SetActive(true);
+            return avatar;
+        }
+
+        // A resident who likes the player, as a VillagerData asset and its save data.
+        VillagerData Villager(string name, float friendship = 1f)
+        {
+            var v = Asset<VillagerData>("worldTime", worldTime);
+            v.name = name;
+            v.status.saveData.unlocked = true;
+            v.status.saveData.home = name + "_house";
+            v.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
+            if (friendship > 0) v.status.saveData.relationships.Add(new Relationship("player") { strength = friendship });
+            villagers.villagers.Add(v);
+            return v;
+        }
+
+        // ---- C26 scripted conditions ----
+
+        [Fact]
+        public void C26_MiniScriptConditionsGateAGameEvent()
+        {
+            Town();
+            settings.DoSet("bridges_built", "3");
+            Set(worldTime, "allDays", 12);
+            var ev = Spawn<GameEvent>("Event", "instanceSettings", settings, "startDelay", 0f,
+                "miniScript", "instancesetting.bridges_built >= 2\nworldtime.alldays > 10\ninstancesetting.weather == null",
+                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "festival_started", value = "true" } });
+
+            ev.Init();
+            settings.ProcessQueue();
+
+            Assert.True(ev.initialized);
+            Assert.Equal("true", settings.Get("festival_started"));
+            AssertNoExceptions();
+        }
+
+        [Theory]
+        [InlineData("instancesetting.bridges_built >= 2.5", false, false, true)] // parsed the same whatever the culture
+        [InlineData("instancesetting.season == summer", false, false, true)]
+        [InlineData("instancesetting.season == spring\ninstancesetting.bridges_built > 1", true, false, true)]
+        [InlineData("instancesetting.season == spring\ninstancesetting.bridges_built > 1", false, false, false)]
+        [InlineData("instancesetting.missing < 5", false, true, false)]
+        [InlineData("instancesetting.missing < 5", false, false, true)]
+        [InlineData("two words", false, false, false)]
+        public void C26_MiniScriptRules(string script, bool anyPass, bool nullIsInfinity, bool expected)
+        {
+            Town();
+            settings.DoSet("bridges_built", "3");
+            settings.DoSet("season", "summer");
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(expected, MiniScript.Check(script, anyPass, nullIsInfinity)); }
+            finally { CultureInfo.CurrentCulture = previous; }
+        }
+
+        // ---- C18 town rating ----
+
+        [Fact]
+        public void C18_TownRatingScoresFromStats()
+        {
+            var rating = Asset<TownRatingObject>(
+                "collectionSave", Asset<CollectionSave>("allFish", List(), "allBugs", List()),
+                "buildingsList", Asset<BuildingsList>(),
+                "fishingStats", new List<StringValueInt> { new StringValueInt { key = Key("fish_caught"), value = 2 } },
+                "requestStats", new List<StringValueInt> { new StringValueInt { key = Key("requests_completed"), value = 5 } },
+                "capRequests", 50);
+            Town("townRatingObject", rating);
+            Player();
+            stats.Load();
+            GameStats.IncrementStat("fish_caught", 4);
+            GameStats.IncrementStat("requests_completed", 30);
+
+            Assert.Equal(8, TownRating.GetScore(TownRating.TownRatingArea.Fishing));
+            Assert.Equal(50, TownRating.GetScore(TownRating.TownRatingArea.Requests));
+            Assert.True(TownRating.IsScoreMax(TownRating.TownRatingArea.Requests));
+            Assert.False(TownRating.IsScoreMax(TownRating.TownRatingArea.Fishing));
+            Assert.Equal(58, TownRating.GetScore(TownRating.TownRatingArea.AllAreas));
+            Assert.Equal(TownRating.TownRatingArea.BugCatching, TownRating.GetLowestScore());
+            AssertNoExceptions();
+        }
+
+        // ---- C17 stats and achievements ----
+
+        StatsManager Stats() => Asset<StatsManager>("_fileName", "stats", "gameStats", Get<List<GameStat>>(stats, "gameStats"),
+            "gameSumAchievements", new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } });
+
+        [Fact]
+        public void C17_StatsCountUnlockAnAchievementAndAreSavedAndLoaded()
+        {
+            Town();
+            Player();
+            stats = Stats();
+            Set(game, "statsManager", stats);
+            stats.Load();
+            stats.loaded = true;
+
+            GameStats.IncrementStat("fish_caught", 2);
+            GameStats.IncrementStat("fish_caught");
+            Host.RunUntil(() => GameStats.Achieved("angler"), 300);
+            saveManager.SaveAndCompress(stats);
+
+            Assert.True(GameStats.Achieved("angler"));
+            Assert.True(Steamworks.SteamUserStats.GetAchievement("angler", out bool onSteam) && onSteam);
+            Assert.True(File.Exists(Globals.savePath + "stats.ghko"));
+
+            StatsManager reloaded = Stats();
+            Set(game, "statsManager", reloaded);
+            reloaded.Load();
+            Assert.Equal(3, ((GameStat)reloaded.Get("fish_caught")).value);
+            Assert.True(reloaded.Achieved("angler"));
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C17_ACorruptOrForeignStatsFileLeavesTheKnownStats()
+        {
+            Town();
+            Player();
+            stats.Load();
+            GameStats.IncrementStat("fish_caught", 2);
+            saveManager.SaveAndCompress(stats);
+            var foreign = Stats();
+            Set(foreign, "gameStats", new List<GameStat> { new GameStat { id = "weeds_pulled" } });
+            Set(game, "statsManager", foreign);
+            foreign.Load(); // the file's fish_caught is unknown here: skipped
+            Assert.Equal(0, ((GameStat)foreign.Get("weeds_pulled")).value);
+            Assert.Null(foreign.Get("fish_caught"));
+
+            File.Delete(Globals.savePath + "stats.ghko");
+            File.WriteAllText(Globals.savePath + "stats.hko", "not a save"); // read as an old binary save
+            var fresh = Stats();
+            Set(game, "statsManager", fresh);
+            fresh.Load();
+            Assert.Equal(0, ((GameStat)fresh.Get("fish_caught")).value);
+        }
+
+        // ---- C14 villager requests ----
+
+        // Runs a dialog action or routine on the player as the dialog would, until it ends.
+        void Run(IEnumerator routine)
+        {
+            bool done = false;
+            IEnumerator Wrap() { yield return routine; done = true; }
+            avatar.StartCoroutine(Wrap());
+            Host.RunUntil(() => done);
+        }
+
+        // The dialog in progress with a villager, as DialogUI.StartDialog leaves it, and a point of its manager.
+        (DialogPoint, DialogUI) Talk(VillagerData with, QuestList quests = null)
+        {
+            GameObject go = Inactive("DialogUI");
+            var dialog = Add<DialogUI>(go, "avatar", avatar, "villager", Add<Villager>(Inactive("Talking"), "villagerData", with));
+            foreach (string f in new[] { "bubbleUI", "responseUI", "uiCanvas", "_textAnimator", "requestPopupGroup", "dialogPointDebugText" }) Part(dialog, f);
+            dialog.enabled = false;
+            go.SetActive(true);
+            return (new DialogPoint("talk", with.name, Asset<DialogManager>("requestManager", requests, "questList", quests)), dialog);
+        }
+
+        void RequestOnly(string type, params GameObject[] rewards)
+        {
+            foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
+                Set(requests, "probability" + p, p == type ? 1f : 0f);
+            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(rewards) });
+        }
+
+        [Fact]
+        public void C14_AVillagerRequestsAnItemItIsAcceptedAndThenExpires()
+        {
+            GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
+            content.AddRange(new[] { flour, lamp });
+            Town();
+            Player();
+            RequestOnly("Item", lamp);
+            Set(requests, "requestItems", List(flour));
+            VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
+            settings.DoSet("requesting_unlocked");
+            Set(worldTime, "allDays", 10);
+
+            villagers.NewDay();
+
+            var request = Assert.IsType<RequestItem>(baker.request);
+            Assert.Null(stranger.request);
+            Assert.Equal(("flour", "lamp", "baker"), (request.itemGuid, request.reward, request.giver));
+            Assert.InRange(request.amount, 1, 14);
+            Assert.InRange(request.cashReward, 10, 19);
+            Assert.InRange(request.duration, 4, 8);
+            Assert.Equal(10 + request.duration, baker.status.saveData.lastDayRequested);
+
+            var (point, dialog) = Talk(baker);
+            var accept = new DialogActionRequestAccept();
+            Run(accept.Perform(point, dialog));
+            Assert.Equal(DialogAction.Result.succeeded, accept.result);
+            Assert.Equal((RequestStatus.InProgress, 10), (request.status, request.startDay));
+
+            worldTime.SkipDays(request.duration);
+            Assert.Equal(RequestStatus.InProgress, request.status);
+            worldTime.SkipDays(1);
+            Assert.Equal(RequestStatus.TimeLapsed, request.status);
+            worldTime.SkipDays(4);
+            Assert.NotSame(request, baker.request); // dropped, and the baker has asked again
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C14_ADeliveryRequestGoesToAnotherResidentAndHandsThePlayerTheParcel()
+        {
+            GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
+            content.AddRange(new[] { parcel, lamp });
+            Town();
+            Player();
+            RequestOnly("Delivery", lamp);
+            Set(requests, "requestItems", List(parcel));
+            VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
+            settings.DoSet("requesting_unlocked");
+            Set(worldTime, "allDays", 1); // the first request waits for daysBetweenRequests after day -1
+            villagers.NewDay();
+            Assert.Null(baker.request);
+            Set(worldTime, "allDays", 2);
+
+            villagers.NewDay();
+
+            var delivery = Assert.IsType<RequestDelivery>(baker.request);
+            Assert.Equal(("fisher", "parcel", 1), (delivery.recipient, delivery.itemGuid, delivery.amount));
+            Assert.Null(fisher.request); // the only one to deliver to is already asking
+            Assert.Null(requests.GetDeliveryFor(fisher)); // not under way until accepted
+            var (point, dialog) = Talk(baker);
+            Run(new DialogActionRequestAccept().Perform(point, dialog));
+            Assert.Equal(1, inventory.GetCountByID("parcel"));
+            Assert.Same(delivery, requests.GetDeliveryFor(fisher));
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C14_ARequestIsCompletedThroughTheDialogWithCashRewardFriendshipAndStats()
+        {
+            GameObject lamp = Prefab("Lamp", "lamp");
+            content.Add(lamp);
+            Town();
+            Player();
+            RequestOnly("HouseInterior", lamp);
+            VillagerData baker = Villager("Baker");
+            baker.statToIncrementOnComplete = Key("baker_requests");
+            settings.DoSet("requesting_unlocked");
+            Set(worldTime, "allDays", 20);
+            stats.Load();
+            villagers.NewDay();
+            var request = Assert.IsType<RequestDecorate>(baker.request);
+            var (point, dialog) = Talk(baker);
+            Run(new DialogActionRequestAccept().Perform(point, dialog));
+
+            int cashBefore = inventory.GetCash();
+            var complete = new DialogActionCompleteRequest(request);
+            Run(complete.Perform(point, dialog));
+
+            Assert.Equal(DialogAction.Result.rewarded, complete.result);
+            Assert.Equal(cashBefore + request.cashReward, inventory.GetCash());
+            Assert.Equal(1, inventory.GetCountByID("lamp"));
+            Assert.Equal(1.3f, baker.GetRelationshipLevel("player"), 3);
+            Assert.Null(baker.request);
+            Assert.Equal(20, baker.status.saveData.lastDayRequested);
+            Assert.Equal(1, GameStats.GetStat("requests_completed").value);
+            Assert.Equal(1, GameStats.GetStat("baker_requests").value);
+            Host.Frame();
+            Assert.True(cash && lamp); // the prefabs given are kept
+            AssertNoExceptions();
+        }
+
+        // ---- C19/C20 calendar events and the fishing tournament ----
+
+        GameObject fish, bronze, silver, gold, prize;
+
+        // The tournament's calendar event (day 3 of summer, 9:00-15:00) and its controller prefab.
+        CalendarEvent Tournament()
+        {
+            fish = Prefab("Carp", "carp", typeof(Dallalor.Fishing.FishVariant));
+            fish.GetComponent<Dallalor.Fishing.FishVariant>().spawnCriteria.seasons.Add(Season.Summer);
+            bronze = Prefab("Bronze", "trophy_bronze"); silver = Prefab("Silver", "trophy_silver"); gold = Prefab("Gold", "trophy_gold");
+            prize = Prefab("Rod", "golden_rod");
+            var ev = Asset<CalendarEvent>("eventID", "fishing_tournament", "day", 3, "season", Season.Summer, "startTime", 9, "endTime", 15, "fishingEvent", true);
+            GameObject controller = Host.CreatePrefab("FishingTournament");
+            Add<FishingTournamentController>(controller, "_worldTime", worldTime, "_worldInfo", worldInfo, "_villagerManager", villagers, "mailbox", mail,
+                "eventDetails", ev, "timeBetweenPositionChanges", 60,
+                "tournamentFish", new List<FishingTournamentController.FishPrizeAmounts> { new FishingTournamentController.FishPrizeAmounts { fish = fish.GetComponent<Dallalor.Fishing.FishVariant>(), bronzeAmount = 5, silverAmount = 10, goldAmount = 15 } },
+                "trophies", new List<ObjectObjectList> { new ObjectObjectList(fish, new List<GameObject> { bronze, silver, gold }) },
+                "topScorePrizes", new List<SeasonObject> { new SeasonObject { season = Season.Summer, item = prize } });
+            ev.managerPrefab = controller;
+            calendar.events.Add(ev);
+            return ev;
+        }
+
+        void Day(int allDays, float hour)
+        {
+            Set(worldTime, "allDays", allDays);
+            worldTime.SetHour((int)hour);
+            worldInfo.season = worldInfo.GetSeasonFromDay(allDays);
+            worldInfo.currentWeather = Asset<WeatherData>();
+        }
+
+        [Fact]
+        public void C19_TheCalendarStartsTheDaysEventAndResetsItOnANewDay()
+        {
+            Town();
+            Player();
+            CalendarEvent tournament = Tournament();
+            var market = Asset<CalendarEvent>("eventID", "market", "day", 3, "allSeasons", true, "managerPrefab", Prefab("Market"),
+                "requiredSettings", new List<SettingCheck> { new SettingCheck { setting = "market_unlocked", stringValue = "true" } });
+            calendar.events.Insert(0, market);
+            Day(31, 8); // summer day 2: nothing on
+            calendar.Reset();
+            calendar.Init();
+            Assert.Null(Globals.currentEvent);
+            Day(2, 8); // spring day 3: not the tournament's season
+            calendar.Init();
+            Assert.Null(Globals.currentEvent);
+
+            Day(32, 8); // summer day 3: the market is locked, so the tournament starts
+            calendar.Reset();
+            calendar.Init();
+            Assert.Same(tournament, Globals.currentEvent);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<FishingTournamentController>());
+            Host.Frame();
+            calendar.Init();
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<FishingTournamentController>());
+
+            worldTime.SkipDays(1);
+            Host.Frame();
+            Assert.Null(Globals.currentEvent);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<FishingTournamentController>());
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C20_TheFishingTournamentRunsAndAwardsATrophyAndThePrizeByLetter()
+        {
+            Town();
+            Player();
+            Tournament();
+            VillagerData fisher = Villager("Fisher"), baker = Villager("Baker");
+            mail.Load();
+            Day(32, 8);
+            calendar.Reset();
+            calendar.Init();
+            Host.Frame();
+            var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
+            Assert.Same(fish, controller.fishToCatch.fish.gameObject);
+            Assert.Equal(new[] { fisher, baker }, controller.scores.Keys.ToArray());
+
+            controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>()); // before 9:00: not counted
+            worldTime.SetHour(9);
+            Host.RunUntil(() => controller.started, 1000, 0.1f);
+            for (int i = 0; i < 16; i++) controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
+            Assert.Equal(16, controller.fishCaught);
+            worldTime.SetHour(15);
+            Host.RunUntil(() => controller.awarded, 1000, 0.1f);
+            Host.RunUntil(() => false, 700, 0.1f); // residents' scores reach their targets
+            Assert.All(controller.scores.Values, s => Assert.True(s.score >= s.targetScore));
+
+            worldTime.SkipDays(1);
+            Host.Frame();
+
+            Assert.False(controller);
+            Assert.Null(Globals.currentEvent);
+            LetterBase trophy = Assert.Single(mail.inbox, l => l.id.StartsWith("fish_trophy_"));
+            LetterBase prizeLetter = Assert.Single(mail.inbox, l => l.id.StartsWith("fish_prize_"));
+            Assert.Equal(new[] { "trophy_gold" }, trophy.attachments);
+            Assert.Equal(new[] { "golden_rod" }, prizeLetter.attachments);
+            Assert.Equal(33, trophy.deliverDay);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C20_TheLeaderboardShowsTheTournamentWithALeadingPlayerOnTop()
+        {
+            Town();
+            Player();
+            Tournament();
+            Villager("Fisher");
+            Villager("Baker");
+            Day(32, 9);
+            calendar.Reset();
+            calendar.Init();
+            Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<FishingTournamentController>()?.started == true, 1000, 0.1f);
+            var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
+            for (int i = 0; i < 3; i++) controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
+            Cursor();
+            GameObject go = Inactive("Leaderboard");
+            Add<InputReceiver>(go);
+            var board = Add<FishingTournamentLeaderboard>(go, "_worldTime", worldTime);
+            foreach (string f in new[] { "scoreContainer", "fishImage", "bronzeScoreAmount", "silverScoreAmount", "goldScoreAmount", "hoursInfo", "notStartedUI" }) Part(board, f);
+            Part(Add<AppearAnimation>(Part(board, "uiObject")), "scaleObject");
+            GameObject row = Part(board, "scoreUIPrefab");
+            row.transform.SetParent(Get<GameObject>(board, "scoreContainer").transform);
+            foreach (string label in new[] { "ParticipantName", "ParticipantScore" }) Add<TMPro.TextMeshProUGUI>(new GameObject(label)).transform.SetParent(row.transform);
+            go.SetActive(true);
+
+            board.InteractStart();
+            Host.Frame();
+
+            string Text(Transform r, string label) => r.Find(label).GetComponent<TMPro.TextMeshProUGUI>().text;
+            Transform container = Get<GameObject>(board, "scoreContainer").transform;
+            Assert.Equal((Globals.username, "3"), (Text(container.GetChild(1), "ParticipantName"), Text(container.GetChild(1), "ParticipantScore")));
+            Assert.Equal(4, container.childCount);
+            Assert.Equal(("9 - 15", "15"), (Get<TMPro.TextMeshProUGUI>(board, "hoursInfo").text, Get<TMPro.TextMeshProUGUI>(board, "goldScoreAmount").text));
+            Assert.True(Get<GameObject>(board, "uiObject").activeSelf);
+            AssertNoExceptions();
+        }
+
+        // ---- C21 mail ----
+
+        // The mailbox by the player's house with its letter list and message view.
+        Mailbox Mailbox()
+        {
+            Cursor();
+            GameObject letter = Host.CreatePrefab("Letter"), attachment = Host.CreatePrefab("Attachment");
+            var preview = Add<UI_LetterPreview>(letter);
+            foreach (string f in new[] { "senderName", "contentPreview", "readIcon" }) Part(preview, f);
+            var attached = Add<UI_LetterAttachment>(attachment);
+            foreach (string f in new[] { "itemThumb", "progressImage", "downloadedIcon", "errorIcon" }) Part(attached, f);
+            GameObject go = Inactive("Mailbox");
+            var receiver = Add<InputReceiver>(go);
+            Part(Add<AppearAnimation>(go), "scaleObject");
+            var box = Add<Mailbox>(go, "_worldTime", worldTime, "inbox", mail, "letterPrefab", letter, "mvAttachmentPrefab", attachment);
+            foreach (string f in new[] { "ui", "messageView", "lettersArea", "scrollbar", "mvSenderName", "mvMessageContent", "mvAttachmentsArea", "mailboxHeader", "scrollRect" }) Part(box, f);
+            Get<UnityEngine.Events.UnityEvent>(receiver, "interactStartEvent").AddListener(box.StartInteration);
+            go.SetActive(true);
+            return box;
+        }
+
+        [Fact]
+        public void C21_LettersAreUnlockedSentReadTakenAndSaved()
+        {
+            GameObject seeds = Prefab("Seeds", "seeds");
+            content.Add(seeds);
+            Town();
+            Player();
+            CalendarEvent tournament = Tournament();
+            tournament.letterSender = Villager("Fisher");
+            tournament.letterContentSameDay = "letter_tournament_today";
+            Strings("Villager", "letter_tournament_today,Fishing today from <event_starttime>!");
+            LetterObject Letter(string id, string needs) => Asset<LetterObject>("id", id, "translateContent", false,
+                "letter", new LetterBase { sender = "Mayor", contents = id, attachments = new[] { "seeds" } },
+                "unlockConditions", new List<SettingCheck> { new SettingCheck { setting = needs, stringValue = "true" } });
+            Set(mail, "taldelinLetters", new List<LetterObject> { Letter("welcome", "town_named"), Letter("garden", "garden_open"), Letter("thanks", "never") });
+            settings.DoSet("town_named");
+            mail.Load();
+            Day(2, 8);
+            mail.CheckForNew(); // spring day 3: the summer tournament is not on
+            Assert.Equal(new[] { "welcome" }, mail.GetLetters().Select(l => l.id));
+            Day(32, 8);
+
+            mail.CheckForNew();
+            game.SendLetter("garden");
+            game.SendLetter("garden");
+
+            Assert.Equal(new[] { "welcome", "fishing_tournament_32", "garden" }, mail.GetLetters().Select(l => l.id));
+            Assert.Equal("Fishing today from 9:00!", mail.Find("fishing_tournament_32").contents);
+            Assert.True(mail.newMail);
+
+            Mailbox box = Mailbox();
+            avatar.InteractWith(box.gameObject);
+            UI_LetterPreview Preview(string id) => UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().First(p => p.letter.id == id);
+            Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().Length);
+            Preview("welcome").Clicked();
+            Assert.Equal("welcome", Get<TMPro.TextMeshProUGUI>(box, "mvMessageContent").text);
+            UnityEngine.Object.FindObjectOfType<UI_LetterAttachment>().Clicked();
+            Preview("fishing_tournament_32").Clicked();
+            box.Delete();
+            saveManager.SaveAndCompress(mail);
+
+            mail.Load();
+            Assert.Equal(new[] { "welcome", "garden" }, mail.GetLetters().Select(l => l.id));
+            Assert.True(mail.Find("welcome").read);
+            Assert.Empty(mail.Find("welcome").attachments);
+            Assert.Equal(new[] { "seeds" }, mail.Find("garden").attachments);
+            Assert.Equal(1, inventory.GetCountByID("seeds"));
+            AssertNoExceptions();
+        }
+
+        // ---- C15 quests, C16 story events ----
+
+        NarrativeManager Narrative(params (string id, UnityEngine.Events.UnityAction call)[] events)
+        {
+            GameObject go = Inactive("NarrativeManager");
+            var narrative = Add<NarrativeManager>(go, "worldTime", worldTime, "_villagerManager", villagers);
+            foreach (var e in events)
+            {
+                var unityEvent = new UnityEngine.Events.UnityEvent();
+                unityEvent.AddListener(e.call);
+                Get<List<StringEvent>>(narrative, "events").Add(new StringEvent { id = e.id, events = unityEvent });
+            }
+            go.SetActive(true);
+            Host.Frame();
+            return narrative;
+        }
+
+        [Fact]
+        public void C15_ADialogCompletesAQuestStageTakingItemsAndGivingUnlocks()
+        {
+            GameObject plank = Prefab("Plank", "plank"), hammer = Prefab("Hammer", "hammer");
+            content.AddRange(new[] { plank, hammer });
+            Town();
+            Player();
+            NarrativeManager narrative = null;
+            narrative = Narrative(("hammer_given", () => narrative.SetPickaxeReadyDay()));
+            var stage = new QuestStage();
+            Fill(stage);
+            stage.requiredObjectGUIDs.Add(new StringInt { key = "plank", value = 3 });
+            stage.givenObjects.Add(new ObjectAmount(hammer, 1));
+            stage.settingsChanges.Add(new SettingChange { settingName = "bridge_started", value = "true" });
+            stage.unlockedGuids.Add("bridge_design");
+            stage.narrativeEventTrigger = "hammer_given";
+            stage.levelRequirement = 1;
+            var quest = Asset<Quest>("worldTime", worldTime, "stages", new List<QuestStage> { stage, new QuestStage { requiredObjectGUIDs = new List<StringInt>() } });
+            quest.name = "BridgeQuest";
+            var quests = Asset<QuestList>("_fileName", "quests", "instanceSettings", settings, "_villagerManager", villagers, "quests", new List<Quest> { quest });
+            quests.Load();
+            VillagerData carpenter = Villager("Carpenter", 0.5f);
+            Set(worldTime, "allDays", 7);
+            inventory.Add("plank", 3);
+            var (point, dialog) = Talk(carpenter, quests);
+
+            var tooEarly = new DialogActionQuest("BridgeQuest", "complete_stage");
+            Run(tooEarly.Perform(point, dialog)); // the carpenter is not yet friend enough
+            Assert.Equal((DialogAction.Result.failed, 0), (tooEarly.result, quest.stage));
+
+            carpenter.IncreaseRelationship("player");
+            carpenter.IncreaseRelationship("player");
+            var action = new DialogActionQuest("BridgeQuest", "complete_stage");
+            Run(action.Perform(point, dialog));
+            settings.ProcessQueue();
+            progress.ProcessQueue();
+
+            Assert.Equal(DialogAction.Result.succeeded, action.result);
+            Assert.Equal(1, quest.stage);
+            Assert.Equal(0, inventory.GetCountByID("plank"));
+            Assert.Equal(1, inventory.GetCountByID("hammer"));
+            Assert.Equal("true", settings.Get("bridge_started"));
+            Assert.Equal("true", progress.Get("bridge_design"));
+            Assert.Equal("8", settings.Get("pickaxe_complete_day")); // the story event the stage triggers
+
+            saveManager.SaveAndCompress(quests);
+            quest.stage = 0;
+            quests.Load();
+            Assert.Equal(1, quest.stage);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C15_AStageGatedByDayStillChecksCompletedQuests()
+        {
+            Town();
+            Player();
+            var first = Asset<Quest>("stages", new List<QuestStage> { new QuestStage() });
+            var stage = new QuestStage();
+            Fill(stage);
+            stage.unlocksOnDaySetting = "bridge_day";
+            stage.completedQuestCheck.Add(first);
+            var quest = Asset<Quest>("stages", new List<QuestStage> { stage });
+            var quests = Asset<QuestList>("instanceSettings", settings, "_villagerManager", villagers);
+            settings.DoSet("bridge_day", "3");
+            Set(worldTime, "allDays", 5);
+
+            Assert.False(quests.IsCompletable(quest, avatar.gameObject));
+            first.AdvanceStage();
+            Assert.True(quests.IsCompletable(quest, avatar.gameObject));
+            Set(worldTime, "allDays", 2);
+            Assert.False(quests.IsCompletable(quest, avatar.gameObject));
+        }
+
+        [Fact]
+        public void C16_AGameEventTriggersAStoryEventOnceItsRequirementsPass()
+        {
+            Town();
+            Player();
+            GameObject packs = Host.CreatePrefab("PiecePackEvent");
+            Add<GameEvent>(packs, "instanceSettings", settings, "startDelay", 0f,
+                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "introduced_piece_packs", value = "true" } });
+            NarrativeManager narrative = null;
+            narrative = Narrative(("piece_packs", () => narrative.IntroducePiecePacks()));
+            narrative.piecePackEventPrefab = packs;
+            var ev = Spawn<GameEvent>("MakerHint", "instanceSettings", settings, "startDelay", 1f, "narrativeEvent", "piece_packs", "allowMultipleTriggers", true,
+                "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "making_unlocked", value = 2 } });
+            int Events() => UnityEngine.Object.FindObjectsOfType<GameEvent>().Length;
+
+            ev.Init();
+            Host.RunUntil(() => false, 120);
+            Assert.Equal(1, Events()); // making not yet unlocked: nothing happens
+
+            settings.DoSet("making_unlocked", "2");
+            ev.Init();
+            Host.RunUntil(() => false, 120);
+            settings.ProcessQueue();
+            Assert.Equal(2, Events());
+            Assert.Equal("true", settings.Get("introduced_piece_packs"));
+
+            ev.Init();
+            Host.RunUntil(() => false, 120);
+            Assert.Equal(2, Events()); // the packs are introduced only once
+
+            narrative.TriggerEvent("no_such_event", ev.gameObject);
+            Assert.Contains("Could not trigger narrative event with id: no_such_event", log.ToString());
+            AssertNoExceptions();
+        }
+
+        // ---- C22 tutorials ----
+
+        TutorialManager Tutorials()
+        {
+            GameObject go = Inactive("TutorialManager");
+            var tutorials = Add<TutorialManager>(go, "_instanceSettings", settings);
+            foreach (string f in new[] { "_uiCanvas", "panel", "_header", "_message", "_actionIcon", "spriteImage", "clickCatcher", "textAnimator", "_inputReceiver" }) Part(tutorials, f);
+            Part(Part(tutorials, "_appearAnimation").GetComponent<AppearAnimation>(), "scaleObject");
+            go.SetActive(true);
+            return tutorials;
+        }
+
+        static TutorialStep Step(string id, params object[] kv) =>
+            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", id + "_header", "messageLocID", id + "_message", "dontTakeInteractFocus", true }.Concat(kv).ToArray());
+
+        [Fact]
+        public void C22_ATutorialIsShownAdvancedAndMarkedComplete()
+        {
+            Town();
+            Player();
+            Narrative();
+            TutorialManager tutorials = Tutorials();
+            Strings("Undefined", "backpack_header,Your backpack", "backpack_message,Press B", "backpack2_header,Open it", "backpack2_message,Go on");
+            TutorialStep second = Step("backpack2", "hideOnSettingChange", "backpack_opened");
+            TutorialStep first = Step("backpack", "nextStep", second, "bottomScreen", true,
+                "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" });
+            var canvas = Get<Canvas>(tutorials, "_uiCanvas");
+            string Header() => Get<TMPro.TextMeshProUGUI>(tutorials, "_header").text;
+
+            TutorialManager.instance.ShowStep(first);
+            settings.ProcessQueue();
+            Assert.True(canvas.enabled && tutorials.showingTutorial);
+            Assert.Equal(("Your backpack", "Press B"), (Header(), Get<TMPro.TextMeshProUGUI>(tutorials, "_message").text));
+            Assert.Equal(new Vector2(0.5f, 0f), Get<RectTransform>(tutorials, "panel").anchorMin);
+            Assert.Equal("true", settings.Get("backpack_tutorial_seen"));
+
+            tutorials.ConfirmPressed(); // too soon to skip
+            Assert.Equal("Your backpack", Header());
+            Host.RunUntil(() => false, 20);
+            tutorials.ConfirmPressed();
+            Assert.Equal("Open it", Header());
+            Host.RunUntil(() => false, 20);
+            tutorials.ConfirmPressed(); // this step waits for the backpack instead
+            Assert.Equal("Open it", Header());
+
+            settings.DoSet("backpack_opened");
+            Host.Frame();
+            settings.ProcessQueue();
+            Assert.False(canvas.enabled || tutorials.showingTutorial);
+            Assert.Equal("true", settings.Get("tutorial_backpack_complete"));
+
+            TutorialManager.instance.ShowStep(first); // shown once only
+            Assert.False(canvas.enabled);
+            AssertNoExceptions();
+        }
+
+        [Theory]
+        [InlineData("killOnActions", "true")]
+        [InlineData("closeActions", "null")]
+        public void C22_AnActionEndsATutorial(string list, string completed)
+        {
+            Town();
+            Player();
+            Narrative();
+            TutorialManager tutorials = Tutorials();
+            TutorialStep step = Step("fishing", list, new List<string> { "fish_caught" });
+            tutorials.ShowStep(step);
+            tutorials.Message("bait_used");
+            Assert.True(tutorials.showingTutorial);
+            tutorials.Message("fish_caught");
+            settings.ProcessQueue();
+            Assert.False(tutorials.showingTutorial);
+            Assert.Equal(completed, settings.Get("tutorial_fishing_complete"));
+        }
+
+        // ---- C24 audio ----
+
+        [Fact]
+        public void C24_AudioFollowsTheLevelsSoundsAndVolumes()
+        {
+            Town();
+            Player();
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            GameLocationData Place(string name, int music)
+            {
+                var place = Asset<GameLocationData>("audioBanks", new List<string> { name }, "ambientTrack", "event:/Ambience/" + name, "musicIndex", music);
+                place.name = name;
+                return place;
+            }
+            GameLocationData town = Place("Town", 1), shop = Place("Shop", 2);
+            settings.DoSet("volume_master", "0.5");
+            GameObject go = Inactive("AudioManager");
+            go.AddComponent<FMODUnity.StudioBankLoader>();
+            var audio = Add<AudioManager>(go, "gameSettings", settings, "_worldTime", worldTime, "_worldInfo", worldInfo,
+                "timeOfDayParameterName", "TimeOfDay", "musicEventName", "event:/Music", "musicIndexParameterName", "MusicIndex");
+            go.SetActive(true);
+            Host.Frame();
+            FMOD.Studio.PLAYBACK_STATE State(string path) { FMODUnity.RuntimeManager.Instances.Last(i => i.isValid() && EventPath(i) == path).getPlaybackState(out var st); return st; }
+            float Param(string name) { FMODUnity.RuntimeManager.StudioSystem.getParameterByName(name, out float v); return v; }
+
+            audio.LevelLoaded(town);
+            Assert.True(FMODUnity.RuntimeManager.HasBankLoaded("Town"));
+            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Music"));
+            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Ambience/Town"));
+            Assert.Equal(1f, Param("MusicIndex"));
+
+            audio.LevelExit(shop);
+            Assert.False(FMODUnity.RuntimeManager.HasBankLoaded("Town"));
+            Assert.Equal(0f, Param("MusicIndex"));
+            audio.LevelLoaded(shop);
+            Assert.True(FMODUnity.RuntimeManager.HasBankLoaded("Shop"));
+            Assert.False(FMODUnity.RuntimeManager.HasBankLoaded("Town"));
+            Assert.Equal(2f, Param("MusicIndex"));
+
+            FMOD.Studio.EventInstance bell = audio.PlaySound("event:/Shop/Bell", avatar.gameObject);
+            bell.getPlaybackState(out var ringing);
+            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, ringing);
+            audio.StopAudioFor(avatar.gameObject);
+            Assert.False(bell.isValid());
+
+            audio.LoadVolumes();
+            FMODUnity.RuntimeManager.GetVCA("vca:/Master").getVolume(out float master, out _);
+            Assert.Equal(0.5f, master);
+            AssertNoExceptions();
+        }
+
+        static string EventPath(FMOD.Studio.EventInstance i) { i.getDescription(out var d); d.getPath(out string p); return p; }
+
+        // ---- C25 content lookup of player designs ----
+
+        [Fact]
+        public void C25_APlayerDesignIsFoundLoadedFromItsFileAndWiped()
+        {
+            GameObject plank = Prefab("Plank", "plank");
+            content.Add(plank);
+            Town();
+            Player();
+            var design = new WUserCreatedObject();
+            design.data.customName = "Stool";
+            design.data.recipe = new[] { new WObjectIngredientData { guid = "plank" }, new WObjectIngredientData { guid = "plank" } };
+            string file = design.SaveToFile();
+            File.WriteAllBytes(System.IO.Path.ChangeExtension(file, ".wobt"), new Texture2D(4, 2).EncodeToPNG());
+            ContentManager manager = ContentManager.manager;
+
+            GameObject template = manager.Search(design.guid);
+
+            Assert.Equal(ContentManager.manager.playerContentPath + design.guid + ".wob", file);
+            var item = template.GetComponent<ItemBase>();
+            Assert.Equal((design.guid, "Stool", true, true), (item.guid, item.customName, item.playerCreation, item.templateObject));
+            Assert.Equal((plank, 2), (item.costs.Single().item, item.costs.Single().amount));
+            Assert.Equal((4, 2), (item.thumbnail.width, item.thumbnail.height));
+            Assert.Equal("Stool", manager.customContentLookup.Find(design.guid).data.customName);
+            Assert.Same(template, manager.Search(design.guid));
+            Assert.Same(plank, manager.Search(UnityEngine.Object.Instantiate(plank)));
+            Assert.Null(manager.Search("no_such_design"));
+            Assert.True(inventory.Add(design.guid));
+            Assert.Equal(1, inventory.GetCountByID(design.guid));
+
+            manager.Wipe();
+            Host.Frame();
+            Assert.False(template);
+            Assert.Null(manager.customContentLookup.Find(design.guid));
+            Assert.NotNull(manager.Search(design.guid)); // loaded again from the file
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C25_ASecondContentManagerLeavesTheFirstInCharge()
+        {
+            Town();
+            ContentManager first = ContentManager.manager;
+            Spawn<ContentManager>("ContentManager", "taldelinContentlookup", Asset<ContentLookup>(), "customContentLookup", Asset<CustomContentLookup>(), "blueprints", List());
+            Host.Frame();
+            Assert.Same(first, ContentManager.manager);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<ContentManager>());
+        }
+
+        // ---- C23 pause ----
+
+        // The menus' cursor and event system.
+        static GameCursor Cursor()
+        {
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            GameObject go = Inactive("GameCursor");
+            GameCursor cursor = Add<GameCursor>(go);
+            foreach (string f in new[] { "canvas", "_canvasRect" }) Part(cursor, f);
+            Part(cursor, "_selectionCursor").AddComponent<UnityEngine.UI.Image>();
+            cursor.enabled = false;
+            go.SetActive(true);
+            return cursor;
+        }
+
+        [Fact]
+        public void C23_ThePauseMenuStopsTimeAndSoundUntilClosed()
+        {
+            Town();
+            Player();
+            Narrative();
+            TutorialManager tutorials = Tutorials();
+            Spawn<LevelManager>("LevelManager");
+            GameCursor cursor = Cursor();
+            GameObject menuPrefab = Host.CreatePrefab("PauseMenu");
+            Add<InputReceiver>(menuPrefab);
+            Part(Add<InGameMenu>(menuPrefab), "mainPanel");
+            Set(game, "pauseMenuPrefab", menuPrefab);
+            tutorials.ShowStep(Step("walk", "closeActions", new List<string> { "pause_menu_opened" }));
+            bool Paused() { FMODUnity.RuntimeManager.GetBus("bus:/").getPaused(out bool p); return p; }
+
+            game.ShowPauseMenu();
+            var menu = UnityEngine.Object.FindObjectOfType<InGameMenu>();
+            Assert.Same(menu.gameObject, avatar.currentInteractObject);
+            Host.RunUntil(() => Time.timeScale == 0f, 60);
+
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(Paused());
+            Assert.True(cursor.visible);
+            Assert.False(tutorials.showingTutorial); // the open menu closes the tutorial step
+
+            menu.Close();
+            Host.Frame();
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(Paused());
+            Assert.False(cursor.visible);
+            Assert.Same(avatar.gameObject, avatar.currentInteractObject);
+            Assert.False(menu);
+            AssertNoExceptions();
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void C23_QuittingSavesTheTownThenLeavesForTheTitleOrTheDesktop(bool toDesktop)
+        {
+            Example.Scenes.WriteSettings("1280x720", "English", "01");
+            Example.GameAssets a = Example.Program.Boot();
+            Example.Program.WaitForMenu();
+            Example.Program.Press("confirm");
+            Example.Program.Press("confirm");
+            Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<UI_Appearance>(), 600);
+            UnityEngine.Object.FindObjectOfType<UI_Appearance>().Close(true);
+            Assert.True(Example.Program.WaitForTown());
+            GameManager manager = UnityEngine.Object.FindObjectOfType<GameManager>();
+            string unused = new WUserCreatedObject().SaveToFile(); // a design made, then neither kept nor placed
+            Avatar player = Avatar.player0;
+            manager.ShowPauseMenu();
+            Host.RunUntil(() => Time.timeScale == 0f, 60);
+            Host.RunUntil(() => false, 40);
+            var menu = UnityEngine.Object.FindObjectOfType<InGameMenu>();
+
+            if (toDesktop)
+            {
+                menu.QuitGame();
+                Assert.True(Host.RunUntil(() => log.ToString().Contains("Application.Quit"), 60));
+            }
+            else
+            {
+                menu.QuitToMainMenu();
+                Assert.True(Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<MainMenu>() && !UnityEngine.Object.FindObjectOfType<InGameMenu>(), 600));
+                Assert.Equal(1f, Time.timeScale);
+                Assert.False(player);
+            }
+            Assert.True(a.instanceSettings.saveFileExists && a.villagerManager.saveFileExists);
+            Assert.True(File.Exists(Globals.savePath + "town.ghkl"));
+            Assert.False(File.Exists(unused));
+        }
+    }
+}

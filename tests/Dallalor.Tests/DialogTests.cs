@@ -1,0 +1,335 @@
+using System.Collections.Generic;
+using System.Linq;
+using Dallalor.Character;
+using Dallalor.Core;
+using Dallalor.Core.DataObjects;
+using Dallalor.Dialog;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace Dallalor.Tests
+{
+    public class DialogTests : GameTest
+    {
+        [Fact]
+        public void V1_TalkToAVillagerAndPickAResponse()
+        {
+            var town = new DialogTown();
+            VillagerData aiko = town.Villager("Aiko");
+            Villager villager = town.Spawn(aiko, new Vector3(2f, 0f, 0f));
+
+            Assert.Equal(new[] { "Oh, a new face!", "I don't think we have met." }, town.Talk(villager));
+            Assert.Equal(new[] { "I just moved here.", "Sorry, I have to go." }, town.Choices);
+
+            Assert.Equal(new[] { "Then welcome to town!" }, town.Choose("I just moved here."));
+            Assert.Equal(0.3f, aiko.GetRelationshipLevel("player"), 3);
+            Assert.Empty(town.Choices);
+
+            town.Continue();
+            Assert.False(town.dialog.gameObject.activeSelf);
+            Assert.Equal(0.6f, aiko.GetRelationshipLevel("player"), 3);
+            Assert.Equal(3, aiko.status.saveData.lastDaySpokenTo);
+            Assert.Equal(town.avatar.gameObject, town.avatar.currentInteractObject);
+        }
+
+        [Fact]
+        public void V2_ForcedDialogOpensThePointByItsId()
+        {
+            var town = new DialogTown();
+            Villager carpenter = town.Spawn(town.Villager("Carpenter", DialogStyle.Grumpy), Vector3.right);
+
+            carpenter.StartForcedDialog(town.avatar, "dont_touch");
+            Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
+            town.Continue();
+            Assert.False(town.dialog.gameObject.activeSelf);
+
+            carpenter.StartForcedDialog(town.avatar, "intro_master_0");
+            Host.Frame();
+            Assert.False(town.Showing);
+        }
+
+        [Fact]
+        public void V9_TheNameEnteredInTheIntroIsSavedAndSpoken()
+        {
+            var town = new DialogTown();
+            Villager master = town.Spawn(town.Villager("Master"), Vector3.right);
+            NameInputDialog input = DialogTown.Off<NameInputDialog>("NameInput");
+            DialogTown.On<InputReceiver>(input.gameObject);
+            TMP_InputField field = new GameObject("Field").AddComponent<TMP_InputField>();
+            DialogTown.Set(input, "nameInput", field);
+            DialogTown.Set(input, "gameSettings", town.gameSettings);
+            DialogTown.Set(input, "canvas", new GameObject("NameCanvas"));
+            input.gameObject.SetActive(true);
+            Host.Frame();
+
+            master.StartForcedDialog(town.avatar, "intro_master_0");
+            Host.RunUntil(() => ((GameObject)DialogTown.Get(input, "canvas")).activeSelf, 100);
+            Assert.Equal(input.gameObject, town.avatar.currentInteractObject);
+            field.text = "Hana";
+            input.SetName();
+
+            Assert.Equal(new[] { "Welcome to the izakaya, Hana!" }, town.WaitForText());
+            town.gameSettings.ProcessQueue();
+            Assert.Equal("Hana", town.gameSettings.Get("username"));
+            Assert.Equal("Hana", Globals.username);
+        }
+
+        [Fact]
+        public void V10_ADialogEventReachesTheSceneObjects()
+        {
+            var town = new DialogTown();
+            VillagerData data = town.Villager("Aiko");
+            DialogEvents events = data.prefab.AddComponent<DialogEvents>();
+            DialogTown.Set(events, "events", new List<DialogEvent> { new DialogEvent { id = "garden", nameOfMessageReceiver = "Aiko", message = "StopMood", eventMessengerID = "garden_gate", messagedEventID = "open", uEvent = new UnityEngine.Events.UnityEvent() } });
+            EventMessenger messenger = DialogTown.Off<EventMessenger>("GardenGate");
+            messenger.receiverID = "garden_gate";
+            GameObject gate = new GameObject("Gate");
+            gate.SetActive(false);
+            var open = new EventMessenger.MessageEvent { message = "open", unityEvent = new UnityEngine.Events.UnityEvent() };
+            open.unityEvent.AddListener(() => gate.SetActive(true));
+            DialogTown.Set(messenger, "events", new List<EventMessenger.MessageEvent> { open });
+            messenger.gameObject.SetActive(true);
+            Villager aiko = town.Spawn(data, Vector3.right);
+            aiko.mood = Emotion.happy;
+
+            aiko.StartForcedDialog(town.avatar, "show_garden");
+            Assert.Equal(new[] { "Look at my garden!" }, town.WaitForText());
+            Assert.True(gate.activeSelf);
+            Assert.Equal(Emotion.normal, aiko.mood);
+        }
+
+        static List<DialogPoint> Parse(DialogManager manager, string file, string text, out string pack)
+        {
+            var parsed = manager.LoadPointsFromText(text.Split('\n'), true, file);
+            pack = parsed.Item1;
+            return parsed.Item2;
+        }
+
+        [Fact]
+        public void TheScriptParserReadsEachCommandIntoItsPoint()
+        {
+            var manager = DialogTown.Asset<DialogManager>("DialogManager");
+            List<DialogPoint> points = Parse(manager, "shop", "pack:Grumpy\n# a comment\nhello\n{\ntype:Origin\nchoice:Hi there\nto:reply, other\nunique:multi\nno_cancel:true\nbutton_visual:request\ncamera_distance:2.5\nif:villagers_met:2\naction:INCREASE_RELATIONSHIP\nFirst line\nTime: noon\n}\nnamed\n{\nforce_id:true\nfunction:true\nauto_to:Reply\nSecond\n}", out string pack);
+
+            Assert.Equal("Grumpy", pack);
+            Assert.Equal(2, points.Count);
+            DialogPoint hello = points[0];
+            Assert.Equal("shop_hello", hello.id);
+            Assert.Equal("origin", hello.type);
+            Assert.Equal("Hi there", hello.optionTitle);
+            Assert.Equal(new[] { "shop_reply", "shop_other" }, hello.nPoints);
+            Assert.Equal(DialogPoint.UniquePoint.Multiple, hello.unique);
+            Assert.True(hello.noCancel);
+            Assert.Equal(DialogPoint.PointButtonVisual.Request, hello.buttonVisual);
+            Assert.Equal(2.5f, hello.cameraDistance);
+            Assert.IsType<DialogConditionVillagersMet>(Assert.Single(hello.conditions));
+            Assert.IsType<DialogActionIncreaseVillagerRelationship>(Assert.Single(hello.actions));
+            Assert.Equal(new[] { "First line" }, hello.lines);
+            DialogPoint named = points[1];
+            Assert.Equal("named", named.id);
+            Assert.True(named.isFunction);
+            Assert.Equal("shop_reply", named.nAutoPoint);
+            Assert.Null(named.optionTitle);
+        }
+
+        [Fact]
+        public void ABrokenScriptIsRefusedAndPacksLinkWithinTheirFiles()
+        {
+            var manager = DialogTown.Asset<DialogManager>("DialogManager");
+            Assert.Null(manager.LoadPointsFromText(new[] { "choice:orphan" }, true, "bad"));
+            Assert.Null(manager.LoadPointsFromText(new[] { "{" }, true, "bad"));
+
+            var pack = new DialogPack();
+            pack.AddRange(Parse(manager, "one", "pack:p\nask\n{\nto:answer,elsewhere\nQuestion\n}\nanswer\n{\nchoice:Yes\naction:request_accept,succeeded:answer,failed:missing\nAnswer\n}", out _));
+            pack.AddRange(Parse(manager, "two", "pack:p\nelsewhere\n{\nchoice:Other file\nThere\n}\nanswer\n{\nDuplicate id in another file\n}", out _));
+            pack.LinkPoints();
+
+            Assert.Equal(new[] { "one_ask", "one_answer", "two_elsewhere", "two_answer" }, pack.points.Select(p => p.id));
+            DialogPoint ask = pack.points[0];
+            Assert.Equal(new[] { "one_answer" }, ask.nextPoints.Select(p => p.id));
+            DialogAction accept = pack.points[1].actions[0];
+            Assert.Equal(pack.points[1], accept.resultPoints[DialogAction.Result.succeeded]);
+            Assert.False(accept.resultPoints.ContainsKey(DialogAction.Result.failed));
+        }
+
+        [Fact]
+        public void NegatedConditionsAnswerTheOppositeWay()
+        {
+            var town = new DialogTown();
+            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            town.settings.DoSet("door", "open");
+            List<DialogPoint> points = Parse(town.manager, "n", "a\n{\nignore_relationship:true\nif:setting:door=open\nA\n}\nb\n{\nignore_relationship:true\n!if:setting:door=open\nB\n}\nc\n{\nignore_relationship:true\nif:setting:door!=open\nC\n}\nd\n{\nignore_relationship:true\nif:setting:door!=shut\nD\n}", out _);
+
+            Assert.Equal(new[] { true, false, false, true }, points.Select(p => p.Validate(aiko, town.avatar)));
+        }
+
+        [Fact]
+        public void UniqueAndFunctionPointsComeBeforeChatAndTheRelationshipGateHoldsTheRest()
+        {
+            var town = new DialogTown();
+            town.settings.DoSet("builders_hut_complete");
+            VillagerData data = town.Villager("Aiko");
+            Villager aiko = town.Spawn(data, Vector3.right);
+
+            Assert.Equal(new[] { "generic_first_meeting" }, town.manager.GetDialogFor(aiko, town.avatar).Select(p => p.id));
+
+            data.IncreaseRelationship("player");
+            Assert.Equal(new[] { "generic_invite", "generic_hello" }, town.manager.GetDialogFor(aiko, town.avatar).Select(p => p.id));
+
+            data.status.saveData.movingStatus = VillagerSaveData.MovingStatus.DecorationReady;
+            Assert.Equal(new[] { "generic_moved_in" }, town.manager.GetDialogFor(aiko, town.avatar).Select(p => p.id));
+
+            data.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
+            town.time.SetTime(15f);
+            Assert.Equal(new[] { "generic_weather" }, town.manager.GetDialogFor(aiko, town.avatar).Select(p => p.id));
+        }
+
+        static List<bool> Check(DialogTown town, Villager v, params string[] conditions)
+            => conditions.Select(c => Parse(town.manager, "c", "p\n{\nignore_relationship:true\n" + c + "\nx\n}", out _)[0].Validate(v, town.avatar)).ToList();
+
+        [Fact]
+        public void VillagerConditionsAnswerFromTheVillagersState()
+        {
+            var town = new DialogTown();
+            town.settings.DoSet("builders_hut_complete");
+            VillagerData data = town.Villager("Aiko");
+            Villager aiko = town.Spawn(data, Vector3.right);
+            string[] conditions = { "if:villager:can_move_in", "if:villager:move_pending", "if:villager:just_moved_in", "if:relationship:player>0.5", "if:villagers_met:1", "if:mood:happy", "if:last_chat:ever", "if:time:morning" };
+            Assert.Equal(new[] { true, false, false, false, false, false, false, true }, Check(town, aiko, conditions));
+
+            data.status.saveData.lastDaySpokenTo = -1;
+            Assert.False(Check(town, aiko, "if:last_chat:ever")[0]);
+            data.home = "3";
+            data.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Pending;
+            data.IncreaseRelationship("player");
+            data.IncreaseRelationship("player");
+            aiko.SetMood(Emotion.happy);
+            data.status.saveData.lastDaySpokenTo = 2;
+            town.time.SetTime(21f);
+            Assert.Equal(new[] { false, true, false, true, true, true, true, false }, Check(town, aiko, conditions));
+        }
+
+        static void Run(DialogAction action, DialogPoint point, DialogUI dialog)
+        {
+            var steps = action.Perform(point, dialog);
+            while (steps.MoveNext()) { }
+        }
+
+        [Fact]
+        public void SettingAndVillagerActionsChangeTheGameState()
+        {
+            var town = new DialogTown();
+            VillagerData data = town.Villager("Aiko", DialogStyle.Lazy);
+            Villager aiko = town.Spawn(data, Vector3.right);
+            town.dialog.villager = aiko;
+            DialogPoint point = Parse(town.manager, "a", "p\n{\naction:set_setting:met_on=today\naction:set_setting:favourite=myself\naction:set_setting:style=my_type\naction:unlock_building:builders_hut\naction:increase_relationship\naction:stop_mood\naction:set_pending_resident\nx\n}", out _)[0];
+            aiko.SetMood(Emotion.angry);
+
+            foreach (DialogAction action in point.actions) Run(action, point, town.dialog);
+            town.settings.ProcessQueue();
+
+            Assert.Equal(new[] { "3", "aiko", "lazy", "3" }, new[] { "met_on", "favourite", "style", "builders_hut_build_start" }.Select(town.settings.Get));
+            Assert.Equal(0.3f, data.GetRelationshipLevel("player"), 3);
+            Assert.Equal(Emotion.normal, aiko.mood);
+            Assert.Equal(VillagerSaveData.MovingStatus.Pending, data.status.saveData.movingStatus);
+        }
+    
+
+        [Fact]
+        public void ARequestIsOfferedAcceptedAndCompletedThroughItsPoints()
+        {
+            var town = new DialogTown();
+            VillagerData data = town.Villager("Aiko");
+            data.IncreaseRelationship("player");
+            Villager aiko = town.Spawn(data, Vector3.right);
+            town.dialog.villager = aiko;
+            data.request = new RequestCreation { makerCategory = Item.MakerCategory.Chair, variant = "chair", status = RequestStatus.Pending };
+
+            List<DialogPoint> offer = town.manager.GetDialogFor(aiko, town.avatar);
+            Assert.Equal(new[] { "generic_offer_make", "generic_hello" }, offer.Select(p => p.id));
+            Assert.Equal(offer[0], town.manager.GetDialogFor(aiko, town.avatar)[0]);
+            foreach (DialogAction a in offer[0].actions) Run(a, offer[0], town.dialog);
+            Assert.Equal(Item.MakerCategory.Chair, ((RequestCreation)town.dialog.dialogRequest).makerCategory);
+            DialogAction accept = offer[0].nextPoints.Single(p => p.id == "generic_accept_request").actions[0];
+            Run(accept, offer[0], town.dialog);
+            Assert.Equal((RequestStatus.InProgress, 3), (data.request.status, data.request.startDay));
+            Assert.Equal("generic_request_thanks", accept.GetNextPoint().id);
+
+            data.request.status = RequestStatus.PlacementComplete;
+            DialogPoint complete = town.manager.GetDialogFor(aiko, town.avatar)[0];
+            DialogAction done = complete.actions.Last();
+            foreach (DialogAction a in complete.actions) Run(a, complete, town.dialog);
+            Assert.Equal((DialogAction.Result.succeeded, "generic_request_made"), (done.result, done.GetNextPoint().id));
+            Assert.Null(data.request);
+            Assert.Equal(0.6f, data.GetRelationshipLevel("player"), 3);
+        }
+
+        [Fact]
+        public void QuestConditionsAndActionsFollowTheQuestStage()
+        {
+            var town = new DialogTown();
+            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            town.dialog.villager = aiko;
+            Dallalor.Quests.Quest garden = DialogTown.Asset<Dallalor.Quests.Quest>("Garden");
+            var weeded = new Dallalor.Quests.QuestStage();
+            DialogTown.Fill(weeded);
+            DialogTown.Set(weeded, "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
+            garden.stages = new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() };
+            town.manager.questList.quests = new List<Dallalor.Quests.Quest> { garden };
+            DialogTown.Set(town.manager.questList, "instanceSettings", town.settings);
+            town.manager.questList.GetType().GetMethod("SetupLookup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(town.manager.questList, null);
+            string[] conditions = { "if:quest:garden:current_stage=0", "if:quest:garden:can_complete", "if:quest:garden:is_complete", "!if:quest:garden:is_complete" };
+            Assert.Equal(new[] { true, false, false, true }, Check(town, aiko, conditions));
+            aiko.StartForcedDialog(town.avatar, "weeding_done");
+            Assert.Equal(new[] { "There are still weeds everywhere." }, town.WaitForText());
+            town.Continue();
+            Assert.Equal(0, garden.stage);
+
+            town.settings.DoSet("weeded");
+            Assert.Equal(new[] { true, true, false, true }, Check(town, aiko, conditions));
+            aiko.StartForcedDialog(town.avatar, "weeding_done");
+            Assert.True(Host.RunUntil(() => garden.stage == 1, 60));
+
+            DialogPoint finish = Parse(town.manager, "q", "p\n{\naction:quest:garden:set_stage:2\nx\n}", out _)[0];
+            Run(finish.actions[0], finish, town.dialog);
+            Assert.Equal(new[] { false, false, true, false }, Check(town, aiko, conditions));
+        }
+
+        [Fact]
+        public void ADialogCanHandTheWordToAnotherVillagerLockHimAndTakeCash()
+        {
+            var town = new DialogTown();
+            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            Villager bento = town.Spawn(town.Villager("Bento"), new Vector3(-1f, 0f, 0f));
+            var cash = new InventoryItem("ResourceCash", 20);
+            town.avatar.inventory.inventoryItems = new[] { cash };
+            DialogTown.Set(town.avatar.inventory, "idLookup", new Dictionary<string, List<InventoryItem>> { ["ResourceCash"] = new List<InventoryItem> { cash } });
+
+            aiko.StartForcedDialog(town.avatar, "meet_bento");
+            Assert.Equal(new[] { "Bento here. That will be five coins for the tea." }, town.WaitForText());
+            Assert.Equal(15, town.avatar.inventory.GetCash());
+            Assert.True(bento.conversationLocked);
+            Assert.Equal(new[] { bento }, town.dialog.lockedCharacters);
+            Assert.Equal(bento, ((VillagerConversation)DialogTown.Get(town.dialog, "villagerConversation")).receiver);
+            town.Continue();
+            Assert.False(bento.conversationLocked);
+        }
+
+        [Fact]
+        public void NegatedWorldConditionsAnswerTheOppositeWay()
+        {
+            var town = new DialogTown();
+            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            town.Spawn(town.Villager("Bento"), new Vector3(3f, 0f, 0f));
+            string[] conditions = { "if:time:morning", "!if:time:morning", "if:villager_nearby:bento", "!if:villager_nearby:bento", "!if:villager_nearby:nobody", "if:online:town_registered", "!if:online:town_registered" };
+            Globals.townID = "";
+            Assert.Equal(new[] { true, false, true, false, true, false, true }, Check(town, aiko, conditions));
+            town.time.SetTime(21f);
+            town.avatar.transform.position = new Vector3(20f, 0f, 0f);
+            Globals.townID = "town-1";
+            Assert.Equal(new[] { false, true, false, true, true, true, false }, Check(town, aiko, conditions));
+            Globals.townID = "";
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using System.IO;
+using System.Reflection;
+using Dallalor.Core;
+using Dallalor.Example;
+using Dallalor.Player;
+using Dallalor.UI;
+using FMODUnity;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Dallalor.Tests
+{
+    public class StartTests : GameTest
+    {
+        public StartTests()
+        {
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            typeof(Globals).GetField("_buildTypeSet", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
+        static string StartButtonLabel() => GameObject.Find("StartGameButton").GetComponentInChildren<TextMeshProUGUI>().text;
+
+        static GameAssets NewGame()
+        {
+            Scenes.WriteSettings("1280x720", "English", "01");
+            GameAssets a = Program.Boot();
+            Program.WaitForMenu();
+            Program.Press("confirm");
+            Program.Press("confirm");
+            Host.RunUntil(() => Object.FindObjectOfType<UI_Appearance>(), 600);
+            Object.FindObjectOfType<UI_Appearance>().Close(true);
+            Assert.True(Program.WaitForTown());
+            return a;
+        }
+
+        [Fact]
+        public void C1_BootAppliesTheSettingsFileAndLoadsTheMainMenu()
+        {
+            Scenes.WriteSettings("1024x768", "French", "02");
+
+            Program.Boot();
+
+            RuntimeManager.GetVCA("vca:/Master").getVolume(out float volume, out float final);
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(1024, Screen.width);
+            Assert.Equal(768, Screen.height);
+            Assert.Equal(ShadowResolution.Medium, QualitySettings.shadowResolution);
+            Assert.Equal(0.8f, volume);
+            Assert.Equal(SupportedLanguages.French, Loc.currentLanguage);
+            Assert.Equal("Continuer", Loc.Translate("menu_continue_game"));
+            Assert.Equal("02", Globals.saveGame);
+        }
+
+        [Fact]
+        public void BootFallsBackToTheFirstSaveSlotWhenTheChosenOneIsGone()
+        {
+            Scenes.WriteSettings("1280x720", "English", "05");
+            Directory.Delete(Globals.saveRoot + "05");
+            Directory.CreateDirectory(Globals.saveRoot + "03");
+
+            GameAssets a = Program.Boot();
+
+            Assert.Equal("03", Globals.saveGame);
+            Assert.Equal("03", a.gameSettings.Get("save_slot"));
+        }
+
+        [Fact]
+        public void C2_TitleScreenShowsTheButtonsAndContinueWhenACustomizationSaveExists()
+        {
+            Scenes.WriteSettings("1280x720", "English", "01");
+            GameAssets a = Program.Boot();
+            Assert.True(Program.WaitForMenu());
+            Assert.True(GameObject.Find("StartGameButton").activeInHierarchy);
+            Assert.Equal("New Game", StartButtonLabel());
+
+            Globals.saveManager.SaveAndCompress(a.customizationSave);
+            Program.Boot();
+            Assert.True(Program.WaitForMenu());
+
+            Assert.Equal("Continue", StartButtonLabel());
+        }
+
+        [Fact]
+        public void TheDismissedGraphicsPromptStaysDismissedAfterQuittingFromTheMenu()
+        {
+            Scenes.WriteSettings("1280x720", "English", "01");
+            Program.Boot();
+            Assert.True(Program.WaitForMenu());
+            Assert.NotNull(GameObject.Find("GraphicsPopup"));
+            Program.Press("confirm");
+
+            Program.Boot();
+            Assert.True(Program.WaitForMenu());
+
+            Assert.Null(GameObject.Find("GraphicsPopup"));
+        }
+
+        [Fact]
+        public void C3_NewGameCustomizesSetsUpTheTownAndLoadsIt()
+        {
+            GameAssets a = NewGame();
+
+            Assert.True(a.customizationSave.saveFileExists);
+            Assert.Equal("started", a.instanceSettings.Get("initial_setup_status"));
+            Assert.NotEqual(a.instanceSettings.Get("starting_villager_0"), a.instanceSettings.Get("starting_villager_1"));
+            Assert.Equal(2, a.villagers.FindAll(v => v.status.saveData.startingVillager).Count);
+            Assert.Equal(Scenes.Town, SceneManager.GetActiveScene().name);
+            Assert.True(Object.FindObjectOfType<GameLocation>().loaded);
+            Assert.NotNull(Avatar.player0);
+        }
+
+        [Fact]
+        public void C4_ContinueLoadsTheSavesBackIntoTheSameTown()
+        {
+            GameAssets first = NewGame();
+            string starting = first.instanceSettings.Get("starting_villager_0");
+            Assert.True(Host.RunUntil(() => File.Exists(Globals.savePath + "town.ghkl"), 400, 0.5f));
+
+            GameAssets a = Program.Boot();
+            Assert.True(Program.WaitForMenu());
+            Assert.Equal("Continue", StartButtonLabel());
+            Program.Press("confirm");
+            Program.Press("confirm");
+            Assert.True(Program.WaitForTown());
+
+            Assert.Equal(starting, a.instanceSettings.Get("starting_villager_0"));
+            Assert.NotEqual("null", a.instanceSettings.Get("time"));
+            Assert.True(a.villagers[int.Parse(starting)].status.saveData.startingVillager);
+            Assert.Equal("true", a.gameSettings.Get("shown_graphics_prompt"));
+            Assert.True(Object.FindObjectOfType<GameLocation>().loaded);
+        }
+    }
+}

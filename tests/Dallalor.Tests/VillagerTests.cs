@@ -1,0 +1,217 @@
+using System.Collections.Generic;
+using System.Linq;
+using Dallalor.Building;
+using Dallalor.Character;
+using Dallalor.Core;
+using Dallalor.Core.DataObjects;
+using Dallalor.Dialog;
+using Dallalor.Player;
+using Dallalor.Quests;
+using Dallalor.UICore;
+using UnityEngine;
+using Xunit;
+
+namespace Dallalor.Tests
+{
+    public class VillagerTests : GameTest
+    {
+        static void Befriend(VillagerData v)
+        {
+            v.status.saveData.unlocked = true;
+            v.IncreaseRelationship("player");
+        }
+
+        [Fact]
+        public void V3_AVillagerInvitedInDialogMovesIntoItsNewHome()
+        {
+            var town = new DialogTown();
+            town.settings.DoSet("builders_hut_complete");
+            VillagerData aiko = town.Villager("Aiko");
+            Befriend(aiko);
+            Villager villager = town.Spawn(aiko, Vector3.right);
+
+            Assert.Equal(new[] { "Hello Player!" }, town.Talk(villager));
+            Assert.Contains("Would you like to live in town?", town.Choices);
+            Assert.Equal(new[] { "I would love to! I'll pack my things." }, town.Choose("Would you like to live in town?"));
+            town.Continue();
+            Assert.Equal(VillagerSaveData.MovingStatus.Pending, aiko.status.saveData.movingStatus);
+            Assert.Equal("3", aiko.home);
+            Assert.Empty(town.villagers.GetPendingResidents());
+
+            DialogTown.Set(town.time, "allDays", 4);
+            Assert.Equal(new[] { aiko }, town.villagers.GetPendingResidents());
+            town.villagers.MoveVillagerInToHome(aiko, "house_1");
+
+            town.Visit("house_1", true, 1);
+            ResidentDecorating decorating = DialogTown.Off<ResidentDecorating>("Decorating");
+            DialogTown.Set(decorating, "_villagerManager", town.villagers);
+            decorating.gameObject.SetActive(true);
+            Host.RunUntil(() => aiko.status.saveData.movingStatus == VillagerSaveData.MovingStatus.DecorationReady, 20);
+            Assert.Equal(VillagerSaveData.MovingStatus.DecorationReady, aiko.status.saveData.movingStatus);
+
+            town.villagers.LocationChange();
+            villager = town.Spawned("Aiko");
+            Assert.Equal(new[] { "Thank you for my new home!" }, town.Talk(villager));
+            town.Continue();
+            Assert.Equal(VillagerSaveData.MovingStatus.Done, aiko.status.saveData.movingStatus);
+            Assert.True(aiko.moveComplete);
+        }
+
+        [Fact]
+        public void V4_VillagersSpawnInALocationAndWanderAbout()
+        {
+            var town = new DialogTown();
+            DialogTown.Set(town.time, "playtime", 100);
+            var residents = new List<VillagerData>();
+            foreach (string name in new[] { "Aiko", "Bento" })
+            {
+                VillagerData v = town.Villager(name);
+                Befriend(v);
+                v.home = "house_" + name;
+                v.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
+                v.status.saveData.lastLocation = "park";
+                v.status.saveData.lastLocationTime = 90;
+                v.status.saveData.lastSeenPosition = new float3(new Vector3(residents.Count * 4f, 0f, 3f));
+                residents.Add(v);
+            }
+            UnityEngine.Random.InitState(7);
+
+            town.Visit("park", false, 2);
+            Assert.Equal(new[] { "aiko", "bento" }, town.location.spawnedVillagers.Keys.OrderBy(k => k));
+            Villager aiko = town.Spawned("Aiko");
+            Assert.Equal(new Vector3(0f, 0f, 3f), aiko.transform.position);
+
+            StateBehaviourController brain = aiko.animator.GetComponent<StateBehaviourController>();
+            Assert.NotNull(brain);
+            Assert.True(Host.RunUntil(() => brain.moveData != null && aiko.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600));
+            Vector3 target = brain.moveData.position;
+            Assert.True(Host.RunUntil(() => aiko.animator.GetAIStateBehaviour() is BehaviourStateAIIdle, 3000));
+            Assert.True(Vector3.Distance(new Vector3(target.x, 0f, target.z), new Vector3(aiko.transform.position.x, 0f, aiko.transform.position.z)) < 1.5f);
+        }
+
+        [Fact]
+        public void V7_AFollowingVillagerComesAlongUntilToldToStop()
+        {
+            var town = new DialogTown();
+            VillagerData data = town.Villager("Aiko");
+            Befriend(data);
+            Villager aiko = town.Spawn(data, new Vector3(3f, 0f, 0f));
+            Host.Frame();
+
+            aiko.Follow(town.avatar.gameObject);
+            Host.Frame();
+            Follower follower = Assert.Single(Object.FindObjectsOfType<Follower>());
+            Assert.Equal(data, follower.villager);
+
+            town.avatar.transform.position = new Vector3(20f, 0f, 5f);
+            town.Visit("beach", false, 0);
+            Assert.Single(Object.FindObjectsOfType<Follower>());
+            Assert.True(Host.RunUntil(() => town.location.spawnedVillagers != null && town.location.spawnedVillagers.ContainsKey("aiko"), 300));
+            aiko = town.Spawned("Aiko");
+            Assert.Equal(new Vector3(20f, 0f, 5f), aiko.transform.position);
+            Assert.Equal(StateBehaviourController.MoveBehaviourObject.Mode.Follow, aiko.animator.GetComponent<StateBehaviourController>().moveData.mode);
+
+            aiko.StartForcedDialog(town.avatar, "follow_done");
+            Assert.Equal(new[] { "This is far enough, thank you for the walk." }, town.WaitForText());
+            Host.Frame();
+            Assert.Empty(Object.FindObjectsOfType<Follower>());
+        }
+
+        [Fact]
+        public void V6_TwoVillagersChatAndAQuarrelLeavesTheInitiatorAngry()
+        {
+            var town = new DialogTown();
+            VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
+            Villager aiko = town.Spawn(aikoData, new Vector3(2f, 0f, 0f)), bento = town.Spawn(bentoData, new Vector3(3f, 0f, 0f));
+            var grumble = new VillagerConversationPoint { animationState = "conversation_shrug", animationStateVariation = "", emotionPositivity = -0.5f, wagMouth = true };
+            DialogTown.Set(((GameObject)DialogTown.Get(aiko, "conversationPrefab")).GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
+
+            Assert.True(bento.GetComponent<InteractableObject>().InteractWith(aiko.gameObject));
+            VillagerConversation talk = Assert.Single(Object.FindObjectsOfType<VillagerConversation>());
+            Assert.Equal(talk, bento.currentConversation);
+            Assert.Equal((aiko, bento), (talk.initiator, talk.receiver));
+            Assert.Contains("Aiko", bentoData.status.charactersSeen);
+            Assert.Contains("Bento", aikoData.status.charactersSeen);
+
+            Assert.True(Host.RunUntil(() => !talk, 2000, 0.05f));
+            Assert.Equal(Emotion.angry, aiko.mood);
+            Assert.Equal(Emotion.normal, bento.mood);
+            Assert.True(aiko.animator.GetBool("conversation_exit") && bento.animator.GetBool("conversation_exit"));
+        }
+
+        [Fact]
+        public void V8_TheIzakayaSeatsItsPatronsAndTheMasterIntroducesThem()
+        {
+            var town = new DialogTown();
+            Villager master = town.Spawn(town.Villager("Master"), new Vector3(0f, 0f, 4f));
+            VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko");
+            Befriend(aiko);
+            aiko.home = "house_1";
+            aiko.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
+            town.settings.DoSet("second_house_resident", "Bento");
+            Quest story = DialogTown.Asset<Quest>("main_story");
+            story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
+            story.stage = 3;
+
+            Izakaya izakaya = DialogTown.Off<Izakaya>("Izakaya");
+            LevelItemSettings saved = DialogTown.On<LevelItemSettings>(izakaya.gameObject);
+            saved.loadedEvent.AddListener(izakaya.SettingsLoaded);
+            var seats = new List<Transform>();
+            foreach (float x in new[] { -2f, 2f })
+            {
+                seats.Add(new GameObject("Seat").transform);
+                seats[seats.Count - 1].position = new Vector3(x, 0f, 1f);
+            }
+            foreach (var (field, value) in new (string, object)[] { ("_villagerManager", town.villagers), ("_worldTime", town.time), ("seatPosition", seats), ("villagerPrefab", town.villagerPrefab),
+                ("openingTimes", new Vector4(8f, 14f, 17f, 23f)), ("mainNarrativeQuest", story), ("introQuestSleepStage", 1), ("innIntroductionVisitStage", 3), ("visitorsUnlockedAfterStage", 3),
+                ("masterData", master.villagerData), ("upstairsDoor", new GameObject("Upstairs")) })
+                DialogTown.Set(izakaya, field, value);
+            izakaya.gameObject.SetActive(true);
+
+            UI_LoadingScreen loading = DialogTown.Off<UI_LoadingScreen>("Loading");
+            loading.transitioning = true;
+            loading.gameObject.SetActive(true);
+
+            saved.LoadFromStrings(null);
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 120));
+            Assert.Equal("Good morning!", ((TMPro.TextMeshProUGUI)DialogTown.Get(Object.FindObjectOfType<UI_AmbientDialog>(), "contents")).text);
+            loading.transitioning = false;
+            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 10);
+            Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
+            Assert.Equal(new Dictionary<string, string> { ["patron_0"] = "Bento", ["patron_1"] = "Aiko", ["last_visit"] = "3:Morning" }, saved.GetComponentSettings(izakaya));
+            foreach (var (patron, seat) in new[] { (bento, seats[0]), (aiko, seats[1]) })
+            {
+                Villager v = town.Spawned(patron.name);
+                Assert.Equal(seat.position, v.transform.position);
+                Assert.True(patron.aiOff && v.animator.GetBool("sitting"));
+            }
+            Assert.True(bento.status.saveData.unlocked);
+            town.settings.ProcessQueue();
+            Assert.Equal("3", town.settings.Get("last_goodmorning"));
+        }
+
+        [Fact]
+        public void V5_AWaveMakesAFriendlyVillagerGreetThePlayer()
+        {
+            var town = new DialogTown();
+            VillagerData aiko = town.Villager("Aiko");
+            Befriend(aiko);
+            Villager villager = town.Spawn(aiko, new Vector3(2f, 0f, 0f));
+            Assert.Empty(Object.FindObjectsOfType<UI_AmbientDialog>());
+
+            WaveBubble wave = new GameObject("WaveBubble").AddComponent<WaveBubble>();
+            wave.emotion = Emotion.wave;
+            wave.sender = town.avatar.gameObject;
+            wave.showGreeting = true;
+            SphereCollider area = wave.gameObject.AddComponent<SphereCollider>();
+            area.isTrigger = true;
+            area.radius = 3f;
+            Host.Frame();
+            Host.Frame();
+
+            UI_AmbientDialog bubble = Assert.Single(Object.FindObjectsOfType<UI_AmbientDialog>());
+            Assert.Equal("Hi Player!", ((TMPro.TextMeshProUGUI)DialogTown.Get(bubble, "contents")).text);
+            Assert.Contains("player", aiko.status.charactersSeen);
+        }
+    }
+}
