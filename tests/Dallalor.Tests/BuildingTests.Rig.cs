@@ -367,8 +367,7 @@ namespace Dallalor.Tests
             Child(boxUI, "Icon").AddComponent<RawImage>();
             Child(boxUI, "Amount").AddComponent<TextMeshProUGUI>();
             GameObject boxPart = Child(box, "Box");
-            On<InteractableObject>(boxPart);
-            On<DonationBox>(boxPart, "resourcesUIHolder", Child(boxPart, "Resources").transform, "resourceUIPrefab", boxUI);
+            OnInteract(On<InputReceiver>(boxPart), On<DonationBox>(boxPart, "resourcesUIHolder", Child(boxPart, "Resources").transform, "resourceUIPrefab", boxUI).Donate);
             var locationTemplate = DialogTown.Asset<GameLocationData>("HouseInteriorTemplate");
             foreach (var (field, value) in new (string, object)[] { ("buildingList", buildings), ("settings", itemSettings), ("instanceSettings", settings), ("worldTime", time),
                 ("villagerManager", town.villagers), ("locationDataTemplate", locationTemplate), ("houseDirt", Child(p, "Dirt")), ("donationBox", box),

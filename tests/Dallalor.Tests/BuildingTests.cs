@@ -42,58 +42,14 @@ namespace Dallalor.Tests
 
         // ---- B1 buy and place a house with the builder ----
 
-        // The builder's own dialogs (he says nothing else), his placement dialogs as their level changes need them: each action
-        // that leaves the level sits on a point without text reached by auto_to, so the conversation has ended before the level goes.
-        const string MasonDialog = @"pack:mason
-hello
-{
-type:greeting
-Yes?
-}
-builder_dialog_begin_placement
-{
-force_id:true
-no_cancel:true
-auto_to:go
-Let's go and find a good spot for it.
-}
-go
-{
-action:building_placement:show
-}
-place_here
-{
-function:true
-ignore_relationship:true
-if:building_placement:showing
-button_visual:Function
-choice:Let's build it here.
-auto_to:stamp
-Right, show me where.
-}
-stamp
-{
-action:building_placement:place
-}
-builder_dialog_final_place_confirm
-{
-force_id:true
-no_cancel:true
-auto_to:done
-We'll have it built in a few days.
-}
-done
-{
-action:building_placement:cancel
-}
-";
-
+        // The builder's placement dialogs (Conversations/English/construction.txt): each action that leaves the level sits on a
+        // point without text reached by auto_to, so the conversation has ended before the level goes.
         [Fact]
         public void B1_AHouseBoughtAtTheBuildersBoardIsPlacedWhereThePlayerShowsTheBuilder()
         {
-            var w = Town(MasonDialog);
+            var w = Town();
             w.TownSceneLoads();
-            BuildingPlacementHelper helper = w.PlacementHelper("Mason");
+            BuildingPlacementHelper helper = w.PlacementHelper();
             w.builder.onlySpecialDialog = true;
             UI_BuildingSelection board = w.BuildingSelection();
             w.inventory.Add(w.cash, 150 - w.inventory.GetCash(), false);
@@ -104,9 +60,9 @@ action:building_placement:cancel
             board.Confirm();
             Assert.Contains("Let's go and find a good spot for it.", w.town.WaitForText());
             w.town.Continue();
-            Assert.True(Host.RunUntil(() => w.location && w.location.loaded && w.avatar.gameObject.activeSelf && GameObject.Find("Mason"), 600), log.ToString());
+            Assert.True(Host.RunUntil(() => w.location && w.location.loaded && w.avatar.gameObject.activeSelf && GameObject.Find("Builder"), 600), log.ToString());
             Assert.True(helper && helper.showing);
-            Dallalor.Character.Villager builder = GameObject.Find("Mason").GetComponent<Dallalor.Character.Villager>();
+            Dallalor.Character.Villager builder = GameObject.Find("Builder").GetComponent<Dallalor.Character.Villager>();
             DialogTown.Wire(builder.gameObject);
             Host.Frame();
 
@@ -310,10 +266,11 @@ action:building_placement:cancel
             Assert.Equal(0, w.inventory.GetCountByID("donation_box"));
             Assert.Equal(("true", "true"), (ruin.GetComponent<ItemSettings>().Get("House:donating"), w.settings.Get("placed_donation_box_1")));
 
-            box.Donate();
+            w.avatar.InteractWith(box.gameObject);
             Assert.Equal((0, "ruined"), (w.inventory.GetCountByID("wood"), ruin.status));
+            Host.Frame();
             w.inventory.Add(w.wood, 4, false);
-            box.Donate();
+            w.avatar.InteractWith(box.gameObject);
             Host.Frame();
             Assert.Equal("complete", ruin.status);
             Assert.False(box);

@@ -290,6 +290,7 @@ namespace Dallalor.Tests
             Assert.Equal(new[] { true, true, false, true }, Check(town, aiko, conditions));
             aiko.StartForcedDialog(town.avatar, "weeding_done");
             Assert.True(Host.RunUntil(() => garden.stage == 1, 60));
+            Assert.Equal(new[] { "Thank you, the garden looks lovely!" }, town.WaitForText());
 
             DialogPoint finish = Parse(town.manager, "q", "p\n{\naction:quest:garden:set_stage:2\nx\n}", out _)[0];
             Run(finish.actions[0], finish, town.dialog);

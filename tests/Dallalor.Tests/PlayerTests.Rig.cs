@@ -29,7 +29,7 @@ namespace Dallalor.Tests
         public readonly Rewired.Player input;
         public readonly InputReceiver receiver;
         public Inventory inventory => a.playerInventory;
-        static readonly string[] Stats = { "weeds_pulled", "crops_harvested", "crops_harvested_hq", "fish_caught", "bugs_caught", "items_crafted", "rocks_broken", "fishing_challenges_completed" };
+        static readonly string[] Stats = { "weeds_pulled", "crops_harvested", "crops_harvested_hq", "fish_caught", "bugs_caught", "items_crafted", "rocks_broken", "fishing_challenges_completed", "items_placed" };
         public readonly InventoriesList inventories;
         public readonly GameObject cash;
         public readonly CollectionSave collection;
@@ -38,7 +38,7 @@ namespace Dallalor.Tests
         {
             a = Scenes.Register();
             foreach (string axis in new[] { "move horizontal", "move vertical", "camera zoom", "menu horizontal", "menu vertical" }) ReInput.mapping.AddAction(axis, InputActionType.Axis);
-            foreach (string button in new[] { "sprint", "backpack", "equipment" }) ReInput.mapping.AddAction(button, InputActionType.Button);
+            foreach (string button in new[] { "sprint", "backpack", "equipment", "place" }) ReInput.mapping.AddAction(button, InputActionType.Button);
             Scenes.Set(a.loadingScreenPrefab.GetComponent<UI_LoadingScreen>(), "setPlayerMovementEnabledOnFinish", true);
             Transform hud = a.playerPrefab.GetComponentInChildren<GameHUD>(true).transform;
             Scenes.Set(hud.GetComponent<GameHUD>(), "standardCashNotification", Fill(Child(hud, "CashNotification").AddComponent<UI_CashNotification>()));

@@ -110,6 +110,80 @@ namespace Dallalor.Tests
             Assert.Equal("axe", t.avatar.carriedEquipment.GetComponent<ItemBase>().guid);
         }
 
+        /// <summary>The object placer the avatar spawns, as its prefab gives it: its receiver (place, cancel, backpack), trigger box, size guide, cursor, prompts and placement rules.</summary>
+        static void Placer(PlayerTown t)
+        {
+            GameObject go = Host.CreatePrefab("ObjectPlacer");
+            go.AddComponent<BoxCollider>().isTrigger = true;
+            var receiver = go.AddComponent<InputReceiver>();
+            var placer = PlayerTown.Fill(go.AddComponent<Dallalor.Building.PlacerObject>());
+            GameObject guide = Host.CreatePrefab("SizeGuide");
+            GameObject canvas = PlayerTown.Child(guide.transform, "Canvas");
+            canvas.AddComponent<RectTransform>();
+            canvas.AddComponent<Canvas>();
+            PlayerTown.Child(canvas.transform, "Marker1m").AddComponent<UnityEngine.UI.Image>();
+            PlayerTown.Set(placer, "sizeGuidePrefab", guide, "exteriorCameraDistance", 20f, "placementFOV", 40f, "bridgeStairsRule", Scenes.Asset<Dallalor.Building.PlaceableRule>("bridge"),
+                "placeableRules", Scenes.Asset<Dallalor.Building.PlaceableRuleList>("PlaceableRuleList", "rules", new List<Dallalor.Building.PlaceableRule>(), "defaultRule", Scenes.Asset<Dallalor.Building.PlaceableRule>("default")));
+            PlayerTown.Set(receiver, "functionMappings", new List<InputReceiver.InputFunctionMapping> { Mapping("place", placer.InputPlace), Mapping("cancel", placer.StopPlacing), Mapping("backpack", placer.ToBackpack) });
+            PlayerTown.Set(t.avatar, "objectPlacerPrefab", go);
+        }
+
+        /// <summary>A town with ground, the placer and a lamp (furniture) in the backpack.</summary>
+        static PlayerTown LampTown()
+        {
+            var t = new PlayerTown();
+            Placer(t);
+            PlayerTown.Thing("Field", "Ground", new Vector3(0, -0.5f, 0)).GetComponent<BoxCollider>().size = new Vector3(20, 1, 20);
+            GameObject lamp = t.Item<PlaceableItem>("lamp", "placementStat", Scenes.Asset<StringValue>("PlacedStat", "value", "items_placed"));
+            lamp.layer = LayerMask.NameToLayer("Furniture");
+            lamp.AddComponent<BoxCollider>();
+            t.inventory.Add("lamp", 1);
+            return t;
+        }
+
+        [Fact]
+        public void P2_PlaceALampFromTheBackpackOnceItIsUnlocked()
+        {
+            var t = LampTown();
+            Open(t);
+            Click(Slot("lamp"));
+            Assert.Equal(1, t.inventory.GetCountByID("lamp"));
+            Assert.Null(Object.FindObjectOfType<Dallalor.Building.PlacerObject>());
+
+            t.a.instanceSettings.Set("placement_unlocked", "true");
+            Host.Frame();
+            Click(Slot("lamp"));
+            Assert.Equal(0, t.inventory.GetCountByID("lamp"));
+            Assert.NotNull(Object.FindObjectOfType<Dallalor.Building.PlacerObject>());
+            Host.RunUntil(() => false, 90);
+            t.Press("place");
+            Host.Frame();
+            Assert.Null(Object.FindObjectOfType<Dallalor.Building.PlacerObject>());
+            PlaceableItem placed = Object.FindObjectsOfType<PlaceableItem>().Single(p => p.guid == "lamp");
+            Assert.Same(Object.FindObjectOfType<GameLocation>().contentsTransform, placed.transform.parent);
+            Assert.InRange(Vector3.Distance(placed.transform.position, t.avatar.transform.position), 0f, 2f);
+            Assert.Equal(1, GameStats.GetStat("items_placed").value);
+            Assert.Equal(t.avatar.gameObject, t.avatar.currentInteractObject);
+        }
+
+        [Fact]
+        public void P2_CancellingThePlacementPutsTheLampBack()
+        {
+            var t = LampTown();
+            t.a.instanceSettings.Set("placement_unlocked", "true");
+            Open(t);
+            Click(Slot("lamp"));
+            Assert.Equal(0, t.inventory.GetCountByID("lamp"));
+            Host.RunUntil(() => false, 90);
+            t.Press("cancel");
+            Host.Frame();
+            Assert.Null(Object.FindObjectOfType<Dallalor.Building.PlacerObject>());
+            Assert.DoesNotContain(Object.FindObjectsOfType<PlaceableItem>(), p => p.guid == "lamp");
+            Assert.Equal(1, t.inventory.GetCountByID("lamp"));
+            Assert.Equal(0, GameStats.GetStat("items_placed").value);
+            Assert.Equal(t.avatar.gameObject, t.avatar.currentInteractObject);
+        }
+
         /// <summary>Opens the item's popup menu with a right click and presses its n-th entry (drop, destroy).</summary>
         static void PopupEntry(UI_ItemInventory slot, int n)
         {
@@ -315,6 +389,12 @@ namespace Dallalor.Tests
             PlayerTown.Set(component, "_worldInfo", t.a.worldInfo, "_worldTime", t.a.worldTime, "fruitPrefab", PlayerTown.PickupPrefab(fruit), "settings", settings,
                 "fruitSpawnLocations", spots, "fruitSpawnAmount", new Vector2(2, 2), "shakeTimes", new List<float> { 0.1f }, "fallingDuration", 0.5f, "trunk", PlayerTown.Child(tree.transform, "Trunk"));
             settings.loadedEvent = PlayerTown.Event(component.FruitTreeSettingsLoaded);
+            GameObject picking = PlayerTown.Thing("FruitPicking", "Interactable", t.avatar.transform.position + t.avatar.transform.forward * 1.5f);
+            picking.transform.SetParent(tree.transform, true);
+            var interactable = PlayerTown.Set(picking.AddComponent<InteractableObject>(), "animSetLayers", new List<string>(),
+                "events", new List<InteractEvent> { new InteractEvent { triggeredEvent = PlayerTown.Event(component.PickFruit) } });
+            PlayerTown.Set(picking.AddComponent<InputReceiver>(), "functionMappings", new List<InputReceiver.InputFunctionMapping>());
+            PlayerTown.Set(component, "fruitInteractable", interactable);
             tree.SetActive(true);
             return component;
         }
@@ -331,8 +411,10 @@ namespace Dallalor.Tests
             Host.Frame();
             Assert.Equal(2, tree.GetComponentsInChildren<AutoPickup>().Length);
 
-            tree.PickFruit();
+            Assert.True(Host.RunUntil(() => t.avatar.highlightedObject == tree.GetComponentInChildren<InteractableObject>().gameObject, 10));
+            t.Press("interact");
             Host.RunUntil(() => settings.Get("fruit_last_picked_day") != null, 120);
+            Assert.True(Host.RunUntil(() => t.avatar.currentInteractObject == t.avatar.gameObject, 120));
             Assert.Equal(t.a.worldTime.GetPlaytimeGameDays().ToString(), settings.Get("fruit_last_picked_day"));
             Assert.Null(settings.Get("fruit_attach_locations"));
             AutoPickup[] fallen = Object.FindObjectsOfType<AutoPickup>();
@@ -354,7 +436,7 @@ namespace Dallalor.Tests
         }
 
         [Fact]
-        public void P7_NoFruitOutOfSeason()
+        public void P7_NoFruitOutOfSeasonAndPickingEndsAtOnce()
         {
             var t = new PlayerTown();
             for (int i = 0; i < 4; i++) t.a.worldTime.NextDay(true);
@@ -363,6 +445,11 @@ namespace Dallalor.Tests
             tree.GetComponent<ItemSettings>().LoadFromStrings(new StringString[0]);
             Host.Frame();
             Assert.Empty(tree.GetComponentsInChildren<AutoPickup>());
+            Host.RunUntil(() => t.avatar.highlightedObject == tree.GetComponentInChildren<InteractableObject>().gameObject, 10);
+            t.Press("interact");
+            Assert.NotEqual(t.avatar.gameObject, t.avatar.currentInteractObject);
+            Assert.True(Host.RunUntil(() => t.avatar.currentInteractObject == t.avatar.gameObject, 30));
+            Assert.Empty(Object.FindObjectsOfType<AutoPickup>());
         }
 
         ItemSpawnerTimed Forage(PlayerTown t, GameObject shellPickup)
@@ -885,11 +972,13 @@ namespace Dallalor.Tests
             Assert.Equal("true", t.a.progressTracker.Get("butterfly_blue"));
         }
 
-        /// <summary>A pond in front of the player with its fishing area, one bass species, and a rod whose bob, line and minigame are as the prefabs give them.</summary>
+        /// <summary>A pond in front of the player, its banks, its fishing area with the spawn mesh, one bass species, and a rod whose bob, line and minigame are as the prefabs give them.</summary>
         static FishingArea Pond(PlayerTown t)
         {
             GameObject lake = PlayerTown.Thing("Pond", "Water", t.avatar.transform.position + t.avatar.transform.forward * 5 + Vector3.down * 0.5f);
             lake.GetComponent<BoxCollider>().size = new Vector3(6, 1, 6);
+            foreach (Vector3 side in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
+                PlayerTown.Thing("Bank", "Ground", lake.transform.position + Vector3.up * 0.5f + side * 3f).GetComponent<BoxCollider>().size = new Vector3(side.x != 0 ? 1 : 7, 1, side.z != 0 ? 1 : 7);
             var stats = Scenes.Asset<FishGameStats>("BassGame", "progressIncreaseSpeed", 0.6f, "progressDecreaseSpeed", 0.05f, "stressIncreaseSpeed", 0.2f,
                 "stressCoolSpeed", 0.5f, "bpm", 120f, "beatHoldRange", new Vector2(1, 2), "beatIntervalRange", new Vector2(1, 2), "sweetSpotSize", 0.3f);
             GameObject bass = t.Item<ItemBase>("fish_bass");
@@ -906,15 +995,20 @@ namespace Dallalor.Tests
             GameObject areaObject = new GameObject("PondArea");
             areaObject.SetActive(false);
             areaObject.transform.position = lake.transform.position;
+            GameObject surface = PlayerTown.Child(areaObject.transform, "SpawnMesh");
+            surface.transform.localPosition = Vector3.up * 0.5f;
+            surface.AddComponent<MeshFilter>().mesh = new Mesh { vertices = new[] { new Vector3(-2, 0, -2), new Vector3(-2, 0, 2), new Vector3(2, 0, 2), new Vector3(2, 0, -2) }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
             var area = PlayerTown.Fill(areaObject.AddComponent<FishingArea>(), children: false);
             area.locationType = FishingArea.LocationType.Pond;
             PlayerTown.Set(area, "worldTime", t.a.worldTime, "_collectionSave", t.collection, "allFish", t.collection.allFish, "boobyPrizes", Scenes.Asset<ItemListWeighted>("Booby", "items", new List<ObjectRange>()),
-                "chanceToBoobyPrize", 0f, "maxAmount", 1f, "swimmingFishPrefab", swimming);
+                "chanceToBoobyPrize", 0f, "maxAmount", 1f, "swimmingFishPrefab", swimming, "spawnMesh", surface);
             areaObject.SetActive(true);
 
             GameObject bob = Host.CreatePrefab("Bob");
             GameObject bobChild = PlayerTown.Child(bob.transform, "Bob");
             bobChild.AddComponent<Animator>();
+            bobChild.layer = LayerMask.NameToLayer("FishBob");
+            bobChild.AddComponent<SphereCollider>().radius = 0.3f;
             PlayerTown.Fill(bobChild.AddComponent<FishBob>()).GetType();
             bobChild.GetComponent<FishBob>().GetType().GetField("promptCanvas", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .SetValue(bobChild.GetComponent<FishBob>(), PlayerTown.Child(bobChild.transform, "Prompt").AddComponent<Canvas>());
@@ -969,8 +1063,9 @@ namespace Dallalor.Tests
             Assert.NotNull(bob);
             Host.RunUntil(() => !bob.inAir, 30);
             Assert.Equal(t.avatar.carriedEquipment, t.avatar.currentInteractObject);
-            bob.Bite(fish);
-            bob.Bite(fish, true);
+            Assert.True(Host.RunUntil(() => fish.fish, 3600));
+            Assert.Same(fish, bob.lockedOnFish);
+            Assert.InRange(Vector3.Distance(fish.transform.position, bob.transform.position), 0f, 0.3f);
             Assert.Equal("fish_bass", fish.fish.name);
             Host.RunUntil(() => false, 20);
             t.Press("interact");
@@ -986,6 +1081,25 @@ namespace Dallalor.Tests
             Assert.Equal(1, GameStats.GetStat("fish_caught").value);
             Assert.InRange(t.collection.GetCollectionData("fish_bass").sizeRecord, 20, 30);
             Assert.Equal("true", t.a.progressTracker.Get("fish_bass"));
+        }
+
+        [Fact]
+        public void P12_PullingBeforeABiteEndsTheCastAndUsesUpBait()
+        {
+            var t = new PlayerTown();
+            Pond(t);
+            t.Item<ItemBase>("worm").AddComponent<FishingBait>();
+            t.inventory.Add(new InventoryItem("rod", 1) { itemData = new InventoryItemDataFishingRod { attachedBait = "worm", attachedBaitAmount = 3 } });
+            Equip(t, "rod");
+            Swing(t);
+            FishBob bob = Object.FindObjectOfType<FishBob>();
+            Host.RunUntil(() => !bob.inAir, 30);
+            t.Press("interact");
+            Host.Frame();
+            Assert.False(bob);
+            Assert.Equal(2, ((InventoryItemDataFishingRod)t.inventory.equipped.itemData).attachedBaitAmount);
+            Assert.Null(Object.FindObjectOfType<FishingGameNew>());
+            Assert.Equal(t.avatar.gameObject, t.avatar.currentInteractObject);
         }
 
         [Fact]

@@ -9,6 +9,7 @@ namespace Dallalor.Dialog
     {
         public override IEnumerator Perform(DialogPoint point, DialogUI dialog)
         {
+            result = Result.succeeded;
             if (!point.manager.collectionSave.RewardNewFish(dialog.avatar))
                 result = Result.failed;
             yield break;
@@ -19,6 +20,7 @@ namespace Dallalor.Dialog
     {
         public override IEnumerator Perform(DialogPoint point, DialogUI dialog)
         {
+            result = Result.succeeded;
             if (!point.manager.collectionSave.RewardFishRecords(dialog.avatar))
                 result = Result.failed;
             yield break;
@@ -29,6 +31,7 @@ namespace Dallalor.Dialog
     {
         public override IEnumerator Perform(DialogPoint point, DialogUI dialog)
         {
+            result = Result.succeeded;
             if (!point.manager.collectionSave.RewardNewBugs(dialog.avatar))
                 result = Result.failed;
             yield break;
@@ -39,6 +42,7 @@ namespace Dallalor.Dialog
     {
         public override IEnumerator Perform(DialogPoint point, DialogUI dialog)
         {
+            result = Result.succeeded;
             if (!point.manager.collectionSave.RewardBugRecords(dialog.avatar))
                 result = Result.failed;
             yield break;

@@ -26,7 +26,7 @@ namespace Dallalor.Dialog
                 return false;
             }
 
-            return false;
+            return invert;
         }
     }
 }

@@ -17,6 +17,7 @@ namespace Dallalor.Dialog
         
         public override IEnumerator Perform(DialogPoint point, DialogUI dialog)
         {
+            result = Result.succeeded;
             if (!GameStats.Reward(id))
                 result = Result.failed;
             yield break;

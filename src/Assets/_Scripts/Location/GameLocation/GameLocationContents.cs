@@ -13,6 +13,7 @@ namespace Dallalor.Core
         public GameLocationContents()
         {
             versionNumber = Application.version;
+            contents = new List<GameLocationItem>();
         }
     }
 }

@@ -190,6 +190,7 @@ namespace Dallalor.Core
             if (rotateRoutine != null)
             {
                 StopCoroutine(rotateRoutine);
+                rotateRoutine = null;
             }
 
             if (!FindObjectOfType<GameLocation>().locationData.indoors)
