@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Dallalor.Tests.ByName", "Dallalor.Tests")]
+[assembly: TestCaseOrderer("Dallalor.Tests.ByName", "Dallalor.Tests")]
 
 namespace Dallalor.Tests
 {
@@ -22,6 +28,7 @@ namespace Dallalor.Tests
             Dallalor.Core.Globals.saveGame = "01";
             Dallalor.Core.Globals.username = "Player";
             Dallalor.Core.Globals.gamePadMode = false;
+            Dallalor.Core.Globals.making = Dallalor.Core.Globals.painting = Dallalor.Core.Globals.editingStorage = false;
             foreach (FieldInfo f in typeof(Dallalor.Core.Loc).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
                 if (f.Name != "notAscii") f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             Host.Reset();
@@ -33,5 +40,15 @@ namespace Dallalor.Tests
             Host.Reset();
             try { Directory.Delete(home, true); } catch (IOException) { }
         }
+    }
+
+    /// <summary>Runs the test classes and their tests in name order, so that every run takes the same path.</summary>
+    public class ByName : ITestCollectionOrderer, ITestCaseOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+            testCases.OrderBy(t => t.DisplayName, StringComparer.Ordinal);
     }
 }
