@@ -1,3 +1,4 @@
+// Stand-in for UnityEngine (not Unity): Vector2 and Vector4.
 using System;
 using System.Globalization;
 
