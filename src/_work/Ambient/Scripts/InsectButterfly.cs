@@ -129,7 +129,7 @@ namespace Dallalor.World
 					}
 
 					transform.position += transform.forward * moveSpeed * Time.deltaTime;
-					animSpeed = FloatExt.Remap(Mathf.Sin(Time.time * 0.5f), -1.0f, 1.0f, 1.5f, 2.0f);
+					animSpeed = Dallalor.Core.DataObjects.FloatExtensions.Remap(Mathf.Sin(Time.time * 0.5f), -1.0f, 1.5f, 1.0f, 2.0f);
 					animator.SetFloat("flap_speed", animSpeed);
 
 					if (!CheckForCollision())
