@@ -422,7 +422,7 @@ namespace Dallalor.Tests
             Host.Frame();
 
             Assert.Null(helper.toPlace);
-            Assert.Equal(toldNoCash, UnityEngine.Object.FindObjectOfType<Dallalor.UI.Message>() != null);
+            Assert.Equal(toldNoCash ? "You don't have enough money for that" : null, UnityEngine.Object.FindObjectOfType<Dallalor.UI.Message>()?.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
             Assert.Equal((cash, wood), (w.inventory.GetCash(), w.inventory.GetCountByID("wood")));
             Assert.Same(board.gameObject, w.avatar.currentInteractObject);
             AssertNoExceptions();

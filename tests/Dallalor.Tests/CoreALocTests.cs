@@ -10,11 +10,6 @@ namespace Dallalor.Tests
 {
     public class CoreALocTests : GameTest, IDisposable
     {
-        const string Pack = "LANGUAGE PACK: UI\n"
-            + "# a comment line\n"
-            + "CoreA_Hello,Hello,Bonjour,Ciao,Hallo,Hola,Privet,Ni hao T,Konnichiwa,Ni hao S,Czesc,Ola,Annyeong\n"
-            + "corea_two_lines,\"One, then\\nTwo\",Un\\nDeux\n";
-
         static Villager MakeVillager(string name, DialogStyle style)
         {
             var data = ScriptableObject.CreateInstance<VillagerData>();
@@ -36,30 +31,24 @@ namespace Dallalor.Tests
         [Fact]
         public void KeyIsTranslatedInEachLanguageAndMissingKeyIsMarked()
         {
-            Host.AddResource("LanguagePacks/UI", new TextAsset(Pack));
             Loc.LoadLanguages();
 
-            var expected = new[] { "Hello", "Bonjour", "Ciao", "Hallo", "Hola", "Privet", "Ni hao T", "Konnichiwa", "Ni hao S", "Czesc", "Ola", "Annyeong" };
-            foreach (SupportedLanguages language in Enum.GetValues(typeof(SupportedLanguages)))
-            {
-                Loc.SwitchLanguage(language);
-                Assert.Equal(expected[(int)language], Loc.Translate("corea_hello"));
-            }
-
-            Loc.SwitchLanguage(SupportedLanguages.English);
-            Assert.Equal("Hello", Loc.Translate(" CoreA_Hello\n"));
-            Assert.Equal("One, then\nTwo", Loc.Translate("corea_two_lines"));
+            Assert.Equal("Continue", Loc.Translate(" Menu_Continue_Game\n"));
+            Assert.Equal("Only letters, numbers, spaces and -", Loc.Translate("disallowed_characters"));
+            Assert.Equal("You won the fishing tournament!\nHere is your prize.", Loc.Translate("fishing_tournament_topprize"));
             Assert.Equal("English string missing", Loc.Translate("corea_no_such_key"));
             Assert.False(Loc.HasTranslation("corea_no_such_key"));
 
+            Loc.SwitchLanguage(SupportedLanguages.French);
+            Assert.Equal("Continuer", Loc.Translate("menu_continue_game"));
+
             Loc.SwitchLanguage(SupportedLanguages.Italian);
-            Assert.Equal("Italian string missing", Loc.Translate("corea_two_lines"));
+            Assert.Equal("Italian string missing", Loc.Translate("menu_continue_game"));
         }
 
         [Fact]
         public void DialogPackLineIsChosenByVillagerThenStyleThenGeneric()
         {
-            Host.AddResource("LanguagePacks/UI", new TextAsset(Pack));
             Host.AddResource("DialogPacks/generic", new TextAsset("dialog_id,english,source,french\nhello,Hi,corea_talk,Salut\nhello_choices,Yes,corea_talk,Oui\n"));
             Host.AddResource("DialogPacks/grumpy", new TextAsset("dialog_id,english,source,french\nhello,Hm,corea_talk,Bof\n"));
             Host.AddResource("DialogPacks/coreabob", new TextAsset("dialog_id,english,source,french\nhello,Yo,corea_talk,Wesh\n"));
@@ -78,7 +67,6 @@ namespace Dallalor.Tests
         [Fact]
         public void LanguageIsTakenFromTheSystemCulture()
         {
-            Host.AddResource("LanguagePacks/UI", new TextAsset(Pack));
             Loc.LoadLanguages();
             CultureInfo before = CultureInfo.CurrentUICulture;
             try

@@ -90,6 +90,7 @@ namespace Dallalor.Tests
             Assert.Equal("30", instance.Get("last_weather_update"));
             Assert.Equal("08:00", worldTime.GetTime());
             Assert.Equal(0, worldInfo.dayOfSeason);
+            Assert.Equal(("1 Summer", "Wednesday"), (worldTime.GetDate(), worldTime.GetDayOfWeek()));
         }
 
         [Fact]

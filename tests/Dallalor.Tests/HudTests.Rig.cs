@@ -15,11 +15,9 @@ namespace Dallalor.Tests
     internal sealed class HudTown
     {
         public const string Strings = "LANGUAGE PACK,English,French\n"
-            + "interact_prompt_sit,Sit,Asseoir\nbench,Bench,Banc\ninteraction_move,Move,Bouger\napple,Apple,Pomme\napple_description,A red apple,Une pomme rouge\nhoe,Hoe,Houe\nkey_f1,F1,F1\n"
-            + "needs_stronger_Axe,I need a stronger axe,Il me faut une hache\ninvalid_location,Not here,Pas ici\n"
-            + "string_too_long,Too long,Trop long\ndisallowed_characters,Letters only,Lettres seulement\n"
+            + "apple,Apple,Pomme\napple_description,A red apple,Une pomme rouge\nhoe,Hoe,Houe\n"
             + "bp_chair,Chair plan,Plan de chaise\n"
-            + "days_duration,days,jours\nwood,Wood,Bois\n"
+            + "wood,Wood,Bois\n"
             + "hud_tip,A tip,Un conseil\nhud_title,Title,Titre\n";
 
         public readonly PlayerTown t;

@@ -438,7 +438,7 @@ namespace Dallalor.Tests
         [Theory]
         [InlineData("abcdefghijklmnopqrstuvwx", true, "")]
         [InlineData("abcdefghijklmnopqrstuvwxy", false, "Too long")]
-        [InlineData("Cat_Tree!", false, "Letters only")]
+        [InlineData("Cat_Tree!", false, "Only letters, numbers, spaces and -")]
         public void H4_NamePromptAcceptsUpTo24LettersDigitsSpacesAndHyphens(string name, bool ok, string reason)
         {
             var h = new HudTown();

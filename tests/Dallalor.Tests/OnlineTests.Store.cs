@@ -28,8 +28,6 @@ namespace Dallalor.Tests
 
         public OnlineStoreTests()
         {
-            Host.AddResource("LanguagePacks/UI", new TextAsset("LANGUAGE PACK: UI\nwrong_players_content,Not your design\n"
-                + "creation_time_insufficient,Needs more work\nonline_slot_empty,Empty slot\ncreator_search_failed,No such creator\nonline_cant_upload_old_design,Old design\n"));
             Loc.LoadLanguages();
             Loc.SwitchLanguage(SupportedLanguages.English);
             Make<ContentManager>(c =>
