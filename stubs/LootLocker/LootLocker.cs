@@ -1,4 +1,4 @@
-// Stand-in for the LootLocker SDK (not LootLocker): the types and calls the game makes, answered by the local store in LootLockerServer.
+// Stand-in for the LootLocker SDK (not LootLocker): the types and calls the game makes, answered on a later frame by the local store in LootLockerServer.
 using System;
 using System.Collections.Generic;
 

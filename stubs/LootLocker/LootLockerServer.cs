@@ -40,6 +40,7 @@ namespace LootLocker
         }
 
         static readonly Random random = new Random();
+        static readonly List<(int frame, Action answer)> pending = new List<(int frame, Action answer)>();
         static string verifiedIn, sessionIn, sessionSteamId;
         static int listCursor;
 
@@ -47,9 +48,19 @@ namespace LootLocker
 
         static string StorePath => Path.Combine(folder, "store.json");
 
+        static LootLockerServer()
+        {
+            UnityEngine.Host.frameHooks.Add(() =>
+            {
+                foreach (var call in pending.ToArray())
+                    if (call.frame < UnityEngine.Time.frameCount && pending.Remove(call)) call.answer();
+            });
+            UnityEngine.Host.resetHooks.Add(pending.Clear);
+        }
+
         public static void AddAsset(string id, string name, Dictionary<string, string> storage, Dictionary<string, string> filters, params (string path, string tag)[] files)
         {
-            Answer<LootLockerResponse>(null, (store, player) =>
+            Respond<LootLockerResponse>((store, player) =>
             {
                 bool numeric = int.TryParse(id, out int number);
                 Asset old = store.assets.Find(a => a.id.ToString() == id || a.uuid == id);
@@ -65,14 +76,17 @@ namespace LootLocker
 
         public static void SetAssetFilter(int assetId, string name, string value)
         {
-            Answer<LootLockerResponse>(null, (store, player) =>
+            Respond<LootLockerResponse>((store, player) =>
             {
                 store.assets.Single(a => a.id == assetId).filters[name] = value;
                 return Ok(new LootLockerResponse());
             }, false);
         }
 
-        internal static void Answer<T>(Action<T> onComplete, Func<Store, Player, T> work, bool needsSession = true) where T : LootLockerResponse, new()
+        internal static void Answer<T>(Action<T> onComplete, Func<Store, Player, T> work, bool needsSession = true) where T : LootLockerResponse, new() =>
+            pending.Add((UnityEngine.Time.frameCount, () => onComplete?.Invoke(Respond(work, needsSession))));
+
+        static T Respond<T>(Func<Store, Player, T> work, bool needsSession) where T : LootLockerResponse, new()
         {
             T response;
             try
@@ -91,7 +105,7 @@ namespace LootLocker
             {
                 response = Fail<T>("LootLocker service not available: " + e.Message);
             }
-            onComplete?.Invoke(response);
+            return response;
         }
 
         internal static T Ok<T>(T response) where T : LootLockerResponse

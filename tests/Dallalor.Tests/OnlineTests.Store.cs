@@ -197,12 +197,15 @@ namespace Dallalor.Tests
             LootLockerSDKManager.VerifyID("0badc0de", r => { });
             LootLockerSDKManager.StartSession("76561197960265730", r => uid = r.public_uid);
             LootLockerSDKManager.CreatingAnAssetCandidate(name, r => candidate = r.asset_candidate_id, null, new Dictionary<string, string> { { "type", "furniture" } });
+            Host.RunUntil(() => candidate != 0, 5);
             LootLockerSDKManager.AddingFilesToAssetCandidates(candidate, other + "t", "thumb", LootLockerEnums.FilePurpose.PRIMARY_THUMBNAIL, r => { });
             LootLockerSDKManager.AddingFilesToAssetCandidates(candidate, other, "object", LootLockerEnums.FilePurpose.FILE, r => { });
             LootLockerSDKManager.UpdatingAnAssetCandidate(candidate, true, r => asset = r.asset_candidate.asset_id);
+            Host.RunUntil(() => asset != null, 5);
             var request = new LootLockerGetPersistentStorageRequest();
             request.AddToPayload(new LootLockerPayload { key = "store_slot_0", value = asset.ToString(), is_public = true });
             LootLockerSDKManager.UpdateOrCreateKeyValue(request, r => Assert.True(r.success));
+            Host.Frame();
             assetId = asset.Value;
             return uid;
         }
