@@ -50,7 +50,6 @@ namespace Dallalor.Tests
         public void EachSettingIsWrittenAndReadBackByItsReader()
         {
             GameAssets a = CoreAMenu.Boot("01", "01");
-            Screen.SetResolution(1600, 900, true);
             MainMenu menu = Object.FindObjectOfType<MainMenu>();
             CameraSettingsSetter setter = MenuExtras(a.gameSettings);
 
@@ -59,7 +58,9 @@ namespace Dallalor.Tests
             T Get<T>(string path) where T : Component => ui.transform.Find(path).GetComponent<T>();
             Host.RunUntil(() => !ui.transform.Find("Loading").gameObject.activeSelf, 10);
 
-            Get<TMP_Dropdown>("Graphics/Resolution").value = 0; ui.ResolutionChange();
+            TMP_Dropdown resolution = Get<TMP_Dropdown>("Graphics/Resolution");
+            Assert.Equal("1280x720", resolution.options[resolution.value].text);
+            resolution.value = resolution.options.FindIndex(o => o.text == "1600x900"); ui.ResolutionChange();
             Host.Frame(); ui.ConfirmGraphicsChange();
             Host.RunUntil(() => !ui.transform.Find("ConfirmGraphics").gameObject.activeSelf, 10);
             Get<Toggle>("Graphics/Fullscreen").isOn = false; ui.FullScreenToggled();

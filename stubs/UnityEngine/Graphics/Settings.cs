@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine (not Unity): Screen, Cursor, QualitySettings and RenderSettings keeping the values set.
+// Stand-in for UnityEngine (not Unity): Screen (with a monitor's usual modes), Cursor, QualitySettings and RenderSettings keeping the values set.
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -13,6 +14,9 @@ namespace UnityEngine
     public static class Screen
     {
         private static Resolution current = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+        private static readonly Resolution[] monitorModes = { new Resolution { width = 1280, height = 720, refreshRate = 60 },
+            new Resolution { width = 1366, height = 768, refreshRate = 60 }, new Resolution { width = 1600, height = 900, refreshRate = 60 },
+            new Resolution { width = 1920, height = 1080, refreshRate = 60 } };
 
         static Screen() => Host.resetHooks.Add(() => SetResolution(1920, 1080, true, 60));
 
@@ -21,7 +25,8 @@ namespace UnityEngine
         public static bool fullScreen { get; set; } = true;
         public static Resolution currentResolution => current;
 
-        public static Resolution[] resolutions => new[] { current };
+        public static Resolution[] resolutions => monitorModes.Where(m => m.width != current.width || m.height != current.height).Append(current)
+            .OrderBy(r => r.width).ThenBy(r => r.height).ToArray();
 
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen, current.refreshRate);
 
