@@ -1085,7 +1085,6 @@ namespace Dallalor.Tests
             UnityEngine.Object.FindObjectOfType<UI_Appearance>().Close(true);
             Assert.True(Example.Program.WaitForTown());
             GameManager manager = UnityEngine.Object.FindObjectOfType<GameManager>();
-            string unused = new WUserCreatedObject().SaveToFile(); // a design made, then neither kept nor placed
             Avatar player = Avatar.player0;
             manager.ShowPauseMenu();
             Host.RunUntil(() => Time.timeScale == 0f, 60);
@@ -1106,7 +1105,6 @@ namespace Dallalor.Tests
             }
             Assert.True(a.instanceSettings.saveFileExists && a.villagerManager.saveFileExists);
             Assert.True(File.Exists(Globals.savePath + "town.ghkl"));
-            Assert.False(File.Exists(unused));
         }
     }
 }

@@ -791,6 +791,9 @@ namespace Dallalor.Core {
                     return;
                 }
             }
+            if(!Directory.Exists(ContentManager.manager.playerContentPath)) {
+                return;
+            }
             Debug.Log("Performing Content Cleanup...");
             
 // Determine Content IDS
