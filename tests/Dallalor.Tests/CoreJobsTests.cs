@@ -645,6 +645,34 @@ namespace Dallalor.Tests
             AssertNoExceptions();
         }
 
+        [Fact]
+        public void C20_ATournamentSavedAndContinuedKeepsItsCatchesFishAndTargets()
+        {
+            CoreAMenu.WriteSave("instance", "day", "32", "season", "summer", "time", "600", "initial_setup_status", "complete");
+            using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
+                new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, VillagerSaveData>)).Serialize(zip,
+                    new SerializableDictionary<string, VillagerSaveData> { { "Ada", new VillagerSaveData { home = "ada_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
+            FishingTournamentController Continue()
+            {
+                CoreAMenu.Town(g =>
+                {
+                    (worldTime, worldInfo, villagers, mail, calendar) = (g.worldTime, g.worldInfo, g.villagerManager, g.mailInbox, g.calendarEventManager);
+                    Tournament();
+                });
+                Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<FishingTournamentController>()?.started == true, 1000, 0.1f);
+                return UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
+            }
+            FishingTournamentController controller = Continue();
+            for (int i = 0; i < 3; i++) controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
+            int[] targets = controller.scores.Values.Select(s => s.targetScore).ToArray();
+            Assert.True(Globals.saveManager.Save(true));
+
+            controller = Continue();
+            Assert.Equal(3, controller.fishCaught);
+            Assert.Equal(targets, controller.scores.Values.Select(s => s.targetScore).ToArray());
+            AssertNoExceptions();
+        }
+
         // ---- C21 mail ----
 
         // The mailbox by the player's house with its letter list and message view.

@@ -51,7 +51,7 @@ namespace Dallalor.Script.Seasonal
 
 		public void Save()
 		{
-			eventController.Save();
+			if (eventController) eventController.Save();
 		}
 
 		public int GetNextDateForEvent(WorldInfo worldInfo)

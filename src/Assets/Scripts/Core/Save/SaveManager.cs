@@ -203,6 +203,7 @@ namespace Dallalor.Core {
 
             var currentLocation             = FindObjectOfType<GameLocation>();
             _worldTime.SaveToSettings();
+            if(Globals.currentEvent) Globals.currentEvent.Save();
             Globals.instanceSettings.Set(currentLocation.name.ToLowerInvariant() + "_weeds", 
                 GameObject.FindGameObjectsWithTag("Weed").Length.ToString());
             
