@@ -198,12 +198,13 @@ namespace Dallalor.UI
             
             var currentlyPlaying = slotDeleteName == Globals.saveGame;
             var allFolders = System.IO.Directory.GetDirectories(Globals.saveRoot);
-            if (allFolders.Length > 0)
+            System.Array.Sort(allFolders);
+            if (currentlyPlaying && allFolders.Length > 0)
             {
                 Globals.saveGame = Path.GetFileName(allFolders[0]);
                 systemSettings.Set("save_slot", Path.GetFileName(allFolders[0]));
             }
-            else
+            else if (currentlyPlaying)
             {
                 // We've deleted everything so re-set default slot
                 systemSettings.Set("save_slot", "01");

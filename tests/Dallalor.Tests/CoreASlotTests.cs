@@ -60,19 +60,25 @@ namespace Dallalor.Tests
         }
 
         [Fact]
-        public void DeletingThePlayedSlotFallsBackToAnotherAndBootFindsIt()
+        public void DeletingThePlayedSlotFallsBackToTheFirstByNameAndBootFindsIt()
         {
-            GameAssets a = CoreAMenu.Boot("02", "01", "02");
+            GameAssets a = CoreAMenu.Boot("05", "04", "05", "06", "08");
             UI_SaveSlots ui = OpenSlots(Object.FindObjectOfType<MainMenu>());
-            ui.Delete("02");
+            ui.Delete("04");
+            ui.ConfirmDelete();
+            Assert.False(Directory.Exists(Globals.saveRoot + "04"));
+            Assert.Equal("05", Globals.saveGame);
+            Assert.Equal("05", Read("settings", true).Get("save_slot"));
+
+            ui.Delete("05");
             ui.ConfirmDelete();
 
-            Assert.False(Directory.Exists(Globals.saveRoot + "02"));
-            Assert.Equal("01", Globals.saveGame);
-            Assert.Equal("01", Read("settings", true).Get("save_slot"));
+            Assert.False(Directory.Exists(Globals.saveRoot + "05"));
+            Assert.Equal("06", Globals.saveGame);
+            Assert.Equal("06", Read("settings", true).Get("save_slot"));
             CoreAMenu.WaitForMenu();
 
-            Directory.Delete(Globals.saveRoot + "01", true);
+            Directory.Delete(Globals.saveRoot + "06", true);
             Directory.CreateDirectory(Globals.saveRoot + "07");
             SceneManager.LoadScene("Boot");
             CoreAMenu.WaitForMenu();

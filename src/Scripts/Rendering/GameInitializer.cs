@@ -83,6 +83,7 @@ namespace Dallalor.Script.Rendering
                 if(!Directory.Exists(Globals.savePath))
                 {
                     var dirs = Directory.GetDirectories(Globals.saveRoot);
+                    Array.Sort(dirs);
                     if (dirs.Length != 0)
                     {
                         Globals.saveGame = Path.GetFileName(dirs[0]);
