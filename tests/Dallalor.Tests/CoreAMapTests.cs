@@ -98,5 +98,34 @@ namespace Dallalor.Tests
             Assert.Equal(4, Contents("shell_01").Count);
             Assert.Equal("1.1", a.instanceSettings.Get("map_layout"));
         }
+
+        [Fact]
+        public void EachGenerationPutsOneOfEachOnOtherLocators()
+        {
+            CoreAMenu.WriteSave("instance", "day", "5", "season", "spring", "initial_setup_status", "complete");
+            GameAssets a = CoreAMenu.Town(g =>
+            {
+                var kinds = Enumerable.Range(0, 6).Select(i => new ObjectRange(Item(g, "Rock", "rock_" + i), 6 - i)).ToList();
+                Host.RegisterScene(Scenes.Town, () =>
+                {
+                    Scenes.GameplayScene(g.townLocation);
+                    Scenes.Add<LevelContentsGenerator>("ContentsGenerator", null, "instanceSettings", g.instanceSettings, "_worldTime", g.worldTime,
+                        "largeObjects", kinds, "largeObjectCastRadius", 1f, "minimumOneOfEach", true);
+                    for (int i = 0; i < 6; i++) new GameObject("Point").AddComponent<MapGeneratorLocator>().transform.position = new Vector3(10 * i, 0, 20);
+                });
+            });
+            string Rocks() => string.Join(",", Object.FindObjectOfType<GameLocation>().contentsTransform.GetComponentsInChildren<PlaceableItem>()
+                .Where(i => i.guid.StartsWith("rock_")).OrderBy(i => i.transform.position.x).Select(i => i.guid));
+            string first = Rocks();
+            Assert.Equal(6, first.Split(',').Distinct().Count());
+
+            foreach (PlaceableItem rock in Object.FindObjectOfType<GameLocation>().contentsTransform.GetComponentsInChildren<PlaceableItem>().Where(i => i.guid.StartsWith("rock_")))
+                Object.Destroy(rock.gameObject);
+            a.worldTime.NextDay(true);
+            ReenterTown();
+
+            Assert.Equal(6, Rocks().Split(',').Distinct().Count());
+            Assert.NotEqual(first, Rocks());
+        }
     }
 }

@@ -57,7 +57,7 @@ namespace Dallalor.World.LevelGeneration
             string generated = instanceSettings.Get(location.locationData.name + "_generated");
             if (generated == "null" || int.Parse(generated) < _worldTime.GetPlaytimeGameDays())
             {
-                IEnumerable<MapGeneratorLocator> ondGenBlanks = FindObjectsOfType<MapGeneratorLocator>().Where(point => point.smallItems == false);
+                List<MapGeneratorLocator> ondGenBlanks = FindObjectsOfType<MapGeneratorLocator>().Where(point => point.smallItems == false).ToList();
 
                 WaitForEndOfFrame wait = new WaitForEndOfFrame();
 
@@ -68,7 +68,7 @@ namespace Dallalor.World.LevelGeneration
                     startingObjects = largeObjectsSortable.OrderByDescending(i => i.amount).Select(l => l.item).ToList();
                 }
 
-                ondGenBlanks.ToList().Shuffle();
+                ondGenBlanks.Shuffle();
                 foreach (MapGeneratorLocator point in ondGenBlanks.ToList())
                 {
                     if (LocationValid(point.transform.position, largeObjectCastRadius))
