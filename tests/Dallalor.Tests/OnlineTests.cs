@@ -192,23 +192,15 @@ namespace Dallalor.Tests
         {
             if (offline) TakeServiceDown();
             else LootLockerServer.AddAsset("d7db860c-f6de-44ec-b0f3-b86526af9729", "active event", new Dictionary<string, string> { { "event", activeEvent } }, null);
-            Make<LootLockerController>();
-            LoadingScreen();
-            GameEvent gameEvent = Make<GameEvent>(e =>
+            GameEvent gameEvent = null;
+            CoreAMenu.Town(g => Host.RegisterScene(Example.Scenes.Town, () =>
             {
-                new GameObject("Contents").transform.SetParent(e.transform);
-                e.onlineEventCheck = true;
-                Set(e, "invertOnline", invert);
-                Set(e, "triggerWhenOffline", offline);
-                Set(e, "onlineKeyValueCheck", new StringString { key = "event", value = "spring_fair" });
-                foreach (string list in new[] { "settingsRequirements", "questChecks", "statChecks", "settingsToSet", "unlockDesigns", "changeActiveStatusGameObjects" })
-                    Set(e, list, Activator.CreateInstance(Field(e, list).FieldType));
-            });
-            Host.Frame();
-
-            gameEvent.Init();
-            Host.RunUntil(() => gameEvent.initialized, 3000, 0.1f);
-            Host.RunUntil(() => !UnityEngine.Object.FindObjectOfType<UI_OnlineLoadingScreen>(), 100, 0.1f);
+                Example.Scenes.GameplayScene(g.townLocation);
+                gameEvent = Example.Scenes.Add<GameEvent>("SpringFair", null, "onlineEventCheck", true, "invertOnline", invert, "triggerWhenOffline", offline,
+                    "onlineKeyValueCheck", new StringString { key = "event", value = "spring_fair" });
+                new GameObject("Contents").transform.SetParent(gameEvent.transform);
+            }));
+            Until(() => gameEvent.initialized && !UnityEngine.Object.FindObjectOfType<UI_OnlineLoadingScreen>());
 
             Assert.True(gameEvent.initialized);
             Assert.False(UnityEngine.Object.FindObjectOfType<UI_OnlineLoadingScreen>());

@@ -286,6 +286,9 @@ namespace Dallalor.Core
             }
 
             var eventComponents = FindObjectsOfType<GameEvent>();
+            var onlineEvents = eventComponents.Where(e => e.onlineEventCheck);
+            if(onlineEvents.Count() > 0)
+                Instantiate(onlineLoadingScreenPrefab);
 
             foreach(GameEvent eventComponent in eventComponents)
             {
@@ -293,12 +296,10 @@ namespace Dallalor.Core
                 yield return wait;
             }
 
-            var onlineEvents = eventComponents.Where(e => e.onlineEventCheck);
             float onlineWaitedTime = 0f;
 
             if(onlineEvents.Count() > 0)
             {
-                Instantiate(onlineLoadingScreenPrefab);
                 while(onlineEvents.Where(e => !e.initialized).Count() > 0 && onlineWaitedTime < 10f)
                 {
                     yield return wait;
