@@ -300,7 +300,7 @@ namespace Dallalor.Tests
                 { "week_index", "3" }, { "week_3_theme", "theme_boats" }, { "week_4_theme", "theme_gardens" },
                 { "deadline", "set" }, { "deadline_month", "6" }, { "deadline_day", "14" }
             }, null, (banner, null));
-            OnlineShopController hall = Shop("Challenge", 2);
+            OnlineShopController hall = Shop("Challenge", 3);
             Until(() => !UnityEngine.Object.FindObjectOfType<UI_OnlineLoadingScreen>());
             return hall;
         }
@@ -316,6 +316,7 @@ namespace Dallalor.Tests
             Assert.Equal((6, 14), (lootLocker.currentChallengeDeadlineMonth, lootLocker.currentChallengeDeadlineDay));
             Assert.Equal(new[] { "Boat", "Raft" }, new[] { SlotText(hall, 0, "creationNameText"), SlotText(hall, 1, "creationNameText") });
             Assert.Equal(Code(creator), SlotText(hall, 0, "creatorNameText"));
+            Assert.False(UnityEngine.Object.FindObjectOfType<UI_OnlineLoadingScreen>());
             Assert.Null(ShownError());
         }
 

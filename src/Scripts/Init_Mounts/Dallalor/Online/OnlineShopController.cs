@@ -118,7 +118,7 @@ namespace Dallalor.Online
             if (pullSuccessful)
             {
                 //load objects into preview slots
-                for (int i = 0; i < itemLocations.Count; i++)
+                for (int i = 0; i < itemLocations.Count && i < objectData.Count; i++)
                 {
                     if (!itemLocations[i].LoadFrom(objectData[i], i, false, this, lootLockerAssets[i], tempFilePrefix + i.ToString()))
                     {
