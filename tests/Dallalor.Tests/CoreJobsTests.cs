@@ -646,7 +646,7 @@ namespace Dallalor.Tests
         }
 
         [Fact]
-        public void C20_ATournamentSavedAndContinuedKeepsItsCatchesFishAndTargets()
+        public void C20_ATournamentSavedAndContinuedKeepsItsCatchesAndTargets()
         {
             CoreAMenu.WriteSave("instance", "day", "32", "season", "summer", "time", "600", "initial_setup_status", "complete");
             using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
