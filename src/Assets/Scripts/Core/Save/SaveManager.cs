@@ -203,6 +203,7 @@ namespace Dallalor.Core {
 
             var currentLocation             = FindObjectOfType<GameLocation>();
             _worldTime.SaveToSettings();
+            if(Globals.currentEvent) Globals.currentEvent.Save();
             Globals.instanceSettings.Set(currentLocation.name.ToLowerInvariant() + "_weeds", 
                 GameObject.FindGameObjectsWithTag("Weed").Length.ToString());
             
@@ -790,6 +791,9 @@ namespace Dallalor.Core {
                 if(!contentDatabase.ContainsKey(loc.Key)) {
                     return;
                 }
+            }
+            if(!Directory.Exists(ContentManager.manager.playerContentPath)) {
+                return;
             }
             Debug.Log("Performing Content Cleanup...");
             
