@@ -294,7 +294,12 @@ namespace Dallalor.Tests
             t.avatar.PutAwayTool();
             Assert.False(t.avatar.carriedEquipment.activeInHierarchy);
             Assert.Equal("pickaxe", t.inventory.equipped.id);
-            t.avatar.UnEquip();
+            Open(t);
+            Slot("pickaxe").disableContextMenu = false;
+            Slot("pickaxe").Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            Host.Frame();
+            Host.Frame();
+            Object.FindObjectOfType<UI_ButtonPopupMenu>().Clicked();
             Host.Frame();
             Assert.Null(t.inventory.equipped);
             Assert.Equal(1, t.inventory.GetCountByID("pickaxe"));

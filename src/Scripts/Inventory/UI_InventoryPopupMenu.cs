@@ -298,7 +298,8 @@ namespace Dallalor.Backpack
 
         public void UnEquipItem()
         {
-            if (inventoryBrowser.inventory.UnEquip())
+            inventoryBrowser.avatar.UnEquip(true);
+            if (inventoryBrowser.inventory.equipped == null)
             {
                 this.ReturnControl();
                 this.gameObject.SetActive(false);
