@@ -315,11 +315,12 @@ namespace Dallalor.Tests
             Host.Frame();
         }
 
-        /// <summary>Presses interact with the tool out, then runs the use clip's events.</summary>
+        /// <summary>Presses interact with the tool out, then runs the use clip's events in their order over its second.</summary>
         static void Swing(PlayerTown t)
         {
             t.Press("interact");
             t.avatar.EquipmentAnimStart();
+            Host.RunUntil(() => false, 65);
             t.avatar.EquipmentAnimHit();
             t.avatar.EquipmentAnimEnd();
             t.avatar.animator.Play("Idle");
@@ -585,6 +586,12 @@ namespace Dallalor.Tests
                 UseAt(t, "can", new Vector3(0, 0, -1));
             }
             Assert.Equal("true", settings.GetComponentSetting(carrot, "grow_complete"));
+            Open(t);
+            Click(Slot("can"));
+            Assert.Null(t.inventory.equipped);
+            Assert.False(t.avatar.carriedEquipment);
+            Assert.Equal(1, t.inventory.GetCountByID("can"));
+            Object.FindObjectOfType<InventoryBrowser>().CloseInventory();
             t.avatar.InteractWith(carrot.gameObject);
             Host.RunUntil(() => !carrot, 200);
             Assert.False(carrot);

@@ -839,7 +839,7 @@ namespace Dallalor.Core
 				//stack with equal item
 				foreach (var i in idLookup[iBase.guid])
 				{
-					if (i.itemData.GetType() != typeof(InventoryItemData))
+					if (i.itemData != null && i.itemData.GetType() != typeof(InventoryItemData))
 					{
 						continue;
 					}
