@@ -59,6 +59,8 @@ namespace Dallalor.Tests
             t.collection.Catch("fish_bass", 28, CollectionSave.CollectedItem.Type.Fish);
             Assert.Equal(new[] { false, true, false, false, false, true }, Check(m, null, t.avatar, conditions));
             Run(m, dialog, "reward_fish_records");
+            Run(m, dialog, "reward_fish_records");
+            Run(m, dialog, "reward_new_fish");
             Assert.Equal(cash + 150, t.inventory.GetCash());
 
             for (int day = 0; day < 7; day++) t.a.worldTime.NextDay(true);

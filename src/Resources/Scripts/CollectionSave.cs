@@ -275,7 +275,7 @@ namespace Dallalor.Core
         // Reward Ada for fish catches and updates save to turn off newCatch status
         public bool RewardNewFish(Avatar avatar)
         {
-            List<string> newCatches = GetNewFishCatches();
+            List<string> newCatches = GetNewFishCatches() ?? new List<string>();
             avatar.inventory.Add(cashRewardPrefab, newFishReward * newCatches.Count);
             foreach (CollectedItem record in data.collectedItems.Where(i => i.type == CollectedItem.Type.Fish))
             {
@@ -286,7 +286,7 @@ namespace Dallalor.Core
 
         public bool RewardFishRecords(Avatar avatar)
         {
-            List<string> fishRecords = GetNewFishRecords();
+            List<string> fishRecords = GetNewFishRecords() ?? new List<string>();
             avatar.inventory.Add(cashRewardPrefab, fishRecordReward * fishRecords.Count);
             foreach(CollectedItem record in data.collectedItems.Where(i => fishRecords.Contains(i.id)))
             {
