@@ -1115,6 +1115,21 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void P12_ARestingFishTurnsFromAFloatingLogAhead()
+        {
+            var t = new PlayerTown();
+            Pond(t);
+            Host.RunUntil(() => Object.FindObjectOfType<Fish>(), 200);
+            Fish fish = Object.FindObjectOfType<Fish>();
+            Host.RunUntil(() => false, 90);
+            GameObject log = PlayerTown.Thing("Log", "Water", fish.transform.position + fish.transform.forward * 0.6f);
+            log.GetComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            float before = Vector3.Distance(fish.transform.position, log.transform.position);
+            Host.RunUntil(() => false, 60);
+            Assert.True(Vector3.Distance(fish.transform.position, log.transform.position) > before);
+        }
+
+        [Fact]
         public void P12_AnOutOfSeasonFishIsNeverHooked()
         {
             var t = new PlayerTown();

@@ -392,7 +392,7 @@ namespace Dallalor.Fishing
 
             if (!target)
             {
-                if (Physics.Raycast(transform.position + (transform.forward.normalized * 0.2f), transform.forward, 0.5f, ~LayerMask.NameToLayer("FishBob")))
+                if (Physics.Raycast(transform.position + (transform.forward.normalized * 0.2f), transform.forward, 0.5f, ~LayerMask.GetMask("FishBob")))
                 {
                     if (getLocationRoutine == null)
                     {
