@@ -296,6 +296,8 @@ namespace Dallalor.Tests
             TownBuilding hut = w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4);
             Assert.Equal(("False", "False"), Looks(hut));
             Assert.True(hut.transform.Find("Construction").gameObject.activeSelf);
+            Dallalor.Tests.DialogTown.Set(w.time, "allDays", w.time.GetPlaytimeGameDays() + 2);
+            Assert.Equal(("False", "False"), Looks(w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4)));
             w.location.StartCoroutine(w.location.Load());
             Assert.True(Host.RunUntil(() => w.location.loaded));
             Assert.True(Vector3.Distance(chair.transform.position, new Vector3(-10, 0, -10)) > 0.5f);

@@ -36,7 +36,7 @@ namespace Dallalor.World
             {
                 var startDate = int.Parse(buildingStart);
 
-                if (startDate == worldTime.GetPlaytimeGameDays())
+                if (worldTime.GetPlaytimeGameDays() < startDate + buildDuration)
                 {
                     preBuildItems.SetActive(false);
                     underConstructionItems.SetActive(true);
