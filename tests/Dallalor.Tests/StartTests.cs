@@ -132,5 +132,21 @@ namespace Dallalor.Tests
             Assert.Equal("true", a.gameSettings.Get("shown_graphics_prompt"));
             Assert.True(Object.FindObjectOfType<GameLocation>().loaded);
         }
+
+        [Fact]
+        public void C4_ContinueWithTheTentAsHomeLoadsTheTownTheTentStandsIn()
+        {
+            GameAssets first = NewGame();
+            first.instanceSettings.Set("player_home", "tent");
+            first.instanceSettings.Set("tent_location", Scenes.Town);
+            Globals.saveManager.Save(true);
+
+            GameAssets a = Program.Boot();
+            Assert.True(Program.WaitForMenu());
+            Program.Press("confirm");
+            Program.Press("confirm");
+            Assert.True(Program.WaitForTown());
+            Assert.Equal("tent", a.instanceSettings.Get("player_home"));
+        }
     }
 }

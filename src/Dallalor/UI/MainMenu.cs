@@ -458,6 +458,10 @@ namespace Dallalor.UI
                 {
                     SceneManager.LoadSceneAsync("IzakayaRoom");
                 }
+                else if(playerHome=="tent")
+                {
+                    SceneManager.LoadSceneAsync(instanceSettings.Get("tent_location"));
+                }
                 else
                 {
                     Globals.levelManager.LoadPlayerHome();
