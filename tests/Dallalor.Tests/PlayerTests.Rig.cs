@@ -99,7 +99,7 @@ namespace Dallalor.Tests
             a.playerPrefab.AddComponent<FaceAnimation>().headMaterial = new Material(Shader.Find("Standard"));
             var look = a.playerPrefab.AddComponent<LookAround>();
             look.eyeMaterial = new Material(Shader.Find("Standard"));
-            Scenes.Set(Fill(hud.GetComponent<GameHUD>()), "_lookAround", look);
+            Fill(hud.GetComponent<GameHUD>());
             SceneManager.LoadScene("Boot");
             Host.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 10);
             SceneManager.LoadScene(Scenes.Town);

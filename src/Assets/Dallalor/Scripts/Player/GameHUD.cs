@@ -168,6 +168,7 @@ namespace Dallalor.Player
 			startSortingLayer = hudCanvas.sortingOrder;
 
 			avatar = GetComponentInParent<Avatar>();
+			_lookAround = avatar.GetComponent<LookAround>();
 
 			FadeOut(0.0f);
 
