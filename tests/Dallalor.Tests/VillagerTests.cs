@@ -142,12 +142,15 @@ namespace Dallalor.Tests
         [Fact]
         public void V8_TheIzakayaSeatsItsPatronsAndTheMasterIntroducesThem()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(3);
             Villager master = town.Spawn(town.Villager("Master"), new Vector3(0f, 0f, 4f));
             VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko");
             Befriend(aiko);
-            aiko.home = "house_1";
-            aiko.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
+            foreach (var (resident, house) in new[] { (aiko, "house_1"), (bento, "house_2") })
+            {
+                resident.home = house;
+                resident.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
+            }
             town.settings.DoSet("second_house_resident", "Bento");
             Quest story = DialogTown.Asset<Quest>("main_story");
             story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
@@ -172,6 +175,7 @@ namespace Dallalor.Tests
             loading.transitioning = true;
             loading.gameObject.SetActive(true);
 
+            UnityEngine.Random.InitState(1);
             saved.LoadFromStrings(null);
             Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 120));
             Assert.Equal("Good morning!", ((TMPro.TextMeshProUGUI)DialogTown.Get(Object.FindObjectOfType<UI_AmbientDialog>(), "contents")).text);
@@ -188,6 +192,9 @@ namespace Dallalor.Tests
             Assert.True(bento.status.saveData.unlocked);
             town.settings.ProcessQueue();
             Assert.Equal("3", town.settings.Get("last_goodmorning"));
+
+            town.villagers.LocationChange();
+            Assert.Equal(3, town.location.spawnedVillagers.Count);
         }
 
         [Fact]

@@ -107,7 +107,7 @@ namespace Dallalor.Character
                 patrons = new List<VillagerData>() { introVisitor };
                 introVisitor.status.saveData.unlocked = true;
 
-                patrons.Add(_villagerManager.GetRandomVillager());
+                patrons.Add(_villagerManager.GetRandomVillager(introVisitor.name));
 
                 for (int i = 0; i < patrons.Count; i++)
                 {

@@ -174,10 +174,10 @@ namespace Dallalor.Core
                 {
                     VillagerData villager = villagersToSpawn[UnityEngine.Random.Range(0, villagersToSpawn.Count)];
                     GameObject npc = location.SpawnVillager(villagerPrefab, villager, location.GetRandomLocation());
+                    villagersToSpawn.Remove(villager);
                     if (npc)
                     {
                         locationVillagers.Add(villager);
-                        villagersToSpawn.Remove(villager);
                         spawned++;
                     }
                 }
