@@ -175,7 +175,7 @@ namespace Dallalor.Tests
             loading.transitioning = true;
             loading.gameObject.SetActive(true);
 
-            UnityEngine.Random.InitState(1);
+            UnityEngine.Random.InitState(1); // the regular drawn would be the visitor himself unless he is left out
             saved.LoadFromStrings(null);
             Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 120));
             Assert.Equal("Good morning!", ((TMPro.TextMeshProUGUI)DialogTown.Get(Object.FindObjectOfType<UI_AmbientDialog>(), "contents")).text);
