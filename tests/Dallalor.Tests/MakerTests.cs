@@ -56,9 +56,15 @@ namespace Dallalor.Tests
 			Assert.NotEqual(0f, leg.transform.localEulerAngles.y);
 			w.Handle(TransformType.Scale, 0f, 1f);
 			Assert.True(leg.transform.localScale.y > 1f, "scaled " + leg.transform.localScale);
-			w.Click(spare);
+			maker.controls.cursorPosition = maker.cameraController.cam.GetComponent<Camera>().WorldToScreenPoint(spare.transform.position);
+			Host.Frame();
+			w.avatar.rewiredPlayer.SetButton("maker click left", true);
+			Host.Frame();
+			w.avatar.rewiredPlayer.SetButton("maker click left", false);
+			Assert.Equal(new[] { spare }, maker.transformWidget.editingPieces);
 			maker.Delete();
 			Host.Frame();
+			Assert.Empty(maker.transformWidget.editingPieces);
 			Assert.Equal(3, w.inventory.GetCount(w.wood));
 			maker.SetPaint(w.paint.GetComponent<Pattern>());
 			w.Click(top);

@@ -41,6 +41,7 @@ namespace Dallalor.Maker
 
 				foreach (var highlightedPiece in highlightedPieces)
 				{
+					if (!highlightedPiece.activeInHierarchy) continue;
 					highlightedPiece.GetComponentInChildren<MeshRenderer>().gameObject.layer = Globals.GetLayerMaskInt("MakerPiece", false);
 				}
 
@@ -79,7 +80,7 @@ namespace Dallalor.Maker
 
 			foreach (var looser in loosers)
 			{
-				if (looser != null)
+				if (looser != null && looser.activeInHierarchy)
 					looser.GetComponentInChildren<MeshRenderer>().gameObject.layer = Globals.GetLayerMaskInt("MakerPiece", false);
 			}
 
@@ -97,6 +98,7 @@ namespace Dallalor.Maker
 			}
 			foreach (var highlightedPiece in highlightedPieces)
 			{
+                if (!highlightedPiece.activeInHierarchy) continue;
                 highlightedPiece.GetComponentInChildren<MeshRenderer>().gameObject.layer = Globals.GetLayerMaskInt("MakerPiece", false);
             }
             highlightedPieces.Clear();
