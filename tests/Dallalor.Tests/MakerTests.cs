@@ -143,8 +143,10 @@ namespace Dallalor.Tests
 			Assert.Equal(1, GameStats.GetStat("copies_made").value);
 		}
 
-		[Fact]
-		public void M5_AutosaveIsResumedAfterTheGameClosed()
+		[Theory]
+		[InlineData(3, 2)]
+		[InlineData(1, 1)] // the wood of one piece is gone: that piece is left out
+		public void M5_AutosaveIsResumedAfterTheGameClosed(int wood, int pieces)
 		{
 			var w = new MakerWorld("5");
 			w.Give(w.wood, 2);
@@ -158,7 +160,7 @@ namespace Dallalor.Tests
 
 			Host.Reset();
 			w = new MakerWorld("5");
-			w.Give(w.wood, 3);
+			w.Give(w.wood, wood);
 			w.avatar.InteractWith(w.chooser.gameObject);
 			OnInteractMaker(w);
 			w.chooser.NewFromBlueprint();
@@ -166,13 +168,13 @@ namespace Dallalor.Tests
 			Host.Frame();
 
 			Assert.Equal("", w.Errors());
-			Assert.Equal(2, w.maker.creation.transform.childCount);
+			Assert.Equal(pieces, w.maker.creation.transform.childCount);
 			Assert.Equal("bp_table", w.maker.creation.objectData.data.blueprint);
-			Assert.Equal(1, w.inventory.GetCount(w.wood));
+			Assert.Equal(wood - pieces, w.inventory.GetCount(w.wood));
 			w.maker.ExitClicked();
 			Host.Frame();
 			Assert.Empty(Directory.GetFiles(w.designs, "*_autosave.*"));
-			Assert.Equal(3, w.inventory.GetCount(w.wood));
+			Assert.Equal(wood, w.inventory.GetCount(w.wood));
 		}
 
 		[Fact]

@@ -497,7 +497,10 @@ namespace Dallalor.Maker {
 					addedPiece.transform.localScale = recipeItem.scale.ToV3();
 					addedPiece.transform.localPosition = recipeItem.pos.ToV3();
 
-					AddPiece(addedPiece, takeResources, true, true, false);
+					if (!AddPiece(addedPiece, takeResources, true, true, false)) {
+						addedPiece.transform.SetParent(null);
+						continue;
+					}
 					if (recipeItem.pattern != null && recipeItem.pattern != "") {
 						GameObject paintObj = Globals.contentManager.Search(recipeItem.pattern);
 						if (paintObj != null) {
