@@ -294,7 +294,12 @@ namespace Dallalor.Tests
             t.avatar.PutAwayTool();
             Assert.False(t.avatar.carriedEquipment.activeInHierarchy);
             Assert.Equal("pickaxe", t.inventory.equipped.id);
-            t.avatar.UnEquip();
+            Open(t);
+            Slot("pickaxe").disableContextMenu = false;
+            Slot("pickaxe").Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            Host.Frame();
+            Host.Frame();
+            Object.FindObjectOfType<UI_ButtonPopupMenu>().Clicked();
             Host.Frame();
             Assert.Null(t.inventory.equipped);
             Assert.Equal(1, t.inventory.GetCountByID("pickaxe"));
@@ -310,11 +315,12 @@ namespace Dallalor.Tests
             Host.Frame();
         }
 
-        /// <summary>Presses interact with the tool out, then runs the use clip's events.</summary>
+        /// <summary>Presses interact with the tool out, then runs the use clip's events in their order over its second.</summary>
         static void Swing(PlayerTown t)
         {
             t.Press("interact");
             t.avatar.EquipmentAnimStart();
+            Host.RunUntil(() => false, 65);
             t.avatar.EquipmentAnimHit();
             t.avatar.EquipmentAnimEnd();
             t.avatar.animator.Play("Idle");
@@ -580,6 +586,12 @@ namespace Dallalor.Tests
                 UseAt(t, "can", new Vector3(0, 0, -1));
             }
             Assert.Equal("true", settings.GetComponentSetting(carrot, "grow_complete"));
+            Open(t);
+            Click(Slot("can"));
+            Assert.Null(t.inventory.equipped);
+            Assert.False(t.avatar.carriedEquipment);
+            Assert.Equal(1, t.inventory.GetCountByID("can"));
+            Object.FindObjectOfType<InventoryBrowser>().CloseInventory();
             t.avatar.InteractWith(carrot.gameObject);
             Host.RunUntil(() => !carrot, 200);
             Assert.False(carrot);
@@ -1100,6 +1112,21 @@ namespace Dallalor.Tests
             Assert.Equal(2, ((InventoryItemDataFishingRod)t.inventory.equipped.itemData).attachedBaitAmount);
             Assert.Null(Object.FindObjectOfType<FishingGameNew>());
             Assert.Equal(t.avatar.gameObject, t.avatar.currentInteractObject);
+        }
+
+        [Fact]
+        public void P12_ARestingFishTurnsFromAFloatingLogAhead()
+        {
+            var t = new PlayerTown();
+            Pond(t);
+            Host.RunUntil(() => Object.FindObjectOfType<Fish>(), 200);
+            Fish fish = Object.FindObjectOfType<Fish>();
+            Host.RunUntil(() => false, 90);
+            GameObject log = PlayerTown.Thing("Log", "Water", fish.transform.position + fish.transform.forward * 0.6f);
+            log.GetComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            float before = Vector3.Distance(fish.transform.position, log.transform.position);
+            Host.RunUntil(() => false, 60);
+            Assert.True(Vector3.Distance(fish.transform.position, log.transform.position) > before);
         }
 
         [Fact]
