@@ -150,6 +150,7 @@ namespace UnityEngine
 			if (value is Events.UnityEventBase e)
 			{
 				var events = (Events.UnityEventBase)Activator.CreateInstance(t, true);
+				events.persistentCalls = (List<Events.PersistentCall>)CopyValue(e.persistentCalls, map, depth + 1, true);
 				foreach (Delegate d in e.listeners)
 					if (d.Target is Object target) events.listeners.Add(Delegate.CreateDelegate(d.GetType(), map.TryGetValue(target, out object m) ? m : target, d.Method));
 				return events;

@@ -328,7 +328,7 @@ namespace Dallalor.Tests
             Click("Time & Weather");
             Click("Evening");
             Assert.Equal(17, h.t.a.worldTime.GetHour());
-            Assert.Contains("Ada", Object.FindObjectsOfType<Button>(true).Select(b => b.GetComponentInChildren<Text>(true).text));
+            Assert.Contains("Aiko", Object.FindObjectsOfType<Button>(true).Select(b => b.GetComponentInChildren<Text>(true).text));
             debug.ShowError("boom");
             Assert.EndsWith("\nboom", ((Text)DialogTown.Get(debug, "debugTextArea")).text);
 

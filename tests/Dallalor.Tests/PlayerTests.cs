@@ -975,7 +975,7 @@ namespace Dallalor.Tests
         /// <summary>A pond in front of the player, its banks, its fishing area with the spawn mesh, one bass species, and a rod whose bob, line and minigame are as the prefabs give them.</summary>
         static FishingArea Pond(PlayerTown t)
         {
-            GameObject lake = PlayerTown.Thing("Pond", "Water", t.avatar.transform.position + t.avatar.transform.forward * 5 + Vector3.down * 0.5f);
+            GameObject lake = PlayerTown.Thing("Pond", "Water", t.avatar.transform.position + t.avatar.transform.forward * 5 + Vector3.down * 0.4f);
             lake.GetComponent<BoxCollider>().size = new Vector3(6, 1, 6);
             foreach (Vector3 side in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
                 PlayerTown.Thing("Bank", "Ground", lake.transform.position + Vector3.up * 0.5f + side * 3f).GetComponent<BoxCollider>().size = new Vector3(side.x != 0 ? 1 : 7, 1, side.z != 0 ? 1 : 7);

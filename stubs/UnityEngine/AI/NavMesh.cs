@@ -43,9 +43,10 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
+            bool found = SamplePosition(sourcePosition, out NavMeshHit from, 2f, areaMask) & SamplePosition(targetPosition, out NavMeshHit to, 2f, areaMask);
+            path.corners = found ? new[] { from.position, to.position } : new Vector3[0];
+            path.status = found ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+            return found;
         }
     }
 
