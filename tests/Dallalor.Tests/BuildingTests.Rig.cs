@@ -18,21 +18,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
+using UnityEditor.Events;
 using UnityEngine.UI;
 using Avatar = Dallalor.Player.Avatar;
 
 namespace Dallalor.Tests
 {
-    /// <summary>A persistent call with a bool argument, as a prefab's UnityEvent holds it (the stand-in's events keep runtime listeners only).</summary>
-    public sealed class BoolCall : MonoBehaviour
-    {
-        public MonoBehaviour target;
-        public string method;
-        public bool value;
-
-        public void Invoke() => target.GetType().GetMethod(method, new[] { typeof(bool) }).Invoke(target, new object[] { value });
-    }
-
     /// <summary>
     /// DialogTown's town and player with what building needs, as the town scene and the prefabs give them: walkable ground with a
     /// nav mesh, a camera that follows the player, the level, content, save, tutorial and narrative managers, the placer prefab,
@@ -152,29 +143,13 @@ namespace Dallalor.Tests
             Host.Frame();
         }
 
-        /// <summary>What the town scene holds besides DialogTown's scene objects: walkable ground with its nav mesh, the contents folder and the following camera.</summary>
+        /// <summary>What the town scene holds besides DialogTown's scene objects: walkable ground with its nav mesh and the contents folder.</summary>
         void SceneParts()
         {
-            GameObject ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Ground") };
-            BoxCollider groundBox = ground.AddComponent<BoxCollider>();
-            groundBox.size = new Vector3(60, 1, 60);
-            groundBox.center = new Vector3(0, -0.5f, 0);
-            ground.AddComponent<NavMeshSurface>();
+            Dallalor.Example.Scenes.Ground();
             location.locationData.indoors = false;
             location.contentsTransform = new GameObject("Contents").transform;
             location.contentsTransform.SetParent(location.transform, false);
-
-            foreach (GameCameraBase old in UnityEngine.Object.FindObjectsOfType<GameCameraBase>()) UnityEngine.Object.DestroyImmediate(old.gameObject);
-            GameObject rig = new GameObject("GameCamera");
-            rig.SetActive(false);
-            GameObject cam = new GameObject("Main Camera") { tag = "MainCamera" };
-            cam.AddComponent<Camera>();
-            cam.transform.SetParent(rig.transform, false);
-            rig.transform.rotation = Quaternion.Euler(-50, 0, 0);
-            cam.transform.rotation = Quaternion.Euler(50, 0, 0);
-            cam.transform.position = cam.transform.rotation * new Vector3(0, 0, -20);
-            On<GameCameraFollow>(rig, "moveLerpCurve", AnimationCurve.Linear(0, 0, 1, 1));
-            rig.SetActive(true);
             UnityEngine.Object.FindObjectOfType<GameManager>().statsManager = stats;
         }
 
@@ -341,9 +316,8 @@ namespace Dallalor.Tests
             PlaceableItem placeable = On<PlaceableItem>(p, "price", 100, "costs", new List<ObjectAmount> { new ObjectAmount { item = wood, amount = 5 } },
                 "placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0));
             placeable.SetGuid("house_base");
-            BoolCall place = On<BoolCall>(p, "target", house, "method", nameof(House.Place), "value", false);
-            placeable.placedActions.AddListener(place.Invoke);
-            itemSettings.loadedEvent.AddListener(house.SettingsLoaded);
+            UnityEventTools.AddBoolPersistentListener(placeable.placedActions, house.Place, false);
+            UnityEventTools.AddPersistentListener(itemSettings.loadedEvent, house.SettingsLoaded);
             GameObject door = Child(p, "Door");
             door.transform.localPosition = new Vector3(0, 0, -2);
             door.AddComponent<BoxCollider>();
@@ -392,7 +366,7 @@ namespace Dallalor.Tests
         public static void OnInteract(InputReceiver receiver, UnityAction call)
         {
             var e = new UnityEvent();
-            e.AddListener(call);
+            UnityEventTools.AddPersistentListener(e, call);
             DialogTown.Set(receiver, "interactStartEvent", e);
         }
 
@@ -506,7 +480,7 @@ namespace Dallalor.Tests
         {
             var go = new GameObject("BuildingSelection");
             go.SetActive(false);
-            OnInteract(On<InputReceiver>(go), () => go.GetComponent<UI_BuildingSelection>().Show());
+            InputReceiver receiver = On<InputReceiver>(go);
             GameObject message = Host.CreatePrefab("Message");
             On<Message>(message, "text", Child(message, "Text").AddComponent<TextMeshProUGUI>(), "panel", Child(message, "Panel"));
             GameObject resource = Host.CreatePrefab("ResourceUI");
@@ -517,6 +491,7 @@ namespace Dallalor.Tests
                 "buildingPreviewAnchor", Child(go, "PreviewAnchor").transform, "housePreviewCam", Child(go, "PreviewCamera").AddComponent<Camera>(),
                 "builderCharacter", builder, "builderData", builder, "panelAnim", Appear(go, "Panel"), "houseStyleIcons", new List<Sprite> { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) },
                 "resourceUIPrefab", resource, "resourceListContainer", Child(go, "Resources").transform, "firstInteractTutorial", Step("building_selection"));
+            OnInteract(receiver, ui.Show);
             DialogTown.Set(ui, "buildingBases", DialogTown.Asset<ItemList>("BuildingBases"));
             ((ItemList)DialogTown.Get(ui, "buildingBases")).items = new List<GameObject> { housePrefab };
             go.SetActive(true);

@@ -63,7 +63,6 @@ namespace Dallalor.Tests
             Assert.True(Host.RunUntil(() => w.location && w.location.loaded && w.avatar.gameObject.activeSelf && GameObject.Find("Builder"), 600), log.ToString());
             Assert.True(helper && helper.showing);
             Dallalor.Character.Villager builder = GameObject.Find("Builder").GetComponent<Dallalor.Character.Villager>();
-            DialogTown.Wire(builder.gameObject);
             Host.Frame();
 
             w.town.Talk(builder);

@@ -23,23 +23,6 @@ namespace Dallalor.Tests
             Dispose();
         }
 
-        /// <summary>What the menu camera also holds: its settings setter with its effects, and a post-processing volume.</summary>
-        static CameraSettingsSetter MenuExtras(SettingsList gameSettings)
-        {
-            var bloom = ScriptableObject.CreateInstance<Bloom>();
-            var profile = ScriptableObject.CreateInstance<PostProcessProfile>();
-            profile.settings.Add(bloom);
-            new GameObject("PostProcess").AddComponent<PostProcessVolume>().profile = profile;
-
-            var effects = Child(GameObject.FindGameObjectWithTag("MainCamera"), "Effects");
-            effects.SetActive(false);
-            effects.AddComponent<PostProcessLayer>();
-            effects.AddComponent<AmplifyOcclusionEffect>();
-            var setter = Fields(effects.AddComponent<CameraSettingsSetter>(), "gameSettings", gameSettings);
-            effects.SetActive(true);
-            return setter;
-        }
-
         static float Volume(string vca)
         {
             RuntimeManager.GetVCA(vca).getVolume(out float volume, out _);
@@ -52,7 +35,6 @@ namespace Dallalor.Tests
             GameAssets a = CoreAMenu.Boot("01", "01");
             Screen.SetResolution(1600, 900, true);
             MainMenu menu = Object.FindObjectOfType<MainMenu>();
-            CameraSettingsSetter setter = MenuExtras(a.gameSettings);
 
             menu.ShowSettings();
             var ui = Object.FindObjectOfType<UI_SettingsScreen>();
@@ -100,7 +82,7 @@ namespace Dallalor.Tests
             Loc.SwitchLanguage(SupportedLanguages.English);
             SceneManager.LoadScene("Boot");
             menu = CoreAMenu.WaitForMenu();
-            setter = MenuExtras(a.gameSettings);
+            var setter = Object.FindObjectOfType<CameraSettingsSetter>();
             Host.Frame();
 
             Assert.Equal(new[] { 1600, 900 }, new[] { Screen.width, Screen.height });
@@ -123,7 +105,6 @@ namespace Dallalor.Tests
         public void ResetControlsRestoresDefaultMapsAndRemembersThePrompt()
         {
             GameAssets a = CoreAMenu.Boot("01", "01");
-            MenuExtras(a.gameSettings);
             MainMenu menu = Object.FindObjectOfType<MainMenu>();
             var player = Object.FindObjectOfType<Dallalor.Player.InputHandler>().rewiredPlayer;
             player.controllers.maps.SetAllMapsEnabled(false);

@@ -180,7 +180,7 @@ namespace Dallalor.Tests
         public void WornClothesAndHeldToolsAnswerFromThePlayerAndTheVillager()
         {
             var town = new DialogTown();
-            RuntimeAnimatorController controller = DialogTown.VillagerController();
+            RuntimeAnimatorController controller = Dallalor.Example.Scenes.VillagerController();
             controller.layers.Add("HoldRod");
             VillagerData data = town.Villager("Aiko", DialogStyle.Shy, controller);
             data.allowEquipping = data.alwaysEquipFishingRod = true;
