@@ -17,6 +17,7 @@ namespace Dallalor.Tests
         [Fact]
         public void AutosaveWritesEverySaveAndLoadReadsItBack()
         {
+            CoreAMenu.WriteSave("instance", "visited_izakaya", "true");
             GameAssets a = CoreAMenu.Town();
             a.instanceSettings.Set("corea_flag", "kept");
             a.worldTime.SetHour(15);

@@ -30,6 +30,7 @@ namespace Dallalor.Tests
         /// <summary>The town with a door to a beach scene, and the beach with a door back.</summary>
         GameAssets TownWithBeach() => CoreAMenu.Town(a =>
         {
+            CoreAMenu.WriteSave("instance", "visited_izakaya", "true");
             beach = Scenes.Asset<GameLocationData>("Beach", "locationType", GameLocationData.LocationType.Town, "wondervilleLocation", true);
             beach.audioBanks = new List<string> { "Master" };
             beach.indoors = false;

@@ -17,14 +17,10 @@ namespace Dallalor.Tests
             skyboxUpper = new Color(sun, 0, 0), fogStart = 10 * hour, fogEnd = 20 * hour, aoIntensity = sun / 2, ppProfile = profile
         };
 
-        /// <summary>The town's weather objects: the Weather with its skybox, the sun, cloud shadows, occlusion and a street lamp.</summary>
-        static void WeatherObjects(GameAssets a, Material skybox)
+        /// <summary>The town's weather objects besides the scene's Weather and sun: cloud shadows and a street lamp.</summary>
+        static void WeatherObjects()
         {
-            Scenes.Add<Weather>("Weather", null, "worldInfo", a.worldInfo, "skyboxMeshMaterial", skybox, "groundColor", Color.gray);
-            var sun = new GameObject("Sun") { tag = "Sunlight" };
-            sun.AddComponent<Light>().type = LightType.Directional;
             new GameObject("CloudShadow").AddComponent<ScreenSpaceCloudShadow>();
-            new GameObject("Occlusion").AddComponent<AmplifyOcclusionEffect>();
             var lampLight = new GameObject("LampLight").AddComponent<Light>();
             Scenes.Add<LightOnOff>("Lamp", null, "lightComponent", lampLight);
             lampLight.transform.SetParent(GameObject.Find("Lamp").transform, false);
@@ -36,11 +32,10 @@ namespace Dallalor.Tests
             PostProcessProfile profile = null;
             Material skybox = null;
             WeatherData rain = null, sunny = null;
-            CoreAMenu.WriteSave("instance", "day", "3", "time", (12 * 60 + 30).ToString(), "season", "spring");
+            CoreAMenu.WriteSave("instance", "day", "3", "time", (12 * 60 + 30).ToString(), "season", "spring", "visited_izakaya", "true");
             GameAssets a = CoreAMenu.Town(g =>
             {
                 profile = ScriptableObject.CreateInstance<PostProcessProfile>();
-                skybox = new Material(Shader.Find("Skybox/Gradient"));
                 rain = Scenes.Asset<WeatherData>("Rain", "probability", 1f, "wind", 0.8f, "raining", true, "cloudTexture", new Texture2D(1, 1),
                     "cloudTiling", 6, "cloudSpeed", 0.3f, "cloudShadowIntensity", 0.6f, "fxPrefab", Host.CreatePrefab("RainFX"));
                 rain.lighting = new List<LightingSetting> { Lighting(6, 0.2f), Lighting(12, 1f, profile), Lighting(13, 0.6f) };
@@ -50,9 +45,10 @@ namespace Dallalor.Tests
                 foreach (Season season in System.Enum.GetValues(typeof(Season)))
                     weather.Add(new WorldInfo.SeasonWeather { season = season, weather = new List<WeatherData> { rain, sunny } });
                 Scenes.Set(g.worldInfo, "weather", weather);
-                Host.RegisterScene(Scenes.Town, () => { Scenes.GameplayScene(g.townLocation); WeatherObjects(g, skybox); });
+                Host.RegisterScene(Scenes.Town, () => { Scenes.GameplayScene(g.townLocation); WeatherObjects(); });
             });
             Host.RunUntil(() => false, 120, 0.05f);
+            skybox = GameObject.Find("Skybox").GetComponent<MeshRenderer>().sharedMaterial;
 
             Assert.Same(rain, a.worldInfo.currentWeather);
             Assert.Equal(12, a.worldTime.GetHour());

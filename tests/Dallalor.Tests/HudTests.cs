@@ -419,6 +419,7 @@ namespace Dallalor.Tests
         public void H4_OnlineErrorThatQuitsOnOkLeavesForTheExitLocation()
         {
             var h = new HudTown();
+            h.t.a.instanceSettings.Set("visited_izakaya", "true");
             UI_OnlineError error = OnlineError(h);
             GameLocation left = Object.FindObjectOfType<GameLocation>();
             error.Show("Store closed", true);
