@@ -153,20 +153,9 @@ namespace Dallalor.Tests
             story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
             story.stage = 3;
 
-            Izakaya izakaya = DialogTown.Off<Izakaya>("Izakaya");
-            LevelItemSettings saved = DialogTown.On<LevelItemSettings>(izakaya.gameObject);
-            saved.loadedEvent.AddListener(izakaya.SettingsLoaded);
-            var seats = new List<Transform>();
-            foreach (float x in new[] { -2f, 2f })
-            {
-                seats.Add(new GameObject("Seat").transform);
-                seats[seats.Count - 1].position = new Vector3(x, 0f, 1f);
-            }
-            foreach (var (field, value) in new (string, object)[] { ("_villagerManager", town.villagers), ("_worldTime", town.time), ("seatPosition", seats), ("villagerPrefab", town.villagerPrefab),
-                ("openingTimes", new Vector4(8f, 14f, 17f, 23f)), ("mainNarrativeQuest", story), ("introQuestSleepStage", 1), ("innIntroductionVisitStage", 3), ("visitorsUnlockedAfterStage", 3),
-                ("masterData", master.villagerData), ("upstairsDoor", new GameObject("Upstairs")) })
-                DialogTown.Set(izakaya, field, value);
-            izakaya.gameObject.SetActive(true);
+            Izakaya izakaya = Dallalor.Example.Scenes.IzakayaObject(town.villagers, town.time, town.villagerPrefab, story, master.villagerData);
+            LevelItemSettings saved = izakaya.GetComponent<LevelItemSettings>();
+            var seats = izakaya.GetComponentsInChildren<Transform>().Where(t => t.name == "Seat").ToList();
 
             UI_LoadingScreen loading = DialogTown.Off<UI_LoadingScreen>("Loading");
             loading.transitioning = true;

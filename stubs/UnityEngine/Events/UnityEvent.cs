@@ -47,7 +47,7 @@ namespace UnityEngine.Events
 				for (int i = 0; i < p.Length; i++)
 					fits &= args[i] == null ? !p[i].ParameterType.IsValueType : p[i].ParameterType.IsInstanceOfType(args[i]);
 				if (!fits) continue;
-				m.Invoke(target, args);
+				m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
 				return;
 			}
 			throw new MissingMethodException(target.GetType().Name, methodName);
