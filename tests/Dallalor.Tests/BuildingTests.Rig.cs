@@ -77,7 +77,7 @@ namespace Dallalor.Tests
             DialogTown.Set(mail, "instanceSettings", settings);
             DialogTown.Set(mail, "worldTime", time);
             StartSaveManager();
-            Spawn<LevelManager>("LevelManager", "instanceSettings", settings, "buildings", buildings, "loadingScreenPrefab", Host.CreatePrefab("LoadingScreen"));
+            UnityEngine.Object.Instantiate(Dallalor.Example.Scenes.LevelManagerPrefab(settings, Host.CreatePrefab("LoadingScreen"), null, null, buildings));
             GameObject tutorialParts = new GameObject("TutorialParts");
             Spawn<TutorialManager>("TutorialManager", "_uiCanvas", tutorialParts.AddComponent<Canvas>(), "_instanceSettings", settings,
                 "_inputReceiver", On<InputReceiver>(tutorialParts), "textAnimator", Child(tutorialParts, "Text").AddComponent<Febucci.UI.TextAnimator>());
@@ -143,10 +143,9 @@ namespace Dallalor.Tests
             Host.Frame();
         }
 
-        /// <summary>What the town scene holds besides DialogTown's scene objects: walkable ground with its nav mesh and the contents folder.</summary>
+        /// <summary>What the town scene holds besides DialogTown's scene objects: the contents folder.</summary>
         void SceneParts()
         {
-            Dallalor.Example.Scenes.Ground();
             location.locationData.indoors = false;
             location.contentsTransform = new GameObject("Contents").transform;
             location.contentsTransform.SetParent(location.transform, false);

@@ -209,12 +209,6 @@ namespace Dallalor.Tests
             var town = new DialogTown();
             VillagerData data = town.Villager("Aiko");
             town.Spawn(data, Vector3.right);
-            Object.Destroy(Object.FindObjectOfType<GameCameraBase>());
-            var follow = DialogTown.Off<GameCameraFollow>("FollowCamera");
-            follow.cam = new GameObject("CutsceneCamera").AddComponent<Camera>();
-            follow.cam.transform.SetParent(follow.transform);
-            follow.followTransform = town.avatar.transform;
-            follow.gameObject.SetActive(true);
             DialogTown.Off<Dallalor.Quests.NarrativeManager>("NarrativeManager").gameObject.SetActive(true);
             var cutscene = DialogTown.Off<Dallalor.Cutscenes.CutsceneTemplate>("GardenParty");
             foreach (var (field, value) in new (string, object)[] { ("canvas", new GameObject("Fade").AddComponent<Canvas>()), ("blackFadeOver", new GameObject("Black").AddComponent<UnityEngine.UI.Image>()),
