@@ -30,7 +30,6 @@ namespace Dallalor.Tests
         public void RainyNoonSetsSunSkyFogCloudsAndLamps()
         {
             PostProcessProfile profile = null;
-            Material skybox = null;
             WeatherData rain = null, sunny = null;
             CoreAMenu.WriteSave("instance", "day", "3", "time", (12 * 60 + 30).ToString(), "season", "spring", "visited_izakaya", "true");
             GameAssets a = CoreAMenu.Town(g =>
@@ -48,7 +47,7 @@ namespace Dallalor.Tests
                 Host.RegisterScene(Scenes.Town, () => { Scenes.GameplayScene(g.townLocation); WeatherObjects(); });
             });
             Host.RunUntil(() => false, 120, 0.05f);
-            skybox = GameObject.Find("Skybox").GetComponent<MeshRenderer>().sharedMaterial;
+            Material skybox = GameObject.Find("Skybox").GetComponent<MeshRenderer>().sharedMaterial;
 
             Assert.Same(rain, a.worldInfo.currentWeather);
             Assert.Equal(12, a.worldTime.GetHour());

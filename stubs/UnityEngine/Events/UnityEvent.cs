@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): UnityEvent and UnityAction, with persistent calls (target, method, fixed argument) and runtime listeners.
+// Stand-in for UnityEngine (not Unity): UnityEvent and UnityAction, with persistent calls (target, method, fixed argument) and runtime listeners; UnityEditor's UnityEventTools writes the persistent calls.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
