@@ -182,7 +182,7 @@ namespace Dallalor.Tests
         public void WornClothesAndHeldToolsAnswerFromThePlayerAndTheVillager()
         {
             var town = new DialogTown();
-            RuntimeAnimatorController controller = DialogTown.VillagerController();
+            RuntimeAnimatorController controller = Dallalor.Example.Scenes.VillagerController();
             controller.layers.Add("HoldRod");
             VillagerData data = town.Villager("Aiko", DialogStyle.Shy, controller);
             data.allowEquipping = data.alwaysEquipFishingRod = true;
@@ -211,12 +211,6 @@ namespace Dallalor.Tests
             var town = new DialogTown();
             VillagerData data = town.Villager("Aiko");
             town.Spawn(data, Vector3.right);
-            Object.Destroy(Object.FindObjectOfType<GameCameraBase>());
-            var follow = DialogTown.Off<GameCameraFollow>("FollowCamera");
-            follow.cam = new GameObject("CutsceneCamera").AddComponent<Camera>();
-            follow.cam.transform.SetParent(follow.transform);
-            follow.followTransform = town.avatar.transform;
-            follow.gameObject.SetActive(true);
             DialogTown.Off<Dallalor.Quests.NarrativeManager>("NarrativeManager").gameObject.SetActive(true);
             var cutscene = DialogTown.Off<Dallalor.Cutscenes.CutsceneTemplate>("GardenParty");
             foreach (var (field, value) in new (string, object)[] { ("canvas", new GameObject("Fade").AddComponent<Canvas>()), ("blackFadeOver", new GameObject("Black").AddComponent<UnityEngine.UI.Image>()),
