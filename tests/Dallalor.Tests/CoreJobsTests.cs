@@ -648,10 +648,10 @@ namespace Dallalor.Tests
         [Fact]
         public void C20_ATournamentSavedAndContinuedKeepsItsCatchesAndTargets()
         {
-            CoreAMenu.WriteSave("instance", "day", "32", "season", "summer", "time", "600", "initial_setup_status", "complete");
+            CoreAMenu.WriteSave("instance", "day", "32", "season", "summer", "time", "600", "initial_setup_status", "complete", "visited_izakaya", "true");
             using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
                 new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, VillagerSaveData>)).Serialize(zip,
-                    new SerializableDictionary<string, VillagerSaveData> { { "Ada", new VillagerSaveData { home = "ada_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
+                    new SerializableDictionary<string, VillagerSaveData> { { "Aiko", new VillagerSaveData { home = "aiko_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
             FishingTournamentController Continue()
             {
                 CoreAMenu.Town(g =>
