@@ -1,8 +1,9 @@
-// Stand-in for Text Animator by Febucci (not Febucci): events in a text's <?event> tags fire when the text is shown; no typewriter delay.
+// Stand-in for Text Animator by Febucci (not Febucci): events in a text's <?event> tags fire when the text is shown; the player reports a new text shown a frame after it was set.
 using System;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace Febucci.UI
 {
@@ -28,10 +29,33 @@ namespace Febucci.UI
 
     public class TextAnimatorPlayer : MonoBehaviour
     {
+        public UnityEvent onTextShowed = new UnityEvent();
+
+        private string typedText, shownText;
+
+        private void Update()
+        {
+            TMP_Text tmp = GetComponent<TMP_Text>();
+            if (!tmp) return;
+            if (tmp.text != typedText) typedText = tmp.text;
+            else Showed();
+        }
+
+        private void Showed()
+        {
+            if (string.IsNullOrEmpty(typedText) || typedText == shownText) return;
+            shownText = typedText;
+            onTextShowed.Invoke();
+        }
+
         public void SkipTypewriter()
         {
             TextAnimator animator = GetComponent<TextAnimator>();
             if (animator) animator.ShowAllCharacters(true);
+            TMP_Text tmp = GetComponent<TMP_Text>();
+            if (!tmp) return;
+            typedText = tmp.text;
+            Showed();
         }
     }
 }

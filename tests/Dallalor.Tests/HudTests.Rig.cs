@@ -39,7 +39,6 @@ namespace Dallalor.Tests
             icons = t.a.actionIconLookup;
             root = hud.transform;
             PlayerTown.Set(Object.FindObjectOfType<UI_HUDMessages>(), "darknessCommentStrings", new List<string> { "invalid_location" });
-            ((GameObject)DialogTown.Get(equipment, "equipmentItemPrefab")).AddComponent<EventTrigger>();
         }
 
         /// <summary>A live HUD part: the component on a new child with a RectTransform, fields as given, the rest filled, then woken.</summary>

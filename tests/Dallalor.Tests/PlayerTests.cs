@@ -891,7 +891,7 @@ namespace Dallalor.Tests
 
             System.IO.Directory.CreateDirectory(Globals.savePath);
             t.inventories.Save();
-            var reloaded = Scenes.Asset<InventoriesList>("InventoriesList", "_fileName", "storage");
+            var reloaded = Scenes.Asset<InventoriesList>("InventoriesList", "_fileName", "inventories");
             reloaded.Load();
             InventoryItem kept = reloaded.GetInventory(chest.storageID).inventoryItems.Single(i => i != null);
             Assert.Equal("apple", kept.id);
