@@ -55,6 +55,7 @@ namespace Febucci.UI
             TMP_Text tmp = GetComponent<TMP_Text>();
             if (!tmp) return;
             typedText = tmp.text;
+            shownText = null;
             Showed();
         }
     }
