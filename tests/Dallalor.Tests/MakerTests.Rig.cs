@@ -88,6 +88,7 @@ namespace Dallalor.Tests
 	sealed class MakerWorld
 	{
 		public readonly StringWriter log = new StringWriter();
+		public readonly Example.GameAssets assets = Example.Scenes.Register();
 		public SettingsList settings;
 		public ContentManager content;
 		public Avatar avatar;
@@ -105,9 +106,7 @@ namespace Dallalor.Tests
 			Console.SetOut(log);
 			Globals.username = "Tester";
 			Screen.SetResolution(320, 180, false);
-			settings = ScriptableObject.CreateInstance<SettingsList>();
-			settings._fileName = "instancesettings";
-			settings.dontCompress = true;
+			settings = assets.instanceSettings;
 			settings.Set("making_unlock_progress", progress);
 			if (progress == "5") settings.Set("crafted_first_bridge", "true");
 			settings.ProcessQueue();
@@ -191,10 +190,7 @@ namespace Dallalor.Tests
 			GameObject cm = Prefab.Make("ContentManager", typeof(ContentManager));
 			content = cm.GetComponent<ContentManager>();
 			content.taldelinContentlookup = lookup;
-			content.customContentLookup = ScriptableObject.CreateInstance<CustomContentLookup>();
-			GameObject paintingTime = Item("resource_painting_time", typeof(ItemBase), Core.DataObjects.Item.Type.Resource);
-			paintingTime.GetComponent<ItemBase>().price = 5;
-			Prefab.Set(content.customContentLookup, "paintingTimeResource", paintingTime);
+			content.customContentLookup = assets.contentManagerPrefab.GetComponent<ContentManager>().customContentLookup;
 			Prefab.Set(content, "blueprints", blueprints);
 			Prefab.Fill(content);
 			content = Object.Instantiate(cm).GetComponent<ContentManager>();
@@ -204,13 +200,12 @@ namespace Dallalor.Tests
 			GameManager manager = gm.AddComponent<GameManager>();
 			manager.instanceSettings = settings;
 			manager.worldTime = ScriptableObject.CreateInstance<WorldTime>();
-			manager.statsManager = ScriptableObject.CreateInstance<StatsManager>();
-			var stats = new Dictionary<string, TrackedStatistic>();
-			foreach (string id in new[] { "minutes_designing", "designs_made", "minutes_painting", "paintings_made", "copies_made" }) stats[id] = new GameStat { id = id };
-			Prefab.Set(manager.statsManager, "_lookup", stats);
+			manager.statsManager = assets.statsManager;
 			manager.enabled = false;
 
 			gm.SetActive(true);
+			Example.Scenes.SaveManagerObject(assets);
+			manager.statsManager.Load();
 			GameObject audio = new GameObject("AudioManager");
 			audio.SetActive(false);
 			audio.AddComponent<AudioManager>().enabled = false;
@@ -224,12 +219,7 @@ namespace Dallalor.Tests
 			GameObject cursor = Prefab.Make("GameCursor", typeof(GameCursor));
 			Prefab.Set(cursor.GetComponent<GameCursor>(), "_selectionCursor", Prefab.Child(cursor, "Cursor", typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<RectTransform>());
 			Scene(cursor);
-			GameObject tutorials = Prefab.Make("TutorialManager", typeof(InputReceiver), typeof(TutorialManager));
-			Prefab.Set(tutorials.GetComponent<TutorialManager>(), "_instanceSettings", settings);
-			Prefab.Set(tutorials.GetComponent<TutorialManager>(), "_inputReceiver", tutorials.GetComponent<InputReceiver>());
-			foreach (string guid in new[] { "spruceUpItemGUID", "reworkItemGUID", "paintItemGUID" })
-				Prefab.Set(tutorials.GetComponent<TutorialManager>(), guid, Prefab.Set(ScriptableObject.CreateInstance<StringValue>(), "value", "tutorial_" + guid));
-			Scene(tutorials);
+			Object.Instantiate(assets.tutorialPrefab);
 			Scene(Prefab.Make("NarrativeManager", typeof(Quests.NarrativeManager)));
 			Scene(Prefab.Make("LootLocker", typeof(Online.LootLockerController)));
 
