@@ -229,20 +229,9 @@ namespace Dallalor.Tests
 			location.GetComponent<GameLocation>().locationData = data;
 			Scene(location);
 
-			inventory = ScriptableObject.CreateInstance<Inventory>();
-			inventory.baseCapacity = 20;
-			inventory.inventoryItems = new InventoryItem[20];
-			GameObject player = Prefab.Make("Player", typeof(UnityEngine.AI.NavMeshAgent), typeof(InputHandler), typeof(PlayerMovement), typeof(Avatar));
-			Avatar a = player.GetComponent<Avatar>();
-			a.animator = Prefab.Child(player, "Model", typeof(Animator)).GetComponent<Animator>();
-			MakeHud(Prefab.Child(player, "HUD", typeof(GameHUD)));
-			Prefab.Fill(player.GetComponent<PlayerMovement>());
-			a.inventory = inventory;
-			GameObject backpack = Prefab.Make("Backpack", typeof(InputReceiver), typeof(Backpack.InventoryBrowser));
-			backpack.SetActive(false);
-			Prefab.Set(a, "inventoryUIPrefab", Fill(backpack));
-			Prefab.Set(a, "attachPoints", new List<AttachPoint>());
-			avatar = Object.Instantiate(player).GetComponent<Avatar>();
+			inventory = assets.playerInventory;
+			inventory.Load();
+			avatar = Object.Instantiate(assets.playerPrefab).GetComponent<Avatar>();
 
 			chooser = Scene(MakeChooser()).GetComponent<MakerChooser>();
 			OnInteract(chooser.gameObject, chooser.InteractStart);
@@ -251,24 +240,6 @@ namespace Dallalor.Tests
 		}
 
 		static GameObject Scene(GameObject prefab) => Object.Instantiate(Fill(prefab));
-
-		void MakeHud(GameObject go)
-		{
-			GameHUD hud = go.GetComponent<GameHUD>();
-			Prefab.Set(hud, "fadeGroups", new List<CanvasGroup> { Prefab.Child(go, "Fade", typeof(CanvasGroup)).GetComponent<CanvasGroup>() });
-			Prefab.Set(hud, "interactPrompts", Prefab.Child(go, "Prompts", typeof(RectTransform), typeof(CanvasGroup)).GetComponent<RectTransform>());
-			Prefab.Set(hud, "hudMessages", Prefab.Fill(Prefab.Child(go, "Messages", typeof(UI_HUDMessages)).GetComponent<UI_HUDMessages>()));
-			hud.equipmentHud = Prefab.Fill(Prefab.Child(go, "Equipment", typeof(EquipmentHUD)).GetComponent<EquipmentHUD>(), true);
-			Prefab.Set(hud.equipmentHud, "_inventory", inventory);
-			GameObject dialog = Prefab.Make("DialogUI", typeof(Dialog.DialogUI));
-			dialog.SetActive(false);
-			Prefab.Set(hud, "dialogUIPrefab", dialog);
-			Prefab.Set(hud, "messageUI", Prefab.Fill(Prefab.Make("Message", typeof(Message)).GetComponent<Message>()).gameObject);
-			GameObject note = Fill(Prefab.Make("Notification", typeof(RectTransform), typeof(UI_Notification)));
-			note.GetComponent<UI_Notification>().newItemText.AddComponent<TMPro.TextMeshProUGUI>();
-			Prefab.Set(hud, "notificationPrefab", note);
-			Prefab.Fill(hud);
-		}
 
 		GameObject MakeChooser()
 		{
@@ -516,6 +487,7 @@ namespace Dallalor.Tests
 		public void PickFromBackpack(GameObject item)
 		{
 			Host.RunUntil(() => avatar.currentInteractObject && avatar.currentInteractObject.GetComponent<Backpack.InventoryBrowser>(), 10);
+			Host.RunUntil(() => false, 2);
 			GameObject backpack = avatar.currentInteractObject;
 			avatar.ReceiveItem(new ObjectAmount(item, 1));
 			avatar.StopInteraction(backpack);
