@@ -301,35 +301,7 @@ namespace Dallalor.Tests
             return go;
         }
 
-        GameObject PlacerPrefab()
-        {
-            GameObject p = Host.CreatePrefab("ObjectPlacer");
-            p.AddComponent<BoxCollider>().isTrigger = true;
-            InputReceiver receiver = On<InputReceiver>(p);
-            PlacerObject placer = On<PlacerObject>(p);
-            var mappings = new List<InputReceiver.InputFunctionMapping>();
-            foreach (var (action, call) in new (string, UnityAction)[] { ("place", placer.InputPlace), ("cancel", placer.StopPlacing), ("backpack", placer.ToBackpack) })
-            {
-                var e = new UnityEvent();
-                e.AddListener(call);
-                mappings.Add(new InputReceiver.InputFunctionMapping { action = action, function = e, upFunction = new UnityEvent() });
-            }
-            DialogTown.Set(receiver, "functionMappings", mappings);
-            GameObject guide = Host.CreatePrefab("SizeGuide");
-            GameObject canvas = Child(guide, "Canvas");
-            canvas.AddComponent<RectTransform>();
-            canvas.AddComponent<Canvas>();
-            Child(canvas, "Marker1m").AddComponent<Image>();
-            GameObject cursorCanvas = Child(p, "CursorCanvas");
-            DialogTown.Set(placer, "_villagerManager", town.villagers);
-            foreach (var (field, value) in new (string, object)[] { ("sizeGuidePrefab", guide), ("gridObject", Child(p, "Grid")), ("placeableRules", rules), ("bridgeStairsRule", bridgeRule),
-                ("placedParticle", Host.CreatePrefab("PlacedParticle")), ("falseCursorCanvas", cursorCanvas.AddComponent<RectTransform>()),
-                ("falseCursor", Child(cursorCanvas, "Cursor").AddComponent<RectTransform>()), ("rotateUI", Child(p, "RotateUI")), ("backpackPrompt", Child(p, "BackpackPrompt")),
-                ("cantPlacePrompt", Child(p, "CantPlace")), ("continuePlacePrompt", Child(p, "ContinuePlace")), ("exteriorCameraDistance", 20f), ("placementFOV", 40f),
-                ("placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0)) })
-                DialogTown.Set(placer, field, value);
-            return p;
-        }
+        GameObject PlacerPrefab() => Dallalor.Example.Scenes.ObjectPlacerPrefab(rules, bridgeRule, town.villagers);
 
         /// <summary>A house base: house, placeable item with its price and costs (placed actions: House.Place), settings, door, mailbox and sign post.</summary>
         GameObject HousePrefab()
