@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Player;
@@ -6,12 +5,11 @@ using Dallalor.UI;
 using Dallalor.UICore;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Object = UnityEngine.Object;
 
 namespace Dallalor.Tests
 {
-    /// <summary>The town with the player (PlayerTown, on the example's builders), a darkness line and a clickable equipment button, and loc strings for the HUD.</summary>
+    /// <summary>The town with the player (PlayerTown, on the example's builders) and loc strings for the HUD.</summary>
     internal sealed class HudTown
     {
         public const string Strings = "LANGUAGE PACK,English,French\n"
@@ -38,7 +36,6 @@ namespace Dallalor.Tests
             equipment = hud.equipmentHud;
             icons = t.a.actionIconLookup;
             root = hud.transform;
-            PlayerTown.Set(Object.FindObjectOfType<UI_HUDMessages>(), "darknessCommentStrings", new List<string> { "invalid_location" });
         }
 
         /// <summary>A live HUD part: the component on a new child with a RectTransform, fields as given, the rest filled, then woken.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
