@@ -48,7 +48,6 @@ namespace Dallalor.Tests
             PlayerTown.Set(t.collection, "newFishReward", 100, "fishRecordReward", 50, "challenges", new List<CollectingChallenge> { challenge });
             t.collection.allFish.items.Add(bass);
             DialogManager m = t.a.dialogManager;
-            m.collectionSave = t.collection;
             DialogUI dialog = t.avatar.hud.dialog;
             int cash = t.inventory.inventoryItems[0].amount;
             string[] conditions = { "if:caught_new_fish", "if:new_fish_records", "if:fishing_challenge_available", "if:fishing_challenge_win", "if:fishing_challenge_fail", "!if:caught_new_fish" };
@@ -240,7 +239,6 @@ namespace Dallalor.Tests
             GameObject jar = t.Item<ItemBase>("bug_jar"), trophy = t.Item<ItemBase>("bug_trophy");
             PlayerTown.Set(t.collection, "newBugRewards", new List<ObjectAmount> { new ObjectAmount(jar, 1) }, "bugRecordRewards", new List<ObjectAmount> { new ObjectAmount(trophy, 1) });
             DialogManager m = t.a.dialogManager;
-            m.collectionSave = t.collection;
             DialogUI dialog = t.avatar.hud.dialog;
             string[] conditions = { "if:caught_new_bugs", "if:new_bug_records" };
 
