@@ -19,8 +19,7 @@ using Object = UnityEngine.Object;
 
 namespace Dallalor.Tests
 {
-    /// <summary>The town with the player in it (the example's builders), plus the parts of the town scene the builders do not make yet:
-    /// cursor, weather and follow camera.</summary>
+    /// <summary>The town with the player in it, as the example's builders make them.</summary>
     internal sealed class PlayerTown
     {
         public readonly GameAssets a;
@@ -35,33 +34,11 @@ namespace Dallalor.Tests
         public PlayerTown()
         {
             a = Scenes.Register();
-            Scenes.Set(a.loadingScreenPrefab.GetComponent<UI_LoadingScreen>(), "setPlayerMovementEnabledOnFinish", true);
-            a.townLocation.canFarmHere = true;
             SceneManager.LoadScene("Boot");
             Host.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 10);
             SceneManager.LoadScene(Scenes.Town);
             Host.RunUntil(() => Object.FindObjectOfType<GameManager>()?.levelLoaded == true && !Object.FindObjectOfType<UI_LoadingScreen>(), 1200);
             avatar = Avatar.player0;
-            a.worldInfo.SetSeason();
-            var weather = new GameObject("Weather").AddComponent<Weather>();
-            weather.updateWorld = false;
-            weather.worldInfo = a.worldInfo;
-            weather.currentWeather = a.worldInfo.currentWeather;
-            if (!Object.FindObjectOfType<GameCameraFollow>())
-            {
-                Object.Destroy(Object.FindObjectOfType<GameCameraBase>());
-                var follow = new GameObject("FollowCamera");
-                follow.SetActive(false);
-                Fill(follow.AddComponent<GameCameraFollow>()).followTransform = avatar.transform;
-                follow.SetActive(true);
-            }
-            new GameObject("PlayerMouse").AddComponent<Rewired.Components.PlayerMouse>();
-            var cursor = new GameObject("GameCursor");
-            cursor.SetActive(false);
-            var cursorCanvas = Child(cursor.transform, "Canvas").AddComponent<Canvas>();
-            Set(cursor.AddComponent<GameCursor>(), "gameSettings", a.gameSettings, "canvas", cursorCanvas,
-                "_canvasRect", cursorCanvas.gameObject.AddComponent<RectTransform>(), "_selectionCursor", Child(cursorCanvas.transform, "Cursor").AddComponent<RectTransform>());
-            cursor.SetActive(true);
             input = avatar.rewiredPlayer;
             receiver = avatar.GetComponent<InputReceiver>();
             foreach (string tutorial in new[] { "collectionbook", "popupmenu", "requestlist" }) a.instanceSettings.Set("tutorial_" + tutorial + "_complete", "true");

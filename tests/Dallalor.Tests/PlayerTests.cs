@@ -110,29 +110,10 @@ namespace Dallalor.Tests
             Assert.Equal("axe", t.avatar.carriedEquipment.GetComponent<ItemBase>().guid);
         }
 
-        /// <summary>The object placer the avatar spawns, as its prefab gives it: its receiver (place, cancel, backpack), trigger box, size guide, cursor, prompts and placement rules.</summary>
-        static void Placer(PlayerTown t)
-        {
-            GameObject go = Host.CreatePrefab("ObjectPlacer");
-            go.AddComponent<BoxCollider>().isTrigger = true;
-            var receiver = go.AddComponent<InputReceiver>();
-            var placer = PlayerTown.Fill(go.AddComponent<Dallalor.Building.PlacerObject>());
-            GameObject guide = Host.CreatePrefab("SizeGuide");
-            GameObject canvas = PlayerTown.Child(guide.transform, "Canvas");
-            canvas.AddComponent<RectTransform>();
-            canvas.AddComponent<Canvas>();
-            PlayerTown.Child(canvas.transform, "Marker1m").AddComponent<UnityEngine.UI.Image>();
-            PlayerTown.Set(placer, "sizeGuidePrefab", guide, "exteriorCameraDistance", 20f, "placementFOV", 40f, "bridgeStairsRule", Scenes.Asset<Dallalor.Building.PlaceableRule>("bridge"),
-                "placeableRules", Scenes.Asset<Dallalor.Building.PlaceableRuleList>("PlaceableRuleList", "rules", new List<Dallalor.Building.PlaceableRule>(), "defaultRule", Scenes.Asset<Dallalor.Building.PlaceableRule>("default")));
-            PlayerTown.Set(receiver, "functionMappings", new List<InputReceiver.InputFunctionMapping> { Mapping("place", placer.InputPlace), Mapping("cancel", placer.StopPlacing), Mapping("backpack", placer.ToBackpack) });
-            PlayerTown.Set(t.avatar, "objectPlacerPrefab", go);
-        }
-
         /// <summary>A town with ground, the placer and a lamp (furniture) in the backpack.</summary>
         static PlayerTown LampTown()
         {
             var t = new PlayerTown();
-            Placer(t);
             PlayerTown.Thing("Field", "Ground", new Vector3(0, -0.5f, 0)).GetComponent<BoxCollider>().size = new Vector3(20, 1, 20);
             GameObject lamp = t.Item<PlaceableItem>("lamp", "placementStat", Scenes.Asset<StringValue>("PlacedStat", "value", "items_placed"));
             lamp.layer = LayerMask.NameToLayer("Furniture");
@@ -185,20 +166,13 @@ namespace Dallalor.Tests
         }
 
         /// <summary>Opens the item's popup menu with a right click and presses its n-th entry (drop, destroy).</summary>
-        static void PopupEntry(UI_ItemInventory slot, int n)
+        static void PopupEntry(PlayerTown t, UI_ItemInventory slot, int n)
         {
-            var popup = Object.FindObjectOfType<UI_InventoryPopupMenu>(true);
-            PlayerTown.Set(popup, "itemMenuActions", new List<UI_InventoryPopupMenu.PopupMenuAction>
-            {
-                new UI_InventoryPopupMenu.PopupMenuAction("drop", () => popup.DropItem()), new UI_InventoryPopupMenu.PopupMenuAction("destroy", () => popup.DestroyItem())
-            }, "baitMenuActions", new List<UI_InventoryPopupMenu.PopupMenuAction> { new UI_InventoryPopupMenu.PopupMenuAction("equip_bait", popup.EquipBait) });
             slot.Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
             Host.Frame();
             Host.Frame();
             EventSystem.current.SetSelectedGameObject(Object.FindObjectsOfType<UI_ButtonPopupMenu>()[n].gameObject);
-            Object.FindObjectOfType<UI_Backpack>().SelectPressed(false);
-            Host.Frame();
-            Host.Frame();
+            t.Press("confirm");
         }
 
         [Fact]
@@ -211,14 +185,14 @@ namespace Dallalor.Tests
             t.inventory.Add("stone", 4);
             Open(t);
 
-            PopupEntry(Slot("apple"), 0);
+            PopupEntry(t, Slot("apple"), 0);
             Assert.Equal(1, t.inventory.GetCountByID("apple"));
             AutoPickup dropped = Object.FindObjectOfType<AutoPickup>();
             Assert.Equal("apple", dropped.attachedObject.name);
-            PopupEntry(Slot("stone"), 1);
+            PopupEntry(t, Slot("stone"), 1);
             Assert.Equal(3, t.inventory.GetCountByID("stone"));
 
-            Object.FindObjectOfType<InventoryBrowser>().CloseInventory();
+            t.Press("cancel");
             Host.RunUntil(() => false, 90);
             Assert.NotEqual(t.avatar.transform.position, dropped.transform.position);
             t.avatar.transform.position = dropped.transform.position;
@@ -234,9 +208,9 @@ namespace Dallalor.Tests
             t.Item<ItemBase>("tulip").AddComponent<Dallalor.World.FlowerBase>().growTime = 2;
             t.inventory.Add(new InventoryItem("tulip", 1) { itemData = new InventoryItemDataFlower { age = 5, isPicked = true } });
             Open(t);
-            PopupEntry(Slot("tulip"), 0);
+            PopupEntry(t, Slot("tulip"), 0);
             AutoPickup dropped = Object.FindObjectOfType<AutoPickup>();
-            Object.FindObjectOfType<InventoryBrowser>().CloseInventory();
+            t.Press("cancel");
             Host.RunUntil(() => false, 90);
             t.Collect(new[] { dropped });
             var flower = (InventoryItemDataFlower)t.inventory.idLookup["tulip"].Single().itemData;
@@ -591,7 +565,7 @@ namespace Dallalor.Tests
             Assert.Null(t.inventory.equipped);
             Assert.False(t.avatar.carriedEquipment);
             Assert.Equal(1, t.inventory.GetCountByID("can"));
-            Object.FindObjectOfType<InventoryBrowser>().CloseInventory();
+            t.Press("cancel");
             t.avatar.InteractWith(carrot.gameObject);
             Host.RunUntil(() => !carrot, 200);
             Assert.False(carrot);
@@ -629,6 +603,7 @@ namespace Dallalor.Tests
         {
             var t = new PlayerTown();
             new Farm(t);
+            t.a.worldTime.NextDay(true);
             t.inventory.Add("hoe", 1);
             t.inventory.Add("carrot_seed", 2);
             UseAt(t, "carrot_seed", new Vector3(3, 0, -1));
@@ -921,7 +896,7 @@ namespace Dallalor.Tests
             Equip(t, "rod");
             Open(t);
 
-            PopupEntry(Slot("worm"), 2);
+            PopupEntry(t, Slot("worm"), 2);
             var rodData = (InventoryItemDataFishingRod)t.inventory.equipped.itemData;
             Assert.Equal("worm", rodData.attachedBait);
             Assert.Equal(5, rodData.attachedBaitAmount);
@@ -932,12 +907,12 @@ namespace Dallalor.Tests
             rod.ReduceBait();
             Assert.Equal(4, ((InventoryItemDataFishingRod)t.inventory.equipped.itemData).attachedBaitAmount);
 
-            Object.FindObjectOfType<InventoryBrowser>().CloseInventory();
+            t.Press("cancel");
             t.avatar.UnEquip();
             Host.RunUntil(() => false, 70);
             Open(t);
             InventoryItem unequipped = Slot("rod").itemData;
-            PopupEntry(Slot("rod"), 2);
+            PopupEntry(t, Slot("rod"), 2);
             Assert.Equal(4, t.inventory.GetCountByID("worm"));
             Assert.Equal("", ((InventoryItemDataFishingRod)unequipped.itemData).attachedBait);
         }
