@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Dallalor.Backpack;
 using Dallalor.Building;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
+using Dallalor.Dialog;
+using Dallalor.Example;
 using Dallalor.Online;
 using Dallalor.Player;
 using Dallalor.Quests;
@@ -19,213 +20,90 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 using UnityEditor.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Avatar = Dallalor.Player.Avatar;
 
 namespace Dallalor.Tests
 {
     /// <summary>
-    /// DialogTown's town and player with what building needs, as the town scene and the prefabs give them: walkable ground with a
-    /// nav mesh, a camera that follows the player, the level, content, save, tutorial and narrative managers, the placer prefab,
-    /// the placement rules, cash and wood, a house base and the builder.
+    /// The start's town with the player (PlayerTown), and what building's jobs add to it: wood, a house base (its sign, door,
+    /// ruin and donation box), the builder's board and placement helper, furniture, patterns, rooms and town buildings.
     /// </summary>
     internal sealed class BuildingTown
     {
-        public readonly DialogTown town;
+        public readonly PlayerTown t;
         public readonly Avatar avatar;
         public readonly SettingsList settings;
         public readonly WorldTime time;
         public readonly Inventory inventory;
-        public readonly BuildingsList buildings = DialogTown.Asset<BuildingsList>("BuildingsList");
-        public readonly ContentLookup lookup = DialogTown.Asset<ContentLookup>("ContentLookup");
-        public readonly PlaceableRule defaultRule = Rule("default"), tableRule = Rule("table", under: true), lampRule = Rule("lamp", onTop: true),
-            rugRule = Rule("rug", floorOnly: true), bridgeRule = Rule("bridge");
-        public readonly PlaceableRuleScale bigRule = DialogTown.Asset<PlaceableRuleScale>("big");
-        public readonly PlaceableRuleList rules = DialogTown.Asset<PlaceableRuleList>("PlaceableRuleList");
+        public readonly BuildingsList buildings;
+        public readonly ContentLookup lookup;
         public readonly GameObject cash, wood, housePrefab, interiorPrefab, donationBoxItem;
         public readonly Pattern plainWalls, plainRoof;
-        readonly MailInbox mail;
-        readonly StatsManager stats;
         public VillagerData builder;
-        public GameLocation location => town.location;
+        public GameLocation location => UnityEngine.Object.FindObjectOfType<GameLocation>();
 
-        public static readonly string[] Buttons = { "place", "cancel", "backpack" };
         public static readonly string[] Axes = { "placement horizontal", "placement vertical" };
 
         public BuildingTown(string conversation = null)
         {
             if (conversation != null) Host.AddResource("Conversations/English/building_test", new TextAsset(conversation));
-            foreach (string b in Buttons) ReInput.mapping.AddAction(b, InputActionType.Button);
-            foreach (string a in Axes) ReInput.mapping.AddAction(a, InputActionType.Axis);
-            town = new DialogTown();
-            avatar = town.avatar;
-            settings = town.settings;
-            time = town.time;
-
-            lookup.Clear();
-            cash = Item("ResourceCash", "ResourceCash");
-            cash.GetComponent<ItemBase>().dontNotify = true;
-            wood = Item("Wood", "wood");
-            GameObject content = DialogTown.Off<ContentManager>("ContentManager").gameObject;
-            DialogTown.Set(content.GetComponent<ContentManager>(), "taldelinContentlookup", lookup);
-            DialogTown.Set(content.GetComponent<ContentManager>(), "customContentLookup", DialogTown.Asset<CustomContentLookup>("CustomContentLookup"));
-            DialogTown.Set(content.GetComponent<ContentManager>(), "blueprints", DialogTown.Asset<ItemList>("Blueprints"));
-            content.SetActive(true);
-
-            mail = DialogTown.Asset<MailInbox>("Mail");
-            DialogTown.Set(mail, "_fileName", "mail");
-            DialogTown.Set(mail, "instanceSettings", settings);
-            DialogTown.Set(mail, "worldTime", time);
-            StartSaveManager();
-            UnityEngine.Object.Instantiate(Dallalor.Example.Scenes.LevelManagerPrefab(settings, Host.CreatePrefab("LoadingScreen"), null, null, buildings));
-            GameObject tutorialParts = new GameObject("TutorialParts");
-            Spawn<TutorialManager>("TutorialManager", "_uiCanvas", tutorialParts.AddComponent<Canvas>(), "_instanceSettings", settings,
-                "_inputReceiver", On<InputReceiver>(tutorialParts), "textAnimator", Child(tutorialParts, "Text").AddComponent<Febucci.UI.TextAnimator>());
-            var narrative = new List<StringEvent>();
-            foreach (string id in new[] { "house_renovated", "house_2_renovated", "first_house_completed" })
-                narrative.Add(new StringEvent { id = id, events = new UnityEvent() });
-            Spawn<NarrativeManager>("NarrativeManager", "events", narrative);
-            DialogTown.Set(town.villagers, "_fileName", "villagers");
-            town.villagers.Load();
-            stats = DialogTown.Asset<StatsManager>("Stats");
-            DialogTown.Set(stats, "_fileName", "stats");
-            stats.Load();
-            UnityEngine.Object.FindObjectOfType<GameManager>().statsManager = stats;
-            DialogTown.Set(buildings, "_fileName", "buildings");
-            buildings.Load();
-
-            inventory = DialogTown.Asset<Inventory>("Inventory");
-            DialogTown.Set(inventory, "_fileName", "inventory");
-            DialogTown.Set(inventory, "backPackSizes", new List<int> { 20 });
-            DialogTown.Set(inventory, "hasReservedSlots", true);
-            DialogTown.Set(inventory, "capacityFromBackpackSize", true);
-            inventory.Load();
-            inventory.RebuildIDLookup();
-            avatar.inventory = inventory;
-            GameHUD hud = avatar.hud;
-            var notification = new GameObject("CashNotification").AddComponent<UI_CashNotification>();
-            notification.transform.SetParent(hud.transform, false);
-            DialogTown.Set(notification, "amountText", new GameObject("Amount").AddComponent<TextMeshProUGUI>());
-            DialogTown.Set(hud, "standardCashNotification", notification);
-            DialogTown.Set(hud.equipmentHud, "_inventory", inventory);
-            GameObject note = Host.CreatePrefab("Notification");
-            note.AddComponent<RectTransform>();
-            On<UI_Notification>(note, "icon", Child(note, "Icon").AddComponent<RawImage>(), "counterIcon", Child(note, "CounterIcon"),
-                "counter", Child(note, "Counter").AddComponent<TextMeshProUGUI>(), "newItemText", Child(note, "NewItem"));
-            note.transform.Find("NewItem").gameObject.AddComponent<TextMeshProUGUI>();
-            DialogTown.Set(hud, "notificationPrefab", note);
-            DialogTown.Set(hud.equipmentHud, "equippedItemUI", Child(hud.equipmentHud.gameObject, "Equipped").AddComponent<UI_ItemEquipped>());
-            DialogTown.Set(hud.equipmentHud, "_canvas", Child(hud.equipmentHud.gameObject, "EquipmentCanvas").AddComponent<Canvas>());
-
-            SceneParts();
-            bigRule.underObjects = true;
-            DialogTown.Set(bigRule, "averageDimension", 1.5f);
-            DialogTown.Set(bigRule, "greaterThan", true);
-            DialogTown.Set(rules, "rules", new List<PlaceableRule> { tableRule, lampRule, rugRule, bridgeRule, bigRule });
-            DialogTown.Set(rules, "defaultRule", defaultRule);
-            DialogTown.Set(avatar, "objectPlacerPrefab", PlacerPrefab());
-            DialogTown.Set(avatar, "instanceSettings", settings);
-            DialogTown.Set(avatar, "_navMeshAgent", avatar.GetComponent<NavMeshAgent>());
-            DialogTown.Set(avatar, "_navMeshObstacle", avatar.gameObject.AddComponent<NavMeshObstacle>());
-            avatar.gameObject.AddComponent<CapsuleCollider>();
-            On<Dallalor.Script.Player.MineDarkness>(avatar.gameObject);
-            DialogTown.Set(avatar, "inventoryUIPrefab", BackpackPrefab());
-            settings.DoSet("placement_unlocked");
-            DialogTown.Set(avatar.GetComponent<LookAround>(), "headJoint", Child(avatar.gameObject, "Head").transform);
+            t = new PlayerTown();
+            Host.RunUntil(() => !UnityEngine.Object.FindObjectOfType<Dallalor.Cutscenes.GameIntro>().active, 600);
+            avatar = t.avatar;
+            settings = t.a.instanceSettings;
+            time = t.a.worldTime;
+            inventory = t.inventory;
+            buildings = t.a.buildingsList;
+            lookup = t.a.contentLookup;
+            cash = t.cash;
+            wood = Item("wood");
+            foreach (string s in new[] { "placement_unlocked", "visited_izakaya" }) settings.DoSet(s);
             avatar.transform.position = Vector3.zero;
             avatar.transform.rotation = Quaternion.identity;
 
-            interiorPrefab = Item("HouseInterior", "house_interior");
-            donationBoxItem = Item("DonationBox", "donation_box");
+            interiorPrefab = Item("house_interior");
+            donationBoxItem = Item("donation_box");
             plainWalls = Pattern("PlainWalls", "walls_plain", PatternType.Exterior_Wall);
             plainRoof = Pattern("PlainRoof", "roof_plain", PatternType.Exterior_Roof);
             housePrefab = HousePrefab();
             Host.Frame();
         }
 
-        /// <summary>What the town scene holds besides DialogTown's scene objects: the contents folder.</summary>
-        void SceneParts()
-        {
-            location.locationData.indoors = false;
-            location.contentsTransform = new GameObject("Contents").transform;
-            location.contentsTransform.SetParent(location.transform, false);
-            UnityEngine.Object.FindObjectOfType<GameManager>().statsManager = stats;
-        }
-
-        /// <summary>Registers the town scene for level changes: the scene's objects, then the level start the GameManager runs (load, then the player placed).</summary>
-        public void TownSceneLoads()
-        {
-            town.locationData.wondervilleLocation = true;
-            Spawn<FMODUnity.StudioBankLoader>("AudioManager");
-            AudioManager audio = On<AudioManager>(UnityEngine.Object.FindObjectOfType<FMODUnity.StudioBankLoader>().gameObject, "gameSettings", town.gameSettings, "_worldTime", time,
-                "_worldInfo", DialogTown.Asset<WorldInfo>("WorldInfo"), "musicEventName", "event:/Music/Main");
-            Host.RegisterScene(town.locationData.name, () =>
-            {
-                typeof(DialogTown).GetMethod("BuildScene", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(town, new object[] { null });
-                SceneParts();
-                location.StartCoroutine(LevelStart(location));
-            });
-            location.StartCoroutine(LevelStart(location));
-            Host.RunUntil(() => location.loaded);
-            Host.Frame();
-        }
-
-        static System.Collections.IEnumerator LevelStart(GameLocation location)
-        {
-            yield return location.StartCoroutine(location.Load());
-            location.PlaceAvatar();
-        }
-
         /// <summary>The save manager of a game start (its level data read from disk when asked).</summary>
-        public SaveManager StartSaveManager() => Spawn<SaveManager>("SaveManager", "_worldTime", time, "_saveObjects", new List<SaveObject> { settings, buildings },
-            "mailInbox", mail, "busyUIPrefab", Host.CreatePrefab("BusyUI"), "systemErrorPrefab", Host.CreatePrefab("SystemError"));
+        public SaveManager StartSaveManager() => Scenes.SaveManagerObject(t.a);
 
         /// <summary>A wall or floor pattern item.</summary>
         public Pattern Pattern(string name, string guid, PatternType area)
         {
-            GameObject p = Host.CreatePrefab(name);
-            Pattern pattern = On<Pattern>(p, "area", area, "type", Core.DataObjects.Item.Type.Pattern, "patternMaterial", new Material(Shader.Find("Standard")) { name = name });
-            pattern.SetGuid(guid);
-            lookup.Add(guid, p);
-            return pattern;
+            return t.Item<Pattern>(guid, "area", area, "type", Core.DataObjects.Item.Type.Pattern, "patternMaterial", new Material(Shader.Find("Standard")) { name = name }).GetComponent<Pattern>();
         }
 
         /// <summary>A room as the interior scene gives it (GameLocation with its WallsFloors, walls and floor), loaded as the level load does.</summary>
         public GameLocation Room(string levelName, Pattern startWall, Pattern startFloor)
         {
-            var data = DialogTown.Asset<GameLocationData>(levelName);
+            var data = Scenes.Asset<GameLocationData>(levelName);
             data.indoors = true;
             var go = new GameObject("Room");
             go.SetActive(false);
             GameObject wall = Child(go, "Wall"), floor = Child(go, "Floor");
             wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             floor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            On<WallsFloors>(go, "_villagerManager", town.villagers, "wallObjects", new List<GameObject> { wall }, "floorObjects", new List<GameObject> { floor },
+            On<WallsFloors>(go, "_villagerManager", t.a.villagerManager, "wallObjects", new List<GameObject> { wall }, "floorObjects", new List<GameObject> { floor },
                 "startWallMaterial", startWall, "startFloorMaterial", startFloor);
             GameObject bar = Child(go, "LoadingBar");
-            GameLocation room = On<GameLocation>(go, "locationData", data, "contentsTransform", Child(go, "Contents").transform, "villagerManager", town.villagers,
-                "interactables", DialogTown.Asset<ItemList>("Interactables"), "loadingBarCanvas", bar, "loadingBar", bar.AddComponent<Image>());
+            GameLocation room = On<GameLocation>(go, "locationData", data, "contentsTransform", Child(go, "Contents").transform, "villagerManager", t.a.villagerManager,
+                "interactables", t.a.interactables, "loadingBarCanvas", bar, "loadingBar", bar.AddComponent<Image>());
             go.SetActive(true);
             room.StartCoroutine(room.Load());
             Host.RunUntil(() => room.loaded);
             return room;
         }
 
-        static PlaceableRule Rule(string name, bool under = false, bool onTop = false, bool floorOnly = false)
-        {
-            PlaceableRule r = DialogTown.Asset<PlaceableRule>(name);
-            r.underObjects = under;
-            r.ontopOfObjects = onTop;
-            r.floorOnly = floorOnly;
-            return r;
-        }
-
         public static T On<T>(GameObject go, params object[] fieldsAndValues) where T : Component
         {
-            T c = go.AddComponent<T>();
-            typeof(DialogTown).GetMethod("Fill", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { c });
-            for (int i = 0; i < fieldsAndValues.Length; i += 2) DialogTown.Set(c, (string)fieldsAndValues[i], fieldsAndValues[i + 1]);
-            return c;
+            return Scenes.Set(go.AddComponent<T>(), fieldsAndValues);
         }
 
         public static T Spawn<T>(string name, params object[] fieldsAndValues) where T : Component
@@ -245,25 +123,17 @@ namespace Dallalor.Tests
         }
 
         /// <summary>An item prefab (a plain ItemBase) kept in the content lookup.</summary>
-        public GameObject Item(string name, string guid)
-        {
-            GameObject p = Host.CreatePrefab(name);
-            On<ItemBase>(p).SetGuid(guid);
-            lookup.Add(guid, p);
-            return p;
-        }
+        public GameObject Item(string guid) => t.Item<ItemBase>(guid);
 
         /// <summary>A piece of furniture: a placeable item on the Furniture layer with a box collider and a mesh of the given size.</summary>
         public GameObject Furniture(string name, string guid, string variant = "", float size = 1f, float height = 0f)
         {
-            GameObject p = Host.CreatePrefab(name);
+            GameObject p = t.Item<PlaceableItem>(guid, "variant", variant, "placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0));
             p.layer = LayerMask.NameToLayer("Furniture");
             var box = new Vector3(size, height > 0 ? height : size, size);
             p.AddComponent<BoxCollider>().size = box;
             p.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { -box / 2, box / 2 } };
             p.AddComponent<InteractableObject>();
-            On<PlaceableItem>(p, "variant", variant, "placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0)).SetGuid(guid);
-            lookup.Add(guid, p);
             return p;
         }
 
@@ -274,8 +144,6 @@ namespace Dallalor.Tests
             location.ItemPlaced(go);
             return go;
         }
-
-        GameObject PlacerPrefab() => Dallalor.Example.Scenes.ObjectPlacerPrefab(rules, bridgeRule, town.villagers);
 
         /// <summary>A house base: house, placeable item with its price and costs (placed actions: House.Place), settings, door, mailbox and sign post.</summary>
         GameObject HousePrefab()
@@ -313,16 +181,16 @@ namespace Dallalor.Tests
             Child(boxUI, "Amount").AddComponent<TextMeshProUGUI>();
             GameObject boxPart = Child(box, "Box");
             OnInteract(On<InputReceiver>(boxPart), On<DonationBox>(boxPart, "resourcesUIHolder", Child(boxPart, "Resources").transform, "resourceUIPrefab", boxUI).Donate);
-            var locationTemplate = DialogTown.Asset<GameLocationData>("HouseInteriorTemplate");
+            var locationTemplate = Scenes.Asset<GameLocationData>("HouseInteriorTemplate");
             foreach (var (field, value) in new (string, object)[] { ("buildingList", buildings), ("settings", itemSettings), ("instanceSettings", settings), ("worldTime", time),
-                ("villagerManager", town.villagers), ("locationDataTemplate", locationTemplate), ("houseDirt", Child(p, "Dirt")), ("donationBox", box),
+                ("villagerManager", t.a.villagerManager), ("locationDataTemplate", locationTemplate), ("houseDirt", Child(p, "Dirt")), ("donationBox", box),
                 ("hiddenDuringConstruction", new List<GameObject> { Child(p, "Walls") }), ("visibleDuringConstruction", new List<GameObject> { Child(p, "Scaffold") }),
                 ("visibleWhenRuined", new List<GameObject> { Child(p, "Ruin") }), ("ruinInteractor", ruin.AddComponent<BoxCollider>()),
                 ("donationBoxPrefab", donationBoxItem), ("tutorialRenovationDonationBox", Step("renovation")), ("wallRenderers", new List<MeshRenderer> { Child(p, "WallMesh").AddComponent<MeshRenderer>() }),
                 ("roofRenderers", new List<MeshRenderer> { Child(p, "RoofMesh").AddComponent<MeshRenderer>() }),
                 ("mailboxAppearCurve", AnimationCurve.Linear(0, 0, 1, 0)), ("moveInFX", Host.CreatePrefab("MoveInFX")), ("demolishFXPrefab", Host.CreatePrefab("DemolishFX")),
                 ("cashPrefab", cash) })
-                DialogTown.Set(house, field, value);
+                Scenes.Set(house, field, value);
             house.door = d;
             house.mailbox = mailbox;
             house.signPost = sign;
@@ -331,6 +199,7 @@ namespace Dallalor.Tests
             house.startingRoofPattern = plainRoof;
             house.donationRequirements = new List<ObjectAmount> { new ObjectAmount { item = wood, amount = 10 } };
             lookup.Add("house_base", p);
+            Scenes.Set(lookup, "_lookup", null);
             return p;
         }
 
@@ -338,13 +207,13 @@ namespace Dallalor.Tests
         {
             var e = new UnityEvent();
             UnityEventTools.AddPersistentListener(e, call);
-            DialogTown.Set(receiver, "interactStartEvent", e);
+            Scenes.Set(receiver, "interactStartEvent", e);
         }
 
         /// <summary>A tutorial step the player has already seen (so it closes at once).</summary>
         TutorialStep Step(string id)
         {
-            TutorialStep step = DialogTown.Asset<TutorialStep>(id);
+            TutorialStep step = Scenes.Asset<TutorialStep>(id);
             step.tutorialID = id;
             settings.DoSet("tutorial_" + id + "_complete");
             return step;
@@ -369,7 +238,7 @@ namespace Dallalor.Tests
             UI_BuildingProperties ui = On<UI_BuildingProperties>(p, "residentInfo", Child(p, "ResidentInfo"), "moveInButton", Child(p, "MoveIn"), "evictButton", Child(p, "Evict"),
                 "demolishButton", Child(p, "Demolish"), "demolishPrompt", Appear(p, "DemolishPrompt").gameObject, "moveButton", Child(p, "Move"),
                 "residentPortait", Child(p, "Portrait").AddComponent<RawImage>(), "residentName", Child(p, "Name").AddComponent<TextMeshProUGUI>(),
-                "villagerManager", town.villagers, "instanceSettings", settings, "customizationPanel", Appear(p, "Panel").gameObject, "uiCanvas", Child(p, "Canvas").AddComponent<Canvas>(),
+                "villagerManager", t.a.villagerManager, "instanceSettings", settings, "customizationPanel", Appear(p, "Panel").gameObject, "uiCanvas", Child(p, "Canvas").AddComponent<Canvas>(),
                 "wallPatternThumb", Child(p, "WallThumb").AddComponent<RawImage>(), "roofPatternThumb", Child(p, "RoofThumb").AddComponent<RawImage>(),
                 "changeWallButton", Child(p, "ChangeWall"), "changeRoofButton", Child(p, "ChangeRoof"), "residentButtonPrefab", residentButton,
                 "residentButtonHolder", Child(p, "Residents").transform, "pendingResidentsPanel", Appear(p, "PendingResidents").gameObject,
@@ -379,34 +248,20 @@ namespace Dallalor.Tests
             return p;
         }
 
-        GameObject BackpackPrefab()
-        {
-            GameObject p = Host.CreatePrefab("Backpack");
-            On<InputReceiver>(p);
-            GameObject popup = Child(p, "Popup");
-            On<UI_Backpack>(p, "popupCanvas", popup.AddComponent<Canvas>(), "popupUI", On<UI_InventoryPopupMenu>(popup), "chooseInfoPanel", Child(p, "ChooseInfo"),
-                "creatorCodeUI", Child(p, "CreatorCode"));
-            On<InventoryBrowser>(p, "instanceSettings", settings, "inventory", inventory, "cashResource", cash, "requestedTypes", new TypeListInt { types = new List<Item.Type>() });
-            return p;
-        }
-
-        /// <summary>Opens the backpack as the player's backpack button does (its item grid left out) and uses the item, as clicking its slot does.</summary>
+        /// <summary>Opens the backpack with the backpack button and uses the item by clicking its slot.</summary>
         public void UseFromBackpack(GameObject prefab)
         {
-            avatar.SetInteractObject(avatar.OpenBackpack());
+            Press("backpack");
             Choose(prefab);
         }
 
         /// <summary>Clicks the item's slot in the open backpack.</summary>
         public void Choose(GameObject prefab)
         {
-            InventoryBrowser browser = UnityEngine.Object.FindObjectOfType<InventoryBrowser>();
-            browser.avatar = avatar;
-            browser.uiObj = browser.GetComponent<UI_Backpack>();
-            UI_ItemInventory slot = DialogTown.Off<UI_ItemInventory>("Slot");
-            slot.itemInfo = prefab.GetComponent<ItemBase>();
-            slot.itemData = inventory.idLookup[slot.itemInfo.guid][0];
-            browser.Selected(slot);
+            Host.RunUntil(() => UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().Any(s => s.itemData?.id == prefab.GetComponent<ItemBase>().guid), 10);
+            UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().First(s => s.itemData?.id == prefab.GetComponent<ItemBase>().guid)
+                .Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Host.Frame();
             Host.Frame();
         }
 
@@ -422,6 +277,13 @@ namespace Dallalor.Tests
         /// <summary>A town building of the scene: its pre-build, construction and completed looks and the box it clears.</summary>
         public TownBuilding TownBuilding(string id, Vector3 at, int buildDuration)
         {
+            TownBuilding building = SceneBuilding(id, at, buildDuration);
+            Host.Frame();
+            return building;
+        }
+
+        TownBuilding SceneBuilding(string id, Vector3 at, int buildDuration)
+        {
             var go = new GameObject(id);
             go.SetActive(false);
             go.transform.position = at;
@@ -431,17 +293,30 @@ namespace Dallalor.Tests
             TownBuilding building = On<TownBuilding>(go, "worldTime", time, "instanceSettings", settings, "buildingID", id, "preBuildItems", Child(go, "PreBuild"),
                 "underConstructionItems", Child(go, "Construction"), "completedItems", Child(go, "Completed"), "buildDuration", buildDuration, "intersectDetectCollider", area);
             go.SetActive(true);
-            Host.Frame();
+            return building;
+        }
+
+        /// <summary>Leaves the town and comes back through the level manager, the town scene holding this building.</summary>
+        public TownBuilding ReloadTown(string id, Vector3 at, int buildDuration)
+        {
+            TownBuilding building = null;
+            Host.RegisterScene(t.a.townLocation.name, () =>
+            {
+                Scenes.GameplayScene(t.a.townLocation);
+                building = SceneBuilding(id, at, buildDuration);
+            });
+            Globals.levelManager.GoToLocation(t.a.townLocation);
+            Host.RunUntil(() => building && location && location.loaded && avatar.gameObject.activeSelf, 600);
             return building;
         }
 
         /// <summary>The builder (a villager of the town, found by name) and the placement helper the builder's board holds.</summary>
         public BuildingPlacementHelper PlacementHelper(string name = "Builder")
         {
-            builder = town.Villager(name);
-            town.Spawn(builder, new Vector3(2, 0, -2));
+            builder = Villager(name);
+            Spawn(builder, new Vector3(2, 0, -2));
             GameObject follow = Host.CreatePrefab("BuilderFollow");
-            On<Follower>(follow, "villagerBasePrefab", town.villagerPrefab);
+            On<Follower>(follow, "villagerBasePrefab", t.a.villagerManager.villagerPrefab);
             var helper = Spawn<BuildingPlacementHelper>("BuildingPlacementHelper", "builderCharacter", builder, "followPrefab", follow, "placementStartLocation", location.locationData);
             return helper;
         }
@@ -456,15 +331,13 @@ namespace Dallalor.Tests
             On<Message>(message, "text", Child(message, "Text").AddComponent<TextMeshProUGUI>(), "panel", Child(message, "Panel"));
             GameObject resource = Host.CreatePrefab("ResourceUI");
             On<UI_CraftingStat>(resource, "amountText", Child(resource, "Amount").AddComponent<TextMeshProUGUI>(), "itemIcon", Child(resource, "Icon").AddComponent<RawImage>());
-            UI_BuildingSelection ui = On<UI_BuildingSelection>(go, "instanceSettings", settings, "buildingBases", DialogTown.Asset<ItemList>("BuildingBases"), "messagePrefab", message,
+            UI_BuildingSelection ui = On<UI_BuildingSelection>(go, "instanceSettings", settings, "buildingBases", Scenes.Asset<ItemList>("BuildingBases", "items", new List<GameObject> { housePrefab }), "messagePrefab", message,
                 "houseStyleIcon", Child(go, "StyleIcon").AddComponent<Image>(), "houseCostText", Child(go, "Cost").AddComponent<TextMeshProUGUI>(),
                 "playerCashText", Child(go, "Cash").AddComponent<TextMeshProUGUI>(), "housePreview", Child(go, "Preview").AddComponent<RawImage>(),
                 "buildingPreviewAnchor", Child(go, "PreviewAnchor").transform, "housePreviewCam", Child(go, "PreviewCamera").AddComponent<Camera>(),
                 "builderCharacter", builder, "builderData", builder, "panelAnim", Appear(go, "Panel"), "houseStyleIcons", new List<Sprite> { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) },
                 "resourceUIPrefab", resource, "resourceListContainer", Child(go, "Resources").transform, "firstInteractTutorial", Step("building_selection"));
             OnInteract(receiver, ui.Show);
-            DialogTown.Set(ui, "buildingBases", DialogTown.Asset<ItemList>("BuildingBases"));
-            ((ItemList)DialogTown.Get(ui, "buildingBases")).items = new List<GameObject> { housePrefab };
             go.SetActive(true);
             return ui;
         }
@@ -487,13 +360,64 @@ namespace Dallalor.Tests
             return arrived;
         }
 
-        /// <summary>Presses a button for one frame, as the player's input does.</summary>
-        public void Press(string button)
+        /// <summary>Leaves the player exactly this much cash.</summary>
+        public void SetCash(int amount)
         {
-            avatar.rewiredPlayer.SetButton(button, true);
-            Host.Frame();
-            avatar.rewiredPlayer.SetButton(button, false);
-            Host.Frame();
+            inventory.Add(cash, amount, false);
+            inventory.TakeCash(inventory.GetCash() - amount);
         }
+
+        /// <summary>Presses a button for one frame, as the player's input does.</summary>
+        public void Press(string button) => t.Press(button);
+
+        /// <summary>A villager of the start, by name.</summary>
+        public VillagerData Villager(string name) => t.a.villagers.Find(v => v.name == name);
+
+        /// <summary>Spawns the villager into the town as VillagerManager does.</summary>
+        public Villager Spawn(VillagerData data, Vector3 at)
+        {
+            GameObject go = location.SpawnVillager(t.a.villagerManager.villagerPrefab, data, at);
+            Host.Frame();
+            return go.GetComponent<Villager>();
+        }
+
+        // What the player sees and does in a conversation
+
+        DialogUI Dialog => avatar.hud.dialog;
+        bool Showing => Dialog && ((Canvas)DialogTown.Get(Dialog, "uiCanvas")).enabled && Dialog.gameObject.activeSelf;
+        string Text => ((TextMeshProUGUI)DialogTown.Get(DialogTown.Get(Dialog, "textDisplay"), "_text")).text;
+
+        public List<string> Talk(Villager villager)
+        {
+            avatar.InteractWith(villager.gameObject);
+            return WaitForText();
+        }
+
+        /// <summary>Waits for a point's text and reads it to its last line, pressing confirm once each line is shown.</summary>
+        public List<string> WaitForText()
+        {
+            var lines = new List<string>();
+            if (!Host.RunUntil(() => Showing, 600)) return lines;
+            Host.Frame(1.1f);
+            lines.Add(Text);
+            while (Host.RunUntil(() => ((GameObject)DialogTown.Get(Dialog, "continueIcon")).activeSelf, 10) && !((TextFiller)DialogTown.Get(Dialog, "textDisplay")).lastLine)
+            {
+                Press("confirm");
+                lines.Add(Text);
+            }
+            Host.Frame();
+            return lines;
+        }
+
+        /// <summary>Clicks the response with this text.</summary>
+        public List<string> Answer(string choice)
+        {
+            Transform holder = (Transform)DialogTown.Get(Dialog, "responseHolder");
+            holder.Cast<Transform>().First(r => r.gameObject.activeSelf && r.GetComponentInChildren<TextMeshProUGUI>().text == choice).GetComponent<DialogUIResponse>().Clicked(null);
+            return WaitForText();
+        }
+
+        /// <summary>Presses confirm past the last line.</summary>
+        public void Continue() => Press("confirm");
     }
 }

@@ -28,7 +28,7 @@ namespace Dallalor.Tests
             Dispose();
         }
 
-        // DialogTown's HUD logs its own exceptions while it is built; a job that logged one after that did not run clean.
+        // A job that logged an exception after the town was up did not run clean.
         BuildingTown Town(string conversation = null)
         {
             var w = new BuildingTown(conversation);
@@ -48,38 +48,37 @@ namespace Dallalor.Tests
         public void B1_AHouseBoughtAtTheBuildersBoardIsPlacedWhereThePlayerShowsTheBuilder()
         {
             var w = Town();
-            w.TownSceneLoads();
             BuildingPlacementHelper helper = w.PlacementHelper();
             w.builder.onlySpecialDialog = true;
             UI_BuildingSelection board = w.BuildingSelection();
-            w.inventory.Add(w.cash, 150 - w.inventory.GetCash(), false);
+            w.SetCash(150);
             w.inventory.Add(w.wood, 6, false);
 
             w.avatar.InteractWith(board.gameObject);
             Host.Frame();
             board.Confirm();
-            Assert.Contains("Let's go and find a good spot for it.", w.town.WaitForText());
-            w.town.Continue();
+            Assert.Contains("Let's go and find a good spot for it.", w.WaitForText());
+            w.Continue();
             Assert.True(Host.RunUntil(() => w.location && w.location.loaded && w.avatar.gameObject.activeSelf && GameObject.Find("Builder"), 600), log.ToString());
             Assert.True(helper && helper.showing);
             Dallalor.Character.Villager builder = GameObject.Find("Builder").GetComponent<Dallalor.Character.Villager>();
             Host.Frame();
 
-            w.town.Talk(builder);
-            w.town.Choose("Let's build it here.");
-            w.town.Continue();
+            w.Talk(builder);
+            w.Answer("Let's build it here.");
+            w.Continue();
             Assert.True(Host.RunUntil(() => Placer != null, 300), log.ToString());
             GameObject house = UnityEngine.Object.FindObjectOfType<House>().gameObject;
             Host.Frame(1.5f);
             Assert.True(w.MoveCursorTo(house, new Vector3(4, 0, 3)));
             w.Press("place");
-            Assert.Contains("We'll have it built in a few days.", w.town.WaitForText());
+            Assert.Contains("We'll have it built in a few days.", w.WaitForText());
 
             House built = house.GetComponent<House>();
             Assert.False(house.activeSelf);
             Assert.Equal(new Vector2(4, 3), new Vector2(house.transform.position.x, house.transform.position.z));
             Assert.Contains(house, Globals.levelManager.GetLevelContents());
-            Assert.Equal((1, "town"), (w.buildings.buildingCount, w.buildings.lookup[built.buildingID].connectedLocation));
+            Assert.Equal((1, w.t.a.townLocation.name), (w.buildings.buildingCount, w.buildings.lookup[built.buildingID].connectedLocation));
             Assert.Equal((built.buildingID, w.time.GetPlaytimeGameDays().ToString()), (house.GetComponent<ItemSettings>().Get("House:id"), house.GetComponent<ItemSettings>().Get("House:placed")));
             Assert.Equal((50, 1), (w.inventory.GetCash(), w.inventory.GetCountByID("wood")));
             Host.Frame();
@@ -88,7 +87,7 @@ namespace Dallalor.Tests
                 (w.settings.Get("builders_free"), w.settings.Get("day_after_first_house_placed"), w.settings.Get("first_placed_house_id")));
 
             GameLocation placedIn = w.location;
-            w.town.Continue();
+            w.Continue();
             Assert.True(Host.RunUntil(() => w.location != placedIn && w.location.loaded && w.avatar.gameObject.activeSelf, 600));
             Assert.False(helper);
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<Dallalor.Character.Follower>());
@@ -196,7 +195,7 @@ namespace Dallalor.Tests
             w.inventory.Add(red.gameObject, 1, false);
             House house = w.TownHouse(new Vector3(6, 0, 6));
             string id = house.buildingID;
-            Dallalor.Character.VillagerData ada = w.town.Villager("Ada");
+            Dallalor.Character.VillagerData ada = w.Villager("Aiko");
             ada.status.saveData.movingStatus = Dallalor.Character.VillagerSaveData.MovingStatus.Pending;
             ada.status.saveData.home = (w.time.GetPlaytimeGameDays() - 1).ToString();
 
@@ -222,7 +221,7 @@ namespace Dallalor.Tests
 
             ui = OpenSign(w, house);
             ui.MoveIn();
-            ui.SelectResident(ResidentButton(ui, Loc.Translate("Ada")));
+            ui.SelectResident(ResidentButton(ui, Loc.Translate("Aiko")));
             Assert.Equal((id, Dallalor.Character.VillagerSaveData.MovingStatus.Assigned), (ada.status.saveData.home, ada.status.saveData.movingStatus));
 
             ui = OpenSign(w, house);
@@ -285,23 +284,23 @@ namespace Dallalor.Tests
             var w = Town("pack:builder\nbuilder_dialog_build_hut\n{\nforce_id:true\naction:unlock_building:builders_hut\nWe start on the hut today.\n}\n");
             Assert.Equal(("True", "False"), Looks(w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4)));
 
-            Dallalor.Character.Villager builder = w.town.Spawn(w.town.Villager("Builder"), new Vector3(1, 0, 1));
+            Dallalor.Character.Villager builder = w.Spawn(w.Villager("Builder"), new Vector3(1, 0, 1));
             builder.StartForcedDialog(w.avatar, "builder_dialog_build_hut");
-            Assert.Contains("We start on the hut today.", w.town.WaitForText());
-            Host.Frame();
+            Assert.Contains("We start on the hut today.", w.WaitForText());
+            w.Continue();
             Assert.Equal(w.time.GetPlaytimeGameDays().ToString(), w.settings.Get("builders_hut_build_start"));
 
             GameObject chair = w.PlaceAt(w.Furniture("Chair", "chair"), new Vector3(-10, 0, -10));
             TownBuilding hut = w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4);
             Assert.Equal(("False", "False"), Looks(hut));
             Assert.True(hut.transform.Find("Construction").gameObject.activeSelf);
-            Dallalor.Tests.DialogTown.Set(w.time, "allDays", w.time.GetPlaytimeGameDays() + 2);
+            w.time.SkipDays(2);
             Assert.Equal(("False", "False"), Looks(w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4)));
-            w.location.StartCoroutine(w.location.Load());
-            Assert.True(Host.RunUntil(() => w.location.loaded));
+            Assert.True(w.ReloadTown("builders_hut", new Vector3(-10, 0, -10), 4), log.ToString());
+            chair = UnityEngine.Object.FindObjectsOfType<PlaceableItem>().Single(p => p.guid == "chair").gameObject;
             Assert.True(Vector3.Distance(chair.transform.position, new Vector3(-10, 0, -10)) > 0.5f);
 
-            Dallalor.Tests.DialogTown.Set(w.time, "allDays", w.time.GetPlaytimeGameDays() + 4);
+            w.time.SkipDays(4);
             Assert.Equal(("False", "True"), Looks(w.TownBuilding("builders_hut", new Vector3(-10, 0, -10), 4)));
             Host.Frame();
             Assert.Equal("true", w.settings.Get("builders_hut_complete"));
@@ -320,8 +319,8 @@ namespace Dallalor.Tests
             GameObject tentPrefab = w.Furniture("Tent", "tent");
             Tent tent = BuildingTown.On<Tent>(tentPrefab, "instanceSettings", w.settings);
             PlaceableItem placeable = tentPrefab.GetComponent<PlaceableItem>();
-            placeable.placementStartActions.AddListener(tent.PickedUp);
-            placeable.placedActions.AddListener(tent.Placed);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(placeable.placementStartActions, tent.PickedUp);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(placeable.placedActions, tent.Placed);
             w.inventory.Add(tentPrefab, 1, false);
 
             w.UseFromBackpack(tentPrefab);
@@ -330,7 +329,7 @@ namespace Dallalor.Tests
             Assert.Equal(0, w.inventory.GetCountByID("tent"));
             w.Press("place");
             Host.Frame();
-            Assert.Equal(("tent", "town"), (w.settings.Get("player_home"), w.settings.Get("tent_location")));
+            Assert.Equal(("tent", w.t.a.townLocation.name), (w.settings.Get("player_home"), w.settings.Get("tent_location")));
 
             GameObject placed = UnityEngine.Object.FindObjectOfType<Tent>().gameObject;
             w.avatar.transform.position = placed.transform.position - new Vector3(0, 0, 1);
@@ -413,7 +412,7 @@ namespace Dallalor.Tests
             var w = Town();
             BuildingPlacementHelper helper = w.PlacementHelper();
             UI_BuildingSelection board = w.BuildingSelection();
-            w.inventory.Add(w.cash, cash - w.inventory.GetCash(), false);
+            w.SetCash(cash);
             w.inventory.Add(w.wood, wood, false);
 
             w.avatar.InteractWith(board.gameObject);

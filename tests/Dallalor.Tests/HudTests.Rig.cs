@@ -29,7 +29,6 @@ namespace Dallalor.Tests
             Host.AddResource("LanguagePacks/Item", new TextAsset(Strings));
             Loc.LoadLanguages();
             t = new PlayerTown();
-            t.cash.GetComponent<ItemBase>().dontNotify = true;
             hud = t.avatar.hud;
             equipment = hud.equipmentHud;
             icons = t.a.actionIconLookup;

@@ -103,7 +103,6 @@ namespace Dallalor.Tests
 
         static Tooltip TooltipCanvas()
         {
-            if (!Object.FindObjectOfType<PlayerMouse>()) new GameObject("PlayerMouse").AddComponent<PlayerMouse>().screenPosition = new Vector2(40, 30);
             var go = new GameObject("TooltipCanvas");
             go.SetActive(false);
             go.AddComponent<Canvas>();
