@@ -455,13 +455,11 @@ namespace Dallalor.Tests
         {
             var h = new HudTown();
             int interact = Rewired.ReInput.mapping.GetAction("interact").id;
-            var pad = new Rewired.Joystick { hardwareIdentifier = "pad" };
+            var pad = new Rewired.Joystick { hardwareIdentifier = "XInput Gamepad" };
             pad.elementMaps.Add(new Rewired.ActionElementMap { actionId = interact, elementIdentifierId = 3 });
             h.t.input.controllers.Keyboard.elementMaps.Add(new Rewired.ActionElementMap { actionId = interact, keyCode = KeyCode.F1 });
-            Sprite padButton = PlayerTown.Blank();
-            ((System.Collections.Generic.List<ActionIconLookup.ControllerSpriteLookup>)DialogTown.Get(h.icons, "_controllerSpriteLookups")).Add(
-                new ActionIconLookup.ControllerSpriteLookup { controllerID = "pad", sprites = new System.Collections.Generic.List<StringSprite> { new StringSprite("3", padButton) } });
-            DialogTown.Set(h.icons, "_lookup", null);
+            Sprite padButton = ((System.Collections.Generic.List<ActionIconLookup.ControllerSpriteLookup>)DialogTown.Get(h.icons, "_controllerSpriteLookups"))
+                .Single(c => c.controllerID == pad.hardwareIdentifier).sprites.Single(s => s.key == "3").sprite;
             UI_ActionIcon icon = h.Icon("InteractIcon", "interact");
             var hint = new GameObject("PadHint");
             hint.SetActive(false);
@@ -592,7 +590,7 @@ namespace Dallalor.Tests
             foreach (string tool in new[] { "axe", "hoe" }) h.t.Item<ItemBase>(tool).AddComponent<EquipmentBase>();
             h.t.inventory.Add("axe", 1);
             h.t.inventory.Add("hoe", 1);
-            h.equipment.ToggleEquipmentSelect();
+            h.t.Press("equipment");
             Run(0.5f);
             Assert.True(h.equipment.choicePanelVisible);
             UI_EquipmentSwitchButton[] buttons = Object.FindObjectsOfType<UI_EquipmentSwitchButton>();
