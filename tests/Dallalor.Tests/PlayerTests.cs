@@ -1306,14 +1306,6 @@ namespace Dallalor.Tests
             var knot = (Transform)balloon.GetType().GetField("balloon", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(t.avatar.carriedEquipment.GetComponent<EquipmentBalloon>());
             Assert.InRange(knot.position.y - t.avatar.carriedEquipment.GetComponent<EquipmentBalloon>().attachedTransform.position.y, 1.8f, 2.0f);
 
-            GameObject photo = Host.CreatePrefab("PhotoCamera");
-            var receiver = photo.AddComponent<InputReceiver>();
-            var camera = PlayerTown.Fill(photo.AddComponent<EquipmentCamera>());
-            PlayerTown.Set(receiver, "interactStartEvent", PlayerTown.Event(camera.InteractStart), "functionMappings", new List<InputReceiver.InputFunctionMapping>
-            {
-                Mapping("confirm", camera.TakePicture), Mapping("cancel", camera.Close)
-            });
-            PlayerTown.Set(t.avatar, "cameraPrefab", photo);
             t.avatar.StartPhotoMode();
             Host.Frame();
             t.Press("confirm");
