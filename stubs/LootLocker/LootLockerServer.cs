@@ -1,4 +1,5 @@
-// Stand-in for the LootLocker backend (not LootLocker): players, key/values, asset candidates, assets and files kept in a folder on this machine.
+// Stand-in for the LootLocker backend (not LootLocker): players, key/values, asset candidates, assets and files kept in a folder on this machine;
+// each SDK call is answered as a web request is, on a later frame once a round trip of 0.2 s (unscaled time) has passed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +41,8 @@ namespace LootLocker
         }
 
         static readonly Random random = new Random();
-        static readonly List<(int frame, Action answer)> pending = new List<(int frame, Action answer)>();
+        const float roundTrip = 0.2f;
+        static readonly List<(int frame, float time, Action answer)> pending = new List<(int frame, float time, Action answer)>();
         static string verifiedIn, sessionIn, sessionSteamId;
         static int listCursor;
 
@@ -53,7 +55,7 @@ namespace LootLocker
             UnityEngine.Host.frameHooks.Add(() =>
             {
                 foreach (var call in pending.ToArray())
-                    if (call.frame < UnityEngine.Time.frameCount && pending.Remove(call)) call.answer();
+                    if (call.frame < UnityEngine.Time.frameCount && UnityEngine.Time.unscaledTime >= call.time + roundTrip && pending.Remove(call)) call.answer();
             });
             UnityEngine.Host.resetHooks.Add(pending.Clear);
         }
@@ -84,7 +86,7 @@ namespace LootLocker
         }
 
         internal static void Answer<T>(Action<T> onComplete, Func<Store, Player, T> work, bool needsSession = true) where T : LootLockerResponse, new() =>
-            pending.Add((UnityEngine.Time.frameCount, () => onComplete?.Invoke(Respond(work, needsSession))));
+            pending.Add((UnityEngine.Time.frameCount, UnityEngine.Time.unscaledTime, () => onComplete?.Invoke(Respond(work, needsSession))));
 
         static T Respond<T>(Func<Store, Player, T> work, bool needsSession) where T : LootLockerResponse, new()
         {

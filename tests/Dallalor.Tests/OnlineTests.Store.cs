@@ -195,15 +195,15 @@ namespace Dallalor.Tests
             LootLockerSDKManager.VerifyID("0badc0de", r => { });
             LootLockerSDKManager.StartSession("76561197960265730", r => uid = r.public_uid);
             LootLockerSDKManager.CreatingAnAssetCandidate(name, r => candidate = r.asset_candidate_id, null, new Dictionary<string, string> { { "type", "furniture" } });
-            Host.RunUntil(() => candidate != 0, 5);
+            Host.RunUntil(() => candidate != 0, 5, 0.1f);
             LootLockerSDKManager.AddingFilesToAssetCandidates(candidate, other + "t", "thumb", LootLockerEnums.FilePurpose.PRIMARY_THUMBNAIL, r => { });
             LootLockerSDKManager.AddingFilesToAssetCandidates(candidate, other, "object", LootLockerEnums.FilePurpose.FILE, r => { });
             LootLockerSDKManager.UpdatingAnAssetCandidate(candidate, true, r => asset = r.asset_candidate.asset_id);
-            Host.RunUntil(() => asset != null, 5);
+            Host.RunUntil(() => asset != null, 5, 0.1f);
             var request = new LootLockerGetPersistentStorageRequest();
             request.AddToPayload(new LootLockerPayload { key = "store_slot_0", value = asset.ToString(), is_public = true });
             LootLockerSDKManager.UpdateOrCreateKeyValue(request, r => Assert.True(r.success));
-            Host.Frame();
+            Host.Frame(0.3f);
             assetId = asset.Value;
             return uid;
         }
@@ -286,6 +286,57 @@ namespace Dallalor.Tests
 
             Assert.Equal("No such creator", ShownError());
             Assert.Equal("", Globals.levelManager.playerStoreID);
+        }
+
+        /// <summary>The town with a door to the store lobby; the lobby and the player store level have the store's elevator, the store level its shop,
+        /// whose failed load falls back to the lobby.</summary>
+        static GameLocationData TownWithStores()
+        {
+            GameLocationData lobby = null, store = null;
+            CoreAMenu.Town(g =>
+            {
+                CoreAMenu.WriteSave("instance", "visited_izakaya", "true");
+                lobby = Example.Scenes.Asset<GameLocationData>("StoreLobby", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
+                store = Example.Scenes.Asset<GameLocationData>("PlayerStore", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
+                void Floor(GameLocationData here)
+                {
+                    Example.Scenes.GameplayScene(here);
+                    OnlineElevator elevator = Elevator("");
+                    Set(elevator, "playerStoreLevel", store);
+                    Set(elevator, "lobbyLevel", lobby);
+                }
+                Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); new GameObject("StoreDoor").AddComponent<World.Door>().location = lobby; });
+                Host.RegisterScene(lobby.name, () => Floor(lobby));
+                Host.RegisterScene(store.name, () => { Floor(store); Set(Shop("Player", 8), "failFallbackLevel", lobby); });
+            });
+            return lobby;
+        }
+
+        static void Arrive(string level)
+        {
+            Host.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == level, 120);
+            CoreAMenu.WaitForLevel();
+        }
+
+        [Fact]
+        public void O4_AStoreThatFailsToLoadFallsBackToTheLobbyWithThePlayerFree()
+        {
+            GameLocationData lobby = TownWithStores();
+            UnityEngine.Object.FindObjectOfType<World.Door>().Enter();
+            Arrive(lobby.name);
+            UnityEngine.Object.FindObjectOfType<OnlineElevator>().GoToLocalStore();
+            Arrive("PlayerStore");
+
+            UnityEngine.Object.FindObjectOfType<OnlineElevator>().RecentCodeClicked("ZZZZZZZZ");
+            Arrive(lobby.name);
+            Vector3 from = Avatar.player0.transform.position;
+            Avatar.player0.rewiredPlayer.SetAxis("move horizontal", 1f);
+            Host.RunUntil(() => false, 30);
+
+            Assert.Equal(lobby.name, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Null(ShownError());
+            Assert.Same(Avatar.player0.gameObject, Avatar.player0.currentInteractObject);
+            Assert.NotEqual(from, Avatar.player0.transform.position);
         }
 
         OnlineShopController ContestHall(out string creator)

@@ -128,7 +128,7 @@ namespace Dallalor.Tests
             var status = new OnlineActionStatus();
 
             controller.GetMessages(new List<LootLockerGMMessage>(), status);
-            Host.RunUntil(() => status.isDone, 5);
+            Host.RunUntil(() => status.isDone, 5, 0.1f);
 
             Assert.Equal("failed:501", status.message);
         }
@@ -168,7 +168,7 @@ namespace Dallalor.Tests
             {
                 int candidate = 0;
                 LootLockerSDKManager.CreatingAnAssetCandidate("entry " + i, r => candidate = r.asset_candidate_id, null, new Dictionary<string, string> { { "challenge_submission", (i % 2).ToString() } });
-                Host.RunUntil(() => candidate != 0, 5);
+                Host.RunUntil(() => candidate != 0, 5, 0.1f);
                 LootLockerSDKManager.UpdatingAnAssetCandidate(candidate, true, r => Assert.True(r.success));
             }
 

@@ -35,7 +35,6 @@ namespace Dallalor.Tests
         public PlayerTown()
         {
             a = Scenes.Register();
-            Scenes.Set(a.loadingScreenPrefab.GetComponent<UI_LoadingScreen>(), "setPlayerMovementEnabledOnFinish", true);
             a.townLocation.canFarmHere = true;
             SceneManager.LoadScene("Boot");
             Host.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 10);
