@@ -277,7 +277,6 @@ namespace Dallalor.Tests
             DialogTown.Set(weeded, "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
             garden.stages = new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() };
             town.manager.questList.quests = new List<Dallalor.Quests.Quest> { garden };
-            DialogTown.Set(town.manager.questList, "instanceSettings", town.settings);
             town.manager.questList.GetType().GetMethod("SetupLookup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(town.manager.questList, null);
             string[] conditions = { "if:quest:garden:current_stage=0", "if:quest:garden:can_complete", "if:quest:garden:is_complete", "!if:quest:garden:is_complete" };
             Assert.Equal(new[] { true, false, false, true }, Check(town, aiko, conditions));

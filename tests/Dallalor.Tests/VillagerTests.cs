@@ -38,7 +38,7 @@ namespace Dallalor.Tests
             Assert.Equal("3", aiko.home);
             Assert.Empty(town.villagers.GetPendingResidents());
 
-            DialogTown.Set(town.time, "allDays", 4);
+            town.time.NextDay(false);
             Assert.Equal(new[] { aiko }, town.villagers.GetPendingResidents());
             town.villagers.MoveVillagerInToHome(aiko, "house_1");
 
@@ -68,6 +68,7 @@ namespace Dallalor.Tests
                 VillagerData v = town.Villager(name);
                 Befriend(v);
                 v.home = "house_" + name;
+                v.dontInteractWithStuff = true;
                 v.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
                 v.status.saveData.lastLocation = "park";
                 v.status.saveData.lastLocationTime = 90;
