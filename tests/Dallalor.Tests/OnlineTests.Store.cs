@@ -25,52 +25,15 @@ namespace Dallalor.Tests
     {
         readonly LootLockerController lootLocker;
         readonly Avatar player;
+        readonly PlayerTown town;
 
         public OnlineStoreTests()
         {
+            town = new PlayerTown();
             Loc.LoadLanguages();
             Loc.SwitchLanguage(SupportedLanguages.English);
-            Make<ContentManager>(c =>
-            {
-                c.taldelinContentlookup = ScriptableObject.CreateInstance<ContentLookup>();
-                c.taldelinContentlookup.Clear();
-                c.customContentLookup = ScriptableObject.CreateInstance<CustomContentLookup>();
-                Set(c.customContentLookup, "paintingTimeResource", new GameObject("PaintingTime").AddComponent<ItemBase>().gameObject);
-                Set(c, "betaMaterialList", new List<StringString>());
-                var blueprints = ScriptableObject.CreateInstance<ItemList>();
-                blueprints.items = new List<GameObject>();
-                Set(c, "blueprints", blueprints);
-            });
-            Make<GameCursor>(c =>
-            {
-                var rect = new GameObject("Cursor").AddComponent<RectTransform>();
-                rect.gameObject.AddComponent<Image>();
-                Set(c, "_selectionCursor", rect);
-                Set(c, "_canvasRect", rect);
-                Set(c, "canvas", rect.gameObject.AddComponent<Canvas>());
-            }).enabled = false;
-            Make<LevelManager>();
-            var mover = new GameObject("Mover");
-            mover.SetActive(false);
-            PlayerMovement movement = mover.AddComponent<PlayerMovement>();
-            Set(movement, "charAnimator", mover.AddComponent<Animator>());
-            Set(movement, "navAgent", mover.AddComponent<NavMeshAgent>());
-            GameObject backpack = Host.CreatePrefab("Backpack");
-            backpack.AddComponent<InventoryBrowser>();
-            player = Make<Avatar>(a =>
-            {
-                a.animator = a.gameObject.AddComponent<Animator>();
-                a.movement = movement;
-                Set(a, "inventoryUIPrefab", backpack);
-            });
-            player.gameObject.SetActive(false);
-            var hudObject = new GameObject("HUD");
-            hudObject.SetActive(false);
-            GameHUD hud = hudObject.AddComponent<GameHUD>();
-            Set(hud, "fadeGroups", new List<CanvasGroup> { hudObject.AddComponent<CanvasGroup>() });
-            Set(player, "hud", hud);
-            Set(movement, "avatar", player);
-            lootLocker = Make<LootLockerController>();
+            player = town.avatar;
+            lootLocker = Globals.lootLocker;
         }
 
         void IDisposable.Dispose()
@@ -92,9 +55,13 @@ namespace Dallalor.Tests
 
         static string ShownError() => UnityEngine.Object.FindObjectOfType<UI_OnlineError>()?.GetComponent<TextMeshProUGUI>().text;
 
-        static GameObject Design(string name, float timeSpent, bool downloaded = false, string originalCreator = "")
+        /// <summary>A design of the player's made from a chair blueprint, as the designer saves it.</summary>
+        GameObject Design(string name, float timeSpent, bool downloaded = false, string originalCreator = "")
         {
+            if (!ContentManager.manager.taldelinContentlookup.Find("bp_chair"))
+                town.Item<PlaceableItem>("bp_chair", "type", Item.Type.Furniture, "variant", "object").AddComponent<Dallalor.Maker.MakerBlueprint>().id = "bp_chair";
             var design = new WUserCreatedObject();
+            design.data.blueprint = "bp_chair";
             design.data.customName = name;
             design.data.timeSpent = timeSpent;
             design.data.downloadedItem = downloaded;
@@ -136,9 +103,9 @@ namespace Dallalor.Tests
             return ContentManager.manager.customContentLookup.LoadCustomPattern(pattern.guid, false).Item2;
         }
 
-        static OnlineShopController Shop(string mode, int slots)
+        OnlineShopController Shop(string mode, int slots)
         {
-            var mailInbox = ScriptableObject.CreateInstance<MailInbox>();
+            MailInbox mailInbox = town.a.mailInbox;
             var locations = new List<OnlineShopItemLocation>();
             GameObject floor = Host.CreatePrefab("Floor");
             floor.AddComponent<MeshRenderer>();
@@ -154,7 +121,6 @@ namespace Dallalor.Tests
                     foreach (string list in new[] { "onlineStoreItemButtons", "localStoreItemButtons", "downloadItemButtons" })
                         Set(l, list, new List<GameObject>());
                 }));
-            LoadingScreen();
             Make<UI_PlayerStoreInfo>(s =>
             {
                 Set(s, "ui", new GameObject("InfoUI"));
@@ -162,7 +128,7 @@ namespace Dallalor.Tests
                 Set(s, "creatorCode", new GameObject("Code").AddComponent<TextMeshProUGUI>());
             });
             GameObject errorPrefab = ErrorPrefab();
-            return Make<OnlineShopController>(shop =>
+            OnlineShopController made = Make<OnlineShopController>(shop =>
             {
                 CatalogActions catalog = shop.gameObject.AddComponent<CatalogActions>();
                 Set(catalog, "errorPrefab", errorPrefab);
@@ -171,9 +137,12 @@ namespace Dallalor.Tests
                 Set(catalog, "progressBar", new GameObject("Bar").AddComponent<Image>());
                 Set(catalog, "_mailInbox", mailInbox);
                 Set(shop, "errorPrefab", errorPrefab);
+                Set(shop, "loadingScreenPrefab", Example.Scenes.OnlineLoadingScreenPrefab());
                 Set(shop, "itemLocations", locations);
                 Set(shop, "mode", Enum.Parse(Get<object>(shop, "mode").GetType(), mode));
             });
+            Host.Frame();
+            return made;
         }
 
         static string OtherPlayerUploads(string name) => OtherPlayerUploads(name, out _);
@@ -210,7 +179,6 @@ namespace Dallalor.Tests
 
         static OnlineElevator Elevator(string typedCode)
         {
-            Make<UnityEngine.EventSystems.EventSystem>();
             return Make<OnlineElevator>(e =>
             {
                 foreach (string part in new[] { "ui", "searchUI", "searchingUI", "lobbyButton" }) Set(e, part, new GameObject(part));
@@ -341,9 +309,9 @@ namespace Dallalor.Tests
             UI_ChallengeUploader first = uploader();
             Host.RunUntil(() => Ready(first), 200, 0.1f);
 
+            town.inventory.Add(entry, 1, false);
             first.ChooseItem();
-            Host.Frame(0.05f);
-            player.ReceiveItem(new ObjectAmount(entry, 1));
+            Pick(entry);
             Host.RunUntil(() => ShownError() != null, 100, 0.1f);
             UnityEngine.Object.Destroy(first.gameObject);
             UI_ChallengeUploader second = uploader();
@@ -366,19 +334,7 @@ namespace Dallalor.Tests
             OnlineShopController shop = Shop("Player", 0);
             shop.catalogActions.keptItems = new List<string> { kept };
             shop.catalogActions.SaveKeptItems();
-            var inventory = ScriptableObject.CreateInstance<Inventory>();
-            inventory.baseCapacity = 20;
-            inventory.inventoryItems = new InventoryItem[20];
-            player.inventory = inventory;
-            var hud = player.hud;
-            var equipment = new GameObject("Equipment");
-            equipment.SetActive(false);
-            Set(hud, "equipmentHud", equipment.AddComponent<EquipmentHUD>());
-            Globals.worldTime = ScriptableObject.CreateInstance<WorldTime>();
-            Set(hud, "hudCanvas", new GameObject("Canvas").AddComponent<Canvas>());
-            Set(hud, "backpackGroup", new GameObject("Backpack"));
-            Set(hud, "everythingGroup", new GameObject("Everything"));
-            Make<UnityEngine.EventSystems.EventSystem>();
+            Inventory inventory = town.inventory;
             GameObject letterPrefab = Host.CreatePrefab("Letter");
             UI_LetterPreview preview = letterPrefab.AddComponent<UI_LetterPreview>();
             foreach (string text in new[] { "senderName", "contentPreview" }) Set(preview, text, letterPrefab.AddComponent<TextMeshProUGUI>());
@@ -421,12 +377,22 @@ namespace Dallalor.Tests
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>());
         }
 
+        /// <summary>Clicks the item's slot in the backpack the upload opened.</summary>
+        static void Pick(GameObject item)
+        {
+            string guid = item.GetComponent<ItemBase>().guid;
+            Func<UI_ItemInventory> slot = () => UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().FirstOrDefault(s => s.itemData != null && s.itemData.id == guid);
+            Host.RunUntil(() => slot(), 30);
+            Host.Frame();
+            slot().Clicked(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+        }
+
         string UploadToSlot(OnlineShopController shop, int slot, GameObject item)
         {
             OnlineActionStatus status = new OnlineActionStatus();
+            town.inventory.Add(item, 1, false);
             shop.StartCoroutine(shop.Upload(slot, status));
-            Host.Frame(0.05f);
-            player.ReceiveItem(new ObjectAmount(item, 1));
+            Pick(item);
             Host.RunUntil(() => ShownError() != null, 300, 0.1f);
             var storage = new Dictionary<string, string>();
             Run(lootLocker, s => lootLocker.GetPlayerStorage(lootLocker.playerID, storage, s));

@@ -56,14 +56,6 @@ namespace Dallalor.Tests
             }
         }
 
-        internal static UI_OnlineLoadingScreen LoadingScreen() => Make<UI_OnlineLoadingScreen>(s =>
-        {
-            Set(s, "blackPanel", new GameObject("Black").AddComponent<Image>());
-            Set(s, "loadingBar", new GameObject("Bar"));
-            Set(s, "loadingBarImage", new GameObject("BarImage").AddComponent<Image>());
-            Set(s, "loadingInfo", new GameObject("Info"));
-        });
-
         internal static void TakeServiceDown() => File.WriteAllText(LootLockerServer.folder, "not a folder");
 
         [Fact]
