@@ -37,7 +37,7 @@ namespace Dallalor.Tests
         public readonly WorldTime time;
         public readonly Inventory inventory;
         public readonly BuildingsList buildings = DialogTown.Asset<BuildingsList>("BuildingsList");
-        public readonly ContentLookup lookup = DialogTown.Asset<ContentLookup>("ContentLookup");
+        public readonly ContentLookup lookup;
         public readonly PlaceableRule defaultRule = Rule("default"), tableRule = Rule("table", under: true), lampRule = Rule("lamp", onTop: true),
             rugRule = Rule("rug", floorOnly: true), bridgeRule = Rule("bridge");
         public readonly PlaceableRuleScale bigRule = DialogTown.Asset<PlaceableRuleScale>("big");
@@ -62,15 +62,11 @@ namespace Dallalor.Tests
             settings = town.settings;
             time = town.time;
 
+            lookup = town.a.contentLookup;
             lookup.Clear();
             cash = Item("ResourceCash", "ResourceCash");
             cash.GetComponent<ItemBase>().dontNotify = true;
             wood = Item("Wood", "wood");
-            GameObject content = DialogTown.Off<ContentManager>("ContentManager").gameObject;
-            DialogTown.Set(content.GetComponent<ContentManager>(), "taldelinContentlookup", lookup);
-            DialogTown.Set(content.GetComponent<ContentManager>(), "customContentLookup", DialogTown.Asset<CustomContentLookup>("CustomContentLookup"));
-            DialogTown.Set(content.GetComponent<ContentManager>(), "blueprints", DialogTown.Asset<ItemList>("Blueprints"));
-            content.SetActive(true);
 
             mail = DialogTown.Asset<MailInbox>("Mail");
             DialogTown.Set(mail, "_fileName", "mail");

@@ -166,36 +166,24 @@ namespace Dallalor.Tests
         // Item prefabs the content lookup holds (add before Town()).
         readonly List<GameObject> content = new List<GameObject>();
 
-        // The gameplay scene's GameManager with the assets it holds; its Start (the level load) is not run here.
+        Example.GameAssets a;
+
+        // The start's assets, content and save manager, and the gameplay scene's GameManager with them; its Start (the level load) is not run here.
         GameManager Town(params object[] kv)
         {
             Directory.CreateDirectory(Globals.savePath); // the slot folder a new game makes
-            settings = Asset<SettingsList>("_fileName", "instancesettings");
-            progress = Asset<SettingsList>("_fileName", "progress");
-            worldInfo = Asset<WorldInfo>("instanceSettings", settings);
-            worldTime = Asset<WorldTime>("instanceSettings", settings, "_worldInfo", worldInfo);
-            worldInfo.worldTime = worldTime;
-            villagers = Asset<VillagerManager>("_fileName", "villagers", "worldTime", worldTime, "instanceSettings", settings, "progressTracker", progress);
-            cash = Prefab("ResourceCash", "ResourceCash");
-            requests = Asset<RequestManager>("_worldTime", worldTime, "_worldInfo", worldInfo, "instanceSettings", settings, "villagerManager", villagers,
-                "progressTracker", progress, "cashResource", cash, "cashRewardRange", new Vector2(10, 20));
-            Set(villagers, "requestManager", requests);
-            calendar = Asset<CalendarEventManager>("_worldInfo", worldInfo, "instanceSettings", settings);
-            mail = Asset<MailInbox>("_fileName", "mail", "instanceSettings", settings, "worldTime", worldTime, "_worldInfo", worldInfo, "_eventManager", calendar);
-            Set(worldTime, "villagerManager", villagers, "_calendarEventManager", calendar);
-            stats = Asset<StatsManager>("_fileName", "stats",
-                "gameStats", new[] { "fish_caught", "requests_completed", "weeds_pulled", "baker_requests" }.Select(id => new GameStat { id = id }).ToList());
-            var lookup = Asset<ContentLookup>();
-            lookup.Clear();
-            foreach (GameObject item in content) lookup.Add(item.GetComponent<ItemBase>().guid, item);
-            Spawn<ContentManager>("ContentManager", "taldelinContentlookup", lookup, "customContentLookup", Asset<CustomContentLookup>(), "blueprints", List());
-            saveManager = Spawn<SaveManager>("SaveManager", "_worldTime", worldTime, "_saveObjects", new List<SaveObject> { settings, progress, worldTime, stats }, "mailInbox", mail, "_calendarEventManager", calendar);
+            a = Example.Scenes.Register();
+            (settings, progress, worldInfo, worldTime, villagers, requests) = (a.instanceSettings, a.progressTracker, a.worldInfo, a.worldTime, a.villagerManager, a.requestManager);
+            (calendar, mail, stats, cash) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash);
+            villagers.villagers = new List<VillagerData>();
+            Get<List<GameStat>>(stats, "gameStats").Add(new GameStat { id = "baker_requests" });
+            foreach (GameObject item in content) a.contentLookup.Add(item.GetComponent<ItemBase>().guid, item);
+            saveManager = Example.Scenes.SaveManagerObject(a);
             GameObject go = Inactive("GameManager");
-            game = Add<GameManager>(go, "instanceSettings", settings, "progressTracker", progress, "playerSettings", Asset<SettingsList>(),
-                "worldTime", worldTime, "_worldInfo", worldInfo, "statsManager", stats,
-                "buildInfo", Asset<BuildInfo>("buildType", BuildInfo.BuildType.STEAM), "mailInbox", mail, "_calendarEventManager", calendar,
-                "levelManagerPrefab", Prefab("LevelManager"),
-                "uiManagerPrefab", Prefab("UIManager"), "tutorialPrefab", Prefab("TutorialManager"), "narrativeManagerPrefab", Prefab("NarrativeManager"));
+            game = Add<GameManager>(go, "instanceSettings", settings, "progressTracker", progress, "playerSettings", a.playerSettings,
+                "worldTime", worldTime, "_worldInfo", worldInfo, "statsManager", stats, "buildInfo", a.buildInfo, "mailInbox", mail, "_calendarEventManager", calendar,
+                "levelManagerPrefab", a.levelManagerPrefab, "contentManagerPrefab", a.contentManagerPrefab, "uiManagerPrefab", Prefab("UIManager"), "tutorialPrefab", a.tutorialPrefab, "narrativeManagerPrefab", Prefab("NarrativeManager"),
+                "townRatingObject", a.townRatingObject);
             Set(game, kv);
             game.enabled = false;
             go.SetActive(true);
@@ -220,7 +208,7 @@ namespace Dallalor.Tests
         // The player prefab with its inventory and the HUD parts the jobs reach (cash popup, fades).
         Avatar Player()
         {
-            inventory = Asset<Inventory>("_fileName", "inventory", "backPackSizes", new List<int> { 20 }, "hasReservedSlots", true, "capacityFromBackpackSize", true);
+            inventory = a.playerInventory;
             inventory.Load();
             inventory.RebuildIDLookup();
             GameObject go = Inactive("Player");
@@ -872,15 +860,8 @@ namespace Dallalor.Tests
 
         // ---- C22 tutorials ----
 
-        TutorialManager Tutorials()
-        {
-            GameObject go = Inactive("TutorialManager");
-            var tutorials = Add<TutorialManager>(go, "_instanceSettings", settings);
-            foreach (string f in new[] { "_uiCanvas", "panel", "_header", "_message", "_actionIcon", "spriteImage", "clickCatcher", "textAnimator", "_inputReceiver" }) Part(tutorials, f);
-            Part(Part(tutorials, "_appearAnimation").GetComponent<AppearAnimation>(), "scaleObject");
-            go.SetActive(true);
-            return tutorials;
-        }
+        // The start's tutorial prefab the GameManager spawned.
+        static TutorialManager Tutorials() => TutorialManager.instance;
 
         static TutorialStep Step(string id, params object[] kv) =>
             Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", id + "_header", "messageLocID", id + "_message", "dontTakeInteractFocus", true }.Concat(kv).ToArray());
@@ -1051,16 +1032,11 @@ namespace Dallalor.Tests
         // ---- C23 pause ----
 
         // The menus' cursor and event system.
-        static GameCursor Cursor()
+        GameCursor Cursor()
         {
             new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            GameObject go = Inactive("GameCursor");
-            GameCursor cursor = Add<GameCursor>(go);
-            foreach (string f in new[] { "canvas", "_canvasRect" }) Part(cursor, f);
-            Part(cursor, "_selectionCursor").AddComponent<UnityEngine.UI.Image>();
-            cursor.enabled = false;
-            go.SetActive(true);
-            return cursor;
+            new GameObject("PlayerMouse").AddComponent<Rewired.Components.PlayerMouse>();
+            return Example.Scenes.GameCursorObject(a);
         }
 
         [Fact]
@@ -1070,7 +1046,6 @@ namespace Dallalor.Tests
             Player();
             Narrative();
             TutorialManager tutorials = Tutorials();
-            Spawn<LevelManager>("LevelManager");
             GameCursor cursor = Cursor();
             GameObject menuPrefab = Host.CreatePrefab("PauseMenu");
             Add<InputReceiver>(menuPrefab);
