@@ -373,15 +373,15 @@ namespace Dallalor.Tests
             Host.RunUntil(() => done);
         }
 
-        // The dialog in progress with a villager, as DialogUI.StartDialog leaves it, and a point of its manager.
+        // The dialog in progress with a villager, as DialogUI.StartDialog leaves it: the start's dialog panel, and a point of the start's dialog manager.
         (DialogPoint, DialogUI) Talk(VillagerData with, QuestList quests = null)
         {
-            GameObject go = Inactive("DialogUI");
-            var dialog = Add<DialogUI>(go, "avatar", avatar, "villager", Add<Villager>(Inactive("Talking"), "villagerData", with));
-            foreach (string f in new[] { "bubbleUI", "responseUI", "uiCanvas", "_textAnimator", "requestPopupGroup", "dialogPointDebugText" }) Part(dialog, f);
+            if (quests) a.dialogManager.questList = quests;
+            var dialog = UnityEngine.Object.Instantiate(Example.Scenes.DialogPanelPrefab(a.dialogManager, villagers, worldTime)).GetComponent<DialogUI>();
+            dialog.avatar = avatar;
+            dialog.villager = Add<Villager>(Inactive("Talking"), "villagerData", with);
             dialog.enabled = false;
-            go.SetActive(true);
-            return (new DialogPoint("talk", with.name, Asset<DialogManager>("requestManager", requests, "questList", quests)), dialog);
+            return (new DialogPoint("talk", with.name, a.dialogManager), dialog);
         }
 
         void RequestOnly(string type, params GameObject[] rewards)
