@@ -182,29 +182,25 @@ namespace Dallalor.Tests
 
 		void MakeScene()
 		{
-			var lookup = ScriptableObject.CreateInstance<ContentLookup>();
-			lookup.Clear();
-			foreach (GameObject go in new[] { wood, plank, post, paint }) lookup.Add(go.name, go);
-			var blueprints = ScriptableObject.CreateInstance<ItemList>();
-			blueprints.items = new List<GameObject> { blueprint };
-			GameObject cm = Prefab.Make("ContentManager", typeof(ContentManager));
-			content = cm.GetComponent<ContentManager>();
-			content.taldelinContentlookup = lookup;
-			content.customContentLookup = assets.contentManagerPrefab.GetComponent<ContentManager>().customContentLookup;
-			Prefab.Set(content, "blueprints", blueprints);
-			Prefab.Fill(content);
-			content = Object.Instantiate(cm).GetComponent<ContentManager>();
+			foreach (GameObject go in new[] { wood, plank, post, paint }) assets.contentLookup.Add(go.name, go);
+			((ItemList)Prefab.Get(assets.contentManagerPrefab.GetComponent<ContentManager>(), "blueprints")).items.Add(blueprint);
 
+			Example.Scenes.SaveManagerObject(assets);
 			GameObject gm = new GameObject("GameManager");
 			gm.SetActive(false);
 			GameManager manager = gm.AddComponent<GameManager>();
 			manager.instanceSettings = settings;
-			manager.worldTime = ScriptableObject.CreateInstance<WorldTime>();
+			manager.worldTime = assets.worldTime;
 			manager.statsManager = assets.statsManager;
+			Prefab.Set(manager, "levelManagerPrefab", assets.levelManagerPrefab);
+			Prefab.Set(manager, "contentManagerPrefab", assets.contentManagerPrefab);
+			Prefab.Set(manager, "uiManagerPrefab", Prefab.Make("UIManager", typeof(UIManager)));
+			Prefab.Set(manager, "tutorialPrefab", assets.tutorialPrefab);
+			Prefab.Set(manager, "narrativeManagerPrefab", Fill(Prefab.Make("NarrativeManager", typeof(Quests.NarrativeManager))));
 			manager.enabled = false;
 
 			gm.SetActive(true);
-			Example.Scenes.SaveManagerObject(assets);
+			content = ContentManager.manager;
 			manager.statsManager.Load();
 			GameObject audio = new GameObject("AudioManager");
 			audio.SetActive(false);
@@ -213,14 +209,8 @@ namespace Dallalor.Tests
 
 			new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
 			new GameObject("Rewired").AddComponent<Rewired.Components.PlayerMouse>();
-			GameObject mainCam = Prefab.Make("Main Camera", typeof(Camera), typeof(GameCameraFollow));
-			mainCam.tag = "MainCamera";
-			Scene(mainCam);
-			GameObject cursor = Prefab.Make("GameCursor", typeof(GameCursor));
-			Prefab.Set(cursor.GetComponent<GameCursor>(), "_selectionCursor", Prefab.Child(cursor, "Cursor", typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<RectTransform>());
-			Scene(cursor);
-			Object.Instantiate(assets.tutorialPrefab);
-			Scene(Prefab.Make("NarrativeManager", typeof(Quests.NarrativeManager)));
+			Example.Scenes.CameraRig(assets.gameSettings);
+			Example.Scenes.GameCursorObject(assets);
 			Scene(Prefab.Make("LootLocker", typeof(Online.LootLockerController)));
 
 			GameObject location = Prefab.Make("Town", typeof(GameLocation));
