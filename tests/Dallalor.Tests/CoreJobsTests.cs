@@ -183,7 +183,7 @@ namespace Dallalor.Tests
             game = Add<GameManager>(go, "instanceSettings", settings, "progressTracker", progress, "playerSettings", a.playerSettings,
                 "worldTime", worldTime, "_worldInfo", worldInfo, "statsManager", stats, "buildInfo", a.buildInfo, "mailInbox", mail, "_calendarEventManager", calendar,
                 "levelManagerPrefab", a.levelManagerPrefab, "contentManagerPrefab", a.contentManagerPrefab, "uiManagerPrefab", Prefab("UIManager"), "tutorialPrefab", a.tutorialPrefab, "narrativeManagerPrefab", Prefab("NarrativeManager"),
-                "townRatingObject", a.townRatingObject);
+                "townRatingObject", a.townRatingObject, "pauseMenuPrefab", Example.Scenes.PauseMenuPrefab(a));
             Set(game, kv);
             game.enabled = false;
             go.SetActive(true);
@@ -1047,10 +1047,6 @@ namespace Dallalor.Tests
             Narrative();
             TutorialManager tutorials = Tutorials();
             GameCursor cursor = Cursor();
-            GameObject menuPrefab = Host.CreatePrefab("PauseMenu");
-            Add<InputReceiver>(menuPrefab);
-            Part(Add<InGameMenu>(menuPrefab), "mainPanel");
-            Set(game, "pauseMenuPrefab", menuPrefab);
             tutorials.ShowStep(Step("walk", "closeActions", new List<string> { "pause_menu_opened" }));
             bool Paused() { FMODUnity.RuntimeManager.GetBus("bus:/").getPaused(out bool p); return p; }
 

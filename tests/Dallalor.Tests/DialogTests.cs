@@ -58,7 +58,7 @@ namespace Dallalor.Tests
             DialogTown.On<InputReceiver>(input.gameObject);
             TMP_InputField field = new GameObject("Field").AddComponent<TMP_InputField>();
             DialogTown.Set(input, "nameInput", field);
-            DialogTown.Set(input, "gameSettings", town.gameSettings);
+            DialogTown.Set(input, "gameSettings", town.a.playerSettings);
             DialogTown.Set(input, "canvas", new GameObject("NameCanvas"));
             input.gameObject.SetActive(true);
             Host.Frame();
@@ -70,8 +70,8 @@ namespace Dallalor.Tests
             input.SetName();
 
             Assert.Equal(new[] { "Welcome to the izakaya, Hana!" }, town.WaitForText());
-            town.gameSettings.ProcessQueue();
-            Assert.Equal("Hana", town.gameSettings.Get("username"));
+            town.a.playerSettings.ProcessQueue();
+            Assert.Equal("Hana", town.a.playerSettings.Get("username"));
             Assert.Equal("Hana", Globals.username);
         }
 
@@ -302,13 +302,12 @@ namespace Dallalor.Tests
             var town = new DialogTown();
             Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
             Villager bento = town.Spawn(town.Villager("Bento"), new Vector3(-1f, 0f, 0f));
-            var cash = new InventoryItem("ResourceCash", 20);
-            town.avatar.inventory.inventoryItems = new[] { cash };
-            DialogTown.Set(town.avatar.inventory, "idLookup", new Dictionary<string, List<InventoryItem>> { ["ResourceCash"] = new List<InventoryItem> { cash } });
+            town.avatar.inventory.Add("ResourceCash", 20);
+            int cash = town.avatar.inventory.GetCash();
 
             aiko.StartForcedDialog(town.avatar, "meet_bento");
             Assert.Equal(new[] { "Bento here. That will be five coins for the tea." }, town.WaitForText());
-            Assert.Equal(15, town.avatar.inventory.GetCash());
+            Assert.Equal(cash - 5, town.avatar.inventory.GetCash());
             Assert.True(bento.conversationLocked);
             Assert.Equal(new[] { bento }, town.dialog.lockedCharacters);
             Assert.Equal(bento, ((VillagerConversation)DialogTown.Get(town.dialog, "villagerConversation")).receiver);

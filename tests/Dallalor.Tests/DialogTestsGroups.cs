@@ -118,10 +118,10 @@ namespace Dallalor.Tests
             FishVariant fish = DialogTown.On<FishVariant>(carp);
             fish.spawnCriteria.seasons = new List<Season> { Season.Spring };
             GameObject Prize(string guid) { GameObject go = Host.CreatePrefab(guid); DialogTown.On<ItemBase>(go).SetGuid(guid); return go; }
-            var info = DialogTown.Asset<WorldInfo>("WorldInfo");
+            WorldInfo info = town.a.worldInfo;
             info.season = Season.Spring;
             info.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
-            var mail = DialogTown.Asset<Dallalor.Online.MailInbox>("Mail");
+            Dallalor.Online.MailInbox mail = town.a.mailInbox;
             var ev = DialogTown.Asset<Dallalor.Script.Seasonal.CalendarEvent>("Tournament");
             ev.startTime = 9;
             ev.endTime = 15;
@@ -189,8 +189,6 @@ namespace Dallalor.Tests
             DialogTown.Set(town.villagerPrefab.GetComponent<Villager>(), "fishingRodEquipLayer", "HoldRod");
             new GameObject("attach_right").transform.SetParent(data.prefab.transform, false);
             Villager aiko = town.Spawn(data, Vector3.right);
-            town.avatar.actionHistory = DialogTown.Asset<Dallalor.Player.PlayerActionHistory>("History");
-            town.avatar.actionHistory.actions = new List<Dallalor.Player.PlayerAction>();
             string[] conditions = { "if:wearing:upper", "if:wearing:upper,striped_top", "!if:wearing:upper", "if:equipped:fishing_rod", "!if:equipped:fishing_rod", "if:villager_equipped:fishing_rod", "if:villager_equipped:bug_net" };
             Assert.Equal(new[] { false, false, true, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
 
@@ -260,14 +258,11 @@ namespace Dallalor.Tests
             save.movingStatus = VillagerSaveData.MovingStatus.Done;
             town.dialog.villager = aiko;
             GameManager game = Object.FindObjectOfType<GameManager>();
-            game._worldInfo = DialogTown.Asset<WorldInfo>("WorldInfo");
             game._worldInfo.season = Season.Spring;
             var weather = new GameObject("Weather").AddComponent<Dallalor.World.Weather>();
             weather.updateWorld = false;
             weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
-            var cash = new InventoryItem("ResourceCash", 5);
-            town.avatar.inventory.inventoryItems = new[] { cash };
-            DialogTown.Set(town.avatar.inventory, "idLookup", new Dictionary<string, List<InventoryItem>> { ["ResourceCash"] = new List<InventoryItem> { cash } });
+            town.avatar.inventory.Add("ResourceCash", 5);
             string[] conditions = { "if:villager:visiting", "if:villager:starting", "if:villager:has_requested_intro_item", "if:request:inprogress", "if:inventory:has_cash:10",
                 "if:season:summer,autumn", "if:weather:rain", "!if:weather:rain", "if:day_after_first_house_placed" };
             Assert.Equal(new[] { false, false, false, false, false, false, false, true, false }, Check(town.manager, aiko, town.avatar, conditions));
@@ -276,7 +271,7 @@ namespace Dallalor.Tests
             save.startingVillager = true;
             Run(town.manager, town.dialog, "set_villager_requested_intro_item");
             aiko.villagerData.request = new RequestItem { status = RequestStatus.InProgress };
-            cash.amount = 10;
+            town.avatar.inventory.Add("ResourceCash", 5);
             game._worldInfo.season = Season.Summer;
             weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Rain");
             town.settings.DoSet("day_after_first_house_placed", "3");
