@@ -10,6 +10,7 @@ using Dallalor.UI;
 using Dallalor.UICore;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using Avatar = Dallalor.Player.Avatar;
 using Object = UnityEngine.Object;
 
@@ -104,15 +105,11 @@ namespace Dallalor.Tests
 		public MakerWorld(string progress = "5")
 		{
 			Console.SetOut(log);
-			Globals.username = "Tester";
 			Screen.SetResolution(320, 180, false);
 			settings = assets.instanceSettings;
-			settings.Set("making_unlock_progress", progress);
-			if (progress == "5") settings.Set("crafted_first_bridge", "true");
-			settings.ProcessQueue();
 
 			MakeContent();
-			MakeScene();
+			MakeScene(progress);
 		}
 
 		static GameObject Item(string guid, Type type, Item.Type kind)
@@ -180,48 +177,22 @@ namespace Dallalor.Tests
 			return mesh;
 		}
 
-		void MakeScene()
+		void MakeScene(string progress)
 		{
 			foreach (GameObject go in new[] { wood, plank, post, paint }) assets.contentLookup.Add(go.name, go);
 			((ItemList)Prefab.Get(assets.contentManagerPrefab.GetComponent<ContentManager>(), "blueprints")).items.Add(blueprint);
 
-			Example.Scenes.SaveManagerObject(assets);
-			GameObject gm = new GameObject("GameManager");
-			gm.SetActive(false);
-			GameManager manager = gm.AddComponent<GameManager>();
-			manager.instanceSettings = settings;
-			manager.worldTime = assets.worldTime;
-			manager.statsManager = assets.statsManager;
-			Prefab.Set(manager, "levelManagerPrefab", assets.levelManagerPrefab);
-			Prefab.Set(manager, "contentManagerPrefab", assets.contentManagerPrefab);
-			Prefab.Set(manager, "uiManagerPrefab", Prefab.Make("UIManager", typeof(UIManager)));
-			Prefab.Set(manager, "tutorialPrefab", assets.tutorialPrefab);
-			Prefab.Set(manager, "narrativeManagerPrefab", Fill(Prefab.Make("NarrativeManager", typeof(Quests.NarrativeManager))));
-			manager.enabled = false;
-
-			gm.SetActive(true);
+			SceneManager.LoadScene("Boot");
+			Host.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 10);
+			SceneManager.LoadScene(Example.Scenes.Town);
+			Host.RunUntil(() => Object.FindObjectOfType<GameManager>()?.levelLoaded == true && !Object.FindObjectOfType<UI_LoadingScreen>(), 1200);
+			Globals.username = "Tester";
+			settings.Set("making_unlock_progress", progress);
+			if (progress == "5") settings.Set("crafted_first_bridge", "true");
+			settings.ProcessQueue();
 			content = ContentManager.manager;
-			manager.statsManager.Load();
-			GameObject audio = new GameObject("AudioManager");
-			audio.SetActive(false);
-			audio.AddComponent<AudioManager>().enabled = false;
-			audio.SetActive(true);
-
-			new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-			new GameObject("Rewired").AddComponent<Rewired.Components.PlayerMouse>();
-			Example.Scenes.CameraRig(assets.gameSettings);
-			Example.Scenes.GameCursorObject(assets);
-			Scene(Prefab.Make("LootLocker", typeof(Online.LootLockerController)));
-
-			GameObject location = Prefab.Make("Town", typeof(GameLocation));
-			GameLocationData data = ScriptableObject.CreateInstance<GameLocationData>();
-			data.locationType = GameLocationData.LocationType.Town;
-			location.GetComponent<GameLocation>().locationData = data;
-			Scene(location);
-
 			inventory = assets.playerInventory;
-			inventory.Load();
-			avatar = Object.Instantiate(assets.playerPrefab).GetComponent<Avatar>();
+			avatar = Avatar.player0;
 
 			chooser = Scene(MakeChooser()).GetComponent<MakerChooser>();
 			OnInteract(chooser.gameObject, chooser.InteractStart);
