@@ -10,6 +10,7 @@ using Dallalor.UI;
 using Dallalor.UICore;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using Avatar = Dallalor.Player.Avatar;
 using Object = UnityEngine.Object;
 
@@ -104,15 +105,11 @@ namespace Dallalor.Tests
 		public MakerWorld(string progress = "5")
 		{
 			Console.SetOut(log);
-			Globals.username = "Tester";
 			Screen.SetResolution(320, 180, false);
 			settings = assets.instanceSettings;
-			settings.Set("making_unlock_progress", progress);
-			if (progress == "5") settings.Set("crafted_first_bridge", "true");
-			settings.ProcessQueue();
 
 			MakeContent();
-			MakeScene();
+			MakeScene(progress);
 		}
 
 		static GameObject Item(string guid, Type type, Item.Type kind)
@@ -180,58 +177,22 @@ namespace Dallalor.Tests
 			return mesh;
 		}
 
-		void MakeScene()
+		void MakeScene(string progress)
 		{
-			var lookup = ScriptableObject.CreateInstance<ContentLookup>();
-			lookup.Clear();
-			foreach (GameObject go in new[] { wood, plank, post, paint }) lookup.Add(go.name, go);
-			var blueprints = ScriptableObject.CreateInstance<ItemList>();
-			blueprints.items = new List<GameObject> { blueprint };
-			GameObject cm = Prefab.Make("ContentManager", typeof(ContentManager));
-			content = cm.GetComponent<ContentManager>();
-			content.taldelinContentlookup = lookup;
-			content.customContentLookup = assets.contentManagerPrefab.GetComponent<ContentManager>().customContentLookup;
-			Prefab.Set(content, "blueprints", blueprints);
-			Prefab.Fill(content);
-			content = Object.Instantiate(cm).GetComponent<ContentManager>();
+			foreach (GameObject go in new[] { wood, plank, post, paint }) assets.contentLookup.Add(go.name, go);
+			((ItemList)Prefab.Get(assets.contentManagerPrefab.GetComponent<ContentManager>(), "blueprints")).items.Add(blueprint);
 
-			GameObject gm = new GameObject("GameManager");
-			gm.SetActive(false);
-			GameManager manager = gm.AddComponent<GameManager>();
-			manager.instanceSettings = settings;
-			manager.worldTime = ScriptableObject.CreateInstance<WorldTime>();
-			manager.statsManager = assets.statsManager;
-			manager.enabled = false;
-
-			gm.SetActive(true);
-			Example.Scenes.SaveManagerObject(assets);
-			manager.statsManager.Load();
-			GameObject audio = new GameObject("AudioManager");
-			audio.SetActive(false);
-			audio.AddComponent<AudioManager>().enabled = false;
-			audio.SetActive(true);
-
-			new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-			new GameObject("Rewired").AddComponent<Rewired.Components.PlayerMouse>();
-			GameObject mainCam = Prefab.Make("Main Camera", typeof(Camera), typeof(GameCameraFollow));
-			mainCam.tag = "MainCamera";
-			Scene(mainCam);
-			GameObject cursor = Prefab.Make("GameCursor", typeof(GameCursor));
-			Prefab.Set(cursor.GetComponent<GameCursor>(), "_selectionCursor", Prefab.Child(cursor, "Cursor", typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<RectTransform>());
-			Scene(cursor);
-			Object.Instantiate(assets.tutorialPrefab);
-			Scene(Prefab.Make("NarrativeManager", typeof(Quests.NarrativeManager)));
-			Scene(Prefab.Make("LootLocker", typeof(Online.LootLockerController)));
-
-			GameObject location = Prefab.Make("Town", typeof(GameLocation));
-			GameLocationData data = ScriptableObject.CreateInstance<GameLocationData>();
-			data.locationType = GameLocationData.LocationType.Town;
-			location.GetComponent<GameLocation>().locationData = data;
-			Scene(location);
-
+			SceneManager.LoadScene("Boot");
+			Host.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 10);
+			SceneManager.LoadScene(Example.Scenes.Town);
+			Host.RunUntil(() => Object.FindObjectOfType<GameManager>()?.levelLoaded == true && !Object.FindObjectOfType<UI_LoadingScreen>(), 1200);
+			Globals.username = "Tester";
+			settings.Set("making_unlock_progress", progress);
+			if (progress == "5") settings.Set("crafted_first_bridge", "true");
+			settings.ProcessQueue();
+			content = ContentManager.manager;
 			inventory = assets.playerInventory;
-			inventory.Load();
-			avatar = Object.Instantiate(assets.playerPrefab).GetComponent<Avatar>();
+			avatar = Avatar.player0;
 
 			chooser = Scene(MakeChooser()).GetComponent<MakerChooser>();
 			OnInteract(chooser.gameObject, chooser.InteractStart);
