@@ -105,7 +105,7 @@ namespace Dallalor.Tests
 
         OnlineShopController Shop(string mode, int slots)
         {
-            MailInbox mailInbox = town.a.mailInbox;
+            MailInbox mailInbox = Example.Scenes.Assets.mailInbox;
             var locations = new List<OnlineShopItemLocation>();
             GameObject floor = Host.CreatePrefab("Floor");
             floor.AddComponent<MeshRenderer>();
@@ -258,7 +258,7 @@ namespace Dallalor.Tests
 
         /// <summary>The town with a door to the store lobby; the lobby and the player store level have the store's elevator, the store level its shop,
         /// whose failed load falls back to the lobby.</summary>
-        static GameLocationData TownWithStores()
+        GameLocationData TownWithStores()
         {
             GameLocationData lobby = null, store = null;
             CoreAMenu.Town(g =>
