@@ -377,7 +377,7 @@ namespace Dallalor.Tests
             BuildingPlacementHelper helper = w.PlacementHelper();
             helper.toPlace = w.housePrefab;
             w.avatar.transform.position = new Vector3(22, 0, 0);
-            UnityEngine.Object.FindObjectOfType<GameCameraFollow>().AvatarPlaced(w.avatar.gameObject);
+            Host.Frame(1f);
 
             helper.StampBuilding();
             Host.Frame(1.5f);

@@ -565,15 +565,14 @@ namespace Dallalor.Tests
             Run(0.1f);
             Assert.False(wipe);
 
-            UI_OnlineLoadingScreen online = HudTown.Part<UI_OnlineLoadingScreen>(h.hud.transform, "OnlineLoading", "waitForObjectRegistration", true);
+            UI_OnlineLoadingScreen online = Object.Instantiate(Scenes.OnlineLoadingScreenPrefab()).GetComponent<UI_OnlineLoadingScreen>();
+            var shop = new GameObject("Shop");
+            var mail = new GameObject("Mail");
+            online.RegisterWaitingObject(shop);
+            online.RegisterWaitingObject(mail);
             online.ShowLoadingBar();
             online.SetLoadingBarProgress(0.5f);
             Assert.Equal(0.5f, ((Image)DialogTown.Get(online, "loadingBarImage")).fillAmount);
-            var shop = new GameObject("Shop");
-            var mail = new GameObject("Mail");
-            Run(0.5f);
-            online.RegisterWaitingObject(shop);
-            online.RegisterWaitingObject(mail);
             Run(0.5f);
             online.RemoveWaitingObject(shop);
             Object.Destroy(mail);

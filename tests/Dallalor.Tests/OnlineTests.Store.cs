@@ -258,25 +258,20 @@ namespace Dallalor.Tests
 
         /// <summary>The town with a door to the store lobby; the lobby and the player store level have the store's elevator, the store level its shop,
         /// whose failed load falls back to the lobby.</summary>
-        static GameLocationData TownWithStores()
+        GameLocationData TownWithStores()
         {
-            GameLocationData lobby = null, store = null;
-            CoreAMenu.Town(g =>
+            GameLocationData lobby = Example.Scenes.Asset<GameLocationData>("StoreLobby", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
+            GameLocationData store = Example.Scenes.Asset<GameLocationData>("PlayerStore", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
+            void Floor(GameLocationData here)
             {
-                CoreAMenu.WriteSave("instance", "visited_izakaya", "true");
-                lobby = Example.Scenes.Asset<GameLocationData>("StoreLobby", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
-                store = Example.Scenes.Asset<GameLocationData>("PlayerStore", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
-                void Floor(GameLocationData here)
-                {
-                    Example.Scenes.GameplayScene(here);
-                    OnlineElevator elevator = Elevator("");
-                    Set(elevator, "playerStoreLevel", store);
-                    Set(elevator, "lobbyLevel", lobby);
-                }
-                Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); new GameObject("StoreDoor").AddComponent<World.Door>().location = lobby; });
-                Host.RegisterScene(lobby.name, () => Floor(lobby));
-                Host.RegisterScene(store.name, () => { Floor(store); Set(Shop("Player", 8), "failFallbackLevel", lobby); });
-            });
+                Example.Scenes.GameplayScene(here);
+                OnlineElevator elevator = Elevator("");
+                Set(elevator, "playerStoreLevel", store);
+                Set(elevator, "lobbyLevel", lobby);
+            }
+            Host.RegisterScene(lobby.name, () => Floor(lobby));
+            Host.RegisterScene(store.name, () => { Floor(store); Set(Shop("Player", 8), "failFallbackLevel", lobby); });
+            new GameObject("StoreDoor").AddComponent<World.Door>().location = lobby;
             return lobby;
         }
 

@@ -1329,7 +1329,7 @@ namespace Dallalor.Tests
             PlayerTown.Fill(timerUI.AddComponent<Dallalor.UI.UI_ChallengeSeconds>());
             var challenge = Scenes.Asset<Dallalor.Collecting.CollectingChallengeTimer>("CatchTwoBass", "collectType", Item.Type.Fish, "toCatch", new ObjectAmount(bass, 2),
                 "deadlineSeconds", 60, "uiTemplate", timerUI, "completedAnimationPrefab", Host.CreatePrefab("Done"), "failedAnimationPrefab", Host.CreatePrefab("Failed"), "boobyPrizes", booby, "perItemCashReward", 10);
-            PlayerTown.Set(t.collection, "boobyPrizes", booby, "newFishReward", 100, "fishRecordReward", 50, "challenges", new List<Dallalor.Collecting.CollectingChallenge> { challenge });
+            PlayerTown.Set(t.collection, "boobyPrizes", booby, "challenges", new List<Dallalor.Collecting.CollectingChallenge> { challenge });
             t.collection.allFish.items.AddRange(new[] { bass, boot });
             int cash = t.inventory.inventoryItems[0].amount;
 
