@@ -7,11 +7,6 @@ namespace LootLocker
     public class LootLockerConfig
     {
         public enum platformType { Steam }
-
-        public static string apiKey;
-        public static string gameVersion;
-        public static platformType platform;
-        public static bool developmentMode;
     }
 
     public static class LootLockerEnums
@@ -114,10 +109,6 @@ namespace LootLocker.Requests
     {
         public static bool Init(string apiKey, string gameVersion, LootLockerConfig.platformType platform, bool onDevelopmentMode)
         {
-            LootLockerConfig.apiKey = apiKey;
-            LootLockerConfig.gameVersion = gameVersion;
-            LootLockerConfig.platform = platform;
-            LootLockerConfig.developmentMode = onDevelopmentMode;
             return !string.IsNullOrEmpty(apiKey);
         }
 

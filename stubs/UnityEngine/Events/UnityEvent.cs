@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): UnityEvent and UnityAction, with persistent calls (target, method, fixed argument) and runtime listeners; UnityEditor's UnityEventTools writes the persistent calls.
+// Stand-in for UnityEngine (not Unity): UnityEvent and UnityAction, with persistent calls (target, method, fixed bool argument) and runtime listeners; UnityEditor's UnityEventTools writes the persistent calls.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -8,10 +8,8 @@ namespace UnityEngine.Events
 	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
 	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-	public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-	public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
-	public enum PersistentListenerMode { EventDefined = 0, Void = 1, Object = 2, Int = 3, Float = 4, String = 5, Bool = 6 }
+	public enum PersistentListenerMode { EventDefined = 0, Void = 1, Bool = 6 }
 
 	/// <summary>A call the event holds as data: a public method of the target, called with the event's arguments or a fixed one.</summary>
 	[Serializable]
@@ -20,10 +18,6 @@ namespace UnityEngine.Events
 		public Object target;
 		public string methodName;
 		public PersistentListenerMode mode;
-		public Object objectArgument;
-		public int intArgument;
-		public float floatArgument;
-		public string stringArgument;
 		public bool boolArgument;
 
 		internal void Invoke(object[] eventArgs)
@@ -33,10 +27,6 @@ namespace UnityEngine.Events
 			{
 				PersistentListenerMode.EventDefined => eventArgs,
 				PersistentListenerMode.Void => new object[0],
-				PersistentListenerMode.Object => new object[] { objectArgument },
-				PersistentListenerMode.Int => new object[] { intArgument },
-				PersistentListenerMode.Float => new object[] { floatArgument },
-				PersistentListenerMode.String => new object[] { stringArgument },
 				_ => new object[] { boolArgument }
 			};
 			foreach (MethodInfo m in target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
@@ -60,10 +50,7 @@ namespace UnityEngine.Events
 		[SerializeField] internal List<PersistentCall> persistentCalls = new List<PersistentCall>();
 		[NonSerialized] internal readonly List<Delegate> listeners = new List<Delegate>();
 
-		public int GetPersistentEventCount() => persistentCalls.Count;
-		public void RemoveAllListeners() => listeners.Clear();
 		internal void Add(Delegate call) { if (call != null) listeners.Add(call); }
-		internal void Remove(Delegate call) { int i = listeners.LastIndexOf(call); if (i >= 0) listeners.RemoveAt(i); }
 		internal Delegate[] Snapshot(params object[] args)
 		{
 			foreach (PersistentCall call in persistentCalls.ToArray()) call.Invoke(args);
@@ -75,7 +62,6 @@ namespace UnityEngine.Events
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) => Add(call);
-		public void RemoveListener(UnityAction call) => Remove(call);
 		public void Invoke() { foreach (Delegate d in Snapshot()) ((UnityAction)d)(); }
 	}
 
@@ -83,24 +69,7 @@ namespace UnityEngine.Events
 	public class UnityEvent<T0> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0> call) => Add(call);
-		public void RemoveListener(UnityAction<T0> call) => Remove(call);
 		public void Invoke(T0 arg0) { foreach (Delegate d in Snapshot(arg0)) ((UnityAction<T0>)d)(arg0); }
-	}
-
-	[Serializable]
-	public class UnityEvent<T0, T1> : UnityEventBase
-	{
-		public void AddListener(UnityAction<T0, T1> call) => Add(call);
-		public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-		public void Invoke(T0 arg0, T1 arg1) { foreach (Delegate d in Snapshot(arg0, arg1)) ((UnityAction<T0, T1>)d)(arg0, arg1); }
-	}
-
-	[Serializable]
-	public class UnityEvent<T0, T1, T2> : UnityEventBase
-	{
-		public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
-		public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
-		public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (Delegate d in Snapshot(arg0, arg1, arg2)) ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2); }
 	}
 }
 
@@ -122,12 +91,7 @@ namespace UnityEditor.Events
 		}
 
 		public static void AddPersistentListener(UnityEvent unityEvent, UnityAction call) => Add(unityEvent, call, PersistentListenerMode.EventDefined);
-		public static void AddPersistentListener<T0>(UnityEvent<T0> unityEvent, UnityAction<T0> call) => Add(unityEvent, call, PersistentListenerMode.EventDefined);
 		public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) => Add(unityEvent, call, PersistentListenerMode.Void);
 		public static void AddBoolPersistentListener(UnityEventBase unityEvent, UnityAction<bool> call, bool argument) => Add(unityEvent, call, PersistentListenerMode.Bool, new PersistentCall { boolArgument = argument });
-		public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) => Add(unityEvent, call, PersistentListenerMode.Int, new PersistentCall { intArgument = argument });
-		public static void AddFloatPersistentListener(UnityEventBase unityEvent, UnityAction<float> call, float argument) => Add(unityEvent, call, PersistentListenerMode.Float, new PersistentCall { floatArgument = argument });
-		public static void AddStringPersistentListener(UnityEventBase unityEvent, UnityAction<string> call, string argument) => Add(unityEvent, call, PersistentListenerMode.String, new PersistentCall { stringArgument = argument });
-		public static void AddObjectPersistentListener<T>(UnityEventBase unityEvent, UnityAction<T> call, T argument) where T : Object => Add(unityEvent, call, PersistentListenerMode.Object, new PersistentCall { objectArgument = argument });
 	}
 }
