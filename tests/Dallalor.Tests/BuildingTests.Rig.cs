@@ -38,7 +38,6 @@ namespace Dallalor.Tests
         public readonly WorldTime time;
         public readonly Inventory inventory;
         public readonly BuildingsList buildings;
-        public readonly ContentLookup lookup;
         public readonly GameObject cash, wood, housePrefab, interiorPrefab, donationBoxItem;
         public readonly Pattern plainWalls, plainRoof;
         public VillagerData builder;
@@ -56,7 +55,6 @@ namespace Dallalor.Tests
             time = t.a.worldTime;
             inventory = t.inventory;
             buildings = t.a.buildingsList;
-            lookup = t.a.contentLookup;
             cash = t.cash;
             wood = Item("wood");
             foreach (string s in new[] { "placement_unlocked", "visited_izakaya" }) settings.DoSet(s);
@@ -148,13 +146,12 @@ namespace Dallalor.Tests
         /// <summary>A house base: house, placeable item with its price and costs (placed actions: House.Place), settings, door, mailbox and sign post.</summary>
         GameObject HousePrefab()
         {
-            GameObject p = Host.CreatePrefab("HouseBase");
+            GameObject p = t.Item<PlaceableItem>("house_base", "price", 100, "costs", new List<ObjectAmount> { new ObjectAmount { item = wood, amount = 5 } },
+                "placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0));
+            PlaceableItem placeable = p.GetComponent<PlaceableItem>();
             p.AddComponent<BoxCollider>().size = new Vector3(4, 3, 4);
             ItemSettings itemSettings = On<ItemSettings>(p);
             House house = On<House>(p);
-            PlaceableItem placeable = On<PlaceableItem>(p, "price", 100, "costs", new List<ObjectAmount> { new ObjectAmount { item = wood, amount = 5 } },
-                "placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0));
-            placeable.SetGuid("house_base");
             UnityEventTools.AddBoolPersistentListener(placeable.placedActions, house.Place, false);
             UnityEventTools.AddPersistentListener(itemSettings.loadedEvent, house.SettingsLoaded);
             GameObject door = Child(p, "Door");
@@ -198,8 +195,6 @@ namespace Dallalor.Tests
             house.startingWallPattern = plainWalls;
             house.startingRoofPattern = plainRoof;
             house.donationRequirements = new List<ObjectAmount> { new ObjectAmount { item = wood, amount = 10 } };
-            lookup.Add("house_base", p);
-            Scenes.Set(lookup, "_lookup", null);
             return p;
         }
 
