@@ -21,7 +21,7 @@ using Avatar = Dallalor.Player.Avatar;
 namespace Dallalor.Tests
 {
     /// <summary>Uploading to a store, browsing a store and keeping a design, challenges and the contest hall (issue 11).</summary>
-    public class OnlineStoreTests : GameTest, IDisposable
+    public class OnlineStoreTests : GameTest
     {
         readonly LootLockerController lootLocker;
         readonly Avatar player;
@@ -34,12 +34,6 @@ namespace Dallalor.Tests
             Loc.SwitchLanguage(SupportedLanguages.English);
             player = town.avatar;
             lootLocker = Globals.lootLocker;
-        }
-
-        void IDisposable.Dispose()
-        {
-            Dispose();
-            Set(typeof(Loc), "strings", null);
         }
 
         static GameObject ErrorPrefab()

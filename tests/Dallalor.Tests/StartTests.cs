@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using Dallalor.Core;
 using Dallalor.Example;
 using Dallalor.Player;
@@ -15,12 +14,6 @@ namespace Dallalor.Tests
 {
     public class StartTests : GameTest
     {
-        public StartTests()
-        {
-            Directory.CreateDirectory(Path.Combine(home, "Documents"));
-            typeof(Globals).GetField("_buildTypeSet", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        }
-
         static string StartButtonLabel() => GameObject.Find("StartGameButton").GetComponentInChildren<TextMeshProUGUI>().text;
 
         static GameAssets NewGame()
