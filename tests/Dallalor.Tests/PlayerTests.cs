@@ -821,8 +821,7 @@ namespace Dallalor.Tests
             var receiver = box.AddComponent<InputReceiver>();
             var settings = box.AddComponent<ItemSettings>();
             var storage = box.AddComponent<StorageItem>();
-            GameObject slot = Object.FindObjectOfType<Avatar>().GetType().GetField("inventoryUIPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .GetValue(t.avatar) is GameObject backpack ? (GameObject)typeof(UI_Backpack).GetField("itemPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(backpack.GetComponent<UI_Backpack>()) : null;
+            GameObject slot = Scenes.ItemSlotPrefab();
             foreach (string side in new[] { "storageUI", "backpackUI" })
             {
                 GameObject panel = PlayerTown.Child(box.transform, side);
