@@ -995,9 +995,7 @@ namespace Dallalor.Tests
             bobChild.AddComponent<Animator>();
             bobChild.layer = LayerMask.NameToLayer("FishBob");
             bobChild.AddComponent<SphereCollider>().radius = 0.3f;
-            PlayerTown.Fill(bobChild.AddComponent<FishBob>()).GetType();
-            bobChild.GetComponent<FishBob>().GetType().GetField("promptCanvas", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(bobChild.GetComponent<FishBob>(), PlayerTown.Child(bobChild.transform, "Prompt").AddComponent<Canvas>());
+            PlayerTown.Set(PlayerTown.Fill(bobChild.AddComponent<FishBob>()), "promptCanvas", PlayerTown.Child(bobChild.transform, "Prompt").AddComponent<Canvas>());
             bobChild.transform.Find("Prompt").gameObject.AddComponent<Animation>();
             GameObject line = Host.CreatePrefab("Line");
             line.AddComponent<MeshFilter>().mesh = new Mesh { vertices = new Vector3[4] };
