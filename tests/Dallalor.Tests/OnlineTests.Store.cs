@@ -21,7 +21,7 @@ using Avatar = Dallalor.Player.Avatar;
 namespace Dallalor.Tests
 {
     /// <summary>Uploading to a store, browsing a store and keeping a design, challenges and the contest hall (issue 11).</summary>
-    public class OnlineStoreTests : GameTest, IDisposable
+    public class OnlineStoreTests : GameTest
     {
         readonly LootLockerController lootLocker;
         readonly Avatar player;
@@ -34,12 +34,6 @@ namespace Dallalor.Tests
             Loc.SwitchLanguage(SupportedLanguages.English);
             player = town.avatar;
             lootLocker = Globals.lootLocker;
-        }
-
-        void IDisposable.Dispose()
-        {
-            Dispose();
-            Set(typeof(Loc), "strings", null);
         }
 
         static GameObject ErrorPrefab()
@@ -260,23 +254,18 @@ namespace Dallalor.Tests
         /// whose failed load falls back to the lobby.</summary>
         GameLocationData TownWithStores()
         {
-            GameLocationData lobby = null, store = null;
-            CoreAMenu.Town(g =>
+            GameLocationData lobby = Example.Scenes.Asset<GameLocationData>("StoreLobby", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
+            GameLocationData store = Example.Scenes.Asset<GameLocationData>("PlayerStore", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
+            void Floor(GameLocationData here)
             {
-                CoreAMenu.WriteSave("instance", "visited_izakaya", "true");
-                lobby = Example.Scenes.Asset<GameLocationData>("StoreLobby", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
-                store = Example.Scenes.Asset<GameLocationData>("PlayerStore", "wondervilleLocation", true, "audioBanks", new List<string> { "Master" });
-                void Floor(GameLocationData here)
-                {
-                    Example.Scenes.GameplayScene(here);
-                    OnlineElevator elevator = Elevator("");
-                    Set(elevator, "playerStoreLevel", store);
-                    Set(elevator, "lobbyLevel", lobby);
-                }
-                Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); new GameObject("StoreDoor").AddComponent<World.Door>().location = lobby; });
-                Host.RegisterScene(lobby.name, () => Floor(lobby));
-                Host.RegisterScene(store.name, () => { Floor(store); Set(Shop("Player", 8), "failFallbackLevel", lobby); });
-            });
+                Example.Scenes.GameplayScene(here);
+                OnlineElevator elevator = Elevator("");
+                Set(elevator, "playerStoreLevel", store);
+                Set(elevator, "lobbyLevel", lobby);
+            }
+            Host.RegisterScene(lobby.name, () => Floor(lobby));
+            Host.RegisterScene(store.name, () => { Floor(store); Set(Shop("Player", 8), "failFallbackLevel", lobby); });
+            new GameObject("StoreDoor").AddComponent<World.Door>().location = lobby;
             return lobby;
         }
 

@@ -821,8 +821,7 @@ namespace Dallalor.Tests
             var receiver = box.AddComponent<InputReceiver>();
             var settings = box.AddComponent<ItemSettings>();
             var storage = box.AddComponent<StorageItem>();
-            GameObject slot = Object.FindObjectOfType<Avatar>().GetType().GetField("inventoryUIPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .GetValue(t.avatar) is GameObject backpack ? (GameObject)typeof(UI_Backpack).GetField("itemPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(backpack.GetComponent<UI_Backpack>()) : null;
+            GameObject slot = Scenes.ItemSlotPrefab();
             foreach (string side in new[] { "storageUI", "backpackUI" })
             {
                 GameObject panel = PlayerTown.Child(box.transform, side);
@@ -996,9 +995,7 @@ namespace Dallalor.Tests
             bobChild.AddComponent<Animator>();
             bobChild.layer = LayerMask.NameToLayer("FishBob");
             bobChild.AddComponent<SphereCollider>().radius = 0.3f;
-            PlayerTown.Fill(bobChild.AddComponent<FishBob>()).GetType();
-            bobChild.GetComponent<FishBob>().GetType().GetField("promptCanvas", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(bobChild.GetComponent<FishBob>(), PlayerTown.Child(bobChild.transform, "Prompt").AddComponent<Canvas>());
+            PlayerTown.Set(PlayerTown.Fill(bobChild.AddComponent<FishBob>()), "promptCanvas", PlayerTown.Child(bobChild.transform, "Prompt").AddComponent<Canvas>());
             bobChild.transform.Find("Prompt").gameObject.AddComponent<Animation>();
             GameObject line = Host.CreatePrefab("Line");
             line.AddComponent<MeshFilter>().mesh = new Mesh { vertices = new Vector3[4] };
@@ -1329,7 +1326,7 @@ namespace Dallalor.Tests
             PlayerTown.Fill(timerUI.AddComponent<Dallalor.UI.UI_ChallengeSeconds>());
             var challenge = Scenes.Asset<Dallalor.Collecting.CollectingChallengeTimer>("CatchTwoBass", "collectType", Item.Type.Fish, "toCatch", new ObjectAmount(bass, 2),
                 "deadlineSeconds", 60, "uiTemplate", timerUI, "completedAnimationPrefab", Host.CreatePrefab("Done"), "failedAnimationPrefab", Host.CreatePrefab("Failed"), "boobyPrizes", booby, "perItemCashReward", 10);
-            PlayerTown.Set(t.collection, "boobyPrizes", booby, "newFishReward", 100, "fishRecordReward", 50, "challenges", new List<Dallalor.Collecting.CollectingChallenge> { challenge });
+            PlayerTown.Set(t.collection, "boobyPrizes", booby, "challenges", new List<Dallalor.Collecting.CollectingChallenge> { challenge });
             t.collection.allFish.items.AddRange(new[] { bass, boot });
             int cash = t.inventory.inventoryItems[0].amount;
 
