@@ -37,10 +37,10 @@ namespace Dallalor.Tests
             return a;
         }
 
-        /// <summary>A fresh engine run from boot straight into the town (as IntroTrain loads it), on the saves of slot 01.</summary>
-        public static GameAssets Town(System.Action<GameAssets> setup = null)
+        /// <summary>A fresh engine run (or this one, keeping the objects made before) from boot straight into the town (as IntroTrain loads it), on the saves of slot 01.</summary>
+        public static GameAssets Town(System.Action<GameAssets> setup = null, bool fresh = true)
         {
-            Host.Reset();
+            if (fresh) Host.Reset();
             SaveRoot();
             GameAssets a = Scenes.Register();
             setup?.Invoke(a);

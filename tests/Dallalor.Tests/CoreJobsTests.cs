@@ -168,25 +168,21 @@ namespace Dallalor.Tests
 
         Example.GameAssets a;
 
-        // The start's assets, content and save manager, and the gameplay scene's GameManager with them; its Start (the level load) is not run here.
-        GameManager Town(params object[] kv)
+        // The start's town (Boot, title, Town loaded as the game does) with the content's items, the asset data set by setup before the load; its residents are the test's own.
+        GameManager Town(Action<Example.GameAssets> setup = null)
         {
             Directory.CreateDirectory(Globals.savePath); // the slot folder a new game makes
-            a = Example.Scenes.Register();
+            a = CoreAMenu.Town(g =>
+            {
+                foreach (GameObject item in content) g.contentLookup.Add(item.GetComponent<ItemBase>().guid, item);
+                setup?.Invoke(g);
+            }, fresh: false);
             (settings, progress, worldInfo, worldTime, villagers, requests) = (a.instanceSettings, a.progressTracker, a.worldInfo, a.worldTime, a.villagerManager, a.requestManager);
-            (calendar, mail, stats, cash) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash);
+            (calendar, mail, stats, cash, inventory) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash, a.playerInventory);
             villagers.villagers = new List<VillagerData>();
-            Get<List<GameStat>>(stats, "gameStats").Add(new GameStat { id = "baker_requests" });
-            foreach (GameObject item in content) a.contentLookup.Add(item.GetComponent<ItemBase>().guid, item);
-            saveManager = Example.Scenes.SaveManagerObject(a);
-            GameObject go = Inactive("GameManager");
-            game = Add<GameManager>(go, "instanceSettings", settings, "progressTracker", progress, "playerSettings", a.playerSettings,
-                "worldTime", worldTime, "_worldInfo", worldInfo, "statsManager", stats, "buildInfo", a.buildInfo, "mailInbox", mail, "_calendarEventManager", calendar,
-                "levelManagerPrefab", a.levelManagerPrefab, "contentManagerPrefab", a.contentManagerPrefab, "uiManagerPrefab", Prefab("UIManager"), "tutorialPrefab", a.tutorialPrefab, "narrativeManagerPrefab", Prefab("NarrativeManager"),
-                "townRatingObject", a.townRatingObject, "pauseMenuPrefab", Example.Scenes.PauseMenuPrefab(a));
-            Set(game, kv);
-            game.enabled = false;
-            go.SetActive(true);
+            saveManager = Globals.saveManager;
+            game = UnityEngine.Object.FindObjectOfType<GameManager>();
+            avatar = Avatar.player0;
             return game;
         }
 
@@ -204,30 +200,6 @@ namespace Dallalor.Tests
 
         Avatar avatar;
         Inventory inventory;
-
-        // The player prefab with its inventory and the HUD parts the jobs reach (cash popup, fades).
-        Avatar Player()
-        {
-            inventory = a.playerInventory;
-            inventory.Load();
-            inventory.RebuildIDLookup();
-            GameObject go = Inactive("Player");
-            avatar = Add<Avatar>(go, "animator", go.AddComponent<Animator>(), "inventory", inventory, "instanceSettings", settings, "unlocks", progress);
-            avatar.enabled = false;
-            go.AddComponent<InputHandler>().enabled = false;
-            var hudGo = new GameObject("HUD");
-            hudGo.transform.SetParent(go.transform);
-            GameHUD hud = Add<GameHUD>(hudGo);
-            hud.enabled = false;
-            foreach (string f in new[] { "hudCanvas", "interactHighlight", "indoorLightPrompt", "backpackGroup", "everythingGroup" }) Part(hud, f);
-            Part(hud, "equipmentHud").SetActive(false);
-            Part(hud, "backpackIcon").AddComponent<RectTransform>();
-            Part(hud, "interactPrompts").AddComponent<CanvasGroup>();
-            Get<List<CanvasGroup>>(hud, "fadeGroups").Add(hudGo.AddComponent<CanvasGroup>());
-            Part(Part(hud, "standardCashNotification").GetComponent<UI_CashNotification>(), "amountText");
-            go.SetActive(true);
-            return avatar;
-        }
 
         // A resident who likes the player, as a VillagerData asset and its save data.
         VillagerData Villager(string name, float friendship = 1f)
@@ -286,14 +258,7 @@ namespace Dallalor.Tests
         [Fact]
         public void C18_TownRatingScoresFromStats()
         {
-            var rating = Asset<TownRatingObject>(
-                "collectionSave", Asset<CollectionSave>("allFish", List(), "allBugs", List()),
-                "buildingsList", Asset<BuildingsList>(),
-                "fishingStats", new List<StringValueInt> { new StringValueInt { key = Key("fish_caught"), value = 2 } },
-                "requestStats", new List<StringValueInt> { new StringValueInt { key = Key("requests_completed"), value = 5 } },
-                "capRequests", 50);
-            Town("townRatingObject", rating);
-            Player();
+            Town();
             stats.Load();
             GameStats.IncrementStat("fish_caught", 4);
             GameStats.IncrementStat("requests_completed", 30);
@@ -309,18 +274,15 @@ namespace Dallalor.Tests
 
         // ---- C17 stats and achievements ----
 
-        StatsManager Stats() => Asset<StatsManager>("_fileName", "stats", "gameStats", Get<List<GameStat>>(stats, "gameStats"),
-            "gameSumAchievements", new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } });
+        static List<GameSumAchievement> Angler() => new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } };
+
+        // A stats manager reading the stats file with its own achievements.
+        static StatsManager Stats() => Asset<StatsManager>("_fileName", "stats", "gameStats", new List<GameStat> { new GameStat { id = "fish_caught" } }, "gameSumAchievements", Angler());
 
         [Fact]
         public void C17_StatsCountUnlockAnAchievementAndAreSavedAndLoaded()
         {
-            Town();
-            Player();
-            stats = Stats();
-            Set(game, "statsManager", stats);
-            stats.Load();
-            stats.loaded = true;
+            Town(g => Example.Scenes.Set(g.statsManager, "gameSumAchievements", Angler()));
 
             GameStats.IncrementStat("fish_caught", 2);
             GameStats.IncrementStat("fish_caught");
@@ -332,7 +294,6 @@ namespace Dallalor.Tests
             Assert.True(File.Exists(Globals.savePath + "stats.ghko"));
 
             StatsManager reloaded = Stats();
-            Set(game, "statsManager", reloaded);
             reloaded.Load();
             Assert.Equal(3, ((GameStat)reloaded.Get("fish_caught")).value);
             Assert.True(reloaded.Achieved("angler"));
@@ -343,13 +304,11 @@ namespace Dallalor.Tests
         public void C17_ACorruptOrForeignStatsFileLeavesTheKnownStats()
         {
             Town();
-            Player();
             stats.Load();
             GameStats.IncrementStat("fish_caught", 2);
             saveManager.SaveAndCompress(stats);
             var foreign = Stats();
             Set(foreign, "gameStats", new List<GameStat> { new GameStat { id = "weeds_pulled" } });
-            Set(game, "statsManager", foreign);
             foreign.Load(); // the file's fish_caught is unknown here: skipped
             Assert.Equal(0, ((GameStat)foreign.Get("weeds_pulled")).value);
             Assert.Null(foreign.Get("fish_caught"));
@@ -357,7 +316,6 @@ namespace Dallalor.Tests
             File.Delete(Globals.savePath + "stats.ghko");
             File.WriteAllText(Globals.savePath + "stats.hko", "not a save"); // read as an old binary save
             var fresh = Stats();
-            Set(game, "statsManager", fresh);
             fresh.Load();
             Assert.Equal(0, ((GameStat)fresh.Get("fish_caught")).value);
         }
@@ -397,7 +355,6 @@ namespace Dallalor.Tests
             GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { flour, lamp });
             Town();
-            Player();
             RequestOnly("Item", lamp);
             Set(requests, "requestItems", List(flour));
             VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
@@ -435,7 +392,6 @@ namespace Dallalor.Tests
             GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { parcel, lamp });
             Town();
-            Player();
             RequestOnly("Delivery", lamp);
             Set(requests, "requestItems", List(parcel));
             VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
@@ -464,10 +420,9 @@ namespace Dallalor.Tests
             GameObject lamp = Prefab("Lamp", "lamp");
             content.Add(lamp);
             Town();
-            Player();
             RequestOnly("HouseInterior", lamp);
             VillagerData baker = Villager("Baker");
-            baker.statToIncrementOnComplete = Key("baker_requests");
+            baker.statToIncrementOnComplete = Key("requests_completed"); // the baker's own stat, here the start's count of requests
             settings.DoSet("requesting_unlocked");
             Set(worldTime, "allDays", 20);
             stats.Load();
@@ -476,6 +431,7 @@ namespace Dallalor.Tests
             var (point, dialog) = Talk(baker);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
 
+            inventory.RebuildIDLookup(); // the loaded inventory's lookup is not built until it changes: GetCash() reads 0 of the start's cash
             int cashBefore = inventory.GetCash();
             var complete = new DialogActionCompleteRequest(request);
             Run(complete.Perform(point, dialog));
@@ -486,8 +442,7 @@ namespace Dallalor.Tests
             Assert.Equal(1.3f, baker.GetRelationshipLevel("player"), 3);
             Assert.Null(baker.request);
             Assert.Equal(20, baker.status.saveData.lastDayRequested);
-            Assert.Equal(1, GameStats.GetStat("requests_completed").value);
-            Assert.Equal(1, GameStats.GetStat("baker_requests").value);
+            Assert.Equal(2, GameStats.GetStat("requests_completed").value); // once as a request, once as the baker's stat
             Host.Frame();
             Assert.True(cash && lamp); // the prefabs given are kept
             AssertNoExceptions();
@@ -528,7 +483,6 @@ namespace Dallalor.Tests
         public void C19_TheCalendarStartsTheDaysEventAndResetsItOnANewDay()
         {
             Town();
-            Player();
             CalendarEvent tournament = Tournament();
             var market = Asset<CalendarEvent>("eventID", "market", "day", 3, "allSeasons", true, "managerPrefab", Prefab("Market"),
                 "requiredSettings", new List<SettingCheck> { new SettingCheck { setting = "market_unlocked", stringValue = "true" } });
@@ -561,7 +515,6 @@ namespace Dallalor.Tests
         public void C20_TheFishingTournamentRunsAndAwardsATrophyAndThePrizeByLetter()
         {
             Town();
-            Player();
             Tournament();
             VillagerData fisher = Villager("Fisher"), baker = Villager("Baker");
             mail.Load();
@@ -600,7 +553,6 @@ namespace Dallalor.Tests
         public void C20_TheLeaderboardShowsTheTournamentWithALeadingPlayerOnTop()
         {
             Town();
-            Player();
             Tournament();
             Villager("Fisher");
             Villager("Baker");
@@ -688,7 +640,6 @@ namespace Dallalor.Tests
             GameObject seeds = Prefab("Seeds", "seeds");
             content.Add(seeds);
             Town();
-            Player();
             CalendarEvent tournament = Tournament();
             tournament.letterSender = Villager("Fisher");
             tournament.letterContentSameDay = "letter_tournament_today";
@@ -734,30 +685,12 @@ namespace Dallalor.Tests
 
         // ---- C15 quests, C16 story events ----
 
-        NarrativeManager Narrative(params (string id, UnityEngine.Events.UnityAction call)[] events)
-        {
-            GameObject go = Inactive("NarrativeManager");
-            var narrative = Add<NarrativeManager>(go, "worldTime", worldTime, "_villagerManager", villagers);
-            foreach (var e in events)
-            {
-                var unityEvent = new UnityEngine.Events.UnityEvent();
-                unityEvent.AddListener(e.call);
-                Get<List<StringEvent>>(narrative, "events").Add(new StringEvent { id = e.id, events = unityEvent });
-            }
-            go.SetActive(true);
-            Host.Frame();
-            return narrative;
-        }
-
         [Fact]
         public void C15_ADialogCompletesAQuestStageTakingItemsAndGivingUnlocks()
         {
             GameObject plank = Prefab("Plank", "plank"), hammer = Prefab("Hammer", "hammer");
             content.AddRange(new[] { plank, hammer });
             Town();
-            Player();
-            NarrativeManager narrative = null;
-            narrative = Narrative(("hammer_given", () => narrative.SetPickaxeReadyDay()));
             var stage = new QuestStage();
             Fill(stage);
             stage.requiredObjectGUIDs.Add(new StringInt { key = "plank", value = 3 });
@@ -784,14 +717,14 @@ namespace Dallalor.Tests
             var action = new DialogActionQuest("BridgeQuest", "complete_stage");
             Run(action.Perform(point, dialog));
             settings.ProcessQueue();
-            progress.ProcessQueue();
+            a.unlocks.ProcessQueue();
 
             Assert.Equal(DialogAction.Result.succeeded, action.result);
             Assert.Equal(1, quest.stage);
             Assert.Equal(0, inventory.GetCountByID("plank"));
             Assert.Equal(1, inventory.GetCountByID("hammer"));
             Assert.Equal("true", settings.Get("bridge_started"));
-            Assert.Equal("true", progress.Get("bridge_design"));
+            Assert.Equal("true", a.unlocks.Get("bridge_design"));
             Assert.Equal("8", settings.Get("pickaxe_complete_day")); // the story event the stage triggers
 
             saveManager.SaveAndCompress(quests);
@@ -805,7 +738,6 @@ namespace Dallalor.Tests
         public void C15_AStageGatedByDayStillChecksCompletedQuests()
         {
             Town();
-            Player();
             var first = Asset<Quest>("stages", new List<QuestStage> { new QuestStage() });
             var stage = new QuestStage();
             Fill(stage);
@@ -827,16 +759,11 @@ namespace Dallalor.Tests
         public void C16_AGameEventTriggersAStoryEventOnceItsRequirementsPass()
         {
             Town();
-            Player();
-            GameObject packs = Host.CreatePrefab("PiecePackEvent");
-            Add<GameEvent>(packs, "instanceSettings", settings, "startDelay", 0f,
-                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "introduced_piece_packs", value = "true" } });
-            NarrativeManager narrative = null;
-            narrative = Narrative(("piece_packs", () => narrative.IntroducePiecePacks()));
-            narrative.piecePackEventPrefab = packs;
+            NarrativeManager narrative = NarrativeManager.instance;
             var ev = Spawn<GameEvent>("MakerHint", "instanceSettings", settings, "startDelay", 1f, "narrativeEvent", "piece_packs", "allowMultipleTriggers", true,
                 "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "making_unlocked", value = 2 } });
-            int Events() => UnityEngine.Object.FindObjectsOfType<GameEvent>().Length;
+            int others = UnityEngine.Object.FindObjectsOfType<GameEvent>().Length - 1;
+            int Events() => UnityEngine.Object.FindObjectsOfType<GameEvent>().Length - others;
 
             ev.Init();
             Host.RunUntil(() => false, 120);
@@ -870,8 +797,6 @@ namespace Dallalor.Tests
         public void C22_ATutorialIsShownAdvancedAndMarkedComplete()
         {
             Town();
-            Player();
-            Narrative();
             TutorialManager tutorials = Tutorials();
             Strings("Undefined", "backpack_header,Your backpack", "backpack_message,Press B", "backpack2_header,Open it", "backpack2_message,Go on");
             TutorialStep second = Step("backpack2", "hideOnSettingChange", "backpack_opened");
@@ -913,8 +838,6 @@ namespace Dallalor.Tests
         public void C22_AnActionEndsATutorial(string list, string completed)
         {
             Town();
-            Player();
-            Narrative();
             TutorialManager tutorials = Tutorials();
             TutorialStep step = Step("fishing", list, new List<string> { "fish_caught" });
             tutorials.ShowStep(step);
@@ -932,9 +855,6 @@ namespace Dallalor.Tests
         public void C24_AudioFollowsTheLevelsSoundsAndVolumes()
         {
             Town();
-            Player();
-            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
-            camera.AddComponent<Camera>();
             GameLocationData Place(string name, int music)
             {
                 var place = Asset<GameLocationData>("audioBanks", new List<string> { name }, "ambientTrack", "event:/Ambience/" + name, "musicIndex", music);
@@ -942,19 +862,14 @@ namespace Dallalor.Tests
                 return place;
             }
             GameLocationData town = Place("Town", 1), shop = Place("Shop", 2);
-            settings.DoSet("volume_master", "0.5");
-            GameObject go = Inactive("AudioManager");
-            go.AddComponent<FMODUnity.StudioBankLoader>();
-            var audio = Add<AudioManager>(go, "gameSettings", settings, "_worldTime", worldTime, "_worldInfo", worldInfo,
-                "timeOfDayParameterName", "TimeOfDay", "musicEventName", "event:/Music", "musicIndexParameterName", "MusicIndex");
-            go.SetActive(true);
-            Host.Frame();
+            a.gameSettings.DoSet("volume_master", "0.5");
+            var audio = UnityEngine.Object.FindObjectOfType<AudioManager>();
             FMOD.Studio.PLAYBACK_STATE State(string path) { FMODUnity.RuntimeManager.Instances.Last(i => i.isValid() && EventPath(i) == path).getPlaybackState(out var st); return st; }
             float Param(string name) { FMODUnity.RuntimeManager.StudioSystem.getParameterByName(name, out float v); return v; }
 
             audio.LevelLoaded(town);
             Assert.True(FMODUnity.RuntimeManager.HasBankLoaded("Town"));
-            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Music"));
+            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Music/Main"));
             Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Ambience/Town"));
             Assert.Equal(1f, Param("MusicIndex"));
 
@@ -988,7 +903,6 @@ namespace Dallalor.Tests
             GameObject plank = Prefab("Plank", "plank");
             content.Add(plank);
             Town();
-            Player();
             var design = new WUserCreatedObject();
             design.data.customName = "Stool";
             design.data.recipe = new[] { new WObjectIngredientData { guid = "plank" }, new WObjectIngredientData { guid = "plank" } };
@@ -1032,19 +946,13 @@ namespace Dallalor.Tests
         // ---- C23 pause ----
 
         // The menus' cursor and event system.
-        GameCursor Cursor()
-        {
-            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            new GameObject("PlayerMouse").AddComponent<Rewired.Components.PlayerMouse>();
-            return Example.Scenes.GameCursorObject(a);
-        }
+        // The town's cursor.
+        static GameCursor Cursor() => UnityEngine.Object.FindObjectOfType<GameCursor>();
 
         [Fact]
         public void C23_ThePauseMenuStopsTimeAndSoundUntilClosed()
         {
             Town();
-            Player();
-            Narrative();
             TutorialManager tutorials = Tutorials();
             GameCursor cursor = Cursor();
             tutorials.ShowStep(Step("walk", "closeActions", new List<string> { "pause_menu_opened" }));
