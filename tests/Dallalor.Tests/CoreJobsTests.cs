@@ -186,6 +186,13 @@ namespace Dallalor.Tests
             return game;
         }
 
+        // The town continued on a saved day at 8:00, as the instance save gives the day, its season and the hour.
+        GameManager Town(int day, Action<Example.GameAssets> setup = null)
+        {
+            CoreAMenu.WriteSave("instance", "day", day.ToString(CultureInfo.InvariantCulture), "season", ((Season)(day / 30 % 4)).ToString().ToLowerInvariant(), "time", "480");
+            return Town(setup);
+        }
+
         // A plain part of a prefab: a child object holding the field's component (or the GameObject itself).
         static GameObject Part(Component owner, string field)
         {
@@ -219,9 +226,8 @@ namespace Dallalor.Tests
         [Fact]
         public void C26_MiniScriptConditionsGateAGameEvent()
         {
-            Town();
+            Town(12);
             settings.DoSet("bridges_built", "3");
-            Set(worldTime, "allDays", 12);
             var ev = Spawn<GameEvent>("Event", "instanceSettings", settings, "startDelay", 0f,
                 "miniScript", "instancesetting.bridges_built >= 2\nworldtime.alldays > 10\ninstancesetting.weather == null",
                 "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "festival_started", value = "true" } });
@@ -354,14 +360,13 @@ namespace Dallalor.Tests
         {
             GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { flour, lamp });
-            Town();
+            Town(9);
             RequestOnly("Item", lamp);
             Set(requests, "requestItems", List(flour));
             VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
             settings.DoSet("requesting_unlocked");
-            Set(worldTime, "allDays", 10);
 
-            villagers.NewDay();
+            worldTime.SkipDays(1);
 
             var request = Assert.IsType<RequestItem>(baker.request);
             Assert.Null(stranger.request);
@@ -391,17 +396,15 @@ namespace Dallalor.Tests
         {
             GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { parcel, lamp });
-            Town();
+            Town(0);
             RequestOnly("Delivery", lamp);
             Set(requests, "requestItems", List(parcel));
             VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
             settings.DoSet("requesting_unlocked");
-            Set(worldTime, "allDays", 1); // the first request waits for daysBetweenRequests after day -1
-            villagers.NewDay();
+            worldTime.SkipDays(1); // the first request waits for daysBetweenRequests after day -1
             Assert.Null(baker.request);
-            Set(worldTime, "allDays", 2);
 
-            villagers.NewDay();
+            worldTime.SkipDays(1);
 
             var delivery = Assert.IsType<RequestDelivery>(baker.request);
             Assert.Equal(("fisher", "parcel", 1), (delivery.recipient, delivery.itemGuid, delivery.amount));
@@ -419,14 +422,13 @@ namespace Dallalor.Tests
         {
             GameObject lamp = Prefab("Lamp", "lamp");
             content.Add(lamp);
-            Town();
+            Town(19);
             RequestOnly("HouseInterior", lamp);
             VillagerData baker = Villager("Baker");
             baker.statToIncrementOnComplete = Key("requests_completed"); // the baker's own stat, here the start's count of requests
             settings.DoSet("requesting_unlocked");
-            Set(worldTime, "allDays", 20);
             stats.Load();
-            villagers.NewDay();
+            worldTime.SkipDays(1);
             var request = Assert.IsType<RequestDecorate>(baker.request);
             var (point, dialog) = Talk(baker);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
@@ -690,7 +692,7 @@ namespace Dallalor.Tests
         {
             GameObject plank = Prefab("Plank", "plank"), hammer = Prefab("Hammer", "hammer");
             content.AddRange(new[] { plank, hammer });
-            Town();
+            Town(7);
             var stage = new QuestStage();
             Fill(stage);
             stage.requiredObjectGUIDs.Add(new StringInt { key = "plank", value = 3 });
@@ -704,7 +706,6 @@ namespace Dallalor.Tests
             var quests = Asset<QuestList>("_fileName", "quests", "instanceSettings", settings, "_villagerManager", villagers, "quests", new List<Quest> { quest });
             quests.Load();
             VillagerData carpenter = Villager("Carpenter", 0.5f);
-            Set(worldTime, "allDays", 7);
             inventory.Add("plank", 3);
             var (point, dialog) = Talk(carpenter, quests);
 
@@ -737,7 +738,7 @@ namespace Dallalor.Tests
         [Fact]
         public void C15_AStageGatedByDayStillChecksCompletedQuests()
         {
-            Town();
+            Town(5);
             var first = Asset<Quest>("stages", new List<QuestStage> { new QuestStage() });
             var stage = new QuestStage();
             Fill(stage);
@@ -746,13 +747,12 @@ namespace Dallalor.Tests
             var quest = Asset<Quest>("stages", new List<QuestStage> { stage });
             var quests = Asset<QuestList>("instanceSettings", settings, "_villagerManager", villagers);
             settings.DoSet("bridge_day", "3");
-            Set(worldTime, "allDays", 5);
 
             Assert.False(quests.IsCompletable(quest, avatar.gameObject));
             first.AdvanceStage();
             Assert.True(quests.IsCompletable(quest, avatar.gameObject));
-            Set(worldTime, "allDays", 2);
-            Assert.False(quests.IsCompletable(quest, avatar.gameObject));
+            settings.DoSet("bridge_day", "6");
+            Assert.False(quests.IsCompletable(quest, avatar.gameObject)); // day 5: not yet the stage's day
         }
 
         [Fact]
