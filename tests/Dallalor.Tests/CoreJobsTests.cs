@@ -169,28 +169,29 @@ namespace Dallalor.Tests
         Example.GameAssets a;
 
         // The start's town (Boot, title, Town loaded as the game does) with the content's items, the asset data set by setup before the load; its residents are the test's own.
-        GameManager Town(Action<Example.GameAssets> setup = null)
+        GameManager Town(Action<Example.GameAssets> setup = null, bool fresh = false)
         {
             Directory.CreateDirectory(Globals.savePath); // the slot folder a new game makes
-            a = CoreAMenu.Town(g =>
+            CoreAMenu.Town(g =>
             {
+                a = g;
+                (settings, progress, worldInfo, worldTime, villagers, requests) = (a.instanceSettings, a.progressTracker, a.worldInfo, a.worldTime, a.villagerManager, a.requestManager);
+                (calendar, mail, stats, cash, inventory) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash, a.playerInventory);
+                villagers.villagers = new List<VillagerData>();
                 foreach (GameObject item in content) g.contentLookup.Add(item.GetComponent<ItemBase>().guid, item);
                 setup?.Invoke(g);
-            }, fresh: false);
-            (settings, progress, worldInfo, worldTime, villagers, requests) = (a.instanceSettings, a.progressTracker, a.worldInfo, a.worldTime, a.villagerManager, a.requestManager);
-            (calendar, mail, stats, cash, inventory) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash, a.playerInventory);
-            villagers.villagers = new List<VillagerData>();
+            }, fresh);
             saveManager = Globals.saveManager;
             game = UnityEngine.Object.FindObjectOfType<GameManager>();
             avatar = Avatar.player0;
             return game;
         }
 
-        // The town continued on a saved day at 8:00, as the instance save gives the day, its season and the hour.
-        GameManager Town(int day, Action<Example.GameAssets> setup = null)
+        // The town continued on a saved day at 8:00, as the instance save gives the day, its season and the time.
+        GameManager Town(int day, Action<Example.GameAssets> setup = null, bool fresh = false)
         {
             CoreAMenu.WriteSave("instance", "day", day.ToString(CultureInfo.InvariantCulture), "season", ((Season)(day / 30 % 4)).ToString().ToLowerInvariant(), "time", "480");
-            return Town(setup);
+            return Town(setup, fresh);
         }
 
         // A plain part of a prefab: a child object holding the field's component (or the GameObject itself).
@@ -219,6 +220,18 @@ namespace Dallalor.Tests
             if (friendship > 0) v.status.saveData.relationships.Add(new Relationship("player") { strength = friendship });
             villagers.villagers.Add(v);
             return v;
+        }
+
+        // The start's residents moved in and liking the player, as the villager save holds them.
+        static void Residents(params string[] names)
+        {
+            CoreAMenu.SaveRoot();
+            Directory.CreateDirectory(Globals.saveRoot + "01");
+            var saves = new SerializableDictionary<string, VillagerSaveData>();
+            foreach (string name in names)
+                saves.Add(name, new VillagerSaveData { unlocked = true, home = name + "_house", movingStatus = VillagerSaveData.MovingStatus.Done, relationships = { new Relationship("player") { strength = 1f } } });
+            using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
+                new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, VillagerSaveData>)).Serialize(zip, saves);
         }
 
         // ---- C26 scripted conditions ----
@@ -473,33 +486,22 @@ namespace Dallalor.Tests
             return ev;
         }
 
-        void Day(int allDays, float hour)
-        {
-            Set(worldTime, "allDays", allDays);
-            worldTime.SetHour((int)hour);
-            worldInfo.season = worldInfo.GetSeasonFromDay(allDays);
-            worldInfo.currentWeather = Asset<WeatherData>();
-        }
-
         [Fact]
         public void C19_TheCalendarStartsTheDaysEventAndResetsItOnANewDay()
         {
-            Town();
-            CalendarEvent tournament = Tournament();
-            var market = Asset<CalendarEvent>("eventID", "market", "day", 3, "allSeasons", true, "managerPrefab", Prefab("Market"),
-                "requiredSettings", new List<SettingCheck> { new SettingCheck { setting = "market_unlocked", stringValue = "true" } });
-            calendar.events.Insert(0, market);
-            Day(31, 8); // summer day 2: nothing on
-            calendar.Reset();
-            calendar.Init();
+            CalendarEvent tournament = null;
+            void Events(Example.GameAssets g)
+            {
+                tournament = Tournament();
+                calendar.events.Insert(0, Asset<CalendarEvent>("eventID", "market", "day", 3, "allSeasons", true, "managerPrefab", Prefab("Market"),
+                    "requiredSettings", new List<SettingCheck> { new SettingCheck { setting = "market_unlocked", stringValue = "true" } }));
+            }
+            Town(31, Events); // summer day 2: nothing on
             Assert.Null(Globals.currentEvent);
-            Day(2, 8); // spring day 3: not the tournament's season
-            calendar.Init();
+            Town(2, Events, fresh: true); // spring day 3: not the tournament's season
             Assert.Null(Globals.currentEvent);
 
-            Day(32, 8); // summer day 3: the market is locked, so the tournament starts
-            calendar.Reset();
-            calendar.Init();
+            Town(32, Events, fresh: true); // summer day 3: the market is locked, so the tournament starts
             Assert.Same(tournament, Globals.currentEvent);
             Assert.Single(UnityEngine.Object.FindObjectsOfType<FishingTournamentController>());
             Host.Frame();
@@ -516,13 +518,9 @@ namespace Dallalor.Tests
         [Fact]
         public void C20_TheFishingTournamentRunsAndAwardsATrophyAndThePrizeByLetter()
         {
-            Town();
-            Tournament();
-            VillagerData fisher = Villager("Fisher"), baker = Villager("Baker");
-            mail.Load();
-            Day(32, 8);
-            calendar.Reset();
-            calendar.Init();
+            Residents("Aiko", "Builder");
+            Town(32, g => { Tournament(); villagers.villagers = g.villagers.GetRange(0, 2); });
+            VillagerData fisher = a.villagers[0], baker = a.villagers[1];
             Host.Frame();
             var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
             Assert.Same(fish, controller.fishToCatch.fish.gameObject);
@@ -554,13 +552,9 @@ namespace Dallalor.Tests
         [Fact]
         public void C20_TheLeaderboardShowsTheTournamentWithALeadingPlayerOnTop()
         {
-            Town();
-            Tournament();
-            Villager("Fisher");
-            Villager("Baker");
-            Day(32, 9);
-            calendar.Reset();
-            calendar.Init();
+            Residents("Aiko", "Builder");
+            Town(32, g => { Tournament(); villagers.villagers = g.villagers.GetRange(0, 2); });
+            worldTime.SetHour(9);
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<FishingTournamentController>()?.started == true, 1000, 0.1f);
             var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
             for (int i = 0; i < 3; i++) controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
@@ -641,21 +635,23 @@ namespace Dallalor.Tests
         {
             GameObject seeds = Prefab("Seeds", "seeds");
             content.Add(seeds);
-            Town();
-            CalendarEvent tournament = Tournament();
-            tournament.letterSender = Villager("Fisher");
-            tournament.letterContentSameDay = "letter_tournament_today";
             Strings("Villager", "letter_tournament_today,Fishing today from <event_starttime>!");
             LetterObject Letter(string id, string needs) => Asset<LetterObject>("id", id, "translateContent", false,
                 "letter", new LetterBase { sender = "Mayor", contents = id, attachments = new[] { "seeds" } },
                 "unlockConditions", new List<SettingCheck> { new SettingCheck { setting = needs, stringValue = "true" } });
-            Set(mail, "taldelinLetters", new List<LetterObject> { Letter("welcome", "town_named"), Letter("garden", "garden_open"), Letter("thanks", "never") });
-            settings.DoSet("town_named");
-            mail.Load();
-            Day(2, 8);
-            mail.CheckForNew(); // spring day 3: the summer tournament is not on
-            Assert.Equal(new[] { "welcome" }, mail.GetLetters().Select(l => l.id));
-            Day(32, 8);
+            Mailbox box = null;
+            CoreAMenu.WriteSave("instance", "day", "2", "time", "480", "town_named", "true");
+            Town(g =>
+            {
+                CalendarEvent tournament = Tournament();
+                tournament.letterSender = Villager("Fisher");
+                tournament.letterContentSameDay = "letter_tournament_today";
+                Example.Scenes.Set(mail, "taldelinLetters", new List<LetterObject> { Letter("welcome", "town_named"), Letter("garden", "garden_open"), Letter("thanks", "never") });
+                Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); box = Mailbox(); });
+            });
+            Assert.Equal(new[] { "welcome" }, mail.GetLetters().Select(l => l.id)); // spring day 3: the summer tournament is not on
+            worldTime.SkipDays(29);
+            worldTime.NextDay(true); // a night's sleep into summer day 3
 
             mail.CheckForNew();
             game.SendLetter("garden");
@@ -665,7 +661,6 @@ namespace Dallalor.Tests
             Assert.Equal("Fishing today from 9:00!", mail.Find("fishing_tournament_32").contents);
             Assert.True(mail.newMail);
 
-            Mailbox box = Mailbox();
             avatar.InteractWith(box.gameObject);
             UI_LetterPreview Preview(string id) => UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().First(p => p.letter.id == id);
             Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().Length);
