@@ -114,7 +114,6 @@ namespace Dallalor.Tests
             return o;
         }
 
-        static T Get<T>(object o, string field) => (T)Fields(o.GetType()).First(x => x.Name == field).GetValue(o);
 
         static T Asset<T>(params object[] kv) where T : ScriptableObject
         {
@@ -296,7 +295,7 @@ namespace Dallalor.Tests
         static List<GameSumAchievement> Angler() => new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } };
 
         // A stats manager reading the stats file with its own achievements.
-        static StatsManager Stats() => Asset<StatsManager>("_fileName", "stats", "gameStats", new List<GameStat> { new GameStat { id = "fish_caught" } }, "gameSumAchievements", Angler());
+        static StatsManager Stats(string stat = "fish_caught") => Asset<StatsManager>("_fileName", "stats", "gameStats", new List<GameStat> { new GameStat { id = stat } }, "gameSumAchievements", Angler());
 
         [Fact]
         public void C17_StatsCountUnlockAnAchievementAndAreSavedAndLoaded()
@@ -326,8 +325,7 @@ namespace Dallalor.Tests
             stats.Load();
             GameStats.IncrementStat("fish_caught", 2);
             saveManager.SaveAndCompress(stats);
-            var foreign = Stats();
-            Set(foreign, "gameStats", new List<GameStat> { new GameStat { id = "weeds_pulled" } });
+            var foreign = Stats("weeds_pulled");
             foreign.Load(); // the file's fish_caught is unknown here: skipped
             Assert.Equal(0, ((GameStat)foreign.Get("weeds_pulled")).value);
             Assert.Null(foreign.Get("fish_caught"));
@@ -361,11 +359,13 @@ namespace Dallalor.Tests
             return (new DialogPoint("talk", with.name, a.dialogManager), dialog);
         }
 
-        void RequestOnly(string type, params GameObject[] rewards)
+        // The request manager asset's data for this job (set before the town loads): only the given type of request, of the item asked for, with the reward.
+        void RequestOnly(string type, GameObject asked, GameObject reward)
         {
             foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
                 Set(requests, "probability" + p, p == type ? 1f : 0f);
-            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(rewards) });
+            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(reward) });
+            if (asked) Set(requests, "requestItems", List(asked));
         }
 
         [Fact]
@@ -373,9 +373,7 @@ namespace Dallalor.Tests
         {
             GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { flour, lamp });
-            Town(9);
-            RequestOnly("Item", lamp);
-            Set(requests, "requestItems", List(flour));
+            Town(9, g => RequestOnly("Item", flour, lamp));
             VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
             settings.DoSet("requesting_unlocked");
 
@@ -409,9 +407,7 @@ namespace Dallalor.Tests
         {
             GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { parcel, lamp });
-            Town(0);
-            RequestOnly("Delivery", lamp);
-            Set(requests, "requestItems", List(parcel));
+            Town(0, g => RequestOnly("Delivery", parcel, lamp));
             VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
             settings.DoSet("requesting_unlocked");
             worldTime.SkipDays(1); // the first request waits for daysBetweenRequests after day -1
@@ -435,8 +431,7 @@ namespace Dallalor.Tests
         {
             GameObject lamp = Prefab("Lamp", "lamp");
             content.Add(lamp);
-            Town(19);
-            RequestOnly("HouseInterior", lamp);
+            Town(19, g => RequestOnly("HouseInterior", null, lamp));
             VillagerData baker = Villager("Baker");
             baker.statToIncrementOnComplete = Key("requests_completed"); // the baker's own stat, here the start's count of requests
             settings.DoSet("requesting_unlocked");
@@ -565,7 +560,8 @@ namespace Dallalor.Tests
             foreach (string f in new[] { "scoreContainer", "fishImage", "bronzeScoreAmount", "silverScoreAmount", "goldScoreAmount", "hoursInfo", "notStartedUI" }) Part(board, f);
             Part(Add<AppearAnimation>(Part(board, "uiObject")), "scaleObject");
             GameObject row = Part(board, "scoreUIPrefab");
-            row.transform.SetParent(Get<GameObject>(board, "scoreContainer").transform);
+            Transform container = go.transform.Find("scoreContainer");
+            row.transform.SetParent(container);
             foreach (string label in new[] { "ParticipantName", "ParticipantScore" }) Add<TMPro.TextMeshProUGUI>(new GameObject(label)).transform.SetParent(row.transform);
             go.SetActive(true);
 
@@ -573,11 +569,10 @@ namespace Dallalor.Tests
             Host.Frame();
 
             string Text(Transform r, string label) => r.Find(label).GetComponent<TMPro.TextMeshProUGUI>().text;
-            Transform container = Get<GameObject>(board, "scoreContainer").transform;
             Assert.Equal((Globals.username, "3"), (Text(container.GetChild(1), "ParticipantName"), Text(container.GetChild(1), "ParticipantScore")));
             Assert.Equal(4, container.childCount);
-            Assert.Equal(("9 - 15", "15"), (Get<TMPro.TextMeshProUGUI>(board, "hoursInfo").text, Get<TMPro.TextMeshProUGUI>(board, "goldScoreAmount").text));
-            Assert.True(Get<GameObject>(board, "uiObject").activeSelf);
+            Assert.Equal(("9 - 15", "15"), (Text(go.transform, "hoursInfo"), Text(go.transform, "goldScoreAmount")));
+            Assert.True(go.transform.Find("uiObject").gameObject.activeSelf);
             AssertNoExceptions();
         }
 
@@ -625,7 +620,9 @@ namespace Dallalor.Tests
             Part(Add<AppearAnimation>(go), "scaleObject");
             var box = Add<Mailbox>(go, "_worldTime", worldTime, "inbox", mail, "letterPrefab", letter, "mvAttachmentPrefab", attachment);
             foreach (string f in new[] { "ui", "messageView", "lettersArea", "scrollbar", "mvSenderName", "mvMessageContent", "mvAttachmentsArea", "mailboxHeader", "scrollRect" }) Part(box, f);
-            Get<UnityEngine.Events.UnityEvent>(receiver, "interactStartEvent").AddListener(box.StartInteration);
+            var interact = new UnityEngine.Events.UnityEvent();
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(interact, box.StartInteration);
+            Set(receiver, "interactStartEvent", interact);
             go.SetActive(true);
             return box;
         }
@@ -665,7 +662,7 @@ namespace Dallalor.Tests
             UI_LetterPreview Preview(string id) => UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().First(p => p.letter.id == id);
             Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().Length);
             Preview("welcome").Clicked();
-            Assert.Equal("welcome", Get<TMPro.TextMeshProUGUI>(box, "mvMessageContent").text);
+            Assert.Equal("welcome", box.transform.Find("mvMessageContent").GetComponent<TMPro.TextMeshProUGUI>().text);
             UnityEngine.Object.FindObjectOfType<UI_LetterAttachment>().Clicked();
             Preview("fishing_tournament_32").Clicked();
             box.Delete();
@@ -797,14 +794,15 @@ namespace Dallalor.Tests
             TutorialStep second = Step("backpack2", "hideOnSettingChange", "backpack_opened");
             TutorialStep first = Step("backpack", "nextStep", second, "bottomScreen", true,
                 "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" });
-            var canvas = Get<Canvas>(tutorials, "_uiCanvas");
-            string Header() => Get<TMPro.TextMeshProUGUI>(tutorials, "_header").text;
+            var canvas = tutorials.GetComponentInChildren<Canvas>(true);
+            string Text(string part) => canvas.transform.Find(part).GetComponent<TMPro.TextMeshProUGUI>().text;
+            string Header() => Text("Header");
 
             TutorialManager.instance.ShowStep(first);
             settings.ProcessQueue();
             Assert.True(canvas.enabled && tutorials.showingTutorial);
-            Assert.Equal(("Your backpack", "Press B"), (Header(), Get<TMPro.TextMeshProUGUI>(tutorials, "_message").text));
-            Assert.Equal(new Vector2(0.5f, 0f), Get<RectTransform>(tutorials, "panel").anchorMin);
+            Assert.Equal(("Your backpack", "Press B"), (Header(), Text("Message")));
+            Assert.Equal(new Vector2(0.5f, 0f), canvas.transform.Find("Panel").GetComponent<RectTransform>().anchorMin);
             Assert.Equal("true", settings.Get("backpack_tutorial_seen"));
 
             tutorials.ConfirmPressed(); // too soon to skip
