@@ -81,9 +81,17 @@ namespace Dallalor.Tests
             Directory.CreateDirectory(Globals.saveRoot + "01");
             var settings = new SerializableDictionary<string, string>();
             for (int i = 0; i < keysAndValues.Length; i += 2) settings.Add(keysAndValues[i], keysAndValues[i + 1]);
+            WriteSaveData(fileName, settings);
+        }
+
+        /// <summary>A compressed save file of slot 01 holding the given data (quest stages, villagers' save data) as the game writes it.</summary>
+        public static void WriteSaveData<T>(string fileName, T data)
+        {
+            SaveRoot();
+            Directory.CreateDirectory(Globals.saveRoot + "01");
             using (var file = File.Create(Globals.saveRoot + "01/" + fileName + ".ghko"))
             using (var zip = new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionMode.Compress))
-                new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, string>)).Serialize(zip, settings);
+                new System.Xml.Serialization.XmlSerializer(typeof(T)).Serialize(zip, data);
         }
 
         public static T Fields<T>(T target, params object[] fieldsAndValues)

@@ -9,7 +9,6 @@ using UnityEngine;
 using Xunit;
 using Dallalor.Example;
 using static Dallalor.Tests.CoreAMenu;
-using Avatar = Dallalor.Player.Avatar;
 
 namespace Dallalor.Tests
 {
@@ -22,34 +21,23 @@ namespace Dallalor.Tests
         VillagerData villager;
         readonly Dictionary<Season, WeatherData[]> weather = new Dictionary<Season, WeatherData[]>();
 
-        /// <summary>The time assets as the project wires them, a player to host coroutines, and a saved day/time loaded.</summary>
+        /// <summary>The start's town continued on a saved day/time and intro quest stage, its world info holding this job's weather (rain sure in each season, sun in the first snow).</summary>
         void MakeWorld(string day, string time, string season, int introStage = 5)
         {
-            SaveRoot();
-            instance = ScriptableObject.CreateInstance<SettingsList>();
-            if (day != null) instance.DoSet("day", day);
-            if (time != null) instance.DoSet("time", time);
-            if (season != null) instance.DoSet("season", season);
-            introQuest = Scenes.Asset<Quest>("Intro", "stage", introStage);
-            var seasons = new List<WorldInfo.SeasonWeather>();
-            foreach (Season s in new[] { Season.Spring, Season.Summer, Season.Autumn, Season.Winter })
+            WriteSave("instance", "day", day, "time", time, "season", season, "initial_setup_status", "complete", "visited_izakaya", "true");
+            WriteSaveData("quests", new SerializableDictionary<string, int> { { "IntroQuest", introStage } });
+            GameAssets a = Town(g =>
             {
-                weather[s] = new[] { Scenes.Asset<WeatherData>(s + "Sun", "probability", 0f), Scenes.Asset<WeatherData>(s + "Rain", "probability", 1f) };
-                seasons.Add(new WorldInfo.SeasonWeather { season = s, weather = new List<WeatherData>(weather[s]) });
-            }
-            worldTime = ScriptableObject.CreateInstance<WorldTime>();
-            worldInfo = Scenes.Asset<WorldInfo>("WorldInfo", "instanceSettings", instance, "worldTime", worldTime, "weather", seasons, "firstDaySnow", weather[Season.Winter][0]);
-            villager = ScriptableObject.CreateInstance<VillagerData>();
-            var villagers = Scenes.Asset<VillagerManager>("Villagers", "worldTime", worldTime, "instanceSettings", instance, "villagers", new List<VillagerData> { villager });
-            Scenes.Set(villagers, "requestManager", Scenes.Asset<RequestManager>("Requests", "_worldTime", worldTime, "villagerManager", villagers, "instanceSettings", instance));
-            var calendar = Scenes.Asset<CalendarEventManager>("Calendar", "_worldInfo", worldInfo, "events", new List<CalendarEvent>());
-            Fields(worldTime, "_worldInfo", worldInfo, "instanceSettings", instance, "villagerManager", villagers, "_calendarEventManager", calendar,
-                "introQuest", introQuest, "resumeTimeFromQuestStage", 3);
-            var player = new GameObject("Player");
-            player.SetActive(false);
-            Scenes.Set(player.AddComponent<Avatar>(), "animator", player.AddComponent<Animator>());
-            player.SetActive(true);
-            worldTime.Load();
+                var seasons = new List<WorldInfo.SeasonWeather>();
+                foreach (Season s in new[] { Season.Spring, Season.Summer, Season.Autumn, Season.Winter })
+                {
+                    weather[s] = new[] { Scenes.Asset<WeatherData>(s + "Sun", "probability", 0f), Scenes.Asset<WeatherData>(s + "Rain", "probability", 1f) };
+                    seasons.Add(new WorldInfo.SeasonWeather { season = s, weather = new List<WeatherData>(weather[s]) });
+                }
+                Fields(g.worldInfo, "weather", seasons, "firstDaySnow", weather[Season.Winter][0]);
+                Fields(g.worldTime, "resumeTimeFromQuestStage", 3);
+            });
+            (instance, worldTime, worldInfo, introQuest, villager) = (a.instanceSettings, a.worldTime, a.worldInfo, a.introQuest, a.villagers[0]);
             instance.ProcessQueue();
         }
 

@@ -224,13 +224,10 @@ namespace Dallalor.Tests
         // The start's residents moved in and liking the player, as the villager save holds them.
         static void Residents(params string[] names)
         {
-            CoreAMenu.SaveRoot();
-            Directory.CreateDirectory(Globals.saveRoot + "01");
             var saves = new SerializableDictionary<string, VillagerSaveData>();
             foreach (string name in names)
                 saves.Add(name, new VillagerSaveData { unlocked = true, home = name + "_house", movingStatus = VillagerSaveData.MovingStatus.Done, relationships = { new Relationship("player") { strength = 1f } } });
-            using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
-                new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, VillagerSaveData>)).Serialize(zip, saves);
+            CoreAMenu.WriteSaveData("villagers", saves);
         }
 
         // ---- C26 scripted conditions ----
@@ -580,9 +577,7 @@ namespace Dallalor.Tests
         public void C20_ATournamentSavedAndContinuedKeepsItsCatchesAndTargets()
         {
             CoreAMenu.WriteSave("instance", "day", "32", "season", "summer", "time", "600", "initial_setup_status", "complete", "visited_izakaya", "true");
-            using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
-                new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, VillagerSaveData>)).Serialize(zip,
-                    new SerializableDictionary<string, VillagerSaveData> { { "Aiko", new VillagerSaveData { home = "aiko_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
+            CoreAMenu.WriteSaveData("villagers", new SerializableDictionary<string, VillagerSaveData> { { "Aiko", new VillagerSaveData { home = "aiko_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
             FishingTournamentController Continue()
             {
                 CoreAMenu.Town(g =>
