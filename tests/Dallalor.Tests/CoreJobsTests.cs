@@ -230,18 +230,19 @@ namespace Dallalor.Tests
             CoreAMenu.WriteSaveData("villagers", saves);
         }
 
+        // The town scene holding this job's world objects besides the start's.
+        static void TownHolds(Example.GameAssets g, Action objects) => Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); objects(); });
+
         // ---- C26 scripted conditions ----
 
         [Fact]
         public void C26_MiniScriptConditionsGateAGameEvent()
         {
-            Town(12);
-            settings.DoSet("bridges_built", "3");
-            var ev = Spawn<GameEvent>("Event", "instanceSettings", settings, "startDelay", 0f,
+            GameEvent ev = null;
+            CoreAMenu.WriteSave("instance", "day", "12", "time", "480", "bridges_built", "3");
+            Town(g => TownHolds(g, () => ev = Spawn<GameEvent>("Event", "instanceSettings", settings, "startDelay", 0f,
                 "miniScript", "instancesetting.bridges_built >= 2\nworldtime.alldays > 10\ninstancesetting.weather == null",
-                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "festival_started", value = "true" } });
-
-            ev.Init();
+                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "festival_started", value = "true" } })));
             settings.ProcessQueue();
 
             Assert.True(ev.initialized);
@@ -639,7 +640,7 @@ namespace Dallalor.Tests
                 tournament.letterSender = Villager("Fisher");
                 tournament.letterContentSameDay = "letter_tournament_today";
                 Example.Scenes.Set(mail, "taldelinLetters", new List<LetterObject> { Letter("welcome", "town_named"), Letter("garden", "garden_open"), Letter("thanks", "never") });
-                Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); box = Mailbox(); });
+                TownHolds(g, () => box = Mailbox());
             });
             Assert.Equal(new[] { "welcome" }, mail.GetLetters().Select(l => l.id)); // spring day 3: the summer tournament is not on
             worldTime.SkipDays(29);
@@ -745,26 +746,35 @@ namespace Dallalor.Tests
         [Fact]
         public void C16_AGameEventTriggersAStoryEventOnceItsRequirementsPass()
         {
-            Town();
+            GameEvent ev = null;
+            Town(g => TownHolds(g, () =>
+            {
+                ev = Spawn<GameEvent>("MakerHint", "instanceSettings", settings, "startDelay", 1f, "narrativeEvent", "piece_packs", "allowMultipleTriggers", true,
+                    "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "making_unlocked", value = 2 } });
+                ev.transform.position = new Vector3(20, 0, 20);
+                ev.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+            }));
             NarrativeManager narrative = NarrativeManager.instance;
-            var ev = Spawn<GameEvent>("MakerHint", "instanceSettings", settings, "startDelay", 1f, "narrativeEvent", "piece_packs", "allowMultipleTriggers", true,
-                "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "making_unlocked", value = 2 } });
             int others = UnityEngine.Object.FindObjectsOfType<GameEvent>().Length - 1;
             int Events() => UnityEngine.Object.FindObjectsOfType<GameEvent>().Length - others;
+            void WalkIn()
+            {
+                avatar.transform.position = new Vector3(-20, 0, -20);
+                Host.Frame();
+                avatar.transform.position = ev.transform.position;
+                Host.RunUntil(() => false, 120);
+            }
 
-            ev.Init();
             Host.RunUntil(() => false, 120);
-            Assert.Equal(1, Events()); // making not yet unlocked: nothing happens
+            Assert.Equal(1, Events()); // the level load's check: making not yet unlocked, nothing happens
 
             settings.DoSet("making_unlocked", "2");
-            ev.Init();
-            Host.RunUntil(() => false, 120);
+            WalkIn();
             settings.ProcessQueue();
             Assert.Equal(2, Events());
             Assert.Equal("true", settings.Get("introduced_piece_packs"));
 
-            ev.Init();
-            Host.RunUntil(() => false, 120);
+            WalkIn();
             Assert.Equal(2, Events()); // the packs are introduced only once
 
             narrative.TriggerEvent("no_such_event", ev.gameObject);
