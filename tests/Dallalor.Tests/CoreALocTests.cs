@@ -1,8 +1,11 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using Dallalor.Character;
 using Dallalor.Core;
+using Dallalor.Core.DataObjects;
 using Dallalor.Dialog;
+using Dallalor.Example;
 using UnityEngine;
 using Xunit;
 
@@ -10,16 +13,17 @@ namespace Dallalor.Tests
 {
     public class CoreALocTests : GameTest, IDisposable
     {
-        static Villager MakeVillager(string name, DialogStyle style)
+        /// <summary>The start's residents walking in its town, continued moments after they were seen there.</summary>
+        static Func<string, Villager> TownVillagers(params string[] names)
         {
-            var data = ScriptableObject.CreateInstance<VillagerData>();
-            data.name = name;
-            data.dialogStyle = style;
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var villager = go.AddComponent<Villager>();
-            villager.villagerData = data;
-            return villager;
+            var seen = new SerializableDictionary<string, VillagerSaveData>();
+            foreach (string name in names)
+                seen.Add(name, new VillagerSaveData { unlocked = true, home = name + "_house", movingStatus = VillagerSaveData.MovingStatus.Done, lastLocation = Scenes.Town, lastLocationTime = 1,
+                    relationships = { new Relationship("player") { strength = 1f } } });
+            CoreAMenu.WriteSave("instance", "day", "12", "time", "600", "initial_setup_status", "complete", "visited_izakaya", "true");
+            CoreAMenu.WriteSaveData("villagers", seen);
+            CoreAMenu.Town(fresh: false);
+            return name => UnityEngine.Object.FindObjectsOfType<Villager>().First(v => v.villagerData.name == name);
         }
 
         void IDisposable.Dispose()
@@ -51,17 +55,19 @@ namespace Dallalor.Tests
         {
             Host.AddResource("DialogPacks/generic", new TextAsset("dialog_id,english,source,french\nhello,Hi,corea_talk,Salut\nhello_choices,Yes,corea_talk,Oui\n"));
             Host.AddResource("DialogPacks/grumpy", new TextAsset("dialog_id,english,source,french\nhello,Hm,corea_talk,Bof\n"));
-            Host.AddResource("DialogPacks/coreabob", new TextAsset("dialog_id,english,source,french\nhello,Yo,corea_talk,Wesh\n"));
+            Host.AddResource("DialogPacks/excited", new TextAsset("dialog_id,english,source,french\nhello,Wow,corea_talk,Ouah\n"));
+            Host.AddResource("DialogPacks/builder", new TextAsset("dialog_id,english,source,french\nhello,Yo,corea_talk,Wesh\n"));
+            Func<string, Villager> villager = TownVillagers("Aiko", "Builder", "Carpenter"); // shy, excited and grumpy
             Loc.LoadLanguages();
             Loc.SwitchLanguage(SupportedLanguages.French);
             var point = new DialogPoint("hello", "corea_talk", null);
 
-            DialogTranslation generic = Loc.TranslateDialogPoint(point, MakeVillager("Anne", DialogStyle.Shy));
+            DialogTranslation generic = Loc.TranslateDialogPoint(point, villager("Aiko"));
             Assert.Equal("Salut", generic.content);
             Assert.Equal("Oui", generic.choices);
-            Assert.Equal("Bof", Loc.TranslateDialogPoint(point, MakeVillager("Gus", DialogStyle.Grumpy)).content);
-            Assert.Equal("Wesh", Loc.TranslateDialogPoint(point, MakeVillager("CoreABob", DialogStyle.Grumpy)).content);
-            Assert.Equal("French translation missing", Loc.TranslateDialogPoint(new DialogPoint("bye", "corea_talk", null), MakeVillager("Anne", DialogStyle.Shy)).content);
+            Assert.Equal("Bof", Loc.TranslateDialogPoint(point, villager("Carpenter")).content);
+            Assert.Equal("Wesh", Loc.TranslateDialogPoint(point, villager("Builder")).content);
+            Assert.Equal("French translation missing", Loc.TranslateDialogPoint(new DialogPoint("bye", "corea_talk", null), villager("Aiko")).content);
         }
 
         [Fact]
