@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Collections;
 using Dallalor.Character;
 using Dallalor.Core;
@@ -74,53 +73,9 @@ namespace Dallalor.Tests
 
         // ---- building objects as the asset/scene files would give them ----
 
-        static readonly Assembly gameAssembly = typeof(GameManager).Assembly;
+        static T Set<T>(T o, params object[] kv) => Example.Scenes.Set(o, kv);
 
-        static IEnumerable<FieldInfo> Fields(Type t)
-        {
-            for (; t != null && t != typeof(object); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    yield return f;
-        }
-
-        // Unity's serializer leaves no serialized string, list or [Serializable] class null.
-        static void Fill(object o, int depth = 0)
-        {
-            foreach (FieldInfo f in Fields(o.GetType()))
-            {
-                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.GetValue(o) != null) continue;
-                Type t = f.FieldType;
-                if (t == typeof(string)) f.SetValue(o, "");
-                else if (t.IsArray) f.SetValue(o, Array.CreateInstance(t.GetElementType(), 0));
-                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(t));
-                else if (depth < 3 && t.IsClass && !t.IsAbstract && (t.Assembly == gameAssembly || t.Assembly == typeof(Vector3).Assembly) && t.IsDefined(typeof(SerializableAttribute))
-                         && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
-                {
-                    object v = Activator.CreateInstance(t);
-                    Fill(v, depth + 1);
-                    f.SetValue(o, v);
-                }
-            }
-        }
-
-        static T Set<T>(T o, params object[] kv)
-        {
-            for (int i = 0; i < kv.Length; i += 2)
-            {
-                FieldInfo f = Fields(o.GetType()).FirstOrDefault(x => x.Name == (string)kv[i]);
-                if (f == null) throw new ArgumentException(o.GetType().Name + " has no field " + kv[i]);
-                f.SetValue(o, kv[i + 1]);
-            }
-            return o;
-        }
-
-
-        static T Asset<T>(params object[] kv) where T : ScriptableObject
-        {
-            T a = ScriptableObject.CreateInstance<T>();
-            Fill(a);
-            return Set(a, kv);
-        }
+        static T Asset<T>(params object[] kv) where T : ScriptableObject => Example.Scenes.Asset<T>(typeof(T).Name, kv);
 
         static GameObject Inactive(string name)
         {
@@ -130,12 +85,7 @@ namespace Dallalor.Tests
         }
 
         // A component as a scene would hold it: fields filled before Awake runs.
-        static T Add<T>(GameObject go, params object[] kv) where T : Component
-        {
-            T c = go.AddComponent<T>();
-            Fill(c);
-            return Set(c, kv);
-        }
+        static T Add<T>(GameObject go, params object[] kv) where T : Component => Set(go.AddComponent<T>(), kv);
 
         static T Spawn<T>(string name, params object[] kv) where T : Component
         {
@@ -148,13 +98,8 @@ namespace Dallalor.Tests
         static GameObject Prefab(string name, string guid = null, params Type[] components)
         {
             GameObject p = Host.CreatePrefab(name);
-            if (guid != null)
-            {
-                var item = p.AddComponent<ItemBase>();
-                Fill(item);
-                item.SetGuid(guid);
-            }
-            foreach (Type t in components) Fill(p.AddComponent(t));
+            if (guid != null) Set(p.AddComponent<ItemBase>()).SetGuid(guid);
+            foreach (Type t in components) Set(p.AddComponent(t));
             return p;
         }
 
@@ -191,18 +136,6 @@ namespace Dallalor.Tests
         {
             CoreAMenu.WriteSave("instance", "day", day.ToString(CultureInfo.InvariantCulture), "season", ((Season)(day / 30 % 4)).ToString().ToLowerInvariant(), "time", "480");
             return Town(setup, fresh);
-        }
-
-        // A plain part of a prefab: a child object holding the field's component (or the GameObject itself).
-        static GameObject Part(Component owner, string field)
-        {
-            FieldInfo f = Fields(owner.GetType()).First(x => x.Name == field);
-            var go = new GameObject(field);
-            go.transform.SetParent(owner.transform);
-            object part = f.FieldType == typeof(GameObject) ? go : go.AddComponent(f.FieldType);
-            if (part is Component c) Fill(c);
-            f.SetValue(owner, part);
-            return go;
         }
 
         Avatar avatar;
@@ -551,13 +484,12 @@ namespace Dallalor.Tests
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<FishingTournamentController>()?.started == true, 1000, 0.1f);
             var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
             for (int i = 0; i < 3; i++) controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
-            Cursor();
             GameObject go = Inactive("Leaderboard");
             Add<InputReceiver>(go);
             var board = Add<FishingTournamentLeaderboard>(go, "_worldTime", worldTime);
-            foreach (string f in new[] { "scoreContainer", "fishImage", "bronzeScoreAmount", "silverScoreAmount", "goldScoreAmount", "hoursInfo", "notStartedUI" }) Part(board, f);
-            Part(Add<AppearAnimation>(Part(board, "uiObject")), "scaleObject");
-            GameObject row = Part(board, "scoreUIPrefab");
+            Example.Scenes.Fill(board); // its UI parts as child objects
+            Example.Scenes.Fill(Add<AppearAnimation>(go.transform.Find("uiObject").gameObject));
+            GameObject row = go.transform.Find("scoreUIPrefab").gameObject;
             Transform container = go.transform.Find("scoreContainer");
             row.transform.SetParent(container);
             foreach (string label in new[] { "ParticipantName", "ParticipantScore" }) Add<TMPro.TextMeshProUGUI>(new GameObject(label)).transform.SetParent(row.transform);
@@ -605,17 +537,16 @@ namespace Dallalor.Tests
         // The mailbox by the player's house with its letter list and message view.
         Mailbox Mailbox()
         {
-            Cursor();
             GameObject letter = Host.CreatePrefab("Letter"), attachment = Host.CreatePrefab("Attachment");
             var preview = Add<UI_LetterPreview>(letter);
-            foreach (string f in new[] { "senderName", "contentPreview", "readIcon" }) Part(preview, f);
+            Example.Scenes.Fill(preview);
             var attached = Add<UI_LetterAttachment>(attachment);
-            foreach (string f in new[] { "itemThumb", "progressImage", "downloadedIcon", "errorIcon" }) Part(attached, f);
+            Example.Scenes.Fill(attached);
             GameObject go = Inactive("Mailbox");
             var receiver = Add<InputReceiver>(go);
-            Part(Add<AppearAnimation>(go), "scaleObject");
+            Example.Scenes.Fill(Add<AppearAnimation>(go));
             var box = Add<Mailbox>(go, "_worldTime", worldTime, "inbox", mail, "letterPrefab", letter, "mvAttachmentPrefab", attachment);
-            foreach (string f in new[] { "ui", "messageView", "lettersArea", "scrollbar", "mvSenderName", "mvMessageContent", "mvAttachmentsArea", "mailboxHeader", "scrollRect" }) Part(box, f);
+            Example.Scenes.Fill(box);
             var interact = new UnityEngine.Events.UnityEvent();
             UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(interact, box.StartInteration);
             Set(receiver, "interactStartEvent", interact);
@@ -682,7 +613,7 @@ namespace Dallalor.Tests
             content.AddRange(new[] { plank, hammer });
             Town(7);
             var stage = new QuestStage();
-            Fill(stage);
+            Set(stage);
             stage.requiredObjectGUIDs.Add(new StringInt { key = "plank", value = 3 });
             stage.givenObjects.Add(new ObjectAmount(hammer, 1));
             stage.settingsChanges.Add(new SettingChange { settingName = "bridge_started", value = "true" });
@@ -729,7 +660,7 @@ namespace Dallalor.Tests
             Town(5);
             var first = Asset<Quest>("stages", new List<QuestStage> { new QuestStage() });
             var stage = new QuestStage();
-            Fill(stage);
+            Set(stage);
             stage.unlocksOnDaySetting = "bridge_day";
             stage.completedQuestCheck.Add(first);
             var quest = Asset<Quest>("stages", new List<QuestStage> { stage });
