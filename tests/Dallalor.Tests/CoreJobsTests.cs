@@ -887,7 +887,7 @@ namespace Dallalor.Tests
             tutorials.ShowStep(Step("walk", "closeActions", new List<string> { "pause_menu_opened" }));
             bool Paused() { FMODUnity.RuntimeManager.GetBus("bus:/").getPaused(out bool p); return p; }
 
-            game.ShowPauseMenu();
+            Example.Program.Press("pause");
             var menu = UnityEngine.Object.FindObjectOfType<InGameMenu>();
             Assert.Same(menu.gameObject, avatar.currentInteractObject);
             Host.RunUntil(() => Time.timeScale == 0f, 60);
@@ -920,9 +920,8 @@ namespace Dallalor.Tests
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<UI_Appearance>(), 600);
             UnityEngine.Object.FindObjectOfType<UI_Appearance>().Close(true);
             Assert.True(Example.Program.WaitForTown());
-            GameManager manager = UnityEngine.Object.FindObjectOfType<GameManager>();
             Avatar player = Avatar.player0;
-            manager.ShowPauseMenu();
+            Example.Program.Press("pause");
             Host.RunUntil(() => Time.timeScale == 0f, 60);
             Host.RunUntil(() => false, 40);
             var menu = UnityEngine.Object.FindObjectOfType<InGameMenu>();
