@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Collections;
 using Dallalor.Character;
 using Dallalor.Core;
@@ -74,54 +73,9 @@ namespace Dallalor.Tests
 
         // ---- building objects as the asset/scene files would give them ----
 
-        static readonly Assembly gameAssembly = typeof(GameManager).Assembly;
+        static T Set<T>(T o, params object[] kv) => Example.Scenes.Set(o, kv);
 
-        static IEnumerable<FieldInfo> Fields(Type t)
-        {
-            for (; t != null && t != typeof(object); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    yield return f;
-        }
-
-        // Unity's serializer leaves no serialized string, list or [Serializable] class null.
-        static void Fill(object o, int depth = 0)
-        {
-            foreach (FieldInfo f in Fields(o.GetType()))
-            {
-                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.GetValue(o) != null) continue;
-                Type t = f.FieldType;
-                if (t == typeof(string)) f.SetValue(o, "");
-                else if (t.IsArray) f.SetValue(o, Array.CreateInstance(t.GetElementType(), 0));
-                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(t));
-                else if (depth < 3 && t.IsClass && !t.IsAbstract && (t.Assembly == gameAssembly || t.Assembly == typeof(Vector3).Assembly) && t.IsDefined(typeof(SerializableAttribute))
-                         && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
-                {
-                    object v = Activator.CreateInstance(t);
-                    Fill(v, depth + 1);
-                    f.SetValue(o, v);
-                }
-            }
-        }
-
-        static T Set<T>(T o, params object[] kv)
-        {
-            for (int i = 0; i < kv.Length; i += 2)
-            {
-                FieldInfo f = Fields(o.GetType()).FirstOrDefault(x => x.Name == (string)kv[i]);
-                if (f == null) throw new ArgumentException(o.GetType().Name + " has no field " + kv[i]);
-                f.SetValue(o, kv[i + 1]);
-            }
-            return o;
-        }
-
-        static T Get<T>(object o, string field) => (T)Fields(o.GetType()).First(x => x.Name == field).GetValue(o);
-
-        static T Asset<T>(params object[] kv) where T : ScriptableObject
-        {
-            T a = ScriptableObject.CreateInstance<T>();
-            Fill(a);
-            return Set(a, kv);
-        }
+        static T Asset<T>(params object[] kv) where T : ScriptableObject => Example.Scenes.Asset<T>(typeof(T).Name, kv);
 
         static GameObject Inactive(string name)
         {
@@ -131,12 +85,7 @@ namespace Dallalor.Tests
         }
 
         // A component as a scene would hold it: fields filled before Awake runs.
-        static T Add<T>(GameObject go, params object[] kv) where T : Component
-        {
-            T c = go.AddComponent<T>();
-            Fill(c);
-            return Set(c, kv);
-        }
+        static T Add<T>(GameObject go, params object[] kv) where T : Component => Set(go.AddComponent<T>(), kv);
 
         static T Spawn<T>(string name, params object[] kv) where T : Component
         {
@@ -149,13 +98,8 @@ namespace Dallalor.Tests
         static GameObject Prefab(string name, string guid = null, params Type[] components)
         {
             GameObject p = Host.CreatePrefab(name);
-            if (guid != null)
-            {
-                var item = p.AddComponent<ItemBase>();
-                Fill(item);
-                item.SetGuid(guid);
-            }
-            foreach (Type t in components) Fill(p.AddComponent(t));
+            if (guid != null) Set(p.AddComponent<ItemBase>()).SetGuid(guid);
+            foreach (Type t in components) Set(p.AddComponent(t));
             return p;
         }
 
@@ -168,66 +112,34 @@ namespace Dallalor.Tests
 
         Example.GameAssets a;
 
-        // The start's assets, content and save manager, and the gameplay scene's GameManager with them; its Start (the level load) is not run here.
-        GameManager Town(params object[] kv)
+        // The start's town (Boot, title, Town loaded as the game does) with the content's items, the asset data set by setup before the load; its residents are the test's own.
+        GameManager Town(Action<Example.GameAssets> setup = null, bool fresh = false)
         {
             Directory.CreateDirectory(Globals.savePath); // the slot folder a new game makes
-            a = Example.Scenes.Register();
-            (settings, progress, worldInfo, worldTime, villagers, requests) = (a.instanceSettings, a.progressTracker, a.worldInfo, a.worldTime, a.villagerManager, a.requestManager);
-            (calendar, mail, stats, cash) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash);
-            villagers.villagers = new List<VillagerData>();
-            Get<List<GameStat>>(stats, "gameStats").Add(new GameStat { id = "baker_requests" });
-            foreach (GameObject item in content) a.contentLookup.Add(item.GetComponent<ItemBase>().guid, item);
-            saveManager = Example.Scenes.SaveManagerObject(a);
-            GameObject go = Inactive("GameManager");
-            game = Add<GameManager>(go, "instanceSettings", settings, "progressTracker", progress, "playerSettings", a.playerSettings,
-                "worldTime", worldTime, "_worldInfo", worldInfo, "statsManager", stats, "buildInfo", a.buildInfo, "mailInbox", mail, "_calendarEventManager", calendar,
-                "levelManagerPrefab", a.levelManagerPrefab, "contentManagerPrefab", a.contentManagerPrefab, "uiManagerPrefab", Prefab("UIManager"), "tutorialPrefab", a.tutorialPrefab, "narrativeManagerPrefab", Prefab("NarrativeManager"),
-                "townRatingObject", a.townRatingObject, "pauseMenuPrefab", Example.Scenes.PauseMenuPrefab(a));
-            Set(game, kv);
-            game.enabled = false;
-            go.SetActive(true);
+            CoreAMenu.Town(g =>
+            {
+                a = g;
+                (settings, progress, worldInfo, worldTime, villagers, requests) = (a.instanceSettings, a.progressTracker, a.worldInfo, a.worldTime, a.villagerManager, a.requestManager);
+                (calendar, mail, stats, cash, inventory) = (a.calendarEventManager, a.mailInbox, a.statsManager, a.cash, a.playerInventory);
+                villagers.villagers = new List<VillagerData>();
+                foreach (GameObject item in content) g.contentLookup.Add(item.GetComponent<ItemBase>().guid, item);
+                setup?.Invoke(g);
+            }, fresh);
+            saveManager = Globals.saveManager;
+            game = UnityEngine.Object.FindObjectOfType<GameManager>();
+            avatar = Avatar.player0;
             return game;
         }
 
-        // A plain part of a prefab: a child object holding the field's component (or the GameObject itself).
-        static GameObject Part(Component owner, string field)
+        // The town continued on a saved day at 8:00, as the instance save gives the day, its season and the time.
+        GameManager Town(int day, Action<Example.GameAssets> setup = null, bool fresh = false)
         {
-            FieldInfo f = Fields(owner.GetType()).First(x => x.Name == field);
-            var go = new GameObject(field);
-            go.transform.SetParent(owner.transform);
-            object part = f.FieldType == typeof(GameObject) ? go : go.AddComponent(f.FieldType);
-            if (part is Component c) Fill(c);
-            f.SetValue(owner, part);
-            return go;
+            CoreAMenu.WriteSave("instance", "day", day.ToString(CultureInfo.InvariantCulture), "season", ((Season)(day / 30 % 4)).ToString().ToLowerInvariant(), "time", "480");
+            return Town(setup, fresh);
         }
 
         Avatar avatar;
         Inventory inventory;
-
-        // The player prefab with its inventory and the HUD parts the jobs reach (cash popup, fades).
-        Avatar Player()
-        {
-            inventory = a.playerInventory;
-            inventory.Load();
-            inventory.RebuildIDLookup();
-            GameObject go = Inactive("Player");
-            avatar = Add<Avatar>(go, "animator", go.AddComponent<Animator>(), "inventory", inventory, "instanceSettings", settings, "unlocks", progress);
-            avatar.enabled = false;
-            go.AddComponent<InputHandler>().enabled = false;
-            var hudGo = new GameObject("HUD");
-            hudGo.transform.SetParent(go.transform);
-            GameHUD hud = Add<GameHUD>(hudGo);
-            hud.enabled = false;
-            foreach (string f in new[] { "hudCanvas", "interactHighlight", "indoorLightPrompt", "backpackGroup", "everythingGroup" }) Part(hud, f);
-            Part(hud, "equipmentHud").SetActive(false);
-            Part(hud, "backpackIcon").AddComponent<RectTransform>();
-            Part(hud, "interactPrompts").AddComponent<CanvasGroup>();
-            Get<List<CanvasGroup>>(hud, "fadeGroups").Add(hudGo.AddComponent<CanvasGroup>());
-            Part(Part(hud, "standardCashNotification").GetComponent<UI_CashNotification>(), "amountText");
-            go.SetActive(true);
-            return avatar;
-        }
 
         // A resident who likes the player, as a VillagerData asset and its save data.
         VillagerData Villager(string name, float friendship = 1f)
@@ -242,19 +154,28 @@ namespace Dallalor.Tests
             return v;
         }
 
+        // The start's residents moved in and liking the player, as the villager save holds them.
+        static void Residents(params string[] names)
+        {
+            var saves = new SerializableDictionary<string, VillagerSaveData>();
+            foreach (string name in names)
+                saves.Add(name, new VillagerSaveData { unlocked = true, home = name + "_house", movingStatus = VillagerSaveData.MovingStatus.Done, relationships = { new Relationship("player") { strength = 1f } } });
+            CoreAMenu.WriteSaveData("villagers", saves);
+        }
+
+        // The town scene holding this job's world objects besides the start's.
+        static void TownHolds(Example.GameAssets g, Action objects) => Host.RegisterScene(Example.Scenes.Town, () => { Example.Scenes.GameplayScene(g.townLocation); objects(); });
+
         // ---- C26 scripted conditions ----
 
         [Fact]
         public void C26_MiniScriptConditionsGateAGameEvent()
         {
-            Town();
-            settings.DoSet("bridges_built", "3");
-            Set(worldTime, "allDays", 12);
-            var ev = Spawn<GameEvent>("Event", "instanceSettings", settings, "startDelay", 0f,
+            GameEvent ev = null;
+            CoreAMenu.WriteSave("instance", "day", "12", "time", "480", "bridges_built", "3");
+            Town(g => TownHolds(g, () => ev = Spawn<GameEvent>("Event", "instanceSettings", settings, "startDelay", 0f,
                 "miniScript", "instancesetting.bridges_built >= 2\nworldtime.alldays > 10\ninstancesetting.weather == null",
-                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "festival_started", value = "true" } });
-
-            ev.Init();
+                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "festival_started", value = "true" } })));
             settings.ProcessQueue();
 
             Assert.True(ev.initialized);
@@ -286,14 +207,7 @@ namespace Dallalor.Tests
         [Fact]
         public void C18_TownRatingScoresFromStats()
         {
-            var rating = Asset<TownRatingObject>(
-                "collectionSave", Asset<CollectionSave>("allFish", List(), "allBugs", List()),
-                "buildingsList", Asset<BuildingsList>(),
-                "fishingStats", new List<StringValueInt> { new StringValueInt { key = Key("fish_caught"), value = 2 } },
-                "requestStats", new List<StringValueInt> { new StringValueInt { key = Key("requests_completed"), value = 5 } },
-                "capRequests", 50);
-            Town("townRatingObject", rating);
-            Player();
+            Town();
             stats.Load();
             GameStats.IncrementStat("fish_caught", 4);
             GameStats.IncrementStat("requests_completed", 30);
@@ -309,18 +223,15 @@ namespace Dallalor.Tests
 
         // ---- C17 stats and achievements ----
 
-        StatsManager Stats() => Asset<StatsManager>("_fileName", "stats", "gameStats", Get<List<GameStat>>(stats, "gameStats"),
-            "gameSumAchievements", new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } });
+        static List<GameSumAchievement> Angler() => new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } };
+
+        // A stats manager reading the stats file with its own achievements.
+        static StatsManager Stats(string stat = "fish_caught") => Asset<StatsManager>("_fileName", "stats", "gameStats", new List<GameStat> { new GameStat { id = stat } }, "gameSumAchievements", Angler());
 
         [Fact]
         public void C17_StatsCountUnlockAnAchievementAndAreSavedAndLoaded()
         {
-            Town();
-            Player();
-            stats = Stats();
-            Set(game, "statsManager", stats);
-            stats.Load();
-            stats.loaded = true;
+            Town(g => Example.Scenes.Set(g.statsManager, "gameSumAchievements", Angler()));
 
             GameStats.IncrementStat("fish_caught", 2);
             GameStats.IncrementStat("fish_caught");
@@ -332,7 +243,6 @@ namespace Dallalor.Tests
             Assert.True(File.Exists(Globals.savePath + "stats.ghko"));
 
             StatsManager reloaded = Stats();
-            Set(game, "statsManager", reloaded);
             reloaded.Load();
             Assert.Equal(3, ((GameStat)reloaded.Get("fish_caught")).value);
             Assert.True(reloaded.Achieved("angler"));
@@ -343,13 +253,10 @@ namespace Dallalor.Tests
         public void C17_ACorruptOrForeignStatsFileLeavesTheKnownStats()
         {
             Town();
-            Player();
             stats.Load();
             GameStats.IncrementStat("fish_caught", 2);
             saveManager.SaveAndCompress(stats);
-            var foreign = Stats();
-            Set(foreign, "gameStats", new List<GameStat> { new GameStat { id = "weeds_pulled" } });
-            Set(game, "statsManager", foreign);
+            var foreign = Stats("weeds_pulled");
             foreign.Load(); // the file's fish_caught is unknown here: skipped
             Assert.Equal(0, ((GameStat)foreign.Get("weeds_pulled")).value);
             Assert.Null(foreign.Get("fish_caught"));
@@ -357,7 +264,6 @@ namespace Dallalor.Tests
             File.Delete(Globals.savePath + "stats.ghko");
             File.WriteAllText(Globals.savePath + "stats.hko", "not a save"); // read as an old binary save
             var fresh = Stats();
-            Set(game, "statsManager", fresh);
             fresh.Load();
             Assert.Equal(0, ((GameStat)fresh.Get("fish_caught")).value);
         }
@@ -384,11 +290,13 @@ namespace Dallalor.Tests
             return (new DialogPoint("talk", with.name, a.dialogManager), dialog);
         }
 
-        void RequestOnly(string type, params GameObject[] rewards)
+        // The request manager asset's data for this job (set before the town loads): only the given type of request, of the item asked for, with the reward.
+        void RequestOnly(string type, GameObject asked, GameObject reward)
         {
             foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
                 Set(requests, "probability" + p, p == type ? 1f : 0f);
-            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(rewards) });
+            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(reward) });
+            if (asked) Set(requests, "requestItems", List(asked));
         }
 
         [Fact]
@@ -396,15 +304,11 @@ namespace Dallalor.Tests
         {
             GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { flour, lamp });
-            Town();
-            Player();
-            RequestOnly("Item", lamp);
-            Set(requests, "requestItems", List(flour));
+            Town(9, g => RequestOnly("Item", flour, lamp));
             VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
             settings.DoSet("requesting_unlocked");
-            Set(worldTime, "allDays", 10);
 
-            villagers.NewDay();
+            worldTime.SkipDays(1);
 
             var request = Assert.IsType<RequestItem>(baker.request);
             Assert.Null(stranger.request);
@@ -434,18 +338,13 @@ namespace Dallalor.Tests
         {
             GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
             content.AddRange(new[] { parcel, lamp });
-            Town();
-            Player();
-            RequestOnly("Delivery", lamp);
-            Set(requests, "requestItems", List(parcel));
+            Town(0, g => RequestOnly("Delivery", parcel, lamp));
             VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
             settings.DoSet("requesting_unlocked");
-            Set(worldTime, "allDays", 1); // the first request waits for daysBetweenRequests after day -1
-            villagers.NewDay();
+            worldTime.SkipDays(1); // the first request waits for daysBetweenRequests after day -1
             Assert.Null(baker.request);
-            Set(worldTime, "allDays", 2);
 
-            villagers.NewDay();
+            worldTime.SkipDays(1);
 
             var delivery = Assert.IsType<RequestDelivery>(baker.request);
             Assert.Equal(("fisher", "parcel", 1), (delivery.recipient, delivery.itemGuid, delivery.amount));
@@ -463,19 +362,17 @@ namespace Dallalor.Tests
         {
             GameObject lamp = Prefab("Lamp", "lamp");
             content.Add(lamp);
-            Town();
-            Player();
-            RequestOnly("HouseInterior", lamp);
+            Town(19, g => RequestOnly("HouseInterior", null, lamp));
             VillagerData baker = Villager("Baker");
-            baker.statToIncrementOnComplete = Key("baker_requests");
+            baker.statToIncrementOnComplete = Key("requests_completed"); // the baker's own stat, here the start's count of requests
             settings.DoSet("requesting_unlocked");
-            Set(worldTime, "allDays", 20);
             stats.Load();
-            villagers.NewDay();
+            worldTime.SkipDays(1);
             var request = Assert.IsType<RequestDecorate>(baker.request);
             var (point, dialog) = Talk(baker);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
 
+            inventory.RebuildIDLookup(); // the loaded inventory's lookup is not built until it changes: GetCash() reads 0 of the start's cash
             int cashBefore = inventory.GetCash();
             var complete = new DialogActionCompleteRequest(request);
             Run(complete.Perform(point, dialog));
@@ -486,8 +383,7 @@ namespace Dallalor.Tests
             Assert.Equal(1.3f, baker.GetRelationshipLevel("player"), 3);
             Assert.Null(baker.request);
             Assert.Equal(20, baker.status.saveData.lastDayRequested);
-            Assert.Equal(1, GameStats.GetStat("requests_completed").value);
-            Assert.Equal(1, GameStats.GetStat("baker_requests").value);
+            Assert.Equal(2, GameStats.GetStat("requests_completed").value); // once as a request, once as the baker's stat
             Host.Frame();
             Assert.True(cash && lamp); // the prefabs given are kept
             AssertNoExceptions();
@@ -516,34 +412,22 @@ namespace Dallalor.Tests
             return ev;
         }
 
-        void Day(int allDays, float hour)
-        {
-            Set(worldTime, "allDays", allDays);
-            worldTime.SetHour((int)hour);
-            worldInfo.season = worldInfo.GetSeasonFromDay(allDays);
-            worldInfo.currentWeather = Asset<WeatherData>();
-        }
-
         [Fact]
         public void C19_TheCalendarStartsTheDaysEventAndResetsItOnANewDay()
         {
-            Town();
-            Player();
-            CalendarEvent tournament = Tournament();
-            var market = Asset<CalendarEvent>("eventID", "market", "day", 3, "allSeasons", true, "managerPrefab", Prefab("Market"),
-                "requiredSettings", new List<SettingCheck> { new SettingCheck { setting = "market_unlocked", stringValue = "true" } });
-            calendar.events.Insert(0, market);
-            Day(31, 8); // summer day 2: nothing on
-            calendar.Reset();
-            calendar.Init();
+            CalendarEvent tournament = null;
+            void Events(Example.GameAssets g)
+            {
+                tournament = Tournament();
+                calendar.events.Insert(0, Asset<CalendarEvent>("eventID", "market", "day", 3, "allSeasons", true, "managerPrefab", Prefab("Market"),
+                    "requiredSettings", new List<SettingCheck> { new SettingCheck { setting = "market_unlocked", stringValue = "true" } }));
+            }
+            Town(31, Events); // summer day 2: nothing on
             Assert.Null(Globals.currentEvent);
-            Day(2, 8); // spring day 3: not the tournament's season
-            calendar.Init();
+            Town(2, Events, fresh: true); // spring day 3: not the tournament's season
             Assert.Null(Globals.currentEvent);
 
-            Day(32, 8); // summer day 3: the market is locked, so the tournament starts
-            calendar.Reset();
-            calendar.Init();
+            Town(32, Events, fresh: true); // summer day 3: the market is locked, so the tournament starts
             Assert.Same(tournament, Globals.currentEvent);
             Assert.Single(UnityEngine.Object.FindObjectsOfType<FishingTournamentController>());
             Host.Frame();
@@ -560,14 +444,9 @@ namespace Dallalor.Tests
         [Fact]
         public void C20_TheFishingTournamentRunsAndAwardsATrophyAndThePrizeByLetter()
         {
-            Town();
-            Player();
-            Tournament();
-            VillagerData fisher = Villager("Fisher"), baker = Villager("Baker");
-            mail.Load();
-            Day(32, 8);
-            calendar.Reset();
-            calendar.Init();
+            Residents("Aiko", "Builder");
+            Town(32, g => { Tournament(); villagers.villagers = g.villagers.GetRange(0, 2); });
+            VillagerData fisher = a.villagers[0], baker = a.villagers[1];
             Host.Frame();
             var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
             Assert.Same(fish, controller.fishToCatch.fish.gameObject);
@@ -599,25 +478,20 @@ namespace Dallalor.Tests
         [Fact]
         public void C20_TheLeaderboardShowsTheTournamentWithALeadingPlayerOnTop()
         {
-            Town();
-            Player();
-            Tournament();
-            Villager("Fisher");
-            Villager("Baker");
-            Day(32, 9);
-            calendar.Reset();
-            calendar.Init();
+            Residents("Aiko", "Builder");
+            Town(32, g => { Tournament(); villagers.villagers = g.villagers.GetRange(0, 2); });
+            worldTime.SetHour(9);
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<FishingTournamentController>()?.started == true, 1000, 0.1f);
             var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
             for (int i = 0; i < 3; i++) controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
-            Cursor();
             GameObject go = Inactive("Leaderboard");
             Add<InputReceiver>(go);
             var board = Add<FishingTournamentLeaderboard>(go, "_worldTime", worldTime);
-            foreach (string f in new[] { "scoreContainer", "fishImage", "bronzeScoreAmount", "silverScoreAmount", "goldScoreAmount", "hoursInfo", "notStartedUI" }) Part(board, f);
-            Part(Add<AppearAnimation>(Part(board, "uiObject")), "scaleObject");
-            GameObject row = Part(board, "scoreUIPrefab");
-            row.transform.SetParent(Get<GameObject>(board, "scoreContainer").transform);
+            Example.Scenes.Fill(board); // its UI parts as child objects
+            Example.Scenes.Fill(Add<AppearAnimation>(go.transform.Find("uiObject").gameObject));
+            GameObject row = go.transform.Find("scoreUIPrefab").gameObject;
+            Transform container = go.transform.Find("scoreContainer");
+            row.transform.SetParent(container);
             foreach (string label in new[] { "ParticipantName", "ParticipantScore" }) Add<TMPro.TextMeshProUGUI>(new GameObject(label)).transform.SetParent(row.transform);
             go.SetActive(true);
 
@@ -625,11 +499,10 @@ namespace Dallalor.Tests
             Host.Frame();
 
             string Text(Transform r, string label) => r.Find(label).GetComponent<TMPro.TextMeshProUGUI>().text;
-            Transform container = Get<GameObject>(board, "scoreContainer").transform;
             Assert.Equal((Globals.username, "3"), (Text(container.GetChild(1), "ParticipantName"), Text(container.GetChild(1), "ParticipantScore")));
             Assert.Equal(4, container.childCount);
-            Assert.Equal(("9 - 15", "15"), (Get<TMPro.TextMeshProUGUI>(board, "hoursInfo").text, Get<TMPro.TextMeshProUGUI>(board, "goldScoreAmount").text));
-            Assert.True(Get<GameObject>(board, "uiObject").activeSelf);
+            Assert.Equal(("9 - 15", "15"), (Text(go.transform, "hoursInfo"), Text(go.transform, "goldScoreAmount")));
+            Assert.True(go.transform.Find("uiObject").gameObject.activeSelf);
             AssertNoExceptions();
         }
 
@@ -637,9 +510,7 @@ namespace Dallalor.Tests
         public void C20_ATournamentSavedAndContinuedKeepsItsCatchesAndTargets()
         {
             CoreAMenu.WriteSave("instance", "day", "32", "season", "summer", "time", "600", "initial_setup_status", "complete", "visited_izakaya", "true");
-            using (var zip = new System.IO.Compression.GZipStream(File.Create(Globals.saveRoot + "01/villagers.ghko"), System.IO.Compression.CompressionMode.Compress))
-                new System.Xml.Serialization.XmlSerializer(typeof(SerializableDictionary<string, VillagerSaveData>)).Serialize(zip,
-                    new SerializableDictionary<string, VillagerSaveData> { { "Aiko", new VillagerSaveData { home = "aiko_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
+            CoreAMenu.WriteSaveData("villagers", new SerializableDictionary<string, VillagerSaveData> { { "Aiko", new VillagerSaveData { home = "aiko_house", movingStatus = VillagerSaveData.MovingStatus.Done } } });
             FishingTournamentController Continue()
             {
                 CoreAMenu.Town(g =>
@@ -666,18 +537,19 @@ namespace Dallalor.Tests
         // The mailbox by the player's house with its letter list and message view.
         Mailbox Mailbox()
         {
-            Cursor();
             GameObject letter = Host.CreatePrefab("Letter"), attachment = Host.CreatePrefab("Attachment");
             var preview = Add<UI_LetterPreview>(letter);
-            foreach (string f in new[] { "senderName", "contentPreview", "readIcon" }) Part(preview, f);
+            Example.Scenes.Fill(preview);
             var attached = Add<UI_LetterAttachment>(attachment);
-            foreach (string f in new[] { "itemThumb", "progressImage", "downloadedIcon", "errorIcon" }) Part(attached, f);
+            Example.Scenes.Fill(attached);
             GameObject go = Inactive("Mailbox");
             var receiver = Add<InputReceiver>(go);
-            Part(Add<AppearAnimation>(go), "scaleObject");
+            Example.Scenes.Fill(Add<AppearAnimation>(go));
             var box = Add<Mailbox>(go, "_worldTime", worldTime, "inbox", mail, "letterPrefab", letter, "mvAttachmentPrefab", attachment);
-            foreach (string f in new[] { "ui", "messageView", "lettersArea", "scrollbar", "mvSenderName", "mvMessageContent", "mvAttachmentsArea", "mailboxHeader", "scrollRect" }) Part(box, f);
-            Get<UnityEngine.Events.UnityEvent>(receiver, "interactStartEvent").AddListener(box.StartInteration);
+            Example.Scenes.Fill(box);
+            var interact = new UnityEngine.Events.UnityEvent();
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(interact, box.StartInteration);
+            Set(receiver, "interactStartEvent", interact);
             go.SetActive(true);
             return box;
         }
@@ -687,22 +559,23 @@ namespace Dallalor.Tests
         {
             GameObject seeds = Prefab("Seeds", "seeds");
             content.Add(seeds);
-            Town();
-            Player();
-            CalendarEvent tournament = Tournament();
-            tournament.letterSender = Villager("Fisher");
-            tournament.letterContentSameDay = "letter_tournament_today";
             Strings("Villager", "letter_tournament_today,Fishing today from <event_starttime>!");
             LetterObject Letter(string id, string needs) => Asset<LetterObject>("id", id, "translateContent", false,
                 "letter", new LetterBase { sender = "Mayor", contents = id, attachments = new[] { "seeds" } },
                 "unlockConditions", new List<SettingCheck> { new SettingCheck { setting = needs, stringValue = "true" } });
-            Set(mail, "taldelinLetters", new List<LetterObject> { Letter("welcome", "town_named"), Letter("garden", "garden_open"), Letter("thanks", "never") });
-            settings.DoSet("town_named");
-            mail.Load();
-            Day(2, 8);
-            mail.CheckForNew(); // spring day 3: the summer tournament is not on
-            Assert.Equal(new[] { "welcome" }, mail.GetLetters().Select(l => l.id));
-            Day(32, 8);
+            Mailbox box = null;
+            CoreAMenu.WriteSave("instance", "day", "2", "time", "480", "town_named", "true");
+            Town(g =>
+            {
+                CalendarEvent tournament = Tournament();
+                tournament.letterSender = Villager("Fisher");
+                tournament.letterContentSameDay = "letter_tournament_today";
+                Example.Scenes.Set(mail, "taldelinLetters", new List<LetterObject> { Letter("welcome", "town_named"), Letter("garden", "garden_open"), Letter("thanks", "never") });
+                TownHolds(g, () => box = Mailbox());
+            });
+            Assert.Equal(new[] { "welcome" }, mail.GetLetters().Select(l => l.id)); // spring day 3: the summer tournament is not on
+            worldTime.SkipDays(29);
+            worldTime.NextDay(true); // a night's sleep into summer day 3
 
             mail.CheckForNew();
             game.SendLetter("garden");
@@ -712,12 +585,11 @@ namespace Dallalor.Tests
             Assert.Equal("Fishing today from 9:00!", mail.Find("fishing_tournament_32").contents);
             Assert.True(mail.newMail);
 
-            Mailbox box = Mailbox();
             avatar.InteractWith(box.gameObject);
             UI_LetterPreview Preview(string id) => UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().First(p => p.letter.id == id);
             Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<UI_LetterPreview>().Length);
             Preview("welcome").Clicked();
-            Assert.Equal("welcome", Get<TMPro.TextMeshProUGUI>(box, "mvMessageContent").text);
+            Assert.Equal("welcome", box.transform.Find("mvMessageContent").GetComponent<TMPro.TextMeshProUGUI>().text);
             UnityEngine.Object.FindObjectOfType<UI_LetterAttachment>().Clicked();
             Preview("fishing_tournament_32").Clicked();
             box.Delete();
@@ -734,32 +606,14 @@ namespace Dallalor.Tests
 
         // ---- C15 quests, C16 story events ----
 
-        NarrativeManager Narrative(params (string id, UnityEngine.Events.UnityAction call)[] events)
-        {
-            GameObject go = Inactive("NarrativeManager");
-            var narrative = Add<NarrativeManager>(go, "worldTime", worldTime, "_villagerManager", villagers);
-            foreach (var e in events)
-            {
-                var unityEvent = new UnityEngine.Events.UnityEvent();
-                unityEvent.AddListener(e.call);
-                Get<List<StringEvent>>(narrative, "events").Add(new StringEvent { id = e.id, events = unityEvent });
-            }
-            go.SetActive(true);
-            Host.Frame();
-            return narrative;
-        }
-
         [Fact]
         public void C15_ADialogCompletesAQuestStageTakingItemsAndGivingUnlocks()
         {
             GameObject plank = Prefab("Plank", "plank"), hammer = Prefab("Hammer", "hammer");
             content.AddRange(new[] { plank, hammer });
-            Town();
-            Player();
-            NarrativeManager narrative = null;
-            narrative = Narrative(("hammer_given", () => narrative.SetPickaxeReadyDay()));
+            Town(7);
             var stage = new QuestStage();
-            Fill(stage);
+            Set(stage);
             stage.requiredObjectGUIDs.Add(new StringInt { key = "plank", value = 3 });
             stage.givenObjects.Add(new ObjectAmount(hammer, 1));
             stage.settingsChanges.Add(new SettingChange { settingName = "bridge_started", value = "true" });
@@ -771,7 +625,6 @@ namespace Dallalor.Tests
             var quests = Asset<QuestList>("_fileName", "quests", "instanceSettings", settings, "_villagerManager", villagers, "quests", new List<Quest> { quest });
             quests.Load();
             VillagerData carpenter = Villager("Carpenter", 0.5f);
-            Set(worldTime, "allDays", 7);
             inventory.Add("plank", 3);
             var (point, dialog) = Talk(carpenter, quests);
 
@@ -784,14 +637,14 @@ namespace Dallalor.Tests
             var action = new DialogActionQuest("BridgeQuest", "complete_stage");
             Run(action.Perform(point, dialog));
             settings.ProcessQueue();
-            progress.ProcessQueue();
+            a.unlocks.ProcessQueue();
 
             Assert.Equal(DialogAction.Result.succeeded, action.result);
             Assert.Equal(1, quest.stage);
             Assert.Equal(0, inventory.GetCountByID("plank"));
             Assert.Equal(1, inventory.GetCountByID("hammer"));
             Assert.Equal("true", settings.Get("bridge_started"));
-            Assert.Equal("true", progress.Get("bridge_design"));
+            Assert.Equal("true", a.unlocks.Get("bridge_design"));
             Assert.Equal("8", settings.Get("pickaxe_complete_day")); // the story event the stage triggers
 
             saveManager.SaveAndCompress(quests);
@@ -804,53 +657,55 @@ namespace Dallalor.Tests
         [Fact]
         public void C15_AStageGatedByDayStillChecksCompletedQuests()
         {
-            Town();
-            Player();
+            Town(5);
             var first = Asset<Quest>("stages", new List<QuestStage> { new QuestStage() });
             var stage = new QuestStage();
-            Fill(stage);
+            Set(stage);
             stage.unlocksOnDaySetting = "bridge_day";
             stage.completedQuestCheck.Add(first);
             var quest = Asset<Quest>("stages", new List<QuestStage> { stage });
             var quests = Asset<QuestList>("instanceSettings", settings, "_villagerManager", villagers);
             settings.DoSet("bridge_day", "3");
-            Set(worldTime, "allDays", 5);
 
             Assert.False(quests.IsCompletable(quest, avatar.gameObject));
             first.AdvanceStage();
             Assert.True(quests.IsCompletable(quest, avatar.gameObject));
-            Set(worldTime, "allDays", 2);
-            Assert.False(quests.IsCompletable(quest, avatar.gameObject));
+            settings.DoSet("bridge_day", "6");
+            Assert.False(quests.IsCompletable(quest, avatar.gameObject)); // day 5: not yet the stage's day
         }
 
         [Fact]
         public void C16_AGameEventTriggersAStoryEventOnceItsRequirementsPass()
         {
-            Town();
-            Player();
-            GameObject packs = Host.CreatePrefab("PiecePackEvent");
-            Add<GameEvent>(packs, "instanceSettings", settings, "startDelay", 0f,
-                "settingsToSet", new List<SettingChange> { new SettingChange { settingName = "introduced_piece_packs", value = "true" } });
-            NarrativeManager narrative = null;
-            narrative = Narrative(("piece_packs", () => narrative.IntroducePiecePacks()));
-            narrative.piecePackEventPrefab = packs;
-            var ev = Spawn<GameEvent>("MakerHint", "instanceSettings", settings, "startDelay", 1f, "narrativeEvent", "piece_packs", "allowMultipleTriggers", true,
-                "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "making_unlocked", value = 2 } });
-            int Events() => UnityEngine.Object.FindObjectsOfType<GameEvent>().Length;
+            GameEvent ev = null;
+            Town(g => TownHolds(g, () =>
+            {
+                ev = Spawn<GameEvent>("MakerHint", "instanceSettings", settings, "startDelay", 1f, "narrativeEvent", "piece_packs", "allowMultipleTriggers", true,
+                    "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "making_unlocked", value = 2 } });
+                ev.transform.position = new Vector3(20, 0, 20);
+                ev.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+            }));
+            NarrativeManager narrative = NarrativeManager.instance;
+            int others = UnityEngine.Object.FindObjectsOfType<GameEvent>().Length - 1;
+            int Events() => UnityEngine.Object.FindObjectsOfType<GameEvent>().Length - others;
+            void WalkIn()
+            {
+                avatar.transform.position = new Vector3(-20, 0, -20);
+                Host.Frame();
+                avatar.transform.position = ev.transform.position;
+                Host.RunUntil(() => false, 120);
+            }
 
-            ev.Init();
             Host.RunUntil(() => false, 120);
-            Assert.Equal(1, Events()); // making not yet unlocked: nothing happens
+            Assert.Equal(1, Events()); // the level load's check: making not yet unlocked, nothing happens
 
             settings.DoSet("making_unlocked", "2");
-            ev.Init();
-            Host.RunUntil(() => false, 120);
+            WalkIn();
             settings.ProcessQueue();
             Assert.Equal(2, Events());
             Assert.Equal("true", settings.Get("introduced_piece_packs"));
 
-            ev.Init();
-            Host.RunUntil(() => false, 120);
+            WalkIn();
             Assert.Equal(2, Events()); // the packs are introduced only once
 
             narrative.TriggerEvent("no_such_event", ev.gameObject);
@@ -870,21 +725,20 @@ namespace Dallalor.Tests
         public void C22_ATutorialIsShownAdvancedAndMarkedComplete()
         {
             Town();
-            Player();
-            Narrative();
             TutorialManager tutorials = Tutorials();
             Strings("Undefined", "backpack_header,Your backpack", "backpack_message,Press B", "backpack2_header,Open it", "backpack2_message,Go on");
             TutorialStep second = Step("backpack2", "hideOnSettingChange", "backpack_opened");
             TutorialStep first = Step("backpack", "nextStep", second, "bottomScreen", true,
                 "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" });
-            var canvas = Get<Canvas>(tutorials, "_uiCanvas");
-            string Header() => Get<TMPro.TextMeshProUGUI>(tutorials, "_header").text;
+            var canvas = tutorials.GetComponentInChildren<Canvas>(true);
+            string Text(string part) => canvas.transform.Find(part).GetComponent<TMPro.TextMeshProUGUI>().text;
+            string Header() => Text("Header");
 
             TutorialManager.instance.ShowStep(first);
             settings.ProcessQueue();
             Assert.True(canvas.enabled && tutorials.showingTutorial);
-            Assert.Equal(("Your backpack", "Press B"), (Header(), Get<TMPro.TextMeshProUGUI>(tutorials, "_message").text));
-            Assert.Equal(new Vector2(0.5f, 0f), Get<RectTransform>(tutorials, "panel").anchorMin);
+            Assert.Equal(("Your backpack", "Press B"), (Header(), Text("Message")));
+            Assert.Equal(new Vector2(0.5f, 0f), canvas.transform.Find("Panel").GetComponent<RectTransform>().anchorMin);
             Assert.Equal("true", settings.Get("backpack_tutorial_seen"));
 
             tutorials.ConfirmPressed(); // too soon to skip
@@ -913,8 +767,6 @@ namespace Dallalor.Tests
         public void C22_AnActionEndsATutorial(string list, string completed)
         {
             Town();
-            Player();
-            Narrative();
             TutorialManager tutorials = Tutorials();
             TutorialStep step = Step("fishing", list, new List<string> { "fish_caught" });
             tutorials.ShowStep(step);
@@ -932,9 +784,6 @@ namespace Dallalor.Tests
         public void C24_AudioFollowsTheLevelsSoundsAndVolumes()
         {
             Town();
-            Player();
-            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
-            camera.AddComponent<Camera>();
             GameLocationData Place(string name, int music)
             {
                 var place = Asset<GameLocationData>("audioBanks", new List<string> { name }, "ambientTrack", "event:/Ambience/" + name, "musicIndex", music);
@@ -942,19 +791,14 @@ namespace Dallalor.Tests
                 return place;
             }
             GameLocationData town = Place("Town", 1), shop = Place("Shop", 2);
-            settings.DoSet("volume_master", "0.5");
-            GameObject go = Inactive("AudioManager");
-            go.AddComponent<FMODUnity.StudioBankLoader>();
-            var audio = Add<AudioManager>(go, "gameSettings", settings, "_worldTime", worldTime, "_worldInfo", worldInfo,
-                "timeOfDayParameterName", "TimeOfDay", "musicEventName", "event:/Music", "musicIndexParameterName", "MusicIndex");
-            go.SetActive(true);
-            Host.Frame();
+            a.gameSettings.DoSet("volume_master", "0.5");
+            var audio = UnityEngine.Object.FindObjectOfType<AudioManager>();
             FMOD.Studio.PLAYBACK_STATE State(string path) { FMODUnity.RuntimeManager.Instances.Last(i => i.isValid() && EventPath(i) == path).getPlaybackState(out var st); return st; }
             float Param(string name) { FMODUnity.RuntimeManager.StudioSystem.getParameterByName(name, out float v); return v; }
 
             audio.LevelLoaded(town);
             Assert.True(FMODUnity.RuntimeManager.HasBankLoaded("Town"));
-            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Music"));
+            Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Music/Main"));
             Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, State("event:/Ambience/Town"));
             Assert.Equal(1f, Param("MusicIndex"));
 
@@ -988,7 +832,6 @@ namespace Dallalor.Tests
             GameObject plank = Prefab("Plank", "plank");
             content.Add(plank);
             Town();
-            Player();
             var design = new WUserCreatedObject();
             design.data.customName = "Stool";
             design.data.recipe = new[] { new WObjectIngredientData { guid = "plank" }, new WObjectIngredientData { guid = "plank" } };
@@ -1032,25 +875,19 @@ namespace Dallalor.Tests
         // ---- C23 pause ----
 
         // The menus' cursor and event system.
-        GameCursor Cursor()
-        {
-            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            new GameObject("PlayerMouse").AddComponent<Rewired.Components.PlayerMouse>();
-            return Example.Scenes.GameCursorObject(a);
-        }
+        // The town's cursor.
+        static GameCursor Cursor() => UnityEngine.Object.FindObjectOfType<GameCursor>();
 
         [Fact]
         public void C23_ThePauseMenuStopsTimeAndSoundUntilClosed()
         {
             Town();
-            Player();
-            Narrative();
             TutorialManager tutorials = Tutorials();
             GameCursor cursor = Cursor();
             tutorials.ShowStep(Step("walk", "closeActions", new List<string> { "pause_menu_opened" }));
             bool Paused() { FMODUnity.RuntimeManager.GetBus("bus:/").getPaused(out bool p); return p; }
 
-            game.ShowPauseMenu();
+            Example.Program.Press("pause");
             var menu = UnityEngine.Object.FindObjectOfType<InGameMenu>();
             Assert.Same(menu.gameObject, avatar.currentInteractObject);
             Host.RunUntil(() => Time.timeScale == 0f, 60);
@@ -1083,9 +920,8 @@ namespace Dallalor.Tests
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<UI_Appearance>(), 600);
             UnityEngine.Object.FindObjectOfType<UI_Appearance>().Close(true);
             Assert.True(Example.Program.WaitForTown());
-            GameManager manager = UnityEngine.Object.FindObjectOfType<GameManager>();
             Avatar player = Avatar.player0;
-            manager.ShowPauseMenu();
+            Example.Program.Press("pause");
             Host.RunUntil(() => Time.timeScale == 0f, 60);
             Host.RunUntil(() => false, 40);
             var menu = UnityEngine.Object.FindObjectOfType<InGameMenu>();
