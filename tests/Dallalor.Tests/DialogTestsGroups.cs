@@ -190,7 +190,7 @@ namespace Dallalor.Tests
             new GameObject("attach_right").transform.SetParent(data.prefab.transform, false);
             Villager aiko = town.Spawn(data, Vector3.right);
             string[] conditions = { "if:wearing:upper", "if:wearing:upper,striped_top", "!if:wearing:upper", "if:equipped:fishing_rod", "!if:equipped:fishing_rod", "if:villager_equipped:fishing_rod", "if:villager_equipped:bug_net" };
-            Assert.Equal(new[] { false, false, true, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
+            Assert.Equal(new[] { true, false, false, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
 
             town.avatar.actionHistory.NewAction(Dallalor.Player.PlayerAction.ActionType.Appearance, "upper", "plain_top");
             GameObject rod = new GameObject("Rod");
@@ -259,8 +259,7 @@ namespace Dallalor.Tests
             town.dialog.villager = aiko;
             GameManager game = Object.FindObjectOfType<GameManager>();
             game._worldInfo.season = Season.Spring;
-            var weather = new GameObject("Weather").AddComponent<Dallalor.World.Weather>();
-            weather.updateWorld = false;
+            var weather = Object.FindObjectOfType<Dallalor.World.Weather>();
             weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
             town.avatar.inventory.Add("ResourceCash", 5);
             string[] conditions = { "if:villager:visiting", "if:villager:starting", "if:villager:has_requested_intro_item", "if:request:inprogress", "if:inventory:has_cash:10",

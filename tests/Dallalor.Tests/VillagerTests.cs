@@ -43,13 +43,13 @@ namespace Dallalor.Tests
             town.villagers.MoveVillagerInToHome(aiko, "house_1");
 
             town.Visit("house_1", true, 1);
-            ResidentDecorating decorating = DialogTown.Off<ResidentDecorating>("Decorating");
-            DialogTown.Set(decorating, "_villagerManager", town.villagers);
-            decorating.gameObject.SetActive(true);
+            Dallalor.Example.Scenes.Add<ResidentDecorating>("Decorating", null, "_villagerManager", town.villagers);
             Host.RunUntil(() => aiko.status.saveData.movingStatus == VillagerSaveData.MovingStatus.DecorationReady, 20);
             Assert.Equal(VillagerSaveData.MovingStatus.DecorationReady, aiko.status.saveData.movingStatus);
 
-            town.villagers.LocationChange();
+            Globals.levelManager.GoToLocation(town.locationData);
+            CoreAMenu.WaitForLevel();
+            town.Visit("house_1", true, 1);
             villager = town.Spawned("Aiko");
             Assert.Equal(new[] { "Thank you for my new home!" }, town.Talk(villager));
             town.Continue();
@@ -104,13 +104,14 @@ namespace Dallalor.Tests
             Follower follower = Assert.Single(Object.FindObjectsOfType<Follower>());
             Assert.Equal(data, follower.villager);
 
-            town.avatar.transform.position = new Vector3(20f, 0f, 5f);
-            town.Visit("beach", false, 0);
+            town.Visit("beach", false, 0, new Vector3(20f, 0f, 5f));
             Assert.Single(Object.FindObjectsOfType<Follower>());
             Assert.True(Host.RunUntil(() => town.location.spawnedVillagers != null && town.location.spawnedVillagers.ContainsKey("aiko"), 300));
             aiko = town.Spawned("Aiko");
             Assert.Equal(new Vector3(20f, 0f, 5f), aiko.transform.position);
-            Assert.Equal(StateBehaviourController.MoveBehaviourObject.Mode.Follow, aiko.animator.GetComponent<StateBehaviourController>().moveData.mode);
+            StateBehaviourController brain = aiko.animator.GetComponent<StateBehaviourController>();
+            town.avatar.transform.position = new Vector3(26f, 0f, 5f);
+            Assert.True(Host.RunUntil(() => brain.moveData != null && brain.moveData.mode == StateBehaviourController.MoveBehaviourObject.Mode.Follow, 60));
 
             aiko.StartForcedDialog(town.avatar, "follow_done");
             Assert.Equal(new[] { "This is far enough, thank you for the walk." }, town.WaitForText());
