@@ -53,18 +53,12 @@ namespace Dallalor.Tests
         public void V9_TheNameEnteredInTheIntroIsSavedAndSpoken()
         {
             var town = new DialogTown();
-            Villager master = town.Spawn(town.Villager("Master"), Vector3.right);
-            NameInputDialog input = DialogTown.Off<NameInputDialog>("NameInput");
-            DialogTown.On<InputReceiver>(input.gameObject);
-            TMP_InputField field = new GameObject("Field").AddComponent<TMP_InputField>();
-            DialogTown.Set(input, "nameInput", field);
-            DialogTown.Set(input, "gameSettings", town.a.playerSettings);
-            DialogTown.Set(input, "canvas", new GameObject("NameCanvas"));
-            input.gameObject.SetActive(true);
-            Host.Frame();
+            town.Enter(town.a.izakayaLocation);
+            NameInputDialog input = Object.FindObjectOfType<NameInputDialog>();
+            GameObject canvas = input.transform.Find("Canvas").gameObject;
+            TMP_InputField field = canvas.GetComponentInChildren<TMP_InputField>(true);
 
-            master.StartForcedDialog(town.avatar, "intro_master_0");
-            Host.RunUntil(() => ((GameObject)DialogTown.Get(input, "canvas")).activeSelf, 100);
+            Host.RunUntil(() => canvas.activeSelf, 600);
             Assert.Equal(input.gameObject, town.avatar.currentInteractObject);
             field.text = "Hana";
             input.SetName();
