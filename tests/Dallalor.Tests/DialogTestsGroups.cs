@@ -181,13 +181,8 @@ namespace Dallalor.Tests
         public void WornClothesAndHeldToolsAnswerFromThePlayerAndTheVillager()
         {
             var town = new DialogTown();
-            RuntimeAnimatorController controller = Dallalor.Example.Scenes.VillagerController();
-            controller.layers.Add("HoldRod");
-            VillagerData data = town.Villager("Aiko", DialogStyle.Shy, controller);
+            VillagerData data = town.Villager("Aiko");
             data.allowEquipping = data.alwaysEquipFishingRod = true;
-            DialogTown.Set(town.villagerPrefab.GetComponent<Villager>(), "fishingRod", Host.CreatePrefab("Rod"));
-            DialogTown.Set(town.villagerPrefab.GetComponent<Villager>(), "fishingRodEquipLayer", "HoldRod");
-            new GameObject("attach_right").transform.SetParent(data.prefab.transform, false);
             Villager aiko = town.Spawn(data, Vector3.right);
             string[] conditions = { "if:wearing:upper", "if:wearing:upper,striped_top", "!if:wearing:upper", "if:equipped:fishing_rod", "!if:equipped:fishing_rod", "if:villager_equipped:fishing_rod", "if:villager_equipped:bug_net" };
             Assert.Equal(new[] { true, false, false, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
