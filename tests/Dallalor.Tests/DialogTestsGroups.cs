@@ -203,7 +203,6 @@ namespace Dallalor.Tests
             var town = new DialogTown();
             VillagerData data = town.Villager("Aiko");
             town.Spawn(data, Vector3.right);
-            DialogTown.Off<Dallalor.Quests.NarrativeManager>("NarrativeManager").gameObject.SetActive(true);
             var cutscene = DialogTown.Off<Dallalor.Cutscenes.CutsceneTemplate>("GardenParty");
             foreach (var (field, value) in new (string, object)[] { ("canvas", new GameObject("Fade").AddComponent<Canvas>()), ("blackFadeOver", new GameObject("Black").AddComponent<UnityEngine.UI.Image>()),
                 ("villagerManager", town.villagers), ("instanceSettings", town.settings), ("triggerDialogOn", data), ("dialogToTrigger", "garden_party"), ("waitForContinueFlag", true), ("dontFadeOnComplete", true) })
@@ -308,7 +307,7 @@ namespace Dallalor.Tests
             ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); DialogTown.On<ItemBase>(go).SetGuid(guid); ItemList list = DialogTown.Asset<ItemList>(name); list.items.Add(go); return list; }
             foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
                 DialogTown.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);
-            foreach (var (field, value) in new (string, object)[] { ("instanceSettings", town.settings), ("_worldTime", town.time), ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
+            foreach (var (field, value) in new (string, object)[] { ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
                 DialogTown.Set(town.requests, field, value);
             town.settings.DoSet("requesting_unlocked");
             town.requests.SetupRequests();
@@ -327,16 +326,10 @@ namespace Dallalor.Tests
             var material = new Material(Shader.Find("Standard"));
             material.SetTexture("_MainTex", new Texture2D(1, 1));
             GameObject top = t.Item<Pattern>("custom_top", "type", Item.Type.Clothing, "variant", "custom_top", "area", PatternType.UpperBody, "patternMaterial", material);
-            GameObject go = new GameObject("Aiko");
-            go.SetActive(false);
-            Villager aiko = go.AddComponent<Villager>();
-            var body = go.AddComponent<SkinnedMeshRenderer>();
-            body.sharedMaterials = new[] { new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")) };
-            VillagerData data = DialogTown.Asset<VillagerData>("Aiko");
-            data.status = new VillagerStatus();
-            DialogTown.Set(aiko, "bodyMesh", body);
-            DialogTown.Set(aiko, "clothing", new Dictionary<PatternType, string> { [PatternType.UpperBody] = "", [PatternType.LowerBody] = "" });
-            aiko.villagerData = data;
+            VillagerData data = t.a.villagerManager.Find("Aiko");
+            Villager aiko = Object.FindObjectOfType<GameLocation>().SpawnVillager(t.a.villagerManager.villagerPrefab, data, Vector3.right).GetComponent<Villager>();
+            Host.Frame();
+            SkinnedMeshRenderer body = aiko.GetComponentInChildren<SkinnedMeshRenderer>();
             DialogUI dialog = t.avatar.hud.dialog;
             dialog.villager = aiko;
             DialogManager m = t.a.dialogManager;

@@ -61,7 +61,6 @@ namespace Dallalor.Tests
         public void V4_VillagersSpawnInALocationAndWanderAbout()
         {
             var town = new DialogTown();
-            DialogTown.Set(town.time, "playtime", 100);
             var residents = new List<VillagerData>();
             foreach (string name in new[] { "Aiko", "Bento" })
             {
@@ -71,7 +70,7 @@ namespace Dallalor.Tests
                 v.dontInteractWithStuff = true;
                 v.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
                 v.status.saveData.lastLocation = "park";
-                v.status.saveData.lastLocationTime = 90;
+                v.status.saveData.lastLocationTime = Mathf.Max(1, Globals.realPlayTime);
                 v.status.saveData.lastSeenPosition = new float3(new Vector3(residents.Count * 4f, 0f, 3f));
                 residents.Add(v);
             }
