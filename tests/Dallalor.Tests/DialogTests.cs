@@ -262,16 +262,11 @@ namespace Dallalor.Tests
         [Fact]
         public void QuestConditionsAndActionsFollowTheQuestStage()
         {
-            var town = new DialogTown();
+            var weeded = Dallalor.Example.Scenes.Set(Dallalor.Example.Scenes.Set(new Dallalor.Quests.QuestStage()), "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
+            var garden = Dallalor.Example.Scenes.Asset<Dallalor.Quests.Quest>("Garden", "stages", new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() });
+            var town = new DialogTown(setup: a => a.questList.quests.Add(garden));
             Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
             town.dialog.villager = aiko;
-            Dallalor.Quests.Quest garden = DialogTown.Asset<Dallalor.Quests.Quest>("Garden");
-            var weeded = new Dallalor.Quests.QuestStage();
-            DialogTown.Fill(weeded);
-            DialogTown.Set(weeded, "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
-            garden.stages = new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() };
-            town.manager.questList.quests = new List<Dallalor.Quests.Quest> { garden };
-            town.manager.questList.GetType().GetMethod("SetupLookup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(town.manager.questList, null);
             string[] conditions = { "if:quest:garden:current_stage=0", "if:quest:garden:can_complete", "if:quest:garden:is_complete", "!if:quest:garden:is_complete" };
             Assert.Equal(new[] { true, false, false, true }, Check(town, aiko, conditions));
             aiko.StartForcedDialog(town.avatar, "weeding_done");

@@ -84,16 +84,15 @@ namespace Dallalor.Tests
         [Fact]
         public void AchievementsStatsAndTownScoresAnswerFromTheGameStatsAndTheRewardIsGivenOnce()
         {
-            var t = new PlayerTown();
-            GameObject seeds = t.Item<ItemBase>("seed_pack");
-            var stats = Scenes.Asset<StatsManager>("Stats", "_fileName", "stats", "gameStats", new List<GameStat> { new GameStat { id = "fish_caught" } }, "gameSumAchievements", new List<GameSumAchievement>
-                { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } }, rewards = new List<ObjectAmount> { new ObjectAmount(seeds, 2) } } });
-            stats.Load();
-            stats.loaded = true;
-            Object.FindObjectOfType<GameManager>().statsManager = stats;
-            typeof(GameStats).GetField("statsManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            PlayerTown.Set(Object.FindObjectOfType<GameManager>().townRatingObject, "capFishing", 3,
-                "fishingStats", new List<StringValueInt> { new StringValueInt { key = Scenes.Asset<StringValue>("FishCaught", "value", "fish_caught"), value = 1 } });
+            var t = new DialogTown(setup: a =>
+            {
+                GameObject seeds = Host.CreatePrefab("seed_pack");
+                Scenes.Set(seeds.AddComponent<ItemBase>(), "thumbnail", new Texture2D(1, 1)).SetGuid("seed_pack");
+                a.contentLookup.Add("seed_pack", seeds);
+                Scenes.Set(a.statsManager, "gameSumAchievements", new List<GameSumAchievement>
+                    { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } }, rewards = new List<ObjectAmount> { new ObjectAmount(seeds, 2) } } });
+                Scenes.Set(a.townRatingObject, "capFishing", 3, "fishingStats", new List<StringValueInt> { new StringValueInt { key = Scenes.Asset<StringValue>("FishCaught", "value", "fish_caught"), value = 1 } });
+            });
             DialogManager m = t.a.dialogManager;
             string[] conditions = { "if:achieved:angler", "if:achievement_rewarded:angler", "!if:achievement_rewarded:angler", "if:stat:fish_caught=3", "if:lowest_score:fishing", "if:score_max:fishing" };
             Assert.Equal(new[] { false, false, true, false, true, false }, Check(m, null, t.avatar, conditions));
@@ -102,7 +101,7 @@ namespace Dallalor.Tests
             Assert.True(Host.RunUntil(() => GameStats.Achieved("angler"), 300));
             Assert.Equal(new[] { true, false, true, true, false, true }, Check(m, null, t.avatar, conditions));
             Assert.Equal("g_thanks", Run(m, t.avatar.hud.dialog, "give_achievement_reward:angler,succeeded:thanks,failed:later"));
-            Assert.Equal(2, t.inventory.GetCountByID("seed_pack"));
+            Assert.Equal(2, t.a.playerInventory.GetCountByID("seed_pack"));
             Assert.Equal(new[] { true, true, false, true, false, true }, Check(m, null, t.avatar, conditions));
         }
     
