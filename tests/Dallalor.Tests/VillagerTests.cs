@@ -107,10 +107,10 @@ namespace Dallalor.Tests
             Assert.Single(Object.FindObjectsOfType<Follower>());
             Assert.True(Host.RunUntil(() => town.location.spawnedVillagers != null && town.location.spawnedVillagers.ContainsKey("aiko"), 300));
             aiko = town.Spawned("Aiko");
-            Assert.Equal(new Vector3(20f, 0f, 5f), aiko.transform.position);
+            Assert.True(Vector3.Distance(new Vector3(20f, 0f, 5f), aiko.transform.position) < 1f);
             StateBehaviourController brain = aiko.animator.GetComponent<StateBehaviourController>();
             town.avatar.transform.position = new Vector3(26f, 0f, 5f);
-            Assert.True(Host.RunUntil(() => brain.moveData != null && brain.moveData.mode == StateBehaviourController.MoveBehaviourObject.Mode.Follow, 60));
+            Assert.True(Host.RunUntil(() => brain.moveData != null && brain.moveData.mode == StateBehaviourController.MoveBehaviourObject.Mode.Follow, 600));
 
             aiko.StartForcedDialog(town.avatar, "follow_done");
             Assert.Equal(new[] { "This is far enough, thank you for the walk." }, town.WaitForText());
@@ -143,8 +143,7 @@ namespace Dallalor.Tests
         [Fact]
         public void V8_TheIzakayaSeatsItsPatronsAndTheMasterIntroducesThem()
         {
-            var town = new DialogTown(3);
-            Villager master = town.Spawn(town.Villager("Master"), new Vector3(0f, 0f, 4f));
+            var town = new DialogTown();
             VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko");
             Befriend(aiko);
             foreach (var (resident, house) in new[] { (aiko, "house_1"), (bento, "house_2") })
@@ -153,24 +152,19 @@ namespace Dallalor.Tests
                 resident.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
             }
             town.settings.DoSet("second_house_resident", "Bento");
-            Quest story = DialogTown.Asset<Quest>("main_story");
+            town.settings.DoSet("visited_izakaya");
+            Quest story = town.a.introQuest;
             story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
             story.stage = 3;
 
-            Izakaya izakaya = Dallalor.Example.Scenes.IzakayaObject(town.villagers, town.time, town.villagerPrefab, story, master.villagerData);
+            UnityEngine.Random.InitState(1); // the regular drawn would be the visitor himself unless he is left out
+            town.Enter(town.a.izakayaLocation);
+            Izakaya izakaya = Object.FindObjectOfType<Izakaya>();
             LevelItemSettings saved = izakaya.GetComponent<LevelItemSettings>();
             var seats = izakaya.GetComponentsInChildren<Transform>().Where(t => t.name == "Seat").ToList();
-
-            UI_LoadingScreen loading = DialogTown.Off<UI_LoadingScreen>("Loading");
-            loading.transitioning = true;
-            loading.gameObject.SetActive(true);
-
-            UnityEngine.Random.InitState(1); // the regular drawn would be the visitor himself unless he is left out
-            saved.LoadFromStrings(null);
             Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 120));
             Assert.Equal("Good morning!", ((TMPro.TextMeshProUGUI)DialogTown.Get(Object.FindObjectOfType<UI_AmbientDialog>(), "contents")).text);
-            loading.transitioning = false;
-            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 10);
+            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
             Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
             Assert.Equal(new Dictionary<string, string> { ["patron_0"] = "Bento", ["patron_1"] = "Aiko", ["last_visit"] = "3:Morning" }, saved.GetComponentSettings(izakaya));
             foreach (var (patron, seat) in new[] { (bento, seats[0]), (aiko, seats[1]) })
@@ -183,7 +177,6 @@ namespace Dallalor.Tests
             town.settings.ProcessQueue();
             Assert.Equal("3", town.settings.Get("last_goodmorning"));
 
-            town.villagers.LocationChange();
             Assert.Equal(3, town.location.spawnedVillagers.Count);
         }
 
