@@ -4,6 +4,7 @@ using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Dialog;
+using Dallalor.Example;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -75,14 +76,14 @@ namespace Dallalor.Tests
             var town = new DialogTown();
             VillagerData data = town.Villager("Aiko");
             DialogEvents events = data.prefab.AddComponent<DialogEvents>();
-            DialogTown.Set(events, "events", new List<DialogEvent> { new DialogEvent { id = "garden", nameOfMessageReceiver = "Aiko", message = "StopMood", eventMessengerID = "garden_gate", messagedEventID = "open", uEvent = new UnityEngine.Events.UnityEvent() } });
+            Scenes.Set(events, "events", new List<DialogEvent> { new DialogEvent { id = "garden", nameOfMessageReceiver = "Aiko", message = "StopMood", eventMessengerID = "garden_gate", messagedEventID = "open", uEvent = new UnityEngine.Events.UnityEvent() } });
             EventMessenger messenger = DialogTown.Off<EventMessenger>("GardenGate");
             messenger.receiverID = "garden_gate";
             GameObject gate = new GameObject("Gate");
             gate.SetActive(false);
             var open = new EventMessenger.MessageEvent { message = "open", unityEvent = new UnityEngine.Events.UnityEvent() };
             open.unityEvent.AddListener(() => gate.SetActive(true));
-            DialogTown.Set(messenger, "events", new List<EventMessenger.MessageEvent> { open });
+            Scenes.Set(messenger, "events", new List<EventMessenger.MessageEvent> { open });
             messenger.gameObject.SetActive(true);
             Villager aiko = town.Spawn(data, Vector3.right);
             aiko.mood = Emotion.happy;
@@ -103,7 +104,7 @@ namespace Dallalor.Tests
         [Fact]
         public void TheScriptParserReadsEachCommandIntoItsPoint()
         {
-            var manager = DialogTown.Asset<DialogManager>("DialogManager");
+            var manager = Scenes.Asset<DialogManager>("DialogManager");
             List<DialogPoint> points = Parse(manager, "shop", "pack:Grumpy\n# a comment\nhello\n{\ntype:Origin\nchoice:Hi there\nto:reply, other\nunique:multi\nno_cancel:true\nbutton_visual:request\ncamera_distance:2.5\nif:villagers_met:2\naction:INCREASE_RELATIONSHIP\nFirst line\nTime: noon\n}\nnamed\n{\nforce_id:true\nfunction:true\nauto_to:Reply\nSecond\n}", out string pack);
 
             Assert.Equal("Grumpy", pack);
@@ -130,7 +131,7 @@ namespace Dallalor.Tests
         [Fact]
         public void ABrokenScriptIsRefusedAndPacksLinkWithinTheirFiles()
         {
-            var manager = DialogTown.Asset<DialogManager>("DialogManager");
+            var manager = Scenes.Asset<DialogManager>("DialogManager");
             Assert.Null(manager.LoadPointsFromText(new[] { "choice:orphan" }, true, "bad"));
             Assert.Null(manager.LoadPointsFromText(new[] { "{" }, true, "bad"));
 
@@ -262,8 +263,8 @@ namespace Dallalor.Tests
         [Fact]
         public void QuestConditionsAndActionsFollowTheQuestStage()
         {
-            var weeded = Dallalor.Example.Scenes.Set(Dallalor.Example.Scenes.Set(new Dallalor.Quests.QuestStage()), "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
-            var garden = Dallalor.Example.Scenes.Asset<Dallalor.Quests.Quest>("Garden", "stages", new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() });
+            var weeded = Scenes.Set(Scenes.Set(new Dallalor.Quests.QuestStage()), "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
+            var garden = Scenes.Asset<Dallalor.Quests.Quest>("Garden", "stages", new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() });
             var town = new DialogTown(setup: a => a.questList.quests.Add(garden));
             Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
             town.dialog.villager = aiko;

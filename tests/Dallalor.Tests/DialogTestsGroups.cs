@@ -114,14 +114,14 @@ namespace Dallalor.Tests
             aiko.home = "house_1";
             Villager villager = town.Spawn(aiko, Vector3.right);
             GameObject carp = Host.CreatePrefab("Carp");
-            FishVariant fish = DialogTown.On<FishVariant>(carp);
+            FishVariant fish = Scenes.Set(carp.AddComponent<FishVariant>());
             fish.spawnCriteria.seasons = new List<Season> { Season.Spring };
-            GameObject Prize(string guid) { GameObject go = Host.CreatePrefab(guid); DialogTown.On<ItemBase>(go).SetGuid(guid); return go; }
+            GameObject Prize(string guid) { GameObject go = Host.CreatePrefab(guid); Scenes.Set(go.AddComponent<ItemBase>()).SetGuid(guid); return go; }
             WorldInfo info = town.a.worldInfo;
             info.season = Season.Spring;
-            info.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
+            info.currentWeather = Scenes.Asset<Dallalor.World.WeatherData>("Sunny");
             Dallalor.Online.MailInbox mail = town.a.mailInbox;
-            var ev = DialogTown.Asset<Dallalor.Script.Seasonal.CalendarEvent>("Tournament");
+            var ev = Scenes.Asset<Dallalor.Script.Seasonal.CalendarEvent>("Tournament");
             ev.startTime = 9;
             ev.endTime = 15;
             var controller = DialogTown.Off<Dallalor.Script.Seasonal.FishingTournamentController>("FishingTournament");
@@ -129,7 +129,7 @@ namespace Dallalor.Tests
                 ("tournamentFish", new List<Dallalor.Script.Seasonal.FishingTournamentController.FishPrizeAmounts> { new Dallalor.Script.Seasonal.FishingTournamentController.FishPrizeAmounts { fish = fish, bronzeAmount = 2, silverAmount = 4, goldAmount = 6 } }),
                 ("trophies", new List<ObjectObjectList> { new ObjectObjectList(carp, new List<GameObject> { Prize("trophy_bronze"), Prize("trophy_silver"), Prize("trophy_gold") }) }),
                 ("topScorePrizes", new List<SeasonObject> { new SeasonObject { season = Season.Spring, item = Prize("golden_rod") } }) })
-                DialogTown.Set(controller, field, value);
+                Scenes.Set(controller, field, value);
             Globals.currentEvent = ev;
             town.time.SetTime(8f);
             controller.gameObject.SetActive(true);
@@ -165,7 +165,7 @@ namespace Dallalor.Tests
             string[] conditions = { "if:location:empty_home", "if:location:villager_home", "!if:location:villager_home", "if:location:outdoors", "if:location:town", "if:building_placement:can_build_houses" };
             Assert.Equal(new[] { false, false, true, true, true, true }, Check(town.manager, aiko, town.avatar, conditions));
 
-            GameLocationData house = DialogTown.Asset<GameLocationData>("house_1");
+            GameLocationData house = Scenes.Asset<GameLocationData>("house_1");
             house.placingHousesEnabled = false;
             town.location.locationData = house;
             Assert.Equal(new[] { true, false, true, false, false, false }, Check(town.manager, aiko, town.avatar, conditions));
@@ -188,7 +188,7 @@ namespace Dallalor.Tests
 
             town.avatar.actionHistory.NewAction(Dallalor.Player.PlayerAction.ActionType.Appearance, "upper", "plain_top");
             GameObject rod = new GameObject("Rod");
-            DialogTown.On<ItemBase>(rod).variant = "fishing_rod";
+            Scenes.Set(rod.AddComponent<ItemBase>()).variant = "fishing_rod";
             town.avatar.equipped = rod;
             Assert.Equal(new[] { true, false, false, true, false, true, false }, Check(town.manager, aiko, town.avatar, conditions));
             town.avatar.actionHistory.NewAction(Dallalor.Player.PlayerAction.ActionType.Appearance, "upper", "striped_top");
@@ -205,8 +205,8 @@ namespace Dallalor.Tests
             var cutscene = DialogTown.Off<Dallalor.Cutscenes.CutsceneTemplate>("GardenParty");
             foreach (var (field, value) in new (string, object)[] { ("canvas", new GameObject("Fade").AddComponent<Canvas>()), ("blackFadeOver", new GameObject("Black").AddComponent<UnityEngine.UI.Image>()),
                 ("villagerManager", town.villagers), ("instanceSettings", town.settings), ("triggerDialogOn", data), ("dialogToTrigger", "garden_party"), ("waitForContinueFlag", true), ("dontFadeOnComplete", true) })
-                DialogTown.Set(cutscene, field, value);
-            DialogTown.On<InputReceiver>(cutscene.gameObject);
+                Scenes.Set(cutscene, field, value);
+            Scenes.Set(cutscene.gameObject.AddComponent<InputReceiver>());
             cutscene.gameObject.SetActive(true);
             Host.Frame();
 
@@ -253,7 +253,7 @@ namespace Dallalor.Tests
             GameManager game = Object.FindObjectOfType<GameManager>();
             game._worldInfo.season = Season.Spring;
             var weather = Object.FindObjectOfType<Dallalor.World.Weather>();
-            weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
+            weather.currentWeather = Scenes.Asset<Dallalor.World.WeatherData>("Sunny");
             town.avatar.inventory.Add("ResourceCash", 5);
             string[] conditions = { "if:villager:visiting", "if:villager:starting", "if:villager:has_requested_intro_item", "if:request:inprogress", "if:inventory:has_cash:10",
                 "if:season:summer,autumn", "if:weather:rain", "!if:weather:rain", "if:day_after_first_house_placed" };
@@ -265,7 +265,7 @@ namespace Dallalor.Tests
             aiko.villagerData.request = new RequestItem { status = RequestStatus.InProgress };
             town.avatar.inventory.Add("ResourceCash", 5);
             game._worldInfo.season = Season.Summer;
-            weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Rain");
+            weather.currentWeather = Scenes.Asset<Dallalor.World.WeatherData>("Rain");
             town.settings.DoSet("day_after_first_house_placed", "3");
             Assert.Equal(new[] { true, true, true, true, true, true, true, false, true }, Check(town.manager, aiko, town.avatar, conditions));
 
@@ -303,11 +303,11 @@ namespace Dallalor.Tests
             var town = new DialogTown();
             VillagerData data = town.Villager("Aiko");
             Villager aiko = town.Spawn(data, Vector3.right);
-            ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); DialogTown.On<ItemBase>(go).SetGuid(guid); ItemList list = DialogTown.Asset<ItemList>(name); list.items.Add(go); return list; }
+            ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); Scenes.Set(go.AddComponent<ItemBase>()).SetGuid(guid); ItemList list = Scenes.Asset<ItemList>(name); list.items.Add(go); return list; }
             foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
-                DialogTown.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);
+                Scenes.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);
             foreach (var (field, value) in new (string, object)[] { ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
-                DialogTown.Set(town.requests, field, value);
+                Scenes.Set(town.requests, field, value);
             town.settings.DoSet("requesting_unlocked");
             town.requests.SetupRequests();
 

@@ -5,6 +5,7 @@ using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Dialog;
+using Dallalor.Example;
 using Dallalor.Player;
 using Dallalor.Quests;
 using Dallalor.UICore;
@@ -43,7 +44,7 @@ namespace Dallalor.Tests
             town.villagers.MoveVillagerInToHome(aiko, "house_1");
 
             town.Visit("house_1", true, 1);
-            Dallalor.Example.Scenes.Add<ResidentDecorating>("Decorating", null, "_villagerManager", town.villagers);
+            Scenes.Add<ResidentDecorating>("Decorating", null, "_villagerManager", town.villagers);
             Host.RunUntil(() => aiko.status.saveData.movingStatus == VillagerSaveData.MovingStatus.DecorationReady, 20);
             Assert.Equal(VillagerSaveData.MovingStatus.DecorationReady, aiko.status.saveData.movingStatus);
 
@@ -125,7 +126,7 @@ namespace Dallalor.Tests
             VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
             Villager aiko = town.Spawn(aikoData, new Vector3(2f, 0f, 0f)), bento = town.Spawn(bentoData, new Vector3(3f, 0f, 0f));
             var grumble = new VillagerConversationPoint { animationState = "conversation_shrug", animationStateVariation = "", emotionPositivity = -0.5f, wagMouth = true };
-            DialogTown.Set(((GameObject)DialogTown.Get(aiko, "conversationPrefab")).GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
+            Scenes.Set(((GameObject)DialogTown.Get(aiko, "conversationPrefab")).GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
 
             Assert.True(bento.GetComponent<InteractableObject>().InteractWith(aiko.gameObject));
             VillagerConversation talk = Assert.Single(Object.FindObjectsOfType<VillagerConversation>());
