@@ -75,8 +75,6 @@ namespace Dallalor.Tests
         {
             var town = new DialogTown();
             VillagerData data = town.Villager("Aiko");
-            DialogEvents events = data.prefab.AddComponent<DialogEvents>();
-            Scenes.Set(events, "events", new List<DialogEvent> { new DialogEvent { id = "garden", nameOfMessageReceiver = "Aiko", message = "StopMood", eventMessengerID = "garden_gate", messagedEventID = "open", uEvent = new UnityEngine.Events.UnityEvent() } });
             EventMessenger messenger = DialogTown.Off<EventMessenger>("GardenGate");
             messenger.receiverID = "garden_gate";
             GameObject gate = new GameObject("Gate");
