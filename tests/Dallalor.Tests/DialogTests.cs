@@ -16,9 +16,9 @@ namespace Dallalor.Tests
         [Fact]
         public void V1_TalkToAVillagerAndPickAResponse()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)));
             VillagerData aiko = town.Villager("Aiko");
-            Villager villager = town.Spawn(aiko, new Vector3(2f, 0f, 0f));
+            Villager villager = town.Spawned(aiko);
 
             Assert.Equal(new[] { "Oh, a new face!", "I don't think we have met." }, town.Talk(villager));
             Assert.Equal(new[] { "I just moved here.", "Sorry, I have to go." }, town.Choices);
@@ -37,8 +37,8 @@ namespace Dallalor.Tests
         [Fact]
         public void V2_ForcedDialogOpensThePointByItsId()
         {
-            var town = new DialogTown();
-            Villager carpenter = town.Spawn(town.Villager("Carpenter", DialogStyle.Grumpy), Vector3.right);
+            var town = new DialogTown(null, ("Carpenter", Vector3.right));
+            Villager carpenter = town.Spawned(town.Villager("Carpenter", DialogStyle.Grumpy));
 
             carpenter.StartForcedDialog(town.avatar, "dont_touch");
             Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
@@ -73,7 +73,7 @@ namespace Dallalor.Tests
         [Fact]
         public void V10_ADialogEventReachesTheSceneObjects()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
             EventMessenger messenger = DialogTown.Off<EventMessenger>("GardenGate");
             messenger.receiverID = "garden_gate";
@@ -83,7 +83,7 @@ namespace Dallalor.Tests
             open.unityEvent.AddListener(() => gate.SetActive(true));
             Scenes.Set(messenger, "events", new List<EventMessenger.MessageEvent> { open });
             messenger.gameObject.SetActive(true);
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
             aiko.mood = Emotion.happy;
 
             aiko.StartForcedDialog(town.avatar, "show_garden");
@@ -149,8 +149,8 @@ namespace Dallalor.Tests
         [Fact]
         public void NegatedConditionsAnswerTheOppositeWay()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
             town.settings.DoSet("door", "open");
             List<DialogPoint> points = Parse(town.manager, "n", "a\n{\nignore_relationship:true\nif:setting:door=open\nA\n}\nb\n{\nignore_relationship:true\n!if:setting:door=open\nB\n}\nc\n{\nignore_relationship:true\nif:setting:door!=open\nC\n}\nd\n{\nignore_relationship:true\nif:setting:door!=shut\nD\n}", out _);
 
@@ -160,10 +160,10 @@ namespace Dallalor.Tests
         [Fact]
         public void UniqueAndFunctionPointsComeBeforeChatAndTheRelationshipGateHoldsTheRest()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             town.settings.DoSet("builders_hut_complete");
             VillagerData data = town.Villager("Aiko");
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
 
             Assert.Equal(new[] { "generic_first_meeting" }, town.manager.GetDialogFor(aiko, town.avatar).Select(p => p.id));
 
@@ -184,10 +184,10 @@ namespace Dallalor.Tests
         [Fact]
         public void VillagerConditionsAnswerFromTheVillagersState()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             town.settings.DoSet("builders_hut_complete");
             VillagerData data = town.Villager("Aiko");
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
             string[] conditions = { "if:villager:can_move_in", "if:villager:move_pending", "if:villager:just_moved_in", "if:relationship:player>0.5", "if:villagers_met:1", "if:mood:happy", "if:last_chat:ever", "if:time:morning" };
             Assert.Equal(new[] { true, false, false, false, false, false, false, true }, Check(town, aiko, conditions));
 
@@ -212,9 +212,9 @@ namespace Dallalor.Tests
         [Fact]
         public void SettingAndVillagerActionsChangeTheGameState()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko", DialogStyle.Lazy);
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
             town.dialog.villager = aiko;
             DialogPoint point = Parse(town.manager, "a", "p\n{\naction:set_setting:met_on=today\naction:set_setting:favourite=myself\naction:set_setting:style=my_type\naction:unlock_building:builders_hut\naction:increase_relationship\naction:stop_mood\naction:set_pending_resident\nx\n}", out _)[0];
             aiko.SetMood(Emotion.angry);
@@ -232,10 +232,10 @@ namespace Dallalor.Tests
         [Fact]
         public void ARequestIsOfferedAcceptedAndCompletedThroughItsPoints()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
             data.IncreaseRelationship("player");
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
             town.dialog.villager = aiko;
             data.request = new RequestCreation { makerCategory = Item.MakerCategory.Chair, variant = "chair", status = RequestStatus.Pending };
 
@@ -263,8 +263,8 @@ namespace Dallalor.Tests
         {
             var weeded = Scenes.Set(Scenes.Set(new Dallalor.Quests.QuestStage()), "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
             var garden = Scenes.Asset<Dallalor.Quests.Quest>("Garden", "stages", new List<Dallalor.Quests.QuestStage> { weeded, new Dallalor.Quests.QuestStage() });
-            var town = new DialogTown(setup: a => a.questList.quests.Add(garden));
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            var town = new DialogTown(a => a.questList.quests.Add(garden), ("Aiko", Vector3.right));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
             town.dialog.villager = aiko;
             string[] conditions = { "if:quest:garden:current_stage=0", "if:quest:garden:can_complete", "if:quest:garden:is_complete", "!if:quest:garden:is_complete" };
             Assert.Equal(new[] { true, false, false, true }, Check(town, aiko, conditions));
@@ -287,9 +287,9 @@ namespace Dallalor.Tests
         [Fact]
         public void ADialogCanHandTheWordToAnotherVillagerLockHimAndTakeCash()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
-            Villager bento = town.Spawn(town.Villager("Bento"), new Vector3(-1f, 0f, 0f));
+            var town = new DialogTown(null, ("Aiko", Vector3.right), ("Bento", new Vector3(-1f, 0f, 0f)));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
+            Villager bento = town.Spawned(town.Villager("Bento"));
             town.avatar.inventory.Add("ResourceCash", 20);
             int cash = town.avatar.inventory.GetCash();
 
@@ -306,9 +306,9 @@ namespace Dallalor.Tests
         [Fact]
         public void NegatedWorldConditionsAnswerTheOppositeWay()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
-            town.Spawn(town.Villager("Bento"), new Vector3(3f, 0f, 0f));
+            var town = new DialogTown(null, ("Aiko", Vector3.right), ("Bento", new Vector3(2f, 0f, -4f)));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
+            town.Spawned(town.Villager("Bento"));
             string[] conditions = { "if:time:morning", "!if:time:morning", "if:villager_nearby:bento", "!if:villager_nearby:bento", "!if:villager_nearby:nobody", "if:online:town_registered", "!if:online:town_registered" };
             Globals.townID = "";
             Assert.Equal(new[] { true, false, true, false, true, false, true }, Check(town, aiko, conditions));

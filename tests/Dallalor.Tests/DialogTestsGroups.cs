@@ -109,10 +109,10 @@ namespace Dallalor.Tests
         [Fact]
         public void FishingTournamentConditionsFollowTheEventAndEndEventAwardsThePlayer()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData aiko = town.Villager("Aiko");
             aiko.home = "house_1";
-            Villager villager = town.Spawn(aiko, Vector3.right);
+            Villager villager = town.Spawned(aiko);
             GameObject carp = Host.CreatePrefab("Carp");
             FishVariant fish = Scenes.Set(carp.AddComponent<FishVariant>());
             fish.spawnCriteria.seasons = new List<Season> { Season.Spring };
@@ -155,8 +155,8 @@ namespace Dallalor.Tests
         [Fact]
         public void LocationConditionsTellTownFromHomesAndWhoseHomeItIs()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
             VillagerData bento = town.Villager("Bento");
             town.locationData.wondervilleLocation = true;
             town.locationData.indoors = false;
@@ -179,10 +179,9 @@ namespace Dallalor.Tests
         [Fact]
         public void WornClothesAndHeldToolsAnswerFromThePlayerAndTheVillager()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(a => a.villagers[0].allowEquipping = a.villagers[0].alwaysEquipFishingRod = true, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
-            data.allowEquipping = data.alwaysEquipFishingRod = true;
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
             string[] conditions = { "if:wearing:upper", "if:wearing:upper,striped_top", "!if:wearing:upper", "if:equipped:fishing_rod", "!if:equipped:fishing_rod", "if:villager_equipped:fishing_rod", "if:villager_equipped:bug_net" };
             Assert.Equal(new[] { true, false, false, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
 
@@ -199,9 +198,9 @@ namespace Dallalor.Tests
         [Fact]
         public void ACutsceneOpensItsDialogAndTheDialogLetsTheCutsceneGoOn()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
-            town.Spawn(data, Vector3.right);
+            town.Spawned(data);
             var cutscene = DialogTown.Off<Dallalor.Cutscenes.CutsceneTemplate>("GardenParty");
             foreach (var (field, value) in new (string, object)[] { ("canvas", new GameObject("Fade").AddComponent<Canvas>()), ("blackFadeOver", new GameObject("Black").AddComponent<UnityEngine.UI.Image>()),
                 ("villagerManager", town.villagers), ("instanceSettings", town.settings), ("triggerDialogOn", data), ("dialogToTrigger", "garden_party"), ("waitForContinueFlag", true), ("dontFadeOnComplete", true) })
@@ -245,8 +244,8 @@ namespace Dallalor.Tests
         [Fact]
         public void VillagerPlayerAndWorldStateConditionsAnswerAndSmallActionsTakeEffect()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
             VillagerSaveData save = aiko.villagerData.status.saveData;
             save.movingStatus = VillagerSaveData.MovingStatus.Done;
             town.dialog.villager = aiko;
@@ -300,9 +299,9 @@ namespace Dallalor.Tests
         [Fact]
         public void AVillagerMakesUpARequestAndEndsTheTalkHerself()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
-            Villager aiko = town.Spawn(data, Vector3.right);
+            Villager aiko = town.Spawned(data);
             ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); Scenes.Set(go.AddComponent<ItemBase>()).SetGuid(guid); ItemList list = Scenes.Asset<ItemList>(name); list.items.Add(go); return list; }
             foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
                 Scenes.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);

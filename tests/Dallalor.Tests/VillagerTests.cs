@@ -25,11 +25,11 @@ namespace Dallalor.Tests
         [Fact]
         public void V3_AVillagerInvitedInDialogMovesIntoItsNewHome()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             town.settings.DoSet("builders_hut_complete");
             VillagerData aiko = town.Villager("Aiko");
             Befriend(aiko);
-            Villager villager = town.Spawn(aiko, Vector3.right);
+            Villager villager = town.Spawned(aiko);
 
             Assert.Equal(new[] { "Hello Player!" }, town.Talk(villager));
             Assert.Contains("Would you like to live in town?", town.Choices);
@@ -48,8 +48,7 @@ namespace Dallalor.Tests
             Host.RunUntil(() => aiko.status.saveData.movingStatus == VillagerSaveData.MovingStatus.DecorationReady, 20);
             Assert.Equal(VillagerSaveData.MovingStatus.DecorationReady, aiko.status.saveData.movingStatus);
 
-            Globals.levelManager.GoToLocation(town.locationData);
-            CoreAMenu.WaitForLevel();
+            town.Visit("park", false, 0);
             town.Visit("house_1", true, 1);
             villager = town.Spawned("Aiko");
             Assert.Equal(new[] { "Thank you for my new home!" }, town.Talk(villager));
@@ -93,10 +92,10 @@ namespace Dallalor.Tests
         [Fact]
         public void V7_AFollowingVillagerComesAlongUntilToldToStop()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(3f, 0f, 0f)));
             VillagerData data = town.Villager("Aiko");
             Befriend(data);
-            Villager aiko = town.Spawn(data, new Vector3(3f, 0f, 0f));
+            Villager aiko = town.Spawned(data);
             Host.Frame();
 
             aiko.Follow(town.avatar.gameObject);
@@ -122,9 +121,9 @@ namespace Dallalor.Tests
         [Fact]
         public void V6_TwoVillagersChatAndAQuarrelLeavesTheInitiatorAngry()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)), ("Bento", new Vector3(3f, 0f, 0f)));
             VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
-            Villager aiko = town.Spawn(aikoData, new Vector3(2f, 0f, 0f)), bento = town.Spawn(bentoData, new Vector3(3f, 0f, 0f));
+            Villager aiko = town.Spawned(aikoData), bento = town.Spawned(bentoData);
             var grumble = new VillagerConversationPoint { animationState = "conversation_shrug", animationStateVariation = "", emotionPositivity = -0.5f, wagMouth = true };
             Scenes.Set(((GameObject)DialogTown.Get(aiko, "conversationPrefab")).GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
 
@@ -184,10 +183,10 @@ namespace Dallalor.Tests
         [Fact]
         public void V5_AWaveMakesAFriendlyVillagerGreetThePlayer()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)));
             VillagerData aiko = town.Villager("Aiko");
             Befriend(aiko);
-            Villager villager = town.Spawn(aiko, new Vector3(2f, 0f, 0f));
+            Villager villager = town.Spawned(aiko);
             Assert.Empty(Object.FindObjectsOfType<UI_AmbientDialog>());
 
             WaveBubble wave = new GameObject("WaveBubble").AddComponent<WaveBubble>();
