@@ -162,8 +162,7 @@ namespace Dallalor.Tests
             Izakaya izakaya = Object.FindObjectOfType<Izakaya>();
             LevelItemSettings saved = izakaya.GetComponent<LevelItemSettings>();
             var seats = izakaya.GetComponentsInChildren<Transform>().Where(t => t.name == "Seat").ToList();
-            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 120));
-            Assert.Equal("Good morning!", ((TMPro.TextMeshProUGUI)DialogTown.Get(Object.FindObjectOfType<UI_AmbientDialog>(), "contents")).text);
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Any(b => ((TMPro.TextMeshProUGUI)DialogTown.Get(b, "contents")).text == "Good morning!"), 120));
             Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
             Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
             Assert.Equal(new Dictionary<string, string> { ["patron_0"] = "Bento", ["patron_1"] = "Aiko", ["last_visit"] = "3:Morning" }, saved.GetComponentSettings(izakaya));
@@ -183,19 +182,13 @@ namespace Dallalor.Tests
         [Fact]
         public void V5_AWaveMakesAFriendlyVillagerGreetThePlayer()
         {
-            var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)));
+            var town = new DialogTown(null, ("Aiko", new Vector3(1f, 0f, -3f)));
             VillagerData aiko = town.Villager("Aiko");
             Befriend(aiko);
             Villager villager = town.Spawned(aiko);
             Assert.Empty(Object.FindObjectsOfType<UI_AmbientDialog>());
 
-            WaveBubble wave = new GameObject("WaveBubble").AddComponent<WaveBubble>();
-            wave.emotion = Emotion.wave;
-            wave.sender = town.avatar.gameObject;
-            wave.showGreeting = true;
-            SphereCollider area = wave.gameObject.AddComponent<SphereCollider>();
-            area.isTrigger = true;
-            area.radius = 3f;
+            town.avatar.SpawnWaveBubble(false);
             Host.Frame();
             Host.Frame();
 
