@@ -44,7 +44,6 @@ namespace Dallalor.Tests
             town.villagers.MoveVillagerInToHome(aiko, "house_1");
 
             town.Visit("house_1", true, 1);
-            Scenes.Add<ResidentDecorating>("Decorating", null, "_villagerManager", town.villagers);
             Host.RunUntil(() => aiko.status.saveData.movingStatus == VillagerSaveData.MovingStatus.DecorationReady, 20);
             Assert.Equal(VillagerSaveData.MovingStatus.DecorationReady, aiko.status.saveData.movingStatus);
 
