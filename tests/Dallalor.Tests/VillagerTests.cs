@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Dallalor.Building;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
