@@ -308,7 +308,7 @@ namespace Dallalor.Tests
             foreach (var (field, value) in new (string, object)[] { ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
                 Scenes.Set(town.requests, field, value);
             town.settings.DoSet("requesting_unlocked");
-            town.requests.SetupRequests();
+            town.time.NextDay(false);
 
             aiko.StartForcedDialog(town.avatar, "ask_for_help");
             Assert.True(Host.RunUntil(() => data.request != null && !town.dialog.gameObject.activeSelf, 100));
