@@ -298,7 +298,7 @@ namespace Dallalor.Tests
             Assert.Equal(cash - 5, town.avatar.inventory.GetCash());
             Assert.True(bento.conversationLocked);
             Assert.Equal(new[] { bento }, town.dialog.lockedCharacters);
-            Assert.Equal(bento, ((VillagerConversation)DialogTown.Get(town.dialog, "villagerConversation")).receiver);
+            Assert.Equal(bento, Object.FindObjectOfType<VillagerConversation>().receiver);
             town.Continue();
             Assert.False(bento.conversationLocked);
         }

@@ -268,11 +268,11 @@ namespace Dallalor.Tests
             town.settings.DoSet("day_after_first_house_placed", "3");
             Assert.Equal(new[] { true, true, true, true, true, true, true, false, true }, Check(town.manager, aiko, town.avatar, conditions));
 
-            GameObject marker = (GameObject)DialogTown.Get(aiko, "questMarker");
+            GameObject marker = aiko.transform.Find("QuestMarker").gameObject;
             aiko.SetQuestMarkerVisible(true);
             Run(town.manager, town.dialog, "remove_quest_marker");
             Assert.False(marker.activeSelf);
-            GameObject backpack = (GameObject)DialogTown.Get(town.avatar.hud, "backpackGroup");
+            GameObject backpack = town.avatar.hud.transform.Find("BackpackGroup").gameObject;
             backpack.SetActive(false);
             Run(town.manager, town.dialog, "flash_backpack");
             Assert.True(backpack.activeSelf);

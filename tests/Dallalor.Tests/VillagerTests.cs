@@ -123,7 +123,7 @@ namespace Dallalor.Tests
             VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
             Villager aiko = town.Spawned(aikoData), bento = town.Spawned(bentoData);
             var grumble = new VillagerConversationPoint { animationState = "conversation_shrug", animationStateVariation = "", emotionPositivity = -0.5f, wagMouth = true };
-            Scenes.Set(((GameObject)DialogTown.Get(aiko, "conversationPrefab")).GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
+            Scenes.Set(town.a.villagerConversationPrefab.GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
 
             Assert.True(bento.GetComponent<InteractableObject>().InteractWith(aiko.gameObject));
             VillagerConversation talk = Assert.Single(Object.FindObjectsOfType<VillagerConversation>());
@@ -160,7 +160,7 @@ namespace Dallalor.Tests
             Izakaya izakaya = Object.FindObjectOfType<Izakaya>();
             LevelItemSettings saved = izakaya.GetComponent<LevelItemSettings>();
             var seats = izakaya.GetComponentsInChildren<Transform>().Where(t => t.name == "Seat").ToList();
-            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Any(b => ((TMPro.TextMeshProUGUI)DialogTown.Get(b, "contents")).text == "Good morning!"), 120));
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Any(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "Good morning!"), 120));
             Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
             Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
             Assert.Equal(new Dictionary<string, string> { ["patron_0"] = "Bento", ["patron_1"] = "Aiko", ["last_visit"] = "3:Morning" }, saved.GetComponentSettings(izakaya));
@@ -191,7 +191,7 @@ namespace Dallalor.Tests
             Host.Frame();
 
             UI_AmbientDialog bubble = Assert.Single(Object.FindObjectsOfType<UI_AmbientDialog>());
-            Assert.Equal("Hi Player!", ((TMPro.TextMeshProUGUI)DialogTown.Get(bubble, "contents")).text);
+            Assert.Equal("Hi Player!", bubble.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
             Assert.Contains("player", aiko.status.charactersSeen);
         }
     }
