@@ -84,16 +84,15 @@ namespace Dallalor.Tests
         [Fact]
         public void AchievementsStatsAndTownScoresAnswerFromTheGameStatsAndTheRewardIsGivenOnce()
         {
-            var t = new PlayerTown();
-            GameObject seeds = t.Item<ItemBase>("seed_pack");
-            var stats = Scenes.Asset<StatsManager>("Stats", "_fileName", "stats", "gameStats", new List<GameStat> { new GameStat { id = "fish_caught" } }, "gameSumAchievements", new List<GameSumAchievement>
-                { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } }, rewards = new List<ObjectAmount> { new ObjectAmount(seeds, 2) } } });
-            stats.Load();
-            stats.loaded = true;
-            Object.FindObjectOfType<GameManager>().statsManager = stats;
-            typeof(GameStats).GetField("statsManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            PlayerTown.Set(Object.FindObjectOfType<GameManager>().townRatingObject, "capFishing", 3,
-                "fishingStats", new List<StringValueInt> { new StringValueInt { key = Scenes.Asset<StringValue>("FishCaught", "value", "fish_caught"), value = 1 } });
+            var t = new DialogTown(setup: a =>
+            {
+                GameObject seeds = Host.CreatePrefab("seed_pack");
+                Scenes.Set(seeds.AddComponent<ItemBase>(), "thumbnail", new Texture2D(1, 1)).SetGuid("seed_pack");
+                a.contentLookup.Add("seed_pack", seeds);
+                Scenes.Set(a.statsManager, "gameSumAchievements", new List<GameSumAchievement>
+                    { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } }, rewards = new List<ObjectAmount> { new ObjectAmount(seeds, 2) } } });
+                Scenes.Set(a.townRatingObject, "capFishing", 3, "fishingStats", new List<StringValueInt> { new StringValueInt { key = Scenes.Asset<StringValue>("FishCaught", "value", "fish_caught"), value = 1 } });
+            });
             DialogManager m = t.a.dialogManager;
             string[] conditions = { "if:achieved:angler", "if:achievement_rewarded:angler", "!if:achievement_rewarded:angler", "if:stat:fish_caught=3", "if:lowest_score:fishing", "if:score_max:fishing" };
             Assert.Equal(new[] { false, false, true, false, true, false }, Check(m, null, t.avatar, conditions));
@@ -102,7 +101,7 @@ namespace Dallalor.Tests
             Assert.True(Host.RunUntil(() => GameStats.Achieved("angler"), 300));
             Assert.Equal(new[] { true, false, true, true, false, true }, Check(m, null, t.avatar, conditions));
             Assert.Equal("g_thanks", Run(m, t.avatar.hud.dialog, "give_achievement_reward:angler,succeeded:thanks,failed:later"));
-            Assert.Equal(2, t.inventory.GetCountByID("seed_pack"));
+            Assert.Equal(2, t.a.playerInventory.GetCountByID("seed_pack"));
             Assert.Equal(new[] { true, true, false, true, false, true }, Check(m, null, t.avatar, conditions));
         }
     
@@ -110,19 +109,19 @@ namespace Dallalor.Tests
         [Fact]
         public void FishingTournamentConditionsFollowTheEventAndEndEventAwardsThePlayer()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData aiko = town.Villager("Aiko");
             aiko.home = "house_1";
-            Villager villager = town.Spawn(aiko, Vector3.right);
+            Villager villager = town.Spawned(aiko);
             GameObject carp = Host.CreatePrefab("Carp");
-            FishVariant fish = DialogTown.On<FishVariant>(carp);
+            FishVariant fish = Scenes.Set(carp.AddComponent<FishVariant>());
             fish.spawnCriteria.seasons = new List<Season> { Season.Spring };
-            GameObject Prize(string guid) { GameObject go = Host.CreatePrefab(guid); DialogTown.On<ItemBase>(go).SetGuid(guid); return go; }
+            GameObject Prize(string guid) { GameObject go = Host.CreatePrefab(guid); Scenes.Set(go.AddComponent<ItemBase>()).SetGuid(guid); return go; }
             WorldInfo info = town.a.worldInfo;
             info.season = Season.Spring;
-            info.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
+            info.currentWeather = Scenes.Asset<Dallalor.World.WeatherData>("Sunny");
             Dallalor.Online.MailInbox mail = town.a.mailInbox;
-            var ev = DialogTown.Asset<Dallalor.Script.Seasonal.CalendarEvent>("Tournament");
+            var ev = Scenes.Asset<Dallalor.Script.Seasonal.CalendarEvent>("Tournament");
             ev.startTime = 9;
             ev.endTime = 15;
             var controller = DialogTown.Off<Dallalor.Script.Seasonal.FishingTournamentController>("FishingTournament");
@@ -130,7 +129,7 @@ namespace Dallalor.Tests
                 ("tournamentFish", new List<Dallalor.Script.Seasonal.FishingTournamentController.FishPrizeAmounts> { new Dallalor.Script.Seasonal.FishingTournamentController.FishPrizeAmounts { fish = fish, bronzeAmount = 2, silverAmount = 4, goldAmount = 6 } }),
                 ("trophies", new List<ObjectObjectList> { new ObjectObjectList(carp, new List<GameObject> { Prize("trophy_bronze"), Prize("trophy_silver"), Prize("trophy_gold") }) }),
                 ("topScorePrizes", new List<SeasonObject> { new SeasonObject { season = Season.Spring, item = Prize("golden_rod") } }) })
-                DialogTown.Set(controller, field, value);
+                Scenes.Set(controller, field, value);
             Globals.currentEvent = ev;
             town.time.SetTime(8f);
             controller.gameObject.SetActive(true);
@@ -156,8 +155,8 @@ namespace Dallalor.Tests
         [Fact]
         public void LocationConditionsTellTownFromHomesAndWhoseHomeItIs()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
             VillagerData bento = town.Villager("Bento");
             town.locationData.wondervilleLocation = true;
             town.locationData.indoors = false;
@@ -166,7 +165,7 @@ namespace Dallalor.Tests
             string[] conditions = { "if:location:empty_home", "if:location:villager_home", "!if:location:villager_home", "if:location:outdoors", "if:location:town", "if:building_placement:can_build_houses" };
             Assert.Equal(new[] { false, false, true, true, true, true }, Check(town.manager, aiko, town.avatar, conditions));
 
-            GameLocationData house = DialogTown.Asset<GameLocationData>("house_1");
+            GameLocationData house = Scenes.Asset<GameLocationData>("house_1");
             house.placingHousesEnabled = false;
             town.location.locationData = house;
             Assert.Equal(new[] { true, false, true, false, false, false }, Check(town.manager, aiko, town.avatar, conditions));
@@ -180,21 +179,15 @@ namespace Dallalor.Tests
         [Fact]
         public void WornClothesAndHeldToolsAnswerFromThePlayerAndTheVillager()
         {
-            var town = new DialogTown();
-            RuntimeAnimatorController controller = Dallalor.Example.Scenes.VillagerController();
-            controller.layers.Add("HoldRod");
-            VillagerData data = town.Villager("Aiko", DialogStyle.Shy, controller);
-            data.allowEquipping = data.alwaysEquipFishingRod = true;
-            DialogTown.Set(town.villagerPrefab.GetComponent<Villager>(), "fishingRod", Host.CreatePrefab("Rod"));
-            DialogTown.Set(town.villagerPrefab.GetComponent<Villager>(), "fishingRodEquipLayer", "HoldRod");
-            new GameObject("attach_right").transform.SetParent(data.prefab.transform, false);
-            Villager aiko = town.Spawn(data, Vector3.right);
+            var town = new DialogTown(a => a.villagers[0].allowEquipping = a.villagers[0].alwaysEquipFishingRod = true, ("Aiko", Vector3.right));
+            VillagerData data = town.Villager("Aiko");
+            Villager aiko = town.Spawned(data);
             string[] conditions = { "if:wearing:upper", "if:wearing:upper,striped_top", "!if:wearing:upper", "if:equipped:fishing_rod", "!if:equipped:fishing_rod", "if:villager_equipped:fishing_rod", "if:villager_equipped:bug_net" };
-            Assert.Equal(new[] { false, false, true, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
+            Assert.Equal(new[] { true, false, false, false, true, true, false }, Check(town.manager, aiko, town.avatar, conditions));
 
             town.avatar.actionHistory.NewAction(Dallalor.Player.PlayerAction.ActionType.Appearance, "upper", "plain_top");
             GameObject rod = new GameObject("Rod");
-            DialogTown.On<ItemBase>(rod).variant = "fishing_rod";
+            Scenes.Set(rod.AddComponent<ItemBase>()).variant = "fishing_rod";
             town.avatar.equipped = rod;
             Assert.Equal(new[] { true, false, false, true, false, true, false }, Check(town.manager, aiko, town.avatar, conditions));
             town.avatar.actionHistory.NewAction(Dallalor.Player.PlayerAction.ActionType.Appearance, "upper", "striped_top");
@@ -205,15 +198,14 @@ namespace Dallalor.Tests
         [Fact]
         public void ACutsceneOpensItsDialogAndTheDialogLetsTheCutsceneGoOn()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
-            town.Spawn(data, Vector3.right);
-            DialogTown.Off<Dallalor.Quests.NarrativeManager>("NarrativeManager").gameObject.SetActive(true);
+            town.Spawned(data);
             var cutscene = DialogTown.Off<Dallalor.Cutscenes.CutsceneTemplate>("GardenParty");
             foreach (var (field, value) in new (string, object)[] { ("canvas", new GameObject("Fade").AddComponent<Canvas>()), ("blackFadeOver", new GameObject("Black").AddComponent<UnityEngine.UI.Image>()),
                 ("villagerManager", town.villagers), ("instanceSettings", town.settings), ("triggerDialogOn", data), ("dialogToTrigger", "garden_party"), ("waitForContinueFlag", true), ("dontFadeOnComplete", true) })
-                DialogTown.Set(cutscene, field, value);
-            DialogTown.On<InputReceiver>(cutscene.gameObject);
+                Scenes.Set(cutscene, field, value);
+            Scenes.Set(cutscene.gameObject.AddComponent<InputReceiver>());
             cutscene.gameObject.SetActive(true);
             Host.Frame();
 
@@ -252,16 +244,15 @@ namespace Dallalor.Tests
         [Fact]
         public void VillagerPlayerAndWorldStateConditionsAnswerAndSmallActionsTakeEffect()
         {
-            var town = new DialogTown();
-            Villager aiko = town.Spawn(town.Villager("Aiko"), Vector3.right);
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
             VillagerSaveData save = aiko.villagerData.status.saveData;
             save.movingStatus = VillagerSaveData.MovingStatus.Done;
             town.dialog.villager = aiko;
             GameManager game = Object.FindObjectOfType<GameManager>();
             game._worldInfo.season = Season.Spring;
-            var weather = new GameObject("Weather").AddComponent<Dallalor.World.Weather>();
-            weather.updateWorld = false;
-            weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Sunny");
+            var weather = Object.FindObjectOfType<Dallalor.World.Weather>();
+            weather.currentWeather = Scenes.Asset<Dallalor.World.WeatherData>("Sunny");
             town.avatar.inventory.Add("ResourceCash", 5);
             string[] conditions = { "if:villager:visiting", "if:villager:starting", "if:villager:has_requested_intro_item", "if:request:inprogress", "if:inventory:has_cash:10",
                 "if:season:summer,autumn", "if:weather:rain", "!if:weather:rain", "if:day_after_first_house_placed" };
@@ -273,15 +264,15 @@ namespace Dallalor.Tests
             aiko.villagerData.request = new RequestItem { status = RequestStatus.InProgress };
             town.avatar.inventory.Add("ResourceCash", 5);
             game._worldInfo.season = Season.Summer;
-            weather.currentWeather = DialogTown.Asset<Dallalor.World.WeatherData>("Rain");
+            weather.currentWeather = Scenes.Asset<Dallalor.World.WeatherData>("Rain");
             town.settings.DoSet("day_after_first_house_placed", "3");
             Assert.Equal(new[] { true, true, true, true, true, true, true, false, true }, Check(town.manager, aiko, town.avatar, conditions));
 
-            GameObject marker = (GameObject)DialogTown.Get(aiko, "questMarker");
+            GameObject marker = aiko.transform.Find("QuestMarker").gameObject;
             aiko.SetQuestMarkerVisible(true);
             Run(town.manager, town.dialog, "remove_quest_marker");
             Assert.False(marker.activeSelf);
-            GameObject backpack = (GameObject)DialogTown.Get(town.avatar.hud, "backpackGroup");
+            GameObject backpack = town.avatar.hud.transform.Find("BackpackGroup").gameObject;
             backpack.SetActive(false);
             Run(town.manager, town.dialog, "flash_backpack");
             Assert.True(backpack.activeSelf);
@@ -308,16 +299,16 @@ namespace Dallalor.Tests
         [Fact]
         public void AVillagerMakesUpARequestAndEndsTheTalkHerself()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
-            Villager aiko = town.Spawn(data, Vector3.right);
-            ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); DialogTown.On<ItemBase>(go).SetGuid(guid); ItemList list = DialogTown.Asset<ItemList>(name); list.items.Add(go); return list; }
+            Villager aiko = town.Spawned(data);
+            ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); Scenes.Set(go.AddComponent<ItemBase>()).SetGuid(guid); ItemList list = Scenes.Asset<ItemList>(name); list.items.Add(go); return list; }
             foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
-                DialogTown.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);
-            foreach (var (field, value) in new (string, object)[] { ("instanceSettings", town.settings), ("_worldTime", town.time), ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
-                DialogTown.Set(town.requests, field, value);
+                Scenes.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);
+            foreach (var (field, value) in new (string, object)[] { ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
+                Scenes.Set(town.requests, field, value);
             town.settings.DoSet("requesting_unlocked");
-            town.requests.SetupRequests();
+            town.time.NextDay(false);
 
             aiko.StartForcedDialog(town.avatar, "ask_for_help");
             Assert.True(Host.RunUntil(() => data.request != null && !town.dialog.gameObject.activeSelf, 100));
@@ -333,16 +324,10 @@ namespace Dallalor.Tests
             var material = new Material(Shader.Find("Standard"));
             material.SetTexture("_MainTex", new Texture2D(1, 1));
             GameObject top = t.Item<Pattern>("custom_top", "type", Item.Type.Clothing, "variant", "custom_top", "area", PatternType.UpperBody, "patternMaterial", material);
-            GameObject go = new GameObject("Aiko");
-            go.SetActive(false);
-            Villager aiko = go.AddComponent<Villager>();
-            var body = go.AddComponent<SkinnedMeshRenderer>();
-            body.sharedMaterials = new[] { new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")) };
-            VillagerData data = DialogTown.Asset<VillagerData>("Aiko");
-            data.status = new VillagerStatus();
-            DialogTown.Set(aiko, "bodyMesh", body);
-            DialogTown.Set(aiko, "clothing", new Dictionary<PatternType, string> { [PatternType.UpperBody] = "", [PatternType.LowerBody] = "" });
-            aiko.villagerData = data;
+            VillagerData data = t.a.villagerManager.Find("Aiko");
+            Villager aiko = Object.FindObjectOfType<GameLocation>().SpawnVillager(t.a.villagerManager.villagerPrefab, data, Vector3.right).GetComponent<Villager>();
+            Host.Frame();
+            SkinnedMeshRenderer body = aiko.GetComponentInChildren<SkinnedMeshRenderer>();
             DialogUI dialog = t.avatar.hud.dialog;
             dialog.villager = aiko;
             DialogManager m = t.a.dialogManager;

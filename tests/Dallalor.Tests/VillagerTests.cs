@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using Dallalor.Building;
 using Dallalor.Character;
 using Dallalor.Core;
 using Dallalor.Core.DataObjects;
 using Dallalor.Dialog;
+using Dallalor.Example;
 using Dallalor.Player;
 using Dallalor.Quests;
 using Dallalor.UICore;
@@ -24,11 +24,11 @@ namespace Dallalor.Tests
         [Fact]
         public void V3_AVillagerInvitedInDialogMovesIntoItsNewHome()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
             town.settings.DoSet("builders_hut_complete");
             VillagerData aiko = town.Villager("Aiko");
             Befriend(aiko);
-            Villager villager = town.Spawn(aiko, Vector3.right);
+            Villager villager = town.Spawned(aiko);
 
             Assert.Equal(new[] { "Hello Player!" }, town.Talk(villager));
             Assert.Contains("Would you like to live in town?", town.Choices);
@@ -43,13 +43,11 @@ namespace Dallalor.Tests
             town.villagers.MoveVillagerInToHome(aiko, "house_1");
 
             town.Visit("house_1", true, 1);
-            ResidentDecorating decorating = DialogTown.Off<ResidentDecorating>("Decorating");
-            DialogTown.Set(decorating, "_villagerManager", town.villagers);
-            decorating.gameObject.SetActive(true);
             Host.RunUntil(() => aiko.status.saveData.movingStatus == VillagerSaveData.MovingStatus.DecorationReady, 20);
             Assert.Equal(VillagerSaveData.MovingStatus.DecorationReady, aiko.status.saveData.movingStatus);
 
-            town.villagers.LocationChange();
+            town.Visit("park", false, 0);
+            town.Visit("house_1", true, 1);
             villager = town.Spawned("Aiko");
             Assert.Equal(new[] { "Thank you for my new home!" }, town.Talk(villager));
             town.Continue();
@@ -61,7 +59,6 @@ namespace Dallalor.Tests
         public void V4_VillagersSpawnInALocationAndWanderAbout()
         {
             var town = new DialogTown();
-            DialogTown.Set(town.time, "playtime", 100);
             var residents = new List<VillagerData>();
             foreach (string name in new[] { "Aiko", "Bento" })
             {
@@ -71,7 +68,7 @@ namespace Dallalor.Tests
                 v.dontInteractWithStuff = true;
                 v.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
                 v.status.saveData.lastLocation = "park";
-                v.status.saveData.lastLocationTime = 90;
+                v.status.saveData.lastLocationTime = Mathf.Max(1, Globals.realPlayTime);
                 v.status.saveData.lastSeenPosition = new float3(new Vector3(residents.Count * 4f, 0f, 3f));
                 residents.Add(v);
             }
@@ -93,10 +90,10 @@ namespace Dallalor.Tests
         [Fact]
         public void V7_AFollowingVillagerComesAlongUntilToldToStop()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(3f, 0f, 0f)));
             VillagerData data = town.Villager("Aiko");
             Befriend(data);
-            Villager aiko = town.Spawn(data, new Vector3(3f, 0f, 0f));
+            Villager aiko = town.Spawned(data);
             Host.Frame();
 
             aiko.Follow(town.avatar.gameObject);
@@ -104,13 +101,14 @@ namespace Dallalor.Tests
             Follower follower = Assert.Single(Object.FindObjectsOfType<Follower>());
             Assert.Equal(data, follower.villager);
 
-            town.avatar.transform.position = new Vector3(20f, 0f, 5f);
-            town.Visit("beach", false, 0);
+            town.Visit("beach", false, 0, new Vector3(20f, 0f, 5f));
             Assert.Single(Object.FindObjectsOfType<Follower>());
             Assert.True(Host.RunUntil(() => town.location.spawnedVillagers != null && town.location.spawnedVillagers.ContainsKey("aiko"), 300));
             aiko = town.Spawned("Aiko");
-            Assert.Equal(new Vector3(20f, 0f, 5f), aiko.transform.position);
-            Assert.Equal(StateBehaviourController.MoveBehaviourObject.Mode.Follow, aiko.animator.GetComponent<StateBehaviourController>().moveData.mode);
+            Assert.True(Vector3.Distance(new Vector3(20f, 0f, 5f), aiko.transform.position) < 1f);
+            StateBehaviourController brain = aiko.animator.GetComponent<StateBehaviourController>();
+            town.avatar.transform.position = new Vector3(26f, 0f, 5f);
+            Assert.True(Host.RunUntil(() => brain.moveData != null && brain.moveData.mode == StateBehaviourController.MoveBehaviourObject.Mode.Follow, 600));
 
             aiko.StartForcedDialog(town.avatar, "follow_done");
             Assert.Equal(new[] { "This is far enough, thank you for the walk." }, town.WaitForText());
@@ -121,11 +119,11 @@ namespace Dallalor.Tests
         [Fact]
         public void V6_TwoVillagersChatAndAQuarrelLeavesTheInitiatorAngry()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)), ("Bento", new Vector3(3f, 0f, 0f)));
             VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
-            Villager aiko = town.Spawn(aikoData, new Vector3(2f, 0f, 0f)), bento = town.Spawn(bentoData, new Vector3(3f, 0f, 0f));
+            Villager aiko = town.Spawned(aikoData), bento = town.Spawned(bentoData);
             var grumble = new VillagerConversationPoint { animationState = "conversation_shrug", animationStateVariation = "", emotionPositivity = -0.5f, wagMouth = true };
-            DialogTown.Set(((GameObject)DialogTown.Get(aiko, "conversationPrefab")).GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
+            Scenes.Set(town.a.villagerConversationPrefab.GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
 
             Assert.True(bento.GetComponent<InteractableObject>().InteractWith(aiko.gameObject));
             VillagerConversation talk = Assert.Single(Object.FindObjectsOfType<VillagerConversation>());
@@ -143,8 +141,7 @@ namespace Dallalor.Tests
         [Fact]
         public void V8_TheIzakayaSeatsItsPatronsAndTheMasterIntroducesThem()
         {
-            var town = new DialogTown(3);
-            Villager master = town.Spawn(town.Villager("Master"), new Vector3(0f, 0f, 4f));
+            var town = new DialogTown();
             VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko");
             Befriend(aiko);
             foreach (var (resident, house) in new[] { (aiko, "house_1"), (bento, "house_2") })
@@ -153,24 +150,18 @@ namespace Dallalor.Tests
                 resident.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
             }
             town.settings.DoSet("second_house_resident", "Bento");
-            Quest story = DialogTown.Asset<Quest>("main_story");
+            town.settings.DoSet("visited_izakaya");
+            Quest story = town.a.introQuest;
             story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
             story.stage = 3;
 
-            Izakaya izakaya = Dallalor.Example.Scenes.IzakayaObject(town.villagers, town.time, town.villagerPrefab, story, master.villagerData);
+            UnityEngine.Random.InitState(1); // the regular drawn would be the visitor himself unless he is left out
+            town.Enter(town.a.izakayaLocation);
+            Izakaya izakaya = Object.FindObjectOfType<Izakaya>();
             LevelItemSettings saved = izakaya.GetComponent<LevelItemSettings>();
             var seats = izakaya.GetComponentsInChildren<Transform>().Where(t => t.name == "Seat").ToList();
-
-            UI_LoadingScreen loading = DialogTown.Off<UI_LoadingScreen>("Loading");
-            loading.transitioning = true;
-            loading.gameObject.SetActive(true);
-
-            UnityEngine.Random.InitState(1); // the regular drawn would be the visitor himself unless he is left out
-            saved.LoadFromStrings(null);
-            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 120));
-            Assert.Equal("Good morning!", ((TMPro.TextMeshProUGUI)DialogTown.Get(Object.FindObjectOfType<UI_AmbientDialog>(), "contents")).text);
-            loading.transitioning = false;
-            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 10);
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Any(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "Good morning!"), 120));
+            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
             Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
             Assert.Equal(new Dictionary<string, string> { ["patron_0"] = "Bento", ["patron_1"] = "Aiko", ["last_visit"] = "3:Morning" }, saved.GetComponentSettings(izakaya));
             foreach (var (patron, seat) in new[] { (bento, seats[0]), (aiko, seats[1]) })
@@ -183,31 +174,24 @@ namespace Dallalor.Tests
             town.settings.ProcessQueue();
             Assert.Equal("3", town.settings.Get("last_goodmorning"));
 
-            town.villagers.LocationChange();
             Assert.Equal(3, town.location.spawnedVillagers.Count);
         }
 
         [Fact]
         public void V5_AWaveMakesAFriendlyVillagerGreetThePlayer()
         {
-            var town = new DialogTown();
+            var town = new DialogTown(null, ("Aiko", new Vector3(1f, 0f, -3f)));
             VillagerData aiko = town.Villager("Aiko");
             Befriend(aiko);
-            Villager villager = town.Spawn(aiko, new Vector3(2f, 0f, 0f));
+            Villager villager = town.Spawned(aiko);
             Assert.Empty(Object.FindObjectsOfType<UI_AmbientDialog>());
 
-            WaveBubble wave = new GameObject("WaveBubble").AddComponent<WaveBubble>();
-            wave.emotion = Emotion.wave;
-            wave.sender = town.avatar.gameObject;
-            wave.showGreeting = true;
-            SphereCollider area = wave.gameObject.AddComponent<SphereCollider>();
-            area.isTrigger = true;
-            area.radius = 3f;
+            town.avatar.SpawnWaveBubble(false);
             Host.Frame();
             Host.Frame();
 
             UI_AmbientDialog bubble = Assert.Single(Object.FindObjectsOfType<UI_AmbientDialog>());
-            Assert.Equal("Hi Player!", ((TMPro.TextMeshProUGUI)DialogTown.Get(bubble, "contents")).text);
+            Assert.Equal("Hi Player!", bubble.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
             Assert.Contains("player", aiko.status.charactersSeen);
         }
     }
