@@ -206,13 +206,13 @@ namespace UnityEngine
 			try { return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args.Length == 0 ? null : args, null); }
 			catch (Exception e) { Debug.LogException(e, target); return null; }
 		}
-		internal static bool SendMessage(GameObject go, string name)
+		internal static bool SendMessage(GameObject go, string name, params object[] args)
 		{
 			bool received = false;
 			foreach (Component c in go.components.ToArray())
-				if (c is MonoBehaviour && !c.destroyed && FindMethod(c.GetType(), name, 0) != null)
+				if (c is MonoBehaviour && !c.destroyed && FindMethod(c.GetType(), name, args.Length) != null)
 				{
-					Call(c, name);
+					Call(c, name, args);
 					received = true;
 				}
 			return received;

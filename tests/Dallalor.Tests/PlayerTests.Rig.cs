@@ -58,11 +58,14 @@ namespace Dallalor.Tests
             return go;
         }
 
-        /// <summary>A tool: an item whose prefab carries its equipment.</summary>
+        /// <summary>A tool: an item whose prefab carries its equipment, naming its kind's use, fail and fill states in the player's controller.</summary>
         public T Tool<T>(string guid, EquipmentType type, int level = 1) where T : Dallalor.Equipment.EquipmentBase
         {
             GameObject go = Item<ItemBase>(guid);
             T tool = Fill(go.AddComponent<T>());
+            string use = Scenes.ToolStates[typeof(T)];
+            Set(tool, "stateName", use, "failStateName", use + "Fail");
+            if (tool is Dallalor.Gardening.WateringCan) Set(tool, "fillAnimation", use + "Fill");
             tool.equipmentType = type;
             tool.level = level;
             return tool;

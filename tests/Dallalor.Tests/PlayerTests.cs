@@ -251,7 +251,6 @@ namespace Dallalor.Tests
             t.Press("equipment");
             Assert.Equal(2, Object.FindObjectsOfType<UI_EquipmentSwitchButton>().Length);
             Choose("axe");
-            t.avatar.EquipmentStartTakeOut();
             Host.RunUntil(() => false, 70);
             Assert.Equal("axe", t.inventory.equipped.id);
             Assert.True(t.avatar.carriedEquipment.activeInHierarchy);
@@ -259,7 +258,6 @@ namespace Dallalor.Tests
 
             t.Press("equipment");
             Choose("pickaxe");
-            t.avatar.EquipmentStartTakeOut();
             Host.RunUntil(() => false, 70);
             Assert.Equal("pickaxe", t.inventory.equipped.id);
             Assert.Equal(1, t.inventory.GetCountByID("axe"));
@@ -280,25 +278,19 @@ namespace Dallalor.Tests
             Assert.False(t.avatar.carriedEquipment);
         }
 
-        /// <summary>Equips a tool from the backpack slot and takes it out as the animation would.</summary>
-        static void Equip(PlayerTown t, string guid)
+        /// <summary>Opens the backpack, clicks the tool's slot and lets the take-out clip run.</summary>
+        void Equip(PlayerTown t, string guid)
         {
-            t.avatar.EquipItem(t.inventory.idLookup[guid][0], true);
-            t.avatar.EquipmentStartTakeOut();
-            t.avatar.animator.Play("Idle");
-            Host.Frame();
+            Open(t);
+            Click(Slot(guid));
+            Host.RunUntil(() => false, 70);
         }
 
-        /// <summary>Presses interact with the tool out, then runs the use clip's events in their order over its second.</summary>
+        /// <summary>Presses interact with the tool out and lets its use clip (start, hit, end) play back to idle.</summary>
         static void Swing(PlayerTown t)
         {
             t.Press("interact");
-            t.avatar.EquipmentAnimStart();
             Host.RunUntil(() => false, 65);
-            t.avatar.EquipmentAnimHit();
-            t.avatar.EquipmentAnimEnd();
-            t.avatar.animator.Play("Idle");
-            Host.Frame();
         }
 
         GameObject Rock(PlayerTown t, int level)
@@ -491,6 +483,7 @@ namespace Dallalor.Tests
                 plant = Host.CreatePrefab("CarrotPlant");
                 var plantSettings = plant.AddComponent<ItemSettings>();
                 plant.AddComponent<InputReceiver>();
+                plant.AddComponent<BoxCollider>();
                 var plantBase = PlayerTown.Fill(plant.AddComponent<PlantBase>());
                 Type stageType = typeof(PlantBase).GetNestedType("PlantStage", System.Reflection.BindingFlags.NonPublic);
                 var stages = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(stageType));
@@ -506,14 +499,14 @@ namespace Dallalor.Tests
                 PlayerTown.Set(plantBase, "worldTime", t.a.worldTime, "worldInfo", t.a.worldInfo, "_progressTracker", t.a.progressTracker, "stages", stages,
                     "harvestStat", Scenes.Asset<StringValue>("HarvestStat", "value", "crops_harvested"), "harvestHighQualityStat", Scenes.Asset<StringValue>("HarvestHQ", "value", "crops_harvested_hq"));
                 plantSettings.loadedEvent = PlayerTown.Event(plantBase.SettingsLoaded);
-                PlayerTown.Set(plant.GetComponent<InputReceiver>(), "interactStartEvent", PlayerTown.Event(plantBase.DigUp), "functionMappings", new List<InputReceiver.InputFunctionMapping>());
+                PlayerTown.Set(plant.GetComponent<InputReceiver>(), "interactStartEvent", PlayerTown.Event(plantBase.DigUp), "functionMappings", new List<InputReceiver.InputFunctionMapping>(), "disableWithEquipment", true);
                 var seed = t.Tool<Seed>("carrot_seed", EquipmentType.Shovel);
                 seed.plant = plant;
             }
         }
 
         /// <summary>Stands the avatar at a spot facing +z, equips the tool and uses it once (the use clip's events included).</summary>
-        static void UseAt(PlayerTown t, string tool, Vector3 at)
+        void UseAt(PlayerTown t, string tool, Vector3 at)
         {
             if (t.inventory.equipped?.id != tool) Equip(t, tool);
             t.avatar.transform.position = at;
@@ -560,15 +553,23 @@ namespace Dallalor.Tests
                 UseAt(t, "can", new Vector3(0, 0, -1));
             }
             Assert.Equal("true", settings.GetComponentSetting(carrot, "grow_complete"));
+            // The next load of the level brings the grown crop back from its prefab with its saved settings.
+            StringString[] saved = settings.GetAll().Select(s => new StringString { key = s.Key, value = s.Value }).ToArray();
+            Object.Destroy(carrot.gameObject);
+            Host.Frame();
+            carrot = Object.Instantiate(farm.plant, Patch().transform).GetComponent<PlantBase>();
+            carrot.GetComponent<ItemSettings>().LoadFromStrings(saved);
             Open(t);
             Click(Slot("can"));
             Assert.Null(t.inventory.equipped);
             Assert.False(t.avatar.carriedEquipment);
             Assert.Equal(1, t.inventory.GetCountByID("can"));
             t.Press("cancel");
-            t.avatar.InteractWith(carrot.gameObject);
+            Assert.True(Host.RunUntil(() => t.avatar.highlightedObject == carrot.gameObject, 10));
+            t.Press("interact");
             Host.RunUntil(() => !carrot, 200);
             Assert.False(carrot);
+            Assert.True(Host.RunUntil(() => t.avatar.currentInteractObject == t.avatar.gameObject, 60));
             Assert.Equal(1, t.inventory.GetCountByID("carrot") + t.inventory.GetCountByID("carrot_mq") + t.inventory.GetCountByID("carrot_hq"));
             Host.Frame();
             Assert.Equal("true", t.a.progressTracker.Get("carrot"));

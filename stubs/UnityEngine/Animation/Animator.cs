@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): Animator with parameters, layers, states, transitions and StateMachineBehaviour callbacks; no poses.
+// Stand-in for UnityEngine (not Unity): Animator with parameters, layers, states, transitions, StateMachineBehaviour callbacks and clip events; no poses.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -34,6 +34,14 @@ namespace UnityEngine
         public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 
+    // An event in a state's clip: at its time (seconds) the Animator calls the function, with the string if given, on its GameObject's components.
+    public class AnimationEvent
+    {
+        public float time;
+        public string functionName;
+        public string stringParameter;
+    }
+
     // What Unity reads from a controller asset; the host describes it in code.
     public class RuntimeAnimatorController : Object
     {
@@ -43,6 +51,7 @@ namespace UnityEngine
             public int layer;
             public float length = 1f;
             public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
+            public List<AnimationEvent> events = new List<AnimationEvent>();
         }
 
         public class Condition
@@ -236,7 +245,11 @@ namespace UnityEngine
                     foreach (StateMachineBehaviour b in Behaviours(layer.state)) b.OnStateEnter(this, Info(i, layer.state, 0f), i);
                     continue;
                 }
+                float before = layer.time;
                 layer.time += Time.deltaTime * speed;
+                foreach (AnimationEvent e in layer.state?.events ?? Enumerable.Empty<AnimationEvent>())
+                    if (e.time >= before && e.time < layer.time && !Runtime.SendMessage(gameObject, e.functionName, e.stringParameter == null ? new object[0] : new object[] { e.stringParameter }))
+                        Debug.LogError("AnimationEvent '" + e.functionName + "' on state '" + layer.state.name + "' has no receiver!");
                 foreach (StateMachineBehaviour b in Behaviours(layer.state)) b.OnStateUpdate(this, Info(i, layer.state, layer.time), i);
             }
         }
