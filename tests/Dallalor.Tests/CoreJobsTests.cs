@@ -290,102 +290,105 @@ namespace Dallalor.Tests
             return (new DialogPoint("talk", with.name, a.dialogManager), dialog);
         }
 
-        // The request manager asset's data for this job (set before the town loads): only the given type of request, of the item asked for, with the reward.
-        void RequestOnly(string type, GameObject asked, GameObject reward)
+        // Days pass until one of the residents has asked for a request of type T (the start's request odds and items).
+        T Asked<T>(params VillagerData[] residents) where T : Request
         {
-            foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
-                Set(requests, "probability" + p, p == type ? 1f : 0f);
-            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(reward) });
-            if (asked) Set(requests, "requestItems", List(asked));
+            T asked = null;
+            for (int i = 0; i < 30 && asked == null; i++)
+            {
+                worldTime.SkipDays(1);
+                asked = residents.Select(v => v.request).OfType<T>().FirstOrDefault();
+            }
+            return Assert.IsAssignableFrom<T>(asked);
         }
 
         [Fact]
         public void C14_AVillagerRequestsAnItemItIsAcceptedAndThenExpires()
         {
-            GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
-            content.AddRange(new[] { flour, lamp });
-            Town(9, g => RequestOnly("Item", flour, lamp));
+            Town(9);
             VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
+            baker.onlyRequestItems = true;
             settings.DoSet("requesting_unlocked");
 
-            worldTime.SkipDays(1);
-
-            var request = Assert.IsType<RequestItem>(baker.request);
+            var request = Assert.IsType<RequestItem>(Asked<Request>(baker));
+            int day = worldTime.GetPlaytimeGameDays();
             Assert.Null(stranger.request);
-            Assert.Equal(("flour", "lamp", "baker"), (request.itemGuid, request.reward, request.giver));
+            Assert.Equal(("bench_01", "bench_01", "baker"), (request.itemGuid, request.reward, request.giver));
             Assert.InRange(request.amount, 1, 14);
             Assert.InRange(request.cashReward, 10, 19);
             Assert.InRange(request.duration, 4, 8);
-            Assert.Equal(10 + request.duration, baker.status.saveData.lastDayRequested);
+            Assert.Equal(day + request.duration, baker.status.saveData.lastDayRequested);
 
             var (point, dialog) = Talk(baker);
             var accept = new DialogActionRequestAccept();
             Run(accept.Perform(point, dialog));
             Assert.Equal(DialogAction.Result.succeeded, accept.result);
-            Assert.Equal((RequestStatus.InProgress, 10), (request.status, request.startDay));
+            Assert.Equal((RequestStatus.InProgress, day), (request.status, request.startDay));
 
             worldTime.SkipDays(request.duration);
             Assert.Equal(RequestStatus.InProgress, request.status);
             worldTime.SkipDays(1);
             Assert.Equal(RequestStatus.TimeLapsed, request.status);
             worldTime.SkipDays(4);
-            Assert.NotSame(request, baker.request); // dropped, and the baker has asked again
+            Assert.NotSame(request, baker.request); // dropped
             AssertNoExceptions();
         }
 
         [Fact]
         public void C14_ADeliveryRequestGoesToAnotherResidentAndHandsThePlayerTheParcel()
         {
-            GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
-            content.AddRange(new[] { parcel, lamp });
-            Town(0, g => RequestOnly("Delivery", parcel, lamp));
-            VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
+            Town(0);
+            VillagerData[] residents = { Villager("Baker"), Villager("Fisher"), Villager("Miller") };
             settings.DoSet("requesting_unlocked");
             worldTime.SkipDays(1); // the first request waits for daysBetweenRequests after day -1
-            Assert.Null(baker.request);
+            Assert.All(residents, v => Assert.Null(v.request));
 
-            worldTime.SkipDays(1);
-
-            var delivery = Assert.IsType<RequestDelivery>(baker.request);
-            Assert.Equal(("fisher", "parcel", 1), (delivery.recipient, delivery.itemGuid, delivery.amount));
-            Assert.Null(fisher.request); // the only one to deliver to is already asking
-            Assert.Null(requests.GetDeliveryFor(fisher)); // not under way until accepted
-            var (point, dialog) = Talk(baker);
+            var delivery = Asked<RequestDelivery>(residents);
+            VillagerData giver = residents.Single(v => v.request == delivery), recipient = residents.Single(v => v.name.ToLowerInvariant() == delivery.recipient);
+            Assert.NotSame(giver, recipient);
+            Assert.Equal(("bench_01", 1), (delivery.itemGuid, delivery.amount));
+            Assert.Null(requests.GetDeliveryFor(recipient)); // not under way until accepted
+            var (point, dialog) = Talk(giver);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
-            Assert.Equal(1, inventory.GetCountByID("parcel"));
-            Assert.Same(delivery, requests.GetDeliveryFor(fisher));
+            Assert.Equal(1, inventory.GetCountByID("bench_01"));
+            Assert.Same(delivery, requests.GetDeliveryFor(recipient));
             AssertNoExceptions();
         }
 
         [Fact]
         public void C14_ARequestIsCompletedThroughTheDialogWithCashRewardFriendshipAndStats()
         {
-            GameObject lamp = Prefab("Lamp", "lamp");
-            content.Add(lamp);
-            Town(19, g => RequestOnly("HouseInterior", null, lamp));
+            Town(19);
             VillagerData baker = Villager("Baker");
+            baker.onlyRequestItems = true;
             baker.statToIncrementOnComplete = Key("requests_completed"); // the baker's own stat, here the start's count of requests
             settings.DoSet("requesting_unlocked");
             stats.Load();
-            worldTime.SkipDays(1);
-            var request = Assert.IsType<RequestDecorate>(baker.request);
+            var request = Asked<RequestItem>(baker);
             var (point, dialog) = Talk(baker);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
+            inventory.Add("bench_01", request.amount);
 
-            inventory.RebuildIDLookup(); // the loaded inventory's lookup is not built until it changes: GetCash() reads 0 of the start's cash
             int cashBefore = inventory.GetCash();
             var complete = new DialogActionCompleteRequest(request);
-            Run(complete.Perform(point, dialog));
+            bool done = false;
+            IEnumerator Complete() { yield return complete.Perform(point, dialog); done = true; }
+            avatar.StartCoroutine(Complete());
+            Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<Dallalor.Backpack.UI_Backpack>(), 10);
+            Host.Frame();
+            UnityEngine.Object.FindObjectsOfType<Dallalor.Backpack.UI_ItemInventory>().First(s => s.itemData != null && s.itemData.id == "bench_01")
+                .Clicked(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            Host.RunUntil(() => done, 300);
 
             Assert.Equal(DialogAction.Result.rewarded, complete.result);
             Assert.Equal(cashBefore + request.cashReward, inventory.GetCash());
-            Assert.Equal(1, inventory.GetCountByID("lamp"));
+            Assert.Equal(1, inventory.GetCountByID("bench_01")); // the benches asked for given, one as the reward
             Assert.Equal(1.3f, baker.GetRelationshipLevel("player"), 3);
             Assert.Null(baker.request);
-            Assert.Equal(20, baker.status.saveData.lastDayRequested);
+            Assert.Equal(worldTime.GetPlaytimeGameDays(), baker.status.saveData.lastDayRequested);
             Assert.Equal(2, GameStats.GetStat("requests_completed").value); // once as a request, once as the baker's stat
             Host.Frame();
-            Assert.True(cash && lamp); // the prefabs given are kept
+            Assert.True(cash && a.bench); // the prefabs given are kept
             AssertNoExceptions();
         }
 

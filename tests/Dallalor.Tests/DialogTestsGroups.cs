@@ -302,17 +302,15 @@ namespace Dallalor.Tests
             var town = new DialogTown(null, ("Aiko", Vector3.right));
             VillagerData data = town.Villager("Aiko");
             Villager aiko = town.Spawned(data);
-            ItemList Items(string name, string guid) { GameObject go = Host.CreatePrefab(guid); Scenes.Set(go.AddComponent<ItemBase>()).SetGuid(guid); ItemList list = Scenes.Asset<ItemList>(name); list.items.Add(go); return list; }
-            foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
-                Scenes.Set(town.requests, "probability" + p, p == "Item" ? 1f : 0f);
-            foreach (var (field, value) in new (string, object)[] { ("chanceOfRequesting", 1f), ("chanceOfSpecialReward", 0f), ("rewards", new List<ItemList> { Items("Rewards", "lamp") }), ("requestItems", Items("Wanted", "flour")) })
-                Scenes.Set(town.requests, field, value);
             town.settings.DoSet("requesting_unlocked");
             town.time.NextDay(false);
 
-            aiko.StartForcedDialog(town.avatar, "ask_for_help");
-            Assert.True(Host.RunUntil(() => data.request != null && !town.dialog.gameObject.activeSelf, 100));
-            Assert.Equal(("flour", "lamp", "aiko"), (((RequestItem)data.request).itemGuid, data.request.reward, data.request.giver));
+            for (int i = 0; i < 20 && data.request == null; i++) // she asks or not as the start's request odds have it
+            {
+                aiko.StartForcedDialog(town.avatar, "ask_for_help");
+                Assert.True(Host.RunUntil(() => !town.dialog.gameObject.activeSelf, 100));
+            }
+            Assert.Equal(("bench_01", "aiko"), (data.request.reward, data.request.giver));
             Assert.False(aiko.conversationLocked);
         }
     

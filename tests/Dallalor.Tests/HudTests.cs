@@ -271,7 +271,6 @@ namespace Dallalor.Tests
             PlayerTown.Child(area.transform, "Contents").AddComponent<RectTransform>();
             GameObject tournament = Host.CreatePrefab("FishingTournament");
             PlayerTown.Set(tournament.AddComponent<FishingTournamentController>(), "tournamentFish", new System.Collections.Generic.List<FishingTournamentController.FishPrizeAmounts>());
-            h.t.a.requestManager.requestItems = Scenes.Asset<ItemList>("RequestItems", "items", new System.Collections.Generic.List<GameObject>());
             var go = new GameObject("DebugHUD");
             go.SetActive(false);
             DebugHUD debug = PlayerTown.Fill(PlayerTown.Set(go.AddComponent<DebugHUD>(), "menuButtonPrefab", button, "menuAreaPrefab", area, "fishingTournamentPrefab", tournament,
@@ -327,7 +326,9 @@ namespace Dallalor.Tests
             Click("Time & Weather");
             Click("Evening");
             Assert.Equal(17, h.t.a.worldTime.GetHour());
-            Assert.Contains("Aiko", Object.FindObjectsOfType<Button>(true).Select(b => b.GetComponentInChildren<Text>(true).text));
+            string[] labels = Object.FindObjectsOfType<Button>(true).Select(b => b.GetComponentInChildren<Text>(true).text).ToArray();
+            Assert.Contains("Aiko", labels);
+            Assert.Contains("All Deliver: " + h.t.a.bench, labels); // the start's request items
             debug.ShowError("boom");
             Assert.EndsWith("\nboom", ((Text)DialogTown.Get(debug, "debugTextArea")).text);
 
