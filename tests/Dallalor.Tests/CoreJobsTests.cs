@@ -622,6 +622,7 @@ namespace Dallalor.Tests
             stage.settingsChanges.Add(new SettingChange { settingName = "bridge_started", value = "true" });
             stage.unlockedGuids.Add("bridge_design");
             stage.narrativeEventTrigger = "hammer_given";
+            stage.triggeredTutorial = Step("requestlist", "actionName", "interact");
             stage.levelRequirement = 1;
             var quest = Asset<Quest>("worldTime", worldTime, "stages", new List<QuestStage> { stage, new QuestStage { requiredObjectGUIDs = new List<StringInt>() } });
             quest.name = "BridgeQuest";
@@ -649,6 +650,7 @@ namespace Dallalor.Tests
             Assert.Equal("true", settings.Get("bridge_started"));
             Assert.Equal("true", a.unlocks.Get("bridge_design"));
             Assert.Equal("8", settings.Get("pickaxe_complete_day")); // the story event the stage triggers
+            Assert.Equal("Requests", Shown("Header")); // the tutorial it shows
 
             saveManager.SaveAndCompress(quests);
             quest.stage = 0;
@@ -721,46 +723,78 @@ namespace Dallalor.Tests
         // The start's tutorial prefab the GameManager spawned.
         static TutorialManager Tutorials() => TutorialManager.instance;
 
+        // A tutorial step naming the start's texts of the given tutorial.
         static TutorialStep Step(string id, params object[] kv) =>
-            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", id + "_header", "messageLocID", id + "_message", "dontTakeInteractFocus", true }.Concat(kv).ToArray());
+            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", "tutorial_" + id + "_header", "messageLocID", "tutorial_" + id + "_message" }.Concat(kv).ToArray());
+
+        // The town holding a game event that shows the tutorial as the level loads.
+        void TutorialEvent(TutorialStep step) => Town(g => TownHolds(g, () => Spawn<GameEvent>("Tutorial", "instanceSettings", settings, "startDelay", 0f, "triggerTutorial", step)));
+
+        // Holds a button of the player's down for a frame.
+        void Press(string action)
+        {
+            avatar.rewiredPlayer.SetButton(action, true);
+            Host.Frame();
+            avatar.rewiredPlayer.SetButton(action, false);
+            Host.Frame();
+        }
+
+        // What the tutorial panel's text part shows.
+        static string Shown(string part) => Tutorials().GetComponentInChildren<Canvas>(true).transform.Find(part).GetComponent<TMPro.TextMeshProUGUI>().text;
 
         [Fact]
-        public void C22_ATutorialIsShownAdvancedAndMarkedComplete()
+        public void C22_TheBackpacksFirstOpeningShowsItsTutorialUntilConfirmed()
         {
             Town();
+            settings.DoSet("fishing_unlocked");
             TutorialManager tutorials = Tutorials();
-            Strings("Undefined", "backpack_header,Your backpack", "backpack_message,Press B", "backpack2_header,Open it", "backpack2_message,Go on");
-            TutorialStep second = Step("backpack2", "hideOnSettingChange", "backpack_opened");
-            TutorialStep first = Step("backpack", "nextStep", second, "bottomScreen", true,
-                "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" });
             var canvas = tutorials.GetComponentInChildren<Canvas>(true);
-            string Text(string part) => canvas.transform.Find(part).GetComponent<TMPro.TextMeshProUGUI>().text;
-            string Header() => Text("Header");
 
-            TutorialManager.instance.ShowStep(first);
+            Press("backpack");
+            Assert.True(canvas.enabled && tutorials.showingTutorial);
+            Assert.Equal(("Collection book", "The fish and insects you catch are recorded in your collection book."), (Shown("Header"), Shown("Message")));
+            Press("confirm"); // too soon to skip
+            Assert.True(canvas.enabled);
+            Host.RunUntil(() => false, 20);
+            Press("confirm");
+            settings.ProcessQueue();
+            Assert.False(canvas.enabled || tutorials.showingTutorial);
+            Assert.Equal("true", settings.Get("tutorial_collectionbook_complete"));
+
+            Press("cancel");
+            Press("backpack"); // the collection book's is shown once only: the item menu's turn
+            Assert.Equal("Item menu", Shown("Header"));
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C22_ATutorialShowsItsButtonAndGoesOnToItsNextStepUntilItsSetting()
+        {
+            TutorialStep second = Step("popupmenu", "hideOnSettingChange", "backpack_opened");
+            TutorialEvent(Step("collectionbook", "nextStep", second, "bottomScreen", true, "actionName", "backpack",
+                "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" }));
+            TutorialManager tutorials = Tutorials();
+            var canvas = tutorials.GetComponentInChildren<Canvas>(true);
             settings.ProcessQueue();
             Assert.True(canvas.enabled && tutorials.showingTutorial);
-            Assert.Equal(("Your backpack", "Press B"), (Header(), Text("Message")));
+            Assert.Equal("Collection book", Shown("Header"));
+            Assert.True(canvas.transform.Find("ActionIcon").gameObject.activeSelf);
             Assert.Equal(new Vector2(0.5f, 0f), canvas.transform.Find("Panel").GetComponent<RectTransform>().anchorMin);
             Assert.Equal("true", settings.Get("backpack_tutorial_seen"));
 
-            tutorials.ConfirmPressed(); // too soon to skip
-            Assert.Equal("Your backpack", Header());
             Host.RunUntil(() => false, 20);
-            tutorials.ConfirmPressed();
-            Assert.Equal("Open it", Header());
+            Press("confirm");
+            Assert.Equal("Item menu", Shown("Header"));
+            Assert.False(canvas.transform.Find("ActionIcon").gameObject.activeSelf);
             Host.RunUntil(() => false, 20);
-            tutorials.ConfirmPressed(); // this step waits for the backpack instead
-            Assert.Equal("Open it", Header());
+            Press("confirm"); // this step waits for its setting instead
+            Assert.Equal("Item menu", Shown("Header"));
 
             settings.DoSet("backpack_opened");
             Host.Frame();
             settings.ProcessQueue();
             Assert.False(canvas.enabled || tutorials.showingTutorial);
-            Assert.Equal("true", settings.Get("tutorial_backpack_complete"));
-
-            TutorialManager.instance.ShowStep(first); // shown once only
-            Assert.False(canvas.enabled);
+            Assert.Equal("true", settings.Get("tutorial_collectionbook_complete"));
             AssertNoExceptions();
         }
 
@@ -769,16 +803,14 @@ namespace Dallalor.Tests
         [InlineData("closeActions", "null")]
         public void C22_AnActionEndsATutorial(string list, string completed)
         {
-            Town();
+            TutorialEvent(Step("collectionbook", "dontTakeInteractFocus", true, list, new List<string> { "fish_caught" }));
             TutorialManager tutorials = Tutorials();
-            TutorialStep step = Step("fishing", list, new List<string> { "fish_caught" });
-            tutorials.ShowStep(step);
             tutorials.Message("bait_used");
             Assert.True(tutorials.showingTutorial);
             tutorials.Message("fish_caught");
             settings.ProcessQueue();
             Assert.False(tutorials.showingTutorial);
-            Assert.Equal(completed, settings.Get("tutorial_fishing_complete"));
+            Assert.Equal(completed, settings.Get("tutorial_collectionbook_complete"));
         }
 
         // ---- C24 audio ----

@@ -166,12 +166,12 @@ namespace Dallalor.Tests
         }
 
         /// <summary>Opens the item's popup menu with a right click and presses its n-th entry (drop, destroy).</summary>
-        static void PopupEntry(PlayerTown t, UI_ItemInventory slot, int n)
+        static void PopupEntry(PlayerTown t, UI_ItemInventory slot, string label)
         {
             slot.Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
             Host.Frame();
             Host.Frame();
-            EventSystem.current.SetSelectedGameObject(Object.FindObjectsOfType<UI_ButtonPopupMenu>()[n].gameObject);
+            EventSystem.current.SetSelectedGameObject(Object.FindObjectsOfType<UI_ButtonPopupMenu>().First(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == label).gameObject);
             t.Press("confirm");
         }
 
@@ -185,11 +185,11 @@ namespace Dallalor.Tests
             t.inventory.Add("stone", 4);
             Open(t);
 
-            PopupEntry(t, Slot("apple"), 0);
+            PopupEntry(t, Slot("apple"), "Drop");
             Assert.Equal(1, t.inventory.GetCountByID("apple"));
             AutoPickup dropped = Object.FindObjectOfType<AutoPickup>();
             Assert.Equal("apple", dropped.attachedObject.name);
-            PopupEntry(t, Slot("stone"), 1);
+            PopupEntry(t, Slot("stone"), "Destroy");
             Assert.Equal(3, t.inventory.GetCountByID("stone"));
 
             t.Press("cancel");
@@ -208,7 +208,7 @@ namespace Dallalor.Tests
             t.Item<ItemBase>("tulip").AddComponent<Dallalor.World.FlowerBase>().growTime = 2;
             t.inventory.Add(new InventoryItem("tulip", 1) { itemData = new InventoryItemDataFlower { age = 5, isPicked = true } });
             Open(t);
-            PopupEntry(t, Slot("tulip"), 0);
+            PopupEntry(t, Slot("tulip"), "Drop");
             AutoPickup dropped = Object.FindObjectOfType<AutoPickup>();
             t.Press("cancel");
             Host.RunUntil(() => false, 90);
@@ -895,7 +895,7 @@ namespace Dallalor.Tests
             Equip(t, "rod");
             Open(t);
 
-            PopupEntry(t, Slot("worm"), 2);
+            PopupEntry(t, Slot("worm"), "Equip bait");
             var rodData = (InventoryItemDataFishingRod)t.inventory.equipped.itemData;
             Assert.Equal("worm", rodData.attachedBait);
             Assert.Equal(5, rodData.attachedBaitAmount);
@@ -911,7 +911,7 @@ namespace Dallalor.Tests
             Host.RunUntil(() => false, 70);
             Open(t);
             InventoryItem unequipped = Slot("rod").itemData;
-            PopupEntry(t, Slot("rod"), 2);
+            PopupEntry(t, Slot("rod"), "Remove bait");
             Assert.Equal(4, t.inventory.GetCountByID("worm"));
             Assert.Equal("", ((InventoryItemDataFishingRod)unequipped.itemData).attachedBait);
         }
