@@ -725,7 +725,7 @@ namespace Dallalor.Tests
 
         // A tutorial step naming the start's texts of the given tutorial.
         static TutorialStep Step(string id, params object[] kv) =>
-            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", "tutorial_" + id + "_header", "messageLocID", "tutorial_" + id + "_message" }.Concat(kv).ToArray());
+            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", "tutorial_" + id + "_header", "messageLocID", "tutorial_" + id + "_message", "dontTakeInteractFocus", true }.Concat(kv).ToArray());
 
         // The town holding a game event that shows the tutorial as the level loads.
         void TutorialEvent(TutorialStep step) => Town(g => TownHolds(g, () => Spawn<GameEvent>("Tutorial", "instanceSettings", settings, "startDelay", 0f, "triggerTutorial", step)));
@@ -770,8 +770,8 @@ namespace Dallalor.Tests
         [Fact]
         public void C22_ATutorialShowsItsButtonAndGoesOnToItsNextStepUntilItsSetting()
         {
-            TutorialStep second = Step("popupmenu", "hideOnSettingChange", "backpack_opened");
-            TutorialEvent(Step("collectionbook", "nextStep", second, "bottomScreen", true, "actionName", "backpack",
+            TutorialStep second = Step("popupmenu", "hideOnSettingChange", "backpack_opened", "dontTakeInteractFocus", false);
+            TutorialEvent(Step("collectionbook", "nextStep", second, "bottomScreen", true, "actionName", "backpack", "dontTakeInteractFocus", false,
                 "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" }));
             TutorialManager tutorials = Tutorials();
             var canvas = tutorials.GetComponentInChildren<Canvas>(true);
@@ -803,7 +803,7 @@ namespace Dallalor.Tests
         [InlineData("closeActions", "null")]
         public void C22_AnActionEndsATutorial(string list, string completed)
         {
-            TutorialEvent(Step("collectionbook", "dontTakeInteractFocus", true, list, new List<string> { "fish_caught" }));
+            TutorialEvent(Step("collectionbook", list, new List<string> { "fish_caught" }));
             TutorialManager tutorials = Tutorials();
             tutorials.Message("bait_used");
             Assert.True(tutorials.showingTutorial);
