@@ -290,102 +290,105 @@ namespace Dallalor.Tests
             return (new DialogPoint("talk", with.name, a.dialogManager), dialog);
         }
 
-        // The request manager asset's data for this job (set before the town loads): only the given type of request, of the item asked for, with the reward.
-        void RequestOnly(string type, GameObject asked, GameObject reward)
+        // Days pass until one of the residents has asked for a request of type T (the start's request odds and items).
+        T Asked<T>(params VillagerData[] residents) where T : Request
         {
-            foreach (string p in new[] { "Delivery", "Item", "Town", "LostItem", "HouseExterior", "HouseInterior", "Furniture" })
-                Set(requests, "probability" + p, p == type ? 1f : 0f);
-            Set(requests, "chanceOfRequesting", 1f, "chanceOfSpecialReward", 0f, "rewards", new List<ItemList> { List(reward) });
-            if (asked) Set(requests, "requestItems", List(asked));
+            T asked = null;
+            for (int i = 0; i < 30 && asked == null; i++)
+            {
+                worldTime.SkipDays(1);
+                asked = residents.Select(v => v.request).OfType<T>().FirstOrDefault();
+            }
+            return Assert.IsAssignableFrom<T>(asked);
         }
 
         [Fact]
         public void C14_AVillagerRequestsAnItemItIsAcceptedAndThenExpires()
         {
-            GameObject flour = Prefab("Flour", "flour"), lamp = Prefab("Lamp", "lamp");
-            content.AddRange(new[] { flour, lamp });
-            Town(9, g => RequestOnly("Item", flour, lamp));
+            Town(9);
             VillagerData baker = Villager("Baker"), stranger = Villager("Stranger", 0f);
+            baker.onlyRequestItems = true;
             settings.DoSet("requesting_unlocked");
 
-            worldTime.SkipDays(1);
-
-            var request = Assert.IsType<RequestItem>(baker.request);
+            var request = Assert.IsType<RequestItem>(Asked<Request>(baker));
+            int day = worldTime.GetPlaytimeGameDays();
             Assert.Null(stranger.request);
-            Assert.Equal(("flour", "lamp", "baker"), (request.itemGuid, request.reward, request.giver));
+            Assert.Equal(("bench_01", "bench_01", "baker"), (request.itemGuid, request.reward, request.giver));
             Assert.InRange(request.amount, 1, 14);
             Assert.InRange(request.cashReward, 10, 19);
             Assert.InRange(request.duration, 4, 8);
-            Assert.Equal(10 + request.duration, baker.status.saveData.lastDayRequested);
+            Assert.Equal(day + request.duration, baker.status.saveData.lastDayRequested);
 
             var (point, dialog) = Talk(baker);
             var accept = new DialogActionRequestAccept();
             Run(accept.Perform(point, dialog));
             Assert.Equal(DialogAction.Result.succeeded, accept.result);
-            Assert.Equal((RequestStatus.InProgress, 10), (request.status, request.startDay));
+            Assert.Equal((RequestStatus.InProgress, day), (request.status, request.startDay));
 
             worldTime.SkipDays(request.duration);
             Assert.Equal(RequestStatus.InProgress, request.status);
             worldTime.SkipDays(1);
             Assert.Equal(RequestStatus.TimeLapsed, request.status);
             worldTime.SkipDays(4);
-            Assert.NotSame(request, baker.request); // dropped, and the baker has asked again
+            Assert.NotSame(request, baker.request); // dropped
             AssertNoExceptions();
         }
 
         [Fact]
         public void C14_ADeliveryRequestGoesToAnotherResidentAndHandsThePlayerTheParcel()
         {
-            GameObject parcel = Prefab("Parcel", "parcel"), lamp = Prefab("Lamp", "lamp");
-            content.AddRange(new[] { parcel, lamp });
-            Town(0, g => RequestOnly("Delivery", parcel, lamp));
-            VillagerData baker = Villager("Baker"), fisher = Villager("Fisher");
+            Town(0);
+            VillagerData[] residents = { Villager("Baker"), Villager("Fisher"), Villager("Miller") };
             settings.DoSet("requesting_unlocked");
             worldTime.SkipDays(1); // the first request waits for daysBetweenRequests after day -1
-            Assert.Null(baker.request);
+            Assert.All(residents, v => Assert.Null(v.request));
 
-            worldTime.SkipDays(1);
-
-            var delivery = Assert.IsType<RequestDelivery>(baker.request);
-            Assert.Equal(("fisher", "parcel", 1), (delivery.recipient, delivery.itemGuid, delivery.amount));
-            Assert.Null(fisher.request); // the only one to deliver to is already asking
-            Assert.Null(requests.GetDeliveryFor(fisher)); // not under way until accepted
-            var (point, dialog) = Talk(baker);
+            var delivery = Asked<RequestDelivery>(residents);
+            VillagerData giver = residents.Single(v => v.request == delivery), recipient = residents.Single(v => v.name.ToLowerInvariant() == delivery.recipient);
+            Assert.NotSame(giver, recipient);
+            Assert.Equal(("bench_01", 1), (delivery.itemGuid, delivery.amount));
+            Assert.Null(requests.GetDeliveryFor(recipient)); // not under way until accepted
+            var (point, dialog) = Talk(giver);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
-            Assert.Equal(1, inventory.GetCountByID("parcel"));
-            Assert.Same(delivery, requests.GetDeliveryFor(fisher));
+            Assert.Equal(1, inventory.GetCountByID("bench_01"));
+            Assert.Same(delivery, requests.GetDeliveryFor(recipient));
             AssertNoExceptions();
         }
 
         [Fact]
         public void C14_ARequestIsCompletedThroughTheDialogWithCashRewardFriendshipAndStats()
         {
-            GameObject lamp = Prefab("Lamp", "lamp");
-            content.Add(lamp);
-            Town(19, g => RequestOnly("HouseInterior", null, lamp));
+            Town(19);
             VillagerData baker = Villager("Baker");
+            baker.onlyRequestItems = true;
             baker.statToIncrementOnComplete = Key("requests_completed"); // the baker's own stat, here the start's count of requests
             settings.DoSet("requesting_unlocked");
             stats.Load();
-            worldTime.SkipDays(1);
-            var request = Assert.IsType<RequestDecorate>(baker.request);
+            var request = Asked<RequestItem>(baker);
             var (point, dialog) = Talk(baker);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
+            inventory.Add("bench_01", request.amount);
 
-            inventory.RebuildIDLookup(); // the loaded inventory's lookup is not built until it changes: GetCash() reads 0 of the start's cash
             int cashBefore = inventory.GetCash();
             var complete = new DialogActionCompleteRequest(request);
-            Run(complete.Perform(point, dialog));
+            bool done = false;
+            IEnumerator Complete() { yield return complete.Perform(point, dialog); done = true; }
+            avatar.StartCoroutine(Complete());
+            Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<Dallalor.Backpack.UI_Backpack>(), 10);
+            Host.Frame();
+            UnityEngine.Object.FindObjectsOfType<Dallalor.Backpack.UI_ItemInventory>().First(s => s.itemData != null && s.itemData.id == "bench_01")
+                .Clicked(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            Host.RunUntil(() => done, 300);
 
             Assert.Equal(DialogAction.Result.rewarded, complete.result);
             Assert.Equal(cashBefore + request.cashReward, inventory.GetCash());
-            Assert.Equal(1, inventory.GetCountByID("lamp"));
+            Assert.Equal(1, inventory.GetCountByID("bench_01")); // the benches asked for given, one as the reward
             Assert.Equal(1.3f, baker.GetRelationshipLevel("player"), 3);
             Assert.Null(baker.request);
-            Assert.Equal(20, baker.status.saveData.lastDayRequested);
+            Assert.Equal(worldTime.GetPlaytimeGameDays(), baker.status.saveData.lastDayRequested);
             Assert.Equal(2, GameStats.GetStat("requests_completed").value); // once as a request, once as the baker's stat
             Host.Frame();
-            Assert.True(cash && lamp); // the prefabs given are kept
+            Assert.True(cash && a.bench); // the prefabs given are kept
             AssertNoExceptions();
         }
 
@@ -619,6 +622,7 @@ namespace Dallalor.Tests
             stage.settingsChanges.Add(new SettingChange { settingName = "bridge_started", value = "true" });
             stage.unlockedGuids.Add("bridge_design");
             stage.narrativeEventTrigger = "hammer_given";
+            stage.triggeredTutorial = Step("requestlist", "actionName", "interact");
             stage.levelRequirement = 1;
             var quest = Asset<Quest>("worldTime", worldTime, "stages", new List<QuestStage> { stage, new QuestStage { requiredObjectGUIDs = new List<StringInt>() } });
             quest.name = "BridgeQuest";
@@ -646,6 +650,7 @@ namespace Dallalor.Tests
             Assert.Equal("true", settings.Get("bridge_started"));
             Assert.Equal("true", a.unlocks.Get("bridge_design"));
             Assert.Equal("8", settings.Get("pickaxe_complete_day")); // the story event the stage triggers
+            Assert.Equal("Requests", Shown("Header")); // the tutorial it shows
 
             saveManager.SaveAndCompress(quests);
             quest.stage = 0;
@@ -718,46 +723,78 @@ namespace Dallalor.Tests
         // The start's tutorial prefab the GameManager spawned.
         static TutorialManager Tutorials() => TutorialManager.instance;
 
+        // A tutorial step naming the start's texts of the given tutorial.
         static TutorialStep Step(string id, params object[] kv) =>
-            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", id + "_header", "messageLocID", id + "_message", "dontTakeInteractFocus", true }.Concat(kv).ToArray());
+            Asset<TutorialStep>(new object[] { "tutorialID", id, "headerLocID", "tutorial_" + id + "_header", "messageLocID", "tutorial_" + id + "_message", "dontTakeInteractFocus", true }.Concat(kv).ToArray());
+
+        // The town holding a game event that shows the tutorial as the level loads.
+        void TutorialEvent(TutorialStep step) => Town(g => TownHolds(g, () => Spawn<GameEvent>("Tutorial", "instanceSettings", settings, "startDelay", 0f, "triggerTutorial", step)));
+
+        // Holds a button of the player's down for a frame.
+        void Press(string action)
+        {
+            avatar.rewiredPlayer.SetButton(action, true);
+            Host.Frame();
+            avatar.rewiredPlayer.SetButton(action, false);
+            Host.Frame();
+        }
+
+        // What the tutorial panel's text part shows.
+        static string Shown(string part) => Tutorials().GetComponentInChildren<Canvas>(true).transform.Find(part).GetComponent<TMPro.TextMeshProUGUI>().text;
 
         [Fact]
-        public void C22_ATutorialIsShownAdvancedAndMarkedComplete()
+        public void C22_TheBackpacksFirstOpeningShowsItsTutorialUntilConfirmed()
         {
             Town();
+            settings.DoSet("fishing_unlocked");
             TutorialManager tutorials = Tutorials();
-            Strings("Undefined", "backpack_header,Your backpack", "backpack_message,Press B", "backpack2_header,Open it", "backpack2_message,Go on");
-            TutorialStep second = Step("backpack2", "hideOnSettingChange", "backpack_opened");
-            TutorialStep first = Step("backpack", "nextStep", second, "bottomScreen", true,
-                "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" });
             var canvas = tutorials.GetComponentInChildren<Canvas>(true);
-            string Text(string part) => canvas.transform.Find(part).GetComponent<TMPro.TextMeshProUGUI>().text;
-            string Header() => Text("Header");
 
-            TutorialManager.instance.ShowStep(first);
+            Press("backpack");
+            Assert.True(canvas.enabled && tutorials.showingTutorial);
+            Assert.Equal(("Collection book", "The fish and insects you catch are recorded in your collection book."), (Shown("Header"), Shown("Message")));
+            Press("confirm"); // too soon to skip
+            Assert.True(canvas.enabled);
+            Host.RunUntil(() => false, 20);
+            Press("confirm");
+            settings.ProcessQueue();
+            Assert.False(canvas.enabled || tutorials.showingTutorial);
+            Assert.Equal("true", settings.Get("tutorial_collectionbook_complete"));
+
+            Press("cancel");
+            Press("backpack"); // the collection book's is shown once only: the item menu's turn
+            Assert.Equal("Item menu", Shown("Header"));
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void C22_ATutorialShowsItsButtonAndGoesOnToItsNextStepUntilItsSetting()
+        {
+            TutorialStep second = Step("popupmenu", "hideOnSettingChange", "backpack_opened", "dontTakeInteractFocus", false);
+            TutorialEvent(Step("collectionbook", "nextStep", second, "bottomScreen", true, "actionName", "backpack", "dontTakeInteractFocus", false,
+                "changeOnComplete", new SettingChange { settingName = "backpack_tutorial_seen" }));
+            TutorialManager tutorials = Tutorials();
+            var canvas = tutorials.GetComponentInChildren<Canvas>(true);
             settings.ProcessQueue();
             Assert.True(canvas.enabled && tutorials.showingTutorial);
-            Assert.Equal(("Your backpack", "Press B"), (Header(), Text("Message")));
+            Assert.Equal("Collection book", Shown("Header"));
+            Assert.True(canvas.transform.Find("ActionIcon").gameObject.activeSelf);
             Assert.Equal(new Vector2(0.5f, 0f), canvas.transform.Find("Panel").GetComponent<RectTransform>().anchorMin);
             Assert.Equal("true", settings.Get("backpack_tutorial_seen"));
 
-            tutorials.ConfirmPressed(); // too soon to skip
-            Assert.Equal("Your backpack", Header());
             Host.RunUntil(() => false, 20);
-            tutorials.ConfirmPressed();
-            Assert.Equal("Open it", Header());
+            Press("confirm");
+            Assert.Equal("Item menu", Shown("Header"));
+            Assert.False(canvas.transform.Find("ActionIcon").gameObject.activeSelf);
             Host.RunUntil(() => false, 20);
-            tutorials.ConfirmPressed(); // this step waits for the backpack instead
-            Assert.Equal("Open it", Header());
+            Press("confirm"); // this step waits for its setting instead
+            Assert.Equal("Item menu", Shown("Header"));
 
             settings.DoSet("backpack_opened");
             Host.Frame();
             settings.ProcessQueue();
             Assert.False(canvas.enabled || tutorials.showingTutorial);
-            Assert.Equal("true", settings.Get("tutorial_backpack_complete"));
-
-            TutorialManager.instance.ShowStep(first); // shown once only
-            Assert.False(canvas.enabled);
+            Assert.Equal("true", settings.Get("tutorial_collectionbook_complete"));
             AssertNoExceptions();
         }
 
@@ -766,16 +803,14 @@ namespace Dallalor.Tests
         [InlineData("closeActions", "null")]
         public void C22_AnActionEndsATutorial(string list, string completed)
         {
-            Town();
+            TutorialEvent(Step("collectionbook", list, new List<string> { "fish_caught" }));
             TutorialManager tutorials = Tutorials();
-            TutorialStep step = Step("fishing", list, new List<string> { "fish_caught" });
-            tutorials.ShowStep(step);
             tutorials.Message("bait_used");
             Assert.True(tutorials.showingTutorial);
             tutorials.Message("fish_caught");
             settings.ProcessQueue();
             Assert.False(tutorials.showingTutorial);
-            Assert.Equal(completed, settings.Get("tutorial_fishing_complete"));
+            Assert.Equal(completed, settings.Get("tutorial_collectionbook_complete"));
         }
 
         // ---- C24 audio ----
