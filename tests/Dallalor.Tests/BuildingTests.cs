@@ -70,13 +70,13 @@ namespace Dallalor.Tests
             Assert.True(Host.RunUntil(() => Placer != null, 300), log.ToString());
             GameObject house = UnityEngine.Object.FindObjectOfType<House>().gameObject;
             Host.Frame(1.5f);
-            Assert.True(w.MoveCursorTo(house, new Vector3(4, 0, 3)));
+            Assert.True(w.MoveCursorTo(house, new Vector3(-4, 0, 3)));
             w.Press("place");
             Assert.Contains("We'll have it built in a few days.", w.WaitForText());
 
             House built = house.GetComponent<House>();
             Assert.False(house.activeSelf);
-            Assert.Equal(new Vector2(4, 3), new Vector2(house.transform.position.x, house.transform.position.z));
+            Assert.Equal(new Vector2(-4, 3), new Vector2(house.transform.position.x, house.transform.position.z));
             Assert.Contains(house, Globals.levelManager.GetLevelContents());
             Assert.Equal((1, w.t.a.townLocation.name), (w.buildings.buildingCount, w.buildings.lookup[built.buildingID].connectedLocation));
             Assert.Equal((built.buildingID, w.time.GetPlaytimeGameDays().ToString()), (house.GetComponent<ItemSettings>().Get("House:id"), house.GetComponent<ItemSettings>().Get("House:placed")));
@@ -95,7 +95,7 @@ namespace Dallalor.Tests
             House reloaded = UnityEngine.Object.FindObjectOfType<House>();
             Assert.True(reloaded, log.ToString());
             Assert.Equal((built.buildingID, "building"), (reloaded.buildingID, reloaded.status));
-            Assert.Equal(new Vector2(4, 3), new Vector2(reloaded.transform.position.x, reloaded.transform.position.z));
+            Assert.Equal(new Vector2(-4, 3), new Vector2(reloaded.transform.position.x, reloaded.transform.position.z));
             Assert.True(reloaded.transform.Find("Scaffold").gameObject.activeSelf);
             AssertNoExceptions();
         }
@@ -116,14 +116,14 @@ namespace Dallalor.Tests
             Assert.Same(chair, w.avatar.highlightedObject);
             w.Press("move item");
             Host.Frame(1.5f);
-            Assert.True(w.MoveCursorTo(chair, new Vector3(3, 0, 2)), log.ToString());
+            Assert.True(w.MoveCursorTo(chair, new Vector3(0, 0, 4)), log.ToString());
             w.Press("place");
             Host.Frame();
             Assert.Null(Placer);
-            Assert.Equal(new Vector2(3, 2), new Vector2(chair.transform.position.x, chair.transform.position.z));
+            Assert.Equal(new Vector2(0, 4), new Vector2(chair.transform.position.x, chair.transform.position.z));
             Assert.Same(w.location.contentsTransform, chair.transform.parent);
 
-            w.avatar.transform.position = new Vector3(3, 0, 1);
+            w.avatar.transform.position = new Vector3(0, 0, 3);
             Host.Frame();
             w.Press("move item");
             Host.Frame(1.5f);

@@ -66,11 +66,8 @@ namespace Dallalor.Tests
             Assert.Equal(cash, HudTown.Text((Component)DialogTown.Get(h.hud, "standardCashNotification"), "amountText").text);
             Assert.True(HudTown.Obj(h.hud, "backpackIcon").activeSelf);
 
-            GameObject bench = Object.FindObjectsOfType<PlaceableItem>().First().gameObject;
-            bench.AddComponent<InteractPrompt>().interactPrompt = InteractPrompt.InteractableLocAction.Sit;
-            bench.AddComponent<BoxCollider>();
-            bench.layer = LayerMask.NameToLayer("Furniture");
-            bench.transform.position = h.t.avatar.transform.position + h.t.avatar.transform.forward * 0.5f;
+            GameObject bench = Object.FindObjectsOfType<PlaceableItem>().Single(p => p.guid == "bench_01").gameObject;
+            h.t.avatar.transform.SetPositionAndRotation(bench.transform.position - bench.transform.forward * 0.8f, bench.transform.rotation);
             Globals.instanceSettings.Set("placement_unlocked", "true");
             Host.Frame();
             Assert.Equal(bench, h.t.avatar.highlightedObject);
@@ -98,17 +95,13 @@ namespace Dallalor.Tests
             Assert.Equal("15:30", HudTown.Text(clock, "timeText").text);
             Assert.Equal(0f, Mathf.DeltaAngle(((RectTransform)DialogTown.Get(clock, "minuteHand")).localEulerAngles.z, -180f), 2);
             Assert.Equal(0f, Mathf.DeltaAngle(((RectTransform)DialogTown.Get(clock, "hourHand")).localEulerAngles.z, -450f), 2);
-            AssertNoExceptions();
-        }
 
-        static Tooltip TooltipCanvas()
-        {
-            var go = new GameObject("TooltipCanvas");
-            go.SetActive(false);
-            go.AddComponent<Canvas>();
-            Tooltip tip = PlayerTown.Fill(go.AddComponent<Tooltip>());
-            go.SetActive(true);
-            return tip;
+            h.t.Press("interact");
+            Run(0.5f);
+            Assert.Equal(bench, h.t.avatar.currentInteractObject);
+            Assert.True(h.t.avatar.animator.GetBool("sitting"));
+            Assert.Equal(bench.transform.Find("Seat").position, h.t.avatar.transform.position);
+            AssertNoExceptions();
         }
 
         static UI_Button Button(string tooltip)
@@ -126,7 +119,7 @@ namespace Dallalor.Tests
         public void H2_ButtonTooltipInfoPanelsAndAutoLoc()
         {
             var h = new HudTown();
-            Tooltip tip = TooltipCanvas();
+            Tooltip tip = Object.FindObjectOfType<Tooltip>();
             UI_Button button = Button("hud_tip");
             GameObject panel = ((RectTransform)DialogTown.Get(tip, "toolTip")).gameObject;
             button.HoverEnter();
@@ -286,7 +279,7 @@ namespace Dallalor.Tests
         public void H2_TooltipStaysForOtherSendersAndHidesWhenItsSenderIsGoneOrAfterFiveSeconds()
         {
             new HudTown();
-            Tooltip tip = TooltipCanvas();
+            Tooltip tip = Object.FindObjectOfType<Tooltip>();
             GameObject panel = ((RectTransform)DialogTown.Get(tip, "toolTip")).gameObject;
             UI_Button first = Button("hud_tip"), second = Button("hud_title");
             first.HoverEnter();

@@ -107,6 +107,7 @@ namespace Dallalor.Tests
 			Console.SetOut(log);
 			Screen.SetResolution(320, 180, false);
 			settings = assets.instanceSettings;
+			LootLocker.LootLockerServer.AddAsset("7442", "version info", new Dictionary<string, string> { { "latest_version", assets.buildInfo.versionNumber } }, null);
 
 			MakeContent();
 			MakeScene(progress);

@@ -166,6 +166,8 @@ namespace Dallalor.Tests
             var request = new LootLockerGetPersistentStorageRequest();
             request.AddToPayload(new LootLockerPayload { key = "store_slot_0", value = asset.ToString(), is_public = true });
             LootLockerSDKManager.UpdateOrCreateKeyValue(request, r => Assert.True(r.success));
+            // The server keeps one session: this machine's player takes it back.
+            LootLockerSDKManager.StartSession(Steamworks.SteamUser.GetSteamID().ToString(), r => { });
             Host.Frame(0.3f);
             assetId = asset.Value;
             return uid;

@@ -131,20 +131,19 @@ namespace Dallalor.Tests
         public void O9_VersionInfoIsFetchedAfterLogIn(bool published, string loggedError)
         {
             if (published) LootLockerServer.AddAsset("7442", "version info", new Dictionary<string, string> { { "latest_version", "1.0.0.0" } }, null);
-            GameObject prefab = Host.CreatePrefab("LootLocker");
-            prefab.AddComponent<LootLockerController>();
+            Example.Scenes.Register();
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            OnlineController online;
             try
             {
-                online = Make<OnlineController>(o => Set(o, "lootLockerControllerPrefab", prefab));
+                UnityEngine.SceneManagement.SceneManager.LoadScene("Boot");
+                Host.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu", 10);
                 for (int i = 0; i < 100; i++) Host.Frame(0.1f);
             }
             finally { Console.SetOut(console); }
 
-            Assert.True(online.lootLocker.connected);
+            Assert.True(UnityEngine.Object.FindObjectOfType<OnlineController>().lootLocker.connected);
             Assert.Contains(loggedError, log.ToString());
             Assert.Equal(published, !log.ToString().Contains("Error:"));
         }

@@ -102,6 +102,7 @@ namespace Dallalor.Tests
             Assert.Equal(0, t.inventory.GetCountByID(shirt));
             Assert.Equal(1, t.inventory.GetCountByID(oldShirt));
             Assert.Equal(shirt, t.avatar.customization.GetWornItemFor(PlayerWearable.Location.Upper).guid);
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<ParticleSystem>().Any(fx => fx.name == "ChangeClothesFX(Clone)"), 30));
 
             Host.RunUntil(() => false, 70);
             Open(t);
@@ -925,6 +926,7 @@ namespace Dallalor.Tests
             var insect = PlayerTown.Fill(species.AddComponent<Dallalor.World.Insect>());
             insect.equipmentType = EquipmentType.BugNet;
             insect.sizeRangeMM = new Vector2(20, 40);
+            insect.spawnLocationType = GameLocationData.LocationType.Town;
             PlayerTown.Set(insect, "progressTracker", t.a.progressTracker);
             t.collection.allBugs.items.Add(species);
             var flying = Object.Instantiate(species, t.avatar.transform.position + t.avatar.transform.forward + Vector3.up * 2, Quaternion.identity).GetComponent<Dallalor.World.Insect>();
@@ -947,7 +949,8 @@ namespace Dallalor.Tests
             Assert.NotNull(Object.FindObjectOfType<Dallalor.Cutscenes.CollectCutscene>());
             Host.RunUntil(() => false, 120);
             t.Press("confirm");
-            Host.RunUntil(() => t.inventory.GetCountByID("butterfly_blue") > 0, 120);
+            Assert.Equal(("butterfly_blue", size + "mm"), BookSticker());
+            Host.RunUntil(() => t.inventory.GetCountByID("butterfly_blue") > 0, 300);
             Assert.Equal(1, t.inventory.GetCountByID("butterfly_blue"));
             Assert.False(insect);
             CollectionSave.CollectedItem record = t.collection.GetCollectionData("butterfly_blue");
@@ -956,6 +959,14 @@ namespace Dallalor.Tests
             Assert.True(record.inCollectionBook);
             Assert.Equal(1, GameStats.GetStat("bugs_caught").value);
             Assert.Equal("true", t.a.progressTracker.Get("butterfly_blue"));
+        }
+
+        /// <summary>The collection book the catch opens: the one sticker it animates in, as its item and record text.</summary>
+        static (string, string) BookSticker()
+        {
+            Host.RunUntil(() => Object.FindObjectOfType<Dallalor.UI.CollectionBook>(), 60);
+            Dallalor.UI.CollectionBookSticker sticker = Object.FindObjectOfType<Dallalor.UI.CollectionBook>().GetComponentsInChildren<Dallalor.UI.CollectionBookSticker>().Single();
+            return (sticker.item.name, ((TMPro.TextMeshProUGUI)DialogTown.Get(sticker, "recordText")).text);
         }
 
         /// <summary>A pond in front of the player, its banks, its fishing area with the spawn mesh, one bass species, and a rod whose bob, line and minigame are as the prefabs give them.</summary>
@@ -1060,10 +1071,12 @@ namespace Dallalor.Tests
             Host.RunUntil(() => Object.FindObjectOfType<Dallalor.Cutscenes.CollectCutscene>(), 30);
             Host.RunUntil(() => false, 120);
             t.Press("confirm");
-            Host.RunUntil(() => t.inventory.GetCountByID("fish_bass") > 0, 120);
+            (string stuck, string record) = BookSticker();
+            Host.RunUntil(() => t.inventory.GetCountByID("fish_bass") > 0, 300);
             Assert.Equal(1, t.inventory.GetCountByID("fish_bass"));
             Assert.Equal(1, GameStats.GetStat("fish_caught").value);
             Assert.InRange(t.collection.GetCollectionData("fish_bass").sizeRecord, 20, 30);
+            Assert.Equal(("fish_bass", t.collection.GetCollectionData("fish_bass").sizeRecord + "cm"), (stuck, record));
             Assert.Equal("true", t.a.progressTracker.Get("fish_bass"));
         }
 
@@ -1361,6 +1374,15 @@ namespace Dallalor.Tests
             Assert.Equal(cash + 170, t.inventory.GetCash());
             Assert.Equal(1, GameStats.GetStat("fishing_challenges_completed").value);
             Assert.False(t.collection.fishChallengeAvailable);
+
+            t.a.instanceSettings.Set("fishing_unlocked", "true");
+            UI_Backpack backpack = Open(t);
+            ((Component)DialogTown.Get(backpack, "collectionTab")).GetComponent<EventTrigger>().OnPointerClick(new PointerEventData(EventSystem.current));
+            Host.Frame();
+            var panel = (GameObject)DialogTown.Get(backpack, "_collectionPanel");
+            Assert.True(panel.activeInHierarchy);
+            var bassSticker = panel.GetComponentsInChildren<Dallalor.UI.CollectionBookSticker>().Single(s => s.item == bass);
+            Assert.Equal("28cm", ((TMPro.TextMeshProUGUI)DialogTown.Get(bassSticker, "recordText")).text);
 
             Globals.saveManager.SaveAndCompress(t.collection);
             var reloaded = Scenes.Asset<CollectionSave>("CollectionSave", "_fileName", "collection", "worldTime", t.a.worldTime);
