@@ -1,4 +1,4 @@
-// Stand-in for Rewired (not Rewired): players whose action values a host or a test sets, actions, controllers, map categories and element maps.
+// Stand-in for Rewired (not Rewired): players whose action values a host or a test sets, actions, controllers, map categories, element maps and the default maps.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +15,6 @@ namespace Rewired
         public int id;
         public string name;
         public InputActionType type;
-        public string mapCategory;
     }
 
     public class ActionElementMap
@@ -30,23 +29,29 @@ namespace Rewired
     {
         public ControllerType type;
         public readonly List<ActionElementMap> elementMaps = new List<ActionElementMap>();
+
+        protected Controller(ControllerType type)
+        {
+            this.type = type;
+            elementMaps.AddRange(ReInput.mapping.DefaultMaps(type));
+        }
     }
 
     public class Keyboard : Controller
     {
-        public Keyboard() { type = ControllerType.Keyboard; }
+        public Keyboard() : base(ControllerType.Keyboard) { }
     }
 
     public class Mouse : Controller
     {
-        public Mouse() { type = ControllerType.Mouse; }
+        public Mouse() : base(ControllerType.Mouse) { }
     }
 
     public class Joystick : Controller
     {
         public string hardwareIdentifier;
 
-        public Joystick() { type = ControllerType.Joystick; }
+        public Joystick() : base(ControllerType.Joystick) { }
     }
 
     public class ControllerStatusChangedEventArgs : EventArgs { }
@@ -111,8 +116,7 @@ namespace Rewired
             if (state.frame != Time.frameCount)
             {
                 state.wasActive = state.frame >= 0 && state.now != 0f;
-                string category = ReInput.mapping.GetAction(action)?.mapCategory ?? "Default";
-                state.now = controllers.maps.IsEnabled(category) ? state.raw : 0f;
+                state.now = controllers.Binds(action) ? state.raw : 0f;
                 state.frame = Time.frameCount;
             }
             return state;
@@ -123,17 +127,31 @@ namespace Rewired
             public readonly Keyboard Keyboard = new Keyboard();
             public readonly Mouse Mouse = new Mouse();
             public readonly List<Joystick> Joysticks = new List<Joystick>();
-            public readonly MapHelper maps = new MapHelper();
+            public readonly MapHelper maps;
             internal Controller lastActive;
 
+            public ControllerHelper() => maps = new MapHelper(this);
+
             public int joystickCount => Joysticks.Count;
+
+            private IEnumerable<Controller> All => new Controller[] { Keyboard, Mouse }.Concat(Joysticks);
+
+            /// <summary>Whether an enabled map of one of the player's controllers binds the action.</summary>
+            internal bool Binds(string action)
+            {
+                InputAction bound = ReInput.mapping.GetAction(action);
+                return bound != null && All.Any(c => c.elementMaps.Any(m => m.actionId == bound.id && maps.IsEnabled(m.mapCategory)));
+            }
 
             public Controller GetLastActiveController() => lastActive;
 
             public class MapHelper
             {
                 private readonly Dictionary<string, bool> categories = new Dictionary<string, bool>();
+                private readonly ControllerHelper controllers;
                 private bool allEnabled = true;
+
+                internal MapHelper(ControllerHelper controllers) => this.controllers = controllers;
 
                 public bool IsEnabled(string category) => categories.TryGetValue(category, out bool enabled) ? enabled : allEnabled;
 
@@ -152,6 +170,11 @@ namespace Rewired
 
                 public void LoadDefaultMaps(ControllerType controllerType)
                 {
+                    foreach (Controller controller in controllers.All.Where(c => c.type == controllerType))
+                    {
+                        controller.elementMaps.Clear();
+                        controller.elementMaps.AddRange(ReInput.mapping.DefaultMaps(controllerType));
+                    }
                     if (controllerType == ControllerType.Keyboard) SetAllMapsEnabled(true);
                 }
 
@@ -191,17 +214,28 @@ namespace Rewired
         public class MappingHelper
         {
             private readonly List<InputAction> actions = new List<InputAction>();
+            private readonly List<(ControllerType type, ActionElementMap map)> defaultMaps = new List<(ControllerType, ActionElementMap)>();
 
             public IEnumerable<InputAction> Actions => actions;
 
             public InputAction GetAction(string name) => actions.FirstOrDefault(a => a.name == name);
 
-            public InputAction AddAction(string name, InputActionType type, string mapCategory = "Default")
+            public InputAction AddAction(string name, InputActionType type)
             {
                 InputAction action = GetAction(name);
-                if (action == null) actions.Add(action = new InputAction { id = actions.Count, name = name, type = type, mapCategory = mapCategory });
+                if (action == null) actions.Add(action = new InputAction { id = actions.Count, name = name, type = type });
                 return action;
             }
+
+            /// <summary>Binds an action, in a map category, to a key of the keyboard or an element of the mouse or a joystick: the maps a player's controller starts with.</summary>
+            public void AddDefaultMap(ControllerType controllerType, string mapCategory, string action, int elementIdentifierId, KeyCode keyCode = KeyCode.None)
+            {
+                int id = GetAction(action).id;
+                if (!DefaultMaps(controllerType).Any(m => m.actionId == id && m.mapCategory == mapCategory && m.elementIdentifierId == elementIdentifierId && m.keyCode == keyCode))
+                    defaultMaps.Add((controllerType, new ActionElementMap { actionId = id, mapCategory = mapCategory, elementIdentifierId = elementIdentifierId, keyCode = keyCode }));
+            }
+
+            internal IEnumerable<ActionElementMap> DefaultMaps(ControllerType controllerType) => defaultMaps.Where(d => d.type == controllerType).Select(d => d.map);
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Dallalor.Tests
             Host.Frame();
 
             Assert.Same(chair, w.avatar.highlightedObject);
-            w.Press("move item");
+            w.Press("move furniture");
             Host.Frame(1.5f);
             Assert.True(w.MoveCursorTo(chair, new Vector3(3, 0, 2)), log.ToString());
             w.Press("place");
@@ -125,7 +125,7 @@ namespace Dallalor.Tests
 
             w.avatar.transform.position = new Vector3(3, 0, 1);
             Host.Frame();
-            w.Press("move item");
+            w.Press("move furniture");
             Host.Frame(1.5f);
             Assert.True(w.MoveCursorTo(chair, new Vector3(-3, 0, 1)));
             w.Press("place");
@@ -334,7 +334,7 @@ namespace Dallalor.Tests
             GameObject placed = UnityEngine.Object.FindObjectOfType<Tent>().gameObject;
             w.avatar.transform.position = placed.transform.position - new Vector3(0, 0, 1);
             Host.Frame();
-            w.Press("move item");
+            w.Press("move furniture");
             Host.Frame(1.5f);
             w.Press("backpack");
             Assert.Equal("null", w.settings.Get("player_home"));
@@ -356,7 +356,7 @@ namespace Dallalor.Tests
             GameObject piece = w.PlaceAt(w.Furniture("Piece", "piece", pieceVariant, 0.6f), new Vector3(0, 0, 1));
             Host.Frame();
 
-            w.Press("move item");
+            w.Press("move furniture");
             Host.Frame(1.5f);
             Assert.True(w.MoveCursorTo(piece, under.transform.position));
             w.Press("place");
@@ -396,7 +396,7 @@ namespace Dallalor.Tests
 
             GameObject chair = w.PlaceAt(w.Furniture("Chair", "chair"), new Vector3(22, 0, 1));
             Host.Frame();
-            w.Press("move item");
+            w.Press("move furniture");
             Host.Frame(1.5f);
             Assert.True(w.MoveCursorTo(chair, new Vector3(22, 0, 6)));
             w.Press("place");

@@ -76,6 +76,8 @@ namespace Dallalor.Tests
             Assert.Equal(bench, h.t.avatar.highlightedObject);
             Assert.Equal("Sit", HudTown.Text(h.hud, "interactPromptRightText").text);
             Assert.Equal("Move", HudTown.Text(h.hud, "interactPromptLeftText").text);
+            Assert.Equal("E", HudTown.Text((Component)DialogTown.Get(h.hud, "interactPromptRightIcon"), "keyName").text);
+            Assert.Equal("R", HudTown.Text((Component)DialogTown.Get(h.hud, "interactPromptLeftIcon"), "keyName").text);
             Assert.Equal("Bench", HudTown.Text(h.hud, "interactableName").text);
 
             h.hud.ShowThought(UI_HUDMessages.ThoughtType.Equipment, bench, EquipmentType.Axe);
@@ -454,12 +456,9 @@ namespace Dallalor.Tests
         public void H5_CursorAndPromptsFollowTheLastUsedController()
         {
             var h = new HudTown();
-            int interact = Rewired.ReInput.mapping.GetAction("interact").id;
             var pad = new Rewired.Joystick { hardwareIdentifier = "XInput Gamepad" };
-            pad.elementMaps.Add(new Rewired.ActionElementMap { actionId = interact, elementIdentifierId = 3 });
-            h.t.input.controllers.Keyboard.elementMaps.Add(new Rewired.ActionElementMap { actionId = interact, keyCode = KeyCode.F1 });
             Sprite padButton = ((System.Collections.Generic.List<ActionIconLookup.ControllerSpriteLookup>)DialogTown.Get(h.icons, "_controllerSpriteLookups"))
-                .Single(c => c.controllerID == pad.hardwareIdentifier).sprites.Single(s => s.key == "3").sprite;
+                .Single(c => c.controllerID == pad.hardwareIdentifier).sprites.Single(s => s.key == "6").sprite;
             UI_ActionIcon icon = h.Icon("InteractIcon", "interact");
             var hint = new GameObject("PadHint");
             hint.SetActive(false);
@@ -468,7 +467,7 @@ namespace Dallalor.Tests
             hint.SetActive(true);
             Host.Frame();
             Assert.False(hint.transform.GetChild(0).gameObject.activeSelf);
-            Assert.Equal("F1", HudTown.Text(icon, "keyName").text);
+            Assert.Equal("E", HudTown.Text(icon, "keyName").text);
 
             h.t.input.controllers.Joysticks.Add(pad);
             try

@@ -6,7 +6,8 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Comma = 44, Period = 46, F1 = 282, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325
+        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32, Comma = 44, Minus = 45, Period = 46, Equals = 61, A = 97, C = 99, D = 100, E = 101, F = 102, Q = 113, R = 114,
+        S = 115, W = 119, UpArrow = 273, RightArrow = 275, F1 = 282, LeftShift = 304, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325
     }
 
     public static class Input
