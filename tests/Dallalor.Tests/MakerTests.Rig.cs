@@ -262,6 +262,7 @@ namespace Dallalor.Tests
 		{
 			GameObject go = Prefab.Child(root, "Pieces", typeof(InputReceiver), typeof(UI_MakerPieceSelector), typeof(MakerPieceSelector));
 			m.pieceSelector = go.GetComponent<MakerPieceSelector>();
+			Buttons(go, ("confirm", m.pieceSelector.ConfirmPressed), ("cancel", m.pieceSelector.CancelPressed));
 			UI_MakerPieceSelector ui = go.GetComponent<UI_MakerPieceSelector>();
 			GameObject pack = Prefab.Make("pack_basic", typeof(ItemBase), typeof(ItemUnlockPack));
 			pack.GetComponent<ItemUnlockPack>().pieces = new List<GameObject> { plank, post };
@@ -301,6 +302,7 @@ namespace Dallalor.Tests
 		{
 			GameObject root = Prefab.Make("Maker", typeof(InputReceiver), typeof(Maker.Maker), typeof(MakerPicker));
 			Maker.Maker m = root.GetComponent<Maker.Maker>();
+			Buttons(root, ("cancel", m.CancelPressed), ("confirm", m.ConfirmPressed));
 			m.instanceSettings = settings;
 			m.brokenChairQuest = ScriptableObject.CreateInstance<Quests.Quest>();
 			m.spruceUpQuest = ScriptableObject.CreateInstance<Quests.Quest>();
@@ -399,8 +401,7 @@ namespace Dallalor.Tests
 			Maker.Maker m = maker;
 			m.pieceSelector.Selected(piece);
 			Host.Frame();
-			m.pieceSelector.Dropped();
-			Host.Frame();
+			Press("confirm");
 			return m.creation.transform.GetChild(m.creation.transform.childCount - 1).gameObject;
 		}
 
@@ -467,6 +468,28 @@ namespace Dallalor.Tests
 			design.data.recipe = Array.ConvertAll(pieces, p => new WObjectIngredientData { guid = p.name, pos = new float3(Vector3.zero), rot = new float3(Vector3.zero), scale = new float3(Vector3.one) });
 			design.SaveToFile();
 			return content.customContentLookup.LoadCustomObject(design.guid, false).Item2;
+		}
+
+		/// <summary>What the prefab's receiver maps in the inspector: each action's button calls its handler.</summary>
+		public static void Buttons(GameObject receiver, params (string action, UnityAction call)[] mappings)
+		{
+			var list = new List<InputReceiver.InputFunctionMapping>();
+			foreach (var (action, call) in mappings)
+			{
+				var function = new UnityEvent();
+				UnityEditor.Events.UnityEventTools.AddPersistentListener(function, call);
+				list.Add(new InputReceiver.InputFunctionMapping { action = action, function = function, upFunction = new UnityEvent() });
+			}
+			Prefab.Set(receiver.GetComponent<InputReceiver>(), "functionMappings", list);
+		}
+
+		/// <summary>Presses a button for a frame and lets it go, through the player's Rewired input.</summary>
+		public void Press(string action)
+		{
+			avatar.rewiredPlayer.SetButton(action, true);
+			Host.Frame();
+			avatar.rewiredPlayer.SetButton(action, false);
+			Host.Frame();
 		}
 
 		/// <summary>What the scene file wires in the inspector: the receiver's interact event calls the handler.</summary>

@@ -186,7 +186,11 @@ namespace Dallalor.Tests
 			w.Drop(w.plank);
 			w.Drop(w.post);
 			Assert.Equal(1, w.inventory.GetCount(w.wood));
-			maker.ExitClicked();
+			Host.RunUntil(() => !maker.isLoading, 120);
+			w.Press("cancel");
+			Assert.Empty(maker.transformWidget.editingPieces);
+			w.Press("cancel");
+			w.Press("confirm");
 			Host.Frame();
 
 			Assert.Equal("", w.Errors());
@@ -253,8 +257,7 @@ namespace Dallalor.Tests
 			Assert.Same(post, maker.transformWidget.editingPieces[0]);
 
 			Host.RunUntil(() => !maker.isLoading, 120);
-			maker.CancelPressed();
-			Host.Frame();
+			w.Press("cancel");
 			Assert.Empty(maker.transformWidget.editingPieces);
 			Camera cam = maker.cameraController.cam.GetComponent<Camera>();
 			maker.controls.cursorPosition = cam.WorldToScreenPoint(plank.GetComponentInChildren<MeshRenderer>().bounds.center);

@@ -37,6 +37,7 @@ namespace Dallalor.Tests
 			PainterTool t = go.GetComponent<PainterTool>();
 			Painter p = go.GetComponent<Painter>();
 			t.painter = p;
+			MakerWorld.Buttons(go, ("cancel", t.Cancel), ("confirm", t.ConfirmPressed));
 
 			var brushTexture = new Texture2D(8, 8);
 			brushTexture.SetPixels(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(Color.white, 64)));
@@ -198,10 +199,13 @@ namespace Dallalor.Tests
 			Assert.Equal("Preview Material", shown.name);
 			Assert.Equal(Color.red, Centre((Texture2D)shown.GetTexture("_MainTex")));
 
-			tool.CancelRoomPreview();
-			Host.Frame();
-			Assert.Equal("", w.Errors());
+			w.Press("cancel");
 			Assert.Equal(defaultWall, roomWall.materials[0]);
+			w.Press("cancel");
+			Assert.True(((GameObject)Prefab.Get(tool, "quitConfirmationUI")).activeSelf);
+			w.Press("confirm");
+			Assert.Equal("", w.Errors());
+			Assert.False(tool.gameObject.activeSelf);
 		}
 
 		[Fact]
