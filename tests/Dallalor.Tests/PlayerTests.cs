@@ -233,10 +233,11 @@ namespace Dallalor.Tests
             Assert.Equal(0, t.inventory.GetCountByID("apple"));
         }
 
+        /// <summary>Moves the choice's selection to the tool's button, as the pad's navigation does, and presses confirm.</summary>
         static void Choose(string guid)
         {
-            Object.FindObjectsOfType<UI_EquipmentSwitchButton>().First(b => ((GameObject)typeof(UI_EquipmentSwitchButton).GetField("prefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(b)).name == guid).Clicked();
-            Host.Frame();
+            EventSystem.current.SetSelectedGameObject(Object.FindObjectsOfType<UI_EquipmentSwitchButton>().First(b => ((GameObject)typeof(UI_EquipmentSwitchButton).GetField("prefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(b)).name == guid).gameObject);
+            Example.Program.Press("confirm");
         }
 
         [Fact]
@@ -250,6 +251,13 @@ namespace Dallalor.Tests
 
             t.Press("equipment");
             Assert.Equal(2, Object.FindObjectsOfType<UI_EquipmentSwitchButton>().Length);
+            foreach (string close in new[] { "cancel", "equipment" })
+            {
+                t.Press(close);
+                Host.RunUntil(() => false, 30);
+                Assert.False(t.avatar.hud.equipmentHud.choicePanelVisible);
+                t.Press("equipment");
+            }
             Choose("axe");
             t.avatar.EquipmentStartTakeOut();
             Host.RunUntil(() => false, 70);

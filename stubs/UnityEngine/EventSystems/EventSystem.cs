@@ -61,6 +61,7 @@ namespace UnityEngine.EventSystems
     {
         public class TriggerEvent : UnityEvent<BaseEventData> { }
 
+        [System.Serializable]
         public class Entry
         {
             public EventTriggerType eventID = EventTriggerType.PointerClick;
