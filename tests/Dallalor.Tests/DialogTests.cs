@@ -42,7 +42,7 @@ namespace Dallalor.Tests
 
             carpenter.StartForcedDialog(town.avatar, "dont_touch");
             Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
-            town.Continue();
+            Program.Press("cancel");
             Assert.False(town.dialog.gameObject.activeSelf);
 
             carpenter.StartForcedDialog(town.avatar, "intro_master_0");
@@ -62,7 +62,8 @@ namespace Dallalor.Tests
             Host.RunUntil(() => canvas.activeSelf, 600);
             Assert.Equal(input.gameObject, town.avatar.currentInteractObject);
             field.text = "Hana";
-            input.SetName();
+            Host.Frame();
+            Program.Press("confirm");
 
             Assert.Equal(new[] { "Welcome to the izakaya, Hana!" }, town.WaitForText());
             town.a.playerSettings.ProcessQueue();

@@ -1311,8 +1311,7 @@ namespace Dallalor.Tests
             var knot = (Transform)balloon.GetType().GetField("balloon", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(t.avatar.carriedEquipment.GetComponent<EquipmentBalloon>());
             Assert.InRange(knot.position.y - t.avatar.carriedEquipment.GetComponent<EquipmentBalloon>().attachedTransform.position.y, 1.8f, 2.0f);
 
-            t.avatar.StartPhotoMode();
-            Host.Frame();
+            t.Press("photo mode");
             t.Press("confirm");
             Host.RunUntil(() => false, 5);
             string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Dallalor Life");

@@ -180,15 +180,14 @@ namespace Dallalor.Tests
         [Fact]
         public void V5_AWaveMakesAFriendlyVillagerGreetThePlayer()
         {
-            var town = new DialogTown(null, ("Aiko", new Vector3(1f, 0f, -3f)));
+            var town = new DialogTown(null, ("Aiko", new Vector3(1f, 0f, -6f)));
             VillagerData aiko = town.Villager("Aiko");
             Befriend(aiko);
             Villager villager = town.Spawned(aiko);
             Assert.Empty(Object.FindObjectsOfType<UI_AmbientDialog>());
 
-            town.avatar.SpawnWaveBubble(false);
-            Host.Frame();
-            Host.Frame();
+            Program.Press("wave");
+            Host.RunUntil(() => Object.FindObjectsOfType<UI_AmbientDialog>().Length > 0, 30);
 
             UI_AmbientDialog bubble = Assert.Single(Object.FindObjectsOfType<UI_AmbientDialog>());
             Assert.Equal("Hi Player!", bubble.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
