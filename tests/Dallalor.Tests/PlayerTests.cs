@@ -234,10 +234,11 @@ namespace Dallalor.Tests
             Assert.Equal(0, t.inventory.GetCountByID("apple"));
         }
 
+        /// <summary>Moves the choice's selection to the tool's button, as the pad's navigation does, and presses confirm.</summary>
         static void Choose(string guid)
         {
-            Object.FindObjectsOfType<UI_EquipmentSwitchButton>().First(b => ((GameObject)typeof(UI_EquipmentSwitchButton).GetField("prefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(b)).name == guid).Clicked();
-            Host.Frame();
+            EventSystem.current.SetSelectedGameObject(Object.FindObjectsOfType<UI_EquipmentSwitchButton>().First(b => ((GameObject)typeof(UI_EquipmentSwitchButton).GetField("prefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(b)).name == guid).gameObject);
+            Example.Program.Press("confirm");
         }
 
         [Fact]
@@ -251,6 +252,13 @@ namespace Dallalor.Tests
 
             t.Press("equipment");
             Assert.Equal(2, Object.FindObjectsOfType<UI_EquipmentSwitchButton>().Length);
+            foreach (string close in new[] { "cancel", "equipment" })
+            {
+                t.Press(close);
+                Host.RunUntil(() => false, 30);
+                Assert.False(t.avatar.hud.equipmentHud.choicePanelVisible);
+                t.Press("equipment");
+            }
             Choose("axe");
             Host.RunUntil(() => false, 70);
             Assert.Equal("axe", t.inventory.equipped.id);
@@ -1317,8 +1325,7 @@ namespace Dallalor.Tests
             var knot = (Transform)balloon.GetType().GetField("balloon", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(t.avatar.carriedEquipment.GetComponent<EquipmentBalloon>());
             Assert.InRange(knot.position.y - t.avatar.carriedEquipment.GetComponent<EquipmentBalloon>().attachedTransform.position.y, 1.8f, 2.0f);
 
-            t.avatar.StartPhotoMode();
-            Host.Frame();
+            t.Press("photo mode");
             t.Press("confirm");
             Host.RunUntil(() => false, 5);
             string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Dallalor Life");
