@@ -272,7 +272,9 @@ namespace Dallalor.Tests
             Assert.Equal(1, t.inventory.GetCountByID("axe"));
             Assert.Single(Object.FindObjectsOfType<EquipmentBase>());
 
-            t.avatar.PutAwayTool();
+            t.Press("equipment");
+            t.Press("cancel");
+            Host.RunUntil(() => false, 30);
             Assert.False(t.avatar.carriedEquipment.activeInHierarchy);
             Assert.Equal("pickaxe", t.inventory.equipped.id);
             Open(t);
@@ -1033,7 +1035,6 @@ namespace Dallalor.Tests
             var rod = t.Tool<FishingRod>("rod", EquipmentType.FishingRod);
             PlayerTown.Set(rod, "bobPrefab", bob, "linePrefab", line, "minigamePrefab", game);
             PlayerTown.Set(rod.gameObject.AddComponent<InputReceiver>(), "functionMappings", new List<InputReceiver.InputFunctionMapping> { Mapping("interact", rod.Pull) });
-            foreach (string button in new[] { "fishing reel", "fishing left", "fishing right" }) Rewired.ReInput.mapping.AddAction(button, Rewired.InputActionType.Button);
             return area;
         }
 
