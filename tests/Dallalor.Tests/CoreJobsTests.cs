@@ -372,7 +372,6 @@ namespace Dallalor.Tests
             var (point, dialog) = Talk(baker);
             Run(new DialogActionRequestAccept().Perform(point, dialog));
 
-            inventory.RebuildIDLookup(); // the loaded inventory's lookup is not built until it changes: GetCash() reads 0 of the start's cash
             int cashBefore = inventory.GetCash();
             var complete = new DialogActionCompleteRequest(request);
             Run(complete.Perform(point, dialog));

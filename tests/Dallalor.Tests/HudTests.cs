@@ -319,7 +319,6 @@ namespace Dallalor.Tests
             Assert.True(Globals.gameCursor.visible);
             Assert.Null(h.t.avatar.currentInteractObject);
             Click("Review Cheats");
-            h.t.inventory.Add("ResourceCash", 1);
             int cash = h.t.inventory.GetCash();
             Click("Give 1000 Cash");
             Assert.Equal(cash + 1000, h.t.inventory.GetCash());

@@ -675,19 +675,25 @@ namespace Dallalor.Tests
         }
 
         [Fact]
-        public void P17_TooLittleCashBuysNothing()
+        public void P17_ANewGamesCoinBuysAOneCoinSeedButNoMelon()
         {
             var t = new PlayerTown();
-            t.inventory.Add("ResourceCash", 9);
-            Shop shop = Counter(t, t.Item<ItemBase>("melon", "price", 40));
+            Shop shop = Counter(t, t.Item<ItemBase>("seed", "price", 1), t.Item<ItemBase>("melon", "price", 40));
+            Assert.Equal("1", HudTown.Text(t.avatar.hud, "cashText").text);
             t.Press("interact");
             Button("melon").Clicked(null);
             Host.Frame();
             Host.Frame();
             t.Press("confirm");
             shop.Purchase();
-            Assert.Equal(10, t.inventory.GetCash());
-            Assert.Equal(0, t.inventory.GetCountByID("melon"));
+            Assert.Equal((1, 0), (t.inventory.GetCash(), t.inventory.GetCountByID("melon")));
+
+            Button("seed").Clicked(null);
+            Host.Frame();
+            Host.Frame();
+            t.Press("confirm");
+            t.Press("confirm");
+            Assert.Equal((0, 1), (t.inventory.GetCash(), t.inventory.GetCountByID("seed")));
         }
 
         /// <summary>A crafting table in front of the player whose recipe list offers the given craftables.</summary>

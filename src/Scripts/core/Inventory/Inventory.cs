@@ -726,6 +726,7 @@ namespace Dallalor.Core
 			
 			if(!File.Exists(filePath) && decompressResult == SaveManager.CompressionActionStatus.NoFile)
 			{
+				RebuildIDLookup();
 				return;
 			}
 			
