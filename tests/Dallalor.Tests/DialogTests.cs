@@ -16,11 +16,20 @@ namespace Dallalor.Tests
         [Fact]
         public void V1_TalkToAVillagerAndPickAResponse()
         {
+            UnityEngine.Random.InitState(4); // she wanders off as she spawns, to a point 1.5 m under the ground unless her agent keeps to the surface
             var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)));
             VillagerData aiko = town.Villager("Aiko");
             Villager villager = town.Spawned(aiko);
+            Assert.True(Host.RunUntil(() => villager.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600));
+            Assert.True(Host.RunUntil(() => villager.animator.GetAIStateBehaviour() is BehaviourStateAIIdle, 3000));
+            town.avatar.transform.position = new Vector3(villager.transform.position.x, 0f, villager.transform.position.z - 1f);
+            town.avatar.transform.rotation = Quaternion.identity;
+            Assert.True(Host.RunUntil(() => town.avatar.highlightedObject == villager.gameObject, 10));
+            town.avatar.rewiredPlayer.SetButton("interact", true);
+            Host.Frame();
+            town.avatar.rewiredPlayer.SetButton("interact", false);
 
-            Assert.Equal(new[] { "Oh, a new face!", "I don't think we have met." }, town.Talk(villager));
+            Assert.Equal(new[] { "Oh, a new face!", "I don't think we have met." }, town.WaitForText());
             Assert.Equal(new[] { "I just moved here.", "Sorry, I have to go." }, town.Choices);
 
             Assert.Equal(new[] { "Then welcome to town!" }, town.Choose("I just moved here."));

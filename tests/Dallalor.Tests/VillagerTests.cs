@@ -83,8 +83,10 @@ namespace Dallalor.Tests
             Assert.NotNull(brain);
             Assert.True(Host.RunUntil(() => brain.moveData != null && aiko.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600));
             Vector3 target = brain.moveData.position;
-            Assert.True(Host.RunUntil(() => aiko.animator.GetAIStateBehaviour() is BehaviourStateAIIdle, 3000));
-            Assert.True(Vector3.Distance(new Vector3(target.x, 0f, target.z), new Vector3(aiko.transform.position.x, 0f, aiko.transform.position.z)) < 1.5f);
+            float highest = 0f;
+            Assert.True(Host.RunUntil(() => { highest = Mathf.Max(highest, Mathf.Abs(aiko.transform.position.y)); return aiko.animator.GetAIStateBehaviour() is BehaviourStateAIIdle; }, 3000));
+            Assert.Equal(0f, highest);
+            Assert.True(Vector3.Distance(new Vector3(target.x, 0f, target.z), aiko.transform.position) < 1.5f);
         }
 
         [Fact]

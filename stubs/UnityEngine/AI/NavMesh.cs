@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI (not Unity): navigation on a flat world (or on the tops of the colliders under NavMeshSurfaces); agents move straight to their destination.
+// Stand-in for UnityEngine.AI (not Unity): navigation on a flat world (or on the tops of the colliders under NavMeshSurfaces); agents move straight to their destination, taken onto the surface.
 using UnityEngine;
 
 namespace UnityEngine.AI
@@ -72,7 +72,8 @@ namespace UnityEngine.AI
 
         public bool SetDestination(Vector3 target)
         {
-            m_Destination = target;
+            if (!NavMesh.SamplePosition(target, out NavMeshHit hit, 2f, NavMesh.AllAreas)) return false;
+            m_Destination = hit.position;
             hasPath = true;
             return true;
         }
