@@ -124,9 +124,8 @@ namespace Dallalor.Tests
             var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)), ("Bento", new Vector3(3f, 0f, 0f)));
             VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
             Villager aiko = town.Spawned(aikoData), bento = town.Spawned(bentoData);
-            var grumble = new VillagerConversationPoint { animationState = "conversation_shrug", animationStateVariation = "", emotionPositivity = -0.5f, wagMouth = true };
-            Scenes.Set(town.a.villagerConversationPrefab.GetComponent<VillagerConversation>(), "conversationPoints", new List<VillagerConversationPoint> { grumble });
 
+            UnityEngine.Random.InitState(5); // draws under which the talk turns sour
             Assert.True(bento.GetComponent<InteractableObject>().InteractWith(aiko.gameObject));
             VillagerConversation talk = Assert.Single(Object.FindObjectsOfType<VillagerConversation>());
             Assert.Equal(talk, bento.currentConversation);
@@ -134,8 +133,23 @@ namespace Dallalor.Tests
             Assert.Contains("Aiko", bentoData.status.charactersSeen);
             Assert.Contains("Bento", aikoData.status.charactersSeen);
 
-            Assert.True(Host.RunUntil(() => !talk, 2000, 0.05f));
-            Assert.Equal(Emotion.angry, aiko.mood);
+            var points = (List<VillagerConversationPoint>)DialogTown.Get(town.a.villagerConversationPrefab.GetComponent<VillagerConversation>(), "conversationPoints");
+            var played = new List<VillagerConversationPoint>();
+            var playing = new Dictionary<Villager, VillagerConversationPoint>();
+            Assert.True(Host.RunUntil(() =>
+            {
+                foreach (Villager v in new[] { aiko, bento })
+                {
+                    VillagerConversationPoint now = points.Find(p => v.animator.GetCurrentAnimatorStateInfo(0).IsName(p.animationState));
+                    if (now != null && now != playing.GetValueOrDefault(v)) played.Add(now);
+                    playing[v] = now;
+                }
+                return !talk;
+            }, 2000, 0.05f));
+            played.RemoveAt(0); // the initiator's opening line
+            float score = played.Sum(p => p.emotionPositivity);
+            Assert.InRange(played.Count, 3, 7);
+            Assert.Equal(score > 3f ? Emotion.happy : score < 0f ? Emotion.angry : Emotion.normal, aiko.mood);
             Assert.Equal(Emotion.normal, bento.mood);
             Assert.True(aiko.animator.GetBool("conversation_exit") && bento.animator.GetBool("conversation_exit"));
         }
