@@ -46,7 +46,7 @@ namespace Dallalor.Tests
         [Fact]
         public void V2_ForcedDialogOpensThePointByItsId()
         {
-            var town = new DialogTown(null, ("Carpenter", Vector3.right));
+            var town = new DialogTown();
             Villager carpenter = town.Spawned(town.Villager("Carpenter", DialogStyle.Grumpy));
 
             carpenter.StartForcedDialog(town.avatar, "dont_touch");

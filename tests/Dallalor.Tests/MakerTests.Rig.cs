@@ -187,7 +187,7 @@ namespace Dallalor.Tests
 			SceneManager.LoadScene(Example.Scenes.Town);
 			Host.RunUntil(() => Object.FindObjectOfType<GameManager>()?.levelLoaded == true && !Object.FindObjectOfType<UI_LoadingScreen>(), 1200);
 			Globals.username = "Tester";
-			settings.Set("making_unlock_progress", progress);
+			if (progress != null) settings.Set("making_unlock_progress", progress);
 			if (progress == "5") settings.Set("crafted_first_bridge", "true");
 			settings.ProcessQueue();
 			content = ContentManager.manager;

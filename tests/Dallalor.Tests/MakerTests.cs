@@ -37,6 +37,17 @@ namespace Dallalor.Tests
 		}
 
 		[Fact]
+		public void M1_TheTableIsLockedInANewGameAndTheCarpenterSaysSo()
+		{
+			var w = new MakerWorld(null);
+			w.avatar.InteractWith(w.chooser.gameObject);
+			TMPro.TextMeshProUGUI text = w.avatar.hud.dialog.transform.Find("Text").GetComponent<TMPro.TextMeshProUGUI>();
+			Assert.True(Host.RunUntil(() => text.text == "Please don't touch my workbench!", 300), text.text + w.Errors());
+			Assert.Equal("Carpenter", w.avatar.hud.dialog.villager.name);
+			Assert.False(((GameObject)Prefab.Get(w.chooser, "canvas")).activeSelf);
+		}
+
+		[Fact]
 		public void M2_DesignFromBlueprintIsSavedAndFound()
 		{
 			var w = new MakerWorld("5");
