@@ -16,7 +16,7 @@ namespace Dallalor.Tests
         [Fact]
         public void V1_TalkToAVillagerAndPickAResponse()
         {
-            UnityEngine.Random.InitState(4); // she wanders off as she spawns, to a point 1.5 m under the ground unless her agent keeps to the surface
+            UnityEngine.Random.InitState(8); // she wanders off as she spawns, to a point 1.4 m under the ground unless her agent keeps to the surface
             var town = new DialogTown(null, ("Aiko", new Vector3(2f, 0f, 0f)));
             VillagerData aiko = town.Villager("Aiko");
             Villager villager = town.Spawned(aiko);
