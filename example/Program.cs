@@ -20,6 +20,8 @@ namespace Dallalor.Example
 			string home = Path.Combine(Path.GetTempPath(), "dallalor-example-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(home, "Documents"));
 			Environment.SetEnvironmentVariable("HOME", home);
+			// the local server, as the live one, holds the released game's version info (OnlineController's asset)
+			LootLocker.LootLockerServer.AddAsset("7442", "version info", new System.Collections.Generic.Dictionary<string, string> { { "latest_version", "1.0.0" } }, null);
 			Console.WriteLine("Settings file written: " + Scenes.WriteSettings("1280x720", "French", "01"));
 
 			Console.WriteLine("== C1 boot");
