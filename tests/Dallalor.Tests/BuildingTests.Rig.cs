@@ -78,25 +78,20 @@ namespace Dallalor.Tests
             return t.Item<Pattern>(guid, "area", area, "type", Core.DataObjects.Item.Type.Pattern, "patternMaterial", new Material(Shader.Find("Standard")) { name = name }).GetComponent<Pattern>();
         }
 
-        /// <summary>A room as the interior scene gives it (GameLocation with its WallsFloors, walls and floor), loaded as the level load does.</summary>
-        public GameLocation Room(string levelName, Pattern startWall, Pattern startFloor)
+        /// <summary>A house room: the level manager takes the player into the start's custom interior with this interior (its wall and floor), as a house door does.</summary>
+        public GameLocation Room(string levelName)
         {
-            var data = Scenes.Asset<GameLocationData>(levelName);
-            data.indoors = true;
-            var go = new GameObject("Room");
-            go.SetActive(false);
-            GameObject wall = Child(go, "Wall"), floor = Child(go, "Floor");
+            GameObject interior = Host.CreatePrefab("RoomInterior");
+            GameObject wall = Child(interior, "Wall"), floor = Child(interior, "Floor");
             wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             floor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            On<WallsFloors>(go, "_villagerManager", t.a.villagerManager, "wallObjects", new List<GameObject> { wall }, "floorObjects", new List<GameObject> { floor },
-                "startWallMaterial", startWall, "startFloorMaterial", startFloor);
-            GameObject bar = Child(go, "LoadingBar");
-            GameLocation room = On<GameLocation>(go, "locationData", data, "contentsTransform", Child(go, "Contents").transform, "villagerManager", t.a.villagerManager,
-                "interactables", t.a.interactables, "loadingBarCanvas", bar, "loadingBar", bar.AddComponent<Image>());
-            go.SetActive(true);
-            room.StartCoroutine(room.Load());
-            Host.RunUntil(() => room.loaded);
-            return room;
+            On<CustomizedBuildingInterior>(interior, "wallObjects", new List<GameObject> { wall }, "floorObjects", new List<GameObject> { floor });
+            var data = Scenes.Asset<GameLocationData>(levelName, "locationType", GameLocationData.LocationType.CustomInterior, "interiorPrefab", interior, "connectedLocation", t.a.townLocation);
+            data.indoors = true;
+            Globals.levelManager.GoToLocation(data);
+            Host.RunUntil(() => location && location.locationData == data && location.loaded, 600);
+            CoreAMenu.WaitForLevel();
+            return location;
         }
 
         public static T On<T>(GameObject go, params object[] fieldsAndValues) where T : Component

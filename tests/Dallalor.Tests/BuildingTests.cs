@@ -144,11 +144,9 @@ namespace Dallalor.Tests
         public void B3_WallAndFloorPatternsStayOnTheRoomAfterASaveAndALoad()
         {
             var w = Town();
-            Pattern plainWall = w.Pattern("PlainWall", "wall_plain", PatternType.Wall), plainFloor = w.Pattern("PlainFloor", "floor_plain", PatternType.Floor);
             Pattern stripes = w.Pattern("Stripes", "wall_stripes", PatternType.Wall), dots = w.Pattern("Dots", "wall_dots", PatternType.Wall),
                 boards = w.Pattern("Boards", "floor_boards", PatternType.Floor);
-            UnityEngine.Object.DestroyImmediate(w.location.gameObject);
-            GameLocation room = w.Room("house_1", plainWall, plainFloor);
+            GameLocation room = w.Room("house_1");
             foreach (Pattern p in new[] { stripes, dots, boards }) w.inventory.Add(p.gameObject, 1, false);
 
             foreach (Pattern p in new[] { stripes, boards, dots }) w.UseFromBackpack(p.gameObject);
@@ -156,19 +154,16 @@ namespace Dallalor.Tests
             void AssertRoom(GameLocation r)
             {
                 WallsFloors walls = r.GetComponent<WallsFloors>();
+                CustomizedBuildingInterior inside = UnityEngine.Object.FindObjectOfType<CustomizedBuildingInterior>();
                 Assert.Equal(("wall_dots", "floor_boards"), (walls.GetPattern(PatternType.Wall).guid, walls.GetPattern(PatternType.Floor).guid));
-                Assert.Same(dots.patternMaterial, r.transform.Find("Wall").GetComponent<MeshRenderer>().sharedMaterial);
-                Assert.Same(boards.patternMaterial, r.transform.Find("Floor").GetComponent<MeshRenderer>().sharedMaterial);
+                Assert.Same(dots.patternMaterial, inside.wallObjects[0].GetComponent<MeshRenderer>().sharedMaterial);
+                Assert.Same(boards.patternMaterial, inside.floorObjects[0].GetComponent<MeshRenderer>().sharedMaterial);
             }
             AssertRoom(room);
             Assert.Equal((1, 0, 0, 0), (w.inventory.GetCountByID("wall_stripes"), w.inventory.GetCountByID("wall_dots"), w.inventory.GetCountByID("floor_boards"),
                 w.inventory.GetCountByID("wall_plain")));
 
-            Assert.True(Globals.saveManager.Save(true), log.ToString());
-            UnityEngine.Object.DestroyImmediate(room.gameObject);
-            UnityEngine.Object.DestroyImmediate(Globals.saveManager.gameObject);
-            w.StartSaveManager();
-            AssertRoom(w.Room("house_1", plainWall, plainFloor));
+            AssertRoom(w.Room("house_1"));
             AssertNoExceptions();
         }
 

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using Dallalor.Character;
+using Dallalor.Core.DataObjects;
 using Dallalor.Core;
 using Dallalor.Example;
 using Dallalor.Player;
@@ -140,6 +143,56 @@ namespace Dallalor.Tests
             Program.Press("confirm");
             Assert.True(Program.WaitForTown());
             Assert.Equal("tent", a.instanceSettings.Get("player_home"));
+        }
+
+        /// <summary>The test's house interior: an item of the content lookup with its room.</summary>
+        static void Interior(GameAssets a)
+        {
+            GameObject interior = Host.CreatePrefab("house_interior");
+            Scenes.Set(interior.AddComponent<ItemBase>(), "thumbnail", new Texture2D(1, 1)).SetGuid("house_interior");
+            Scenes.Set(interior.AddComponent<CustomizedBuildingInterior>());
+            a.contentLookup.Add("house_interior", interior);
+        }
+
+        /// <summary>Continues a new game saved with that home; the house has its building data as a placed house records it.</summary>
+        static GameAssets ContinueAt(string home)
+        {
+            GameAssets first = NewGame();
+            first.buildingsList.BuildingAdded("house_1", "house_interior", Scenes.Town);
+            first.instanceSettings.Set("player_home", home);
+            Globals.saveManager.Save(true);
+
+            GameAssets a = Program.Boot();
+            Interior(a);
+            Assert.True(Program.WaitForMenu());
+            Program.Press("confirm");
+            Program.Press("confirm");
+            Host.RunUntil(() => Object.FindObjectOfType<GameLocation>()?.loaded == true, 1200);
+            CoreAMenu.WaitForLevel();
+            return a;
+        }
+
+        [Fact]
+        public void C4_ContinueWithAHouseAsHomeLoadsItsRoomWithTheSleepingBag()
+        {
+            ContinueAt("house_1");
+
+            GameLocation room = Object.FindObjectOfType<GameLocation>();
+            Assert.Equal(("CustomIndoors", "house_1"), (SceneManager.GetActiveScene().name, room.locationData.name));
+            Assert.True(Avatar.player0.gameObject.activeSelf);
+            Assert.Equal("sleeping_bag", room.contentsTransform.GetComponentInChildren<PlaceableItem>().guid);
+        }
+
+        [Fact]
+        public void C4_ContinueWithTheIzakayaAsHomeSeatsTheMasterOnceWhomTheTownNeverDraws()
+        {
+            GameAssets a = ContinueAt("izakaya");
+
+            Assert.Equal("IzakayaRoom", SceneManager.GetActiveScene().name);
+            Assert.True(Avatar.player0.gameObject.activeSelf);
+            Assert.Single(Object.FindObjectsOfType<Villager>(), v => v.name == "Master");
+            Assert.False(a.villagers.Find(v => v.name == "Master").status.saveData.startingVillager);
+            Assert.DoesNotContain("master", new[] { "first_house_resident", "second_house_resident" }.Select(k => a.instanceSettings.Get(k)));
         }
     }
 }
