@@ -68,6 +68,18 @@ namespace Dallalor.Tests
             town.a.playerSettings.ProcessQueue();
             Assert.Equal("Hana", town.a.playerSettings.Get("username"));
             Assert.Equal("Hana", Globals.username);
+
+            town.Continue();
+            Transform seat = Object.FindObjectOfType<Izakaya>().transform.Find("Seat");
+            town.avatar.transform.SetPositionAndRotation(seat.position + Vector3.back, Quaternion.identity);
+            Host.Frame();
+            Program.Press("interact");
+            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
+            Assert.Equal(new[] { "Take a seat and rest, the first night is on the house." }, town.WaitForText());
+            town.Continue();
+
+            town.Enter(town.a.townLocation); // C9: the intro set visited_izakaya, so the storm does not play again
+            Assert.True(town.avatar.gameObject.activeSelf && !Object.FindObjectOfType<Dallalor.Cutscenes.GameIntro>().active);
         }
 
         [Fact]

@@ -175,6 +175,13 @@ namespace Dallalor.Tests
             Assert.Equal("3", town.settings.Get("last_goodmorning"));
 
             Assert.Equal(3, town.location.spawnedVillagers.Count);
+
+            town.Continue();
+            town.Enter(town.locationData);
+            town.Enter(town.a.izakayaLocation); // the second visit finds the saved patrons under the izakaya's own id
+            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
+            Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
+            Assert.Equal(new[] { "aiko", "bento", "master" }, town.location.spawnedVillagers.Keys.OrderBy(k => k));
         }
 
         [Fact]
