@@ -887,7 +887,6 @@ namespace Dallalor.Tests
             t.input.SetAxis("menu horizontal", 0f);
             t.Press("confirm");
             Assert.Equal(4, t.inventory.GetCountByID("apple"));
-            chest.inventory.RebuildIDLookup();
             Assert.Equal(1, chest.inventory.GetCountByID("apple"));
             t.Press("cancel");
             Assert.Equal(t.avatar.gameObject, t.avatar.currentInteractObject);
