@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): UnityEvent and UnityAction, with persistent calls (target, method, fixed bool argument) and runtime listeners; UnityEditor's UnityEventTools writes the persistent calls.
+// Stand-in for UnityEngine (not Unity): UnityEvent and UnityAction, with persistent calls (target, method, fixed bool, int or string argument) and runtime listeners; UnityEditor's UnityEventTools writes the persistent calls.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -9,7 +9,7 @@ namespace UnityEngine.Events
 	public delegate void UnityAction<T0>(T0 arg0);
 	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-	public enum PersistentListenerMode { EventDefined = 0, Void = 1, Bool = 6 }
+	public enum PersistentListenerMode { EventDefined = 0, Void = 1, Int = 3, String = 5, Bool = 6 }
 
 	/// <summary>A call the event holds as data: a public method of the target, called with the event's arguments or a fixed one.</summary>
 	[Serializable]
@@ -19,6 +19,8 @@ namespace UnityEngine.Events
 		public string methodName;
 		public PersistentListenerMode mode;
 		public bool boolArgument;
+		public int intArgument;
+		public string stringArgument;
 
 		internal void Invoke(object[] eventArgs)
 		{
@@ -27,6 +29,8 @@ namespace UnityEngine.Events
 			{
 				PersistentListenerMode.EventDefined => eventArgs,
 				PersistentListenerMode.Void => new object[0],
+				PersistentListenerMode.Int => new object[] { intArgument },
+				PersistentListenerMode.String => new object[] { stringArgument },
 				_ => new object[] { boolArgument }
 			};
 			foreach (MethodInfo m in target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
@@ -93,5 +97,7 @@ namespace UnityEditor.Events
 		public static void AddPersistentListener(UnityEvent unityEvent, UnityAction call) => Add(unityEvent, call, PersistentListenerMode.EventDefined);
 		public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) => Add(unityEvent, call, PersistentListenerMode.Void);
 		public static void AddBoolPersistentListener(UnityEventBase unityEvent, UnityAction<bool> call, bool argument) => Add(unityEvent, call, PersistentListenerMode.Bool, new PersistentCall { boolArgument = argument });
+		public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) => Add(unityEvent, call, PersistentListenerMode.Int, new PersistentCall { intArgument = argument });
+		public static void AddStringPersistentListener(UnityEventBase unityEvent, UnityAction<string> call, string argument) => Add(unityEvent, call, PersistentListenerMode.String, new PersistentCall { stringArgument = argument });
 	}
 }
