@@ -65,25 +65,5 @@ namespace Dallalor.Tests
             Assert.Equal(new Vector3(7, 0, 7), Object.FindObjectsOfType<PlaceableItem>().Single().transform.position);
             Assert.Null(a.townLocation.previousLocation);
         }
-
-        [Fact]
-        public void SleepingStartsTheNextMorningInTheSameLocation()
-        {
-            GameAssets a = TownWithBeach();
-            a.worldTime.SetHour(23);
-            int day = a.worldTime.GetPlaytimeGameDays();
-            var bed = new GameObject("Bed").AddComponent<Bed>();
-            Scenes.Set(bed, "worldTime", a.worldTime);
-
-            bed.Sleep();
-            Host.Frame();
-            CoreAMenu.WaitForLevel();
-
-            Assert.Equal(day + 1, a.worldTime.GetPlaytimeGameDays());
-            Assert.Equal(8, a.worldTime.GetHour());
-            Assert.Equal(Scenes.Town, SceneManager.GetActiveScene().name);
-            Assert.Null(Object.FindObjectOfType<Bed>());
-            Assert.Equal("Sunny" + a.worldInfo.season, a.worldInfo.currentWeather.name);
-        }
     }
 }

@@ -82,7 +82,9 @@ namespace Dallalor.Tests
             UI_HUDMessages messages = Object.FindObjectOfType<UI_HUDMessages>();
             Assert.Equal("I need a stronger axe", HudTown.Text(messages, "messageText").text);
             GameObject bubble = ((RectTransform)DialogTown.Get(messages, "thoughtBubble")).gameObject;
-            messages.Hide();
+            Assert.True(bubble.activeSelf);
+            Run(2.5f);
+            Assert.False(bubble.activeSelf);
             h.hud.ShowThought(UI_HUDMessages.ThoughtType.Equipment, bench, EquipmentType.Axe);
             Run(0.5f);
             Assert.False(bubble.activeSelf);

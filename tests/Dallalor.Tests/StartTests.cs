@@ -184,6 +184,25 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void C9_InteractOnTheHomesSleepingBagPassesTheNight()
+        {
+            GameAssets a = ContinueAt("house_1");
+            int day = a.worldTime.GetPlaytimeGameDays();
+            Transform bag = Object.FindObjectOfType<Bed>().transform;
+            Avatar.player0.transform.SetPositionAndRotation(bag.position - Vector3.forward, Quaternion.identity);
+            Host.Frame();
+
+            GameLocation room = Object.FindObjectOfType<GameLocation>();
+            Program.Press("interact");
+            Host.RunUntil(() => Object.FindObjectOfType<GameLocation>() is GameLocation l && l != room && l.loaded, 1200);
+            CoreAMenu.WaitForLevel();
+
+            Assert.Equal((day + 1, 8), (a.worldTime.GetPlaytimeGameDays(), a.worldTime.GetHour()));
+            Assert.Equal("house_1", Object.FindObjectOfType<GameLocation>().locationData.name);
+            Assert.Equal("Sunny" + a.worldInfo.season, a.worldInfo.currentWeather.name);
+        }
+
+        [Fact]
         public void C4_ContinueWithTheIzakayaAsHomeSeatsTheMasterOnceWhomTheTownNeverDraws()
         {
             GameAssets a = ContinueAt("izakaya");
