@@ -103,6 +103,12 @@ namespace Dallalor.Tests
             Assert.Equal(bench, h.t.avatar.currentInteractObject);
             Assert.True(h.t.avatar.animator.GetBool("sitting"));
             Assert.Equal(bench.transform.Find("Seat").position, h.t.avatar.transform.position);
+            h.t.input.SetAxis("move horizontal", 1f); // the move stick gets the player up and walks away from the bench
+            Run(1f);
+            h.t.input.SetAxis("move horizontal", 0f);
+            Assert.False(h.t.avatar.animator.GetBool("sitting"));
+            Assert.Equal(h.t.avatar.gameObject, h.t.avatar.currentInteractObject);
+            Assert.True(Vector3.Distance(bench.transform.position, h.t.avatar.transform.position) > 2f);
             AssertNoExceptions();
         }
 
