@@ -41,6 +41,7 @@ namespace Dallalor.Tests
             Assert.Equal(0.6f, aiko.GetRelationshipLevel("player"), 3);
             Assert.Equal(3, aiko.status.saveData.lastDaySpokenTo);
             Assert.Equal(town.avatar.gameObject, town.avatar.currentInteractObject);
+            Assert.True(Host.RunUntil(() => villager.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600)); // she walks on after the talk
         }
 
         [Fact]

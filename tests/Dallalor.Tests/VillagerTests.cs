@@ -90,6 +90,20 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void V4_AVillagerSitsOnTheTownBenchAndGetsUpAgain()
+        {
+            var town = new DialogTown(null, ("Aiko", new Vector3(3f, 0f, 5f)));
+            Villager aiko = town.Spawned(town.Villager("Aiko"));
+            InteractableObject bench = Object.FindObjectsOfType<PlaceableItem>().Single(p => p.guid == "bench_01").GetComponent<InteractableObject>();
+
+            aiko.GoInteractWith(bench.gameObject);
+            Assert.True(Host.RunUntil(() => bench.interactingObject == aiko.gameObject, 600));
+            Assert.True(aiko.animator.GetBool("sitting"));
+            Assert.True(Host.RunUntil(() => aiko.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600));
+            Assert.Null(bench.interactingObject);
+        }
+
+        [Fact]
         public void V7_AFollowingVillagerComesAlongUntilToldToStop()
         {
             var town = new DialogTown(null, ("Aiko", new Vector3(3f, 0f, 0f)));
@@ -125,8 +139,9 @@ namespace Dallalor.Tests
             VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
             Villager aiko = town.Spawned(aikoData), bento = town.Spawned(bentoData);
 
-            UnityEngine.Random.InitState(5); // draws under which the talk turns sour
-            Assert.True(bento.GetComponent<InteractableObject>().InteractWith(aiko.gameObject));
+            UnityEngine.Random.InitState(2); // draws under which the talk turns sour
+            aiko.GoInteractWith(bento.gameObject);
+            Assert.True(Host.RunUntil(() => Object.FindObjectOfType<VillagerConversation>(), 600));
             VillagerConversation talk = Assert.Single(Object.FindObjectsOfType<VillagerConversation>());
             Assert.Equal(talk, bento.currentConversation);
             Assert.Equal((aiko, bento), (talk.initiator, talk.receiver));
@@ -152,6 +167,8 @@ namespace Dallalor.Tests
             Assert.Equal(score > 3f ? Emotion.happy : score < 0f ? Emotion.angry : Emotion.normal, aiko.mood);
             Assert.Equal(Emotion.normal, bento.mood);
             Assert.True(aiko.animator.GetBool("conversation_exit") && bento.animator.GetBool("conversation_exit"));
+            Assert.True(Host.RunUntil(() => aiko.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600)); // the initiator walks on after the chat
+            Assert.True(Host.RunUntil(() => aiko.animator.GetAIStateBehaviour() is BehaviourStateAIIdle, 3000));
         }
 
         [Fact]
