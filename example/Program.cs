@@ -39,7 +39,7 @@ namespace Dallalor.Example
 			Press("confirm");
 			Host.RunUntil(() => Object.FindObjectOfType<UI_Appearance>(), 600);
 			Console.WriteLine("C3: character customization shown: " + (Object.FindObjectOfType<UI_Appearance>() != null));
-			Object.FindObjectOfType<UI_Appearance>().Close(true);
+			Click(Object.FindObjectOfType<UI_Appearance>().transform.Find("CloseButton").gameObject);
 			Host.RunUntil(() => SceneManager.GetActiveScene().name == "IntroTrain", 1200);
 			Console.WriteLine("C3: customization saved: " + a.customizationSave.saveFileExists + ", initial_setup_status " + a.instanceSettings.Get("initial_setup_status")
 				+ ", starting villagers " + a.villagers[int.Parse(a.instanceSettings.Get("starting_villager_0"))].name + " and "
@@ -115,5 +115,8 @@ namespace Dallalor.Example
 			player.SetButton(action, false);
 			Host.Frame();
 		}
+
+		/// <summary>Clicks a button of a screen (its EventTrigger's pointer click), as the mouse does.</summary>
+		public static void Click(GameObject button) => button.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
 	}
 }

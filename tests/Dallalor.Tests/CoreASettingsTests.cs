@@ -35,33 +35,41 @@ namespace Dallalor.Tests
             GameAssets a = CoreAMenu.Boot("01", "01");
             MainMenu menu = Object.FindObjectOfType<MainMenu>();
 
-            menu.ShowSettings();
+            Program.Click(GameObject.Find("SettingsButton"));
             var ui = Object.FindObjectOfType<UI_SettingsScreen>();
             T Get<T>(string path) where T : Component => ui.transform.Find(path).GetComponent<T>();
+            void Click(string path) => Program.Click(ui.transform.Find(path).gameObject);
             Host.RunUntil(() => !ui.transform.Find("Loading").gameObject.activeSelf, 10);
+            Click("Tab_graphics");
+            Assert.True(ui.transform.Find("Graphics").gameObject.activeSelf);
 
             TMP_Dropdown resolution = Get<TMP_Dropdown>("Graphics/Resolution");
             Assert.Equal("1280x720", resolution.options[resolution.value].text);
-            resolution.value = resolution.options.FindIndex(o => o.text == "1600x900"); ui.ResolutionChange();
-            Host.Frame(); ui.ConfirmGraphicsChange();
+            resolution.value = resolution.options.FindIndex(o => o.text == "1600x900");
+            Host.Frame(); Click("ConfirmGraphics/Confirm");
             Host.RunUntil(() => !ui.transform.Find("ConfirmGraphics").gameObject.activeSelf, 10);
-            Get<Toggle>("Graphics/Fullscreen").isOn = false; ui.FullScreenToggled();
-            Get<TMP_Dropdown>("Graphics/Shadows").value = 1; ui.ShadowResolutionChanged();
-            Get<TMP_Dropdown>("Graphics/Textures").value = 2; ui.TextureResolutionChanged();
-            Get<TMP_Dropdown>("Graphics/AntiAliasing").value = 2; ui.AntiAliasingChanged();
-            Get<Toggle>("Graphics/AO").isOn = false; ui.AOChanged();
-            Get<Toggle>("Graphics/Bloom").isOn = false; ui.BloomChanged();
-            Get<Toggle>("Graphics/VSync").isOn = false; ui.VSyncToggled();
-            Get<Toggle>("Graphics/SoftShadows").isOn = true; ui.SoftShadowsToggled();
-            Get<Toggle>("Graphics/Anisotropic").isOn = true; ui.AnisotropicToggled();
-            Get<Slider>("CursorSize").value = 1.5f; ui.CursorSizeChanged();
-            Get<Slider>("CursorSpeed").value = 0.5f; ui.CursorSpeedChanged();
-            Get<Slider>("Master").value = 0.25f; ui.VolumeChanged("master");
-            Get<Slider>("Sound").value = 0.5f; ui.VolumeChanged("sound");
-            Get<Slider>("Music").value = 0.75f; ui.VolumeChanged("music");
-            Get<TMP_Dropdown>("LanguageDropdown").value = (int)SupportedLanguages.German; ui.SetLanguage();
+            resolution.value = resolution.options.FindIndex(o => o.text == "1280x720");
+            Host.Frame(); Click("ConfirmGraphics/Cancel");
+            Host.RunUntil(() => !ui.transform.Find("ConfirmGraphics").gameObject.activeSelf, 10);
+            Assert.Equal(new[] { 1600, 900 }, new[] { Screen.width, Screen.height });
+            Assert.Equal("1600x900", resolution.options[resolution.value].text);
+            Get<Toggle>("Graphics/Fullscreen").isOn = true;
+            Get<TMP_Dropdown>("Graphics/Shadows").value = 1;
+            Get<TMP_Dropdown>("Graphics/Textures").value = 2;
+            Get<TMP_Dropdown>("Graphics/AntiAliasing").value = 2;
+            Get<Toggle>("Graphics/AO").isOn = false;
+            Get<Toggle>("Graphics/Bloom").isOn = false;
+            Get<Toggle>("Graphics/VSync").isOn = true;
+            Get<Toggle>("Graphics/SoftShadows").isOn = true;
+            Get<Toggle>("Graphics/Anisotropic").isOn = true;
+            Get<Slider>("CursorSize").value = 1.5f;
+            Get<Slider>("CursorSpeed").value = 0.5f;
+            Get<Slider>("Master").value = 0.25f;
+            Get<Slider>("Sound").value = 0.5f;
+            Get<Slider>("Music").value = 0.75f;
+            Get<TMP_Dropdown>("LanguageDropdown").value = (int)SupportedLanguages.German;
             Assert.Equal(SupportedLanguages.German, Loc.currentLanguage);
-            ui.Done();
+            Click("Done");
             Host.Frame();
             Assert.False(ui);
             Assert.True(GameObject.Find("StartGameButton").activeSelf);
@@ -69,15 +77,15 @@ namespace Dallalor.Tests
             SettingsList file = Read("settings", true);
             var expected = new Dictionary<string, string>
             {
-                { "resolution", "1600x900" }, { "fullscreen", "false" }, { "shadow_quality", "1" }, { "texture_quality", "2" },
-                { "anti_aliasing", "2" }, { "ao_off", "true" }, { "bloom_off", "true" }, { "vsync_on", "false" },
+                { "resolution", "1600x900" }, { "fullscreen", "true" }, { "shadow_quality", "1" }, { "texture_quality", "2" },
+                { "anti_aliasing", "2" }, { "ao_off", "true" }, { "bloom_off", "true" }, { "vsync_on", "true" },
                 { "soft_shadows", "true" }, { "anisotropic_textures", "true" }, { "cursor_size", "1.5" }, { "cursor_speed", "0.5" },
                 { "volume_master", "0.25" }, { "volume_sound", "0.5" }, { "volume_music", "0.75" }, { "language", "3" }
             };
             foreach (var pair in expected) Assert.Equal(pair.Key + "=" + pair.Value, pair.Key + "=" + file.Get(pair.Key));
 
-            Screen.SetResolution(800, 600, true);
-            QualitySettings.vSyncCount = 1;
+            Screen.SetResolution(800, 600, false);
+            QualitySettings.vSyncCount = 0;
             QualitySettings.shadowResolution = ShadowResolution.VeryHigh;
             RuntimeManager.GetVCA("vca:/Master").setVolume(1f);
             Loc.SwitchLanguage(SupportedLanguages.English);
@@ -87,10 +95,10 @@ namespace Dallalor.Tests
             Host.Frame();
 
             Assert.Equal(new[] { 1600, 900 }, new[] { Screen.width, Screen.height });
-            Assert.False(Screen.fullScreen);
+            Assert.True(Screen.fullScreen);
             Assert.Equal(ShadowResolution.Medium, QualitySettings.shadowResolution);
             Assert.Equal(2, QualitySettings.masterTextureLimit);
-            Assert.Equal(0, QualitySettings.vSyncCount);
+            Assert.Equal(1, QualitySettings.vSyncCount);
             Assert.Equal(ShadowQuality.All, QualitySettings.shadows);
             Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
             Assert.Equal(SupportedLanguages.German, Loc.currentLanguage);
