@@ -41,7 +41,7 @@ namespace Dallalor.Tests
                 "upUnlocks", new List<GameObject> { a.bench },
                 "upCreationUnlocks", new List<StringValue> { Scenes.Asset<StringValue>("ChairUnlock", "value", "maker_chair") });
 
-            menu.StartCoroutine(menu.AnimateToGame());
+            Program.Click(GameObject.Find("StartGameButton"));
             Host.Frame();
             Assert.True(skip.gameObject.activeSelf);
             Assert.True(skip.transform.Find("UI").gameObject.activeSelf);
@@ -52,8 +52,8 @@ namespace Dallalor.Tests
         {
             OldSaveAtTheTitleScreen();
 
-            skip.Upgrade();
-            skip.ConfirmChoice();
+            Program.Click(skip.transform.Find("UI/Upgrade").gameObject);
+            Program.Press("confirm");
             Host.RunUntil(() => SceneManager.GetActiveScene().name == "IntroTrain", 600);
 
             Assert.Equal("IntroTrain", SceneManager.GetActiveScene().name);
@@ -77,8 +77,11 @@ namespace Dallalor.Tests
         {
             OldSaveAtTheTitleScreen();
 
-            skip.StartAgain();
-            skip.ConfirmChoice();
+            Program.Click(skip.transform.Find("UI/StartAgain").gameObject);
+            Program.Press("cancel");
+            Assert.False(skip.transform.Find("WarningErase").gameObject.activeSelf);
+            Program.Click(skip.transform.Find("UI/StartAgain").gameObject);
+            Program.Press("confirm");
             Assert.True(menu.brandNewGame);
             Host.RunUntil(() => SceneManager.GetActiveScene().name == "IntroTrain", 600);
 

@@ -14,10 +14,12 @@ namespace Dallalor.Tests
     {
         static UI_SaveSlots OpenSlots(MainMenu menu)
         {
-            menu.ShowSlotUI();
+            Program.Click(GameObject.Find("SaveSlotButton"));
             Host.Frame();
             return Object.FindObjectOfType<UI_SaveSlots>();
         }
+
+        static void Click(Component parent, string button) => Program.Click(parent.transform.Find(button).gameObject);
 
         static UI_SaveSlot[] Slots() => Object.FindObjectsOfType<UI_SaveSlot>().OrderBy(s => s.slotName).ToArray();
 
@@ -31,7 +33,7 @@ namespace Dallalor.Tests
             Assert.Equal(new[] { "01" }, Slots().Select(s => s.slotName));
             Assert.True(Slots()[0].currentSlotMarker.activeSelf);
 
-            ui.NewSlot();
+            Click(ui, "NewButton");
             Assert.True(Directory.Exists(Globals.saveRoot + "02"));
             Assert.Equal("02", Globals.saveGame);
             Assert.Equal("02", Read("settings", true).Get("save_slot"));
@@ -40,19 +42,26 @@ namespace Dallalor.Tests
             Assert.Equal(new[] { "01", "02" }, Slots().Select(s => s.slotName));
             Assert.Equal(new[] { false, true }, Slots().Select(s => s.currentSlotMarker.activeSelf));
 
-            Slots()[0].Clicked();
+            Program.Click(Slots()[0].gameObject);
             Assert.Equal("01", Globals.saveGame);
             Assert.Equal("01", Read("settings", true).Get("save_slot"));
 
             ui = OpenSlots(CoreAMenu.WaitForMenu());
-            Slots()[1].Delete();
-            Assert.True(GameObject.Find("SaveSlotUI(Clone)/DeletePrompt").activeSelf);
-            ui.ConfirmDelete();
-            Host.Frame();
+            Click(Slots()[1], "Delete");
+            GameObject prompt = GameObject.Find("SaveSlotUI(Clone)/DeletePrompt");
+            Assert.True(prompt.activeSelf);
+            Program.Press("cancel");
+            Assert.False(prompt.activeSelf);
+            Assert.True(Directory.Exists(Globals.saveRoot + "02"));
+            Click(Slots()[1], "Delete");
+            Program.Press("confirm");
             Assert.False(Directory.Exists(Globals.saveRoot + "02"));
             Assert.Equal(new[] { "01" }, Slots().Select(s => s.slotName));
             Assert.Equal("01", Read("settings", true).Get("save_slot"));
             Assert.Equal("1280x720", Read("settings", true).Get("resolution"));
+            Program.Press("cancel");
+            Assert.False(ui);
+            Assert.True(GameObject.Find("Buttons").GetComponent<CanvasGroup>().interactable);
 
             SceneManager.LoadScene("Boot");
             CoreAMenu.WaitForMenu();
@@ -64,14 +73,15 @@ namespace Dallalor.Tests
         {
             GameAssets a = CoreAMenu.Boot("05", "04", "05", "06", "08");
             UI_SaveSlots ui = OpenSlots(Object.FindObjectOfType<MainMenu>());
-            ui.Delete("04");
-            ui.ConfirmDelete();
+            Click(Slots()[0], "Delete");
+            Click(ui, "DeletePrompt/Yes");
+            Host.Frame();
             Assert.False(Directory.Exists(Globals.saveRoot + "04"));
             Assert.Equal("05", Globals.saveGame);
             Assert.Equal("05", Read("settings", true).Get("save_slot"));
 
-            ui.Delete("05");
-            ui.ConfirmDelete();
+            Click(Slots()[0], "Delete");
+            Click(ui, "DeletePrompt/Yes");
 
             Assert.False(Directory.Exists(Globals.saveRoot + "05"));
             Assert.Equal("06", Globals.saveGame);

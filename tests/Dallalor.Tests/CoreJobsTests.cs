@@ -932,13 +932,17 @@ namespace Dallalor.Tests
             Assert.True(cursor.visible);
             Assert.False(tutorials.showingTutorial); // the open menu closes the tutorial step
 
-            menu.Close();
-            Host.Frame();
+            Example.Program.Press("cancel");
             Assert.Equal(1f, Time.timeScale);
             Assert.False(Paused());
             Assert.False(cursor.visible);
             Assert.Same(avatar.gameObject, avatar.currentInteractObject);
             Assert.False(menu);
+            Example.Program.Press("pause");
+            Host.RunUntil(() => false, 40);
+            Example.Program.Press("confirm"); // Resume, the button selected first
+            Assert.False(UnityEngine.Object.FindObjectOfType<InGameMenu>());
+            Assert.Equal(1f, Time.timeScale);
             AssertNoExceptions();
         }
 
@@ -953,7 +957,7 @@ namespace Dallalor.Tests
             Example.Program.Press("confirm");
             Example.Program.Press("confirm");
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<UI_Appearance>(), 600);
-            UnityEngine.Object.FindObjectOfType<UI_Appearance>().Close(true);
+            Example.Program.Click(UnityEngine.Object.FindObjectOfType<UI_Appearance>().transform.Find("CloseButton").gameObject);
             Assert.True(Example.Program.WaitForTown());
             Avatar player = Avatar.player0;
             Example.Program.Press("pause");
@@ -963,12 +967,12 @@ namespace Dallalor.Tests
 
             if (toDesktop)
             {
-                menu.QuitGame();
+                Example.Program.Click(menu.transform.Find("MainPanel/Quit").gameObject);
                 Assert.True(Host.RunUntil(() => log.ToString().Contains("Application.Quit"), 60));
             }
             else
             {
-                menu.QuitToMainMenu();
+                Example.Program.Click(menu.transform.Find("MainPanel/QuitToTitle").gameObject);
                 Assert.True(Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<MainMenu>() && !UnityEngine.Object.FindObjectOfType<InGameMenu>(), 600));
                 Assert.Equal(1f, Time.timeScale);
                 Assert.False(player);

@@ -27,7 +27,7 @@ namespace Dallalor.Tests
             Program.Press("confirm");
             Program.Press("confirm");
             Host.RunUntil(() => Object.FindObjectOfType<UI_Appearance>(), 600);
-            Object.FindObjectOfType<UI_Appearance>().Close(true);
+            Program.Click(Object.FindObjectOfType<UI_Appearance>().transform.Find("CloseButton").gameObject);
             Assert.True(Program.WaitForTown());
             return a;
         }
