@@ -89,7 +89,14 @@ namespace Dallalor.Tests
             town.Continue();
 
             town.Enter(town.a.townLocation); // C9: the intro set visited_izakaya, so the storm does not play again
-            Assert.True(town.avatar.gameObject.activeSelf && !Object.FindObjectOfType<Dallalor.Cutscenes.GameIntro>().active);
+            Dallalor.Cutscenes.GameIntro intro = Object.FindObjectOfType<Dallalor.Cutscenes.GameIntro>();
+            Assert.True(town.avatar.gameObject.activeSelf && !intro.active && !intro.transform.Find("Fades").Find("BlackFade").gameObject.activeSelf);
+
+            town.Enter(town.a.izakayaLocation); // the intro's stage ended: the Master comes from his spawn alone, the clock runs at normal speed
+            Assert.Single(Object.FindObjectsOfType<Villager>(), v => v.name == "Master");
+            int minute = town.time.GetMinute();
+            Assert.True(Host.RunUntil(() => town.time.GetMinute() != minute, 400));
+            Assert.Equal(1, CoreAMenu.Town().introQuest.stage); // a fresh run keeps the stage the save holds
         }
 
         [Fact]

@@ -1320,11 +1320,11 @@ namespace Dallalor.Tests
         [Fact]
         public void P24_BalloonFloatsAboveTheHandAndThePhotoCameraSavesAPicture()
         {
+            CoreAMenu.WriteSave("instance", "visited_izakaya", "true"); // past the intro's storm: the town's own weather
             var t = new PlayerTown();
             var balloon = t.Tool<EquipmentBalloon>("balloon", EquipmentType.Shovel);
             ((MeshFilter)balloon.GetType().GetField("lineRender", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(balloon)).mesh = new Mesh { vertices = new Vector3[4] };
             PlayerTown.Set(balloon, "stringLength", 2f, "moveSpeed", 5f, "windVariation", AnimationCurve.Linear(0, 1, 1, 1));
-            t.a.worldInfo.currentWeather.wind = 1f;
             t.inventory.Add("balloon", 1);
             Equip(t, "balloon");
             Host.RunUntil(() => false, 120);

@@ -168,7 +168,6 @@ namespace Dallalor.Tests
             town.settings.DoSet("second_house_resident", "Bento");
             town.settings.DoSet("visited_izakaya");
             Quest story = town.a.introQuest;
-            story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
             story.stage = 3;
 
             UnityEngine.Random.InitState(1); // the regular drawn would be the visitor himself unless he is left out
