@@ -221,6 +221,21 @@ namespace Dallalor.Tests
             AssertNoExceptions();
         }
 
+        [Fact]
+        public void C18_ALockedVillagerIsUnlockedOnLoadByTheSavedStats()
+        {
+            CoreAMenu.WriteSaveData("stats", new List<TrackedStatistic> { new GameStat { id = "fish_caught", value = 4 } });
+            Residents("Aiko");
+            VillagerData angler = null;
+            Town(g =>
+            {
+                angler = Villager("Angler");
+                angler.unlockConditions.townRatingRequirements.Add(new TownRatingUnlock { area = TownRating.TownRatingArea.Fishing, requiredScore = 8 });
+            });
+            AssertNoExceptions();
+            Assert.True(angler.status.saveData.unlocked);
+        }
+
         // ---- C17 stats and achievements ----
 
         static List<GameSumAchievement> Angler() => new List<GameSumAchievement> { new GameSumAchievement { id = "angler", unlockConditions = new List<StringInt> { new StringInt { key = "fish_caught", value = 3 } } } };
