@@ -281,6 +281,31 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void AVillagerAsksForADeliveryInATalkAndTheAcceptedDeliveryLapses()
+        {
+            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            VillagerData data = town.Villager("Aiko");
+            data.IncreaseRelationship("player");
+            foreach (VillagerData resident in new[] { data, town.Villager("Builder") })
+                (resident.status.saveData.unlocked, resident.status.saveData.movingStatus, resident.status.saveData.home) = (true, VillagerSaveData.MovingStatus.Done, resident.name + "_house");
+            Villager aiko = town.Spawned(data);
+            town.settings.DoSet("requesting_unlocked");
+            UnityEngine.Random.InitState(2);
+            for (int i = 0; i < 30 && data.request == null; i++) town.time.SkipDays(1);
+            var delivery = Assert.IsType<RequestDelivery>(data.request);
+
+            Assert.Equal(new[] { "Hello Player!" }, town.Talk(aiko));
+            Assert.Equal(new[] { "Could you take this Bench to Builder for me?" }, town.Choose("I can help you with that"));
+            Assert.Equal(new[] { "Leave it to me.", "Not right now." }, town.Choices);
+            Assert.Equal(new[] { "Thank you! I'll be waiting." }, town.Choose("Leave it to me."));
+            town.Continue();
+            Assert.Equal((RequestStatus.InProgress, 1), (delivery.status, town.a.playerInventory.GetCountByID("bench_01")));
+            Assert.Same(delivery, town.requests.GetDeliveryFor(town.Villager("Builder")));
+            town.time.SkipDays(delivery.duration + 1);
+            Assert.Equal(RequestStatus.TimeLapsed, delivery.status);
+        }
+
+        [Fact]
         public void QuestConditionsAndActionsFollowTheQuestStage()
         {
             var weeded = Scenes.Set(Scenes.Set(new Dallalor.Quests.QuestStage()), "settingsRequirements", new List<SettingCheck> { new SettingCheck { setting = "weeded", stringValue = "true" } });
