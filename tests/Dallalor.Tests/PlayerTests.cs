@@ -62,6 +62,13 @@ namespace Dallalor.Tests
             return Object.FindObjectOfType<UI_Backpack>();
         }
 
+        /// <summary>Clicks a control of the open backpack (a tab, a sort button).</summary>
+        static void Click(UI_Backpack backpack, string control)
+        {
+            backpack.transform.Find(control).GetComponent<EventTrigger>().OnPointerClick(new PointerEventData(EventSystem.current));
+            Host.Frame();
+        }
+
         [Fact]
         public void P2_BackpackOpensSortsAndUsesItems()
         {
@@ -82,9 +89,10 @@ namespace Dallalor.Tests
 
             UI_Backpack backpack = Open(t);
             Assert.Equal(20, Object.FindObjectsOfType<UI_ItemInventory>().Length);
-            backpack.Sort("amount");
-            Host.Frame();
+            Click(backpack, "Sort_amount");
             Assert.Equal("apple", t.inventory.inventoryItems[t.inventory.reservedSlotsCount].id);
+            t.Press("menu page right"); // the next sort button: by value
+            Assert.Equal("Sorted by value", ((TMPro.TextMeshProUGUI)DialogTown.Get(backpack, "sortInfoText")).text);
 
             int cash = t.inventory.GetCash();
             Click(Slot("money_bag"));
@@ -767,6 +775,38 @@ namespace Dallalor.Tests
             Assert.Equal("true", t.a.progressTracker.Get("plank"));
         }
 
+        [Fact]
+        public void P16_TheBackpacksRecipesTabListsTheUnlockedRecipes()
+        {
+            var t = new PlayerTown();
+            GameObject plank = t.Item<ItemBase>("plank");
+            PlayerTown.Fill(plank.AddComponent<CraftableInfo>(), children: false);
+            var backpackPrefab = ((GameObject)DialogTown.Get(t.avatar, "inventoryUIPrefab")).GetComponent<UI_Backpack>();
+            ((Craftables)DialogTown.Get(((GameObject)DialogTown.Get(backpackPrefab, "recipeListPrefab")).GetComponent<CraftablesList>(), "craftablesList")).craftables.Add(plank);
+            t.avatar.Unlock(plank);
+            t.a.instanceSettings.Set("crafting_unlocked", "true");
+            Host.Frame();
+
+            UI_Backpack backpack = Open(t);
+            Click(backpack, "RecipesTab");
+            Assert.True(((GameObject)DialogTown.Get(backpack, "_craftingPanel")).activeInHierarchy);
+            Assert.Equal(new[] { "plank" }, Object.FindObjectsOfType<CraftableListItem>().Select(Row));
+        }
+
+        [Fact]
+        public void P2_TheBackpacksTasksTabListsTheVillagersRequestsAndShowsItsTutorial()
+        {
+            var t = new PlayerTown();
+            t.a.instanceSettings.Set("tutorial_requestlist_complete", "false");
+            t.a.villagers[0].request = new RequestItem { itemGuid = "bench_01", amount = 2, status = RequestStatus.InProgress, startDay = t.a.worldTime.GetPlaytimeGameDays(), duration = 5 };
+            UI_Backpack backpack = Open(t);
+            Click(backpack, "TasksTab");
+            var panel = (GameObject)DialogTown.Get(backpack, "_tasksPanel");
+            Assert.True(panel.activeInHierarchy);
+            Assert.Equal(new[] { "Aiko (5)" }, panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(text => text.text));
+            Assert.Equal("Requests", Dallalor.UI.TutorialManager.instance.GetComponentInChildren<Canvas>(true).transform.Find("Header").GetComponent<TMPro.TextMeshProUGUI>().text);
+        }
+
         static string Row(CraftableListItem row) => ((ItemBase)typeof(CraftableListItem).GetField("item", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(row)).guid;
 
         [Fact]
@@ -1391,12 +1431,14 @@ namespace Dallalor.Tests
 
             t.a.instanceSettings.Set("fishing_unlocked", "true");
             UI_Backpack backpack = Open(t);
-            ((Component)DialogTown.Get(backpack, "collectionTab")).GetComponent<EventTrigger>().OnPointerClick(new PointerEventData(EventSystem.current));
-            Host.Frame();
+            Click(backpack, "CollectionTab");
             var panel = (GameObject)DialogTown.Get(backpack, "_collectionPanel");
             Assert.True(panel.activeInHierarchy);
             var bassSticker = panel.GetComponentsInChildren<Dallalor.UI.CollectionBookSticker>().Single(s => s.item == bass);
             Assert.Equal("28cm", ((TMPro.TextMeshProUGUI)DialogTown.Get(bassSticker, "recordText")).text);
+            t.Press("menu page right");
+            Assert.True(panel.transform.Find("CollectionBook(Clone)/Canvas/Insects").gameObject.activeInHierarchy);
+            Assert.False(bassSticker.gameObject.activeInHierarchy);
 
             Globals.saveManager.SaveAndCompress(t.collection);
             var reloaded = Scenes.Asset<CollectionSave>("CollectionSave", "_fileName", "collection", "worldTime", t.a.worldTime);
