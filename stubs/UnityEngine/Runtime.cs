@@ -10,6 +10,7 @@ namespace UnityEngine
 	public static class Host
 	{
 		internal static readonly List<Action> frameHooks = new List<Action>();
+		internal static readonly List<Action> fixedHooks = new List<Action>();
 		internal static readonly List<Action> resetHooks = new List<Action>();
 
 		public static void Frame(float deltaTime = 1f / 60f) => Runtime.Frame(deltaTime);
@@ -443,6 +444,7 @@ namespace UnityEngine
 				try
 				{
 					CallAll("FixedUpdate");
+					foreach (Action hook in Host.fixedHooks.ToArray()) hook();
 					ResumeCoroutines(KindFixed);
 				}
 				finally { Time.inFixedStep = false; }

@@ -902,6 +902,19 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void P23_WithTheRodOutInteractOpensTheChestInFront()
+        {
+            var t = new PlayerTown();
+            Pond(t);
+            t.inventory.Add("rod", 1);
+            Equip(t, "rod");
+            Chest(t);
+            t.Press("interact");
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_ItemInventory>().Length == 36, 30));
+            Assert.Null(Object.FindObjectOfType<FishBob>());
+        }
+
+        [Fact]
         public void P13_PutBaitOnTheRodUseItUpAndTakeTheRestOff()
         {
             var t = new PlayerTown();

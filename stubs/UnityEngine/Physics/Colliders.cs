@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): colliders with world bounds, Rigidbody, and trigger messages when bounds meet.
+// Stand-in for UnityEngine (not Unity): colliders with world bounds, Rigidbody, and trigger messages when bounds of two bodies meet, after each fixed step.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -15,7 +15,7 @@ namespace UnityEngine
 
         static Collider()
         {
-            Host.frameHooks.Add(TriggerStep);
+            Host.fixedHooks.Add(TriggerStep);
         }
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -45,13 +45,19 @@ namespace UnityEngine
             List<Collider> all = All();
             for (int i = 0; i < all.Count; i++)
                 for (int j = i + 1; j < all.Count; j++)
-                    if ((all[i].isTrigger || all[j].isTrigger) && all[i].gameObject != all[j].gameObject && all[i].bounds.Intersects(all[j].bounds))
+                    if ((all[i].isTrigger || all[j].isTrigger) && all[i].gameObject != all[j].gameObject && all[i].bounds.Intersects(all[j].bounds) && !OneBody(all[i], all[j]))
                         now.Add((all[i], all[j]));
             foreach (var pair in now)
                 Send(pair, touching.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");
             foreach (var pair in touching)
                 if (!now.Contains(pair) && pair.Item1.Live && pair.Item2.Live) Send(pair, "OnTriggerExit");
             touching = now;
+        }
+
+        private static bool OneBody(Collider a, Collider b)
+        {
+            Rigidbody body = a.GetComponentInParent<Rigidbody>();
+            return body && body == b.GetComponentInParent<Rigidbody>();
         }
 
         private static void Send((Collider a, Collider b) pair, string message)
