@@ -1,4 +1,4 @@
-// Stand-in for Text Animator by Febucci (not Febucci): events in a text's <?event> tags fire when the text is shown; the player reports a new text shown a frame after it was set.
+// Stand-in for Text Animator by Febucci (not Febucci): events in a text's <?event> tags fire when the text is shown; the player reports each text set shown a frame after it was set, and the current one again when re-enabled.
 using System;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -31,20 +31,31 @@ namespace Febucci.UI
     {
         public UnityEvent onTextShowed = new UnityEvent();
 
-        private string typedText, shownText;
+        private string typedText;
+        private int typedSets;
+        private bool shown;
+
+        private void OnEnable() => shown = false;
 
         private void Update()
         {
             TMP_Text tmp = GetComponent<TMP_Text>();
             if (!tmp) return;
-            if (tmp.text != typedText) typedText = tmp.text;
+            if (tmp.text != typedText || tmp.textSets != typedSets) Type(tmp);
             else Showed();
+        }
+
+        private void Type(TMP_Text tmp)
+        {
+            typedText = tmp.text;
+            typedSets = tmp.textSets;
+            shown = false;
         }
 
         private void Showed()
         {
-            if (string.IsNullOrEmpty(typedText) || typedText == shownText) return;
-            shownText = typedText;
+            if (string.IsNullOrEmpty(typedText) || shown) return;
+            shown = true;
             onTextShowed.Invoke();
         }
 
@@ -54,8 +65,7 @@ namespace Febucci.UI
             if (animator) animator.ShowAllCharacters(true);
             TMP_Text tmp = GetComponent<TMP_Text>();
             if (!tmp) return;
-            typedText = tmp.text;
-            shownText = null;
+            Type(tmp);
             Showed();
         }
     }

@@ -14,8 +14,9 @@ namespace TMPro
     {
         [SerializeField] private string m_text = "";
         public TextAlignmentOptions alignment;
+        internal int textSets;
 
-        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public virtual string text { get => m_text; set { m_text = value ?? ""; textSets++; } }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

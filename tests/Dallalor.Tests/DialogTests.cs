@@ -60,6 +60,22 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void V1_ATalkOpeningWithTheLineShownLastGoesOn()
+        {
+            var town = new DialogTown();
+            Villager carpenter = town.Spawned(town.Villager("Carpenter", DialogStyle.Grumpy));
+            carpenter.StartForcedDialog(town.avatar, "dont_touch");
+            Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
+            Program.Press("confirm");
+            Assert.False(town.dialog.gameObject.activeSelf);
+
+            carpenter.StartForcedDialog(town.avatar, "dont_touch");
+            Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
+            Program.Press("confirm");
+            Assert.False(town.dialog.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void V9_TheNameEnteredInTheIntroIsSavedAndSpoken()
         {
             var town = new DialogTown();
