@@ -274,12 +274,9 @@ namespace Dallalor.Character
                 Debug.Log("Generated new visitors");
             }
 
-            if (!patrons.Any())
+            foreach (var patron in _settings.GetComponentSettings(this).Where(s => s.Key.StartsWith("patron_")))
             {
-                foreach (var patron in _settings.GetComponentSettings(this).Where(s => s.Key.StartsWith("patron_")))
-                {
-                    _settings.SetComponentSetting(this, patron.Key, "null");
-                }
+                _settings.SetComponentSetting(this, patron.Key, "null");
             }
 
             for (int i = 0; i < patrons.Count; i++)
