@@ -1106,6 +1106,7 @@ namespace Dallalor.Tests
             Assert.InRange(t.collection.GetCollectionData("fish_bass").sizeRecord, 20, 30);
             Assert.Equal(("fish_bass", t.collection.GetCollectionData("fish_bass").sizeRecord + "cm"), (stuck, record));
             Assert.Equal("true", t.a.progressTracker.Get("fish_bass"));
+            Assert.True(Host.RunUntil(() => Object.FindObjectOfType<Fish>(), 200)); // the pond refills
         }
 
         [Fact]

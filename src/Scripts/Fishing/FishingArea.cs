@@ -107,6 +107,7 @@ namespace Dallalor.Fishing {
 
         // Spawns a fish in the lake and calculates a new position while it is too close to other fish.
         private IEnumerator SpawnFish() {
+            yield return null;
             GameObject newFish = Instantiate(swimmingFishPrefab);
             newFish.transform.position = GetRandomPositionOnMesh();
 

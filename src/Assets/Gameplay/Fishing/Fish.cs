@@ -163,12 +163,15 @@ namespace Dallalor.Fishing
 
         IEnumerator GetNewLocation(bool aboutTurn = false, bool ignoreDotCheck = false)
         {
+            yield return null;
             if (area == null)
             {
+                getLocationRoutine = null;
                 yield break;
             }
             if (Time.time - lastLocationChange < 1)
             {
+                getLocationRoutine = null;
                 yield break;
             }
 
