@@ -1141,6 +1141,14 @@ namespace Dallalor.Tests
             float before = Vector3.Distance(fish.transform.position, log.transform.position);
             Host.RunUntil(() => false, 60);
             Assert.True(Vector3.Distance(fish.transform.position, log.transform.position) > before);
+            for (int i = 0; i < 2; i++) // the log floats ahead of it again: it turns again, never stopping for good
+            {
+                Host.RunUntil(() => false, 120);
+                log.transform.position = fish.transform.position + fish.transform.forward * 0.6f;
+                Vector3 at = fish.transform.position;
+                Host.RunUntil(() => false, 60);
+                Assert.NotEqual(at, fish.transform.position);
+            }
         }
 
         [Fact]
