@@ -942,6 +942,19 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void P23_WithTheRodOutInteractOpensTheChestInFront()
+        {
+            var t = new PlayerTown();
+            Pond(t);
+            t.inventory.Add("rod", 1);
+            Equip(t, "rod");
+            Chest(t);
+            t.Press("interact");
+            Assert.True(Host.RunUntil(() => Object.FindObjectsOfType<UI_ItemInventory>().Length == 36, 30));
+            Assert.Null(Object.FindObjectOfType<FishBob>());
+        }
+
+        [Fact]
         public void P13_PutBaitOnTheRodUseItUpAndTakeTheRestOff()
         {
             var t = new PlayerTown();
@@ -1133,6 +1146,7 @@ namespace Dallalor.Tests
             Assert.InRange(t.collection.GetCollectionData("fish_bass").sizeRecord, 20, 30);
             Assert.Equal(("fish_bass", t.collection.GetCollectionData("fish_bass").sizeRecord + "cm"), (stuck, record));
             Assert.Equal("true", t.a.progressTracker.Get("fish_bass"));
+            Assert.True(Host.RunUntil(() => Object.FindObjectOfType<Fish>(), 200)); // the pond refills
         }
 
         [Fact]
@@ -1167,6 +1181,14 @@ namespace Dallalor.Tests
             float before = Vector3.Distance(fish.transform.position, log.transform.position);
             Host.RunUntil(() => false, 60);
             Assert.True(Vector3.Distance(fish.transform.position, log.transform.position) > before);
+            for (int i = 0; i < 2; i++) // the log floats ahead of it again: it turns again, never stopping for good
+            {
+                Host.RunUntil(() => false, 120);
+                log.transform.position = fish.transform.position + fish.transform.forward * 0.6f;
+                Vector3 at = fish.transform.position;
+                Host.RunUntil(() => false, 60);
+                Assert.NotEqual(at, fish.transform.position);
+            }
         }
 
         [Fact]
