@@ -42,6 +42,14 @@ namespace Dallalor.Tests
             Assert.Equal(3, aiko.status.saveData.lastDaySpokenTo);
             Assert.Equal(town.avatar.gameObject, town.avatar.currentInteractObject);
             Assert.True(Host.RunUntil(() => villager.animator.GetAIStateBehaviour() is BehaviourStateAIWalk, 600)); // she walks on after the talk
+            Assert.True(Host.RunUntil(() => villager.animator.GetAIStateBehaviour() is BehaviourStateAIIdle, 3000));
+            town.avatar.transform.position = new Vector3(villager.transform.position.x, 0f, villager.transform.position.z - 1f);
+            town.avatar.transform.rotation = Quaternion.identity;
+            Assert.True(Host.RunUntil(() => town.avatar.highlightedObject == villager.gameObject, 10));
+            Program.Press("interact");
+            Assert.NotEmpty(town.WaitForText()); // a second talk: she stays for it
+            Host.RunUntil(() => false, 120);
+            Assert.True(villager.animator.GetCurrentAnimatorStateInfo(0).IsName("conversation_idle"));
         }
 
         [Fact]
