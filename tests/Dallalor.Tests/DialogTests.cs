@@ -62,26 +62,14 @@ namespace Dallalor.Tests
             Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
             Program.Press("cancel");
             Assert.False(town.dialog.gameObject.activeSelf);
+            carpenter.StartForcedDialog(town.avatar, "dont_touch"); // a talk opening with the line shown last goes on
+            Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
+            Program.Press("confirm");
+            Assert.False(town.dialog.gameObject.activeSelf);
 
             carpenter.StartForcedDialog(town.avatar, "intro_master_0");
             Host.Frame();
             Assert.False(town.Showing);
-        }
-
-        [Fact]
-        public void V1_ATalkOpeningWithTheLineShownLastGoesOn()
-        {
-            var town = new DialogTown();
-            Villager carpenter = town.Spawned(town.Villager("Carpenter", DialogStyle.Grumpy));
-            carpenter.StartForcedDialog(town.avatar, "dont_touch");
-            Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
-            Program.Press("confirm");
-            Assert.False(town.dialog.gameObject.activeSelf);
-
-            carpenter.StartForcedDialog(town.avatar, "dont_touch");
-            Assert.Equal(new[] { "Please don't touch my workbench!" }, town.WaitForText());
-            Program.Press("confirm");
-            Assert.False(town.dialog.gameObject.activeSelf);
         }
 
         [Fact]

@@ -175,7 +175,7 @@ namespace Dallalor.Tests
         public void V8_TheIzakayaSeatsItsPatronsAndTheMasterIntroducesThem()
         {
             var town = new DialogTown();
-            VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko");
+            VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko"), builder = town.Villager("Builder");
             Befriend(aiko);
             foreach (var (resident, house) in new[] { (aiko, "house_1"), (bento, "house_2") })
             {
@@ -214,31 +214,8 @@ namespace Dallalor.Tests
             Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
             Assert.Equal(new[] { "This is one of our regulars. Say hello!" }, town.WaitForText());
             Assert.Equal(new[] { "aiko", "bento", "master" }, town.location.spawnedVillagers.Keys.OrderBy(k => k));
-        }
 
-        [Fact]
-        public void V8_TheSecondEveningsPatronsAreOnlyThoseDrawnThatEvening()
-        {
-            var town = new DialogTown();
-            VillagerData bento = town.Villager("Bento"), aiko = town.Villager("Aiko"), builder = town.Villager("Builder");
-            Befriend(aiko);
-            foreach (var (resident, house) in new[] { (aiko, "house_1"), (bento, "house_2") })
-            {
-                resident.home = house;
-                resident.status.saveData.movingStatus = VillagerSaveData.MovingStatus.Done;
-            }
-            town.settings.DoSet("second_house_resident", "Bento");
-            town.settings.DoSet("visited_izakaya");
-            Quest story = town.a.introQuest;
-            story.stages = Enumerable.Range(0, 6).Select(_ => new QuestStage()).ToList();
-            story.stage = 3;
-            UnityEngine.Random.InitState(1);
-            town.Enter(town.a.izakayaLocation);
-            Host.RunUntil(() => town.dialog.gameObject.activeSelf, 300);
-            town.WaitForText();
             town.Continue();
-            Assert.Equal(new[] { "aiko", "bento", "master" }, town.location.spawnedVillagers.Keys.OrderBy(k => k));
-
             town.Enter(town.locationData);
             story.stage = 4;
             aiko.eveningVisitor = bento.eveningVisitor = false; // the residents stay home; Builder, met but living elsewhere, comes alone
@@ -251,6 +228,7 @@ namespace Dallalor.Tests
             town.Enter(town.a.izakayaLocation);
             Assert.Equal(new[] { "builder", "master" }, town.location.spawnedVillagers.Keys.OrderBy(k => k));
         }
+
 
         [Fact]
         public void V5_AWaveMakesAFriendlyVillagerGreetThePlayer()
