@@ -117,6 +117,6 @@ namespace Dallalor.Example
 		}
 
 		/// <summary>Clicks a button of a screen (its EventTrigger's pointer click), as the mouse does.</summary>
-		public static void Click(GameObject button) => button.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+		public static void Click(GameObject button, UnityEngine.EventSystems.PointerEventData.InputButton mouseButton = UnityEngine.EventSystems.PointerEventData.InputButton.Left) => button.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = mouseButton });
 	}
 }
