@@ -111,6 +111,7 @@ namespace Dallalor.Tests
             Assert.False(h.t.avatar.animator.GetBool("sitting"));
             Assert.Equal(h.t.avatar.gameObject, h.t.avatar.currentInteractObject);
             Assert.True(Vector3.Distance(bench.transform.position, h.t.avatar.transform.position) > 2f);
+            Assert.False(HudTown.Text(h.hud, "interactableName").gameObject.activeInHierarchy);
             AssertNoExceptions();
         }
 
