@@ -112,6 +112,7 @@ namespace Dallalor.Tests
             Assert.Equal(h.t.avatar.gameObject, h.t.avatar.currentInteractObject);
             Assert.True(Vector3.Distance(bench.transform.position, h.t.avatar.transform.position) > 2f);
             Assert.False(HudTown.Text(h.hud, "interactableName").gameObject.activeInHierarchy);
+            Assert.Equal(0f, h.t.avatar.transform.position.y, 2); // walks on the ground, not at seat height
             AssertNoExceptions();
         }
 

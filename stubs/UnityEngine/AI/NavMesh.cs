@@ -82,7 +82,8 @@ namespace UnityEngine.AI
 
         public bool Warp(Vector3 newPosition)
         {
-            transform.position = newPosition;
+            if (!NavMesh.SamplePosition(newPosition, out NavMeshHit hit, 2f, NavMesh.AllAreas)) return false;
+            transform.position = hit.position;
             ResetPath();
             return true;
         }
