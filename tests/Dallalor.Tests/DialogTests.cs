@@ -301,9 +301,9 @@ namespace Dallalor.Tests
         }
 
         [Fact]
-        public void AVillagerAsksForADeliveryInATalkAndTheAcceptedDeliveryLapses()
+        public void AVillagerAsksForADeliveryInATalkAndTheRecipientThanksForIt()
         {
-            var town = new DialogTown(null, ("Aiko", Vector3.right));
+            var town = new DialogTown(null, ("Aiko", Vector3.right), ("Builder", new Vector3(-1f, 0f, 0f)));
             VillagerData data = town.Villager("Aiko");
             data.IncreaseRelationship("player");
             foreach (VillagerData resident in new[] { data, town.Villager("Builder") })
@@ -320,9 +320,27 @@ namespace Dallalor.Tests
             Assert.Equal(new[] { "Thank you! I'll be waiting." }, town.Choose("Leave it to me."));
             town.Continue();
             Assert.Equal((RequestStatus.InProgress, 1), (delivery.status, town.a.playerInventory.GetCountByID("bench_01")));
-            Assert.Same(delivery, town.requests.GetDeliveryFor(town.Villager("Builder")));
-            town.time.SkipDays(delivery.duration + 1);
-            Assert.Equal(RequestStatus.TimeLapsed, delivery.status);
+            VillagerData builder = town.Villager("Builder");
+            builder.IncreaseRelationship("player"); // the recipient knows the player: a stranger offers no replies
+            Assert.Same(delivery, town.requests.GetDeliveryFor(builder));
+
+            int cash = town.avatar.inventory.GetCash();
+            Villager recipient = town.Spawned(builder);
+            town.avatar.transform.position = recipient.transform.position - Vector3.forward;
+            town.avatar.transform.rotation = Quaternion.identity;
+            Assert.True(Host.RunUntil(() => town.avatar.highlightedObject == recipient.gameObject, 10));
+            Program.Press("interact");
+            Assert.Equal(new[] { "Yes?" }, town.WaitForText());
+            Assert.Contains("I've delivered it", town.Choices);
+            town.Choose("I've delivered it");
+            Host.RunUntil(() => Object.FindObjectOfType<Dallalor.Backpack.UI_Backpack>(), 10);
+            Host.Frame();
+            Program.Press("confirm"); // the bench's slot, selected as the backpack opens
+            Assert.Equal(new[] { "Thank you for bringing this!" }, town.WaitForText());
+            Assert.Null(data.request);
+            Assert.Equal(("bench_01", 1, cash + delivery.cashReward), (delivery.reward, town.a.playerInventory.GetCountByID("bench_01"), town.avatar.inventory.GetCash())); // the bench handed over, one given as the reward
+            Assert.Equal(0.6f, builder.GetRelationshipLevel("player"), 3);
+            Assert.Equal(0.9f, data.GetRelationshipLevel("player"), 3); // the giver's friendship grows too
         }
 
         [Fact]
