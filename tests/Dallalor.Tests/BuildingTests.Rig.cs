@@ -403,7 +403,7 @@ namespace Dallalor.Tests
         public List<string> Answer(string choice)
         {
             Transform holder = (Transform)DialogTown.Get(Dialog, "responseHolder");
-            holder.Cast<Transform>().First(r => r.gameObject.activeSelf && r.GetComponentInChildren<TextMeshProUGUI>().text == choice).GetComponent<DialogUIResponse>().Clicked(null);
+            Program.Click(holder.Cast<Transform>().First(r => r.gameObject.activeSelf && r.GetComponentInChildren<TextMeshProUGUI>().text == choice).gameObject);
             return WaitForText();
         }
 
