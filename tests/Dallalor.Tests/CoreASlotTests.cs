@@ -66,6 +66,14 @@ namespace Dallalor.Tests
             SceneManager.LoadScene("Boot");
             CoreAMenu.WaitForMenu();
             Assert.Equal("01", Globals.saveGame);
+
+            File.WriteAllText(Globals.saveRoot + "02", "");
+            ui = OpenSlots(Object.FindObjectOfType<MainMenu>());
+            Click(ui, "NewButton");
+            Assert.True(ui.transform.Find("Error").gameObject.activeSelf);
+            Program.Press("confirm");
+            CoreAMenu.WaitForMenu();
+            Assert.False(ui);
         }
 
         [Fact]
