@@ -249,8 +249,7 @@ namespace Dallalor.Tests
         public void Choose(GameObject prefab)
         {
             Host.RunUntil(() => UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().Any(s => s.itemData?.id == prefab.GetComponent<ItemBase>().guid), 10);
-            UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().First(s => s.itemData?.id == prefab.GetComponent<ItemBase>().guid)
-                .Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Program.Click(UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().First(s => s.itemData?.id == prefab.GetComponent<ItemBase>().guid).gameObject);
             Host.Frame();
             Host.Frame();
         }

@@ -391,8 +391,7 @@ namespace Dallalor.Tests
             avatar.StartCoroutine(Complete());
             Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<Dallalor.Backpack.UI_Backpack>(), 10);
             Host.Frame();
-            UnityEngine.Object.FindObjectsOfType<Dallalor.Backpack.UI_ItemInventory>().First(s => s.itemData != null && s.itemData.id == "bench_01")
-                .Clicked(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            Example.Program.Click(UnityEngine.Object.FindObjectsOfType<Dallalor.Backpack.UI_ItemInventory>().First(s => s.itemData != null && s.itemData.id == "bench_01").gameObject);
             Host.RunUntil(() => done, 300);
 
             Assert.Equal(DialogAction.Result.rewarded, complete.result);

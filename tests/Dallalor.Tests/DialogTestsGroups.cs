@@ -337,8 +337,7 @@ namespace Dallalor.Tests
             t.avatar.StartCoroutine(point.actions[0].Perform(point, dialog));
             Host.RunUntil(() => Object.FindObjectOfType<Dallalor.Backpack.UI_Backpack>(), 10);
             Host.Frame();
-            Object.FindObjectsOfType<Dallalor.Backpack.UI_ItemInventory>().First(s => s.itemData != null && s.itemData.id == "custom_top")
-                .Clicked(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            Program.Click(Object.FindObjectsOfType<Dallalor.Backpack.UI_ItemInventory>().First(s => s.itemData != null && s.itemData.id == "custom_top").gameObject);
             Assert.True(Host.RunUntil(() => point.actions[0].result == DialogAction.Result.succeeded, 120));
             Assert.Equal(0, t.inventory.GetCountByID("custom_top"));
             Assert.Equal(new[] { "custom_top", "" }, data.status.saveData.customClothing);

@@ -426,7 +426,7 @@ namespace Dallalor.Tests
             Func<UI_ItemInventory> slot = () => UnityEngine.Object.FindObjectsOfType<UI_ItemInventory>().FirstOrDefault(s => s.itemData != null && s.itemData.id == guid);
             Host.RunUntil(() => slot(), 30);
             Host.Frame();
-            slot().Clicked(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            Example.Program.Click(slot().gameObject);
         }
 
         string UploadToSlot(OnlineShopController shop, int slot, GameObject item)

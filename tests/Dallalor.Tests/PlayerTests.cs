@@ -47,7 +47,7 @@ namespace Dallalor.Tests
 
         static void Click(UI_ItemInventory slot)
         {
-            slot.Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Program.Click(slot.gameObject);
             Host.Frame();
             Host.Frame();
         }
@@ -117,6 +117,10 @@ namespace Dallalor.Tests
             Click(Slot("axe"));
             Assert.Equal("axe", t.inventory.equipped.id);
             Assert.Equal("axe", t.avatar.carriedEquipment.GetComponent<ItemBase>().guid);
+            Host.RunUntil(() => false, 70);
+            Open(t);
+            Click(Object.FindObjectOfType<UI_ItemEquipped>());
+            Assert.Null(t.inventory.equipped);
         }
 
         /// <summary>A town with ground, the placer and a lamp (furniture) in the backpack.</summary>
@@ -177,7 +181,7 @@ namespace Dallalor.Tests
         /// <summary>Opens the item's popup menu with a right click and presses its n-th entry (drop, destroy).</summary>
         static void PopupEntry(PlayerTown t, UI_ItemInventory slot, string label)
         {
-            slot.Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            Program.Click(slot.gameObject, PointerEventData.InputButton.Right);
             Host.Frame();
             Host.Frame();
             EventSystem.current.SetSelectedGameObject(Object.FindObjectsOfType<UI_ButtonPopupMenu>().First(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == label).gameObject);
@@ -287,7 +291,7 @@ namespace Dallalor.Tests
             Assert.Equal("pickaxe", t.inventory.equipped.id);
             Open(t);
             Slot("pickaxe").disableContextMenu = false;
-            Slot("pickaxe").Clicked(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            Program.Click(Slot("pickaxe").gameObject, PointerEventData.InputButton.Right);
             Host.Frame();
             Host.Frame();
             Object.FindObjectOfType<UI_ButtonPopupMenu>().Clicked();
