@@ -37,6 +37,7 @@ namespace UnityEngine
 		}
 		public static void RegisterScene(string name, Action build) => SceneManager.Register(name, build);
 		public static void AddResource(string path, Object asset) => Resources.Add(path, asset);
+		public static void SetExecutionOrder(Type script, int order) => Runtime.executionOrders[script] = order;
 		public static void Reset() => Runtime.Reset();
 	}
 
@@ -56,6 +57,7 @@ namespace UnityEngine
 		[ThreadStatic] internal static GameObject constructingOwner;
 		internal static readonly List<GameObject> gameObjects = new List<GameObject>();
 		internal static readonly List<Behaviour> behaviours = new List<Behaviour>();
+		internal static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
 		internal static readonly List<ScriptableObject> scriptableObjects = new List<ScriptableObject>();
 		static readonly List<Behaviour> pendingActivation = new List<Behaviour>();
 		static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
@@ -116,11 +118,15 @@ namespace UnityEngine
 			go.components.Add(c);
 			if (c is Behaviour b)
 			{
-				behaviours.Add(b);
+				int at = behaviours.Count;
+				while (at > 0 && Order(behaviours[at - 1]) > Order(b)) at--;
+				behaviours.Insert(at, b);
 				if (go.activeInHierarchy) Activate(b);
 			}
 			return c;
 		}
+
+		static int Order(Behaviour b) => executionOrders.TryGetValue(b.GetType(), out int order) ? order : 0;
 
 		internal static void Activate(Behaviour b)
 		{
@@ -468,6 +474,7 @@ namespace UnityEngine
 			foreach (ScriptableObject so in scriptableObjects.ToArray()) DestroyNow(so);
 			gameObjects.Clear();
 			behaviours.Clear();
+			executionOrders.Clear();
 			scriptableObjects.Clear();
 			pendingActivation.Clear();
 			pendingDestroys.Clear();

@@ -120,7 +120,7 @@ namespace Dallalor.Tests
             w.Press("place");
             Host.Frame();
             Assert.Null(Placer);
-            Assert.Equal(new Vector2(0, 4), new Vector2(chair.transform.position.x, chair.transform.position.z));
+            Assert.Equal(new Vector3(0, 0, 4), chair.transform.position);
             Assert.Same(w.location.contentsTransform, chair.transform.parent);
 
             w.avatar.transform.position = new Vector3(0, 0, 3);
