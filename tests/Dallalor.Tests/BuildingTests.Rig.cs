@@ -145,6 +145,7 @@ namespace Dallalor.Tests
                 "placedWobbleCurve", AnimationCurve.Linear(0, 0, 1, 0));
             PlaceableItem placeable = p.GetComponent<PlaceableItem>();
             p.AddComponent<BoxCollider>().size = new Vector3(4, 3, 4);
+            p.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-2, -1.5f, -2), new Vector3(2, 1.5f, 2) } };
             ItemSettings itemSettings = On<ItemSettings>(p);
             House house = On<House>(p);
             UnityEventTools.AddBoolPersistentListener(placeable.placedActions, house.Place, false);

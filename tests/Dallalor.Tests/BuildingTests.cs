@@ -70,6 +70,10 @@ namespace Dallalor.Tests
             Assert.True(Host.RunUntil(() => Placer != null, 300), log.ToString());
             GameObject house = UnityEngine.Object.FindObjectOfType<House>().gameObject;
             Host.Frame(1.5f);
+            GameObject bench = UnityEngine.Object.FindObjectsOfType<PlaceableItem>().Single(p => p.guid == "bench_01").gameObject;
+            Assert.True(w.MoveCursorTo(house, bench.transform.position));
+            w.Press("place");
+            Assert.NotNull(Placer);
             Assert.True(w.MoveCursorTo(house, new Vector3(-4, 0, 3)));
             w.Press("place");
             Assert.Contains("We'll have it built in a few days.", w.WaitForText());
@@ -97,6 +101,7 @@ namespace Dallalor.Tests
             Assert.Equal((built.buildingID, "building"), (reloaded.buildingID, reloaded.status));
             Assert.Equal(new Vector2(-4, 3), new Vector2(reloaded.transform.position.x, reloaded.transform.position.z));
             Assert.True(reloaded.transform.Find("Scaffold").gameObject.activeSelf);
+            Assert.Empty(log.ToString().Split("\n").Where(l => l.Contains("missing mesh filter")));
             AssertNoExceptions();
         }
 
