@@ -101,7 +101,7 @@ namespace Dallalor.Tests
             Assert.Equal((built.buildingID, "building"), (reloaded.buildingID, reloaded.status));
             Assert.Equal(new Vector2(-4, 3), new Vector2(reloaded.transform.position.x, reloaded.transform.position.z));
             Assert.True(reloaded.transform.Find("Scaffold").gameObject.activeSelf);
-            Assert.Empty(log.ToString().Split("\n").Where(l => l.Contains("missing mesh filter")));
+            Assert.DoesNotContain("missing mesh filter", log.ToString());
             AssertNoExceptions();
         }
 
