@@ -29,6 +29,7 @@ namespace Dallalor.UICore
         [SerializeField] AnimationCurve pulseCurve = null;
         [SerializeField] private float pulseDuration;
         Coroutine pulseRoutine;
+        Vector2 pulseStartSize;
 
         [FormerlySerializedAsAttribute("hoverForceOver")]
         [SerializeField] private bool hoverForceLastSibling = false;
@@ -262,14 +263,16 @@ namespace Dallalor.UICore
             if (pulseRoutine != null)
             {
                 StopCoroutine(pulseRoutine);
+                GetComponent<RectTransform>().sizeDelta = pulseStartSize;
             }
-            StartCoroutine(DoPulse());
+            pulseRoutine = StartCoroutine(DoPulse());
         }
 
         IEnumerator DoPulse()
         {
             RectTransform rect = this.GetComponent<RectTransform>();
             Vector2 startSize = rect.sizeDelta;
+            pulseStartSize = startSize;
             float t = 0f;
             while(t < pulseDuration)
             {
