@@ -15,7 +15,7 @@ namespace Dallalor.Tests
         public const string Strings = "LANGUAGE PACK,English,French\n"
             + "apple,Apple,Pomme\napple_description,A red apple,Une pomme rouge\nhoe,Hoe,Houe\n"
             + "bp_chair,Chair plan,Plan de chaise\n"
-            + "wood,Wood,Bois\n"
+            + "wood,Wood,Bois\ninfant_tulip,Young tulip,Jeune tulipe\n"
             + "hud_tip,A tip,Un conseil\nhud_title,Title,Titre\n";
 
         public readonly PlayerTown t;

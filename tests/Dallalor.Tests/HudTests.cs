@@ -161,6 +161,12 @@ namespace Dallalor.Tests
             Assert.True(plan.gameObject.activeSelf);
             Assert.Equal(new[] { "Chair plan", coin + " 40" }, new[] { "itemNameText", "priceText" }.Select(f => HudTown.Text(plan, f).text));
             Assert.False(plan.unlockedTag.activeSelf);
+            GameObject tulip = h.t.Item<ItemBase>("tulip");
+            tulip.AddComponent<FlowerBase>().growTime = 2;
+            item.Show(tulip, h.t.avatar, new InventoryItem("tulip", 1) { itemData = new InventoryItemDataFlower { age = 1 } });
+            Assert.Equal("Young tulip", HudTown.Text(item, "itemNameText").text);
+            item.Show(apple, h.t.avatar, null);
+            Assert.Equal("Apple", HudTown.Text(item, "itemNameText").text); // no flower name left over from the infant tulip
 
             var label = new GameObject("Title");
             label.SetActive(false);

@@ -74,6 +74,9 @@ namespace Dallalor.UICore
                 containsItemsIcon.SetActive(false);
             }
 
+            flowerNameOverride = null;
+            flowerOverrideThumb = null;
+
             if(inventoryItem != null)
             {
                 World.FlowerBase flower = selected.GetComponent<World.FlowerBase>();
