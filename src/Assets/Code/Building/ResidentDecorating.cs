@@ -46,7 +46,8 @@ namespace Dallalor.Building
 				{
 					if (!Physics.BoxCast(position + new Vector3(0f, 3f, 0f), boxCollider.size/1.9f, -Vector3.up, out RaycastHit hit, transform.rotation, 6f, Globals.GetLayerMaskInt("Furniture")))
 						break;
-					location.GetLocationInRooms(boxCollider.size);
+					position = location.GetLocationInRooms(boxCollider.size);
+					container.transform.position = position;
 				}
 				container.GetComponent<ContainerBox>().Init(prefab);
 				location.ItemPlaced(container, true, false);
