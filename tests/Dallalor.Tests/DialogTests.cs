@@ -389,6 +389,26 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void TalkingToAVillagerInAChatEndsTheChatAndHerPartnerTakesUpHisRodAgain()
+        {
+            var town = new DialogTown(a => a.villagers.FindAll(v => v.name == "Aiko" || v.name == "Bento").ForEach(v => v.alwaysEquipFishingRod = true), ("Aiko", new Vector3(2f, 0f, 0f)), ("Bento", new Vector3(3f, 0f, 0f)));
+            VillagerData aikoData = town.Villager("Aiko"), bentoData = town.Villager("Bento");
+            Villager aiko = town.Spawned(aikoData), bento = town.Spawned(bentoData);
+            GameObject Rod(Villager v) => v.GetComponentsInChildren<Transform>(true).First(t => t.name.StartsWith("VillagerFishingRod")).gameObject;
+
+            aiko.GoInteractWith(bento.gameObject);
+            Assert.True(Host.RunUntil(() => Object.FindObjectOfType<VillagerConversation>(), 600));
+            VillagerConversation chat = Object.FindObjectOfType<VillagerConversation>();
+            Host.Frame();
+            Assert.False(Rod(aiko).activeSelf || Rod(bento).activeSelf); // both put their rods away to chat
+
+            Assert.NotEmpty(town.Talk(aiko));
+            Assert.False(chat);
+            Assert.True(Rod(bento).activeSelf);
+            Assert.False(Rod(aiko).activeSelf); // she talks to the player with her hands free
+        }
+
+        [Fact]
         public void NegatedWorldConditionsAnswerTheOppositeWay()
         {
             var town = new DialogTown(null, ("Aiko", Vector3.right), ("Bento", new Vector3(2f, 0f, -4f)));

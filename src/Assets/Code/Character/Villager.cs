@@ -283,6 +283,7 @@ namespace Dallalor.Character
             if (currentConversation)
             {
                 currentConversation.KillConversation();
+                SetEquippedVisible(false);
             }
 
             if (!string.IsNullOrEmpty(villagerData.setOnInteract.settingName))

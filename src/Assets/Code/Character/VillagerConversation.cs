@@ -80,6 +80,10 @@ namespace Dallalor.Character
                     {
                         currentActor.animator.Play(nextPoint.animationStateVariation);
                     }
+                    else
+                    {
+                        currentActor.animator.Play(nextPoint.animationState);
+                    }
                 }
                 else
                 {
@@ -154,6 +158,10 @@ namespace Dallalor.Character
             receiver.animator.SetBool("conversation_exit" , true);
             initiator.animator.Play("idle");
             receiver.animator.Play("idle");
+            initiator.faceAnim.SetMouthFlapping(false);
+            receiver.faceAnim.SetMouthFlapping(false);
+            initiator.SetEquippedVisible(true);
+            receiver.SetEquippedVisible(true);
             Destroy(gameObject);
         }
 
