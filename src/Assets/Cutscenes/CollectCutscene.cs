@@ -192,6 +192,7 @@ namespace Dallalor.Cutscenes
             if (!skippable)
                 return;
 
+            skippable = false;
             StartCoroutine(Complete());
         }
 
