@@ -116,6 +116,40 @@ namespace Dallalor.Tests
             AssertNoExceptions();
         }
 
+        [Fact]
+        public void H1_AFlashedBackpackStaysThreeSecondsThenHidesOnlyWhileTheHudIsHidden()
+        {
+            var h = new HudTown();
+            GameObject backpack = HudTown.Obj(h.hud, "backpackGroup");
+            Canvas canvas = (Canvas)DialogTown.Get(h.hud, "hudCanvas");
+            int order = canvas.sortingOrder;
+            Run(5f); // the start's intro shows the HUD when it ends
+            h.hud.SetActive(false);
+            h.hud.FlashBackpack();
+            Run(2f);
+            h.hud.FlashBackpack();
+            Run(1.5f);
+            Assert.True(backpack.activeSelf); // the second flash keeps it three seconds more
+            Run(2f);
+            Assert.False(backpack.activeSelf);
+            Assert.Equal(order, canvas.sortingOrder);
+
+            h.hud.SetActive(true);
+            h.hud.FlashBackpack();
+            Run(3.5f);
+            Assert.True(backpack.activeSelf);
+            Assert.Equal(order, canvas.sortingOrder);
+
+            h.hud.SetActive(false);
+            h.hud.FlashBackpack();
+            Run(1f);
+            h.hud.SetActive(true); // the HUD shown again ends the flash
+            Assert.Equal(order, canvas.sortingOrder);
+            Run(3f);
+            Assert.True(backpack.activeSelf);
+            AssertNoExceptions();
+        }
+
         static UI_Button Button(string tooltip)
         {
             var go = new GameObject("Button");

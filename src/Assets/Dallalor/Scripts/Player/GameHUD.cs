@@ -199,6 +199,8 @@ namespace Dallalor.Player
 
 			notifications = new Dictionary<string, NotificationObject>();
 
+			notificationsLocked = false;
+
 			if (updateNotificationsRoutine != null)
 				StopCoroutine(updateNotificationsRoutine);
 			updateNotificationsRoutine = StartCoroutine(UpdateNotifications());
@@ -690,7 +692,8 @@ namespace Dallalor.Player
 
 			if (active && backPackFlashRoutine != null)
 			{
-				StopCoroutine(backPackFlashRoutine);
+				avatar.StopCoroutine(backPackFlashRoutine);
+				hudCanvas.sortingOrder = startSortingLayer;
 			}
 
 			hudActive = active;
@@ -703,7 +706,7 @@ namespace Dallalor.Player
 
 			if (backPackFlashRoutine != null)
 			{
-				StopCoroutine(backPackFlashRoutine);
+				avatar.StopCoroutine(backPackFlashRoutine);
 			}
 
 			backPackFlashRoutine = avatar.StartCoroutine(StopBackpackFlash());
@@ -714,7 +717,7 @@ namespace Dallalor.Player
 		{
 			yield return new WaitForSeconds(3.0f);
 
-			if(everythingGroup.activeInHierarchy)
+			if(!everythingGroup.activeInHierarchy)
 				backpackGroup.SetActive(false);
 
 			hudCanvas.sortingOrder = startSortingLayer;
