@@ -70,7 +70,7 @@ namespace Dallalor.Fishing
             {
                 return false;
             }
-            if (!weather.currentWeather.raining && !sunny)
+            if (!weather.currentWeather.raining && !weather.currentWeather.snowing && !sunny)
             {
                 return false;
             }
@@ -103,7 +103,7 @@ namespace Dallalor.Fishing
             {
                 return false;
             }
-            if (!worldInfo.currentWeather.raining && !sunny)
+            if (!worldInfo.currentWeather.raining && !worldInfo.currentWeather.snowing && !sunny)
             {
                 return false;
             }
