@@ -95,6 +95,7 @@ namespace Dallalor.Tests
             Assert.True(Host.RunUntil(() => w.location != placedIn && w.location.loaded && w.avatar.gameObject.activeSelf, 600));
             Assert.False(helper);
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<Dallalor.Character.Follower>());
+            Assert.Null(GameObject.Find("BuilderFollow(Clone)")); // the follower's object goes with it
             Host.Frame();
             House reloaded = UnityEngine.Object.FindObjectOfType<House>();
             Assert.True(reloaded, log.ToString());

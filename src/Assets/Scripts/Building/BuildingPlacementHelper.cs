@@ -56,7 +56,7 @@ namespace Dallalor.Building
             var follower = FindObjectsOfType<Follower>();
             foreach(var f in follower)
                 if(f.villager == builderCharacter) 
-                    Destroy(f);
+                    Destroy(f.gameObject);
             Destroy(this.gameObject, 0.1f);
             
             var loc = FindObjectOfType<GameLocation>();
