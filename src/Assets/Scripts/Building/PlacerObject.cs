@@ -83,6 +83,10 @@ namespace Dallalor.Building
         private void ShowSizeGuide()
         {
             // Grid Instantiation
+            if (locator)
+            {
+                Destroy(locator);
+            }
             locator = Instantiate(sizeGuidePrefab, transform);
             Canvas canvas = locator.GetComponentInChildren<Canvas>();
             Transform marker1M = canvas.transform.Find("Marker1m");
@@ -625,7 +629,7 @@ namespace Dallalor.Building
             startRotation = pieceRotation;
             rotateButtonDuration = 0;
             falseCursor.gameObject.SetActive(false);
-            if (placeableComponent.pivotOffset == Vector3.zero)
+            if (!placeableComponent || placeableComponent.pivotOffset == Vector3.zero)
             {
                 rotateUI.SetActive(true);
             }
