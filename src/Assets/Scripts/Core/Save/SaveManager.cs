@@ -218,6 +218,7 @@ namespace Dallalor.Core {
                 catch(Exception e) {
 
                     ShowError(e, savedata.name);
+                    saveStatus = SaveStatus.Idle;
                     return false;
                 }
                 
@@ -269,13 +270,14 @@ namespace Dallalor.Core {
             newLevelData.contents           = new List<GameLocationItem>();
             
             var index = 0;
+            var validContents = currentLocation.Where(o => o != null).ToList();
             foreach(var obj in currentLocation) {
                 if(!obj) continue;
                 var levelData               = new GameLocationItem(index, obj);
                 
                 // Determine parents
                 if(obj.transform.parent && obj.transform.parent != gameLocation.contentsTransform) {
-                    levelData.parent = currentLocation.IndexOf(obj.transform.parent.gameObject);
+                    levelData.parent = validContents.IndexOf(obj.transform.parent.gameObject);
                 }
                 
                 newLevelData.contents.Add(levelData);
