@@ -398,7 +398,7 @@ namespace Dallalor.Fishing
                     containerBox.Init(oa);
                     
                     var cratePosition = _avatar.transform.position + new Vector3(Random.Range(1, 3), 0, Random.Range(1, 3));
-                    for (int i = 0; Vector3.Distance(cratePosition, _avatar.transform.position) < 1 && i < 20; i++, cratePosition = _avatar.transform.position + new Vector3(Random.Range(1, 3), 0, Random.Range(1, 3)))
+                    for (int i = 0; i < 20; i++, cratePosition = _avatar.transform.position + new Vector3(Random.Range(1, 3), 0, Random.Range(1, 3)))
                     {
                         if (NavMesh.SamplePosition(cratePosition, out var hit, 2f, NavMesh.AllAreas))
                         {
