@@ -100,7 +100,7 @@ namespace Dallalor.Online
                     yield return null;
                 }
 
-                if (dl.result == UnityWebRequest.Result.ConnectionError)
+                if (dl.result != UnityWebRequest.Result.Success)
                 {
                     status.Fail(dl.error);
                     dl.Dispose();
@@ -168,6 +168,7 @@ namespace Dallalor.Online
             if (userCreation == null)
             {
                 status.Fail("Failed loading file");
+                yield break;
             }
 
             outCreations.Add(userCreation);
@@ -231,7 +232,7 @@ namespace Dallalor.Online
                     yield return null;
                 }
 
-                if (dl.result == UnityWebRequest.Result.ConnectionError)
+                if (dl.result != UnityWebRequest.Result.Success)
                 {
                     status.Fail(dl.error);
                     dl.Dispose();
@@ -299,6 +300,7 @@ namespace Dallalor.Online
             if (userCreation == null)
             {
                 status.Fail("Failed loading file");
+                yield break;
             }
 
             outCreations.Add(userCreation);
@@ -526,6 +528,7 @@ namespace Dallalor.Online
 
             progressBar.fillAmount = 0.1f;
             progressUI.SetActive(true);
+            OnlineActionStatus callerStatus = status;
             status = new OnlineActionStatus();
             StartCoroutine(Globals.lootLocker.UploadPlayerCreation(item, status));
             while (status.progress < 1f)
@@ -578,6 +581,9 @@ namespace Dallalor.Online
             }
 
             progressUI.SetActive(false);
+
+            if (status.success) callerStatus.Succeed();
+            else callerStatus.Fail(status.message);
         }
 
         public void SaveKeptItems()
