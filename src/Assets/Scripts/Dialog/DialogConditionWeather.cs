@@ -23,7 +23,7 @@ namespace Dallalor.Dialog
                
                 foreach (var w in weather)
 				{
-					if (w == currentWeather)
+					if (w.ToLowerInvariant() == currentWeather)
 						return !invert;
 				}
 
