@@ -75,9 +75,11 @@ namespace Dallalor.Dialog
                     if (!gameObject)
                     {
                         Debug.LogError("Could not find Gameobject to message: " + lookup[trigger].nameOfMessageReceiver);
-                        return;
                     }
-                    gameObject.SendMessage(lookup[trigger].message);
+                    else
+                    {
+                        gameObject.SendMessage(lookup[trigger].message);
+                    }
                 }
 
                 if (!string.IsNullOrEmpty(lookup[trigger].eventMessengerID))
@@ -86,13 +88,13 @@ namespace Dallalor.Dialog
                     if (objs.Length == 0)
                     {
                         Debug.LogWarning("Couldn't find any event messengers to receive message call");
-                        return;
+                        continue;
                     }
                     objs = objs.Where(receiver => receiver.receiverID.ToLowerInvariant() == lookup[trigger].eventMessengerID.ToLowerInvariant()).ToArray();
                     if (objs.Length == 0)
                     {
                         Debug.LogWarning("Couldn't find any event messengers to receive message call from id");
-                        return;
+                        continue;
                     }
                     foreach (var o in objs)
                     {
