@@ -621,6 +621,7 @@ namespace Dallalor.Maker {
         /// Snaps the mouse cursor to the currently active widget.
         /// </summary>
         void SnapCursorToWidget() {
+            if (!activeWidget) return;
             _controls.cursorPosition = makerCam.WorldToScreenPoint(activeWidget.transform.position + activeWidget.transform.TransformDirection(activeWidgetCenter));
         }
 
@@ -995,7 +996,7 @@ namespace Dallalor.Maker {
 
             if (groupedSelectionHelper) {
                 //multiple pieces, scale pieces down
-                Vector3 newScale = groupedSelectionHelper.localScale + transformVector;
+                Vector3 newScale = groupSelectionTransformInfo.scale + transformVector;
                 //clamp scale between half and 1.5
                 newScale = new Vector3(Mathf.Clamp(newScale.x, 0.5f, 1.5f),
                                        Mathf.Clamp(newScale.y, 0.5f, 1.5f),
