@@ -30,7 +30,7 @@ namespace Dallalor.UICore
             
             if(resizePanel)
             {
-                float newHeight = Mathf.Max(resizePanelMinSize, resizePanelPadding + (Mathf.Ceil((float)((resources.Count + 1) / columns)) * (uiSize.y + padding.y)));
+                float newHeight = Mathf.Max(resizePanelMinSize, resizePanelPadding + (Mathf.Ceil((float)resources.Count / columns) * (uiSize.y + padding.y)));
                 resizePanel.sizeDelta = new Vector2(resizePanel.sizeDelta.x, newHeight);
             }
         }
