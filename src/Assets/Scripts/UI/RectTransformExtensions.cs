@@ -17,7 +17,7 @@ namespace Dallalor.UICore
                 RectTransformUtility.ScreenPointToWorldPointInRectangle(viewPort, tempScreenSpaceCorner, camera, out fromWorldPointTranslated);
                 
               
-                if (viewPort.rect.Contains(fromWorldPointTranslated))
+                if (viewPort.rect.Contains(viewPort.InverseTransformPoint(fromWorldPointTranslated)))
                 {
                     visibleCorners++;
                 }
