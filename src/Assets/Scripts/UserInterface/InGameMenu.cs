@@ -142,7 +142,6 @@ namespace Dallalor.UI
 
 			// Loads the screen, displaying a loading trail
 			loadingScreen = Instantiate(loadingScreenPrefab).GetComponent<UI_LoadingScreen>();
-			loadingScreen.Reset();
 
 			// Waits for the save
 			yield return StartCoroutine(FindObjectOfType<GameManager>().PreQuitSave(false));

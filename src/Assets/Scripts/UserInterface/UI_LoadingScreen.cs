@@ -42,6 +42,7 @@ namespace Dallalor.UICore
 		{
 			base.Reset();
 
+			StopSnapshot();
 			loadingSnapshotEvent = RuntimeManager.CreateInstance(loadingSnapshot);
 			loadingSnapshotEvent.start();
 		}
