@@ -587,6 +587,7 @@ namespace Dallalor.Tests
             Image fade = (Image)DialogTown.Get(screen, "fadeImage");
             Assert.Equal(1f, fade.color.a);
             Assert.True(((FMOD.Studio.EventInstance)DialogTown.Get(screen, "loadingSnapshotEvent")).isValid());
+            Object.Instantiate(h.t.a.loadingScreenPrefab); // a second one while the first shows goes again
             screen.Transition();
             Run(1.1f);
             Assert.True(screen.transitioning);
@@ -595,6 +596,7 @@ namespace Dallalor.Tests
             Run(0.3f);
             Assert.False(screen);
             Assert.False(((FMOD.Studio.EventInstance)DialogTown.Get(screen, "loadingSnapshotEvent")).isValid());
+            Assert.DoesNotContain(FMODUnity.RuntimeManager.Instances, i => i.isValid() && i.getDescription(out var d) == FMOD.RESULT.OK && d.getPath(out string path) == FMOD.RESULT.OK && path == "snapshot:/Loading");
             Assert.True(h.t.avatar.movement.levelLoaded);
 
             ScreenFade wipe = HudTown.Part<ScreenFade>(h.hud.transform, "Wipe", "fadeIn", true);

@@ -26,7 +26,10 @@ namespace Dallalor.UICore
 		private void Awake()
 		{
 			if (FindObjectsOfType<UI_LoadingScreen>().Length > 1)
+			{
 				Destroy(gameObject);
+				return;
+			}
 
 			DontDestroyOnLoad(gameObject);
 
