@@ -73,7 +73,7 @@ namespace Dallalor.Character
         
         public override void SetEmotion(Emotion emotion)
         {
-            if (!emotionLookup.ContainsKey(emotion))
+            if (emotionLookup != null && !emotionLookup.ContainsKey(emotion))
             {
                 WSDebug.LogWarning("Cannot show emotion: " + emotion.ToString().ToLowerInvariant(), gameObject);
                 return;
@@ -84,7 +84,7 @@ namespace Dallalor.Character
                 StartCoroutine(DelayEmotion(emotion));
                 return;
             }
-            if (!headMaterial) // If this stuff hasn't initialised yet we will run this from Start()
+            if (!_headMaterial) // If this stuff hasn't initialised yet we will run this from Start()
                 return;
             _headMaterial.SetFloat("_Blinking", 0f);
             
