@@ -160,7 +160,11 @@ namespace Dallalor.World
 
                 if (cameraTransform == null)
                 {
-                    cameraTransform = FindObjectOfType<GameCameraBase>().transform;
+                    var gameCamera = FindObjectOfType<GameCameraBase>();
+                    if (gameCamera)
+                    {
+                        cameraTransform = gameCamera.transform;
+                    }
                 }
 
                 if (cameraTransform == null)
