@@ -31,7 +31,7 @@ namespace Dallalor.World
         {
             if (expectedObject && expectedObject.GetComponent<ItemBase>().guid == placed.GetComponent<ItemBase>().guid)
             {
-                placedCount = Mathf.Min(placedCount + 1, expectedCount);
+                placedCount = placedCount + 1;
             }
 
             SaveAndCheck();
@@ -92,7 +92,7 @@ namespace Dallalor.World
                     }
                 }
             }
-            else
+            else if (placedCount < expectedCount)
             {
                 if (settingChange.value != "")
                 {
