@@ -63,13 +63,17 @@ namespace Dallalor.Character
 
         [HideInInspector]
         public bool fired;
+        private AnimationEvents firedBy;
+        private int firedFrame;
 
         public void Trigger(AnimationEvents sender)
         {
-            if (fired)
+            if (fired && firedBy == sender && firedFrame == Time.frameCount)
                 return;
             
             fired = true;
+            firedBy = sender;
+            firedFrame = Time.frameCount;
 
             if (spawnObject)
             {
@@ -165,7 +169,8 @@ namespace Dallalor.Character
             {
                 foreach (var action in sharedEvents.events)
                 {
-                    lookup.Add(action.name, action);
+                    if (!lookup.ContainsKey(action.name))
+                        lookup.Add(action.name, action);
                 }
             }
 
