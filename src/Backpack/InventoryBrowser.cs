@@ -127,7 +127,7 @@ namespace Dallalor.Backpack
                     if (wearable)
                     {
                         avatar.inventory.DecreaseItem(item, 1);
-                        avatar.GetComponent<PlayerCustomization>().Wear(wearable, true);
+                        if (!avatar.GetComponent<PlayerCustomization>().Wear(wearable, true)) avatar.inventory.Add(item.id, 1);
                         PlayClothingFX();
                         CloseInventory(false);
 
@@ -142,7 +142,7 @@ namespace Dallalor.Backpack
 						if(pattern && pattern.isWearable)
 						{
 							avatar.inventory.DecreaseItem(item, 1);
-                            avatar.GetComponent<PlayerCustomization>().Wear(pattern, true);
+                            if (!avatar.GetComponent<PlayerCustomization>().Wear(pattern, true)) avatar.inventory.Add(item.id, 1);
                             PlayClothingFX();
                             CloseInventory(false);
 

@@ -123,6 +123,22 @@ namespace Dallalor.Tests
             Assert.Null(t.inventory.equipped);
         }
 
+        [Fact]
+        public void P2_PuttingOnAShirtWithAFullBackpackKeepsBothShirts()
+        {
+            var t = new PlayerTown();
+            string shirt = "upper_02", oldShirt = t.a.upper.GetComponent<ItemBase>().guid;
+            t.Item<PlayerWearable>(shirt, "location", PlayerWearable.Location.Upper).AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            t.inventory.Add(shirt, 2);
+            for (int i = 0; t.inventory.HasSpace(); i++) t.inventory.Add(t.Item<ItemBase>("filler_" + i), 1, false);
+
+            Open(t);
+            Click(Slot(shirt));
+
+            Assert.Equal(oldShirt, t.avatar.customization.GetWornItemFor(PlayerWearable.Location.Upper).guid);
+            Assert.Equal(2, t.inventory.GetCountByID(shirt));
+        }
+
         /// <summary>A town with ground, the placer and a lamp (furniture) in the backpack.</summary>
         static PlayerTown LampTown()
         {

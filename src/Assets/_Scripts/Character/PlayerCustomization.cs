@@ -105,7 +105,7 @@ namespace Dallalor.Player
         }
 
         // Putting on a custom pattern design.
-        public void Wear(Pattern pattern, bool updateSettings = true)
+        public bool Wear(Pattern pattern, bool updateSettings = true)
         {
             GameObject newObj = null;
 
@@ -116,6 +116,10 @@ namespace Dallalor.Player
             }
 
             newObj = Wear(wearable, false);
+            if (newObj == null)
+            {
+                return false;
+            }
             if(newObj != null)
             {
                 var meshRenderer = newObj.GetComponent<PlayerWearableMesh>().skinnedMeshRenderer;
@@ -171,12 +175,19 @@ namespace Dallalor.Player
                 UpdateData();
                 avatar.actionHistory.NewAction(PlayerAction.ActionType.Appearance, wearable.location.ToString().ToLowerInvariant(), pattern.variant);
             }
+            return true;
         }
 
         // Put on a wearable
         public GameObject Wear(PlayerWearable item, bool updateSettings = true)
         {
             RemoveItem(item.location, true);
+
+            // The old item could not be taken off (e.g. inventory full), so keep it on.
+            if (item.location != PlayerWearable.Location.Hair && wornItems.ContainsKey(item.location) && wornItems[item.location])
+            {
+                return null;
+            }
 
             var wearableMesh = item as PlayerWearableFromMesh;
 
