@@ -36,8 +36,11 @@ namespace Dallalor.Player
             this.hairColor = copyFrom.hairColor;
             this.hairRootsColor = copyFrom.hairRootsColor;
             this.eyeColor = copyFrom.eyeColor;
-            this.items = new string[copyFrom.items.Length];
-            copyFrom.items.CopyTo(this.items, 0);
+            if (copyFrom.items != null)
+            {
+                this.items = new string[copyFrom.items.Length];
+                copyFrom.items.CopyTo(this.items, 0);
+            }
             this.freckles = copyFrom.freckles;
             this.cheeks = copyFrom.cheeks;
         }
