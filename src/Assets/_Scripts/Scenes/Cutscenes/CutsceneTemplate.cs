@@ -602,7 +602,7 @@ namespace Dallalor.Cutscenes {
                 FindObjectOfType<GameManager>().worldTime.NextDay(true);
             }
 
-            foreach (Villager vil in spawnedVillagers) {
+            foreach (GameObject vil in villagersInCutscene) {
                 vil.GetComponent<Villager>().inCutscene = false;
             }
 
