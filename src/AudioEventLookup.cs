@@ -27,11 +27,14 @@ namespace Dallalor.Maker
         {
             if (lookup == null)
             {
-                lookup = new Dictionary<string, string>();
+                var map = new Dictionary<string, string>();
                 foreach (var e in events)
                 {
-                    lookup.Add(e.key, e.fmodEvent);
+                    if (e.key == null || map.ContainsKey(e.key))
+                        continue;
+                    map.Add(e.key, e.fmodEvent);
                 }
+                lookup = map;
             }
 
             if (lookup.ContainsKey(id))
