@@ -411,7 +411,7 @@ namespace Dallalor.Backpack
 
             var asset = contentManager.Search(selectedItem.id);
             var dropped = avatar.DropPickup(new ObjectAmount(asset, (all ? selectedItem.amount : 1)), false);
-            if (selectedItem.itemData.GetType() != typeof(InventoryItemData))
+            if (selectedItem.itemData != null && selectedItem.itemData.GetType() != typeof(InventoryItemData))
             {
                 var iData = selectedItem.itemData as InventoryItemDataFlower;
                 if (iData != null)

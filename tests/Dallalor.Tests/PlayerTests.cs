@@ -613,6 +613,11 @@ namespace Dallalor.Tests
             Host.Frame();
             Assert.Equal("true", t.a.progressTracker.Get("carrot"));
             Assert.Equal(1, GameStats.GetStat("crops_harvested").value + GameStats.GetStat("crops_harvested_hq").value);
+
+            // The emptied can has no item data; dropping it takes it out of the backpack.
+            Open(t);
+            PopupEntry(t, Slot("can"), "Drop");
+            Assert.Equal(0, t.inventory.GetCountByID("can"));
         }
 
         [Fact]
