@@ -73,6 +73,19 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void TheTrainOpenedWithoutALoadingScreenStillBringsThePlayerToTown()
+        {
+            a = CoreAMenu.Boot("01", "01");
+            SceneManager.LoadScene("IntroTrain");
+            Host.Frame();
+            Assert.Null(Object.FindObjectOfType<Dallalor.UICore.UI_LoadingScreen>());
+
+            Host.RunUntil(() => SceneManager.GetActiveScene().name == Scenes.Town, 1200);
+
+            Assert.Equal(Scenes.Town, SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
         public void StartAgainErasesTheSlotButTheCharacter()
         {
             OldSaveAtTheTitleScreen();

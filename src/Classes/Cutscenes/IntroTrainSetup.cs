@@ -59,8 +59,11 @@ namespace Dallalor.Cutscenes
 
                 yield return new WaitForSeconds(10);
                 
-                loadingScreen.Reset();
-                loadingScreen.gameObject.SetActive(true);
+                if (loadingScreen)
+                {
+                    loadingScreen.Reset();
+                    loadingScreen.gameObject.SetActive(true);
+                }
                 
                 Globals.audioManager.LevelExit(townData);
 
