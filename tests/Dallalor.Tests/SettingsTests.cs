@@ -14,6 +14,8 @@ namespace Dallalor.Tests
             written.dontCompress = true;
             written.Set("language", "French");
             written.Increment("launches");
+            written.Increment("visits");
+            written.Increment("visits");
             written.ProcessQueue();
             written.Save();
 
@@ -25,6 +27,7 @@ namespace Dallalor.Tests
             Assert.True(read.loaded);
             Assert.Equal("French", read.Get("language"));
             Assert.Equal("1", read.Get("launches"));
+            Assert.Equal("2", read.Get("visits"));
             Assert.Equal("null", read.Get("resolution"));
         }
     }

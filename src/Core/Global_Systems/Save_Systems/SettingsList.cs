@@ -111,7 +111,8 @@ namespace Dallalor.Core.DataObjects
             {
                 string temp = "0";
                 if (settings.ContainsKey(change.settingName)) temp = settings[change.settingName];
-                int val = int.Parse(temp);
+                int val;
+                int.TryParse(temp, NumberStyles.Integer, CultureInfo.InvariantCulture, out val);
                 val += change.incrementAmount == 0 ? 1 : change.incrementAmount;
                 change.value = val.ToString(CultureInfo.InvariantCulture);
             }
@@ -172,19 +173,11 @@ namespace Dallalor.Core.DataObjects
         /// <param name="key"></param>
         public void Increment(string key)
         {
-            int current = 0;
-            var temp = Get(key);
-            if (temp != "null")
-            {
-                current = int.Parse(temp);
-            }
-
-            current++;
-
             SettingChange change = new SettingChange()
             {
                 settingName = key,
-                value = current.ToString(CultureInfo.InvariantCulture)
+                increment = true,
+                incrementAmount = 1
             };
 
             this.Set(change);
@@ -324,14 +317,17 @@ namespace Dallalor.Core.DataObjects
                 Type saveDataType = typeof(SaveManager.SaveObjectData);
                 if (assemblyName == saveDataType.Assembly.FullName)
                 {
-                    return saveDataType.Assembly.GetType(typeName, true);
+                    if (typeName == saveDataType.FullName) return saveDataType;
+                    throw new SerializationException("Unexpected type in save data: " + typeName);
                 }
 
                 foreach (var prefix in allowedTypePrefixes)
                 {
                     if (typeName.StartsWith(prefix, StringComparison.Ordinal))
                     {
-                        return Type.GetType(typeName + ", " + assemblyName, true);
+                        Type resolved = Type.GetType(typeName + ", " + assemblyName, true);
+                        if (resolved.GetGenericArguments().All(t => t == typeof(string))) return resolved;
+                        break;
                     }
                 }
 
