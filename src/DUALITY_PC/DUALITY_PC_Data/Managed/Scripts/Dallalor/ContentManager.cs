@@ -373,8 +373,10 @@ namespace Dallalor.Core {
 
                     // second, look for best match, and replace it with that (should only happen during beta files which have pattern and object material separate)
                 }
-                else if (betaMaterialListLookup.ContainsKey(name)) {
-                    foundMat = taldelinContentlookup.FindMaterial(betaMaterialListLookup[name]);
+                else {
+                    foundMat = betaMaterialListLookup.ContainsKey(name)
+                        ? taldelinContentlookup.FindMaterial(betaMaterialListLookup[name])
+                        : null;
                     if (foundMat) {
                         mats.Add(foundMat);
 
