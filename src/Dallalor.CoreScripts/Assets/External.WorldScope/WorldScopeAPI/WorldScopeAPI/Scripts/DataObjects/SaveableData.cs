@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System;
@@ -214,11 +215,43 @@ namespace Dallalor.Core.DataObjects
             }
 
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new PatternBinder();
             FileStream file = File.Open(path, FileMode.Open);
             SaveManager.SaveObjectData saveObjectData = (SaveManager.SaveObjectData)bf.Deserialize(file);
             data = (WUserPatternData)saveObjectData.data;
             file.Close();
             file.Dispose();
+        }
+
+        private sealed class PatternBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsAllowed(type))
+                {
+                    throw new SerializationException("Unexpected type in pattern file: " + typeName);
+                }
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsAllowed(type.GetElementType());
+                }
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    foreach (Type arg in type.GetGenericArguments())
+                    {
+                        if (!IsAllowed(arg)) return false;
+                    }
+                    return true;
+                }
+                return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+                    || type == typeof(DateTime) || type.Assembly == typeof(WUserPatternData).Assembly;
+            }
         }
     }
 }
