@@ -100,6 +100,7 @@ namespace Dallalor.Equipment
                     }
 
                     float minDist = 999999;
+                    interactObject = null;
 
                     foreach (var hit in hits.Where(h => h.collider.gameObject.GetComponent<Hittable>()))
                     {
@@ -111,7 +112,7 @@ namespace Dallalor.Equipment
                             interactObject = hit.collider.gameObject;
                         }
                     }
-                    return true;
+                    return interactObject != null;
                 }               
             }
 
