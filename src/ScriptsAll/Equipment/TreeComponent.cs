@@ -103,7 +103,7 @@ namespace Dallalor.Equipment
         public void ChopDown(GameObject sender, List<GameObject> spawnInfo)
         {
             PickFruit();
-            Vector3 axisDir = (sender.transform.position - transform.position); 
+            Vector3 axisDir = sender ? (sender.transform.position - transform.position) : transform.forward; 
             fallAxis = axisDir.normalized;
             FMODUnity.RuntimeManager.PlayOneShot(SFX_fell, transform.position);
             this.spawnInfo = spawnInfo;
@@ -120,7 +120,7 @@ namespace Dallalor.Equipment
             //begin falling
             if (treeFallRoutine == null)
             {
-                treeFallRoutine = sender.GetComponent<Dallalor.Player.Avatar>().StartCoroutine(AnimateFall());
+                treeFallRoutine = (sender ? sender.GetComponent<Dallalor.Player.Avatar>() : (MonoBehaviour)this).StartCoroutine(AnimateFall());
             }
 
             //Update layer so that it stops highlighting

@@ -105,6 +105,7 @@ namespace Dallalor.Equipment
         [SerializeField, FMODUnity.EventRef] string destructionItemSpawnAudioEvent;
         [SerializeField, FMODUnity.EventRef] string destructionAudioEvent;
         private bool spawning;
+        private int activeSpawnRoutines;
 
         void Start()
         {
@@ -212,8 +213,8 @@ namespace Dallalor.Equipment
                 {
                     if (!tree.chopped)
                     {
-                        EquipmentBase e = equipment.GetComponent<EquipmentBase>();
-                        tree.ChopDown(e.owner, spawnOnDestroy.GetItems());
+                        EquipmentBase e = equipment ? equipment.GetComponent<EquipmentBase>() : null;
+                        tree.ChopDown(e ? e.owner : null, spawnOnDestroy.GetItems());
 
                         if (destroyStatIncrement)
                             GameStats.IncrementStat(destroyStatIncrement.value, 1);
@@ -401,6 +402,7 @@ namespace Dallalor.Equipment
 
         private IEnumerator DoSpawnItems(List<GameObject> items, float spawnRadius = 0f, Transform aroundTransform = null, bool spawnAudio = true)
         {
+            activeSpawnRoutines++;
             spawning = true;
 
             foreach (var item in items)
@@ -409,7 +411,8 @@ namespace Dallalor.Equipment
                 yield return new WaitForSeconds(Random.Range(0f, 0.1f));
             }
 
-            spawning = false;
+            activeSpawnRoutines--;
+            spawning = activeSpawnRoutines > 0;
         }
 
         public GameObject SpawnItem(GameObject item, float spawnRadius = 0f, Transform aroundTransform = null, bool spawnAudio = true)
