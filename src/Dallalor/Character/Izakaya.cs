@@ -160,9 +160,10 @@ namespace Dallalor.Character
             {
                 for (int i = 0; i < allVillagers.Length; i++)
                 {
-                    if (allVillagers.Count(v => v != null && v.villagerData == allVillagers[i].villagerData) > 1)
+                    bool isPatron = spawnedPatrons.Contains(allVillagers[i].gameObject);
+                    if (!isPatron && allVillagers.Where((v, j) => j != i && v != null && v.villagerData == allVillagers[i].villagerData && (j < i || spawnedPatrons.Contains(v.gameObject))).Any())
                     {
-                        Destroy(allVillagers[i]);
+                        Destroy(allVillagers[i].gameObject);
                     }
                 }
             }
