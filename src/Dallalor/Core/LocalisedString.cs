@@ -52,7 +52,7 @@ namespace Dallalor.Core
 				translation[i] = "";	
 			}
 			
-			var splitLine = line.Split(new char[]{','});
+			var splitLine = SplitCsvLine(line);
 			
 			if(splitLine.Length == 0)
 			{
@@ -93,6 +93,40 @@ namespace Dallalor.Core
 				outputLine += ",\"" + v + "\"";
 			}
 			return outputLine;
+		}
+		
+		private static string[] SplitCsvLine(string line)
+		{
+			var parts = new List<string>();
+			var current = new System.Text.StringBuilder();
+			bool inQuotes = false;
+			for(int i = 0; i < line.Length; i++)
+			{
+				char c = line[i];
+				if(c == '"')
+				{
+					if(inQuotes && i + 1 < line.Length && line[i+1] == '"')
+					{
+						current.Append('"');
+						i++;
+					}
+					else
+					{
+						inQuotes = !inQuotes;
+					}
+				}
+				else if(c == ',' && !inQuotes)
+				{
+					parts.Add(current.ToString());
+					current.Length = 0;
+				}
+				else
+				{
+					current.Append(c);
+				}
+			}
+			parts.Add(current.ToString());
+			return parts.ToArray();
 		}
 	}
 }
