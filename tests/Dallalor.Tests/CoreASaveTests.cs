@@ -111,5 +111,24 @@ namespace Dallalor.Tests
             Assert.Contains("Corrupt save file: town", ErrorShown());
             Assert.True(Object.FindObjectOfType<GameManager>().loadingFailed);
         }
+
+        [Fact]
+        public void ALocationWithACorruptLevelFileCanBeLeftAgain()
+        {
+            GameAssets a = CoreAMenu.Town();
+            Directory.CreateDirectory(Globals.savePath);
+            using (var stream = File.Create(Globals.saveManager.ConvertPathToCompressed(Globals.savePath + "izakayaroom.hkl")))
+            using (var zip = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Compress))
+            using (var writer = new StreamWriter(zip))
+                writer.Write("<?xml version=\"1.0\"?><GameLocationContents><conte");
+            Globals.levelManager.GoToLocation(a.izakayaLocation);
+            Host.RunUntil(() => SceneManager.GetActiveScene().name == "IzakayaRoom", 600);
+            CoreAMenu.WaitForLevel();
+            Assert.Contains("Corrupt save file: izakayaroom", ErrorShown());
+
+            Globals.levelManager.GoToLocation(a.townLocation);
+            Host.RunUntil(() => SceneManager.GetActiveScene().name == Scenes.Town, 600);
+            Assert.Equal(Scenes.Town, SceneManager.GetActiveScene().name);
+        }
     }
 }

@@ -462,6 +462,7 @@ namespace Dallalor.Core
 					yield return wait;
 					break;
 				case SaveManager.LoadingStatus.Corrupt:
+					Globals.levelManager.transitioning = false;
 					break;
 				default:
 					throw new ArgumentOutOfRangeException();
