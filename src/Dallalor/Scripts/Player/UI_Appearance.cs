@@ -449,6 +449,8 @@ namespace Dallalor.Player
                     customization.SetColor("hair_roots", playerCustomizationOnStart.hairRootsColor.ToColor(), true);
                     customization.SetColor("eye", playerCustomizationOnStart.eyeColor.ToColor(), true);
                     customization.SetColor("skin", playerCustomizationOnStart.skinColor.ToColor(), true);
+                    customization.SetFreckles(playerCustomizationOnStart.freckles, true);
+                    customization.SetCheeks(playerCustomizationOnStart.cheeks, true);
 
                     foreach (var item in playerCustomizationOnStart.items)
                     {
