@@ -1,4 +1,5 @@
 using Dallalor.Core;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -37,10 +38,10 @@ namespace Dallalor.Shopping
 			hatLocations[0].transform.rotation = Quaternion.identity;
 
 			headLocations[0].GetComponent<ItemSettings>().Set("spawn_location",
-				string.Join(",", headSpawnLoc.x, headSpawnLoc.y, headSpawnLoc.z));
+				string.Join(",", headSpawnLoc.x.ToString(CultureInfo.InvariantCulture), headSpawnLoc.y.ToString(CultureInfo.InvariantCulture), headSpawnLoc.z.ToString(CultureInfo.InvariantCulture)));
 
 			hatLocations[0].GetComponent<ItemSettings>().Set("spawn_location",
-				string.Join(",", hatSpawnLoc.x, hatSpawnLoc.y, hatSpawnLoc.z));
+				string.Join(",", hatSpawnLoc.x.ToString(CultureInfo.InvariantCulture), hatSpawnLoc.y.ToString(CultureInfo.InvariantCulture), hatSpawnLoc.z.ToString(CultureInfo.InvariantCulture)));
 		}
 	}
 }
