@@ -235,6 +235,11 @@ namespace Dallalor.World.LevelGeneration
                     sp_inst.transform.SetParent(contentsTransform, true);
 
                     WPrefab prefab = sp_inst.GetComponent<WPrefab>();
+                    if (prefab == null)
+                    {
+                        suceeded = true;
+                        continue;
+                    }
                     prefab.Unpack();
                     placedGenStuff.Add(sp_inst, prefab);
 
