@@ -170,6 +170,11 @@ namespace Dallalor.Core
 					if (decompressionStatus == SaveManager.CompressionActionStatus.Failed)
 					{
 						Debug.LogError("Failed decompressing storage file");
+						loadingUI.SetActive(false);
+						Globals.editingStorage = false;
+						initialising = false;
+						avatar.hud.SetActive(true);
+						avatar.StopInteraction(gameObject);
 						yield break;
 					}
 					FileStream file = null;
