@@ -73,6 +73,8 @@ namespace Dallalor.Core
 					case TownRatingArea.AllAreas:
 						break;
 					case TownRatingArea.Farming:
+					case TownRatingArea.UniqueFish:
+					case TownRatingArea.HouseCount:
 						break;
 	                case TownRatingArea.Painting when Globals.instanceSettings.Get("painter_moved_in") != "true":
 	                case TownRatingArea.Online when Globals.instanceSettings.Get("online_welcome_shown") != "true":
