@@ -175,6 +175,9 @@ namespace Dallalor.Tests
 			w.avatar.InteractWith(w.chooser.gameObject);
 			OnInteractMaker(w);
 			w.chooser.NewFromBlueprint();
+			w.chooser.Cancel(false); // back on the resume prompt only closes it
+			Assert.Single(Directory.GetFiles(w.designs, "*_autosave.wob"));
+			w.chooser.NewFromBlueprint();
 			w.chooser.ConfirmPressed();
 			Host.Frame();
 

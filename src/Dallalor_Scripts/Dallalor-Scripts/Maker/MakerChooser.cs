@@ -368,7 +368,7 @@ using UnityEngine.UI;
         public void Cancel(bool fullCancel) {
             //If autosave prompt is open first close
             if (autoSavePrompt.activeInHierarchy && !fullCancel) {
-                DontResume();
+                HideResumePrompt();
                 return;
             }
             //Close edit/redo design
