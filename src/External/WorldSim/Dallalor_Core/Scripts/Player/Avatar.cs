@@ -412,9 +412,7 @@ namespace Dallalor.Player
                     }else if (ob == gameObject){
                         removeIndex.Add(i);
                     }
-                    else{
-                        i += 1;
-                    }
+                    i += 1;
                 }
                 removeIndex.Sort();
                 removeIndex.Reverse();
@@ -1524,9 +1522,7 @@ namespace Dallalor.Player
                     }
 
                     // record items the player has given
-                    foreach (ObjectAmount item in received) {
-                        taken.Add(item);
-                    }
+                    taken.Add(received[received.Count - 1]);
 
                     // check if given all items
                     int numberReceived = 0;
