@@ -50,12 +50,12 @@ namespace Dallalor.Quests
                 return 0;
             }
 
-            if(!lookup.ContainsKey(questID))
+            if(!lookup.ContainsKey(questID.ToLowerInvariant()))
             {
                 return -1;
             }
 
-            return lookup[questID].stage;
+            return lookup[questID.ToLowerInvariant()].stage;
         }
 
         public bool CanCompleteStage(string questID, int stage, GameObject avatar, Villager giver)
@@ -65,13 +65,13 @@ namespace Dallalor.Quests
                 Debug.LogError("Quest list not initialized!");
                 return false;
             }
-            if(!lookup.ContainsKey(questID))
+            if(!lookup.ContainsKey(questID.ToLowerInvariant()))
             {
                 WSDebug.Log("Missing quest for id: " + questID);
                 return false;
             }
 
-            return CanCompleteStage(lookup[questID], stage, avatar, giver);
+            return CanCompleteStage(lookup[questID.ToLowerInvariant()], stage, avatar, giver);
         }
 
         public bool CanCompleteStage(Quest quest, int stage, GameObject avatar, Villager giver = null)

@@ -652,6 +652,7 @@ namespace Dallalor.Tests
 
             carpenter.IncreaseRelationship("player");
             carpenter.IncreaseRelationship("player");
+            Assert.True(new DialogConditionQuestCheck(DialogConditionQuestCheck.Type.can_complete, "BridgeQuest").Check(point, dialog.villager, avatar)); // a dialog's "quest:BridgeQuest:can_complete"
             var action = new DialogActionQuest("BridgeQuest", "complete_stage");
             Run(action.Perform(point, dialog));
             settings.ProcessQueue();
