@@ -232,6 +232,8 @@ namespace Dallalor.Tests
             Assert.Equal(new[] { true, false }, Check(m, null, t.avatar, conditions));
             Assert.Equal("g_thanks", Run(m, dialog, "reward_new_bugs,succeeded:thanks,failed:later"));
             Assert.Equal(1, t.inventory.GetCountByID("bug_jar"));
+            Assert.Equal("g_thanks", Run(m, dialog, "reward_new_bugs,succeeded:thanks,failed:later")); // nothing new: nothing more given
+            Assert.Equal(1, t.inventory.GetCountByID("bug_jar"));
             t.collection.Catch("butterfly_blue", 7, CollectionSave.CollectedItem.Type.Bug);
             Assert.Equal(new[] { false, true }, Check(m, null, t.avatar, conditions));
 

@@ -328,7 +328,7 @@ namespace Dallalor.Core
         /// </returns>
         public bool RewardNewBugs(Avatar avatar)
         {
-            List<string> newCatches = GetNewBugCatches();
+            List<string> newCatches = GetNewBugCatches() ?? new List<string>();
             if (!avatar.inventory.HasSpace(newBugRewards))
                 return false;
 
@@ -345,7 +345,7 @@ namespace Dallalor.Core
 
         public bool RewardBugRecords(Avatar avatar)
         {
-            List<string> bugRecords = GetNewBugRecords();
+            List<string> bugRecords = GetNewBugRecords() ?? new List<string>();
             if (!avatar.inventory.HasSpace(bugRecordRewards))
                 return false;
             foreach (ObjectAmount option in bugRecordRewards)
@@ -475,6 +475,7 @@ namespace Dallalor.Core
                 {
                     activeChallenges.Remove(c);
                 }
+                completed.Clear();
 
                 // End update loop if no more challenges available
                 if (!activeChallenges.Any())
