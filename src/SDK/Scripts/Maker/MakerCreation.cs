@@ -514,8 +514,8 @@ namespace Dallalor.Maker {
 			objectData.data.customName = userCreation.data.customName;
 
 			//if blueprint has a name already, use that
-			MakerBlueprint bpInfo = blueprint.GetComponent<MakerBlueprint>();
-			if (!string.IsNullOrEmpty(bpInfo.customNameOverride)) {
+			MakerBlueprint bpInfo = blueprint ? blueprint.GetComponent<MakerBlueprint>() : null;
+			if (bpInfo && !string.IsNullOrEmpty(bpInfo.customNameOverride)) {
 				if (bpInfo.translateCustomName) {
 					objectData.data.customName = Loc.Translate(bpInfo.customNameOverride);
 				} else {
