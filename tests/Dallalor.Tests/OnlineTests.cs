@@ -176,6 +176,20 @@ namespace Dallalor.Tests
             Assert.Equal("failed:205", noMatch.message);
         }
 
+        [Fact]
+        public void AssetDataThatNeedsTagsFailsOnAFileWithoutOne()
+        {
+            string thumb = Path.Combine(home, "chair.wobt"), notes = Path.Combine(home, "notes.txt");
+            File.WriteAllBytes(thumb, new byte[] { 1 });
+            File.WriteAllText(notes, "notes");
+            LootLockerServer.AddAsset("5", "chair", null, null, (thumb, "purpose:PRIMARY_THUMBNAIL"), (notes, null));
+            LootLockerController controller = Make<LootLockerController>();
+
+            OnlineActionStatus status = Run(controller, s => controller.GetAssetData("5", new Dictionary<string, string>(), true, s));
+
+            Assert.Equal("failed:207", status.message);
+        }
+
         [Theory]
         [InlineData("spring_fair", false, false, true)]
         [InlineData("none", false, false, false)]

@@ -680,7 +680,7 @@ namespace Dallalor.Online
                                 if (file.tags == null)
                                 {
                                     pullStatus.Fail("216");
-                                    break;
+                                    return;
                                 }
                                 else
                                 {
@@ -762,7 +762,7 @@ namespace Dallalor.Online
             {
                 if (response.success && response.assets.Any())
                 {
-                    if (response.assets[0].storage.Length > 0)
+                    if (response.assets[0].storage != null && response.assets[0].storage.Length > 0)
                     {
                         foreach(var keyValue in response.assets[0].storage)
                         {
@@ -892,7 +892,7 @@ namespace Dallalor.Online
                 filters.Add(filterKey, filterValue);
                 LootLockerSDKManager.GetAssetNextList(count, callback, null, include, filters);
 
-                while (updateTarget == null)
+                while (updateTarget == null && !getStatus.isDone)
                 {
                     yield return null;
                 }
@@ -1001,7 +1001,7 @@ namespace Dallalor.Online
                     }
                 }, null, true, null, playerID);
 
-                while (updateTarget == null)
+                while (updateTarget == null && !getStatus.isDone)
                 {
                     yield return null;
                 }
@@ -1064,7 +1064,7 @@ namespace Dallalor.Online
                 {
                     status.Fail(response.text);
                 }
-            }, assetName, storageFilters, keyFilters);
+            }, assetName, storageFilters, lootLockerFilters);
 
             while(!status.isDone)
             {

@@ -186,7 +186,7 @@ namespace Dallalor.Online
                 if (f.tags == null)
                 {
                     status.Fail("216");
-                    break;
+                    yield break;
                 }
 
                 if (f.tags.Contains("purpose:PRIMARY_THUMBNAIL"))
