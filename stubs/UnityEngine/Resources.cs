@@ -69,6 +69,8 @@ namespace UnityEngine
 				if (!file.EndsWith(".meta") && Path.GetFileNameWithoutExtension(file).Equals(Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)) yield return Text(file);
 		}
 
+		public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+
 		public static Object Load(string path) => Load(path, typeof(Object));
 		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 		public static Object Load(string path, Type systemTypeInstance)

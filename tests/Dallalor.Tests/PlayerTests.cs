@@ -864,6 +864,19 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void P21_TheShopkeepersDialogOpensHisShopThatWaitsInactive()
+        {
+            var t = new PlayerTown();
+            var keeper = new GameObject("Shopkeeper").AddComponent<Dallalor.Character.DialogToShopInterface>();
+            keeper.interactor = t.avatar.gameObject;
+            GameObject shop = DialogTown.Off<InteractableObject>("FishShop").gameObject;
+
+            keeper.Shop("FishShop");
+            Host.RunUntil(() => false, 30);
+            Assert.True(shop.activeSelf);
+        }
+
+        [Fact]
         public void P22_GiveTheRequestedItemToAVillager()
         {
             var t = new PlayerTown();

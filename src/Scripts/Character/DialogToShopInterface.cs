@@ -18,7 +18,7 @@ namespace Dallalor.Character
 
             if (shopName != "")
             {
-                GameObject shop = GameObject.Find(shopName);
+                GameObject shop = FindShop(shopName);
                 StartCoroutine(DelayShop(shop, avatar));
             }
         }
@@ -27,6 +27,25 @@ namespace Dallalor.Character
         {
             Avatar avatar = interactor.GetComponent<Avatar>();
             StartCoroutine(DelaySell(avatar));
+        }
+
+        private static GameObject FindShop(string shopName)
+        {
+            GameObject shop = GameObject.Find(shopName);
+            if (shop != null)
+            {
+                return shop;
+            }
+
+            foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            {
+                if (go.name == shopName && go.scene.IsValid())
+                {
+                    return go;
+                }
+            }
+
+            return null;
         }
 
         IEnumerator DelayShop(GameObject shop, Avatar avatar)
