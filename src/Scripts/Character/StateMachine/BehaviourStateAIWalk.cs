@@ -81,6 +81,7 @@ namespace Dallalor.Character
 
             //Cancel if object is not in a valid state
             if (walkData.target && walkData.mode != StateBehaviourController.MoveBehaviourObject.Mode.Follow
+                && walkData.target.GetComponent<InteractableObject>()
                 && !walkData.target.GetComponent<InteractableObject>().canReceiveInteractions)
             {
                 Stop();
