@@ -38,11 +38,11 @@ namespace Dallalor.Dialog
             {
                 return resultPoints[result];
             }
-            if((int)result < (int)Result.succeeded && resultPoints.ContainsKey(Result.failed))
+            if(((int)result < (int)Result.succeeded || result == Result.fail_time || result == Result.fail_item) && resultPoints.ContainsKey(Result.failed))
             {
                 return resultPoints[Result.failed];
             }
-            else if ((int)result >= (int)Result.succeeded && resultPoints.ContainsKey(Result.succeeded))
+            else if ((int)result >= (int)Result.succeeded && result != Result.fail_time && result != Result.fail_item && resultPoints.ContainsKey(Result.succeeded))
             {
                 return resultPoints[Result.succeeded];
             }
@@ -151,6 +151,7 @@ namespace Dallalor.Dialog
                     dialog.dialogRequest = new RequestWeedPull(villagerRequest as RequestWeedPull);
                 }
             }
+            result = Result.succeeded;
         }
     }
 
