@@ -301,6 +301,23 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void TwoVillagersAskForAWoodenChairAndEachAcceptanceTellsTheWoodOnce()
+        {
+            var town = new DialogTown(a => Host.AddResource("Conversations/English/shy_wood", new TextAsset("pack:shy\noffer_wood\n{\ntype:request:chair\nto:take_wood\nCould you make me a chair?\n}\ntake_wood\n{\nchoice:Gladly.\naction:request_accept\nGreat!\n}\nwood_note\n{\ntype:request_creation_resource:wood\nMake it out of wood, please.\n}")),
+                ("Aiko", Vector3.right), ("Bento", new Vector3(-1f, 0f, 0f)));
+            foreach (Villager villager in new[] { town.Spawned(town.Villager("Aiko")), town.Spawned(town.Villager("Bento")) })
+            {
+                villager.villagerData.IncreaseRelationship("player");
+                villager.villagerData.request = new RequestCreation { makerCategory = Item.MakerCategory.Chair, variant = "chair", requiredResourceType = Item.ResourceType.Wood, status = RequestStatus.Pending };
+                UnityEngine.Random.InitState(1); // draws that pick this pack's offer over the generic one
+                town.Talk(villager);
+                Assert.Equal(new[] { "Could you make me a chair?" }, town.Choose("I can help you with that"));
+                Assert.Equal(new[] { "Great!", "Make it out of wood, please." }, town.Choose("Gladly."));
+                town.Continue();
+            }
+        }
+
+        [Fact]
         public void AVillagerAsksForADeliveryInATalkAndTheRecipientThanksForIt()
         {
             var town = new DialogTown(null, ("Aiko", Vector3.right), ("Builder", new Vector3(-1f, 0f, 0f)));

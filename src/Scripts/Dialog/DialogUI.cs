@@ -452,6 +452,7 @@ namespace Dallalor.Dialog
 
         private void DisplayPointContent(DialogPoint point)
         {
+            int originalLineCount = point.lines.Count;
             if (point.actions.Any((DialogAction a) => { return a.GetType() == typeof(DialogActionRequestAccept); }) && additionalRequestInfo != null && additionalRequestInfo.Count > 0)
             {
                 point.lines.AddRange(additionalRequestInfo);
@@ -467,6 +468,7 @@ namespace Dallalor.Dialog
             currentSpeaker.GetComponent<FaceAnimation>().SetMouthFlapping(true);
 
             List<string> lines = PopulateLines(point);
+            point.lines.RemoveRange(originalLineCount, point.lines.Count - originalLineCount);
             if (lines.Count == 0)
             {
                 Debug.LogError("Zero lines returned for dialogue point: " + point.id +" in file: "+point.source);
