@@ -38,9 +38,10 @@ namespace Dallalor.Equipment
 
             if (weather)
             {
-                float windTarget = weather.currentWeather.wind * windVariation.Evaluate(windVariationTime) * windAffectDistance;
-                float windTargetHeight = windTarget / (weather.currentWeather.wind * windVariation.Evaluate(windVariationTime))
-                            * windAffectDistance * 0.1f;
+                float windFactor = weather.currentWeather.wind * windVariation.Evaluate(windVariationTime);
+                float windTarget = windFactor * windAffectDistance;
+                float windTargetHeight = windFactor != 0f ? windTarget / windFactor
+                            * windAffectDistance * 0.1f : 0f;
 
                 dest += new Vector3(windTarget, -windTargetHeight, 0);
             }
