@@ -1415,6 +1415,12 @@ namespace Dallalor.Tests
             Host.Frame();
             Assert.Equal("true", t.a.instanceSettings.Get("boulder_cleared"));
             Assert.Equal("null", t.a.instanceSettings.Get("far_cleared"));
+
+            // Off the field there is no ground in front: no bomb is thrown.
+            t.avatar.transform.position = new Vector3(40, 0, 40);
+            Swing(t);
+            Assert.Null(Object.FindObjectOfType<EquipmentBombProjectile>());
+            Assert.Equal(1, t.inventory.GetCountByID("bomb"));
         }
 
         [Fact]

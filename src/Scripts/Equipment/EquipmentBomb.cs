@@ -20,6 +20,7 @@ namespace Dallalor.Equipment
         {
             base.Use();
 
+            success = false;
             if (Physics.Raycast(GetHitLocation() + new Vector3(0, 1, 0), 
                     -Vector3.up, 
                     out RaycastHit hit, 2, 
