@@ -68,6 +68,7 @@ namespace Dallalor.Fishing {
 
         private void OnEnable() {
             fish = new List<GameObject>();
+            spawnRoutine = null;
 
             StartCoroutine("CheckFish");
         }
@@ -173,9 +174,8 @@ namespace Dallalor.Fishing {
                 // it is currently available as a catchable fish.
                 CollectingChallenge challenge = _collectionSave.currentFishingChallenge;
 
-                if (challenge.toCatch.item && !available.Contains(challenge.toCatch.item)) {
+                if (challenge.toCatch.item && available.Contains(challenge.toCatch.item)) {
                     currentCollectionFish = challenge.toCatch.item;
-                    available.Add(currentCollectionFish);
                 }
             }
 
