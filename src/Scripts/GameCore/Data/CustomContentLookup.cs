@@ -379,7 +379,11 @@ namespace Dallalor.Core
                 return LoadCustomObject(objectPath, true).Item2;
             }
 
-            string patternPath = ContentManager.manager.playerContentPath + id + Globals.contentManager.customPatternExtension;
+            string patternPath = ContentManager.manager.bundledContentPath + id + Globals.contentManager.customPatternExtension;
+            if (!File.Exists(patternPath))
+            {
+                patternPath = ContentManager.manager.playerContentPath + id + Globals.contentManager.customPatternExtension;
+            }
 
             if (File.Exists(patternPath))
             {
