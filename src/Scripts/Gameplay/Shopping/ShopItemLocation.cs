@@ -51,7 +51,7 @@ namespace Dallalor.Shopping
                 mySettings.Set("item_type", type.ToString());
                 if (spawnTransform)
                 {
-                    mySettings.Set("spawn_location", string.Join(",", spawnTransform.position.x, spawnTransform.position.y, spawnTransform.position.z));
+                    mySettings.Set("spawn_location", string.Join(",", spawnTransform.position.x.ToString(CultureInfo.InvariantCulture), spawnTransform.position.y.ToString(CultureInfo.InvariantCulture), spawnTransform.position.z.ToString(CultureInfo.InvariantCulture)));
                     spawnLocation = spawnTransform.position;
                 }
             }
@@ -108,7 +108,7 @@ namespace Dallalor.Shopping
                 }
 
                 // Randomize the probability
-                float displayProbability = UnityEngine.Random.Range(0f, items.Sum((i) => i.GetComponent<ItemBase>().storeProbability));
+                float displayProbability = UnityEngine.Random.Range(0f, remainingItemsForLocation.Sum((i) => i.GetComponent<ItemBase>().storeProbability));
 
                 // Choose the item based on our probability
                 for (int i = 0; i < remainingItemsForLocation.Count; i++)
