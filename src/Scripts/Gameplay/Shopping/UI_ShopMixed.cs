@@ -15,10 +15,11 @@ namespace Dallalor.Shopping
         {
             var modifiedItems = Instantiate(itemCollections.itemLists[0]);
             modifiedItems.items.AddRange(craftables.items.Where(i => i.GetComponent<CraftableInfo>().AvailableForUnlock()).ToList());
-            itemCollections.itemLists.Clear();
-            itemCollections.itemLists.Add(modifiedItems);
+            var modifiedCollections = Instantiate(itemCollections);
+            modifiedCollections.itemLists.Clear();
+            modifiedCollections.itemLists.Add(modifiedItems);
             
-            base.Show(sender, itemCollections, types);
+            base.Show(sender, modifiedCollections, types);
         }
     }
 }
