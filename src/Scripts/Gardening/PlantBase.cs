@@ -264,7 +264,7 @@ namespace Dallalor.Gardening
                             toGive = highQualityProduce;
                             highQuality = true;
                         }
-                        else if (chosenChance < mediumQualityChance)
+                        else if (chosenChance < totalEditorChance)
                         {
                             toGive = mediumQualityProduce;
                         }
