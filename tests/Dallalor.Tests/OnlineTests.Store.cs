@@ -201,6 +201,22 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void O2_ASlotWhoseAssetIsGoneLeavesTheNextSlotInPlace()
+        {
+            OtherPlayerUploads("Sofa", out int sofa);
+            Assert.True(Run(lootLocker, s => lootLocker.SetPlayerStorageKeyValue("store_slot_0", "999999", true, s)).success);
+            Assert.True(Run(lootLocker, s => lootLocker.SetPlayerStorageKeyValue("store_slot_1", sofa.ToString(), true, s)).success);
+            Globals.levelManager.playerStoreID = "local";
+            OnlineShopController shop = Shop("Player", 8);
+
+            Until(() => !UnityEngine.Object.FindObjectOfType<UI_OnlineLoadingScreen>());
+
+            Assert.Equal("Empty slot", SlotText(shop, 0, "creationNameText"));
+            Assert.Equal("Sofa", SlotText(shop, 1, "creationNameText"));
+            Assert.Equal("Empty slot", SlotText(shop, 2, "creationNameText"));
+        }
+
+        [Fact]
         public void O4_VisitAStoreByCreatorCodeAndKeepADesign()
         {
             string uid = OtherPlayerUploads("Sofa");

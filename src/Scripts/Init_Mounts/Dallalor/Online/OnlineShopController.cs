@@ -347,6 +347,8 @@ namespace Dallalor.Online
                     {
                         Debug.LogError("Failed getting Asset for slot: " + i.ToString());
                         Debug.Log(pullStatus.message);
+                        while (lootLockerAssets.Count <= i) lootLockerAssets.Add(null);
+                        while (objectData.Count <= i) objectData.Add(null);
                         continue;
                     }
 
@@ -357,6 +359,7 @@ namespace Dallalor.Online
                     {
                         Debug.LogError("Failed Pulling Item for slot: " + i.ToString());
                         Debug.Log(pullStatus.message);
+                        while (objectData.Count <= i) objectData.Add(null);
                         continue;
                     }
                 }
