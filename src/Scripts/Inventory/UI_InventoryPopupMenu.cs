@@ -111,16 +111,14 @@ namespace Dallalor.Backpack
             // Check if rod has bait added, show remove option if has
             if (prefabObject.GetComponent<FishingRod>())
             {
-                if(selectedItem.itemData == null)
+                if(selectedItem.itemData != null)
                 {
-                    return;
-                }
+                    InventoryItemDataFishingRod data = selectedItem.itemData as InventoryItemDataFishingRod;
 
-                InventoryItemDataFishingRod data = selectedItem.itemData as InventoryItemDataFishingRod;
-
-                if (data != null && data.attachedBait != "")
-                {
-                    options.Add(new PopupMenuAction("remove_bait", RemoveBait));
+                    if (data != null && data.attachedBait != "")
+                    {
+                        options.Add(new PopupMenuAction("remove_bait", RemoveBait));
+                    }
                 }
                 
             }
@@ -182,6 +180,16 @@ namespace Dallalor.Backpack
                 rodData.attachedBaitAmount += selectedItem.amount;
                 inventoryBrowser.inventory.equipped.itemData = rodData;
                 inventoryBrowser.inventory.RemoveItem(selectedItem);
+                GameObject equippedRod = inventoryBrowser.avatar.carriedEquipment;
+                if (equippedRod && equippedRod.GetComponent<ItemBase>().guid == inventoryBrowser.inventory.equipped.id)
+                {
+                    FishingRod liveRod = equippedRod.GetComponent<FishingRod>();
+                    GameObject liveBait = contentManager.Search(rodData.attachedBait);
+                    if (liveRod && liveBait)
+                    {
+                        liveRod.SetBait(liveBait.GetComponent<FishingBait>(), rodData.attachedBaitAmount);
+                    }
+                }
                 ReturnControl();
                 this.gameObject.SetActive(false);
                 inventoryBrowser.OpenInventory();
