@@ -290,7 +290,7 @@ namespace Dallalor.Quests
                 else
                 {
                     // Read using old system
-                    BinaryFormatter bf = new BinaryFormatter();
+                    BinaryFormatter bf = new BinaryFormatter { Binder = new SaveManager.SaveDataBinder() };
                     SaveManager.SaveObjectData data = (SaveManager.SaveObjectData)bf.Deserialize(fs);
                     
                     foreach(var item in (Dictionary<string, int>)data.data)

@@ -157,7 +157,7 @@ namespace Dallalor.Core
                 }
                 else
                 {
-                    SaveManager.SaveObjectData saveObjectData = (SaveManager.SaveObjectData)new BinaryFormatter().Deserialize(fs);
+                    SaveManager.SaveObjectData saveObjectData = (SaveManager.SaveObjectData)new BinaryFormatter { Binder = new SaveManager.SaveDataBinder() }.Deserialize(fs);
                     data = (CollectionSaveData)saveObjectData.data;
                 }
             }

@@ -198,7 +198,7 @@ namespace Dallalor.Online {
                     inbox = serializer.Deserialize(stream) as List<LetterBase>;
                 }
                 else {
-                    SaveManager.SaveObjectData dataObject = (SaveManager.SaveObjectData)(new BinaryFormatter()).Deserialize(stream);
+                    SaveManager.SaveObjectData dataObject = (SaveManager.SaveObjectData)(new BinaryFormatter { Binder = new SaveManager.SaveDataBinder() }).Deserialize(stream);
                     inbox = (List<LetterBase>)dataObject.data;
                 }
             }

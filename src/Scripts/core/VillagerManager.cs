@@ -275,7 +275,7 @@ namespace Dallalor.Core
                 }
                 else
                 {
-                    System.Runtime.Serialization.Formatters.Binary.BinaryFormatter binaryFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    System.Runtime.Serialization.Formatters.Binary.BinaryFormatter binaryFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new SaveManager.SaveDataBinder() };
                     SaveManager.SaveObjectData serializableObject = (SaveManager.SaveObjectData)binaryFormatter.Deserialize(reader);
                     Dictionary<string, VillagerSaveData> legacyData = (Dictionary<string, VillagerSaveData>)serializableObject.data;
                     foreach (KeyValuePair<string, VillagerSaveData> keyValuePair in legacyData)

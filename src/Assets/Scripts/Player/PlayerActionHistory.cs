@@ -46,7 +46,7 @@ namespace Dallalor.Player
                     }
                     else
                     {
-                        var data = (SaveManager.SaveObjectData) new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(fs);
+                        var data = (SaveManager.SaveObjectData) new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new SaveManager.SaveDataBinder() }.Deserialize(fs);
                         actions = (List<PlayerAction>) data.data;
                     }
                     

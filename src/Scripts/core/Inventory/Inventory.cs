@@ -743,7 +743,7 @@ namespace Dallalor.Core
 				}
 				else
 				{
-					SaveManager.SaveObjectData data = (SaveManager.SaveObjectData) new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
+					SaveManager.SaveObjectData data = (SaveManager.SaveObjectData) new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new SaveManager.SaveDataBinder() }.Deserialize(stream);
 					inventoryItems = (InventoryItem[]) data.data;
 				}
 				

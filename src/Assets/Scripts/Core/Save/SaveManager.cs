@@ -33,6 +33,28 @@ namespace Dallalor.Core {
             public string   version;
             public System.Object   data;
         }
+
+        public sealed class SaveDataBinder : SerializationBinder {
+            public override Type BindToType(string assemblyName, string typeName) {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type != null && IsAllowed(type)) {
+                    return type;
+                }
+                throw new SerializationException("Unexpected type in save file: " + typeName);
+            }
+
+            private static bool IsAllowed(Type t) {
+                if (t.IsArray) {
+                    return IsAllowed(t.GetElementType());
+                }
+                if (t.IsGenericType) {
+                    Type def = t.GetGenericTypeDefinition();
+                    return (def.Namespace == "System.Collections.Generic" || def == typeof(Nullable<>)) && t.GetGenericArguments().All(IsAllowed);
+                }
+                return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(DateTime) || t == typeof(decimal)
+                    || t.Assembly == typeof(SaveObjectData).Assembly;
+            }
+        }
         
         BinaryFormatter _binaryFormatter;
         
@@ -120,7 +142,7 @@ namespace Dallalor.Core {
             levelSaveStatus     =  SaveStatus.Idle;
             initialLoadComplete =  false;
             levelStreams        = new Dictionary<string, LevelSaveStream>();
-            _binaryFormatter    = new BinaryFormatter();
+            _binaryFormatter    = new BinaryFormatter { Binder = new SaveDataBinder() };
             _levelXmlSerializer = new XmlSerializer(typeof(GameLocationContents));
         }
 

@@ -246,7 +246,7 @@ namespace Dallalor.Core.DataObjects
             FileStream file = null;
             try
             {
-                BinaryFormatter bf = new BinaryFormatter();
+                BinaryFormatter bf = new BinaryFormatter { Binder = new SaveManager.SaveDataBinder() };
                 file = File.Open(data.path, FileMode.Open);
                 object loaded = bf.Deserialize(file);
                 if (loaded.GetType() == typeof(SaveManager.SaveObjectData))
