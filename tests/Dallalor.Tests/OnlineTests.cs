@@ -149,6 +149,21 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void O9_BackToTheTitleKeepsTheOneOnlineController()
+        {
+            Example.Scenes.Register();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Boot");
+            Host.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu", 10);
+            OnlineController first = UnityEngine.Object.FindObjectOfType<OnlineController>();
+
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+            for (int i = 0; i < 10; i++) Host.Frame(0.1f);
+
+            Assert.Same(first, Assert.Single(UnityEngine.Object.FindObjectsOfType<OnlineController>()));
+            Assert.Same(first, OnlineController.activeController);
+        }
+
+        [Fact]
         public void ListsPageThroughEveryMatchingAssetUpToTheEmptyPage()
         {
             LootLockerController controller = Make<LootLockerController>();

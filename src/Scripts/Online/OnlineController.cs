@@ -13,8 +13,9 @@ namespace Dallalor.Online {
         public static OnlineController activeController;
 
         void Awake() {
-            if (FindObjectsOfType<LootLockerController>().Length > 1) {
+            if (FindObjectsOfType<OnlineController>().Length > 1) {
                 Destroy(gameObject);
+                return;
             }
             DontDestroyOnLoad(gameObject);
 
