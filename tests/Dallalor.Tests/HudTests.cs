@@ -373,6 +373,12 @@ namespace Dallalor.Tests
             string[] labels = Object.FindObjectsOfType<Button>(true).Select(b => b.GetComponentInChildren<Text>(true).text).ToArray();
             Assert.Contains("Aiko", labels);
             Assert.Contains("All Deliver: " + h.t.a.bench, labels); // the start's request items
+            Click("<< Back");
+            Click("Request Test Tools");
+            var residents = h.t.a.villagerManager.villagers.Take(2).ToList();
+            residents.ForEach(v => v.status.saveData.home = v.name + "_house"); // two residents, as a save has them
+            Click("All Request: " + h.t.a.bench);
+            Assert.Equal(residents.Select(v => v.name.ToLowerInvariant()), residents.Select(v => v.request.giver)); // each resident gives her own request
             debug.ShowError("boom");
             Assert.EndsWith("\nboom", ((Text)DialogTown.Get(debug, "debugTextArea")).text);
 

@@ -285,8 +285,12 @@ namespace Dallalor.DebugTools{
             creation.startDay = UnityEngine.Object.FindObjectOfType<GameManager>().worldTime.GetPlaytimeGameDays();
 
             foreach (var villager in villagerManager.villagers.Where(v => v.resident)) {
-                creation.giver = villager.name.ToLowerInvariant();
-                villager.request = creation;
+                RequestCreation villagerCreation = new RequestCreation(new Request());
+                villagerCreation.blueprintID = creation.blueprintID;
+                villagerCreation.duration = creation.duration;
+                villagerCreation.startDay = creation.startDay;
+                villagerCreation.giver = villager.name.ToLowerInvariant();
+                villager.request = villagerCreation;
             }
         }
 
@@ -297,8 +301,12 @@ namespace Dallalor.DebugTools{
             requestItem.startDay = UnityEngine.Object.FindObjectOfType<GameManager>().worldTime.GetPlaytimeGameDays();
 
             foreach (var villager in villagerManager.villagers.Where(v => v.resident)) {
-                requestItem.giver = villager.name.ToLowerInvariant();
-                villager.request = requestItem;
+                RequestItem villagerRequestItem = new RequestItem(new Request());
+                villagerRequestItem.itemGuid = requestItem.itemGuid;
+                villagerRequestItem.duration = requestItem.duration;
+                villagerRequestItem.startDay = requestItem.startDay;
+                villagerRequestItem.giver = villager.name.ToLowerInvariant();
+                villager.request = villagerRequestItem;
             }
         }
 
@@ -309,8 +317,12 @@ namespace Dallalor.DebugTools{
             requestWeedPull.startDay = UnityEngine.Object.FindObjectOfType<GameManager>().worldTime.GetPlaytimeGameDays();
 
             foreach (var villager in villagerManager.villagers.Where(v => v.resident)) {
-                requestWeedPull.giver = villager.name.ToLowerInvariant();
-                villager.request = requestWeedPull;
+                RequestWeedPull villagerWeedPull = new RequestWeedPull(new Request());
+                villagerWeedPull.weedsRequired = requestWeedPull.weedsRequired;
+                villagerWeedPull.duration = requestWeedPull.duration;
+                villagerWeedPull.startDay = requestWeedPull.startDay;
+                villagerWeedPull.giver = villager.name.ToLowerInvariant();
+                villager.request = villagerWeedPull;
             }
         }
 
@@ -321,9 +333,13 @@ namespace Dallalor.DebugTools{
             requestDelivery.startDay = UnityEngine.Object.FindObjectOfType<GameManager>().worldTime.GetPlaytimeGameDays();
 
             foreach (var villager in villagerManager.villagers.Where(v => v.resident)) {
-                requestDelivery.giver = villager.name.ToLowerInvariant();
-                requestDelivery.recipient = villagerManager.GetRandomVillager(villager.name.ToLowerInvariant()).name.ToLowerInvariant();
-                villager.request = requestDelivery;
+                RequestDelivery villagerDelivery = new RequestDelivery(new Request());
+                villagerDelivery.itemGuid = requestDelivery.itemGuid;
+                villagerDelivery.duration = requestDelivery.duration;
+                villagerDelivery.startDay = requestDelivery.startDay;
+                villagerDelivery.giver = villager.name.ToLowerInvariant();
+                villagerDelivery.recipient = villagerManager.GetRandomVillager(villager.name.ToLowerInvariant()).name.ToLowerInvariant();
+                villager.request = villagerDelivery;
             }
         }
 
