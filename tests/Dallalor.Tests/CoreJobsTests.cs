@@ -493,6 +493,22 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void C20_ATournamentWithoutResidentsIsWonByThePlayerAlone()
+        {
+            Town(32, g => Tournament());
+            worldTime.SetHour(9);
+            Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<FishingTournamentController>()?.started == true, 1000, 0.1f);
+            var controller = UnityEngine.Object.FindObjectOfType<FishingTournamentController>();
+            controller.CaughtFish(fish.GetComponent<Dallalor.Fishing.FishVariant>());
+            Assert.Equal(0, controller.GetTopVillagerScore());
+            worldTime.SetHour(15);
+            Host.RunUntil(() => controller.awarded, 1000, 0.1f);
+            Assert.True(Globals.saveManager.Save(true));
+            Assert.Single(mail.inbox, l => l.id.StartsWith("fish_prize_"));
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void C20_TheLeaderboardShowsTheTournamentWithALeadingPlayerOnTop()
         {
             Residents("Aiko", "Builder");

@@ -104,12 +104,15 @@ namespace Dallalor.Script.Seasonal
 
 			fishToCatch = fishInSeason[Random.Range(0, fishInSeason.Count)];
 			while (fishToCatch.fish.spawnCriteria.location == FishingArea.LocationType.Pond
-					&& Globals.instanceSettings.Get("visited_grove") == "null")
+					&& Globals.instanceSettings.Get("visited_grove") == "null"
+					&& fishInSeason.Any((FishPrizeAmounts f) => f.fish.spawnCriteria.location != FishingArea.LocationType.Pond))
 			{
 				fishToCatch = fishInSeason[Random.Range(0, fishInSeason.Count)];
 			}
 
 			IEnumerable<VillagerData> residents = _villagerManager.villagers.Where((VillagerData v) => v.resident);
+
+			scores = new Dictionary<VillagerData, FishingCompetitorScore>();
 
 			if (residents.Any())
 			{
@@ -377,13 +380,13 @@ namespace Dallalor.Script.Seasonal
 			if (fishCaught == 0)
 				return false;
 			var orderedScores = scores.Values.ToList().OrderByDescending(s => s.score);
-			return fishCaught > orderedScores.ToList()[0].score;
+			return fishCaught > orderedScores.Select(s => s.score).FirstOrDefault();
 		}
 
 		public int GetTopVillagerScore()
 		{
 			var orderedScores = scores.Values.ToList().OrderByDescending(s => s.score);
-			return orderedScores.ToList()[0].score;
+			return orderedScores.Select(s => s.score).FirstOrDefault();
 		}
 
 		public void EndTournament()
