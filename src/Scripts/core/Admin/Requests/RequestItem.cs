@@ -36,6 +36,8 @@ namespace Dallalor.Core
 
             this.duration = copyFrom.duration;
             this.startDay = copyFrom.startDay;
+            this.statIncrement = copyFrom.statIncrement;
+            this.instanceSetting = copyFrom.instanceSetting;
         }
         #endregion
 
