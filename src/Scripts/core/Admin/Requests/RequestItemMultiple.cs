@@ -39,6 +39,8 @@ namespace Dallalor.Core
 
             this.duration = copyFrom.duration;
             this.startDay = copyFrom.startDay;
+            this.statIncrement = copyFrom.statIncrement;
+            this.instanceSetting = copyFrom.instanceSetting;
             this.unlockFirstItemOnComplete = copyFrom.unlockFirstItemOnComplete;
         }
         #endregion
