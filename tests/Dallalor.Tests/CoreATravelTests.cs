@@ -65,5 +65,19 @@ namespace Dallalor.Tests
             Assert.Equal(new Vector3(7, 0, 7), Object.FindObjectsOfType<PlaceableItem>().Single().transform.position);
             Assert.Null(a.townLocation.previousLocation);
         }
+
+        [Fact]
+        public void ALocationWithoutAudioBanksStillLoads()
+        {
+            TownWithBeach();
+            beach.audioBanks = null;
+            Object.FindObjectOfType<Door>().Enter();
+            Host.RunUntil(() => SceneManager.GetActiveScene().name == "Beach", 10);
+            CoreAMenu.WaitForLevel();
+
+            Assert.Equal("Beach", Object.FindObjectOfType<GameLocation>().locationData.name);
+            Assert.True(Avatar.player0.gameObject.activeSelf);
+            Assert.False(Globals.levelManager.transitioning);
+        }
     }
 }

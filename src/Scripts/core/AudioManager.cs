@@ -241,7 +241,7 @@ namespace Dallalor.Core
             {
                 WSDebug.LogWarning("Empty audio bank names in level data " + location.name);
             }
-            _bankLoader.Banks = location.audioBanks.Where(bank => !String.IsNullOrEmpty(bank)).ToList();
+            _bankLoader.Banks = (location.audioBanks ?? Enumerable.Empty<string>()).Where(bank => !String.IsNullOrEmpty(bank)).ToList();
             _bankLoader.Load();
 
             string ambientEventName = nextLocation.ambientTrack;
@@ -399,7 +399,11 @@ namespace Dallalor.Core
 
         public void PlaySound(string sound, Vector3 position, bool distanceCull = false)
         {
-	        if (distanceCull && Vector3.Distance(position, avatar.transform.position) > 20)
+	        if (distanceCull && !avatar)
+	        {
+		        avatar = Avatar.player0;
+	        }
+	        if (distanceCull && (!avatar || Vector3.Distance(position, avatar.transform.position) > 20))
 	        {
 		        return;
 	        }
