@@ -121,6 +121,7 @@ namespace Dallalor.Core
                 else
                 {
                     BinaryFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new BuildingsBinder();
                     SaveManager.SaveObjectData data = (SaveManager.SaveObjectData) formatter.Deserialize(fileStream);
                     buildings = (List<BuildingData>) data.data;
                 }
@@ -139,6 +140,24 @@ namespace Dallalor.Core
             }
 
             GenerateLookup();
+        }
+
+        private sealed class BuildingsBinder : SerializationBinder
+        {
+            private static readonly Type[] allowed =
+            {
+                typeof(SaveManager.SaveObjectData), typeof(List<BuildingData>), typeof(BuildingData), typeof(BuildingData[])
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type != null && (Array.IndexOf(allowed, type) >= 0 || type.IsPrimitive || type == typeof(string)))
+                {
+                    return type;
+                }
+                throw new SerializationException("Unexpected type in save file: " + typeName);
+            }
         }
 
         public BuildingData GetDataFor(string id)

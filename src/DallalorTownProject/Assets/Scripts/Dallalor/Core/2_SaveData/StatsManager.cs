@@ -57,6 +57,7 @@ namespace Dallalor.Core
 					else
                     {
 						BinaryFormatter bf = new BinaryFormatter();
+						bf.Binder = new StatsBinder();
 						SaveManager.SaveObjectData wrapper = (SaveManager.SaveObjectData)bf.Deserialize(file);
 						loadedStats = (List<TrackedStatistic>)wrapper.data;
 					}
@@ -85,6 +86,32 @@ namespace Dallalor.Core
 			}
 		}
 		
+		private sealed class StatsBinder : System.Runtime.Serialization.SerializationBinder
+		{
+			public override System.Type BindToType(string assemblyName, string typeName)
+			{
+				System.Type type = System.Type.GetType(typeName + ", " + assemblyName);
+				if (type != null && IsAllowed(type))
+				{
+					return type;
+				}
+				throw new System.Runtime.Serialization.SerializationException("Unexpected type in save file: " + typeName);
+			}
+
+			private static bool IsAllowed(System.Type type)
+			{
+				if (type.IsArray)
+				{
+					return IsAllowed(type.GetElementType());
+				}
+				if (type.IsGenericType)
+				{
+					return type.GetGenericTypeDefinition() == typeof(List<>) && IsAllowed(type.GetGenericArguments()[0]);
+				}
+				return type.IsPrimitive || type.IsEnum || type == typeof(string) || type.Assembly == typeof(TrackedStatistic).Assembly;
+			}
+		}
+
 		public override void Save()
 		{
 			if (!Directory.Exists(Path.GetDirectoryName(filePath)))
