@@ -73,6 +73,18 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void V2_AForcedDialogThatShakesTheCameraLeavesItUnderItsZoomer()
+        {
+            var town = new DialogTown(a => Host.AddResource("Conversations/English/carpenter_shake", new TextAsset("pack:carpenter\nquake\n{\nforce_id:true\n<?shake>The ground is shaking!\n}")));
+            Villager carpenter = town.Spawned(town.Villager("Carpenter", DialogStyle.Grumpy));
+
+            carpenter.StartForcedDialog(town.avatar, "quake");
+            Assert.Equal(new[] { "The ground is shaking!" }, town.WaitForText());
+            town.Continue();
+            Assert.Equal("CameraZoomer", Camera.main.transform.parent.name); // the player's zoom moves the camera again
+        }
+
+        [Fact]
         public void V9_TheNameEnteredInTheIntroIsSavedAndSpoken()
         {
             var town = new DialogTown();

@@ -379,7 +379,7 @@ namespace Dallalor.Core
             }
 
             thudObject.localPosition = Vector3.zero;
-            cameraTransform.SetParent(cameraMover, true);
+            cameraTransform.SetParent(cameraZoomer, true);
 
             thudRoutine = null;
         }
@@ -414,7 +414,7 @@ namespace Dallalor.Core
             }
 
             shakeObject.localPosition = Vector3.zero;
-            cameraTransform.SetParent(cameraMover, true);
+            cameraTransform.SetParent(cameraZoomer, true);
 
             shakeRoutine = null;
         }
