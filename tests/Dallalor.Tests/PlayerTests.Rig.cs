@@ -82,7 +82,7 @@ namespace Dallalor.Tests
             {
                 if (!p) continue;
                 avatar.transform.position = new Vector3(50, 0, 50);
-                Host.Frame();
+                Host.RunUntil(() => false, 2); // two frames always hold a physics step, so the trigger is left
                 avatar.transform.position = p.transform.position;
                 Host.RunUntil(() => !p, 120);
             }

@@ -256,7 +256,7 @@ namespace Dallalor.Core
 			}
 			currentState = InteractState.Interacting;
 			timeInteracting = 0f;
-			duration = interactDuration + Random.Range(0f, interactDurationRandom + 1);
+			duration = interactDuration + Random.Range(0f, interactDurationRandom);
 			interactingObject = sender;
 			interactTriggered = false;
 			foreach (InteractEvent @event in events)
