@@ -409,7 +409,7 @@ namespace Dallalor.Core
 
 			if (itemBase.inventoryStackable)
 			{
-				inventoryItems[index].amount--;
+				inventoryItems[index].amount -= count;
 				if (inventoryItems[index].amount <= 0)
 				{
 					inventoryItems[index] = null;
