@@ -191,6 +191,7 @@ namespace Dallalor.Tests
         [InlineData("instancesetting.missing < 5", false, true, false)]
         [InlineData("instancesetting.missing < 5", false, false, true)]
         [InlineData("two words", false, false, false)]
+        [InlineData("instancesetting.bridges_built != 3", false, false, false)] // an operator it does not know fails the line
         public void C26_MiniScriptRules(string script, bool anyPass, bool nullIsInfinity, bool expected)
         {
             Town();

@@ -118,6 +118,10 @@ namespace Dallalor.Core
                             nope++;
                         }
                         break;
+                    default:
+                        WSDebug.LogWarning("Failed parsing Miniscript, unknown operator:\n" + script, sender);
+                        nope++;
+                        break;
                 }
             }
 
