@@ -351,6 +351,21 @@ namespace Dallalor.Tests
         }
 
         [Fact]
+        public void C14_AVillagerAsksForAFurnitureDesignOnceDesignRequestsAreUnlocked()
+        {
+            var design = Add<Dallalor.Maker.MakerBlueprint>(Prefab("ChairDesign"), "id", "chair_design");
+            Town(9, g => Set(g.requestManager, "probabilityDelivery", 0f, "probabilityItem", 0f, "probabilityTown", 0f, "probabilityLostItem", 0f, "probabilityHouseExterior", 0f,
+                "probabilityHouseInterior", 0f, "probabilityFurniture", 1f, "probFurnitureResource", 0f, "firstDesignRequests", new List<Dallalor.Maker.MakerBlueprint> { design }));
+            VillagerData baker = Villager("Baker");
+            settings.DoSet("requesting_unlocked");
+            settings.DoSet("making_unlocked", "2");
+            settings.DoSet("requesting_designs_unlocked");
+
+            Assert.Equal(("chair_design", "baker"), (Asked<RequestCreation>(baker).blueprintID, baker.request.giver));
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void C14_ADeliveryRequestGoesToAnotherResidentAndHandsThePlayerTheParcel()
         {
             Town(0);

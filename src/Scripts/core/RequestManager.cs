@@ -518,7 +518,7 @@ namespace Dallalor.Core {
                 SetRequest(decorationRequest);
 
                 return true;
-            } else if (requestType == "furniture" && instanceSettings.Get("requesting_designs_unlocked") != "true") {
+            } else if (requestType == "furniture" && instanceSettings.Get("requesting_designs_unlocked") == "true") {
                 
                 if (instanceSettings.Get("making_unlocked") == "1" || instanceSettings.Get("making_unlocked") == "null")
                 {
