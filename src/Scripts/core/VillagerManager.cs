@@ -106,7 +106,8 @@ namespace Dallalor.Core
             foreach (var villager in locationPool)
             {
                 //skip any that are for a different location or already spawned
-                if (villager.status.saveData.lastLocation != null && villager.status.saveData.lastLocation != location.locationData.name)
+                if (villager.status.saveData.lastLocation != null && villager.status.saveData.lastLocation != location.locationData.name
+                    || locationVillagers.Contains(villager))
                 {
                     continue;
                 }
