@@ -247,6 +247,29 @@ namespace Dallalor.Tests
             AssertNoExceptions();
         }
 
+        [Fact]
+        public void B4_AHouseRepaintedOnceIsNotCountedAsRepaintedAgainWhenTheTownLoads()
+        {
+            var w = Town();
+            w.settings.DoSet("building_renovation_unlocked");
+            Pattern red = w.Pattern("RedWalls", "walls_red", PatternType.Exterior_Wall);
+            red.variant = "wall";
+            w.inventory.Add(red.gameObject, 1, false);
+            House house = w.TownHouse(new Vector3(6, 0, 6));
+            OpenSign(w, house).ChangePattern("wall");
+            Host.Frame(0.3f);
+            w.Choose(red.gameObject);
+            Host.Frame();
+            Assert.Equal(1, GameStats.GetStat("house_exterior_changes").value);
+
+            Globals.levelManager.GoToLocation(w.t.a.townLocation);
+            Assert.True(Host.RunUntil(() => !house && w.location.loaded && w.avatar.gameObject.activeSelf, 600));
+            House reloaded = UnityEngine.Object.FindObjectOfType<House>();
+            Assert.Same(red.patternMaterial, reloaded.wallRenderers[0].sharedMaterial);
+            Assert.Equal(1, GameStats.GetStat("house_exterior_changes").value);
+            AssertNoExceptions();
+        }
+
         // ---- B5 renovating a ruin ----
 
         [Fact]

@@ -330,7 +330,13 @@ namespace Dallalor.World
                 return;
             }
 
-            SetPattern(patternObject.GetComponent<Pattern>());
+            Pattern loadedPattern = patternObject.GetComponent<Pattern>();
+            if (loadedPattern.area == PatternType.Exterior_Roof)
+                roofPattern = loadedPattern;
+            else
+                wallPattern = loadedPattern;
+
+            SetPattern(loadedPattern);
         }
 
         public void SetPattern(Pattern pattern, Avatar avatar = null)
