@@ -410,7 +410,11 @@ namespace Dallalor.UICore {
         {
 			if (on_off)	
 			{
-				HoverEnter();
+				designSelector.NewSelection(tex);
+				animP = 0f;
+				selected = true;
+				foreach (GameObject ui in hoverVisible)
+					ui.SetActive(true);
 				return;
 			}
             
@@ -718,7 +722,9 @@ namespace Dallalor.UICore {
         public void RemoveButtonFor(GameObject item)
         {
             GameObject ob = GetButtonFor(item.GetComponent<ItemBase>().guid);
-			_eventSystem.SetSelectedGameObject(allButtons[0].gameObject); // Select first item
+			UI_Item firstShown = allButtons.FirstOrDefault(b => b.gameObject != ob && b.gameObject.activeSelf);
+			if (firstShown)
+				_eventSystem.SetSelectedGameObject(firstShown.gameObject); // Select first item
             ob.SetActive(false);
         }
     
