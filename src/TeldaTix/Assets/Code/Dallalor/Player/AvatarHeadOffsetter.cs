@@ -18,13 +18,13 @@ namespace Dallalor.Player
         private void Update()
         {
             //set transforms based on camera position
-            if (!Camera.current)
+            if (!Camera.main)
             {
                 return;
             }
 
             float angleRange = cameraFarAngle - cameraNearAngle;
-            float angleFactor = Mathf.Clamp01((Mathf.Abs(Camera.current.transform.eulerAngles.x) - cameraNearAngle) / angleRange);
+            float angleFactor = Mathf.Clamp01((Mathf.Abs(Camera.main.transform.eulerAngles.x) - cameraNearAngle) / angleRange);
             offsetTransform.localPosition = new Vector3(0, Mathf.Lerp(cameraNearOffset, cameraFarOffset, angleFactor), 0);
         }
     }
