@@ -322,6 +322,7 @@ namespace Dallalor.Core
             interactor = sender;
             // Assign rewired mapping for the player when interacting with an object. This resets to Default when StopInteraction is called on the player
             avatar.rewiredPlayer.controllers.maps.SetAllMapsEnabled(false);
+            readyForInteract = ignoreWarmup;
             avatar.StartCoroutine(Unlock());
             if(rewiredMapCategory == "")
             {
