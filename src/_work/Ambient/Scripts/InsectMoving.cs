@@ -64,7 +64,7 @@ namespace Dallalor.World
           skinnedMeshRenderer.SetBlendShapeWeight(movementBlendShape, (Mathf.Sin(Time.timeSinceLevelLoad * animSpeed) + 1) / 2 * 100);
       }
 
-      if (paused)
+      if (paused && !fleeing)
       {
         if (timeInState > pauseTime * Random.Range(1f, 1.5f))
         {
@@ -74,7 +74,7 @@ namespace Dallalor.World
         }
         return;
       }
-      else
+      else if (!fleeing)
       {
         if (timeInState > moveTime * Random.Range(1f, 1.5f))
         {
