@@ -342,6 +342,8 @@ namespace Dallalor
             void DropFail()
             {
                 Destroy(draggingPiece);
+                maker.SetLockCamera(false, this); // unlock camera
+                StartCoroutine(DelayedPickerActive());
                 maker.PieceClicked(previouslySelected, true);
                 previouslySelected = null;
                 _eventSystem.sendNavigationEvents = true;
