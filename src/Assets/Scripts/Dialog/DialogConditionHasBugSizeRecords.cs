@@ -4,8 +4,8 @@ namespace Dallalor.Dialog
 	{
         public override bool Check (DialogPoint point, Dallalor.Character.Villager villager, Dallalor.Player.Avatar avatar)
         {
-            var checkForFish = point.manager.collectionSave.GetNewBugRecords();
-			return invert ? checkForFish == null : checkForFish != null;
+            var checkForBugs = point.manager.collectionSave.GetNewBugRecords();
+			return invert ? checkForBugs == null : checkForBugs != null;
 		}
 	}
 }
