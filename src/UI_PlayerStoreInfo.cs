@@ -27,7 +27,7 @@ namespace Dallalor.Online
                 itemThumbs[i].gameObject.SetActive(true);
                 if (locations[i].itemThumbnail)
                 {
-                    itemThumbs[i].texture = (Texture)locations[i].itemThumbnail;
+                    itemThumbs[i].texture = locations[i].itemThumbnail;
                 }
                 else
                 {

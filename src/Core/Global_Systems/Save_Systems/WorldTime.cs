@@ -117,7 +117,7 @@ namespace Dallalor.Core
             {
                 playtime =
                     int.Parse(instanceSettings.Get("playtime"), CultureInfo.InvariantCulture);
-                _playtime = (float) playtime;
+                _playtime = playtime;
             }
 
             if (instanceSettings.Get("time") != "null")

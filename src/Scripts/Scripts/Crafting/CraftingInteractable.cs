@@ -83,7 +83,7 @@ namespace Dallalor.Crafting
 				}
 				if (flag)
 				{
-					GameObject.Find(((Object)carpenterData).name).GetComponent<Villager>().StartForcedDialog(avatar, afterFirstCraftDialog);
+					GameObject.Find(carpenterData.name).GetComponent<Villager>().StartForcedDialog(avatar, afterFirstCraftDialog);
 				}
 			}
 		}

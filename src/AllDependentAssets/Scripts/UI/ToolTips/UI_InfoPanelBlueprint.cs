@@ -46,7 +46,7 @@ namespace Dallalor.UICore
             
             foreach (BlueprintRule rule in blueprint.rules)
             {
-                GameObject go = (GameObject)Instantiate(ruleUIPrefab, ruleHolder);
+                GameObject go = Instantiate(ruleUIPrefab, ruleHolder);
                 UI_BlueprintRule f = go.GetComponent<UI_BlueprintRule>();
 
                 BlueprintRuleSize rsize = rule as BlueprintRuleSize;

@@ -806,14 +806,14 @@ namespace Dallalor.Core
 		/// <param name="location">location on the nav-mesh where we're placing the clone</param>
 		public GameObject SpawnVillager(GameObject basePrefab, VillagerData data, Vector3 location, bool overrideAIOff = false)
 		{
-			string villagerName = ((ScriptableObject)data).name.ToLowerInvariant();
+			string villagerName = data.name.ToLowerInvariant();
 			if (spawnedVillagers != null && spawnedVillagers.ContainsKey(villagerName))
 			{
 				Debug.LogError("Tried spawning a villager when there was already one spawned: " + data.name);
 				return null;
 			}
 			GameObject clone = Instantiate(basePrefab);
-			clone.name = ((ScriptableObject)data).name;
+			clone.name = data.name;
 			Villager villager = clone.GetComponent<Villager>();
 			villager.ConfigureFrom(data, overrideAIOff);
 			villager.Spawned(location);

@@ -159,7 +159,7 @@ namespace Dallalor.Maker
 		
 		private void UndoPaint(UndoStepPaint step)
 		{
-			((Renderer) step.gameObject.GetComponentInChildren<MeshRenderer>()).sharedMaterial = step.material;
+			step.gameObject.GetComponentInChildren<MeshRenderer>().sharedMaterial = step.material;
 			creation.meshBuilder.PieceUpdated(step.gameObject);
 		}
 
