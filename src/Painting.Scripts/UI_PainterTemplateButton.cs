@@ -21,7 +21,7 @@ public class UI_PainterTemplateButton : UI_Item
 		{
 			return;
 		}
-		if ((bool)wearablePrefab)
+		if (wearablePrefab)
 		{
 			painter.SetAreaAsClothing();
 		}

@@ -130,7 +130,7 @@ namespace Dallalor.Core
 			if (!dontAddToSceneInteractables || gameObject.tag == "Template")
 			{
 				GameLocation gameLocation = Object.FindObjectOfType<GameLocation>();
-				if ((bool)gameLocation)
+				if (gameLocation)
 				{
 					gameLocation.interactables.Add(gameObject);
 				}
@@ -147,7 +147,7 @@ namespace Dallalor.Core
 				{
 					interactTriggered = true;
 				}
-				if (orientSelfToOther && (bool)interactingObject)
+				if (orientSelfToOther && interactingObject)
 				{
 					base.transform.LookAt(interactingObject.transform.position);
 				}
@@ -162,13 +162,13 @@ namespace Dallalor.Core
 				}
 				if (timeInteracting >= duration)
 				{
-					if ((bool)interactingObject.GetComponent<Avatar>() && durationControlledExternally)
+					if (interactingObject.GetComponent<Avatar>() && durationControlledExternally)
 					{
 						return;
 					}
 					StopInteraction();
 				}
-				else if ((bool)myAnimator && timeInteracting >= animDelay && !animTriggered)
+				else if (myAnimator && timeInteracting >= animDelay && !animTriggered)
 				{
 					myAnimator.SetBool(myAnimState, true);
 					myAnimator.SetBool("interacting", true);
@@ -193,15 +193,15 @@ namespace Dallalor.Core
 		{
 			Avatar component = sender.GetComponent<Avatar>();
 			Animator animator = null;
-			if ((bool)component)
+			if (component)
 			{
 				animator = component.animator;
-				if((bool)myVillager)
+				if(myVillager)
 				{
 					myVillager.villagerData.status.Seen("player");
 				}
 				Door component2 = GetComponent<Door>();
-				if ((bool)component2 && !component2.TryOpen())
+				if (component2 && !component2.TryOpen())
 				{
 					return false;
 				}
@@ -215,7 +215,7 @@ namespace Dallalor.Core
 				Villager component3 = sender.GetComponent<Villager>();
 				component3.interactingWith = gameObject;
 				animator = component3.animator;
-				if((bool)myVillager)
+				if(myVillager)
 				{
 					myVillager.StopMood();
 					myVillager.villagerData.status.Seen(component3.villagerData.name);
@@ -225,7 +225,7 @@ namespace Dallalor.Core
 					return true;
 				}
 			}
-			if ((bool)animator)
+			if (animator)
 			{
 				if (forceState)
 				{
@@ -266,7 +266,7 @@ namespace Dallalor.Core
 					@event.triggered = false;
 				}
 			}
-			if ((bool)interactTransform)
+			if (interactTransform)
 			{
 				StartCoroutine(PositionInteractor());
 			}
@@ -315,10 +315,10 @@ namespace Dallalor.Core
 		public void StopInteraction()
 		{
 			currentState = InteractState.Idle;
-			if ((bool)interactingObject)
+			if (interactingObject)
 			{
 				Avatar component = interactingObject.GetComponent<Avatar>();
-				if ((bool)component)
+				if (component)
 				{
 					foreach (string animSetLayer in animSetLayers)
 					{
@@ -357,7 +357,7 @@ namespace Dallalor.Core
 					component2.interactingWith = null;
 				}
 			}
-			if ((bool)myAnimator)
+			if (myAnimator)
 			{
 				myAnimator.SetBool(myAnimState, false);
 			}

@@ -63,7 +63,7 @@ namespace Dallalor.Player
 			if (attachedObject != null)
 			{
 				ContentManager contentManager = UnityEngine.Object.FindObjectOfType<ContentManager>();
-				if ((bool)spriteRenderer)
+				if (spriteRenderer)
 				{
 					spriteRenderer.material.SetTexture("_MainTex", contentManager.GetThumbnail(attachedObject));
 				}
@@ -120,7 +120,7 @@ namespace Dallalor.Player
 		private void OnTriggerEnter(Collider col)
 		{
 			Avatar avatar = col.gameObject.GetComponent<Avatar>();
-			if ((bool)avatar)
+			if (avatar)
 			{
 				if (pickedUp)
 				{
@@ -134,7 +134,7 @@ namespace Dallalor.Player
 		private void OnTriggerExit(Collider col)
 		{
 			Avatar avatar = col.gameObject.GetComponent<Avatar>();
-			if ((bool)avatar)
+			if (avatar)
 			{
 				avatar.RemovePickup(this);
 			}
@@ -157,7 +157,7 @@ namespace Dallalor.Player
 			{
 				return false;
 			}
-			if ((bool)_settings && _settings.Get("item_type") == "flower")
+			if (_settings && _settings.Get("item_type") == "flower")
 			{
 				InventoryItem inventoryItem = new InventoryItem(attachedObject.GetComponent<Dallalor.Core.DataObjects.Item>().guid, 1);
 				InventoryItemDataFlower inventoryItemDataFlower = new InventoryItemDataFlower();
@@ -178,7 +178,7 @@ namespace Dallalor.Player
 				}
 				return avatar.inventory.HasSpace();
 			}
-			if ((bool)attachedObject)
+			if (attachedObject)
 			{
 				Inventory inventory2 = avatar.inventory;
 				List<ObjectAmount> list2 = new List<ObjectAmount>();
@@ -238,7 +238,7 @@ namespace Dallalor.Player
 			}
 			else
 			{
-				if ((bool)_settings && _settings.Get("item_type") == "flower")
+				if (_settings && _settings.Get("item_type") == "flower")
 				{
 					InventoryItem inventoryItem = new InventoryItem(attachedObject.GetComponent<Dallalor.Core.DataObjects.Item>().guid, 1);
 					InventoryItemDataFlower inventoryItemDataFlower = new InventoryItemDataFlower();
@@ -255,7 +255,7 @@ namespace Dallalor.Player
 						avatar.inventory.Add(inventoryItem);
 					}
 				}
-				else if ((bool)_settings && _settings.Get("item_type") == "storage")
+				else if (_settings && _settings.Get("item_type") == "storage")
 				{
 					InventoryItem inventoryItem2 = new InventoryItem(attachedObject.GetComponent<Dallalor.Core.DataObjects.Item>().guid, 1);
 					InventoryItemDataStorageItem inventoryItemDataStorageItem = new InventoryItemDataStorageItem();

@@ -188,7 +188,7 @@ namespace Dallalor.Crafting
 					return;
 				}
 				TutorialManager.instance.Message("crafting_closed");
-				if ((bool)_craftingInteractable)
+				if (_craftingInteractable)
 				{
 					_craftingInteractable.Close();
 					return;
@@ -242,7 +242,7 @@ namespace Dallalor.Crafting
 			GameStats.IncrementStat(craftStat.value, amountToCraft);
 			progressTracker.Set(craftItem.guid, "true");
 			CraftableInfo component = craftItem.GetComponent<CraftableInfo>();
-			if ((bool)component && component.settingsChangeOnCraft.Count > 0)
+			if (component && component.settingsChangeOnCraft.Count > 0)
 			{
 				foreach (SettingChange item in component.settingsChangeOnCraft)
 				{
@@ -343,7 +343,7 @@ namespace Dallalor.Crafting
 
 		public void ShowCraftableInfo(GameObject craftable)
 		{
-			if ((bool)craftableInfo)
+			if (craftableInfo)
 			{
 				craftableInfo.Show(craftable, avatar);
 			}
@@ -355,7 +355,7 @@ namespace Dallalor.Crafting
 			if (!(visibleTime < 0.2f))
 			{
 				GameObject currentSelectedGameObject = UnityEngine.Object.FindObjectOfType<EventSystem>().currentSelectedGameObject;
-				if ((bool)currentSelectedGameObject)
+				if (currentSelectedGameObject)
 				{
 					currentSelectedGameObject.GetComponent<CraftableListItem>().Craft();
 				}

@@ -65,7 +65,7 @@ namespace Dallalor.Crafting
 
 		public void Close()
 		{
-			if ((bool)recipeUI)
+			if (recipeUI)
 			{
 				Object.Destroy(recipeUI);
 			}

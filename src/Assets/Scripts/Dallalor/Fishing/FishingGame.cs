@@ -358,7 +358,7 @@ namespace Dallalor.Fishing
 
             if (prizeObtained == "bait")
             {
-                if ((bool)rod.equippedBait) {
+                if (rod.equippedBait) {
                     prize = rod.equippedBait.gameObject;
                 }
                 else {

@@ -243,7 +243,7 @@ namespace Dallalor.Painting
 
 		private void LateUpdate()
 		{
-			if ((bool)_avatar && !lockCursor)
+			if (_avatar && !lockCursor)
 			{
 				cursorPos += new Vector2(_avatar.rewiredPlayer.GetAxis("paint cursor horizontal"), _avatar.rewiredPlayer.GetAxis("paint cursor vertical")) * Globals.mouseSpeed;
 				cursorPos += new Vector2(_avatar.rewiredPlayer.GetAxis("menu cursor horizontal"), _avatar.rewiredPlayer.GetAxis("menu cursor vertical")) * Globals.mouseSpeed;
@@ -352,7 +352,7 @@ namespace Dallalor.Painting
 		public void SlideBrushRotation(float value)
 		{
 			decalPainter.Angle = Mathf.Lerp(180f, -180f, value);
-			if ((bool)tool)
+			if (tool)
 			{
 				tool.currentBrushThumb.rectTransform.localRotation = Quaternion.Euler(0f, 0f, decalPainter.Angle);
 			}
@@ -360,15 +360,15 @@ namespace Dallalor.Painting
 
 		public void SetMesh(GameObject prefab = null)
 		{
-			if ((bool)paintingMesh)
+			if (paintingMesh)
 			{
 				Object.Destroy(paintingMesh);
 			}
 			GameObject prefab2 = ((prefab == null) ? floorWallsMesh : prefab);
 			wearable = prefab2.GetComponent<PlayerWearableFromMesh>();
-			if ((bool)wearable)
+			if (wearable)
 			{
-				if ((bool)wearable.meshObject.painterAlternativeMesh)
+				if (wearable.meshObject.painterAlternativeMesh)
 				{
 					GameObject gameObject = new GameObject("Painter Alternative Mesh");
 					gameObject.transform.SetParent(meshAttachTransform, worldPositionStays: false);
@@ -387,7 +387,7 @@ namespace Dallalor.Painting
 			}
 			GameObject gameObject2 = null;
 			MeshRenderer componentInChildren = paintingMesh.GetComponentInChildren<MeshRenderer>();
-			if ((bool)componentInChildren)
+			if (componentInChildren)
 			{
 				gameObject2 = componentInChildren.gameObject;
 			}
@@ -403,7 +403,7 @@ namespace Dallalor.Painting
 			}
 			MeshCollider meshCollider = gameObject2.AddComponent<MeshCollider>();
 			MeshFilter component = gameObject2.GetComponent<MeshFilter>();
-			if ((bool)component)
+			if (component)
 			{
 				meshCollider.sharedMesh = component.sharedMesh;
 			}
@@ -419,7 +419,7 @@ namespace Dallalor.Painting
 			paintableTexture.Height = resolution;
 			paintableTexture.UndoRedo = P3dPaintableTexture.UndoRedoType.LocalCommandCopy;
 			gameObject2.AddComponent<P3dMaterialCloner>();
-			if ((bool)wearable)
+			if (wearable)
 			{
 				paintingMesh.transform.eulerAngles = wearable.meshObject.paintingToolRotation;
 			}
@@ -429,7 +429,7 @@ namespace Dallalor.Painting
 
 		public void ClearMesh()
 		{
-			if ((bool)paintingMesh)
+			if (paintingMesh)
 			{
 				Object.Destroy(paintingMesh);
 			}

@@ -46,7 +46,7 @@ public class UI_EquipmentSwitchButton : MonoBehaviour
 		_hud = hud;
 		attachment0Icon.gameObject.SetActive(false);
 		prefab = contentManager.Search(item.id);
-		if ((bool)prefab.GetComponent<Seed>() || (bool)prefab.GetComponent<PlantFertilizer>())
+		if (prefab.GetComponent<Seed>() || prefab.GetComponent<PlantFertilizer>())
 		{
 			itemCount.text = item.amount.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		}
@@ -76,7 +76,7 @@ public class UI_EquipmentSwitchButton : MonoBehaviour
 
 	public void Hover()
 	{
-		if ((bool)prefab)
+		if (prefab)
 		{
 			hoverText.text = Loc.Translate(prefab);
 		}

@@ -26,7 +26,7 @@ public class WaveBubble : MonoBehaviour
 	private void OnTriggerEnter(Collider other)
 	{
 		Villager component = other.gameObject.GetComponent<Villager>();
-		if ((bool)component && component.villagerData.GetRelationshipLevel("player") > 0f)
+		if (component && component.villagerData.GetRelationshipLevel("player") > 0f)
 		{
 			component.ReactTo(this);
 		}
