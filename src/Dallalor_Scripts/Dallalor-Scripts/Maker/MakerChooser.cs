@@ -593,26 +593,26 @@ using UnityEngine.UI;
 
         void PopulateInfo(GameObject fromItem) {
             itemNameText.text = Loc.Translate(fromItem);
-            ItemBase components = fromItem.GetComponent<ItemBase>();
+            ItemBase itemBase = fromItem.GetComponent<ItemBase>();
 
-            WUserCreatedObject mop = contentManager.customContentLookup.Find(components.guid);
-            creatorText.text = mop.data.creator.Replace("<villager_carpenter>", Loc.Translate("carpenter"));
-            resourceFiller.Fill(mop.data.GetCosts(), avatar);
+            WUserCreatedObject userCreation = contentManager.customContentLookup.Find(itemBase.guid);
+            creatorText.text = userCreation.data.creator.Replace("<villager_carpenter>", Loc.Translate("carpenter"));
+            resourceFiller.Fill(userCreation.data.GetCosts(), avatar);
 
             itemThumb.texture = contentManager.GetThumbnail(fromItem);
             itemThumb.GetComponent<AppearAnimation>().Show();
 
-            if (!string.IsNullOrEmpty(components.blueprintID)) {
-                blueprintInfo.SetText(Loc.Translate("bp_" + components.blueprintID));
+            if (!string.IsNullOrEmpty(itemBase.blueprintID)) {
+                blueprintInfo.SetText(Loc.Translate("bp_" + itemBase.blueprintID));
                 blueprintInfo.gameObject.SetActive(true);
             } else { blueprintInfo.gameObject.SetActive(false); }
         }
 
         bool CanCraft(GameObject furniture) {
-            ItemBase components = furniture.GetComponent<ItemBase>();
+            ItemBase itemBase = furniture.GetComponent<ItemBase>();
 
-            WUserCreatedObject mop = contentManager.customContentLookup.Find(components.guid);
-            craftRequirements = mop.data.GetCosts();
+            WUserCreatedObject userCreation = contentManager.customContentLookup.Find(itemBase.guid);
+            craftRequirements = userCreation.data.GetCosts();
 
             foreach (KeyValuePair<GameObject, int> resource in craftRequirements) {
                 if (avatar.inventory.GetCount(resource.Key) < resource.Value) {
@@ -634,7 +634,7 @@ using UnityEngine.UI;
                 return;
             }
             copying = true;
-            WUserCreatedObject mop = contentManager.customContentLookup.Find(editObject.GetComponent<Item>().guid);
+            WUserCreatedObject userCreation = contentManager.customContentLookup.Find(editObject.GetComponent<Item>().guid);
 
             if (!avatar.inventory.HasSpace(editObject)) {
                 avatar.hud.ShowMessage(Loc.Translate("inventory_full"));
@@ -643,7 +643,7 @@ using UnityEngine.UI;
             }
 
             if (!isBridgeQuest) {
-                foreach (KeyValuePair<GameObject, int> resource in mop.data.GetCosts()) {
+                foreach (KeyValuePair<GameObject, int> resource in userCreation.data.GetCosts()) {
                     avatar.inventory.DecreaseItem(resource.Key, resource.Value);
                 }
             }

@@ -189,40 +189,40 @@ namespace Dallalor.Shopping
                 newMesh.transform.rotation = transform.rotation;
             }
 
-            var weeraMesh = item.GetComponent<PlayerWearableFromMesh>();
-            if (weeraMesh)
+            var wearableFromMesh = item.GetComponent<PlayerWearableFromMesh>();
+            if (wearableFromMesh)
             {
-                var prefabToUse = weeraMesh.meshObject.gameObject;
-                if (weeraMesh.meshObject.shopPreviewPrefab)
+                var prefabToUse = wearableFromMesh.meshObject.gameObject;
+                if (wearableFromMesh.meshObject.shopPreviewPrefab)
                 {
-                    prefabToUse = weeraMesh.meshObject.shopPreviewPrefab;
+                    prefabToUse = wearableFromMesh.meshObject.shopPreviewPrefab;
                 }
 
                 // Spawn an avatar
                 GameObject newPreview = Instantiate(prefabToUse);
-                if (!weeraMesh.meshObject.shopPreviewPrefab)
+                if (!wearableFromMesh.meshObject.shopPreviewPrefab)
                 {
-                    newPreview.GetComponent<PlayerWearableMesh>().skinnedMeshRenderer.material = weeraMesh.materials[weeraMesh.clothingMaterialIndex];
+                    newPreview.GetComponent<PlayerWearableMesh>().skinnedMeshRenderer.material = wearableFromMesh.materials[wearableFromMesh.clothingMaterialIndex];
                 }
                 else
                 {
                     PlayerWearableMeshPreview meshPreview = newPreview.GetComponent<PlayerWearableMeshPreview>();
                     if (meshPreview.meshRenderer)
                     {
-                        meshPreview.meshRenderer.material = weeraMesh.materials[weeraMesh.clothingMaterialIndex];
+                        meshPreview.meshRenderer.material = wearableFromMesh.materials[wearableFromMesh.clothingMaterialIndex];
                     }
                     else
                     {
-                        meshPreview.skinnedMeshRenderer.material = weeraMesh.materials[weeraMesh.clothingMaterialIndex];
+                        meshPreview.skinnedMeshRenderer.material = wearableFromMesh.materials[wearableFromMesh.clothingMaterialIndex];
                     }
                 }
                 newPreview.transform.SetParent(transform, false);
                 newPreview.transform.position = spawnLocation;
                 newPreview.transform.rotation = transform.rotation;
 
-                if (!weeraMesh.meshObject.shopPreviewPrefab)
+                if (!wearableFromMesh.meshObject.shopPreviewPrefab)
                 {
-                    newPreview.transform.localEulerAngles = weeraMesh.meshObject.paintingToolRotation;
+                    newPreview.transform.localEulerAngles = wearableFromMesh.meshObject.paintingToolRotation;
                 }
             }
 

@@ -179,7 +179,7 @@ namespace Dallalor.UICore
                 fertilizerInfo.SetActive(true);
 
                 int holeCounter = 0;
-                List<GameObject> uhh = new List<GameObject>();
+                List<GameObject> toDestroy = new List<GameObject>();
 
                 foreach (Transform child in fertilizerContainer)
                 {
@@ -189,7 +189,7 @@ namespace Dallalor.UICore
                     }
                     if (holeCounter > fertilizer.hitLocationCount)
                     {
-                        uhh.Add(child.gameObject);
+                        toDestroy.Add(child.gameObject);
                     }
                 }
 
@@ -198,7 +198,7 @@ namespace Dallalor.UICore
                     GameObject g = Instantiate(fertilizerHoleImage, fertilizerContainer);
                 }
 
-                foreach (GameObject go in uhh)
+                foreach (GameObject go in toDestroy)
                 {
                     Destroy(go);
                 }
