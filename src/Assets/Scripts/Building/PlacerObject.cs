@@ -675,7 +675,7 @@ namespace Dallalor.Building
 
         void Snap90()
         {
-            pieceRotation = 90 * Mathf.RoundToInt(pieceRotation / (float) 90);
+            pieceRotation = 90 * Mathf.RoundToInt(pieceRotation / 90);
             rotatingMode = false;
             transform.eulerAngles = new Vector3(0, pieceRotation, 0);
         }
