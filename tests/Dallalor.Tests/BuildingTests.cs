@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Dallalor.Tests
 {
-    /// <summary>Issue 8, B1-B7: houses, placing items, walls and floors, house signs, ruins, town buildings, the tent.</summary>
+    /// <summary>B1-B7: houses, placing items, walls and floors, house signs, ruins, town buildings, the tent.</summary>
     public class BuildingTests : GameTest, IDisposable
     {
         readonly TextWriter console = Console.Out;

@@ -21,7 +21,7 @@ using Avatar = Dallalor.Player.Avatar;
 
 namespace Dallalor.Tests
 {
-    /// <summary>Issue 6, C14-C26. Objects are built here as their scene/asset files would give them.</summary>
+    /// <summary>C14-C26. Objects are built here as their scene/asset files would give them.</summary>
     public partial class CoreJobsTests : GameTest, IDisposable
     {
         readonly TextWriter console = Console.Out;

@@ -20,7 +20,7 @@ using Avatar = Dallalor.Player.Avatar;
 
 namespace Dallalor.Tests
 {
-    /// <summary>Uploading to a store, browsing a store and keeping a design, challenges and the contest hall (issue 11).</summary>
+    /// <summary>Uploading to a store, browsing a store and keeping a design, challenges and the contest hall.</summary>
     public class OnlineStoreTests : GameTest
     {
         readonly LootLockerController lootLocker;

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Dallalor.Tests
 {
-    /// <summary>Online jobs against the local LootLocker store (issue 11).</summary>
+    /// <summary>Online jobs against the local LootLocker store.</summary>
     public class OnlineTests : GameTest
     {
         static FieldInfo Field(object target, string field) =>
