@@ -307,8 +307,7 @@ namespace Dallalor.Tests
             Spawn(builder, new Vector3(2, 0, -2));
             GameObject follow = Host.CreatePrefab("BuilderFollow");
             On<Follower>(follow, "villagerBasePrefab", t.a.villagerManager.villagerPrefab);
-            var helper = Spawn<BuildingPlacementHelper>("BuildingPlacementHelper", "builderCharacter", builder, "followPrefab", follow, "placementStartLocation", location.locationData);
-            return helper;
+            return Spawn<BuildingPlacementHelper>("BuildingPlacementHelper", "builderCharacter", builder, "followPrefab", follow, "placementStartLocation", location.locationData);
         }
 
         /// <summary>The builder's board: choosing a house base (its preview camera, cost and resource list).</summary>
