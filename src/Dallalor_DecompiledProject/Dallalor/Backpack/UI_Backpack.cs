@@ -77,11 +77,11 @@ namespace Dallalor.Backpack
 			}
 			else
 			{
-				Avatar component = base.GetComponent<InputReceiver>().avatar;
-				LookAround component2 = component.GetComponent<LookAround>();
-				component2.canLookAway = false;
-				component2.eyeMaterial.SetFloat("_Blinking", 0f);
-				component.hud.SetActive(false, true);
+				Avatar playerAvatar = base.GetComponent<InputReceiver>().avatar;
+				LookAround lookAround = playerAvatar.GetComponent<LookAround>();
+				lookAround.canLookAway = false;
+				lookAround.eyeMaterial.SetFloat("_Blinking", 0f);
+				playerAvatar.hud.SetActive(false, true);
 				this.recipesTab.gameObject.SetActive(this.instanceSettings.Get("crafting_unlocked") == "true");
 				if (this.instanceSettings.Get("fishing_unlocked") == "true" || this.instanceSettings.Get("bug_catcher_unlocked") == "true")
 				{
@@ -139,36 +139,36 @@ namespace Dallalor.Backpack
 				GameObject prefab = ui_ItemInventory.prefab;
 				if (prefab)
 				{
-					ItemBase component = prefab.GetComponent<ItemBase>();
+					ItemBase itemBase = prefab.GetComponent<ItemBase>();
 					if (this.browser.requestedItem.key != "")
 					{
-						ui_ItemInventory.SetAvailable(this.browser.requestedItem.key == component.guid);
+						ui_ItemInventory.SetAvailable(this.browser.requestedItem.key == itemBase.guid);
 					}
 					else
 					{
 						if (this.browser.requestedTypes.types.Count != 0)
 						{
-							ui_ItemInventory.SetAvailable(this.browser.requestedTypes.types.Contains(component.type));
+							ui_ItemInventory.SetAvailable(this.browser.requestedTypes.types.Contains(itemBase.type));
 						}
 						if (this.browser.requestedTypeVariant.value != 0)
 						{
-							if (component.type != this.browser.requestedTypeVariant.type)
+							if (itemBase.type != this.browser.requestedTypeVariant.type)
 							{
 								ui_ItemInventory.SetAvailable(false);
 								continue;
 							}
 							if (this.browser.requestedTypeVariant.variant != "")
 							{
-								ui_ItemInventory.SetAvailable(component.variant == this.browser.requestedTypeVariant.variant);
+								ui_ItemInventory.SetAvailable(itemBase.variant == this.browser.requestedTypeVariant.variant);
 								continue;
 							}
 							ui_ItemInventory.SetAvailable(true);
 						}
 						if (this.browser.requestedMakerCategory != Item.MakerCategory.None)
 						{
-							ui_ItemInventory.SetAvailable(component.makerCategory == this.browser.requestedMakerCategory);
+							ui_ItemInventory.SetAvailable(itemBase.makerCategory == this.browser.requestedMakerCategory);
 						}
-						if (this.browser.onlyCustomItems && !component.playerCreation)
+						if (this.browser.onlyCustomItems && !itemBase.playerCreation)
 						{
 							ui_ItemInventory.SetAvailable(false);
 						}
@@ -195,20 +195,20 @@ namespace Dallalor.Backpack
 			{
 				this.time += Time.deltaTime * 3f;
 			}
-			float num = this.appearCurve.Evaluate(this.time);
+			float scale = this.appearCurve.Evaluate(this.time);
 			if (this.time >= 1f)
 			{
-				num = this.appearCurve.Evaluate(1f);
+				scale = this.appearCurve.Evaluate(1f);
 				foreach (Transform panel in this.animatedPanels)
 				{
-					panel.localScale = new Vector3(num, num, num);
+					panel.localScale = new Vector3(scale, scale, scale);
 				}
 				this.animating = false;
 				return;
 			}
 			foreach (Transform transform in this.animatedPanels)
 			{
-				transform.localScale = new Vector3(num, num, num);
+				transform.localScale = new Vector3(scale, scale, scale);
 			}
 		}
 
@@ -232,40 +232,40 @@ namespace Dallalor.Backpack
 			}
 			this.customization = this.browser.avatar.GetComponent<PlayerCustomization>();
 			this.equipmentButtons = new List<GameObject>();
-			PlayerWearable wornItemFor = this.customization.GetWornItemFor(PlayerWearable.Location.Head);
-			PlayerWearable wornItemFor2 = this.customization.GetWornItemFor(PlayerWearable.Location.Hat);
-			if (wornItemFor)
+			PlayerWearable headItem = this.customization.GetWornItemFor(PlayerWearable.Location.Head);
+			PlayerWearable hatItem = this.customization.GetWornItemFor(PlayerWearable.Location.Hat);
+			if (headItem)
 			{
-				GameObject gameObject = Object.Instantiate<GameObject>(this.equippedPrefab, this.headAttach);
-				UI_ItemEquipped component = gameObject.GetComponent<UI_ItemEquipped>();
-				component.Init(wornItemFor.gameObject, this.browser);
-				component.disableContextMenu = true;
-				this.equipmentButtons.Add(gameObject);
+				GameObject headButton = Object.Instantiate<GameObject>(this.equippedPrefab, this.headAttach);
+				UI_ItemEquipped headSlot = headButton.GetComponent<UI_ItemEquipped>();
+				headSlot.Init(headItem.gameObject, this.browser);
+				headSlot.disableContextMenu = true;
+				this.equipmentButtons.Add(headButton);
 			}
-			if (wornItemFor2)
+			if (hatItem)
 			{
-				GameObject gameObject2 = Object.Instantiate<GameObject>(this.equippedPrefab, this.hatAttach);
-				UI_ItemEquipped component2 = gameObject2.GetComponent<UI_ItemEquipped>();
+				GameObject hatButton = Object.Instantiate<GameObject>(this.equippedPrefab, this.hatAttach);
+				UI_ItemEquipped hatSlot = hatButton.GetComponent<UI_ItemEquipped>();
 				GameObject customPatternFor = this.customization.GetCustomPatternFor(PlayerWearable.Location.Hat);
 				if (customPatternFor)
 				{
-					component2.Init(customPatternFor, this.browser);
+					hatSlot.Init(customPatternFor, this.browser);
 				}
 				else
 				{
-					component2.Init(wornItemFor2.gameObject, this.browser);
+					hatSlot.Init(hatItem.gameObject, this.browser);
 				}
-				component2.disableContextMenu = true;
-				this.equipmentButtons.Add(gameObject2);
+				hatSlot.disableContextMenu = true;
+				this.equipmentButtons.Add(hatButton);
 			}
 			InventoryItem equipped = this.browser.avatar.inventory.equipped;
 			if (equipped != null)
 			{
-				GameObject gameObject3 = Object.Instantiate<GameObject>(this.equippedPrefab, this.toolAttach);
-				UI_ItemEquipped component3 = gameObject3.GetComponent<UI_ItemEquipped>();
-				component3.Init(equipped, this.browser);
-				component3.disableContextMenu = true;
-				this.equipmentButtons.Add(gameObject3);
+				GameObject toolButton = Object.Instantiate<GameObject>(this.equippedPrefab, this.toolAttach);
+				UI_ItemEquipped toolSlot = toolButton.GetComponent<UI_ItemEquipped>();
+				toolSlot.Init(equipped, this.browser);
+				toolSlot.disableContextMenu = true;
+				this.equipmentButtons.Add(toolButton);
 			}
 		}
 
@@ -334,9 +334,9 @@ namespace Dallalor.Backpack
 				InventoryItem inventoryItem = this.browser.inventory.inventoryItems[i];
 				if (inventoryItem == null || !inventoryItem.IsCash())
 				{
-					UI_ItemInventory component = Object.Instantiate<GameObject>(this.itemPrefab, this.itemsPanel).GetComponent<UI_ItemInventory>();
-					component.Init(inventoryItem, this.browser);
-					this.itemUIs.Add(component);
+					UI_ItemInventory itemUI = Object.Instantiate<GameObject>(this.itemPrefab, this.itemsPanel).GetComponent<UI_ItemInventory>();
+					itemUI.Init(inventoryItem, this.browser);
+					this.itemUIs.Add(itemUI);
 				}
 			}
 		}
@@ -362,10 +362,10 @@ namespace Dallalor.Backpack
 			{
 				return;
 			}
-			UI_ItemInventory component = currentSelectedGameObject.GetComponent<UI_ItemInventory>();
-			if (component)
+			UI_ItemInventory itemUI = currentSelectedGameObject.GetComponent<UI_ItemInventory>();
+			if (itemUI)
 			{
-				component.SelectPressed(rightClick);
+				itemUI.SelectPressed(rightClick);
 			}
 		}
 
@@ -550,11 +550,11 @@ namespace Dallalor.Backpack
 			{
 				this.collectionUI = Object.Instantiate<GameObject>(this.collectionPrefab, this._collectionPanel.transform);
 				this.collectionUI.transform.localScale = Vector3.one;
-				CollectionBook component = this.collectionUI.GetComponent<CollectionBook>();
+				CollectionBook collectionBook = this.collectionUI.GetComponent<CollectionBook>();
 				this._collectionPanel.SetActive(true);
-				component.Show(false);
-				component.avatar = this.browser.avatar;
-				component.GetComponentInChildren<Canvas>().transform.localScale = Vector3.one;
+				collectionBook.Show(false);
+				collectionBook.avatar = this.browser.avatar;
+				collectionBook.GetComponentInChildren<Canvas>().transform.localScale = Vector3.one;
 			}
 			if (Globals.gamePadMode)
 			{
@@ -586,28 +586,28 @@ namespace Dallalor.Backpack
 			this._tasksPanel.SetActive(this._tasksPanel == toShow);
 			this._craftingPanel.SetActive(this._craftingPanel == toShow);
 			this._collectionPanel.SetActive(this._collectionPanel == toShow);
-			foreach (GameObject gameObject in this.itemPanelVisiblePrompts)
+			foreach (GameObject prompt in this.itemPanelVisiblePrompts)
 			{
-				UI_GamepadVisible component = gameObject.GetComponent<UI_GamepadVisible>();
-				if (component)
+				UI_GamepadVisible gamepadVisible = prompt.GetComponent<UI_GamepadVisible>();
+				if (gamepadVisible)
 				{
-					component.SetVisible(this._itemsPanel == toShow && component.shouldBeVisible);
+					gamepadVisible.SetVisible(this._itemsPanel == toShow && gamepadVisible.shouldBeVisible);
 				}
 				else
 				{
-					gameObject.SetActive(this._itemsPanel == toShow);
+					prompt.SetActive(this._itemsPanel == toShow);
 				}
 			}
-			foreach (GameObject gameObject2 in this.collectorPanelVisiblePrompts)
+			foreach (GameObject prompt in this.collectorPanelVisiblePrompts)
 			{
-				UI_GamepadVisible component2 = gameObject2.GetComponent<UI_GamepadVisible>();
-				if (component2)
+				UI_GamepadVisible gamepadVisible = prompt.GetComponent<UI_GamepadVisible>();
+				if (gamepadVisible)
 				{
-					component2.SetVisible(this._collectionPanel == toShow && component2.shouldBeVisible);
+					gamepadVisible.SetVisible(this._collectionPanel == toShow && gamepadVisible.shouldBeVisible);
 				}
 				else
 				{
-					gameObject2.SetActive(this._collectionPanel == toShow);
+					prompt.SetActive(this._collectionPanel == toShow);
 				}
 			}
 			if (pulse)
@@ -618,15 +618,15 @@ namespace Dallalor.Backpack
 
 		private IEnumerator PulsePanel(GameObject panel)
 		{
-			float num = 0f;
+			float elapsed = 0f;
 			WaitForEndOfFrame wait = new WaitForEndOfFrame();
 			Transform pulsingTransform = panel.transform.Find("CentralPanel");
-			while (num < 0.2f)
+			while (elapsed < 0.2f)
 			{
-				float num2 = this.tabPulseCurve.Evaluate(num / 0.2f) * this.pulseOffset;
-				this.underPanel.localPosition = new Vector3(0f, num2, 0f);
-				pulsingTransform.localPosition = new Vector3(0f, num2, 0f);
-				num += Time.deltaTime;
+				float offset = this.tabPulseCurve.Evaluate(elapsed / 0.2f) * this.pulseOffset;
+				this.underPanel.localPosition = new Vector3(0f, offset, 0f);
+				pulsingTransform.localPosition = new Vector3(0f, offset, 0f);
+				elapsed += Time.deltaTime;
 				yield return wait;
 			}
 			this.underPanel.localPosition = Vector3.zero;
@@ -670,9 +670,9 @@ namespace Dallalor.Backpack
 		private IEnumerator SetupCamera()
 		{
 			yield return new WaitForEndOfFrame();
-			LookAround component = this.GetComponent<InputReceiver>().avatar.GetComponent<LookAround>();
-			component.canLookAway = false;
-			component.CancelLook(false);
+			LookAround lookAround = this.GetComponent<InputReceiver>().avatar.GetComponent<LookAround>();
+			lookAround.canLookAway = false;
+			lookAround.CancelLook(false);
 			yield return new WaitForEndOfFrame();
 			this.playerCameraHolder.gameObject.SetActive(false);
 			yield break;
