@@ -191,37 +191,37 @@ namespace Dallalor.Core
 
 		public bool InteractWith(GameObject sender)
 		{
-			Avatar component = sender.GetComponent<Avatar>();
+			Avatar avatar = sender.GetComponent<Avatar>();
 			Animator animator = null;
-			if (component)
+			if (avatar)
 			{
-				animator = component.animator;
+				animator = avatar.animator;
 				if(myVillager)
 				{
 					myVillager.villagerData.status.Seen("player");
 				}
-				Door component2 = GetComponent<Door>();
-				if (component2 && !component2.TryOpen())
+				Door door = GetComponent<Door>();
+				if (door && !door.TryOpen())
 				{
 					return false;
 				}
 				if (hideHUDDuringUse)
 				{
-					component.hud.SetActive(false, true);
+					avatar.hud.SetActive(false, true);
 				}
 			}
 			else
 			{
-				Villager component3 = sender.GetComponent<Villager>();
-				component3.interactingWith = gameObject;
-				animator = component3.animator;
+				Villager villager = sender.GetComponent<Villager>();
+				villager.interactingWith = gameObject;
+				animator = villager.animator;
 				if(myVillager)
 				{
 					myVillager.StopMood();
-					myVillager.villagerData.status.Seen(component3.villagerData.name);
-					component3.villagerData.status.Seen(myVillager.villagerData.name);
-					transform.LookAt(component3.transform);
-					myVillager.currentConversation = component3.HaveConversationWith(gameObject);
+					myVillager.villagerData.status.Seen(villager.villagerData.name);
+					villager.villagerData.status.Seen(myVillager.villagerData.name);
+					transform.LookAt(villager.transform);
+					myVillager.currentConversation = villager.HaveConversationWith(gameObject);
 					return true;
 				}
 			}
@@ -317,44 +317,44 @@ namespace Dallalor.Core
 			currentState = InteractState.Idle;
 			if (interactingObject)
 			{
-				Avatar component = interactingObject.GetComponent<Avatar>();
-				if (component)
+				Avatar avatar = interactingObject.GetComponent<Avatar>();
+				if (avatar)
 				{
 					foreach (string animSetLayer in animSetLayers)
 					{
-						int layerIndex = component.animator.GetLayerIndex(animSetLayer);
+						int layerIndex = avatar.animator.GetLayerIndex(animSetLayer);
 						if (layerIndex != -1)
 						{
-							component.animator.SetLayerWeight(layerIndex, 0f);
+							avatar.animator.SetLayerWeight(layerIndex, 0f);
 						}
 					}
 					if (!string.IsNullOrEmpty(interactorSetBool))
 					{
-						component.animator.SetBool(interactorSetBool, false);
+						avatar.animator.SetBool(interactorSetBool, false);
 					}
-					component.StopInteraction(gameObject, false);
+					avatar.StopInteraction(gameObject, false);
 					if (hideHUDDuringUse)
 					{
-						component.hud.SetActive(true, true);
+						avatar.hud.SetActive(true, true);
 					}
 				}
 				else
 				{
-					Villager component2 = interactingObject.GetComponent<Villager>();
+					Villager villager = interactingObject.GetComponent<Villager>();
 					if (!string.IsNullOrEmpty(interactorSetBool))
 					{
-						component2.animator.SetBool(interactorSetBool, false);
+						villager.animator.SetBool(interactorSetBool, false);
 					}
-					component2.animator.SetBool("interacting", false);
-					foreach (string animSetLayer2 in animSetLayers)
+					villager.animator.SetBool("interacting", false);
+					foreach (string animSetLayer in animSetLayers)
 					{
-						int layerIndex2 = component2.animator.GetLayerIndex(animSetLayer2);
-						if (layerIndex2 != -1)
+						int layerIndex = villager.animator.GetLayerIndex(animSetLayer);
+						if (layerIndex != -1)
 						{
-							component2.animator.SetLayerWeight(layerIndex2, 0f);
+							villager.animator.SetLayerWeight(layerIndex, 0f);
 						}
 					}
-					component2.interactingWith = null;
+					villager.interactingWith = null;
 				}
 			}
 			if (myAnimator)
@@ -379,10 +379,10 @@ namespace Dallalor.Core
 		public void DebugStopInteracting()
 		{
 			myAnimator.SetBool("interacting", false);
-			Avatar component = interactingObject.GetComponent<Avatar>();
-			component.animator.Play("Idle");
-			component.animator.SetBool("open_door", false);
-			component.StopAllInteraction();
+			Avatar avatar = interactingObject.GetComponent<Avatar>();
+			avatar.animator.Play("Idle");
+			avatar.animator.SetBool("open_door", false);
+			avatar.StopAllInteraction();
 		}
 
 		public void Interrupt()
@@ -394,22 +394,22 @@ namespace Dallalor.Core
 		{
 			interactingObject = withObject;
 			timeInteracting = 0f;
-			Avatar component = interactingObject.GetComponent<Avatar>();
+			Avatar avatar = interactingObject.GetComponent<Avatar>();
 			foreach (string animSetLayer in animSetLayers)
 			{
-				int layerIndex = component.animator.GetLayerIndex(animSetLayer);
+				int layerIndex = avatar.animator.GetLayerIndex(animSetLayer);
 				if (layerIndex != -1)
 				{
-					component.animator.SetLayerWeight(layerIndex, 1f);
+					avatar.animator.SetLayerWeight(layerIndex, 1f);
 				}
 			}
 			if (!string.IsNullOrEmpty(interactorSetBool))
 			{
-				component.animator.SetBool(interactorSetBool, true);
+				avatar.animator.SetBool(interactorSetBool, true);
 			}
 			if (forceState && !string.IsNullOrEmpty(interactorResumeState))
 			{
-				component.animator.Play(interactorResumeState);
+				avatar.animator.Play(interactorResumeState);
 			}
 		}
 
