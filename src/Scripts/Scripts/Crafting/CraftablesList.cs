@@ -161,13 +161,13 @@ namespace Dallalor.Crafting
 			{
 				list = overrideItemsList.items.Where((GameObject item) => progressTracker.Get(item.GetComponent<Item>().guid) == "true").ToList();
 			}
-			foreach (GameObject item2 in list)
+			foreach (GameObject craftable in list)
 			{
-				if (!item2.GetComponent<ItemBase>().requiresUnlock || avatar.HasUnlocked(item2))
+				if (!craftable.GetComponent<ItemBase>().requiresUnlock || avatar.HasUnlocked(craftable))
 				{
-					GameObject gameObject = UnityEngine.Object.Instantiate(listItemPrefab, container);
-					gameObject.GetComponent<CraftableListItem>().Init(item2.GetComponent<ItemBase>(), this, fullWindow);
-					items.Add(gameObject);
+					GameObject listItem = UnityEngine.Object.Instantiate(listItemPrefab, container);
+					listItem.GetComponent<CraftableListItem>().Init(craftable.GetComponent<ItemBase>(), this, fullWindow);
+					items.Add(listItem);
 				}
 			}
 			scrollView.normalizedPosition = new Vector2(scrollView.normalizedPosition.x, 1f);
@@ -219,9 +219,9 @@ namespace Dallalor.Crafting
 			}
 			changeAmountRoutine = StartCoroutine(CheckForDirectionInput());
 			craftingItemName.text = Loc.Translate(item.gameObject);
-			bool flag = inventory.HasSpace(item.gameObject);
-			craftButton.SetActive(flag);
-			inventoryFullText.SetActive(!flag);
+			bool hasSpace = inventory.HasSpace(item.gameObject);
+			craftButton.SetActive(hasSpace);
+			inventoryFullText.SetActive(!hasSpace);
 			instanceSettings.Set("crafting_selected_object", "true");
 		}
 
@@ -292,17 +292,17 @@ namespace Dallalor.Crafting
 			amountToCraft += direction;
 			if (amountToCraft == 0)
 			{
-				int num = int.MaxValue;
+				int maxAmount = int.MaxValue;
 				foreach (ObjectAmount cost in craftItem.costs)
 				{
 					int countWithVariations = inventory.GetCountWithVariations(cost.item);
-					int num2 = countWithVariations / cost.amount;
-					if (num2 < num)
+					int affordable = countWithVariations / cost.amount;
+					if (affordable < maxAmount)
 					{
-						num = num2;
+						maxAmount = affordable;
 					}
 				}
-				amountToCraft = num;
+				amountToCraft = maxAmount;
 			}
 			else
 			{

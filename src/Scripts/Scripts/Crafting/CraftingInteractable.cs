@@ -73,15 +73,15 @@ namespace Dallalor.Crafting
 			avatar.StopAllInteraction();
 			if (introQuest.stage == stageForPostCraftChat)
 			{
-				bool flag = true;
+				bool allRequiredCrafted = true;
 				foreach (ObjectAmount requiredObject in introQuest.stages[stageRequirementsCheck].requiredObjects)
 				{
 					if (progressTracker.Get(requiredObject.item.GetComponent<Item>().guid) != "true")
 					{
-						flag = false;
+						allRequiredCrafted = false;
 					}
 				}
-				if (flag)
+				if (allRequiredCrafted)
 				{
 					GameObject.Find(carpenterData.name).GetComponent<Villager>().StartForcedDialog(avatar, afterFirstCraftDialog);
 				}
