@@ -85,18 +85,18 @@ namespace Dallalor.Core
 
         Vector3 SplineSegment(Vector3 v1, Vector3 v2, Vector3 position)
         {
-            Vector3 vector = position - v1;
+            Vector3 toPosition = position - v1;
             Vector3 normalized = (v2 - v1).normalized;
-            float num = Vector3.Dot(normalized, vector);
-            if (num < 0f)
+            float alongSegment = Vector3.Dot(normalized, toPosition);
+            if (alongSegment < 0f)
             {
                 return v1;
             }
-            if (num * num > (v2 - v1).sqrMagnitude)
+            if (alongSegment * alongSegment > (v2 - v1).sqrMagnitude)
             {
                 return v2;
             }
-            Vector3 rhs = normalized * num;
+            Vector3 rhs = normalized * alongSegment;
             return v1 + rhs;
         }
     }
