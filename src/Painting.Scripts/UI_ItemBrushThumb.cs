@@ -18,12 +18,12 @@ public class UI_ItemBrushThumb : UI_Item
 			Texture2D texture = brush.texture;
 			Texture2D texture2D = new Texture2D(texture.width, texture.height, TextureFormat.ARGB32, mipChain: false, linear: false);
 			Color[] pixels = texture.GetPixels();
-			Color[] array = new Color[pixels.Length];
+			Color[] alphaPixels = new Color[pixels.Length];
 			for (int i = 0; i < pixels.Length; i++)
 			{
-				array[i] = new Color(1f, 1f, 1f, pixels[i].r);
+				alphaPixels[i] = new Color(1f, 1f, 1f, pixels[i].r);
 			}
-			texture2D.SetPixels(array);
+			texture2D.SetPixels(alphaPixels);
 			texture2D.Apply();
 			iconImage.texture = texture2D;
 		}

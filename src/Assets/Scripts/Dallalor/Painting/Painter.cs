@@ -301,9 +301,9 @@ namespace Dallalor.Painting
 				}
 				return;
 			}
-			for (float num = -1f; num < 1f; num += 0.1f)
+			for (float x = -1f; x < 1f; x += 0.1f)
 			{
-				if (Physics.Raycast(paintingMesh.transform.position + new Vector3(num, 10f, 0f), -Vector3.up, out hitInfo, 100f, Globals.GetLayerMaskInt("MakerUI")))
+				if (Physics.Raycast(paintingMesh.transform.position + new Vector3(x, 10f, 0f), -Vector3.up, out hitInfo, 100f, Globals.GetLayerMaskInt("MakerUI")))
 				{
 					fillPainter.HandleHitCoord(predict: false, 0, 1f, 0, new P3dHit(hitInfo), Quaternion.LookRotation(Vector3.right));
 				}
@@ -364,17 +364,17 @@ namespace Dallalor.Painting
 			{
 				Object.Destroy(paintingMesh);
 			}
-			GameObject prefab2 = ((prefab == null) ? floorWallsMesh : prefab);
-			wearable = prefab2.GetComponent<PlayerWearableFromMesh>();
+			GameObject meshPrefab = ((prefab == null) ? floorWallsMesh : prefab);
+			wearable = meshPrefab.GetComponent<PlayerWearableFromMesh>();
 			if (wearable)
 			{
 				if (wearable.meshObject.painterAlternativeMesh)
 				{
-					GameObject gameObject = new GameObject("Painter Alternative Mesh");
-					gameObject.transform.SetParent(meshAttachTransform, worldPositionStays: false);
-					gameObject.AddComponent<MeshFilter>().sharedMesh = wearable.meshObject.painterAlternativeMesh;
-					gameObject.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard"));
-					paintingMesh = gameObject;
+					GameObject alternativeMesh = new GameObject("Painter Alternative Mesh");
+					alternativeMesh.transform.SetParent(meshAttachTransform, worldPositionStays: false);
+					alternativeMesh.AddComponent<MeshFilter>().sharedMesh = wearable.meshObject.painterAlternativeMesh;
+					alternativeMesh.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard"));
+					paintingMesh = alternativeMesh;
 				}
 				else
 				{
@@ -383,42 +383,42 @@ namespace Dallalor.Painting
 			}
 			else
 			{
-				paintingMesh = Object.Instantiate(prefab2, meshAttachTransform);
+				paintingMesh = Object.Instantiate(meshPrefab, meshAttachTransform);
 			}
-			GameObject gameObject2 = null;
-			MeshRenderer componentInChildren = paintingMesh.GetComponentInChildren<MeshRenderer>();
-			if (componentInChildren)
+			GameObject paintTarget = null;
+			MeshRenderer meshRenderer = paintingMesh.GetComponentInChildren<MeshRenderer>();
+			if (meshRenderer)
 			{
-				gameObject2 = componentInChildren.gameObject;
+				paintTarget = meshRenderer.gameObject;
 			}
 			else
 			{
-				SkinnedMeshRenderer componentInChildren2 = paintingMesh.GetComponentInChildren<SkinnedMeshRenderer>();
-				if (!componentInChildren2)
+				SkinnedMeshRenderer skinnedMeshRenderer = paintingMesh.GetComponentInChildren<SkinnedMeshRenderer>();
+				if (!skinnedMeshRenderer)
 				{
 					Debug.LogError("Couldn't find a mesh renderer");
 					return;
 				}
-				gameObject2 = componentInChildren2.gameObject;
+				paintTarget = skinnedMeshRenderer.gameObject;
 			}
-			MeshCollider meshCollider = gameObject2.AddComponent<MeshCollider>();
-			MeshFilter component = gameObject2.GetComponent<MeshFilter>();
-			if (component)
+			MeshCollider meshCollider = paintTarget.AddComponent<MeshCollider>();
+			MeshFilter meshFilter = paintTarget.GetComponent<MeshFilter>();
+			if (meshFilter)
 			{
-				meshCollider.sharedMesh = component.sharedMesh;
+				meshCollider.sharedMesh = meshFilter.sharedMesh;
 			}
 			else
 			{
-				meshCollider.sharedMesh = gameObject2.GetComponent<SkinnedMeshRenderer>().sharedMesh;
+				meshCollider.sharedMesh = paintTarget.GetComponent<SkinnedMeshRenderer>().sharedMesh;
 			}
-			gameObject2.AddComponent<P3dPaintable>();
-			gameObject2.layer = LayerMask.NameToLayer("MakerUI");
-			gameObject2.GetComponent<P3dPaintable>();
-			paintableTexture = gameObject2.AddComponent<P3dPaintableTexture>();
+			paintTarget.AddComponent<P3dPaintable>();
+			paintTarget.layer = LayerMask.NameToLayer("MakerUI");
+			paintTarget.GetComponent<P3dPaintable>();
+			paintableTexture = paintTarget.AddComponent<P3dPaintableTexture>();
 			paintableTexture.Width = resolution;
 			paintableTexture.Height = resolution;
 			paintableTexture.UndoRedo = P3dPaintableTexture.UndoRedoType.LocalCommandCopy;
-			gameObject2.AddComponent<P3dMaterialCloner>();
+			paintTarget.AddComponent<P3dMaterialCloner>();
 			if (wearable)
 			{
 				paintingMesh.transform.eulerAngles = wearable.meshObject.paintingToolRotation;
