@@ -67,32 +67,32 @@ namespace Dallalor.Maker
         /// </summary>
         public MeshInfo BuildMesh()
         {
-            List<Vector3> list = new List<Vector3>();
-            List<Vector3> list2 = new List<Vector3>();
-            List<Vector2> list3 = new List<Vector2>();
-            List<List<int>> list4 = new List<List<int>>();
-            int value = 0;
+            List<Vector3> vertices = new List<Vector3>();
+            List<Vector3> normals = new List<Vector3>();
+            List<Vector2> uvs = new List<Vector2>();
+            List<List<int>> submeshTriangles = new List<List<int>>();
+            int vertexOffset = 0;
             int i = 0;
             foreach (KeyValuePair<string, List<GameObject>> keyValuePair in this.materialObjectLookup)
             {
-                list4.Add(new List<int>());
+                submeshTriangles.Add(new List<int>());
                 foreach (GameObject gameObject in keyValuePair.Value)
                 {
                     if (!gameObject)
                     {
                         continue;
                     }
-                    value = list.Count;
+                    vertexOffset = vertices.Count;
                     MeshObjectData meshObjectData = this.objectDataLookup[gameObject];
-                    list.AddRange(meshObjectData.transformedVertices);
+                    vertices.AddRange(meshObjectData.transformedVertices);
                     foreach (int item in meshObjectData.mesh.triangles)
                     {
-                        list4[i].Add(value + item);
+                        submeshTriangles[i].Add(vertexOffset + item);
                     }
-                    list3.AddRange(meshObjectData.mesh.uv);
+                    uvs.AddRange(meshObjectData.mesh.uv);
                     foreach (Vector3 vector in meshObjectData.mesh.normals)
                     {
-                        list2.Add(gameObject.transform.TransformDirection(vector));
+                        normals.Add(gameObject.transform.TransformDirection(vector));
                     }
                 }
                 i++;
@@ -100,13 +100,13 @@ namespace Dallalor.Maker
             MeshInfo meshInfo = new MeshInfo();
             meshInfo.mesh = new Mesh();
             meshInfo.mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            meshInfo.mesh.vertices = list.ToArray();
-            meshInfo.mesh.uv = list3.ToArray();
-            meshInfo.mesh.normals = list2.ToArray();
+            meshInfo.mesh.vertices = vertices.ToArray();
+            meshInfo.mesh.uv = uvs.ToArray();
+            meshInfo.mesh.normals = normals.ToArray();
             meshInfo.mesh.subMeshCount = this.materialObjectLookup.Keys.Count;
-            for (int j = 0; j < list4.Count; j++)
+            for (int j = 0; j < submeshTriangles.Count; j++)
             {
-                meshInfo.mesh.SetTriangles(list4[j].ToArray(), j);
+                meshInfo.mesh.SetTriangles(submeshTriangles[j].ToArray(), j);
             }
             meshInfo.materialList = this.materialObjectLookup.Keys.ToList<string>();
             return meshInfo;

@@ -78,9 +78,9 @@ namespace Dallalor.Maker
                 }
             }
             
-            GameObject obj1 = Instantiate(tabPrefab, tabContainer);
-            obj1.GetComponent<UI_MakerPiecesFilterButton>().Init(null, this);
-            currentFilterButton = obj1.GetComponent<UI_MakerPiecesFilterButton>();
+            GameObject allTab = Instantiate(tabPrefab, tabContainer);
+            allTab.GetComponent<UI_MakerPiecesFilterButton>().Init(null, this);
+            currentFilterButton = allTab.GetComponent<UI_MakerPiecesFilterButton>();
             currentFilterButton.SetSelected(true);
             filterTabs = new List<UI_MakerPiecesFilterButton>();
             foreach (GameObject resource in materialPanelLookup.Keys)
