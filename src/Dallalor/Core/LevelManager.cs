@@ -185,9 +185,9 @@ namespace Dallalor.Core
 				{
 					AddToLevelContents(itemBase.gameObject);
 
-					var item2 = itemBase.gameObject.GetComponent<PlaceableItem>();
-					if (item2)
-						item2.Placed();
+					var placeable = itemBase.gameObject.GetComponent<PlaceableItem>();
+					if (placeable)
+						placeable.Placed();
 				}
 
 				AddToLevelContents(child.gameObject);

@@ -266,7 +266,7 @@ namespace Dallalor.UI
             WaitForEndOfFrame wait=new WaitForEndOfFrame();
             _eventSystem=FindObjectOfType<EventSystem>();
             Globals.matLoadingScreenBlack.SetFloat("_Alpha",1.0f);
-            for(bool flag=true;flag;flag=settingsToLoad.Where((SaveObject s)=>!s.loaded).ToList().Count!=0)
+            for(bool loading=true;loading;loading=settingsToLoad.Where((SaveObject s)=>!s.loaded).ToList().Count!=0)
             {
                 yield return wait;
             }

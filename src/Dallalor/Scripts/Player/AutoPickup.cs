@@ -180,10 +180,10 @@ namespace Dallalor.Player
 			}
 			if (attachedObject)
 			{
-				Inventory inventory2 = avatar.inventory;
-				List<ObjectAmount> list2 = new List<ObjectAmount>();
-				list2.Add(new ObjectAmount(attachedObject, amount));
-				return inventory2.HasSpace(list2);
+				Inventory inventory = avatar.inventory;
+				List<ObjectAmount> list = new List<ObjectAmount>();
+				list.Add(new ObjectAmount(attachedObject, amount));
+				return inventory.HasSpace(list);
 			}
 			return avatar.inventory.HasSpace(base.gameObject);
 		}
