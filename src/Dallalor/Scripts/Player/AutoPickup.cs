@@ -257,11 +257,11 @@ namespace Dallalor.Player
 				}
 				else if (_settings && _settings.Get("item_type") == "storage")
 				{
-					InventoryItem inventoryItem2 = new InventoryItem(attachedObject.GetComponent<Dallalor.Core.DataObjects.Item>().guid, 1);
+					InventoryItem inventoryItem = new InventoryItem(attachedObject.GetComponent<Dallalor.Core.DataObjects.Item>().guid, 1);
 					InventoryItemDataStorageItem inventoryItemDataStorageItem = new InventoryItemDataStorageItem();
 					inventoryItemDataStorageItem.storageID = _settings.Get("storage_id");
-					inventoryItem2.itemData = inventoryItemDataStorageItem;
-					avatar.inventory.Add(inventoryItem2);
+					inventoryItem.itemData = inventoryItemDataStorageItem;
+					avatar.inventory.Add(inventoryItem);
 				}
 				else
 				{

@@ -50,29 +50,29 @@ namespace Dallalor.Backpack
 							enumerator.Current.SetActive(false);
 						}
 					}
-					string arg = "";
-					string arg2 = "";
+					string requestItem = "";
+					string requestAmount = "";
 					if (this.browser.requestedItem != null && !string.IsNullOrEmpty(this.browser.requestedItem.key))
 					{
-						arg = Loc.Translate(Globals.contentManager.Search(this.browser.requestedItem.key));
-						arg2 = this.browser.requestedItem.value.ToString(CultureInfo.InvariantCulture);
+						requestItem = Loc.Translate(Globals.contentManager.Search(this.browser.requestedItem.key));
+						requestAmount = this.browser.requestedItem.value.ToString(CultureInfo.InvariantCulture);
 					}
 					if (this.browser.requestedTypeVariant.variant != "")
 					{
-						arg = Loc.Translate(this.browser.requestedTypeVariant.variant);
-						arg2 = this.browser.requestedTypeVariant.value.ToString();
+						requestItem = Loc.Translate(this.browser.requestedTypeVariant.variant);
+						requestAmount = this.browser.requestedTypeVariant.value.ToString();
 					}
 					if (!string.IsNullOrEmpty(this.browser.requestedBlueprint))
 					{
-						arg = Loc.Translate("bp_" + this.browser.requestedBlueprint);
-						arg2 = "1";
+						requestItem = Loc.Translate("bp_" + this.browser.requestedBlueprint);
+						requestAmount = "1";
 					}
 					if (this.browser.requestedTypes.types != null && this.browser.requestedTypes.types.Count > 0)
 					{
-						arg2 = this.browser.requestedTypes.value.ToString(CultureInfo.InvariantCulture);
-						arg = Loc.Translate("player_creations");
+						requestAmount = this.browser.requestedTypes.value.ToString(CultureInfo.InvariantCulture);
+						requestItem = Loc.Translate("player_creations");
 					}
-					this.chooseInfoTitle.text = Loc.Translate("backpack_request").Replace("<request_item>", arg).Replace("<request_amount>", arg2);
+					this.chooseInfoTitle.text = Loc.Translate("backpack_request").Replace("<request_item>", requestItem).Replace("<request_amount>", requestAmount);
 				}
 			}
 			else
