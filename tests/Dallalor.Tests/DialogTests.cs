@@ -380,22 +380,22 @@ namespace Dallalor.Tests
             var town = new DialogTown(a => a.questList.quests.Add(garden), ("Aiko", Vector3.right));
             Villager aiko = town.Spawned(town.Villager("Aiko"));
             town.dialog.villager = aiko;
-            string[] conditions = { "if:quest:garden:current_stage=0", "if:quest:garden:can_complete", "if:quest:garden:is_complete", "!if:quest:garden:is_complete" };
-            Assert.Equal(new[] { true, false, false, true }, Check(town, aiko, conditions));
+            string[] conditions = { "if:quest:garden:current_stage=0", "if:quest:garden:can_complete", "if:quest:garden:is_complete", "!if:quest:garden:is_complete", "if:quest:garden:started", "!if:quest:garden:started" };
+            Assert.Equal(new[] { true, false, false, true, false, true }, Check(town, aiko, conditions));
             aiko.StartForcedDialog(town.avatar, "weeding_done");
             Assert.Equal(new[] { "There are still weeds everywhere." }, town.WaitForText());
             town.Continue();
             Assert.Equal(0, garden.stage);
 
             town.settings.DoSet("weeded");
-            Assert.Equal(new[] { true, true, false, true }, Check(town, aiko, conditions));
+            Assert.Equal(new[] { true, true, false, true, false, true }, Check(town, aiko, conditions));
             aiko.StartForcedDialog(town.avatar, "weeding_done");
             Assert.True(Host.RunUntil(() => garden.stage == 1, 60));
             Assert.Equal(new[] { "Thank you, the garden looks lovely!" }, town.WaitForText());
 
             DialogPoint finish = Parse(town.manager, "q", "p\n{\naction:quest:garden:set_stage:2\nx\n}", out _)[0];
             Run(finish.actions[0], finish, town.dialog);
-            Assert.Equal(new[] { false, false, true, false }, Check(town, aiko, conditions));
+            Assert.Equal(new[] { false, false, true, false, true, false }, Check(town, aiko, conditions));
         }
 
         [Fact]

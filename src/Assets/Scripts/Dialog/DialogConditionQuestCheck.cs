@@ -44,6 +44,8 @@ namespace Dallalor.Dialog
 					return invert ? quest.stage != stage : quest.stage == stage;
 				case Type.is_complete:
                     return invert ? !point.manager.questList.Find(id).IsCompleted() : point.manager.questList.Find(id).IsCompleted();
+				case Type.started:
+					return invert ? quest.stage == 0 : quest.stage > 0;
                 default:
 					return false;
 			}			
