@@ -167,6 +167,9 @@ namespace UnityEngine
 			if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
 		}
 
-		public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+		public IEnumerator GetEnumerator()
+		{
+			for (int i = 0; i < children.Count; i++) yield return children[i];
+		}
 	}
 }

@@ -144,6 +144,21 @@ namespace Dallalor.Tests
             AssertNoExceptions();
         }
 
+        [Fact]
+        public void AnItemReplacedByAnotherHandsOnEveryChild()
+        {
+            var w = Town();
+            GameObject table = w.PlaceAt(w.Furniture("Table", "table"), new Vector3(0, 0, 1));
+            w.Furniture("Desk", "desk");
+            new GameObject("Vase").transform.SetParent(table.transform);
+            new GameObject("Lamp").transform.SetParent(table.transform);
+
+            GameObject desk = table.GetComponent<PlaceableItem>().ReplaceWith("desk");
+            Host.Frame();
+            Assert.Equal(new[] { "Vase", "Lamp" }, desk.transform.Cast<Transform>().Select(child => child.name));
+            AssertNoExceptions();
+        }
+
         // ---- B3 walls and floors ----
 
         [Fact]

@@ -1,5 +1,6 @@
 using Dallalor.Building;
 using Dallalor.Quests;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -208,7 +209,7 @@ namespace Dallalor.Core.DataObjects
                 fakeParent.transform.rotation = gameObject.transform.rotation;
                                 
                 System.Collections.Generic.List<Transform> children = new System.Collections.Generic.List<Transform>();
-                foreach(Transform child in this.transform)
+                foreach(Transform child in this.transform.Cast<Transform>().ToList())
                 {
                     child.SetParent(fakeParent.transform,true);
                     children.Add(child);
