@@ -81,6 +81,10 @@ namespace Dallalor.Core
             }
 
             WUserCreatedObject objectData = LoadUserObjectData(objectPath, true);
+            if (objectData == null)
+            {
+                return null;
+            }
             objectData.taldelinContent = taldelinObject;
             GameObject customObject = ContentManager.manager.CreateCustomObject(objectData, false);
             AddToTemplates(objectData.guid, customObject, true);
